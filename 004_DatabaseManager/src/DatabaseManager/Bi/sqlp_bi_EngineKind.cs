@@ -1,0 +1,4 @@
+namespace DatabaseManager.Bi
+{
+    public enum sqlp_bi_EngineKind { SqlServer, MySql, Postgres, Oracle }
+}

@@ -1,0 +1,8 @@
+namespace SQLTaskRunConsoleApp.DataSetAlertReportTableAdapters {
+    
+    
+    public class JobMasterTableAdapter {
+        public JobMasterTableAdapter() {
+        }
+    }
+}
