@@ -1,0 +1,14 @@
+namespace SQLPlanner.Models;
+
+/// <summary>The outcome of a change: whether it worked and a message for the user.</summary>
+public class OperationResult
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = "";
+}
+
+/// <summary>The outcome of a change that creates a row, with the new row's id.</summary>
+public class IdResult : OperationResult
+{
+    public int Id { get; set; }
+}
