@@ -586,7 +586,7 @@ namespace SQLPlanner.Services
             return first + num + last;
         }
 
-        public async Task<(OperationResult result, string newPassword)> ResetPasswordAsync(string userId)
+        public async Task<(OperationResult Result, string GeneratedPassword)> ResetPasswordAsync(string userId)
         {
             var result = new OperationResult();
             string newPassword = RandomPassword();
