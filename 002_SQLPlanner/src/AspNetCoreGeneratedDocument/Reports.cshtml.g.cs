@@ -21,7 +21,7 @@ namespace AspNetCoreGeneratedDocument
     using global::Microsoft.AspNetCore.Razor.TagHelpers;
     using global::Microsoft.AspNetCore.Mvc.TagHelpers;
     using SQLPlanner;
-    using SQLPlanner.Models.ViewModels;
+    using SQLPlanner.Models;
     #nullable restore
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Bi/Reports.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]

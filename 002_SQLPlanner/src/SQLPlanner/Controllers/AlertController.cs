@@ -347,6 +347,174 @@ namespace SQLPlanner.Controllers
                       .Where(s => s != "NA").ToList();
         }
 
+        /// <summary>PostBack from the Create page -- writes the new monitoring job (JobMaster, AlertMe, its threshold
+        /// rows and the data-pull schedule) for the server Connect authenticated against, starts the capture
+        /// sessions on that server and registers the scheduled data pull.</summary>
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        [AdminOnly]
+        public async Task<IActionResult> Save(AlertFormModel model)
+        {
+            model.IsEdit = false;
+            await PopulateCustomerNamesAsync(model);
+
+            if (!User.IsInRole("Admin"))
+            {
+                model.StatusMessage = "Only administrators may create monitoring jobs.";
+                model.StatusIsError = true;
+                return View("Create", model);
+            }
+
+            var state = GetConnectState();
+            if (state == null || !string.Equals(state.JobID, model.JobID, StringComparison.OrdinalIgnoreCase))
+            {
+                model.Connected = false;
+                model.StatusMessage = "Your connection session expired -- please click Connect again before saving.";
+                model.StatusIsError = true;
+                return View("Create", model);
+            }
+
+            var jobId = state.JobID;
+            var userId = state.UserID;
+            var password = state.Password;
+            var authType = state.AuthType;
+            model.JobID = jobId;
+            model.ServerName = state.ServerName;
+            model.AuthType = state.AuthType;
+            model.UserID = state.UserID;
+            model.DefaultDBtoConnect = state.DefaultDBtoConnect;
+            model.OsType = state.OsType;
+            model.IsAzureManagedDb = state.OsType == "SQL Database (ManagedDB)";
+            model.IsSysAdmin = state.IsSysAdmin;
+            model.HostName = state.HostName;
+            model.Connected = true;
+
+            model.DuplicateScheduleExists = model.IsAzureManagedDb
+                ? await IsAzureManagedDbAlreadyMonitoredAsync(model.ServerName)
+                : await IsAlertDataPullScheduleAvailableAsync(model.ServerName);
+            if (model.DuplicateScheduleExists)
+            {
+                model.StatusMessage = $"There is already a Monitoring job defined on server: {model.ServerName}, edit this alert instead.";
+                model.StatusIsError = true;
+                return View("Create", model);
+            }
+
+            var driveOrPath = model.IsAzureManagedDb ? ""
+                : model.OsType == "WINDOWS" ? (model.ExtendedDataDrive ?? "C") : (model.ExtendedDataPathNonWindows ?? "/tmp/");
+            var scheduleName = SanitizeForTaskName("SQLMaint_AlertDataPull_" + model.ServerName + "_" + DateTime.Now.ToString("yyyyMMddHHmmss"));
+
+            try
+            {
+                await using (var cn = new SqlConnection(_plannerCs))
+                {
+                    await cn.OpenAsync();
+                    await using var tx = (SqlTransaction)await cn.BeginTransactionAsync();
+
+                    await using (var cmd = new SqlCommand(
+                        "insert into [JobMaster] ([JobID],[JobName],[JobDescription],[JobType],[IsDeleted],SendEmailOn,JobExecutionStatusEmailRecepient,Cust_ID) " +
+                        "values (@JobID,@JobName,@JobDescription,8,0,0,@JobExecutionStatusEmailRecepient,@Cust_ID)", cn, tx))
+                    {
+                        cmd.Parameters.AddWithValue("@JobID", jobId);
+                        cmd.Parameters.AddWithValue("@JobName", AsParam(model.JobName));
+                        cmd.Parameters.AddWithValue("@JobDescription", "");
+                        cmd.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", AsParam(model.EmailAddress));
+                        cmd.Parameters.AddWithValue("@Cust_ID", string.IsNullOrWhiteSpace(model.CustId) ? DBNull.Value : model.CustId);
+                        await cmd.ExecuteNonQueryAsync();
+                    }
+
+                    await using (var cmd = new SqlCommand(
+                        "insert into [AlertMe] ([JobID],[ServerAddress],[UserID],[Pwd],[DBName],[SendEmailOn],[EmailProfileID],JobExecutionStatusEmailRecepient," +
+                        "Extended_Event_File_Drive_Location,SQL_Hosted_OSType,AzureManagedSQLDB_Name,PULL_QRY_PLAN_DATA,Login_Authentication_Type,IsDeleted) " +
+                        "values (@JobID,@ServerAddress,@UserID,@Pwd,@DBName,@SendEmailOn,@EmailProfileID,@JobExecutionStatusEmailRecepient," +
+                        "@Extended_Event_File_Drive_Location,@SQL_Hosted_OSType,@AzureManagedSQLDB_Name,@PULL_QRY_PLAN_DATA,@Login_Authentication_Type,0)", cn, tx))
+                    {
+                        cmd.Parameters.AddWithValue("@JobID", jobId);
+                        cmd.Parameters.AddWithValue("@ServerAddress", model.ServerName);
+                        cmd.Parameters.AddWithValue("@UserID", AsParam(userId));
+                        cmd.Parameters.AddWithValue("@Pwd", string.IsNullOrEmpty(password) ? (object)DBNull.Value : CryptoEngine.Encrypt(password, _cryptoEngineKey));
+                        cmd.Parameters.AddWithValue("@DBName", AsParam(model.DefaultDBtoConnect));
+                        cmd.Parameters.AddWithValue("@SendEmailOn", 0);
+                        cmd.Parameters.AddWithValue("@EmailProfileID", 1);
+                        cmd.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", AsParam(model.EmailAddress));
+                        cmd.Parameters.AddWithValue("@Extended_Event_File_Drive_Location", driveOrPath);
+                        cmd.Parameters.AddWithValue("@SQL_Hosted_OSType", AsParam(model.OsType));
+                        cmd.Parameters.AddWithValue("@AzureManagedSQLDB_Name", model.IsAzureManagedDb ? string.Join(",", model.AzureDatabases ?? new List<string>()) : "");
+                        cmd.Parameters.AddWithValue("@PULL_QRY_PLAN_DATA", model.PullExecPlanCheck && model.PullExecPlanValue == "1");
+                        cmd.Parameters.AddWithValue("@Login_Authentication_Type", AsParam(authType));
+                        await cmd.ExecuteNonQueryAsync();
+                    }
+
+                    foreach (var spec in BuildThresholdSpecs(model, model.IsAzureManagedDb, isCreate: true))
+                        await InsertOrUpdateThresholdAsync(cn, tx, jobId, spec, "INSERT");
+
+                    await using (var cmd = new SqlCommand(
+                        "update AlertMe_Threshold_Definition set [Notification_postpone_HowLong_HH_MM_DD] = @SkipDaysToNotify " +
+                        "where JobID = @JobID and CategoryName = 'DIFF_BACKUP_MISSING_ALERT_ONLY'", cn, tx))
+                    {
+                        cmd.Parameters.AddWithValue("@JobID", jobId);
+                        cmd.Parameters.AddWithValue("@SkipDaysToNotify", string.Join(",", model.DiffBackupExcludeDays ?? new List<string>()));
+                        await cmd.ExecuteNonQueryAsync();
+                    }
+
+                    await using (var cmd = new SqlCommand(
+                        "insert into [ScheduleDetailMaster] ([JobID],[ScheduleName],[ScheduleStartDateTime],[Sch_Description],[Frequency],IsDataPullType) " +
+                        "values (@JobID,@ScheduleName,@ScheduleStartDateTime,@Sch_Description,@Frequency,1)", cn, tx))
+                    {
+                        cmd.Parameters.AddWithValue("@JobID", jobId);
+                        cmd.Parameters.AddWithValue("@ScheduleName", scheduleName);
+                        cmd.Parameters.AddWithValue("@ScheduleStartDateTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        cmd.Parameters.AddWithValue("@Sch_Description", $"Monitoring data collector, pull from SQL server every {model.Frequency} minute(s)");
+                        cmd.Parameters.AddWithValue("@Frequency", model.Frequency.ToString());
+                        await cmd.ExecuteNonQueryAsync();
+                    }
+
+                    await tx.CommitAsync();
+                }
+
+                // Capture sessions on the monitored server: per database for Azure SQL Database, server-wide otherwise.
+                var saveWarnings = new List<string>();
+                var jobIdNoHyphens = jobId.Replace("-", "");
+                if (model.IsAzureManagedDb)
+                {
+                    foreach (var db in model.AzureDatabases ?? new List<string>())
+                    {
+                        var captureState = new ConnectState { AuthType = authType, ServerName = model.ServerName, UserID = userId, Password = password, DefaultDBtoConnect = db };
+                        var result = await TryRunExtendedEventScriptAsync(captureState, ExtendedEventScripts.BuildLongQueriesScript(state.OsType, state.IsSysAdmin, "", jobIdNoHyphens));
+                        if (result != "SUCCESS") saveWarnings.Add($"Long query capture on database {db}: {result}");
+                    }
+                }
+                else if (model.ExtendedDataLocationCheck)
+                {
+                    if (model.DeadlockCheck)
+                    {
+                        var result = await TryRunExtendedEventScriptAsync(state, ExtendedEventScripts.BuildDeadlockScript(state.OsType, state.IsSysAdmin, driveOrPath, jobIdNoHyphens));
+                        if (result != "SUCCESS") saveWarnings.Add($"Deadlock capture: {result}");
+                    }
+                    var longQueries = await TryRunExtendedEventScriptAsync(state, ExtendedEventScripts.BuildLongQueriesScript(state.OsType, state.IsSysAdmin, driveOrPath, jobIdNoHyphens));
+                    if (longQueries != "SUCCESS") saveWarnings.Add($"Long query capture: {longQueries}");
+                }
+
+                var isWindowsLogin = authType is "Windows Authentication" or "Azure Active Directory - Integrated";
+                RegisterScheduledTask(scheduleName, model.Frequency, jobId, isWindowsLogin, userId, password, saveWarnings);
+                if (model.WaitsAnalysisCheck)
+                    EnsureRollupTask(saveWarnings);
+                TryExecuteConsoleAppNow(jobId, saveWarnings);
+
+                HttpContext.Session.Remove(SessionKey);
+                model.StatusIsError = false;
+                model.StatusMessage = $"Alert & Monitor Plan on server {model.ServerName} created." +
+                    (saveWarnings.Count > 0 ? " Warnings: " + string.Join(" | ", saveWarnings) : "");
+                return View("Create", model);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Alert Save failed for server {Server}", model.ServerName);
+                model.StatusMessage = "Save failed: " + ex.Message;
+                model.StatusIsError = true;
+                return View("Create", model);
+            }
+        }
+
         /// <summary>PostBack from the Edit page -- updates an existing monitoring job in place
         /// rather than creating a new one.</summary>
         [HttpPost]

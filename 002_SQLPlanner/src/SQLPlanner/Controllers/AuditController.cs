@@ -81,7 +81,7 @@ public class AuditController : Controller
         {
             // This reads the cached filter values without forcing a rebuild. If that fails, the
             // dropdowns stay empty and the page still loads.
-            var options = await _logs.GetFilterCacheAsync(forceRefresh: false);
+            var options = await _logs.GetFilterCacheAsync(force: false);
             model.ServerOptions = options.Servers;
             model.DbOptions = options.Dbs;
             model.TableOptions = options.Tables;
@@ -129,9 +129,9 @@ public class AuditController : Controller
     {
         try
         {
-            // forceRefresh: true rebuilds the cache. The rebuilt option lists are returned so the
+            // force: true rebuilds the cache. The rebuilt option lists are returned so the
             // client can repopulate its dropdowns.
-            var cache = await _logs.GetFilterCacheAsync(forceRefresh: true);
+            var cache = await _logs.GetFilterCacheAsync(force: true);
             return Json(cache, JsonOpts);
         }
         catch (Exception ex)
@@ -209,7 +209,7 @@ public class AuditController : Controller
 
         try
         {
-            var cache = await _logs.GetFilterCacheAsync(forceRefresh: false);
+            var cache = await _logs.GetFilterCacheAsync(force: false);
             model.ServerOptions = cache.Servers;
             model.DbOptions = cache.Dbs;
             model.TableOptions = cache.Tables;
@@ -485,7 +485,7 @@ public class AuditController : Controller
         var model = new AuditPermissionDeniedViewModel();
         try
         {
-            var cache = await _logs.GetFilterCacheAsync(forceRefresh: false);
+            var cache = await _logs.GetFilterCacheAsync(force: false);
             model.ServerOptions = cache.Servers;
         }
         catch (Exception ex)

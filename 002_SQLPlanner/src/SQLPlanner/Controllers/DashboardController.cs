@@ -62,8 +62,8 @@ public class DashboardController : Controller
             AiSubjectTokens.IssueForQueryRows(
                 HttpContext.Session, jid, "", rowRange,
                 r => (r.DatabaseName, r.SqlText, r.Statement, r.PlanHandle, r.HasPlan, r.ImplicitConversionFound, r.IndexScanFound,
-                      (r.MissingIndexFound, r.CpuTimeSec, r.DurationSec, r.PhysicalReadsMb, r.LogicalReadsMb, r.WritesMb, r.RowCount,
-                       (r.ExecutedCount, r.StartTime, r.ClientAppName))),
+                      r.MissingIndexFound, r.CpuTimeSec, r.DurationSec, r.PhysicalReadsMb, r.LogicalReadsMb, r.WritesMb, r.RowCount,
+                       r.ExecutedCount, r.StartTime, r.ClientAppName),
                 (r, token) => r.AiToken = token);
 
             return Json(new { data = rowRange });

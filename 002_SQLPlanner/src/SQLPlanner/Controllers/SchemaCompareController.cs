@@ -14,6 +14,7 @@ using SQLPlanner.Services;
 
 namespace SQLPlanner.Controllers
 {
+    using ConnectionInfo = SchemaComparison.Engine.ConnectionInfo;
     [Authorize]
     public class SchemaCompareController : Controller
     {

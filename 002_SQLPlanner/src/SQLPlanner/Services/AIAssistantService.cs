@@ -919,7 +919,7 @@ namespace SQLPlanner.Services
         // Outcome counts (latest run per job) across what the SQL Agent report returns for this server.
         private async Task<AIAssistantChart?> BuildAgentJobsChartAsync(string jobId)
         {
-            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", 7);
+            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", 7, "", "");
             if (agentResponse.Rows.Count == 0) return null;
             var counts = agentResponse.Rows
                 .GroupBy(r => r.AgentJobName)
@@ -1183,7 +1183,7 @@ namespace SQLPlanner.Services
         private async Task AppendAgentJobsAsync(StringBuilder sb, string jobId)
         {
             sb.AppendLine($"--- SQL AGENT JOBS (last {AgentJobLookbackDays} days of run history) ---");
-            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", AgentJobLookbackDays);
+            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", AgentJobLookbackDays, "", "");
             if (agentResponse.Rows.Count == 0)
             {
                 sb.AppendLine($"  No SQL Agent job run history found for this server in the last {AgentJobLookbackDays} days.");

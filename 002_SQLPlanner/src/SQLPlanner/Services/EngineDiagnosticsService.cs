@@ -29,7 +29,7 @@ namespace SQLPlanner.Services
         /// text and no charts rather than throwing. Each collector runs its sections one after
         /// another on a single connection and adds at most one chart at the end.
         /// </summary>
-        public async Task<(string Text, List<AIAssistantChart> Charts)> CollectAsync(string engineType, ServerConnectionFormModel model, string password, string question)
+        public async Task<(string Context, List<AIAssistantChart> Charts)> CollectAsync(string engineType, ServerConnectionFormModel model, string password, string question)
         {
             return engineType switch
             {

@@ -20,7 +20,7 @@ namespace SQLPlanner.Services;
 
 public partial class LiveMonitorService : ILiveMonitorService
 {
-    private async Task CollectOracleMetricsAsync(ServerTarget srv, LiveMetricsPayload payload)
+    private async Task FillOracleSlowMetricsAsync(ServerDbInfo srv, SlowMetricsPayload payload)
     {
         // 0. Environment Type Detection (On-Premise vs AWS RDS vs OCI Cloud)
         bool isAwsRds = srv.HostName.Contains(".rds.amazonaws.com", StringComparison.OrdinalIgnoreCase);

@@ -10,7 +10,7 @@ namespace SQLPlanner.Services;
 
 public partial class LiveMonitorService : ILiveMonitorService
 {
-    private async Task CollectPostgreSqlLiveAsync(RegisteredServerItem srv, LiveMonitorPayload payload)
+    private async Task FillPostgreSqlLiveMetricsAsync(ServerDbInfo srv, LiveMetricsPayload payload)
     {
         // Cloud hosting is guessed from host-name suffixes only; an IP address or custom alias
         // reports On-Premise / IaaS.

@@ -10,9 +10,9 @@ namespace SQLPlanner.Services;
 
 public partial class LiveMonitorService : ILiveMonitorService
 {
-    private async Task ComputeFreshMetricsAsync(ServerConnection srv, LiveMetricsPayload payload)
+    private async Task ComputeFreshMetricsAsync(ServerDbInfo srv, LiveMetricsPayload payload)
     {
-        var cs = BuildSqlServerCs(srv, connectTimeout: 5, targetDb: null);
+        var cs = BuildSqlServerCs(srv, 5, null);
 
         await using var conn = new SqlConnection(cs);
         // Opening is not guarded, so a connection failure propagates to the caller. Every section

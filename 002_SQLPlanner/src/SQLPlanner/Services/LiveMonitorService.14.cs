@@ -9,7 +9,7 @@ namespace SQLPlanner.Services;
 
 public partial class LiveMonitorService : ILiveMonitorService
 {
-    public async Task<LiveQueryPlanAnalysisResult> AnalyzePlanAsync(int serverId, string? planHandle, int? stmtStart, int? stmtEnd, string? queryText, string? sqlHash = null, string? databaseName = null, string? queryHash = null)
+    public async Task<LiveQueryPlanAnalysisResult> AnalyzePlanAsync(long serverId, string? planHandle, int? stmtStart, int? stmtEnd, string? queryText, string? sqlHash = null, string? databaseName = null, string? queryHash = null)
     {
         var result = new LiveQueryPlanAnalysisResult { Success = true };
         var server = await GetServerInfoAsync(serverId);

@@ -25,7 +25,7 @@ namespace SQLPlanner.Services
             var list = new List<MissingBackupDetailItem>();
             try
             {
-                string cs = BuildMsSqlCs(srv, 5);
+                string cs = BuildSqlServerCs(srv, 5);
                 using var cn = new Microsoft.Data.SqlClient.SqlConnection(cs);
                 await cn.OpenAsync();
 
@@ -229,7 +229,7 @@ namespace SQLPlanner.Services
             var list = new List<MissingBackupDetailItem>();
             try
             {
-                string dsn = $"(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={srv.HostName})(PORT={(srv.Port > 0 ? srv.Port : 1521)}))(CONNECT_DATA=(SERVICE_NAME={srv.ConnectionDatabase}))";
+                string dsn = $"(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={srv.HostName})(PORT={(int.TryParse(srv.Port, out var oraPort) && oraPort > 0 ? oraPort : 1521)}))(CONNECT_DATA=(SERVICE_NAME={srv.ConnectionDatabase}))";
                 string cs = $"User Id={srv.UserName};Password={srv.DecryptedPassword};Data Source={dsn};Connection Timeout=5;";
                 using var cn = new Oracle.ManagedDataAccess.Client.OracleConnection(cs);
                 await cn.OpenAsync();

@@ -92,7 +92,7 @@ namespace SQLPlanner.Services
             public ulong Value => ((ulong)HighDateTime << 32) | LowDateTime;
         }
 
-        private class ServerDbInfo
+        public partial class ServerDbInfo
         {
             public long ServerId { get; set; }
             public byte AuthType { get; set; }

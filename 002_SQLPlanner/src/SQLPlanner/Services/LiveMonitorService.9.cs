@@ -15,7 +15,7 @@ namespace SQLPlanner.Services
         /// view privilege or a timeout leaves only that section's fields unset and the remaining
         /// sections still run.
         /// </summary>
-        private async Task CollectOracleReal(ServerItem srv, LiveMonitorPayload payload)
+        private async Task FillOracleLiveMetricsAsync(ServerDbInfo srv, LiveMetricsPayload payload)
         {
             // The environment label comes from the host name suffix alone. The first match wins,
             // and anything else, including a bare IP, counts as on-premise.

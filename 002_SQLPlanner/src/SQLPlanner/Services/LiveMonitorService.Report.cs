@@ -13,7 +13,7 @@ namespace SQLPlanner.Services
 {
     public partial class LiveMonitorService
     {
-        public async Task<(byte[] bytes, string fileName)> GenerateServerHealthReportAsync(long serverId, int hours = 12)
+        public async Task<(byte[] Pdf, string FileName)> GenerateServerHealthReportAsync(long serverId, int hours = 12)
         {
             // 1. Resolve server info
             var srv = await GetServerInfoAsync(serverId);

@@ -358,7 +358,7 @@ namespace SQLPlanner.Services
                         await FillOracleLiveMetricsAsync(srv, result);
                         break;
                     default:
-                        await FillSqlServerLiveMetricsAsync(srv, result);
+                        await ComputeFreshMetricsAsync(srv, result);
                         break;
                 }
             }
@@ -417,7 +417,7 @@ namespace SQLPlanner.Services
             return result;
         }
 
-        private string BuildSqlServerCs(ServerDbInfo srv, int timeoutSec = 5, string? database = null)
+        private static string BuildSqlServerCs(ServerDbInfo srv, int timeoutSec = 5, string? database = null)
         {
             var dbName = !string.IsNullOrEmpty(database) 
                            ? database 

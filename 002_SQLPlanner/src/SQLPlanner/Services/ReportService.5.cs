@@ -205,7 +205,7 @@ public partial class ReportService : IReportService
     /// <summary>
     /// Exposes only key and display name, in KpiMetrics order.
     /// </summary>
-    public IReadOnlyList<(string Key, string Display)> GetKpiMetricCatalog()
+    public IReadOnlyList<(string Key, string Label)> GetKpiMetricCatalog()
         => KpiMetrics.Select(m => (m.Key, m.Display)).ToList();
 
     // ── KPI trend chart ───────────────────────────────────────────────

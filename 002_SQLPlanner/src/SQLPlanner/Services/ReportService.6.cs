@@ -212,7 +212,7 @@ namespace SQLPlanner.Services
             return response;
         }
 
-        private static readonly (string Key, string ReportType, string MetricName, string ObjectName, string Label)[] KpiMetrics = new[]
+        private static readonly (string Key, string Counter, string RecordType, string RptLevel, string Display)[] KpiMetrics = new[]
         {
             ("conn_db",            "",                     "NUMBEROFCONNECTION_DETAILS", "DB",               "Connections by Database"),
             ("conn_server",        "",                     "NUMBEROFCONNECTION_DETAILS", "SERVER",           "Connections by Server"),

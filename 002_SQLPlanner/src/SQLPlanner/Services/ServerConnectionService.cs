@@ -119,7 +119,7 @@ namespace SQLPlanner.Services
             return "";
         }
 
-        public async Task<(ServerConnectionFormModel Model, string Password)> GetConnectionCredentialsAsync(long serverId)
+        public async Task<(ServerConnectionFormModel, string)> GetConnectionCredentialsAsync(long serverId)
         {
             var model = await GetServerForEditAsync(serverId);
             if (model == null) return (null, "");
@@ -868,7 +868,7 @@ namespace SQLPlanner.Services
 
         // ------------------------------------------------------------------ timezones
 
-        public List<(string Id, string DisplayName)> GetTimeZones()
+        public List<(string Abbreviation, string DisplayName)> GetTimeZones()
         {
             var result = new List<(string, string)> { ("UTC", "UTC") };
             foreach (var tz in TimeZoneInfo.GetSystemTimeZones())

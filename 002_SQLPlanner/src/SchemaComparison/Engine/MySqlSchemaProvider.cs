@@ -387,7 +387,7 @@ public class MySqlSchemaProvider : ISchemaProvider
             if (!string.IsNullOrEmpty(ddl))
             {
                 ddl = StripDefiner(ddl);
-                var mkind = isFn ? DbObjectKind.Function : DbObjectKind.Procedure;
+                var mkind = isFn ? DbObjectKind.Function : DbObjectKind.StoredProcedure;
                 var m = new ModuleModel { Kind = mkind, Schema = "", Name = name, Definition = ddl };
                 (isFn ? model.Functions : model.Procedures)[name.ToLowerInvariant()] = m;
             }

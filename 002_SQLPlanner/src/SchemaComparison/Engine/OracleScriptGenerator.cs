@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
-using SchemaComparison.Models;
 
 namespace SchemaComparison.Engine
 {

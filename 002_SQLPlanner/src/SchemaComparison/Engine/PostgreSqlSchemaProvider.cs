@@ -607,7 +607,7 @@ namespace SchemaComparison.Engine
                     string luKey = name + "(" + args + ")";
                     ModuleModel routine = new ModuleModel
                     {
-                        Kind = isProcedure ? DbObjectKind.Procedure : DbObjectKind.Function,
+                        Kind = isProcedure ? DbObjectKind.StoredProcedure : DbObjectKind.Function,
                         Schema = schema,
                         Name = luKey,
                         Definition = string.IsNullOrEmpty(def) ? null : def,

@@ -1,8 +1,3 @@
-using SchemaComparison.Engine.MySql;
-using SchemaComparison.Engine.Oracle;
-using SchemaComparison.Engine.PostgreSql;
-using SchemaComparison.Engine.SqlServer;
-
 namespace SchemaComparison.Engine
 {
     /// <summary>

@@ -104,7 +104,7 @@ namespace SchemaComparison.Engine
             {
                 if (d.Kind != DbObjectKind.Table)
                     continue;
-                if (d.Status != DiffStatus.Different && d.Status != DiffStatus.MissingInTarget)
+                if (d.Status != DiffStatus.Different && d.Status != DiffStatus.OnlyInSource)
                     continue;
                 string key = d.Name.ToLowerInvariant();
                 if (!source.Tables.ContainsKey(key))
@@ -202,7 +202,7 @@ namespace SchemaComparison.Engine
                 if (!selectedKeys.Contains(u.Key)) continue;
                 // Only tables being created or re-created can introduce a foreign key that needs
                 // its parent.
-                if (u.Status != DiffStatus.MissingInTarget && u.Status != DiffStatus.Different) continue;
+                if (u.Status != DiffStatus.OnlyInSource && u.Status != DiffStatus.Different) continue;
                 string tkey = u.Name.ToLowerInvariant();
                 if (!source.Tables.ContainsKey(tkey)) continue;
                 var st = source.Tables[tkey];

@@ -185,7 +185,7 @@ namespace SQLPlanner.Services.Bi
         }
 
         // ===== Widgets =====
-        private static Models.BiWidget ReadWidget(SqlDataReader r) => new Models.BiWidget
+        private static BiWidget ReadWidget(SqlDataReader r) => new BiWidget
         {
             WidgetId = Convert.ToInt32(r["WidgetId"]),
             DashboardId = Convert.ToInt32(r["DashboardId"]),
@@ -200,9 +200,9 @@ namespace SQLPlanner.Services.Bi
             DatasetId = r["DatasetId"] == DBNull.Value ? (long?)null : Convert.ToInt64(r["DatasetId"]),
         };
 
-        public async Task<List<Models.BiWidget>> GetWidgetsAsync(int dashboardId)
+        public async Task<List<BiWidget>> GetWidgetsAsync(int dashboardId)
         {
-            var list = new List<Models.BiWidget>();
+            var list = new List<BiWidget>();
             using var cn = new SqlConnection(_cs);
             // WidgetId breaks ties between equal SortOrder values, so the widget order is stable
             // from one load to the next.
@@ -214,7 +214,7 @@ namespace SQLPlanner.Services.Bi
             return list;
         }
 
-        public async Task<int> SaveWidgetAsync(Models.BiWidget w)
+        public async Task<int> SaveWidgetAsync(BiWidget w)
         {
             using var cn = new SqlConnection(_cs);
             await cn.OpenAsync();

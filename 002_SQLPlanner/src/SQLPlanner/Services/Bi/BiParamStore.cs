@@ -109,7 +109,7 @@ public class BiParamStore
 
     public async Task<List<Models.BiLookupItem>> LookupAsync(long connectionId, string sql)
     {
-        var cn = await _connections.GetAsync(connectionId, withPassword: true);
+        var cn = await _connections.GetAsync(connectionId, includePassword: true);
         if (cn is null) return [];
         var res = await _executor.ExecuteAsync(cn, sql, null, 5000);
         var items = new List<Models.BiLookupItem>();
