@@ -62,7 +62,7 @@ public sealed partial class Engine
         using (var cmd = Command(create.Where(x => x.Text != "").ToList()))
         {
             try { cmd.ExecuteNonQuery(); }
-            catch (SqliteException e) { throw Map(e, tokens); }
+            catch (SqliteException e) { throw Map(e, cmd.CommandText); }
         }
         if (!temp)
             foreach (var (c, t) in declared)
@@ -117,7 +117,7 @@ public sealed partial class Engine
         {
             var one = head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(StripMax(tokens.GetRange(cols[i].s, cols[i].e - cols[i].s))).ToList();
             using var cmd = Command(one);
-            try { cmd.ExecuteNonQuery(); } catch (SqliteException e) { throw Map(e, tokens); }
+            try { cmd.ExecuteNonQuery(); } catch (SqliteException e) { throw Map(e, cmd.CommandText); }
         }
         var last = cols[^1];
         return head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(StripMax(tokens.GetRange(last.s, last.e - last.s))).ToList();

@@ -327,8 +327,12 @@ public sealed partial class Engine : IDisposable
         var t = new List<Token> { new(Tk.Word, "SELECT") };
         t.AddRange(expr);
         using var cmd = Command(t);
-        var v = cmd.ExecuteScalar();
-        return v is DBNull ? null : v;
+        try
+        {
+            var v = cmd.ExecuteScalar();
+            return v is DBNull ? null : v;
+        }
+        catch (SqliteException e) { throw Map(e, cmd.CommandText); }
     }
 
     private void NonQuery(string sql)
@@ -376,7 +380,7 @@ public sealed partial class Engine : IDisposable
             if (!any) Done(Math.Max(0, r.RecordsAffected), !(first.Is("CREATE") || first.Is("DROP") || first.Is("ALTER")));
             else Done(_rowCount, true, select: true);
         }
-        catch (SqliteException e) { throw Map(e, tokens); }
+        catch (SqliteException e) { throw Map(e, cmd.CommandText); }
     }
 
     private SqliteCommand Command(List<Token> tokens)
@@ -525,11 +529,11 @@ public sealed partial class Engine : IDisposable
             _rowCount = n;
             Done(n, true);
         }
-        catch (SqliteException e) { throw Map(e, tokens); }
+        catch (SqliteException e) { throw Map(e, cmd.CommandText); }
         return true;
     }
 
-    private static TsqlException Map(SqliteException e, List<Token> tokens)
+    private static TsqlException Map(SqliteException e, string sql)
     {
         var m = e.Message;
         var noTable = System.Text.RegularExpressions.Regex.Match(m, "no such table: (?:[^.']+\\.)?([^']+)'");
@@ -540,6 +544,6 @@ public sealed partial class Engine : IDisposable
         if (m.Contains("NOT NULL constraint failed")) return new TsqlException(515, "Cannot insert the value NULL into a column that does not allow nulls. " + m);
         if (m.Contains("FOREIGN KEY constraint failed")) return new TsqlException(547, "The statement conflicted with a FOREIGN KEY constraint.");
         if (m.Contains("already exists")) return new TsqlException(2714, "There is already an object with that name in the database. " + m);
-        return new TsqlException(50000, "The stand-in cannot run this statement (" + m.Replace("SQLite Error 1: ", "") + "): " + Lexer.Render(tokens.Take(40)));
+        return new TsqlException(50000, "The stand-in cannot run this statement (" + m.Replace("SQLite Error 1: ", "") + "): " + (sql.Length > 400 ? sql[..400] + "..." : sql));
     }
 }

@@ -33,14 +33,49 @@ public static class Program
         }
         var folder = Path.IsPathRooted(settings.DataFolder) ? settings.DataFolder : Path.Combine(Directory.GetCurrentDirectory(), settings.DataFolder);
         var catalog = new Catalog(folder, settings.RefusedDatabases);
+        int apply = Array.IndexOf(args, "--apply");
+        if (apply >= 0) return Apply(catalog, args[apply + 1], args.Skip(apply + 2).Where(a => !a.StartsWith("--")).ToList());
+        var listener = Start(settings, catalog);
+        Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}, data in {folder}");
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+
+    /// <summary>Listens on 127.0.0.1 (port 0 takes a free one) and serves each client on its own thread.</summary>
+    public static TcpListener Start(Settings settings, Catalog catalog)
+    {
         var listener = new TcpListener(IPAddress.Loopback, settings.Port);
         listener.Start();
-        Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{settings.Port}, data in {folder}");
-        while (true)
+        new Thread(() =>
         {
-            var client = listener.AcceptTcpClient();
-            client.NoDelay = true;
-            new Thread(() => new Session(client, catalog, settings).Run()) { IsBackground = true }.Start();
+            while (true)
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (SocketException) { return; }
+                catch (ObjectDisposedException) { return; }
+                client.NoDelay = true;
+                new Thread(() => new Session(client, catalog, settings).Run()) { IsBackground = true }.Start();
+            }
+        }) { IsBackground = true }.Start();
+        return listener;
+    }
+
+    /// <summary>--apply DATABASE FILE...: runs each script, batch by batch, in that database.</summary>
+    public static int Apply(Catalog catalog, string database, List<string> files)
+    {
+        using var engine = new Engine(catalog, database, "sa");
+        int errors = 0;
+        foreach (var file in files.OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
+        {
+            foreach (var batch in DatabaseManager.Core.SqlScriptSplitter.SplitSqlServerBatches(File.ReadAllText(file)))
+                foreach (var m in engine.ExecuteBatch(batch).OfType<MessageOutput>().Where(m => m.Error))
+                {
+                    errors++;
+                    Console.Error.WriteLine($"{Path.GetFileName(file)}: error {m.Number}: {m.Text}");
+                }
+            Console.WriteLine($"{Path.GetFileName(file)}: applied");
         }
+        return errors == 0 ? 0 : 1;
     }
 }

@@ -196,14 +196,26 @@ public sealed class Rewriter
         int i = 0;
         while (i < o.Count)
         {
-            int segEnd = i;
-            while (segEnd < o.Count && !IsSeparator(o[segEnd], segEnd > 0 ? o[segEnd - 1] : null)) segEnd++;
+            int segEnd = i, depth = 0;
+            while (segEnd < o.Count)
+            {
+                var x = o[segEnd];
+                if (depth == 0 && ((segEnd > i && IsAlias(x, o[segEnd - 1])) || IsSeparator(x, segEnd > 0 ? o[segEnd - 1] : null))) break;
+                if (x.Kind == Tk.LParen) depth++;
+                else if (x.Kind == Tk.RParen) depth--;
+                segEnd++;
+            }
             if (segEnd == i) { result.Add(o[i]); i++; continue; }
             result.AddRange(FoldPlus(o.GetRange(i, segEnd - i)));
             i = segEnd;
         }
         return result;
     }
+
+    /// <summary>An identifier right after a value starts a column alias written without AS.</summary>
+    private static bool IsAlias(Token t, Token prev) =>
+        t.Kind is Tk.QuotedIdent or Tk.Word && prev.Kind is Tk.QuotedIdent or Tk.Number or Tk.String or Tk.Variable or Tk.RParen
+        && !(t.Kind == Tk.Word && t.Upper is "OVER" or "COLLATE" or "IS" or "NOT" or "LIKE" or "IN" or "BETWEEN" or "AND" or "OR");
 
     private static bool IsSeparator(Token t, Token prev)
     {

@@ -6,7 +6,7 @@ namespace SQLPlanner.Services
     /// <summary>
     /// Collector health: when the wait collector last finished a pass for each registered server
     /// (sqlp_wta_Monitored_Servers.LastPolledUtc), whether a pass holds the server's lease now, and
-    /// the newest minutely wait interval the repository holds for it.
+    /// the newest minutely wait interval the repository holds for it in its engine's wait table.
     /// </summary>
     public class CollectorHealthService : ICollectorHealthService
     {
@@ -34,7 +34,12 @@ namespace SQLPlanner.Services
 SELECT ms.ServerId, ms.FriendlyName, ms.EngineType, ms.IsActive, ms.SampleIntervalMs,
        ms.LastPolledUtc,
        CASE WHEN ms.CollectorLeaseUntilUtc > GETUTCDATE() THEN 1 ELSE 0 END AS LeaseHeld,
-       (SELECT MAX(w.IntervalUtc) FROM dbo.sqlp_wta_Minutely_Waits w WHERE w.ServerId = ms.ServerId) AS LastWaitUtc
+       CASE ms.EngineType
+            WHEN 'PostgreSQL' THEN (SELECT MAX(w.IntervalUtc) FROM dbo.sqlp_pgwait_Minutely_Waits w WHERE w.ServerId = ms.ServerId)
+            WHEN 'MySQL'      THEN (SELECT MAX(w.IntervalUtc) FROM dbo.sqlp_mywait_Minutely_Waits w WHERE w.ServerId = ms.ServerId)
+            WHEN 'Oracle'     THEN (SELECT MAX(w.IntervalUtc) FROM dbo.sqlp_orwait_Minutely_Waits w WHERE w.ServerId = ms.ServerId)
+            ELSE (SELECT MAX(w.IntervalUtc) FROM dbo.sqlp_wta_Minutely_Waits w WHERE w.ServerId = ms.ServerId)
+       END AS LastWaitUtc
 FROM dbo.sqlp_wta_Monitored_Servers ms
 ORDER BY ms.FriendlyName;", cn);
             await cn.OpenAsync();

@@ -26,6 +26,7 @@ namespace SQLPlanner.Services
                 // byKey holds both "schema.name" and the bare name. TryAdd means that when two
                 // schemas share a table name, the first table parsed owns the bare key.
                 var tables = new List<PTable>(); var byKey = new Dictionary<string, PTable>(StringComparer.OrdinalIgnoreCase);
+                PTable? Find(string qualified) => DataModelerService.Find(qualified, byKey);
                 // tables
                 foreach (Match m in new Regex(@"CREATE\s+(?:GLOBAL\s+|LOCAL\s+)?(?:TEMPORARY\s+|TEMP\s+)?TABLE\s+(?:IF\s+NOT\s+EXISTS\s+)?(?<name>(?:\[[^\]]+\]|`[^`]+`|""[^""]+""|[^\s(.]+)(?:\s*\.\s*(?:\[[^\]]+\]|`[^`]+`|""[^""]+""|[^\s(.]+))*)\s*\(", RegexOptions.IgnoreCase).Matches(stripped))
                 {

@@ -129,7 +129,7 @@ namespace SQLPlanner.Services
         /// references must also belong to one common project. Returns null when the caller may
         /// proceed, otherwise the reason for refusing.
         /// </summary>
-        public async Task<string?> AuthorizeAsync(IReadOnlyCollection<(string Kind, int Id)> refs, string? userId, bool requireSameProject)
+        public async Task<string?> AuthorizeAsync(IReadOnlyCollection<(string Key, int Value)> refs, string? userId, bool requireSameProject)
         {
             // An empty reference list is allowed.
             if (refs.Count == 0) return null;
@@ -293,7 +293,7 @@ namespace SQLPlanner.Services
             return list;
         }
 
-        private static async Task<(int Project, string Schema, string Name)?> TableHeadAsync(SqlConnection conn, SqlTransaction tx, int tableId)
+        private static async Task<(int projectId, string Schema, string table)?> TableHeadAsync(SqlConnection conn, SqlTransaction tx, int tableId)
         {
             using var cmd = new SqlCommand("SELECT ProjectID, SchemaName, TableName FROM dbo.Diagram_Tables WHERE TableID = @T;", conn, tx);
             cmd.Parameters.Add("@T", SqlDbType.Int).Value = tableId;

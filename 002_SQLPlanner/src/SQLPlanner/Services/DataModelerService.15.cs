@@ -56,7 +56,7 @@ namespace SQLPlanner.Services
 
                 var head = await TableHeadAsync(conn, tx, req.TableId);
                 if (head == null) { Fail("The table no longer exists."); return r; }
-                int projectId = head.Value.ProjectId;
+                int projectId = head.Value.projectId;
 
                 // Another table with the same name would make the model ambiguous.
                 using (var cmd = new SqlCommand(
@@ -212,6 +212,24 @@ namespace SQLPlanner.Services
                 _logger.LogError(ex, "Error saving table design {TableId}.", req.TableId);
             }
             return r;
+
+            void Fail(string message) { r.Success = false; r.Message = message; }
+
+            // Parameters of one column row; OrdinalPosition follows the designer's order from 1.
+            void Col(SqlParameterCollection p, ColumnDesignDto c, int i, object def, object desc, object dom)
+            {
+                p.Add("@T", SqlDbType.Int).Value = req.TableId;
+                p.Add("@N", SqlDbType.NVarChar, 256).Value = c.ColumnName;
+                p.Add("@D", SqlDbType.NVarChar, 256).Value = c.DataType;
+                p.Add("@PK", SqlDbType.Bit).Value = c.IsPrimaryKey;
+                p.Add("@FK", SqlDbType.Bit).Value = c.IsForeignKey;
+                p.Add("@Null", SqlDbType.Bit).Value = !c.IsPrimaryKey && c.IsNullable;
+                p.Add("@O", SqlDbType.Int).Value = i + 1;
+                p.Add("@Def", SqlDbType.NVarChar, 512).Value = def;
+                p.Add("@Desc", SqlDbType.NVarChar).Value = desc;
+                p.Add("@Dom", SqlDbType.Int).Value = dom;
+                p.Add("@Id", SqlDbType.Bit).Value = c.IsIdentity;
+            }
         }
 
         /// <summary>Exports a project's source model with its domains, groups and naming rules as a JSON file.</summary>
