@@ -1,3 +1,4 @@
+using DatabaseManagerReportGenerator;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Threading.Tasks;

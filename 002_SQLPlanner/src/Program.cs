@@ -13,12 +13,13 @@ var builder = WebApplication.CreateBuilder(args);
 // tokens and authentication cookies, forcing all users to re-login and making
 // form postbacks fail with "invalid verification token" until the user re-fetches.
 var dpKeysPath = Path.Combine(AppContext.BaseDirectory, "DataProtection-Keys");
-builder.Services.AddDataProtection()
+var dataProtection = builder.Services.AddDataProtection()
     .PersistKeysToFileSystem(new DirectoryInfo(dpKeysPath))
-    .ProtectKeysWithDpapi(protectToLocalMachine: true)
     // Pin an explicit application name so keys stay readable even if the
     // install directory is renamed or the app is moved on disk.
     .SetApplicationName("SQLPlanner");
+// DPAPI exists only on Windows; elsewhere the keys stay in that folder unencrypted.
+if (OperatingSystem.IsWindows()) dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
 // Add services
 DbTuning.Configuration = builder.Configuration;
