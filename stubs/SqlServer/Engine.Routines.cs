@@ -242,7 +242,7 @@ public sealed partial class Engine
                 if (_vars.TryGetValue(outer, out var target)) target.Value = Types.ToStore(scope[inner].Value, target.Kind);
             return;
         }
-        if (Builtins.TryRun(this, name, e)) return;
+        if (Builtins.TryRun(name, () => e.Args.Select((a, i) => (Name: a.Name ?? "@" + i, Value: Scalar(a.Value))).ToDictionary(x => x.Name, x => x.Value, StringComparer.OrdinalIgnoreCase))) return;
         var args = e.Args.Select(a => (a.Name, (object)a.Value, a.Output)).ToList();
         int status = CallProcedure(name, args, out var outValues);
         foreach (var a in e.Args.Where(x => x.Output && x.Value.Count == 1 && x.Value[0].Kind == Tk.Variable))

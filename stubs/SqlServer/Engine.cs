@@ -105,6 +105,8 @@ public sealed partial class Engine : IDisposable
         {
             var name = proc.Split('.').Last().Trim('[', ']');
             if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(args);
+            else if (Builtins.TryRun(name, () => args.Where(a => a.Name != null).ToDictionary(a => a.Name, a => a.Value, StringComparer.OrdinalIgnoreCase)))
+                _out.Add(new ReturnStatusOutput { Value = 0 });
             else
             {
                 int status = CallProcedure(name, args.Select(a => (a.Name, (object)a, a.Output)).ToList(), out var outputs);

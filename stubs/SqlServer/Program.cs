@@ -12,6 +12,10 @@ public sealed class Settings
     public List<string> RefusedDatabases { get; set; } = new();
     public string Login { get; set; } = "sa";
     public string Password { get; set; } = "StandIn#2026";
+    /// <summary>The SMTP server Database Mail sends through (sp_send_dbmail).</summary>
+    public string MailHost { get; set; } = "127.0.0.1";
+    public int MailPort { get; set; } = 2525;
+    public string MailFrom { get; set; } = "sqlserver@localhost";
 
     /// <summary>The one SQL login the stand-in knows.</summary>
     public bool Accepts(string user, string password) => string.Equals(user, Login, StringComparison.OrdinalIgnoreCase) && password == Password;
@@ -44,6 +48,7 @@ public static class Program
     /// <summary>Listens on 127.0.0.1 (port 0 takes a free one) and serves each client on its own thread.</summary>
     public static TcpListener Start(Settings settings, Catalog catalog)
     {
+        Builtins.Settings = settings;
         var listener = new TcpListener(IPAddress.Loopback, settings.Port);
         listener.Start();
         new Thread(() =>

@@ -74,18 +74,13 @@ public sealed class Session
             int len = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(r.Pos)); r.Pos += 2;
             if (token == 0x01 && len > 0) clientEncryption = data[off];
         }
-        if (clientEncryption is 1 or 3)
-        {
-            var w = new TokenWriter();
-            w.Message(true, 20, 1, 20, "The stand-in answers only unencrypted connections: set Encrypt=False.", Server, "", 0);
-            _ch.WriteMessage(PacketType.Reply, w.ToArray());
-            return;
-        }
-        // VERSION, ENCRYPTION (not supported), INSTOPT, THREADID, MARS
+        // encryption is answered only when the client demands it
+        bool encrypt = clientEncryption is 1 or 3;
+        // VERSION, ENCRYPTION, INSTOPT, THREADID, MARS
         var opts = new (byte Token, byte[] Data)[]
         {
             (0x00, new byte[] { 16, 0, 0x03, 0xE8, 0, 0 }),
-            (0x01, new byte[] { 2 }),
+            (0x01, new byte[] { encrypt ? (byte)1 : (byte)2 }),
             (0x02, new byte[] { 0 }),
             (0x03, Array.Empty<byte>()),
             (0x04, new byte[] { 0 }),
@@ -102,6 +97,12 @@ public sealed class Session
         body.WriteByte(0xFF);
         foreach (var (_, d) in opts) body.Write(d);
         _ch.WriteMessage(PacketType.Reply, body.ToArray());
+        if (!encrypt) return;
+        var wrapper = new PreLoginTlsStream(_ch.Inner);
+        var ssl = new System.Net.Security.SslStream(wrapper, leaveInnerStreamOpen: true);
+        ssl.AuthenticateAsServer(ServerCertificate.Get(), clientCertificateRequired: false, System.Security.Authentication.SslProtocols.Tls12, checkCertificateRevocation: false);
+        wrapper.PassThrough = true;
+        _ch = new TdsChannel(ssl) { PacketSize = _ch.PacketSize };
     }
 
     private bool Login(byte[] data)
