@@ -17,10 +17,13 @@ namespace SQLPlanner.Tests
 
         public string ConnectionString { get; }
         public IConfiguration Configuration { get; }
+        /// <summary>Database Mail (sp_send_dbmail) of the stand-in delivers here.</summary>
+        public MailSink Mail { get; } = new MailSink();
+        public const string CryptoKey = "repository-tests-key";
 
         public RepositoryDatabase()
         {
-            var settings = new Settings { Port = 0 };
+            var settings = new Settings { Port = 0, MailPort = Mail.Port };
             var catalog = new Catalog(_folder, new[] { "SQLPlanner_License_Cloud" });
             var dir = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "002_SQLPlanner"))) dir = Path.GetDirectoryName(dir)!;
@@ -31,13 +34,30 @@ namespace SQLPlanner.Tests
             int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             ConnectionString = $"Data Source=127.0.0.1,{port};Initial Catalog=SQLPlanner_Compact_DB;User ID={settings.Login};Password={settings.Password};Encrypt=False";
             Configuration = new ConfigurationBuilder()
-                .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = ConnectionString })
+                .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = ConnectionString, ["CryptoEngine:EncryptionKey"] = CryptoKey })
                 .Build();
+            // the product's mail goes by Database Mail through this stand-in, logged in as its one login
+            Execute("UPDATE ApplicationConfiguration SET Val = @v WHERE ParameterDetails = 'EMAILSETTING' AND [Keys] = @k",
+                ("@k", "SMTP"), ("@v", $"127.0.0.1,{port}"));
+            Execute("UPDATE ApplicationConfiguration SET Val = @v WHERE ParameterDetails = 'EMAILSETTING' AND [Keys] = @k",
+                ("@k", "PASS"), ("@v", SQLPlanner.Services.CryptoEngine.Encrypt(settings.Password, CryptoKey)));
+        }
+
+        /// <summary>Runs one statement in the repository database (test setup).</summary>
+        public object? Execute(string sql, params (string Name, object? Value)[] parameters)
+        {
+            using var cn = new Microsoft.Data.SqlClient.SqlConnection(ConnectionString);
+            using var cmd = new Microsoft.Data.SqlClient.SqlCommand(sql, cn);
+            foreach (var (n, v) in parameters) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
+            cn.Open();
+            var r = cmd.ExecuteScalar();
+            return r is DBNull ? null : r;
         }
 
         public void Dispose()
         {
             _listener.Stop();
+            Mail.Dispose();
             try { Directory.Delete(_folder, true); } catch (IOException) { }
         }
     }
