@@ -19,7 +19,8 @@ namespace SQLPlanner.Tests
         public IConfiguration Configuration { get; }
         /// <summary>Database Mail (sp_send_dbmail) of the stand-in delivers here.</summary>
         public MailSink Mail { get; } = new MailSink();
-        public const string CryptoKey = "repository-tests-key";
+        /// <summary>The key of the shipped settings files, under which the first rows were encrypted.</summary>
+        public const string CryptoKey = "planner-local-key-2026";
 
         public RepositoryDatabase()
         {
@@ -36,11 +37,9 @@ namespace SQLPlanner.Tests
             Configuration = new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = ConnectionString, ["CryptoEngine:EncryptionKey"] = CryptoKey })
                 .Build();
-            // the product's mail goes by Database Mail through this stand-in, logged in as its one login
+            // the product's mail goes by Database Mail through this stand-in
             Execute("UPDATE ApplicationConfiguration SET Val = @v WHERE ParameterDetails = 'EMAILSETTING' AND [Keys] = @k",
                 ("@k", "SMTP"), ("@v", $"127.0.0.1,{port}"));
-            Execute("UPDATE ApplicationConfiguration SET Val = @v WHERE ParameterDetails = 'EMAILSETTING' AND [Keys] = @k",
-                ("@k", "PASS"), ("@v", SQLPlanner.Services.CryptoEngine.Encrypt(settings.Password, CryptoKey)));
         }
 
         /// <summary>Runs one statement in the repository database (test setup).</summary>
