@@ -196,3 +196,6 @@ app.MapControllerRoute(
     pattern: "{controller=Account}/{action=Login}/{id?}");
 
 app.Run();
+
+// The tests start the app in-process through this class.
+public partial class Program { }

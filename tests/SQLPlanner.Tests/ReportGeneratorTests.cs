@@ -1,4 +1,5 @@
-using DatabaseManagerReportGenerator;
+extern alias ReportGenerator;
+using ReportGenerator::DatabaseManagerReportGenerator;
 using Npgsql;
 using SQLPlanner.Services;
 using Xunit;

@@ -1,0 +1,67 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+namespace SQLPlanner.Tests
+{
+    /// <summary>The web app started in-process over the repository database the scripts made.</summary>
+    [Collection("repository")]
+    public class WebAppTests
+    {
+        private readonly WebApplicationFactory<Program> _app;
+
+        public WebAppTests(RepositoryDatabase db)
+        {
+            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
+        }
+
+        private HttpClient Client() => _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        [Fact]
+        public async Task Root_ServesTheLoginPage_WithItsStylesAndScripts()
+        {
+            var client = Client();
+            var page = await client.GetAsync("/");
+            var html = await page.Content.ReadAsStringAsync();
+
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Contains("name=\"UserName\"", html);
+            Assert.Contains("name=\"Password\"", html);
+            var assets = Regex.Matches(html, "(?:href|src)=\"(/[^\"]+\\.(?:css|js))\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Contains(assets, a => a.Contains("bootstrap"));
+            foreach (var asset in assets)
+                Assert.True((await client.GetAsync(asset)).IsSuccessStatusCode, asset);
+        }
+
+        private async Task<HttpResponseMessage> SignIn(HttpClient client, string password)
+        {
+            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
+            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+            return await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["UserName"] = "admin", ["Password"] = password, ["__RequestVerificationToken"] = token,
+            }));
+        }
+
+        [Fact]
+        public async Task SeededAdministrator_SignsIn_AndIsSentToTheDashboard()
+        {
+            var response = await SignIn(Client(), "Admin#2026");
+
+            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+            Assert.Equal("/Dashboard/Index", response.Headers.Location!.OriginalString);
+        }
+
+        [Fact]
+        public async Task WrongPassword_IsRefused()
+        {
+            var response = await SignIn(Client(), "not-the-password");
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("Invalid User name or Password.", await response.Content.ReadAsStringAsync());
+        }
+    }
+}
