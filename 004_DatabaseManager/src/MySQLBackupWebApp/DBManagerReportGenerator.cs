@@ -7,6 +7,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
+using SQLTaskRunConsoleApp.Shared;
 using DatabaseManager.Core;
 using DatabaseManager.Providers;
 

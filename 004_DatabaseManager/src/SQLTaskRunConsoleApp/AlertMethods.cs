@@ -1,0 +1,791 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace SQLTaskRunConsoleApp
+{
+    /// <summary>
+    /// The SQL Server alert data collector (JobType 8) and the server audit collector (JobType 21).
+    /// PullDataOfServer reads the monitored server's state into the repository (connectivity, CPU,
+    /// memory, drives, error log); each Detect method then checks one condition - on that pulled
+    /// data or on the server's DMVs - when the job has it switched on (AlertMe_Threshold_Definition:
+    /// CategoryName, Parameter1/2, ThresholdRequired), records what it finds in
+    /// Alert_Session_Data_Found and mails the job's recipients. A condition still open (same job,
+    /// category and subject, not dismissed) is not mailed again within its postpone window.
+    /// </summary>
+    public static class AlertMethods
+    {
+        public static class Globals
+        {
+            public static string SQL_Server_Not_Reachable = "NO";
+            public static string logFileName = "";
+            public static string file_path = "";
+            public static string JobName = "";
+            public static string Get_SQLManagedAzureDB_DB_Name = "";
+            public static string Email_File_NameToAttached = "";
+            public static string LIC_Type_Subscription_Server = "";
+        }
+
+        /// <summary>Key of the stored credentials (the one the web app encrypts them with).</summary>
+        private static string CredentialKey { get { return SendEmailToClient.CredentialKey; } }
+        private const string AzureManagedDb = "SQL Database (ManagedDB)";
+
+        /// <summary>The monitored server of the current run (set by PullDataOfServer / PullAuditData).</summary>
+        private static string _targetJobId = "", _targetConnString = "", _serverName = "";
+        private static int _frequencyMinutes = 5;
+
+        private static string CE_connString
+        {
+            get { return ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString; }
+        }
+
+        // ------------------------------------------------------------------ pulling
+
+        public static void PullDataOfServer(string jobID, string dateTimeNow, string frequency, string serverName, string loginName, string loginPwd,
+            string dbName, string logFile, string extendedEventFileLocation, string sqlHostedOSType, string loginAuthenticationType)
+        {
+            SetTarget(jobID, frequency, serverName, loginName, loginPwd, string.Equals(sqlHostedOSType, AzureManagedDb, StringComparison.OrdinalIgnoreCase) ? dbName : "master", loginAuthenticationType);
+            Globals.file_path = logFile;
+            if (!CheckConnectivity(jobID, logFile)) return;
+
+            if (string.Equals(sqlHostedOSType, AzureManagedDb, StringComparison.OrdinalIgnoreCase))
+            {
+                object names = RepoScalar("SELECT AzureManagedSQLDB_Name FROM AlertMe WHERE JobID = @JobID", jobID);
+                Globals.Get_SQLManagedAzureDB_DB_Name = names == null || names == DBNull.Value || Convert.ToString(names).Length == 0 ? dbName : Convert.ToString(names);
+                return;
+            }
+
+            // CPU: the scheduler monitor ring buffer holds one record a minute; the records of the
+            // last collection interval are kept.
+            DataTable cpu = Target(
+                "DECLARE @ms bigint = (SELECT ms_ticks FROM sys.dm_os_sys_info); " +
+                "SELECT TOP (@n) DATEADD(ms, -1 * (@ms - rb.[timestamp]), GETDATE()) AS EventTime, " +
+                "rb.rec.value('(./Record/SchedulerMonitorEvent/SystemHealth/ProcessUtilization)[1]', 'int') AS SqlCpu, " +
+                "rb.rec.value('(./Record/SchedulerMonitorEvent/SystemHealth/SystemIdle)[1]', 'int') AS Idle " +
+                "FROM (SELECT [timestamp], CONVERT(xml, record) AS rec FROM sys.dm_os_ring_buffers " +
+                "WHERE ring_buffer_type = N'RING_BUFFER_SCHEDULER_MONITOR' AND record LIKE N'%<SystemHealth>%') rb ORDER BY rb.[timestamp] DESC",
+                P("@n", SqlDbType.Int, Math.Max(1, _frequencyMinutes)));
+            foreach (DataRow r in cpu.Rows)
+                RepoExec("IF NOT EXISTS (SELECT 1 FROM Alert_CPU_Usage WHERE JobID = @JobID AND EventDateTime = @T) " +
+                         "INSERT INTO Alert_CPU_Usage (JobID, EventDateTime, SQLCPU_Usage, Idle_CPU_Percent) VALUES (@JobID, @T, @Cpu, @Idle)", jobID,
+                    P("@T", SqlDbType.DateTime, r["EventTime"]), P("@Cpu", SqlDbType.Float, r["SqlCpu"]), P("@Idle", SqlDbType.Float, r["Idle"]));
+
+            DataTable ram = Target(
+                "SELECT m.total_physical_memory_kb / 1048576.0 AS TotalGb, (m.total_physical_memory_kb - m.available_physical_memory_kb) / 1048576.0 AS UsedGb, " +
+                "p.physical_memory_in_use_kb / 1048576.0 AS SqlGb FROM sys.dm_os_sys_memory m CROSS JOIN sys.dm_os_process_memory p");
+            foreach (DataRow r in ram.Rows)
+                RepoExec("INSERT INTO Alert_RAM_Usage (JobID, CreateDateTime, Total_Physical_Memory_GB, Total_Memory_Used_GB, Total_SQL_Server_instance_Memory_used_GB) VALUES (@JobID, GETDATE(), @T, @U, @S)", jobID,
+                    P("@T", SqlDbType.Float, r["TotalGb"]), P("@U", SqlDbType.Float, r["UsedGb"]), P("@S", SqlDbType.Float, r["SqlGb"]));
+
+            DataTable drives = Target(
+                "SELECT DISTINCT vs.volume_mount_point AS Drive, vs.total_bytes / 1073741824.0 AS SizeGb, vs.available_bytes / 1073741824.0 AS FreeGb, " +
+                "100.0 * vs.available_bytes / NULLIF(vs.total_bytes, 0) AS FreePct FROM sys.master_files f CROSS APPLY sys.dm_os_volume_stats(f.database_id, f.file_id) vs");
+            foreach (DataRow r in drives.Rows)
+                RepoExec("INSERT INTO Alert_ServerDiskSpace (JobID, CreateDateTime, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage) VALUES (@JobID, GETDATE(), @D, @S, @F, @P)", jobID,
+                    P("@D", SqlDbType.NVarChar, Convert.ToString(r["Drive"])), P("@S", SqlDbType.Float, r["SizeGb"]), P("@F", SqlDbType.Float, r["FreeGb"]), P("@P", SqlDbType.Float, r["FreePct"]));
+
+            // Error log lines newer than the last one kept for the job (the last day at most).
+            object last = RepoScalar("SELECT MAX(LogDate) FROM Alert_SQL_Error_Log WHERE JobID = @JobID", jobID);
+            DateTime since = last == null || last == DBNull.Value ? DateTime.Now.AddDays(-1) : Convert.ToDateTime(last);
+            DataTable log = Target(
+                "CREATE TABLE #log (LogDate datetime, ProcessInfo nvarchar(100), [Text] nvarchar(max)); " +
+                "INSERT INTO #log EXEC master.dbo.xp_readerrorlog 0, 1, NULL, NULL, @since, NULL, N'asc'; " +
+                "SELECT LogDate, [Text] FROM #log WHERE LogDate > @since ORDER BY LogDate; DROP TABLE #log;",
+                P("@since", SqlDbType.DateTime, since));
+            foreach (DataRow r in log.Rows)
+                RepoExec("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@JobID, @D, @T)", jobID,
+                    P("@D", SqlDbType.DateTime, r["LogDate"]), P("@T", SqlDbType.NVarChar, Convert.ToString(r["Text"])));
+
+            LogWriter.LogWrite(DateTime.Now.ToString() + " Pulled from " + serverName + ": " + cpu.Rows.Count + " CPU sample(s), " + ram.Rows.Count + " memory, "
+                + drives.Rows.Count + " drive(s), " + log.Rows.Count + " error log line(s).", logFile);
+        }
+
+        /// <summary>
+        /// Server audit collector: the events of the SQLPlanner_ServerAudit file audit newer than the
+        /// last one kept for the job, into Aud_Srvr_AuditSpecification_Data (the columns that table has).
+        /// </summary>
+        public static void PullAuditData(string jobID, string dateTimeNow, string frequency, string serverName, string loginName, string loginPwd,
+            string dbName, string logFile, string extendedEventFileLocation, string sqlHostedOSType)
+        {
+            SetTarget(jobID, frequency, serverName, loginName, loginPwd, "master", "SQL");
+            Globals.file_path = logFile;
+            if (!CheckConnectivity(jobID, logFile)) return;
+            object last = RepoScalar("SELECT MAX(server_local_datetime) FROM Aud_Srvr_AuditSpecification_Data WHERE JobID = @JobID", jobID);
+            DateTime since = last == null || last == DBNull.Value ? DateTime.Now.AddDays(-1) : Convert.ToDateTime(last);
+            DataTable events = Target(
+                "DECLARE @file nvarchar(500) = N''; SELECT @file = log_file_path + N'SQLPlanner_ServerAudit*.sqlaudit' FROM sys.server_file_audits WHERE name = N'SQLPlanner_ServerAudit'; " +
+                "IF @file = N'' SELECT CAST(NULL AS datetime2) AS server_local_datetime WHERE 1 = 0 ELSE " +
+                "SELECT * FROM (SELECT DATEADD(SECOND, DATEDIFF(SECOND, GETUTCDATE(), GETDATE()), event_time) AS server_local_datetime, event_time, action_id, succeeded, session_id, " +
+                "server_principal_name, database_name, schema_name, object_name, statement FROM sys.fn_get_audit_file(@file, DEFAULT, DEFAULT)) a WHERE a.server_local_datetime > @since",
+                P("@since", SqlDbType.DateTime, since));
+            if (events.Rows.Count == 0) { LogWriter.LogWrite(DateTime.Now.ToString() + " Server audit: no new event on " + serverName + ".", logFile); return; }
+            events.Columns.Add(new DataColumn("JobID", typeof(Guid)) { DefaultValue = new Guid(jobID) });
+            using (SqlConnection conn = new SqlConnection(CE_connString))
+            {
+                conn.Open();
+                HashSet<string> dest = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (SqlCommand cmd = new SqlCommand("SELECT TOP 0 * FROM dbo.Aud_Srvr_AuditSpecification_Data", conn))
+                using (SqlDataReader r = cmd.ExecuteReader())
+                    for (int i = 0; i < r.FieldCount; i++) dest.Add(r.GetName(i));
+                using (SqlBulkCopy bulk = new SqlBulkCopy(conn))
+                {
+                    bulk.DestinationTableName = "dbo.Aud_Srvr_AuditSpecification_Data";
+                    foreach (DataColumn c in events.Columns) if (dest.Contains(c.ColumnName)) bulk.ColumnMappings.Add(c.ColumnName, c.ColumnName);
+                    bulk.WriteToServer(events);
+                }
+            }
+            LogWriter.LogWrite(DateTime.Now.ToString() + " Server audit: " + events.Rows.Count + " event(s) pulled from " + serverName + ".", logFile);
+        }
+
+        /// <summary>"YES" when the job has at least one check switched on, so the threshold detections run.</summary>
+        public static string check_if_run_detect_alert_email(string jobID)
+        {
+            object n = RepoScalar("SELECT COUNT(*) FROM AlertMe_Threshold_Definition WHERE JobID = @JobID AND ThresholdRequired = 1", jobID);
+            return n != null && n != DBNull.Value && Convert.ToInt32(n) > 0 ? "YES" : "NO";
+        }
+
+        /// <summary>
+        /// An application figure: NO_OF_INSTANCE_MNTR = the SQL Server instances monitored (per
+        /// instance for a SUBSCRIPTION licence, per host otherwise); any other key = its
+        /// ApplicationConfiguration value.
+        /// </summary>
+        public static string get_scalar_value_for_application(string parameterDetails, string key, string licenceType)
+        {
+            if (key == "NO_OF_INSTANCE_MNTR")
+            {
+                List<string> names = new List<string>();
+                using (SqlConnection conn = new SqlConnection(CE_connString))
+                using (SqlCommand cmd = new SqlCommand("SELECT ServerAddress FROM AlertMe WHERE IsDeleted = 0", conn))
+                {
+                    conn.Open();
+                    using (SqlDataReader r = cmd.ExecuteReader())
+                        while (r.Read()) if (!r.IsDBNull(0)) names.Add(r.GetString(0));
+                }
+                return CountMonitored(names, licenceType).ToString();
+            }
+            using (SqlConnection conn = new SqlConnection(CE_connString))
+            using (SqlCommand cmd = new SqlCommand("SELECT TOP 1 val FROM ApplicationConfiguration WHERE Keys = @k AND (@p = 'NA' OR ParameterDetails = @p)", conn))
+            {
+                cmd.Parameters.Add("@k", SqlDbType.NVarChar, 250).Value = key ?? "";
+                cmd.Parameters.Add("@p", SqlDbType.NVarChar, 250).Value = parameterDetails ?? "NA";
+                conn.Open();
+                object v = cmd.ExecuteScalar();
+                return v == null || v == DBNull.Value ? "" : v.ToString();
+            }
+        }
+
+        /// <summary>Distinct servers: "HOST\INST1" and "host\inst2" are two instances but one host (case ignored, port dropped).</summary>
+        public static int CountMonitored(IEnumerable<string> serverAddresses, string licenceType)
+        {
+            bool perInstance = string.Equals(licenceType, "SUBSCRIPTION", StringComparison.OrdinalIgnoreCase);
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string a in serverAddresses)
+            {
+                string s = (a ?? "").Trim();
+                if (s.Length == 0) continue;
+                int comma = s.IndexOf(',');
+                if (comma >= 0) s = s.Substring(0, comma);
+                if (!perInstance) { int slash = s.IndexOf('\\'); if (slash >= 0) s = s.Substring(0, slash); }
+                seen.Add(s);
+            }
+            return seen.Count;
+        }
+
+        // ------------------------------------------------------------------ database states
+
+        public static void Detect_OfflineDatabases(string now, string jobID, string jobName, string logFile) { DatabaseState(jobID, jobName, logFile, "OFFLINE", "OFFLINE_DB"); }
+        public static void Detect_SuspectDatabases(string now, string jobID, string jobName, string logFile) { DatabaseState(jobID, jobName, logFile, "SUSPECT", "SUSPECT_DB"); }
+        public static void Detect_EmergencyDatabases(string now, string jobID, string jobName, string logFile) { DatabaseState(jobID, jobName, logFile, "EMERGENCY", "EMERGENCY_DB"); }
+        public static void Detect_RECOVERING_Databases(string now, string jobID, string jobName, string logFile) { DatabaseState(jobID, jobName, logFile, "RECOVERING", "RECOVERING_DB"); }
+        public static void Detect_RECOVERING_Pending_Databases(string now, string jobID, string jobName, string logFile) { DatabaseState(jobID, jobName, logFile, "RECOVERY_PENDING", "RECOVERY_PENDING_DB"); }
+
+        /// <summary>Databases in the state, less the ones the OFFLINE_DB check excludes (Parameter1, "[db1],[db2]").</summary>
+        private static void DatabaseState(string jobID, string jobName, string logFile, string state, string category)
+        {
+            Threshold t = GetThreshold(jobID, "OFFLINE_DB");
+            if (t == null) return;
+            List<string> excluded = ParseDbList(t.Parameter1);
+            foreach (DataRow r in Target("SELECT name FROM sys.databases WHERE state_desc = @s ORDER BY name", P("@s", SqlDbType.NVarChar, state)).Rows)
+            {
+                string db = Convert.ToString(r["name"]);
+                if (excluded.Exists(x => string.Equals(x, db, StringComparison.OrdinalIgnoreCase))) continue;
+                Raise(jobID, jobName, logFile, category, db, "Database " + db + " on " + _serverName + " is " + state + ".", t);
+            }
+        }
+
+        // ------------------------------------------------------------------ deadlocks and blocking
+
+        public static void DetectDeadLockThreshold(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "DEADLOCK_BLOCKING");
+            if (t == null) return;
+            DataTable d = Target(
+                "SELECT xed.value('@timestamp', 'datetime2') AS EventTime, xed.query('.').value('(event/data/value/deadlock/victim-list/victimProcess/@id)[1]', 'nvarchar(100)') AS Victim " +
+                "FROM (SELECT CAST(st.target_data AS xml) AS TargetData FROM sys.dm_xe_session_targets st JOIN sys.dm_xe_sessions s ON s.address = st.event_session_address " +
+                "WHERE s.name = N'system_health' AND st.target_name = N'ring_buffer') AS rb CROSS APPLY rb.TargetData.nodes('RingBufferTarget/event[@name=\"xml_deadlock_report\"]') AS x(xed) " +
+                "WHERE xed.value('@timestamp', 'datetime2') > DATEADD(MINUTE, -@m, SYSUTCDATETIME())", P("@m", SqlDbType.Int, _frequencyMinutes));
+            if (d.Rows.Count > 0)
+                Raise(jobID, jobName, logFile, "DEADLOCK", d.Rows.Count + " deadlock(s)", d.Rows.Count + " deadlock(s) on " + _serverName + " in the last " + _frequencyMinutes + " minute(s).", t);
+        }
+
+        /// <summary>Sessions blocked longer than Parameter2 seconds (30 when unset).</summary>
+        public static void DetectBLockThreshold(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "DEADLOCK_BLOCKING");
+            if (t == null) return;
+            int seconds = t.Int2(30);
+            foreach (DataRow r in Target(
+                "SELECT r.session_id, r.blocking_session_id, r.wait_time / 1000 AS WaitSec, DB_NAME(r.database_id) AS Db, LEFT(st.text, 400) AS SqlText " +
+                "FROM sys.dm_exec_requests r OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) st WHERE r.blocking_session_id <> 0 AND r.wait_time >= @ms",
+                P("@ms", SqlDbType.Int, seconds * 1000)).Rows)
+                Raise(jobID, jobName, logFile, "BLOCKING", "SPID " + r["session_id"] + " blocked by " + r["blocking_session_id"],
+                    "Session " + r["session_id"] + " in " + r["Db"] + " has been blocked by session " + r["blocking_session_id"] + " for " + r["WaitSec"] + " s: " + r["SqlText"], t);
+        }
+
+        // ------------------------------------------------------------------ thresholds on pulled data
+
+        /// <summary>Average SQL Server CPU over the last Parameter2 minutes at or above Parameter1 percent.</summary>
+        public static void DetectCPUThreshold(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "CPU");
+            if (t == null) return;
+            object avg = RepoScalar("SELECT AVG(SQLCPU_Usage) FROM Alert_CPU_Usage WHERE JobID = @JobID AND EventDateTime >= DATEADD(MINUTE, -@m, GETDATE())", jobID, P("@m", SqlDbType.Int, t.Int2(5)));
+            if (avg == null || avg == DBNull.Value) return;
+            double v = Convert.ToDouble(avg);
+            if (IsAtOrAbove(v, t.Double1(90)))
+                Raise(jobID, jobName, logFile, "CPU", v.ToString("0.#", CultureInfo.InvariantCulture) + "%",
+                    "SQL Server CPU on " + _serverName + " averaged " + v.ToString("0.#", CultureInfo.InvariantCulture) + "% over " + t.Int2(5) + " minute(s) (threshold " + t.Parameter1 + "%).", t);
+        }
+
+        /// <summary>Memory in use over the last Parameter2 hours at or above Parameter1 percent of physical memory.</summary>
+        public static void DetectRAMThreshold(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "RAM");
+            if (t == null) return;
+            object pct = RepoScalar("SELECT AVG(100.0 * Total_Memory_Used_GB / NULLIF(Total_Physical_Memory_GB, 0)) FROM Alert_RAM_Usage WHERE JobID = @JobID AND CreateDateTime >= DATEADD(HOUR, -@h, GETDATE())",
+                jobID, P("@h", SqlDbType.Int, Math.Max(1, t.Int2(1))));
+            if (pct == null || pct == DBNull.Value) return;
+            double v = Convert.ToDouble(pct);
+            if (IsAtOrAbove(v, t.Double1(90)))
+                Raise(jobID, jobName, logFile, "RAM", v.ToString("0.#", CultureInfo.InvariantCulture) + "%",
+                    "Memory use on " + _serverName + " is " + v.ToString("0.#", CultureInfo.InvariantCulture) + "% (threshold " + t.Parameter1 + "%).", t);
+        }
+
+        /// <summary>Drives whose free space (latest pull) is below Parameter1 percent.</summary>
+        public static void DetectDISKDRIVEThreshold(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "DISKDRIVE");
+            if (t == null) return;
+            DataTable d = Repo("SELECT Drive_Name, Space_Free_Percentage, Free_Space_GB FROM Alert_ServerDiskSpace WHERE JobID = @JobID AND CreateDateTime = (SELECT MAX(CreateDateTime) FROM Alert_ServerDiskSpace WHERE JobID = @JobID)", jobID);
+            foreach (DataRow r in d.Rows)
+            {
+                double free = r["Space_Free_Percentage"] == DBNull.Value ? 100 : Convert.ToDouble(r["Space_Free_Percentage"]);
+                if (free < t.Double1(10))
+                    Raise(jobID, jobName, logFile, "DISKDRIVE", Convert.ToString(r["Drive_Name"]),
+                        "Drive " + r["Drive_Name"] + " on " + _serverName + " has " + free.ToString("0.#", CultureInfo.InvariantCulture) + "% free (" + Convert.ToDouble(r["Free_Space_GB"]).ToString("0.##", CultureInfo.InvariantCulture) + " GB).", t);
+            }
+        }
+
+        public static void DetectMDFSizeThreshold(string now, string jobID, string jobName, string logFile) { FileFree(jobID, jobName, logFile, "MDFSIZE", "ROWS"); }
+        public static void DetectLDFSizeThreshold(string now, string jobID, string jobName, string logFile) { FileFree(jobID, jobName, logFile, "LDFSIZE", "LOG"); }
+
+        /// <summary>Data (or log) files of the listed databases (Parameter1; all when "DB_NameList" or empty) with less than Parameter2 percent free inside.</summary>
+        private static void FileFree(string jobID, string jobName, string logFile, string category, string typeDesc)
+        {
+            Threshold t = GetThreshold(jobID, category);
+            if (t == null) return;
+            List<string> dbs = ParseDbList(t.Parameter1);
+            DataTable files = Target(
+                "CREATE TABLE #f (db sysname, file_name sysname, type_desc nvarchar(60), size_mb float, used_mb float); DECLARE @n sysname; " +
+                "DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT name FROM sys.databases WHERE state = 0 AND HAS_DBACCESS(name) = 1; OPEN c; FETCH NEXT FROM c INTO @n; " +
+                "WHILE @@FETCH_STATUS = 0 BEGIN INSERT INTO #f EXEC (N'USE ' + QUOTENAME(@n) + N'; SELECT DB_NAME(), name, type_desc, size / 128.0, CAST(FILEPROPERTY(name, ''SpaceUsed'') AS int) / 128.0 FROM sys.database_files;'); FETCH NEXT FROM c INTO @n; END " +
+                "CLOSE c; DEALLOCATE c; SELECT db, file_name, 100.0 * (size_mb - used_mb) / NULLIF(size_mb, 0) AS free_pct FROM #f WHERE type_desc = @t; DROP TABLE #f;",
+                P("@t", SqlDbType.NVarChar, typeDesc));
+            foreach (DataRow r in files.Rows)
+            {
+                string db = Convert.ToString(r["db"]);
+                if (dbs.Count > 0 && !dbs.Exists(x => string.Equals(x, db, StringComparison.OrdinalIgnoreCase))) continue;
+                if (r["free_pct"] == DBNull.Value) continue;
+                double free = Convert.ToDouble(r["free_pct"]);
+                if (free < t.Double2(10))
+                {
+                    RepoExec("INSERT INTO Alert_DBSIZE (JobID, CreateDateTime, DB_Names) VALUES (@JobID, GETDATE(), @D)", jobID, P("@D", SqlDbType.NVarChar, db));
+                    Raise(jobID, jobName, logFile, category, db + "." + r["file_name"],
+                        (typeDesc == "LOG" ? "Log" : "Data") + " file " + r["file_name"] + " of " + db + " on " + _serverName + " has " + free.ToString("0.#", CultureInfo.InvariantCulture) + "% free.", t);
+                }
+            }
+        }
+
+        // ------------------------------------------------------------------ error log
+
+        public static void Detect_INVALID_LOGIN(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "INVALID_LOGIN", "INVALID_LOGIN"); }
+        public static void Detect_IO_Longer_than15Sec(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "IO_TAKING_LONGER_THAN_15_SECONDS", "IO_TAKING_LONGER_THAN_15_SECONDS"); }
+        public static void Detect_FATAL_ERROR(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "FATAL ERROR", "FATAL_ERROR"); }
+        public static void Detect_SEVERE_ERROR(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "SEVERE ERROR", "SEVERE_ERROR"); }
+        public static void Detect_CORRUPTION_ERROR(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "CORRUPTION ERROR", "CORRUPTION_ERROR"); }
+        public static void Detect_MEMORY_PRESSURE(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "MEMORY PRESSURE", "MEMORY_PRESSURE"); }
+        public static void Detect_OPERATING_SYSTEM_ERROR(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "OPERATING SYSTEM ERROR", "OPERATING_SYSTEM_ERROR"); }
+        public static void Detect_MISSING_LOG_BLOCK_IN_ALWAYS_ON_DB(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "MISSING LOG BLOCK IN ALWAYS ON DB", "MISSING_LOG_BLOCK"); }
+        public static void Detect_SQLServerFailover(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "SQL_SERVER_FAILOVER", "SQL_SERVER_FAILOVER"); }
+
+        /// <summary>Error log lines pulled for the job in the last Parameter1 minutes that match the kind (ErrorLogMatches).</summary>
+        private static void ErrorLog(string jobID, string jobName, string logFile, string gate, string kind)
+        {
+            Threshold t = GetThreshold(jobID, gate);
+            if (t == null) return;
+            DataTable d = Repo("SELECT LogDate, Descriptions FROM Alert_SQL_Error_Log WHERE JobID = @JobID AND LogDate >= DATEADD(MINUTE, -@m, GETDATE()) ORDER BY LogDate",
+                jobID, P("@m", SqlDbType.Int, t.Int1(60)));
+            int hits = 0;
+            string first = null;
+            foreach (DataRow r in d.Rows)
+            {
+                string text = Convert.ToString(r["Descriptions"]);
+                if (!ErrorLogMatches(kind, text)) continue;
+                hits++;
+                if (first == null) first = Convert.ToDateTime(r["LogDate"]).ToString("yyyy-MM-dd HH:mm:ss") + " " + text;
+            }
+            if (hits > 0)
+                Raise(jobID, jobName, logFile, kind, hits + " entr" + (hits == 1 ? "y" : "ies"), hits + " error log entr" + (hits == 1 ? "y" : "ies") + " of kind " + kind + " on " + _serverName + ", first: " + first, t);
+        }
+
+        /// <summary>
+        /// Which error log lines each kind means: login failures (18456), I/O over 15 s (833),
+        /// fatal (severity 20-25), severe (severity 17-19), corruption (823/824/825, torn page,
+        /// checksum), memory pressure (701, paged out), operating system errors, missing log
+        /// blocks, and availability group role changes (1480, "changing roles").
+        /// </summary>
+        public static bool ErrorLogMatches(string kind, string text)
+        {
+            if (string.IsNullOrEmpty(text)) return false;
+            switch (kind)
+            {
+                case "INVALID_LOGIN": return Regex.IsMatch(text, @"Login failed|Error: 18456", RegexOptions.IgnoreCase);
+                case "IO_TAKING_LONGER_THAN_15_SECONDS": return Regex.IsMatch(text, @"I/O requests taking longer than 15 seconds|Error: 833\b", RegexOptions.IgnoreCase);
+                case "FATAL_ERROR": return Regex.IsMatch(text, @"Severity: 2[0-5]\b", RegexOptions.IgnoreCase);
+                case "SEVERE_ERROR": return Regex.IsMatch(text, @"Severity: 1[7-9]\b", RegexOptions.IgnoreCase);
+                case "CORRUPTION_ERROR": return Regex.IsMatch(text, @"Error: 82[345]\b|torn page|checksum|consistency errors|is corrupt", RegexOptions.IgnoreCase);
+                case "MEMORY_PRESSURE": return Regex.IsMatch(text, @"Error: 701\b|insufficient system memory|memory has been paged out", RegexOptions.IgnoreCase);
+                case "OPERATING_SYSTEM_ERROR": return Regex.IsMatch(text, @"operating system error", RegexOptions.IgnoreCase);
+                case "MISSING_LOG_BLOCK": return Regex.IsMatch(text, @"missing log block|log block.*missing", RegexOptions.IgnoreCase);
+                case "SQL_SERVER_FAILOVER": return Regex.IsMatch(text, @"Error: 1480\b|changing roles from", RegexOptions.IgnoreCase);
+                default: return false;
+            }
+        }
+
+        // ------------------------------------------------------------------ server checks
+
+        /// <summary>SQL Server started within the last Parameter1 minutes.</summary>
+        public static void Detect_ServerRebooted(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "SERVER_REBOOTED");
+            if (t == null) return;
+            DataTable d = Target("SELECT sqlserver_start_time FROM sys.dm_os_sys_info WHERE sqlserver_start_time >= DATEADD(MINUTE, -@m, GETDATE())", P("@m", SqlDbType.Int, t.Int1(10)));
+            if (d.Rows.Count > 0)
+                Raise(jobID, jobName, logFile, "SERVER_REBOOTED", Convert.ToDateTime(d.Rows[0][0]).ToString("yyyy-MM-dd HH:mm"), "SQL Server on " + _serverName + " restarted at " + d.Rows[0][0] + ".", t);
+        }
+
+        /// <summary>Full/differential/log backups that failed in the collection interval (msdb job history of backup steps and error log 3041).</summary>
+        public static void Detect_BACKUP_FAILED(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "SQLLOGERROR");
+            if (t == null) return;
+            DataTable d = Repo("SELECT LogDate, Descriptions FROM Alert_SQL_Error_Log WHERE JobID = @JobID AND LogDate >= DATEADD(MINUTE, -@m, GETDATE()) AND (Descriptions LIKE N'%BACKUP failed%' OR Descriptions LIKE N'%Error: 3041%')",
+                jobID, P("@m", SqlDbType.Int, Math.Max(_frequencyMinutes, t.Int1(60))));
+            foreach (DataRow r in d.Rows)
+                Raise(jobID, jobName, logFile, "BACKUP_FAILED", Convert.ToDateTime(r["LogDate"]).ToString("yyyy-MM-dd HH:mm:ss"), "Backup failed on " + _serverName + ": " + r["Descriptions"], t);
+        }
+
+        /// <summary>Average read or write latency of a database file above Parameter1 ms (50 when unset).</summary>
+        public static void Detect_db_latency(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "DATABASE_IO_LATENCY");
+            if (t == null) return;
+            foreach (DataRow r in Target(
+                "SELECT DB_NAME(vfs.database_id) AS Db, mf.name AS FileName, vfs.io_stall_read_ms / NULLIF(vfs.num_of_reads, 0) AS ReadMs, vfs.io_stall_write_ms / NULLIF(vfs.num_of_writes, 0) AS WriteMs " +
+                "FROM sys.dm_io_virtual_file_stats(NULL, NULL) vfs JOIN sys.master_files mf ON mf.database_id = vfs.database_id AND mf.file_id = vfs.file_id " +
+                "WHERE vfs.io_stall_read_ms / NULLIF(vfs.num_of_reads, 0) > @ms OR vfs.io_stall_write_ms / NULLIF(vfs.num_of_writes, 0) > @ms",
+                P("@ms", SqlDbType.Int, t.Int1(50))).Rows)
+                Raise(jobID, jobName, logFile, "DATABASE_IO_LATENCY", r["Db"] + "." + r["FileName"],
+                    "File " + r["FileName"] + " of " + r["Db"] + " on " + _serverName + ": read " + r["ReadMs"] + " ms, write " + r["WriteMs"] + " ms on average.", t);
+        }
+
+        /// <summary>Buffer cache hit ratio below Parameter1 percent.</summary>
+        public static void Detect_BufferCacheHitRatio_Low(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "BUFFER_CACHE_HIT_RATIO_LOW");
+            if (t == null) return;
+            DataTable d = Target(
+                "SELECT 100.0 * a.cntr_value / NULLIF(b.cntr_value, 0) AS Ratio FROM sys.dm_os_performance_counters a JOIN sys.dm_os_performance_counters b ON b.[object_name] = a.[object_name] " +
+                "WHERE a.counter_name = N'Buffer cache hit ratio' AND b.counter_name = N'Buffer cache hit ratio base' AND a.[object_name] LIKE N'%Buffer Manager%'");
+            if (d.Rows.Count == 0 || d.Rows[0][0] == DBNull.Value) return;
+            double v = Convert.ToDouble(d.Rows[0][0]);
+            if (v < t.Double1(90))
+                Raise(jobID, jobName, logFile, "BUFFER_CACHE_HIT_RATIO_LOW", v.ToString("0.#", CultureInfo.InvariantCulture) + "%", "Buffer cache hit ratio on " + _serverName + " is " + v.ToString("0.#", CultureInfo.InvariantCulture) + "%.", t);
+        }
+
+        /// <summary>Databases with more than Parameter2 virtual log files (and a log of at least Parameter1 GB).</summary>
+        public static void Detect_HIGH_VLF(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "HIGH_VLF");
+            if (t == null) return;
+            foreach (DataRow r in Target(
+                "SELECT d.name, ls.total_vlf_count, ls.total_log_size_mb / 1024.0 AS LogGb FROM sys.databases d CROSS APPLY sys.dm_db_log_stats(d.database_id) ls " +
+                "WHERE d.state = 0 AND ls.total_vlf_count > @n AND ls.total_log_size_mb / 1024.0 >= @gb",
+                P("@n", SqlDbType.Int, t.Int2(1000)), P("@gb", SqlDbType.Float, t.Double1(0))).Rows)
+                Raise(jobID, jobName, logFile, "HIGH_VLF", Convert.ToString(r["name"]), "Database " + r["name"] + " on " + _serverName + " has " + r["total_vlf_count"] + " virtual log files.", t);
+        }
+
+        /// <summary>Server audits that are not running (the audit trail has a gap).</summary>
+        public static void Detect_SQL_Server_Adit_Events(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "SERVER_AUDIT_DATA");
+            if (t == null) return;
+            foreach (DataRow r in Target("SELECT a.name, ISNULL(s.status_desc, N'STOPPED') AS Status FROM sys.server_audits a LEFT JOIN sys.dm_server_audit_status s ON s.audit_id = a.audit_id WHERE ISNULL(s.status_desc, N'STOPPED') <> N'STARTED'").Rows)
+                Raise(jobID, jobName, logFile, "SQL_SERVER_AUDIT_EVENTS", Convert.ToString(r["name"]), "Server audit " + r["name"] + " on " + _serverName + " is " + r["Status"] + ".", t);
+        }
+
+        /// <summary>SQL Agent jobs that failed in the collection interval, less the jobs Parameter1 excludes (comma list).</summary>
+        public static void DetectAgentJobFailure(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "AGENT_JOB_STATS");
+            if (t == null) return;
+            List<string> excluded = new List<string>((t.Parameter1 ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+            foreach (DataRow r in Target(
+                "SELECT j.name, msdb.dbo.agent_datetime(h.run_date, h.run_time) AS RunAt, LEFT(h.message, 400) AS Msg FROM msdb.dbo.sysjobhistory h JOIN msdb.dbo.sysjobs j ON j.job_id = h.job_id " +
+                "WHERE h.step_id = 0 AND h.run_status = 0 AND msdb.dbo.agent_datetime(h.run_date, h.run_time) >= DATEADD(MINUTE, -@m, GETDATE())", P("@m", SqlDbType.Int, _frequencyMinutes)).Rows)
+            {
+                string name = Convert.ToString(r["name"]);
+                if (excluded.Exists(x => string.Equals(x.Trim(), name, StringComparison.OrdinalIgnoreCase))) continue;
+                Raise(jobID, jobName, logFile, "AGENT_JOB_FAILURE", name, "Agent job " + name + " on " + _serverName + " failed at " + r["RunAt"] + ": " + r["Msg"], t);
+            }
+        }
+
+        // ------------------------------------------------------------------ backups missing
+
+        public static void Detect_FULL_BACKUP_MISSING_ALERT_ONLY_Threshold(string now, string jobID, string jobName, string logFile) { BackupMissing(jobID, jobName, logFile, "FULL_BACKUP_MISSING_ALERT_ONLY", "D", "DAY"); }
+        public static void Detect_DIFF_BACKUP_MISSING_ALERT_ONLY_Threshold(string now, string jobID, string jobName, string logFile) { BackupMissing(jobID, jobName, logFile, "DIFF_BACKUP_MISSING_ALERT_ONLY", "I", "HOUR"); }
+        public static void Detect_LOG_BACKUP_MISSING_ALERT_ONLY_Threshold(string now, string jobID, string jobName, string logFile) { BackupMissing(jobID, jobName, logFile, "LOG_BACKUP_MISSING_ALERT_ONLY", "L", "MINUTE"); }
+
+        /// <summary>
+        /// Listed databases (Parameter1) whose last backup of the type is older than Parameter2
+        /// days / hours / minutes, or that have none. Log backups only for databases not in SIMPLE
+        /// recovery. The differential check skips the weekdays its postpone column names.
+        /// </summary>
+        private static void BackupMissing(string jobID, string jobName, string logFile, string category, string type, string unit)
+        {
+            Threshold t = GetThreshold(jobID, category);
+            if (t == null) return;
+            if (type == "I" && IsExcludedDay(t.Postpone, DateTime.Today.DayOfWeek)) return;
+            List<string> dbs = ParseDbList(t.Parameter1);
+            int limit = t.Int2(type == "D" ? 7 : type == "I" ? 24 : 60);
+            DataTable d = Target(
+                "SELECT d.name, MAX(b.backup_finish_date) AS LastBackup FROM sys.databases d LEFT JOIN msdb.dbo.backupset b ON b.database_name = d.name AND b.type = @type " +
+                "WHERE d.database_id <> 2 AND d.state = 0 AND (@type <> 'L' OR d.recovery_model <> 3) GROUP BY d.name",
+                P("@type", SqlDbType.Char, type));
+            foreach (DataRow r in d.Rows)
+            {
+                string db = Convert.ToString(r["name"]);
+                if (dbs.Count > 0 && !dbs.Exists(x => string.Equals(x, db, StringComparison.OrdinalIgnoreCase))) continue;
+                DateTime? lastBackup = r["LastBackup"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["LastBackup"]);
+                if (!IsBackupOverdue(lastBackup, DateTime.Now, limit, unit)) continue;
+                Raise(jobID, jobName, logFile, category, db, (type == "D" ? "Full" : type == "I" ? "Differential" : "Log") + " backup of " + db + " on " + _serverName + " is missing: last "
+                    + (lastBackup.HasValue ? lastBackup.Value.ToString("yyyy-MM-dd HH:mm") : "never") + ", allowed " + limit + " " + unit.ToLowerInvariant() + "(s).", t);
+            }
+        }
+
+        /// <summary>No backup at all, or the last one older than the allowed days / hours / minutes.</summary>
+        public static bool IsBackupOverdue(DateTime? lastBackup, DateTime now, int limit, string unit)
+        {
+            if (!lastBackup.HasValue) return true;
+            TimeSpan allowed = unit == "DAY" ? TimeSpan.FromDays(limit) : unit == "HOUR" ? TimeSpan.FromHours(limit) : TimeSpan.FromMinutes(limit);
+            return now - lastBackup.Value > allowed;
+        }
+
+        /// <summary>"Saturday,Sunday" names the days the differential check is skipped.</summary>
+        public static bool IsExcludedDay(string days, DayOfWeek day)
+        {
+            if (string.IsNullOrWhiteSpace(days)) return false;
+            foreach (string d in days.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+                if (string.Equals(d.Trim(), day.ToString(), StringComparison.OrdinalIgnoreCase) || string.Equals(d.Trim(), day.ToString().Substring(0, 3), StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
+
+        // ------------------------------------------------------------------ Always On
+
+        /// <summary>Secondary replicas whose last commit is more than Parameter1 seconds behind the primary.</summary>
+        public static void Detect_AlwaysOn_SecReplicaLag_Delay(string now, string jobID, string jobName, string logFile)
+        {
+            Threshold t = GetThreshold(jobID, "ALWAYSON_SECONDARY_LAG_DELAY");
+            if (t == null) return;
+            foreach (DataRow r in Target(
+                "SELECT ar.replica_server_name, DB_NAME(s.database_id) AS Db, DATEDIFF(SECOND, s.last_commit_time, p.last_commit_time) AS LagSec FROM sys.dm_hadr_database_replica_states s " +
+                "JOIN sys.dm_hadr_database_replica_states p ON p.group_database_id = s.group_database_id AND p.is_primary_replica = 1 JOIN sys.availability_replicas ar ON ar.replica_id = s.replica_id " +
+                "WHERE s.is_primary_replica = 0 AND DATEDIFF(SECOND, s.last_commit_time, p.last_commit_time) > @s", P("@s", SqlDbType.Int, t.Int1(60))).Rows)
+                Raise(jobID, jobName, logFile, "ALWAYSON_SECONDARY_LAG_DELAY", r["replica_server_name"] + "." + r["Db"],
+                    "Secondary " + r["replica_server_name"] + " of " + r["Db"] + " is " + r["LagSec"] + " s behind the primary.", t);
+        }
+
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_USER(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_USER"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_PARTNER(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_PARTNER"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_REDO(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_REDO"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_Apply(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_APPLY"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_CAPTURE(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_CAPTURE"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_RESTART(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_RESTART"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_UNDO(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_UNDO"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_REVALIDATION(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_REVALIDATION"); }
+        public static void Detect_Always_On_Suspend_SUSPEND_FROM_XRF_UPDATE(string now, string jobID, string jobName, string logFile) { Suspended(jobID, jobName, logFile, "SUSPEND_FROM_XRF_UPDATE"); }
+
+        /// <summary>Availability databases suspended for the reason.</summary>
+        private static void Suspended(string jobID, string jobName, string logFile, string reason)
+        {
+            Threshold t = GetThreshold(jobID, "AO_SUSPENDED_FROM_REASONS");
+            if (t == null) return;
+            foreach (DataRow r in Target(
+                "SELECT ar.replica_server_name, DB_NAME(s.database_id) AS Db FROM sys.dm_hadr_database_replica_states s JOIN sys.availability_replicas ar ON ar.replica_id = s.replica_id " +
+                "WHERE s.is_suspended = 1 AND s.suspend_reason_desc = @r", P("@r", SqlDbType.NVarChar, reason)).Rows)
+                Raise(jobID, jobName, logFile, "AO_" + reason, r["replica_server_name"] + "." + r["Db"], "Data movement of " + r["Db"] + " on " + r["replica_server_name"] + " is suspended (" + reason + ").", t);
+        }
+
+        // ------------------------------------------------------------------ Azure SQL Database
+
+        /// <summary>Each listed database (comma list) must accept a connection.</summary>
+        public static void Detect_AZ_SQL_DB_CONNECTION_FAILED(string now, string jobID, string jobName, string logFile, string databases)
+        {
+            Threshold t = GetThreshold(jobID, "IS_AZURE_SQLMDB_MONITORING_EXISTS");
+            if (t == null) return;
+            foreach (string db in (databases ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                SqlConnectionStringBuilder b = new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = db.Trim(), ConnectTimeout = 15 };
+                try { using (SqlConnection c = new SqlConnection(b.ConnectionString)) c.Open(); }
+                catch (Exception ex) { Raise(jobID, jobName, logFile, "AZ_SQL_DB_CONNECTION_FAILED", db.Trim(), "Azure SQL database " + db.Trim() + " refused a connection: " + ex.Message, t); }
+            }
+        }
+
+        /// <summary>Listed databases that hit 95% of a resource limit (CPU, data IO, log write, workers) in the last 15 minutes.</summary>
+        public static void Detect_AZ_SQL_DB_Throttled_Alert(string now, string jobID, string jobName, string logFile, string databases)
+        {
+            Threshold t = GetThreshold(jobID, "IS_AZURE_SQLMDB_MONITORING_EXISTS");
+            if (t == null) return;
+            foreach (string db in (databases ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                SqlConnectionStringBuilder b = new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = db.Trim() };
+                DataTable d = new DataTable();
+                using (SqlConnection c = new SqlConnection(b.ConnectionString))
+                using (SqlDataAdapter a = new SqlDataAdapter(
+                    "SELECT MAX(avg_cpu_percent) AS Cpu, MAX(avg_data_io_percent) AS DataIo, MAX(avg_log_write_percent) AS LogWrite, MAX(max_worker_percent) AS Workers " +
+                    "FROM sys.dm_db_resource_stats WHERE end_time >= DATEADD(MINUTE, -15, GETUTCDATE())", c))
+                    a.Fill(d);
+                if (d.Rows.Count == 0) continue;
+                List<string> hit = new List<string>();
+                foreach (DataColumn col in d.Columns)
+                    if (d.Rows[0][col] != DBNull.Value && Convert.ToDouble(d.Rows[0][col]) >= 95) hit.Add(col.ColumnName + " " + Convert.ToDouble(d.Rows[0][col]).ToString("0.#", CultureInfo.InvariantCulture) + "%");
+                if (hit.Count > 0) Raise(jobID, jobName, logFile, "AZ_SQL_DB_THROTTLED", db.Trim(), "Azure SQL database " + db.Trim() + " is at its limit: " + string.Join(", ", hit.ToArray()) + ".", t);
+            }
+        }
+
+        // ------------------------------------------------------------------ recording and mail
+
+        /// <summary>One check of the job: AlertMe_Threshold_Definition (switched on).</summary>
+        public class Threshold
+        {
+            public string Category;
+            public string Parameter1;
+            public string Parameter2;
+            public string Postpone;
+
+            public int Int1(int fallback) { return ToInt(Parameter1, fallback); }
+            public int Int2(int fallback) { return ToInt(Parameter2, fallback); }
+            public double Double1(double fallback) { return ToDouble(Parameter1, fallback); }
+            public double Double2(double fallback) { return ToDouble(Parameter2, fallback); }
+
+            public static int ToInt(string s, int fallback) { int v; return int.TryParse((s ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) && v > 0 ? v : fallback; }
+            public static double ToDouble(string s, double fallback) { double v; return double.TryParse((s ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : fallback; }
+        }
+
+        private static Threshold GetThreshold(string jobID, string category)
+        {
+            DataTable d = Repo("SELECT TOP 1 CategoryName, Parameter1, Parameter2, Notification_postpone_HowLong_HH_MM_DD FROM AlertMe_Threshold_Definition WHERE JobID = @JobID AND CategoryName = @C AND ThresholdRequired = 1",
+                jobID, P("@C", SqlDbType.NVarChar, category));
+            if (d.Rows.Count == 0) return null;
+            DataRow r = d.Rows[0];
+            return new Threshold
+            {
+                Category = category,
+                Parameter1 = r["Parameter1"] as string,
+                Parameter2 = r["Parameter2"] as string,
+                Postpone = r["Notification_postpone_HowLong_HH_MM_DD"] as string
+            };
+        }
+
+        public static bool IsAtOrAbove(double value, double threshold) { return value >= threshold; }
+
+        /// <summary>"[Sales],[HR]" or "Sales, HR" -> Sales, HR; "DB_NameList", "ALL" or empty -> every database.</summary>
+        public static List<string> ParseDbList(string list)
+        {
+            List<string> dbs = new List<string>();
+            string s = (list ?? "").Trim();
+            if (s.Length == 0 || string.Equals(s, "DB_NameList", StringComparison.OrdinalIgnoreCase) || string.Equals(s, "ALL", StringComparison.OrdinalIgnoreCase)) return dbs;
+            foreach (Match m in Regex.Matches(s, @"\[((?:[^\]]|\]\])+)\]")) dbs.Add(m.Groups[1].Value.Replace("]]", "]"));
+            if (dbs.Count == 0)
+                foreach (string p in s.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)) if (p.Trim().Length > 0) dbs.Add(p.Trim());
+            return dbs;
+        }
+
+        /// <summary>
+        /// How long an open alert is not mailed again: "HH:MM" or "HH:MM:DD" (hours, minutes, days)
+        /// from the check's postpone column; a plain number is minutes; anything else (e.g. the
+        /// weekday list of the differential check) or empty means 60 minutes.
+        /// </summary>
+        public static TimeSpan PostponeWindow(string value)
+        {
+            string s = (value ?? "").Trim();
+            int n;
+            if (int.TryParse(s, out n) && n > 0) return TimeSpan.FromMinutes(n);
+            Match m = Regex.Match(s, @"^(\d{1,3})[:_](\d{1,2})(?:[:_](\d{1,3}))?$");
+            if (m.Success)
+            {
+                TimeSpan w = TimeSpan.FromHours(int.Parse(m.Groups[1].Value)) + TimeSpan.FromMinutes(int.Parse(m.Groups[2].Value))
+                             + (m.Groups[3].Success ? TimeSpan.FromDays(int.Parse(m.Groups[3].Value)) : TimeSpan.Zero);
+                if (w > TimeSpan.Zero) return w;
+            }
+            return TimeSpan.FromMinutes(60);
+        }
+
+        /// <summary>
+        /// Records one finding. An open finding of the same job, category and subject seen within the
+        /// postpone window is only extended (EventDateServer_EndTime); otherwise a new row is written
+        /// and the job's recipients are mailed.
+        /// </summary>
+        private static void Raise(string jobID, string jobName, string logFile, string category, string subject, string message, Threshold t)
+        {
+            string value = Truncate(subject, 100);
+            TimeSpan window = PostponeWindow(t == null ? null : t.Postpone);
+            int extended = RepoExec(
+                "UPDATE Alert_Session_Data_Found SET EventDateServer_EndTime = GETDATE() WHERE JobID = @JobID AND ThresholdCategoryName = @C AND CurrentUsageValue = @V AND Dismiss = 0 " +
+                "AND EventDateServer_EndTime >= DATEADD(MINUTE, -@w, GETDATE())", jobID,
+                P("@C", SqlDbType.NVarChar, category), P("@V", SqlDbType.NVarChar, value), P("@w", SqlDbType.Int, (int)window.TotalMinutes));
+            LogWriter.LogWrite(DateTime.Now.ToString() + " ALERT " + category + " : " + message, logFile);
+            if (extended > 0) return;
+            RepoExec("INSERT INTO Alert_Session_Data_Found (JobID, ThresholdCategoryName, CurrentUsageValue, EventDateServer_FromTime, EventDateServer_EndTime, Dismiss) VALUES (@JobID, @C, @V, GETDATE(), GETDATE(), 0)",
+                jobID, P("@C", SqlDbType.NVarChar, category), P("@V", SqlDbType.NVarChar, value));
+            object to = RepoScalar("SELECT JobExecutionStatusEmailRecepient FROM AlertMe WHERE JobID = @JobID", jobID);
+            if (to == null || to == DBNull.Value || Convert.ToString(to).Trim().Length == 0) return;
+            try
+            {
+                SendEmailToClient.SendEmail(Convert.ToString(to), "ALERT - " + category.Replace('_', ' ') + " - " + _serverName + " (" + jobName + ")", DateTime.Now.ToString() + " - " + message);
+            }
+            catch (Exception ex)
+            {
+                LogWriter.LogWrite(DateTime.Now.ToString() + " The alert mail for " + category + " was not sent : " + ex.Message, logFile);
+            }
+        }
+
+        // ------------------------------------------------------------------ connections
+
+        private static void SetTarget(string jobID, string frequency, string serverName, string loginName, string loginPwd, string database, string authType)
+        {
+            int f;
+            _frequencyMinutes = int.TryParse((frequency ?? "").Trim(), out f) && f > 0 ? f : 5;
+            _targetJobId = jobID;
+            _serverName = serverName;
+            SqlConnectionStringBuilder b = new SqlConnectionStringBuilder { DataSource = serverName, InitialCatalog = string.IsNullOrEmpty(database) ? "master" : database, ConnectTimeout = 30, ApplicationName = "SQLPlanner Alert Collector" };
+            if ((authType ?? "").IndexOf("WINDOWS", StringComparison.OrdinalIgnoreCase) >= 0) b.IntegratedSecurity = true;
+            else { b.UserID = loginName; b.Password = loginPwd; }
+            _targetConnString = b.ConnectionString;
+        }
+
+        /// <summary>Opens the server once; records Alert_SQL_Server_Connectivity and raises CONNECTIVITY when it does not answer.</summary>
+        private static bool CheckConnectivity(string jobID, string logFile)
+        {
+            try
+            {
+                using (SqlConnection c = new SqlConnection(_targetConnString)) c.Open();
+                Globals.SQL_Server_Not_Reachable = "NO";
+                RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), 'YES', '')", jobID);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Globals.SQL_Server_Not_Reachable = "YES";
+                LogWriter.LogWrite(DateTime.Now.ToString() + " SQL Server " + _serverName + " is not reachable : " + ex.Message, logFile);
+                try
+                {
+                    RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), 'NO', @D)", jobID, P("@D", SqlDbType.NVarChar, ex.Message));
+                    Threshold t = GetThreshold(jobID, "CONNECTIVITY");
+                    if (t != null) Raise(jobID, Globals.JobName, logFile, "CONNECTIVITY", _serverName, "SQL Server " + _serverName + " is not reachable: " + ex.Message, t);
+                }
+                catch (Exception repoEx)
+                {
+                    LogWriter.LogWrite(DateTime.Now.ToString() + " The connectivity result was not recorded : " + repoEx.Message, logFile);
+                }
+                return false;
+            }
+        }
+
+        private static SqlParameter P(string name, SqlDbType type, object value)
+        {
+            return new SqlParameter(name, type) { Value = value ?? DBNull.Value };
+        }
+
+        private static DataTable Target(string sql, params SqlParameter[] ps)
+        {
+            if (string.IsNullOrEmpty(_targetConnString)) throw new InvalidOperationException("No monitored server: PullDataOfServer has not run for this job.");
+            DataTable d = new DataTable();
+            using (SqlConnection c = new SqlConnection(_targetConnString))
+            using (SqlCommand cmd = new SqlCommand(sql, c))
+            using (SqlDataAdapter a = new SqlDataAdapter(cmd))
+            {
+                cmd.CommandTimeout = 120;
+                cmd.Parameters.AddRange(ps);
+                a.Fill(d);
+            }
+            return d;
+        }
+
+        private static SqlCommand RepoCommand(SqlConnection c, string sql, string jobID, SqlParameter[] ps)
+        {
+            SqlCommand cmd = new SqlCommand(sql, c);
+            Guid id;
+            cmd.Parameters.Add("@JobID", SqlDbType.UniqueIdentifier).Value = Guid.TryParse(jobID, out id) ? (object)id : DBNull.Value;
+            cmd.Parameters.AddRange(ps);
+            return cmd;
+        }
+
+        private static DataTable Repo(string sql, string jobID, params SqlParameter[] ps)
+        {
+            DataTable d = new DataTable();
+            using (SqlConnection c = new SqlConnection(CE_connString))
+            using (SqlCommand cmd = RepoCommand(c, sql, jobID, ps))
+            using (SqlDataAdapter a = new SqlDataAdapter(cmd))
+                a.Fill(d);
+            return d;
+        }
+
+        private static object RepoScalar(string sql, string jobID, params SqlParameter[] ps)
+        {
+            using (SqlConnection c = new SqlConnection(CE_connString))
+            using (SqlCommand cmd = RepoCommand(c, sql, jobID, ps))
+            {
+                c.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        private static int RepoExec(string sql, string jobID, params SqlParameter[] ps)
+        {
+            using (SqlConnection c = new SqlConnection(CE_connString))
+            using (SqlCommand cmd = RepoCommand(c, sql, jobID, ps))
+            {
+                c.Open();
+                return cmd.ExecuteNonQuery();
+            }
+        }
+
+        private static string Truncate(string s, int n) { s = s ?? ""; return s.Length <= n ? s : s.Substring(0, n); }
+    }
+}
