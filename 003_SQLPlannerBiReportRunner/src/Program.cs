@@ -26,7 +26,12 @@ public class Program {
             return 1;
         }
 
-        var bldr = Host.CreateApplicationBuilder(args);
+        // A scheduled run starts in another folder: the settings are the ones beside the program.
+        var bldr = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        // The web app's folder (Bi:WebContentRoot, relative to the program) is the content root, so
+        // file-backed datasets come from its App_Data and a relative report folder lies under it.
+        var webRoot = bldr.Environment.ContentRootPath = Path.GetFullPath(bldr.Configuration["Bi:WebContentRoot"] ?? ".", AppContext.BaseDirectory);
+        if (bldr.Configuration["Bi:ReportPath"] is { } reportPath) bldr.Configuration["Bi:ReportPath"] = Path.GetFullPath(reportPath, webRoot);
         bldr.Services.AddMemoryCache();
         bldr.Services.AddScoped<BiConfig>();
         bldr.Services.AddScoped<BiSqlExecutor>();
