@@ -31,6 +31,7 @@ public class Program
             || !long.TryParse(arg[1], out long dashboardId))
         {
             Console.WriteLine("Unrecognized argument: " + args[0]);
+            Console.WriteLine("Usage: DatabaseManagerReportGenerator.exe DBManager_ReportGenerate|<dashboardId>");
             return 1;
         }
 

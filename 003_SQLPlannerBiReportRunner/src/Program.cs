@@ -23,6 +23,7 @@ public class Program {
         if (parts.Length != 2 || !parts[0].Equals("BIReport_Subscription", StringComparison.OrdinalIgnoreCase)
             || !int.TryParse(parts[1], out var subscriptionId)) {
             Console.WriteLine($"Unrecognized argument: {args[0]}");
+            Console.WriteLine("Usage: BiReportRunner.exe BIReport_Subscription|<subscriptionId>");
             return 1;
         }
 
