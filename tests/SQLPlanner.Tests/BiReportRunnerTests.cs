@@ -49,6 +49,8 @@ namespace SQLPlanner.Tests
         {
             Environment.SetEnvironmentVariable("ConnectionStrings__SQLPlanner_Compact_DB", _db.ConnectionString);
             Environment.SetEnvironmentVariable("AlertCrypto__BiConnectionKey", BiKey);
+            // which appsettings.json the test's output folder holds depends on build order: the key is set here too
+            Environment.SetEnvironmentVariable("CryptoEngine__EncryptionKey", RepositoryDatabase.CryptoKey);
             try
             {
                 var main = typeof(BiRunner).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
@@ -58,6 +60,7 @@ namespace SQLPlanner.Tests
             {
                 Environment.SetEnvironmentVariable("ConnectionStrings__SQLPlanner_Compact_DB", null);
                 Environment.SetEnvironmentVariable("AlertCrypto__BiConnectionKey", null);
+                Environment.SetEnvironmentVariable("CryptoEngine__EncryptionKey", null);
             }
         }
 
