@@ -16,7 +16,8 @@ public sealed partial class Engine
         int open = tokens.FindIndex(x => x.Kind == Tk.LParen);
         var nameTokens = tokens.GetRange(2, open - 2).Where(x => x.Kind is Tk.Word or Tk.QuotedIdent or Tk.Temp).ToList();
         var table = nameTokens.Last().Text;
-        bool temp = nameTokens.Last().Kind == Tk.Temp;
+        // a stored procedure's text comes back from the catalog with #names quoted
+        bool temp = nameTokens.Last().Kind == Tk.Temp || table.StartsWith('#');
         int close = Rewriter.MatchParen(tokens, open);
         var defs = Rewriter.SplitArgs(tokens, open + 1, close).Select(a => tokens.GetRange(a.s, a.e - a.s)).ToList();
         string identity = null;
@@ -288,6 +289,7 @@ public sealed partial class Engine
         outputs = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         var def = _catalog.Routine(_db, "PROCEDURE", name)
             ?? throw new TsqlException(2812, $"Could not find stored procedure '{name}'.");
+        var tempBefore = TempTables();
         var tokens = Lexer.Lex(def);
         int nameEnd = tokens.FindIndex(x => x.Is("PROCEDURE") || x.Is("PROC")) + 1;
         while (nameEnd + 1 < tokens.Count && tokens[nameEnd + 1].Kind == Tk.Dot) nameEnd += 2;
@@ -354,6 +356,8 @@ public sealed partial class Engine
             _nesting--;
             _vars = savedScope;
             _noCount = savedNoCount;
+            // temp tables and table variables of the procedure end with it, also when it fails
+            foreach (var t in TempTables().Except(tempBefore)) NonQuery("DROP TABLE IF EXISTS temp.\"" + t.Replace("\"", "\"\"") + "\"");
         }
         foreach (var p in parameters.Where(p => p.Output))
             outputs[p.Name] = scope[p.Name.ToLowerInvariant()].Value;
@@ -361,6 +365,125 @@ public sealed partial class Engine
         foreach (var a in args.Where(a => a.Output && a.Name != null))
             if (scope.TryGetValue(a.Name.ToLowerInvariant(), out var v)) outputs[a.Name] = v.Value;
         return status;
+    }
+
+    private HashSet<string> TempTables()
+    {
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        using var cmd = _db.CreateCommand();
+        cmd.CommandText = "SELECT name FROM temp.sqlite_master WHERE type = 'table'";
+        using var r = cmd.ExecuteReader();
+        while (r.Read()) names.Add(r.GetString(0));
+        return names;
+    }
+
+    /// <summary>
+    /// An inline table-valued function (RETURNS TABLE AS RETURN SELECT ...) named after FROM, JOIN,
+    /// APPLY or a comma becomes a derived table of its SELECT, with the arguments in place of its
+    /// parameters and the function's name as alias when none follows.
+    /// </summary>
+    private List<Token> ExpandTableFunctions(List<Token> t)
+    {
+        for (int pass = 0; pass < 8; pass++)
+        {
+            var o = new List<Token>(t.Count);
+            bool expanded = false;
+            for (int i = 0; i < t.Count; i++)
+            {
+                o.Add(t[i]);
+                if (!(t[i].Is("FROM") || t[i].Is("JOIN") || t[i].Is("APPLY") || t[i].Kind == Tk.Comma)) continue;
+                int j = i + 1;
+                while (j + 2 < t.Count && t[j].Kind is Tk.Word or Tk.QuotedIdent && t[j + 1].Kind == Tk.Dot) j += 2;
+                if (j + 1 >= t.Count || t[j].Kind is not (Tk.Word or Tk.QuotedIdent) || t[j + 1].Kind != Tk.LParen) continue;
+                var fn = InlineTableFunction(t[j].Text);
+                if (fn == null) continue;
+                int close = Rewriter.MatchParen(t, j + 1);
+                var args = Rewriter.SplitArgs(t, j + 2, close).Select(a => t.GetRange(a.s, a.e - a.s)).ToList();
+                o.Add(new Token(Tk.LParen, "("));
+                foreach (var x in fn.Value.Body)
+                {
+                    int k = x.Kind == Tk.Variable ? fn.Value.Params.FindIndex(p => p.Equals(x.Text, StringComparison.OrdinalIgnoreCase)) : -1;
+                    if (k < 0) { o.Add(x); continue; }
+                    o.Add(new Token(Tk.LParen, "("));
+                    o.AddRange(k < args.Count && !(args[k].Count == 1 && args[k][0].Is("DEFAULT")) ? args[k] : new List<Token> { new(Tk.Word, "NULL") });
+                    o.Add(new Token(Tk.RParen, ")"));
+                }
+                o.Add(new Token(Tk.RParen, ")"));
+                var next = close + 1 < t.Count ? t[close + 1] : null;
+                bool aliased = next != null && (next.Is("AS") || next.Kind == Tk.QuotedIdent
+                    || next.Kind == Tk.Word && next.Upper is not ("WHERE" or "JOIN" or "INNER" or "LEFT" or "RIGHT" or "FULL" or "CROSS" or "OUTER" or "ON"
+                        or "ORDER" or "GROUP" or "HAVING" or "UNION" or "EXCEPT" or "INTERSECT" or "OPTION" or "WITH"));
+                if (!aliased) o.Add(new Token(Tk.QuotedIdent, t[j].Text));
+                i = close;
+                expanded = true;
+            }
+            if (!expanded) return o;
+            t = o;
+        }
+        return t;
+    }
+
+    /// <summary>
+    /// OUTER APPLY (SELECT [TOP n] a AS x, b AS y FROM ...) alias: each alias.x becomes the scalar
+    /// subquery (SELECT [TOP n] a FROM ...), and the APPLY goes.
+    /// </summary>
+    private static List<Token> OuterApplyAsSubqueries(List<Token> t)
+    {
+        while (true)
+        {
+            int at = t.FindIndex(x => x.Is("OUTER"));
+            while (at >= 0 && !(at + 2 < t.Count && t[at + 1].Is("APPLY") && t[at + 2].Kind == Tk.LParen)) at = t.FindIndex(at + 1, x => x.Is("OUTER"));
+            if (at < 0) return t;
+            int close = Rewriter.MatchParen(t, at + 2);
+            int aliasAt = close + 1 < t.Count && t[close + 1].Is("AS") ? close + 2 : close + 1;
+            if (aliasAt >= t.Count || t[aliasAt].Kind is not (Tk.Word or Tk.QuotedIdent)) throw new TsqlException(102, "Incorrect syntax near 'APPLY'.", 15);
+            var alias = t[aliasAt].Text;
+            var inner = t.GetRange(at + 3, close - at - 3);
+            int start = 1;
+            if (inner[0].Is("SELECT") && start < inner.Count && inner[start].Is("TOP")) start += inner[start + 1].Kind == Tk.LParen ? Rewriter.MatchParen(inner, start + 1) - start + 1 : 2;
+            int from = Rewriter.FindTopLevel(inner, start, inner.Count, "FROM");
+            if (!inner[0].Is("SELECT") || from < 0) throw new TsqlException(50000, "The stand-in runs OUTER APPLY only over a SELECT ... FROM.");
+            var columns = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var (s, e) in Rewriter.SplitArgs(inner, start, from))
+            {
+                var item = inner.GetRange(s, e - s);
+                int asAt = Rewriter.FindTopLevel(item, 0, item.Count, "AS");
+                var name = item[^1].Text;
+                var expr = asAt > 0 ? item.GetRange(0, asAt) : item.Count > 1 && item[^2].Kind != Tk.Dot ? item.GetRange(0, item.Count - 1) : item;
+                columns[name] = inner.GetRange(0, start).Concat(expr).Concat(inner.Skip(from)).ToList();
+            }
+            var o = t.GetRange(0, at).Concat(t.Skip(aliasAt + 1)).ToList();
+            var r = new List<Token>(o.Count);
+            for (int i = 0; i < o.Count; i++)
+            {
+                if (i + 2 < o.Count && o[i].Kind is Tk.Word or Tk.QuotedIdent && o[i].Text.Equals(alias, StringComparison.OrdinalIgnoreCase) && o[i + 1].Kind == Tk.Dot
+                    && columns.TryGetValue(o[i + 2].Text, out var sub) && !(i > 0 && o[i - 1].Kind == Tk.Dot))
+                {
+                    r.Add(new Token(Tk.LParen, "("));
+                    r.AddRange(sub);
+                    r.Add(new Token(Tk.RParen, ")"));
+                    i += 2;
+                    continue;
+                }
+                r.Add(o[i]);
+            }
+            t = r;
+        }
+    }
+
+    private (List<string> Params, List<Token> Body)? InlineTableFunction(string name)
+    {
+        var def = _catalog.Routine(_db, "FUNCTION", name);
+        if (def == null) return null;
+        var tokens = Lexer.Lex(def);
+        int open = tokens.FindIndex(x => x.Kind == Tk.LParen);
+        int close = Rewriter.MatchParen(tokens, open);
+        int returns = Rewriter.FindTopLevel(tokens, close + 1, tokens.Count, "RETURNS");
+        if (returns < 0 || returns + 4 >= tokens.Count || !tokens[returns + 1].Is("TABLE") || !tokens[returns + 2].Is("AS") || !tokens[returns + 3].Is("RETURN")) return null;
+        var body = tokens.Skip(returns + 4).ToList();
+        while (body.Count > 0 && body[^1].Kind == Tk.Semicolon) body.RemoveAt(body.Count - 1);
+        if (body.Count > 0 && body[0].Kind == Tk.LParen && Rewriter.MatchParen(body, 0) == body.Count - 1) body = body.GetRange(1, body.Count - 2);
+        return (ParseParams(tokens.GetRange(open + 1, close - open - 1)).Select(p => p.Name).ToList(), body);
     }
 
     private static Stmt NextStatement(Parser p)

@@ -387,14 +387,16 @@ public sealed partial class Engine : IDisposable
 
     private SqliteCommand Command(List<Token> tokens)
     {
-        var toks = PrepareVariables(tokens);
+        var toks = PrepareVariables(OuterApplyAsSubqueries(ExpandTableFunctions(tokens)));
         var sql = new Rewriter(CurrentDb, Attach).Rewrite(toks);
         var cmd = _db.CreateCommand();
         cmd.CommandText = sql;
-        foreach (var name in toks.Where(x => x.Kind == Tk.Variable).Select(x => x.Text).Distinct())
+        foreach (var name in toks.Where(x => x.Kind == Tk.Variable).Select(x => x.Text).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            if (name == "@__rowcount") { cmd.Parameters.AddWithValue(name, _rowCount); continue; }
-            if (name == "@__trancount") { cmd.Parameters.AddWithValue(name, (long)_tranCount); continue; }
+            // the Rewriter writes @@ROWCOUNT and @@TRANCOUNT as these parameters, the other @@ functions as values
+            if (name.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)) { cmd.Parameters.AddWithValue("@__rowcount", _rowCount); continue; }
+            if (name.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase)) { cmd.Parameters.AddWithValue("@__trancount", (long)_tranCount); continue; }
+            if (name.StartsWith("@@")) continue;
             if (!_vars.TryGetValue(name, out var v)) throw new TsqlException(137, $"Must declare the scalar variable \"{name}\".", 15);
             cmd.Parameters.AddWithValue(name, v.Value ?? DBNull.Value);
         }

@@ -53,6 +53,8 @@ public static class Functions
         cn.CreateFunction("tsql_datepart", (string part, object d) => d == null ? (long?)null : DatePart(part, Date(d)));
         cn.CreateFunction("tsql_datename", (string part, object d) => d == null ? null : DateName(part, Date(d)));
         cn.CreateFunction("tsql_convert", (string type, object v, object style) => Convert(type, v, style));
+        cn.CreateFunction("hashbytes", (string algorithm, object v) => HashBytes(algorithm, v));
+        cn.CreateFunction("tsql_split_json", (string s, string sep) => s == null ? "[]" : System.Text.Json.JsonSerializer.Serialize(s.Split(sep ?? ",")));
         cn.CreateFunction("error_message", () => engine.LastErrorMessage);
         cn.CreateFunction("error_number", () => engine.LastErrorNumber);
         cn.CreateFunction("error_severity", () => engine.LastErrorSeverity);
@@ -205,11 +207,26 @@ public static class Functions
                 string text;
                 if (v is string sv && style != null && DateTime.TryParse(sv, Inv, DateTimeStyles.None, out var dt) && sv.Length >= 10 && sv[4] == '-')
                     text = DateStyle(dt, System.Convert.ToInt32(style, Inv));
-                else text = v switch { double dv => dv.ToString("0.############", Inv), byte[] b => "0x" + System.Convert.ToHexString(b), _ => System.Convert.ToString(v, Inv) };
+                else text = v switch { double dv => dv.ToString("0.############", Inv), byte[] b => (style != null && System.Convert.ToInt32(style, Inv) == 2 ? "" : "0x") + System.Convert.ToHexString(b), _ => System.Convert.ToString(v, Inv) };
                 var len = System.Text.RegularExpressions.Regex.Match(type, @"\((\d+)\)");
                 if (len.Success && int.TryParse(len.Groups[1].Value, out var max) && text.Length > max) text = text[..max];
                 return text;
         }
+    }
+
+    /// <summary>HASHBYTES: text is hashed as NVARCHAR (UTF-16), binary as it is.</summary>
+    private static byte[] HashBytes(string algorithm, object v)
+    {
+        if (v == null) return null;
+        var data = v as byte[] ?? System.Text.Encoding.Unicode.GetBytes(System.Convert.ToString(v, Inv));
+        return algorithm?.ToUpperInvariant() switch
+        {
+            "MD5" => System.Security.Cryptography.MD5.HashData(data),
+            "SHA" or "SHA1" => System.Security.Cryptography.SHA1.HashData(data),
+            "SHA2_256" => System.Security.Cryptography.SHA256.HashData(data),
+            "SHA2_512" => System.Security.Cryptography.SHA512.HashData(data),
+            _ => throw new TsqlException(8116, $"Argument data type {algorithm} is invalid for argument 1 of hashbytes function."),
+        };
     }
 
     private static string DateStyle(DateTime d, int style) => style switch

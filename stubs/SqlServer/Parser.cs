@@ -38,6 +38,10 @@ public sealed class Parser
     {
         var p = new Parser(Lexer.Lex(sql));
         var block = new BlockStmt();
+        // a procedure name opening a batch is called as if EXEC came before it
+        p.SkipSemis();
+        if (p.Peek() is { Kind: Tk.Word or Tk.QuotedIdent } first && !StartWords.Contains(first.Text) && p.Peek(1)?.Kind is null or Tk.String or Tk.Number or Tk.Variable or Tk.Dot or Tk.Semicolon)
+            block.Body.Add(p.Exec(keyword: false));
         while (true)
         {
             p.SkipSemis();
@@ -251,9 +255,9 @@ public sealed class Parser
         return sb.ToString().ToUpperInvariant();
     }
 
-    private Stmt Exec()
+    private Stmt Exec(bool keyword = true)
     {
-        _p++;
+        if (keyword) _p++;
         var e = new ExecStmt();
         if (Peek()?.Kind == Tk.LParen)
         {

@@ -153,6 +153,14 @@ public sealed class Rewriter
                     i = close; continue;
                 }
                 if (name == "IIF") { o.Add(new Token(Tk.Word, "iif")); continue; }
+                // STRING_SPLIT(s, sep): its rows are json_each's, whose column is value too
+                if (name == "STRING_SPLIT")
+                {
+                    o.AddRange(new[] { new Token(Tk.Word, "json_each"), new Token(Tk.LParen, "("), new Token(Tk.Word, "tsql_split_json"), new Token(Tk.LParen, "(") });
+                    o.AddRange(RewriteRange(t, i + 2, close));
+                    o.AddRange(new[] { new Token(Tk.RParen, ")"), new Token(Tk.RParen, ")") });
+                    i = close; continue;
+                }
                 if (Renamed.TryGetValue(name, out var renamed)) { o.Add(new Token(Tk.Word, renamed)); continue; }
             }
             if (tok.Kind == Tk.Word && (tok.Is("CURRENT_TIMESTAMP"))) { o.Add(new Token(Tk.Word, "tsql_getdate()")); continue; }

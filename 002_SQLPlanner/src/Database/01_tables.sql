@@ -150,7 +150,16 @@ CREATE TABLE dbo.Backup_DB_One_OR_MultiDB_ForBackup (
 
 CREATE TABLE dbo.DB_Backup_Set_Location_Duration (
     JobID UNIQUEIDENTIFIER NULL,
-    DatabaseName NVARCHAR(256) NULL
+    DatabaseName NVARCHAR(256) NULL,
+    ServerName NVARCHAR(256) NULL,
+    BackupType NVARCHAR(10) NULL,
+    BackupStartDate DATETIME NULL,
+    BackupFinishDate DATETIME NULL,
+    BackupSizeGB DECIMAL(18,3) NULL,
+    CompressedSizeGB DECIMAL(18,3) NULL,
+    BackupDeviceName NVARCHAR(1000) NULL,
+    RecoveryModel NVARCHAR(60) NULL,
+    CheckedDate DATETIME NULL
 );
 
 CREATE TABLE dbo.Index_Shrink_Stats (
@@ -279,7 +288,15 @@ CREATE TABLE dbo.Alert_RAM_Usage (
 CREATE TABLE dbo.Alert_DBSIZE (
     JobID UNIQUEIDENTIFIER NOT NULL,
     CreateDateTime DATETIME NOT NULL,
-    DB_Names NVARCHAR(256) NULL
+    DB_Names NVARCHAR(256) NULL,
+    TotalSize_GB FLOAT NULL,
+    DataSize_GB FLOAT NULL,
+    max_data_size_GB FLOAT NULL,
+    Log_Size_GB FLOAT NULL,
+    max_log_size_GB FLOAT NULL,
+    Data_Space_Used_Percent DECIMAL(9,2) NULL,
+    Log_Space_Used_Percent DECIMAL(9,2) NULL,
+    DB_STATE NVARCHAR(60) NULL
 );
 
 CREATE TABLE dbo.Alert_ServerDiskSpace (
@@ -315,7 +332,18 @@ CREATE TABLE dbo.Alert_LongRunningQuery_Monitoring_ExEv (
     plan_handle NVARCHAR(4000) NULL,
     IMPLICIT_CONVERSIONS_Found BIT NULL,
     INDEX_SCAN_Found BIT NULL,
-    Missing_INDEX_Found BIT NULL
+    Missing_INDEX_Found BIT NULL,
+    Qry_event_name NVARCHAR(100) NULL,
+    CPU_Time_Sec FLOAT NULL,
+    duration FLOAT NULL,
+    physical_reads_MB FLOAT NULL,
+    logical_reads_MB FLOAT NULL,
+    writes_MB FLOAT NULL,
+    row_count BIGINT NULL,
+    client_app_name NVARCHAR(256) NULL,
+    client_hostname NVARCHAR(256) NULL,
+    session_nt_username NVARCHAR(256) NULL,
+    username NVARCHAR(256) NULL
 );
 
 -- Also holds Windows server alerts: JobID is the server GUID there.
@@ -374,6 +402,142 @@ CREATE TABLE dbo.Srvr_Perf_QRY_DurationWise (
     Total_Logical_Reads_MB FLOAT NULL
 );
 
+-- Root cause and remedy per SQL Server alert category (usp_analyseAlert_Notifications_details).
+CREATE TABLE dbo.Alert_Category_Master (
+    CategoryName NVARCHAR(100) NOT NULL PRIMARY KEY,
+    Root_Cause NVARCHAR(1000) NULL,
+    Remedy NVARCHAR(1000) NULL
+);
+
+CREATE TABLE dbo.Alert_Deadlock_Data (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    EventDateTime DATETIME NOT NULL,
+    DBNAME NVARCHAR(256) NULL,
+    Victim_Process_ID NVARCHAR(100) NULL,
+    Normal_Process_ID NVARCHAR(100) NULL,
+    ProcessID1_Details NVARCHAR(MAX) NULL,
+    ProcessID2_Details NVARCHAR(MAX) NULL,
+    ObjectName1 NVARCHAR(MAX) NULL,
+    ObjectName2 NVARCHAR(MAX) NULL
+);
+
+CREATE TABLE dbo.Alert_Blocking_Data (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    EventDateTime DATETIME NOT NULL,
+    Blocked_process_currentdb NVARCHAR(256) NULL,
+    blocked_process_id_ NVARCHAR(100) NULL,
+    Blocked_Process_lastbatchstarted NVARCHAR(50) NULL,
+    Blocked_Process_waittime_second FLOAT NULL,
+    Blocking_Process_waittime_second FLOAT NULL,
+    Blocked_Details NVARCHAR(MAX) NULL,
+    Blocking_Details NVARCHAR(MAX) NULL
+);
+
+CREATE TABLE dbo.Agent_Job_History (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    Agent_job_id NVARCHAR(50) NOT NULL,
+    AgentJobName NVARCHAR(256) NULL,
+    JobDescription NVARCHAR(1000) NULL,
+    step_id INT NULL,
+    step_name NVARCHAR(256) NULL,
+    run_datetime DATETIME NULL,
+    run_duration_sec INT NULL,
+    LastRunOutcome NVARCHAR(20) NULL,
+    job_exec_result_message NVARCHAR(MAX) NULL,
+    retries_attempt INT NULL
+);
+
+CREATE TABLE dbo.Srvr_IO_Stats (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    CreateDateTime DATETIME NOT NULL,
+    DB_Name NVARCHAR(256) NULL,
+    Logical_Name NVARCHAR(256) NULL,
+    PhysicalFileLoc_Name NVARCHAR(1000) NULL,
+    Read_MB FLOAT NULL,
+    Write_MB FLOAT NULL,
+    Read_Latency_ms FLOAT NULL,
+    Write_Latency_ms FLOAT NULL
+);
+
+CREATE TABLE dbo.Srvr_Perf_Counter (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    CreateDateTime DATETIME NOT NULL,
+    RecordType NVARCHAR(50) NULL,
+    Perf_Cntr_Name NVARCHAR(200) NULL,
+    Instance_Name NVARCHAR(256) NULL,
+    val FLOAT NULL
+);
+
+CREATE TABLE dbo.Azure_DB_Resource_Usage (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    EventDateTime DATETIME NOT NULL,
+    database_name NVARCHAR(256) NULL,
+    DTU_AVG_Percent FLOAT NULL,
+    avg_instance_cpu_percent FLOAT NULL,
+    DTU_Memory_AVG_usage_percent FLOAT NULL,
+    avg_instance_memory_percent FLOAT NULL,
+    xtp_storage_percent FLOAT NULL,
+    max_worker_percent FLOAT NULL,
+    max_session_percent FLOAT NULL,
+    avg_login_rate_percent FLOAT NULL,
+    avg_log_write_percent FLOAT NULL,
+    avg_data_io_percent FLOAT NULL
+);
+
+CREATE TABLE dbo.Azure_DB_Error_Log (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    start_time DATETIME NOT NULL,
+    database_name NVARCHAR(256) NULL,
+    event_subtype_desc NVARCHAR(256) NULL,
+    severity INT NULL,
+    event_count INT NULL,
+    description NVARCHAR(MAX) NULL,
+    additional_data NVARCHAR(MAX) NULL
+);
+
+CREATE TABLE dbo.DB_Table_Space (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    AsOnDatetime DATETIME NOT NULL,
+    DBNAME NVARCHAR(256) NULL,
+    tablename NVARCHAR(512) NULL,
+    RowCounts BIGINT NULL,
+    reserved_mb FLOAT NULL,
+    data_mb FLOAT NULL,
+    index_size_mb FLOAT NULL,
+    unused_mb FLOAT NULL
+);
+
+CREATE TABLE dbo.AlwaysOn_Replica_Status (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    PullDateTime DATETIME NOT NULL,
+    Server_Name NVARCHAR(256) NULL,
+    Availability_Group_Name NVARCHAR(256) NULL,
+    Availability_Replica_Server_Name NVARCHAR(256) NULL,
+    role_desc NVARCHAR(60) NULL,
+    failover_mode_desc NVARCHAR(60) NULL,
+    availability_mode_desc NVARCHAR(60) NULL,
+    replica_synchronization_health_desc NVARCHAR(60) NULL,
+    connected_state_desc NVARCHAR(60) NULL,
+    operational_state_desc NVARCHAR(60) NULL,
+    last_connect_error_description NVARCHAR(1000) NULL
+);
+
+CREATE TABLE dbo.AlwaysOn_DB_Status (
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    PullDateTime DATETIME NOT NULL,
+    Availability_Group_Name NVARCHAR(256) NULL,
+    replica_server_name NVARCHAR(256) NULL,
+    role_desc NVARCHAR(60) NULL,
+    Availability_DBName NVARCHAR(256) NULL,
+    database_synchronization_health_desc NVARCHAR(60) NULL,
+    database_synchronization_state_desc NVARCHAR(60) NULL,
+    database_state_desc NVARCHAR(60) NULL,
+    is_suspended BIT NULL,
+    suspend_reason_desc NVARCHAR(60) NULL,
+    secondary_lag_seconds FLOAT NULL,
+    FailoverReady NVARCHAR(10) NULL
+);
+
 -- ===== Windows server monitoring =====
 CREATE TABLE dbo.MonitoredServers (
     ServerGuid NVARCHAR(100) NOT NULL PRIMARY KEY,
@@ -419,7 +583,43 @@ CREATE TABLE dbo.Srvr_Process_by_CPU_Performance (
 CREATE TABLE dbo.Srvr_Process_by_Memory_Performance (
     ServerGuid NVARCHAR(100) NOT NULL,
     Timestamp DATETIME NOT NULL,
-    ProcessName NVARCHAR(256) NULL
+    ProcessName NVARCHAR(256) NULL,
+    CPU_UsagePercent FLOAT NULL,
+    Memory_UsagePercent FLOAT NULL,
+    NetworkUsageMB FLOAT NULL
+);
+
+-- Server-level CPU/memory, network, disk IO and service samples of the Windows servers.
+CREATE TABLE dbo.Srvr_CPU_Memory_Usage (
+    ServerGuid NVARCHAR(100) NOT NULL,
+    Timestamp DATETIME NOT NULL,
+    CPUUsage FLOAT NULL,
+    MemoryUsagePercent FLOAT NULL
+);
+
+CREATE TABLE dbo.Srvr_Network_IO (
+    ServerGuid NVARCHAR(100) NOT NULL,
+    Timestamp DATETIME NOT NULL,
+    InputSpeedMB FLOAT NULL,
+    OutputSpeedMB FLOAT NULL
+);
+
+CREATE TABLE dbo.Srvr_Disk_IO (
+    ServerGuid NVARCHAR(100) NOT NULL,
+    Timestamp DATETIME NOT NULL,
+    DiskDriveName NVARCHAR(50) NULL,
+    ReadSpeedMB FLOAT NULL,
+    WriteSpeedMB FLOAT NULL
+);
+
+CREATE TABLE dbo.Srvr_Service_Status (
+    ServerGuid NVARCHAR(100) NOT NULL,
+    Timestamp DATETIME NOT NULL,
+    ServiceName NVARCHAR(256) NOT NULL,
+    DisplayName NVARCHAR(256) NULL,
+    Status NVARCHAR(50) NULL,
+    StartupType NVARCHAR(50) NULL,
+    ErrorInfo NVARCHAR(1000) NULL
 );
 
 CREATE TABLE dbo.EventLogMonitoring (
@@ -496,10 +696,23 @@ CREATE TABLE dbo.ITSM_Ticket_Created_History (
 -- ===== Audit (server audit, CDC, rules) =====
 CREATE TABLE dbo.Aud_Srvr_AuditSpecification_Data (
     JobID UNIQUEIDENTIFIER NOT NULL,
-    server_local_datetime DATETIME NULL
+    server_local_datetime DATETIME NULL,
+    action_id NVARCHAR(10) NULL,
+    succeeded BIT NULL,
+    session_id INT NULL,
+    server_principal_name NVARCHAR(256) NULL,
+    server_instance_name NVARCHAR(256) NULL,
+    database_name NVARCHAR(256) NULL,
+    schema_name NVARCHAR(256) NULL,
+    object_name NVARCHAR(256) NULL,
+    statement NVARCHAR(MAX) NULL,
+    client_ip NVARCHAR(128) NULL,
+    application_name NVARCHAR(256) NULL,
+    host_name NVARCHAR(256) NULL
 );
 
 CREATE TABLE dbo.Aud_CDC_Tracked_Object (
+    TrackedObjectID BIGINT IDENTITY(1,1) PRIMARY KEY,
     JobID UNIQUEIDENTIFIER NOT NULL,
     ServerAddress NVARCHAR(300) NULL,
     DatabaseName NVARCHAR(256) NOT NULL,
@@ -510,11 +723,15 @@ CREATE TABLE dbo.Aud_CDC_Tracked_Object (
     Capture_Update BIT NULL,
     Capture_Delete BIT NULL,
     Capture_Select BIT NULL,
-    IsEnabled BIT NULL
+    IsEnabled BIT NULL,
+    LastPulledLSN VARBINARY(10) NULL,
+    LastPulledDateTime DATETIME NULL
 );
 
--- Filled by SqlBulkCopy with columns mapped by name (004 cdc_Methods.BuildCDCOutputTable); RowHash is read by the integrity check.
+-- Filled by SqlBulkCopy with columns mapped by name (004 cdc_Methods.BuildCDCOutputTable), so RowID stays the identity;
+-- usp_Aud_Seal_Chain chains RowHash in RowID order and the integrity check reads it.
 CREATE TABLE dbo.Aud_CDC_DML_Data (
+    RowID BIGINT IDENTITY(1,1) PRIMARY KEY,
     JobID UNIQUEIDENTIFIER NOT NULL,
     ServerAddress NVARCHAR(300) NULL,
     DatabaseName NVARCHAR(256) NULL,
@@ -529,6 +746,11 @@ CREATE TABLE dbo.Aud_CDC_DML_Data (
     Before_Values NVARCHAR(MAX) NULL,
     After_Values NVARCHAR(MAX) NULL,
     ChangedColumns NVARCHAR(MAX) NULL,
+    LoginName NVARCHAR(256) NULL,
+    ClientIP NVARCHAR(128) NULL,
+    HostName NVARCHAR(256) NULL,
+    AppName NVARCHAR(256) NULL,
+    StatementText NVARCHAR(MAX) NULL,
     RowHash VARBINARY(32) NULL
 );
 
@@ -591,6 +813,72 @@ CREATE TABLE dbo.Aud_Archive_Log (
     RunDate DATETIME NOT NULL DEFAULT GETDATE(),
     CutoffDate DATETIME NULL,
     RowsMoved BIGINT NULL
+);
+
+-- Rows of Aud_CDC_DML_Data moved out by usp_Aud_Archive_Move, RowID and RowHash kept.
+CREATE TABLE dbo.Aud_CDC_DML_Data_Archive (
+    RowID BIGINT NOT NULL PRIMARY KEY,
+    JobID UNIQUEIDENTIFIER NOT NULL,
+    ServerAddress NVARCHAR(300) NULL,
+    DatabaseName NVARCHAR(256) NULL,
+    SchemaName NVARCHAR(256) NULL,
+    TableName NVARCHAR(256) NULL,
+    CaptureInstance NVARCHAR(256) NULL,
+    OperationType NVARCHAR(20) NULL,
+    Change_LSN VARBINARY(10) NULL,
+    Seq_Val VARBINARY(10) NULL,
+    ChangeDateTime DATETIME NULL,
+    PrimaryKey_Values NVARCHAR(MAX) NULL,
+    Before_Values NVARCHAR(MAX) NULL,
+    After_Values NVARCHAR(MAX) NULL,
+    ChangedColumns NVARCHAR(MAX) NULL,
+    LoginName NVARCHAR(256) NULL,
+    ClientIP NVARCHAR(128) NULL,
+    HostName NVARCHAR(256) NULL,
+    AppName NVARCHAR(256) NULL,
+    StatementText NVARCHAR(MAX) NULL,
+    RowHash VARBINARY(32) NULL,
+    ArchivedDate DATETIME NULL
+);
+
+CREATE TABLE dbo.Aud_Alert_Log (
+    AlertLogID BIGINT IDENTITY(1,1) PRIMARY KEY,
+    AlertRuleID BIGINT NOT NULL,
+    FiredDate DATETIME NOT NULL,
+    EventTime DATETIME NULL,
+    ServerInstance NVARCHAR(300) NULL,
+    DatabaseName NVARCHAR(256) NULL,
+    ObjectName NVARCHAR(600) NULL,
+    LoginName NVARCHAR(256) NULL,
+    ActionId NVARCHAR(50) NULL,
+    Succeeded BIT NULL,
+    Statement NVARCHAR(MAX) NULL,
+    Notified BIT NOT NULL DEFAULT 0,
+    NotifiedDate DATETIME NULL
+);
+
+CREATE TABLE dbo.Aud_Compliance_Scope (
+    ScopeID BIGINT IDENTITY(1,1) PRIMARY KEY,
+    Regulation NVARCHAR(50) NOT NULL,
+    DatabaseName NVARCHAR(256) NOT NULL,
+    SchemaName NVARCHAR(256) NULL,
+    TableName NVARCHAR(256) NOT NULL,
+    Notes NVARCHAR(1000) NULL,
+    CreatedDate DATETIME NOT NULL DEFAULT GETDATE()
+);
+
+CREATE TABLE dbo.Aud_Filter_Cache (
+    CacheType NVARCHAR(20) NOT NULL,
+    Value NVARCHAR(600) NULL,
+    RefreshedDate DATETIME NOT NULL
+);
+
+-- Server-level audit action groups the audit job form offers (usp_get_audit_setting_for_App); Category is DDL, LOGIN, OPERATION or SECURITY.
+CREATE TABLE dbo.Aud_Setting_For_App (
+    Category NVARCHAR(100) NOT NULL,
+    SettingType NVARCHAR(100) NOT NULL,
+    Action_group_name NVARCHAR(200) NOT NULL,
+    Aud_Grp_Description NVARCHAR(1000) NULL
 );
 
 -- ===== Registered servers and DB Manager reports =====
@@ -1046,6 +1334,23 @@ CREATE TABLE dbo.sqlp_wta_Alert_Event (
     AckBy NVARCHAR(100) NULL,
     AckUtc DATETIME NULL,
     CreatedUtc DATETIME NULL
+);
+
+CREATE TABLE dbo.sqlp_wta_Job_History (
+    ServerId BIGINT NOT NULL,
+    JobName NVARCHAR(256) NOT NULL,
+    RunStartUtc DATETIME NOT NULL,
+    DurationSec INT NULL,
+    RunStatus TINYINT NULL,
+    Category NVARCHAR(128) NULL,
+    Message NVARCHAR(MAX) NULL
+);
+
+CREATE TABLE dbo.WaitType_Param_Cache (
+    ServerId BIGINT NULL,
+    ParamType NVARCHAR(20) NOT NULL,
+    ParamValue NVARCHAR(256) NULL,
+    RefreshedDate DATETIME NOT NULL
 );
 
 -- The code creates this table and its index itself when missing (QueryAiAdvisorService.EnsureCacheTableAsync); same definition.

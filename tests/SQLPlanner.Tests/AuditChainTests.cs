@@ -1,0 +1,74 @@
+using System.Data;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Logging.Abstractions;
+using SQLPlanner.Models;
+using SQLPlanner.Services;
+using Xunit;
+
+namespace SQLPlanner.Tests
+{
+    /// <summary>Issue 9: the integrity hash chain over captured changes, and exclusion-rule matching.</summary>
+    [Collection("repository")]
+    public class AuditChainTests
+    {
+        private readonly RepositoryDatabase _db;
+        public AuditChainTests(RepositoryDatabase db) { _db = db; }
+
+        private long InsertChange(string server, string database, string table, string operation, string after)
+        {
+            _db.Execute("INSERT INTO dbo.Aud_CDC_DML_Data (JobID, ServerAddress, DatabaseName, SchemaName, TableName, OperationType, ChangeDateTime, PrimaryKey_Values, After_Values) VALUES (@j, @s, @d, 'dbo', @t, @o, @c, 'Id=1', @a)",
+                ("@j", Guid.NewGuid()), ("@s", server), ("@d", database), ("@t", table), ("@o", operation), ("@c", DateTime.Now), ("@a", after));
+            return Convert.ToInt64(_db.Execute("SELECT MAX(RowID) FROM dbo.Aud_CDC_DML_Data WHERE ServerAddress = @s", ("@s", server)));
+        }
+
+        [Fact]
+        public async Task SealedChain_VerifiesOk_AndATamperedRowIsTheFirstBadRow()
+        {
+            var server = "chain-" + Guid.NewGuid().ToString("N")[..8];
+            var ids = new[] { "Qty=1", "Qty=2", "Qty=3" }.Select(after => InsertChange(server, "Sales", "Orders", "INSERT", after)).ToList();
+
+            // the job runner seals after each pull (cdc_Methods.SealAuditChain)
+            using (var cn = new SqlConnection(_db.ConnectionString))
+            using (var seal = new SqlCommand("usp_Aud_Seal_Chain", cn) { CommandType = CommandType.StoredProcedure })
+            {
+                cn.Open();
+                seal.ExecuteNonQuery();
+            }
+            var integrity = new AuditIntegrityService(_db.Configuration, NullLogger<AuditIntegrityService>.Instance);
+
+            var ok = await integrity.VerifyChainAsync(ids[0], ids[2]);
+            Assert.True(ok.Ok, ok.Status);
+            Assert.Equal(3, ok.RowsChecked);
+            Assert.Null(ok.FirstBadRowID);
+
+            _db.Execute("UPDATE dbo.Aud_CDC_DML_Data SET After_Values = 'Qty=200' WHERE RowID = @id", ("@id", ids[1]));
+            try
+            {
+                var broken = await integrity.VerifyChainAsync(ids[0], ids[2]);
+                Assert.False(broken.Ok);
+                Assert.Equal("BROKEN", broken.Status);
+                Assert.Equal(ids[1], broken.FirstBadRowID);
+            }
+            finally
+            {
+                _db.Execute("UPDATE dbo.Aud_CDC_DML_Data SET After_Values = 'Qty=2' WHERE RowID = @id", ("@id", ids[1]));
+            }
+            Assert.True((await integrity.VerifyChainAsync(ids[0], ids[2])).Ok);
+        }
+
+        [Fact]
+        public async Task ExclusionPreview_CountsTheRowsARuleMatches()
+        {
+            var database = "Excl" + Guid.NewGuid().ToString("N")[..8];
+            InsertChange("excl-srv", database, "Orders", "INSERT", "a");
+            InsertChange("excl-srv", database, "Orders", "UPDATE (new)", "b");
+            InsertChange("excl-srv", database, "Customers", "DELETE", "c");
+            var exclusions = new AuditExclusionService(_db.Configuration);
+
+            Assert.Equal(2, await exclusions.PreviewAsync(new AuditExclusionSaveRequest { MatchDatabase = database, MatchTable = "Ord%" }));
+            Assert.Equal(1, await exclusions.PreviewAsync(new AuditExclusionSaveRequest { MatchDatabase = " " + database + " ", MatchOperation = "DELETE" }));
+            Assert.Equal(3, await exclusions.PreviewAsync(new AuditExclusionSaveRequest { MatchDatabase = database }));
+            Assert.Equal(0, await exclusions.PreviewAsync(new AuditExclusionSaveRequest { MatchDatabase = database, MatchTable = "Invoices" }));
+        }
+    }
+}
