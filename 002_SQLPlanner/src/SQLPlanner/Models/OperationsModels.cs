@@ -390,36 +390,9 @@ public class ExecutedQueryRangeRow
     public int ImplicitConversionsFound { get; set; }
 }
 
-/// <summary>
-/// The metric columns are kept as the text the procedure returns. PlanToken and AiToken are
-/// issued per request and stay null for rows without a plan or without query text.
-/// </summary>
-public class QueryRangeDetailRow
+/// <summary>One statement of a query range: the same row the dashboard's long-query detail reads.</summary>
+public class QueryRangeDetailRow : LongQueryDetailRow
 {
-    public string DatabaseName { get; set; } = "";
-    public string EventName { get; set; } = "";
-    public string StartTime { get; set; } = "";
-    public string EndTime { get; set; } = "";
-    public string CpuTimeSec { get; set; } = "";
-    public string DurationSec { get; set; } = "";
-    public string PhysicalReadsMb { get; set; } = "";
-    public string LogicalReadsMb { get; set; } = "";
-    public string WritesMb { get; set; } = "";
-    public string RowCount { get; set; } = "";
-    public string ExecutedCount { get; set; } = "";
-    public string ClientAppName { get; set; } = "";
-    public string ClientHostName { get; set; } = "";
-    public string NtUserName { get; set; } = "";
-    public string UserName { get; set; } = "";
-    public string SqlText { get; set; } = "";
-    public string Statement { get; set; } = "";
-    public bool ImplicitConversionFound { get; set; }
-    public bool IndexScanFound { get; set; }
-    public bool MissingIndexFound { get; set; }
-    public string PlanHandle { get; set; } = "";
-    public bool HasPlan { get; set; }
-    public string? PlanToken { get; set; }
-    public string? AiToken { get; set; }
 }
 
 public class IoStatsResponse
