@@ -7,7 +7,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using SQLTaskRunConsoleApp.Shared;
 using DatabaseManager.Core;
 using DatabaseManager.Providers;
 
@@ -148,7 +147,7 @@ namespace MySQLBackupWebApp
                         Host = r["Host"].ToString(),
                         Port = r["Port"] == DBNull.Value ? (int?)null : Convert.ToInt32(r["Port"]),
                         Username = r["Username"].ToString(),
-                        Password = CryptoHelper.Decrypt(r["EncryptedPassword"] == DBNull.Value ? "" : r["EncryptedPassword"].ToString()),
+                        Password = CryptoEngine.Decrypt(r["EncryptedPassword"] == DBNull.Value ? "" : r["EncryptedPassword"].ToString(), SQLTaskRunConsoleApp.SendEmailToClient.CredentialKey),
                         DefaultDatabase = r["DefaultDatabase"] == DBNull.Value ? null : r["DefaultDatabase"].ToString(),
                         UseEncryption = r["UseEncryption"] != DBNull.Value && Convert.ToBoolean(r["UseEncryption"])
                     };

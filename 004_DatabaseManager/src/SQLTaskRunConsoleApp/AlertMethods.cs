@@ -443,7 +443,7 @@ namespace SQLTaskRunConsoleApp
         /// <summary>Server audits that are not running (the audit trail has a gap).</summary>
         public static void Detect_SQL_Server_Adit_Events(string now, string jobID, string jobName, string logFile)
         {
-            Threshold t = GetThreshold(jobID, "SERVER_AUDIT_DATA");
+            Threshold t = GetThreshold(jobID, "SQLLOGERROR");
             if (t == null) return;
             foreach (DataRow r in Target("SELECT a.name, ISNULL(s.status_desc, N'STOPPED') AS Status FROM sys.server_audits a LEFT JOIN sys.dm_server_audit_status s ON s.audit_id = a.audit_id WHERE ISNULL(s.status_desc, N'STOPPED') <> N'STARTED'").Rows)
                 Raise(jobID, jobName, logFile, "SQL_SERVER_AUDIT_EVENTS", Convert.ToString(r["name"]), "Server audit " + r["name"] + " on " + _serverName + " is " + r["Status"] + ".", t);
@@ -556,7 +556,7 @@ namespace SQLTaskRunConsoleApp
         /// <summary>Each listed database (comma list) must accept a connection.</summary>
         public static void Detect_AZ_SQL_DB_CONNECTION_FAILED(string now, string jobID, string jobName, string logFile, string databases)
         {
-            Threshold t = GetThreshold(jobID, "IS_AZURE_SQLMDB_MONITORING_EXISTS");
+            Threshold t = GetThreshold(jobID, "CONNECTIVITY");
             if (t == null) return;
             foreach (string db in (databases ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -569,7 +569,7 @@ namespace SQLTaskRunConsoleApp
         /// <summary>Listed databases that hit 95% of a resource limit (CPU, data IO, log write, workers) in the last 15 minutes.</summary>
         public static void Detect_AZ_SQL_DB_Throttled_Alert(string now, string jobID, string jobName, string logFile, string databases)
         {
-            Threshold t = GetThreshold(jobID, "IS_AZURE_SQLMDB_MONITORING_EXISTS");
+            Threshold t = GetThreshold(jobID, "CPU");
             if (t == null) return;
             foreach (string db in (databases ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {

@@ -45,6 +45,13 @@ namespace SQLTaskRunConsoleApp
             { }
         }
 
+        /// <summary>The JobLog row (LogFileID) of the run identified by sessionId; 0 before the run has one.</summary>
+        public static long SessionRow(string sessionId)
+        {
+            long id;
+            lock (_sessionRows) return _sessionRows.TryGetValue(sessionId ?? "", out id) ? id : 0;
+        }
+
         /// <summary>
         /// A bare file name is placed under appSettings LogFilePath; a relative path (LogFilePath
         /// "Log/") is taken from the program's folder, so the logs do not depend on where the

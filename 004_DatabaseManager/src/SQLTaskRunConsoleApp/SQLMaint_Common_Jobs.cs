@@ -19,9 +19,6 @@ namespace SQLTaskRunConsoleApp
         /// <summary>Key of the stored credentials (the one the web app encrypts them with).</summary>
         private static string CredentialKey { get { return SendEmailToClient.CredentialKey; } }
 
-        /// <summary>First DBCC_Result row of each run (session id -> LogId), so a run reads back only its own messages.</summary>
-        private static readonly Dictionary<string, long> _dbccFirstRow = new Dictionary<string, long>();
-
         private static string CE_connString
         {
             get { return ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString; }
@@ -61,8 +58,9 @@ namespace SQLTaskRunConsoleApp
 
         /// <summary>
         /// Runs DBCC CHECKDB (WITH TABLERESULTS) of targetDb on the given server and keeps every
-        /// message in DBCC_Result for the job. Returns "" when the check ran (corruption or not; see
-        /// Get_DBCC_Summary), or the error text when it could not run.
+        /// message in DBCC_Result for the job under one LogId: the run's JobLog row (LogFileID), the
+        /// row the web app's job log shows them with. Returns "" when the check ran (corruption or
+        /// not; see Get_DBCC_Summary), or the error text when it could not run.
         /// </summary>
         public static string DBCC_CheckDB(string serverName, string connectDb, string userId, string password, string targetDb,
             string jobId, string logFileNameWithPath, string sessionId)
@@ -101,13 +99,13 @@ namespace SQLTaskRunConsoleApp
                     conn.Open();
                     foreach (DataRow r in messages.Rows)
                     {
-                        using (SqlCommand cmd = new SqlCommand("INSERT INTO DBCC_Result (jobid, ERROR, MessageText) OUTPUT INSERTED.LogId VALUES (@JobID, @Error, @Msg)", conn))
+                        using (SqlCommand cmd = new SqlCommand("INSERT INTO DBCC_Result (LogId, jobid, ERROR, MessageText) VALUES (@LogId, @JobID, @Error, @Msg)", conn))
                         {
+                            cmd.Parameters.Add("@LogId", SqlDbType.BigInt).Value = LogWriter.SessionRow(sessionId);
                             cmd.Parameters.Add("@JobID", SqlDbType.UniqueIdentifier).Value = id;
                             cmd.Parameters.Add("@Error", SqlDbType.Int).Value = messages.Columns.Contains("Error") && r["Error"] != DBNull.Value ? Convert.ToInt32(r["Error"]) : 0;
                             cmd.Parameters.Add("@Msg", SqlDbType.NVarChar, -1).Value = messages.Columns.Contains("MessageText") ? Convert.ToString(r["MessageText"]) : "";
-                            long logId = Convert.ToInt64(cmd.ExecuteScalar());
-                            lock (_dbccFirstRow) if (!_dbccFirstRow.ContainsKey(sessionId ?? "")) _dbccFirstRow[sessionId ?? ""] = logId;
+                            cmd.ExecuteNonQuery();
                         }
                     }
                 }
@@ -170,15 +168,13 @@ namespace SQLTaskRunConsoleApp
         {
             List<KeyValuePair<int, string>> list = new List<KeyValuePair<int, string>>();
             Guid id;
-            long first;
-            bool known;
-            lock (_dbccFirstRow) known = _dbccFirstRow.TryGetValue(sessionId ?? "", out first);
-            if (!Guid.TryParse(jobId, out id) || !known) return list;
+            long run = LogWriter.SessionRow(sessionId);
+            if (!Guid.TryParse(jobId, out id) || run == 0) return list;
             using (SqlConnection conn = new SqlConnection(CE_connString))
-            using (SqlCommand cmd = new SqlCommand("SELECT ERROR, MessageText FROM DBCC_Result WHERE jobid = @JobID AND LogId >= @First ORDER BY LogId", conn))
+            using (SqlCommand cmd = new SqlCommand("SELECT ERROR, MessageText FROM DBCC_Result WHERE jobid = @JobID AND LogId = @Run", conn))
             {
                 cmd.Parameters.Add("@JobID", SqlDbType.UniqueIdentifier).Value = id;
-                cmd.Parameters.Add("@First", SqlDbType.BigInt).Value = first;
+                cmd.Parameters.Add("@Run", SqlDbType.BigInt).Value = run;
                 conn.Open();
                 using (SqlDataReader r = cmd.ExecuteReader())
                     while (r.Read())

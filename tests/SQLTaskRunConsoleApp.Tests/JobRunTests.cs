@@ -1,0 +1,127 @@
+using System;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using MySQLBackupWebApp;
+using SQLPlanner.Services;
+using Xunit;
+
+namespace SQLTaskRunConsoleApp.Tests
+{
+    /// <summary>
+    /// Jobs run as Main runs them after its licence check, against the repository on the stand-in,
+    /// which also stands for the monitored SQL Server (127.0.0.1, its port, sa).
+    /// </summary>
+    public class JobRunTests
+    {
+        private static readonly SqlConnectionStringBuilder Repo = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString);
+
+        private static object Scalar(string sql, params object[] nameValues)
+        {
+            using (var cn = new SqlConnection(Repo.ConnectionString))
+            using (var cmd = new SqlCommand(sql, cn))
+            {
+                for (int i = 0; i < nameValues.Length; i += 2) cmd.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1]);
+                cn.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void DbccMessagesOfARun_AreReadBackUnderItsJobLogRow_AndTheirErrorsCounted()
+        {
+            Guid job = Guid.NewGuid();
+            string session = Guid.NewGuid().ToString();
+            Scalar("INSERT INTO JobMaster (JobID, JobName, JobType, IsDeleted) VALUES (@j, 'h33 restore test', 1, 0)", "@j", job);
+            // a message of another run of the job
+            Scalar("INSERT INTO DBCC_Result (LogId, jobid, ERROR, MessageText) VALUES (0, @j, 8989, 'CHECKDB found 0 allocation errors and 0 consistency errors in database ''Sales''.')", "@j", job);
+            LogWriter.InsertLog_In_CE_JobLog(session, job.ToString(), "l.txt", "DBCC CHECKDB of [Sales] started", DateTime.Now, DateTime.Now, true, "", "", "h33.txt", "1", "");
+            long run = Convert.ToInt64(Scalar("SELECT MAX(LogFileID) FROM JobLog WHERE JobID = @j", "@j", job));
+
+            // The stand-in runs no DBCC as a target (SQLMaint_Common_Jobs.DBCC_CheckDB), so these are the rows that check stores for the run.
+            foreach (var m in new[] { Tuple.Create(2593, "There are 12 rows in 1 pages for object \"t\"."), Tuple.Create(8928, "Object ID 5: page (1:153) could not be processed."),
+                                      Tuple.Create(8989, "CHECKDB found 1 allocation errors and 2 consistency errors in database 'Sales'.") })
+                Scalar("INSERT INTO DBCC_Result (LogId, jobid, ERROR, MessageText) VALUES (@r, @j, @e, @m)", "@r", run, "@j", job, "@e", m.Item1, "@m", m.Item2);
+
+            int corrupt;
+            string summary = SQLMaint_Common_Jobs.Get_DBCC_Summary(job.ToString(), session, out corrupt);
+            Assert.Equal(3, corrupt);
+            Assert.DoesNotContain("0 allocation errors", summary);
+            Assert.Equal(3, SQLMaint_Common_Jobs.Get_DBCC_Output(job.ToString(), session).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Length);
+        }
+
+        [Fact]
+        public void AlertCollector_RaisesAStoppedServerAudit_WhenTheJobChecksTheErrorLog()
+        {
+            Guid job = Guid.NewGuid();
+            // the threshold row the web app's alert job writes for "SQL error log" (AlertController.BuildThresholdSpecs)
+            Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, PullData_Interval_Hour) VALUES (@j, 'SQLLOGERROR', '10', 'NOT_REQUIRED', 1, 1)", "@j", job);
+            // The stand-in has no server audits yet: the catalog rows of a stopped one, in its master database.
+            using (var cn = new SqlConnection(new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
+            using (var cmd = new SqlCommand("DROP TABLE IF EXISTS [sys.server_audits]; DROP TABLE IF EXISTS [sys.dm_server_audit_status]; " +
+                "CREATE TABLE [sys.server_audits] (audit_id int, name nvarchar(128)); CREATE TABLE [sys.dm_server_audit_status] (audit_id int, status_desc nvarchar(60)); " +
+                "INSERT INTO [sys.server_audits] VALUES (7, N'SQLPlanner_ServerAudit')", cn))
+            {
+                cn.Open();
+                cmd.ExecuteNonQuery();
+            }
+
+            try
+            {
+                AlertMethods.PullDataOfServer(job.ToString(), "", "5", Repo.DataSource, Repo.UserID, Repo.Password, "master", "h33.txt", "", "Linux", "SQL");
+            }
+            catch (SqlException) { } // Main logs what the stand-in cannot answer (ring buffers, error log) and goes on
+            AlertMethods.Detect_SQL_Server_Adit_Events("", job.ToString(), "h33 alerts", "h33.txt");
+
+            Assert.Equal("SQLPlanner_ServerAudit", Scalar("SELECT CurrentUsageValue FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'SQL_SERVER_AUDIT_EVENTS'", "@j", job));
+        }
+
+        [Fact]
+        public void DashboardReport_DecryptsTheServerPasswordAsTheWebAppSavesIt_AndMailsTheRows()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string mailDir = Path.Combine(Path.GetTempPath(), "h33-mail-" + Guid.NewGuid().ToString("N"));
+            Process sink = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + mailDir) { UseShellExecute = false });
+            try
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    try { using (new TcpClient("127.0.0.1", port)) break; }
+                    catch (SocketException) { Thread.Sleep(100); }
+                }
+                string[] smtp = { "DEFAULT_OR_PUBLIC", "PUBLIC", "SMTP", "127.0.0.1", "PORT", port.ToString(), "USER", "planner@localhost", "PASS", "", "SSL_REQUIRED", "0" };
+                for (int i = 0; i < smtp.Length; i += 2)
+                    Scalar("UPDATE ApplicationConfiguration SET val = @v WHERE ParameterDetails = 'EMAILSETTING' AND Keys = @k", "@k", smtp[i], "@v", smtp[i + 1]);
+
+                string[] hostPort = Repo.DataSource.Split(',');
+                object server = Scalar("INSERT INTO RegisteredServers (AppUserId, ServerName, Technology, Host, Port, DefaultDatabase, Username, EncryptedPassword, UseEncryption) " +
+                    "VALUES ('''u1''', 'h33-repo', 'SQL Server', @h, @p, 'SQLPlanner_Compact_DB', @u, @pw, 0); SELECT SCOPE_IDENTITY()",
+                    "@h", hostPort[0], "@p", int.Parse(hostPort[1]), "@u", Repo.UserID, "@pw", CryptoEngine.Encrypt(Repo.Password, ConfigurationManager.AppSettings["CryptoEngine.EncryptionKey"]));
+                long id = Convert.ToInt64(Scalar("INSERT INTO DbManager_Dashboards (AppUserId, Name, ServerId, DbName, QueryText, LayoutJson, CreatedOn) " +
+                    "VALUES ('''u1''', 'Servers', @s, 'SQLPlanner_Compact_DB', 'SELECT ServerName FROM RegisteredServers', '{\"rawOn\":true,\"rawCap\":100}', GETDATE()); SELECT SCOPE_IDENTITY()", "@s", Convert.ToInt32(server)));
+                Scalar("INSERT INTO DbManager_ScheduledReports (DashboardId, Recipients, EmailSubject, IncludeData, MinRows) VALUES (@d, 'dba@example.test', '{dashboard}: {rows} rows', 1, 0)", "@d", id);
+
+                DBManagerReportGenerator.Generate(id);
+
+                Assert.Equal("OK", Scalar("SELECT Status FROM DbManager_ReportLog WHERE DashboardId = @d", "@d", id));
+                string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(mailDir, "new")).Single());
+                Assert.Contains("To: dba@example.test", mail);
+                Assert.Contains(">h33-repo<", Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\n\n") + 2))));
+            }
+            finally
+            {
+                sink.Kill();
+                Directory.Delete(mailDir, true);
+            }
+        }
+    }
+}
