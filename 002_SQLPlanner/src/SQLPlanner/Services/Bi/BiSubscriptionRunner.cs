@@ -191,7 +191,8 @@ public class BiSubscriptionRunner
 
     private async Task<string?> WriteAttachmentAsync(string? reportName, string? format, List<BiSheet> sheets)
     {
-        var dir = await _config.ReportPathAsync();
+        // Database Mail opens the file on the database server, so the path it gets is absolute.
+        var dir = Path.GetFullPath(await _config.ReportPathAsync());
         Directory.CreateDirectory(dir);
         // Every character outside letters, digits, '_' and '-' becomes '_'. Edge underscores are
         // trimmed and the result is capped at 80 characters, so "Sales / Q1" becomes "Sales___Q1".
