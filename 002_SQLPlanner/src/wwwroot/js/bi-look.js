@@ -75,13 +75,16 @@ window.BI = window.BI || {};
     // Labels and one series per value column; rows grouped by label when an aggregation is set.
     BI.shape = function (res, cfg) {
         var cols = res.Columns || [], rows = res.Rows || [];
-        var li = Math.max(0, cols.indexOf(cfg.labelCol));
+        // Without a chosen label column: the first text column, else the first of several columns, else none.
+        var li = cols.indexOf(cfg.labelCol);
+        if (li < 0) li = cols.findIndex(function (c, i) { return !rows.some(function (r) { return isNum(r[i]); }); });
+        if (li < 0 && cols.length > 1) li = 0;
         var vcols = (cfg.valueCols && cfg.valueCols.length) ? cfg.valueCols
             : cols.filter(function (c, i) { return i !== li && rows.some(function (r) { return isNum(r[i]); }); });
         var vi = vcols.map(function (c) { return cols.indexOf(c); }).filter(function (i) { return i >= 0; });
         var labels = [], data = vi.map(function () { return []; }), at = {};
         rows.forEach(function (r) {
-            var key = r[li] == null ? '' : String(r[li]);
+            var key = li < 0 || r[li] == null ? '' : String(r[li]);
             if (cfg.agg) {
                 if (!(key in at)) { at[key] = labels.length; labels.push(key); data.forEach(function (d) { d.push([]); }); }
                 vi.forEach(function (v, k) { data[k][at[key]].push(r[v]); });
@@ -153,7 +156,7 @@ window.BI = window.BI || {};
     }
 
     // Draws widget w (WidgetType, ChartConfigJson) from result res into $el.
-    // opts: palette, onPoint({label, column, values}), notes [{Label, Text}]. Returns the point labels drawn.
+    // opts: palette, onPoint({label, column, values}), notes [{Label, Text}]. Returns the chart's point labels (for notes).
     BI.render = function ($el, w, res, opts) {
         opts = opts || {};
         var cfg = BI.json(w.ChartConfigJson), type = w.WidgetType || 'table';
@@ -169,7 +172,7 @@ window.BI = window.BI || {};
         if (!res) return [];
         if (res.ErrorMessage) { $el.html('<div class="text-danger small">' + BI.esc(res.ErrorMessage) + '</div>'); return []; }
         if (BI.expr) res = BI.expr.apply(res, cfg.calcs);
-        if (type === 'table') { table($el, res, opts.onPoint); return (res.Rows || []).map(function (r) { return String(r[0]); }); }
+        if (type === 'table') { table($el, res, opts.onPoint); return []; }
         if (type === 'matrix' || type === 'heatmap') { pivot($el, res, cfg, type === 'heatmap', colors); return []; }
         var sh = BI.shape(res, cfg);
         if (type === 'kpi') { kpi($el, sh, cfg); return []; }
