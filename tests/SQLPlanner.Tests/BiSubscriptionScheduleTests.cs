@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -6,6 +7,8 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Win32.TaskScheduler;
+using MimeKit;
+using Npgsql;
 using Task = System.Threading.Tasks.Task;
 using Xunit;
 
@@ -39,8 +42,7 @@ namespace SQLPlanner.Tests
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }
 
-        [Fact]
-        public async Task ActiveSubscription_RegistersItsTask_AndDeletingItRemovesTheTask()
+        private async Task<HttpClient> SignedIn()
         {
             var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
             var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
@@ -49,6 +51,13 @@ namespace SQLPlanner.Tests
             {
                 ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = token,
             }));
+            return client;
+        }
+
+        [Fact]
+        public async Task ActiveSubscription_RegistersItsTask_AndDeletingItRemovesTheTask()
+        {
+            var client = await SignedIn();
             var dashboardId = Convert.ToInt32(_db.Execute(
                 "INSERT INTO sqlp_bi_Dashboards (Title, OwnerAppUserId, IsPublished) VALUES ('Scheduled sales', 1, 1); SELECT SCOPE_IDENTITY()"));
 
@@ -79,6 +88,48 @@ namespace SQLPlanner.Tests
 
             using (var ts = new TaskService())
                 Assert.Null(ts.GetTask("SQLMaint_BIReportSubscription_" + id));
+        }
+
+        [Fact]
+        public async Task ExcelSubscription_SentNow_MailsTheReportAsAWorkbook()
+        {
+            using (var pg = new NpgsqlConnection("Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres"))
+            {
+                pg.Open();
+                using var cmd = new NpgsqlCommand("DROP TABLE IF EXISTS bi_sendnow_stock; CREATE TABLE bi_sendnow_stock (item text, qty int); " +
+                                                  "INSERT INTO bi_sendnow_stock VALUES ('Bolts', 40), ('Nuts', 25);", pg);
+                cmd.ExecuteNonQuery();
+            }
+            var client = await SignedIn();
+            var connectionId = (await Api(client, "bi.conn.save", new
+            {
+                name = "pg-sendnow-" + Guid.NewGuid().ToString("N"), technology = "PostgreSQL", host = "127.0.0.1", port = 5432,
+                defaultDatabase = "postgres", authMode = "Sql", username = "postgres", password = "postgres",
+            })).GetProperty("connectionId").GetInt64();
+            var dashboardId = (await Api(client, "bi.dashboard.save", new
+            {
+                dashboardId = 0, title = "Stock levels", connectionId,
+                widgets = new[] { new { widgetId = 0, widgetType = "table", title = "Stock", queryText = "SELECT item, qty FROM bi_sendnow_stock ORDER BY item", connectionId, sortOrder = 0 } },
+            })).GetProperty("dashboardId").GetInt32();
+            var subscriptionId = (await Api(client, "bi.subs.save", new
+            {
+                dashboardId, recipients = "stock-excel@example.test", subject = "{ReportName}: {RowCount} rows", exportFormat = "Excel",
+                scheduleType = "Daily", scheduleTime = "06:00", includeData = true, isActive = true,
+            })).GetProperty("subscriptionId").GetInt32();
+
+            var sent = await Api(client, "bi.subs.sendnow", new { subscriptionId });
+
+            Assert.Equal("Success", sent.GetProperty("error").GetString());
+            var mail = Assert.Single(_db.Mail.To("stock-excel@example.test"));
+            Assert.Equal("Stock levels: 2 rows", mail.Subject);
+            var file = Assert.Single(mail.Attachments.OfType<MimePart>());
+            Assert.Matches("^Stock_levels_[0-9]{14}\\.xlsx$", file.FileName);
+            using var content = new MemoryStream();
+            file.Content.DecodeTo(content);
+            using var zip = new ZipArchive(new MemoryStream(content.ToArray()));
+            var sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd();
+            Assert.Contains("Bolts", sheet);
+            Assert.Contains("Nuts", sheet);
         }
     }
 }

@@ -56,6 +56,31 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public async Task BiViewer_RendersAShareLinkWithoutSignIn_AndAReportForItsSignedInUser()
+        {
+            var client = Client();
+            var share = await client.GetAsync("/Bi/Viewer?t=ab12cd");
+            var html = await share.Content.ReadAsStringAsync();
+            Assert.Equal(HttpStatusCode.OK, share.StatusCode);
+            Assert.Contains("data-mode=\"share\" data-token=\"ab12cd\"", html);
+            Assert.Contains("data-api=\"/Bi/ShareApi\"", html);
+            Assert.Contains("class=\"v-pass", html);   // the passcode prompt
+            // the report itself needs a signed-in user
+            Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Bi/Viewer?id=7")).StatusCode);
+
+            await SignIn(client, "Admin#2026");
+            var user = await client.GetAsync("/Bi/Viewer?id=7");
+            html = await user.Content.ReadAsStringAsync();
+            Assert.Equal(HttpStatusCode.OK, user.StatusCode);
+            Assert.Contains("data-mode=\"user\" data-token=\"\" data-id=\"7\"", html);
+            Assert.Contains("data-api=\"/Bi/Api\"", html);
+            var scripts = Regex.Matches(html, "src=\"(/[^\"]+\\.js)\"").Select(m => m.Groups[1].Value).ToList();
+            Assert.Contains("/js/bi-look.js", scripts);
+            foreach (var script in scripts)
+                Assert.True((await client.GetAsync(script)).IsSuccessStatusCode, script);
+        }
+
+        [Fact]
         public async Task WrongPassword_IsRefused()
         {
             var response = await SignIn(Client(), "not-the-password");
