@@ -3,10 +3,10 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace SQLPlanner.Controllers;
 
-/// <summary>The page UseExceptionHandler("/Home/Error") shows after an unhandled exception.</summary>
+/// <summary>The page UseExceptionHandler("/Home/Error") shows after an unhandled exception; it re-runs the
+/// failed request with its own method, so Error answers any method.</summary>
 [AllowAnonymous]
 public class HomeController : Controller
 {
-    [HttpGet]
     public IActionResult Error() => View();
 }
