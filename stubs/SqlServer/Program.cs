@@ -16,6 +16,8 @@ public sealed class Settings
     public string MailHost { get; set; } = "127.0.0.1";
     public int MailPort { get; set; } = 2525;
     public string MailFrom { get; set; } = "sqlserver@localhost";
+    /// <summary>The certificate (with its key) TLS is served with; clients trust it once it is in their trust store.</summary>
+    public string CertificateFile { get; set; } = ServerCertificate.DefaultFile;
 
     /// <summary>The one SQL login the stand-in knows.</summary>
     public bool Accepts(string user, string password) => string.Equals(user, Login, StringComparison.OrdinalIgnoreCase) && password == Password;
@@ -34,6 +36,13 @@ public static class Program
                 case "--port": settings.Port = int.Parse(args[i + 1]); break;
                 case "--data": settings.DataFolder = args[i + 1]; break;
             }
+        }
+        // --certificate: makes the certificate if missing and prints its file, for the trust store.
+        if (args.Contains("--certificate"))
+        {
+            ServerCertificate.Get(settings.CertificateFile);
+            Console.WriteLine(settings.CertificateFile);
+            return 0;
         }
         var folder = Path.IsPathRooted(settings.DataFolder) ? settings.DataFolder : Path.Combine(Directory.GetCurrentDirectory(), settings.DataFolder);
         var catalog = new Catalog(folder, settings.RefusedDatabases);

@@ -100,7 +100,7 @@ public sealed class Session
         if (!encrypt) return;
         var wrapper = new PreLoginTlsStream(_ch.Inner);
         var ssl = new System.Net.Security.SslStream(wrapper, leaveInnerStreamOpen: true);
-        ssl.AuthenticateAsServer(ServerCertificate.Get(), clientCertificateRequired: false, System.Security.Authentication.SslProtocols.Tls12, checkCertificateRevocation: false);
+        ssl.AuthenticateAsServer(ServerCertificate.Get(_settings.CertificateFile), clientCertificateRequired: false, System.Security.Authentication.SslProtocols.Tls12, checkCertificateRevocation: false);
         wrapper.PassThrough = true;
         _ch = new TdsChannel(ssl) { PacketSize = _ch.PacketSize };
     }

@@ -54,21 +54,39 @@ public sealed class PreLoginTlsStream : Stream
 
 public static class ServerCertificate
 {
-    private static readonly Lazy<X509Certificate2> Cert = new(Create);
+    /// <summary>Where the stand-in keeps its certificate when its settings name no other file.</summary>
+    public static string DefaultFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SqlServerStandIn", "certificate.pem");
 
-    public static X509Certificate2 Get() => Cert.Value;
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, X509Certificate2> Loaded = new();
 
-    /// <summary>A self-signed certificate for localhost, made once per process.</summary>
-    private static X509Certificate2 Create()
+    /// <summary>The certificate kept in the file (PEM, certificate then key), made there once if missing.</summary>
+    public static X509Certificate2 Get(string file) => Loaded.GetOrAdd(Path.GetFullPath(file), Load);
+
+    private static X509Certificate2 Load(string file)
+    {
+        if (!File.Exists(file)) Create(file);
+        using var cert = X509Certificate2.CreateFromPemFile(file);
+        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+    }
+
+    /// <summary>A self-signed certificate for 127.0.0.1 and localhost, readable by this user only.</summary>
+    private static void Create(string file)
     {
         using var rsa = RSA.Create(2048);
-        var req = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var req = new CertificateRequest("CN=127.0.0.1, CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
-        san.AddDnsName("localhost");
         san.AddIpAddress(IPAddress.Loopback);
+        // Mono's client matches a host given as an address against the DNS names only.
+        san.AddDnsName("127.0.0.1");
+        san.AddDnsName("localhost");
         req.CertificateExtensions.Add(san.Build());
         req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        var temp = file + "." + Environment.ProcessId;
+        File.WriteAllText(temp, cert.ExportCertificatePem() + "\n" + rsa.ExportPkcs8PrivateKeyPem() + "\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        // Stand-ins starting together keep the first one written.
+        try { File.Move(temp, file); } catch (IOException) { File.Delete(temp); }
     }
 }
