@@ -19,6 +19,26 @@ INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N
 -- Install-date marker that TrialLicenseService.UpdateInstallDateAsync fills on first login (it only updates, never inserts).
 INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'OvTDuPMUsUGwfxBadPVZXjndTi1aDNYe');
 
+-- Settings the code saves with UPDATE only, so each needs its row from the start.
+-- Event-log warnings (EventLogService): the flag is kept in Keys, '0' off.
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'0', NULL, N'OS_SERVER_EVENT_LOG_WARNING_INFO');
+-- Settings page, application settings (SettingsService.SaveAppConfigAsync, which always writes 20 and 1 for the first two).
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'DISPLAY_TOP_N_QRY', N'20', N'HEALTH_ANALYSIS');
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'TRACK_QUERY_GREATER_THAN_N_SEC', N'1', N'HEALTH_ANALYSIS');
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'DBSCRIPTSFILEPATH', NULL, N'DIRECTORY_TO_SAVE_SCRIPT_FILE');
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'ENABLE_IF_DISABLED_XP_CMDSHELL', N'0', N'DELETE_EXT_EVENT_OLD_FILE_USING_XP_CMD_SHELL');
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'AO_SECONDARY_LAG_SECONDS_THRESHOLD');
+-- Settings page, mail: the Elastic Email API key (mode DEFAULT).
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'ElasticMailAPI', NULL, N'EMAILSETTING');
+-- Settings page, satellite server: database name in Keys, server name in val.
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'SATELLITE_SERVER');
+-- Index/shrink job: days of monitoring data the purge keeps (10 when unset).
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'PURGE_OLD_MONITORING_DATA', N'10', NULL);
+-- Free registration (RegistrationService) sets YES here.
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'IS_SQLPLANNER_REGISTERED');
+-- The job runner (004) writes here when the licensed server count is exceeded.
+INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'LICENCE_EXCEEDED_INFO');
+
 -- Administrator: user admin, initial password Admin#2026 (encrypted as above).
 INSERT INTO dbo.Application_User (UserName, Pwd, FavouriteServer, Email, Is_AdminGroup) VALUES (N'admin', N'PZ49qT3pj1aiEVRjkBcajJg4yidgY9oNiNauQ5fOfPW1hAbyBd22o+03MZvEdwsXQq2A69hKTE6DI/m2tE8JZg==', N'', N'admin@localhost', 1);
 
