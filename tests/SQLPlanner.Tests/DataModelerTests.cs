@@ -147,3 +147,28 @@ public class DataModelerTests
         Assert.Contains("types should match", issue.Message);
     }
 }
+
+/// <summary>The diagram of a model, through the repository database as the app reads it.</summary>
+[Collection("repository")]
+public class DataModelerDiagramTests
+{
+    private readonly RepositoryDatabase _db;
+
+    public DataModelerDiagramTests(RepositoryDatabase db) { _db = db; }
+
+    [Fact]
+    public async Task Diagram_shows_a_table_added_with_AddTable_and_its_column()
+    {
+        var modeler = new DataModelerService(_db.Configuration, Microsoft.Extensions.Logging.Abstractions.NullLogger<DataModelerService>.Instance);
+        int projectId = (await modeler.CreateProjectAsync("Shop", "1", "SqlServer")).Id;
+        var table = await modeler.AddTableAsync(projectId, null, "Customer", 40, 80);
+        Assert.True((await modeler.AddColumnAsync(table.Id, "Id", "int", true, false)).Success);
+
+        var diagram = await modeler.GetDiagramAsync(projectId);
+
+        var shown = Assert.Single(diagram!.Tables);
+        Assert.Equal(("dbo", "Customer", 40, 80), (shown.SchemaName, shown.TableName, shown.X_Position, shown.Y_Position));
+        Assert.True(shown.BoxWidth > 0);
+        Assert.Equal("Id", Assert.Single(shown.Columns).ColumnName);
+    }
+}

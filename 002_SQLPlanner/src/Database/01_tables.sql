@@ -942,7 +942,7 @@ CREATE TABLE dbo.Diagram_Tables (
     TableComment NVARCHAR(MAX) NULL,
     X_Position INT NULL,
     Y_Position INT NULL,
-    BoxWidth INT NULL,
+    BoxWidth INT NOT NULL DEFAULT 200,
     DateModified DATETIME NULL
 );
 
@@ -1241,6 +1241,12 @@ CREATE TABLE dbo.sqlp_bi_ShareLinks (
     CreatedUtc DATETIME NOT NULL,
     LastHitUtc DATETIME NULL
 );
+
+-- The names the BI services refuse twice (their 2601/2627 catches).
+CREATE UNIQUE INDEX UX_sqlp_bi_Connections_Name ON dbo.sqlp_bi_Connections (Name);
+CREATE UNIQUE INDEX UX_sqlp_bi_Folders_Name ON dbo.sqlp_bi_Folders (Name);
+CREATE UNIQUE INDEX UX_sqlp_bi_Datasets_Name ON dbo.sqlp_bi_Datasets (Name);
+CREATE UNIQUE INDEX UX_sqlp_bi_Parameters_Name ON dbo.sqlp_bi_Parameters (DashboardId, ParamName);
 
 -- ===== Wait and query analysis: SQL Server (wta) =====
 -- ServerId is chosen by the code (ServerConnectionService.GetUniqueServerIdAsync), not an identity; new servers are active.

@@ -64,8 +64,13 @@ FROM dbo.ITSM_Ticket_Created_History
 WHERE Ticket_ITSM_SysID IS NOT NULL AND Ticket_ITSM_SysID <> N''
 GO
 
+-- The Remove Server page: every monitored Windows server, and every excluded one (IsActive; excluding deletes its monitored row).
 CREATE VIEW dbo.vw_Get_ExcludedServers_List
 AS
+SELECT M.ServerGuid, M.Name, M.DNSHostName, CAST(0 AS BIT) AS IsActive
+FROM dbo.MonitoredServers M
+WHERE NOT EXISTS (SELECT 1 FROM dbo.ExcludedServers E WHERE E.DNSHostName = M.DNSHostName)
+UNION ALL
 SELECT CAST(NULL AS NVARCHAR(100)) AS ServerGuid, ServerName AS Name, DNSHostName, IsActive
 FROM dbo.ExcludedServers
 GO

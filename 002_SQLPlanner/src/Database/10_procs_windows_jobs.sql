@@ -257,9 +257,12 @@ BEGIN
         UPDATE dbo.Server_Alert_Threshold_Settings
         SET Is_Required = @IsRequired, ThresholdLimit_Primary = @ThresholdLimit_Primary, ThresholdLimit1_Secondary = @ThresholdLimit1_Secondary
         WHERE ServerGuids = @ServerGuid AND CategoryType = @CategoryType;
-    ELSE
+    -- ServiceName and IIS_Service rows are the listed services and sites, so their switch is kept in
+    -- those rows: a service switch with no service listed is not stored, an IIS one goes in the
+    -- placeholder row NONE, which the site list leaves out.
+    ELSE IF @CategoryType <> N'ServiceName'
         INSERT INTO dbo.Server_Alert_Threshold_Settings (ServerGuids, CategoryType, CategoryName, Is_Required, ThresholdLimit_Primary, ThresholdLimit1_Secondary)
-        VALUES (@ServerGuid, @CategoryType, @CategoryType, @IsRequired, @ThresholdLimit_Primary, @ThresholdLimit1_Secondary);
+        VALUES (@ServerGuid, @CategoryType, CASE WHEN @CategoryType = N'IIS_Service' THEN N'NONE' ELSE @CategoryType END, @IsRequired, @ThresholdLimit_Primary, @ThresholdLimit1_Secondary);
 END
 GO
 

@@ -237,7 +237,7 @@ namespace SQLPlanner.Controllers
         }
 
         // Remove Server page. JSON shape:
-        //   { isAdmin: bool, servers: [ ... ] }
+        //   { canModify: bool, rows: [ ... ] }
         [HttpGet]
         public IActionResult RemoveServer()
         {
@@ -245,7 +245,7 @@ namespace SQLPlanner.Controllers
         }
 
         /// <summary>
-        /// This endpoint produces the { isAdmin, servers } shape described above for the Remove
+        /// This endpoint produces the { canModify, rows } shape described above for the Remove
         /// Server page.
         /// </summary>
         [HttpGet]
@@ -256,8 +256,8 @@ namespace SQLPlanner.Controllers
                 var rows = await _healthService.GetServersWithExclusionFlagAsync(search ?? "");
                 return Json(new
                 {
-                    isAdmin = User.IsInRole("Admin"),
-                    servers = rows
+                    canModify = User.IsInRole("Admin"),
+                    rows
                 }, JsonOpts);
             }
             catch (Exception ex)

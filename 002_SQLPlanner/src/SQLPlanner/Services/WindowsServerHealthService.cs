@@ -1350,6 +1350,9 @@ WHERE JobID = @Guid
                 });
             }
 
+            // The fallback runs on the same connection, so the procedure's reader is closed first.
+            await reader.CloseAsync();
+
             // Fallback: if the SP returns nothing, build the rows from the source table directly.
             if (rows.Count == 0)
             {
