@@ -10,16 +10,6 @@ INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N
 INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'PASS', N'tfiXy80PCAbcnQDkZAc+Y2sSgBclOwm6YzcFLVbWcdTCu2r9iGywDmk2WP8HeEy7M9XoiA/Lr9wTRAXB2763Dw==', N'EMAILSETTING');
 INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'SSL_REQUIRED', N'0', N'EMAILSETTING');
 
--- Rows the Settings page only updates (SettingsService SaveEmailSettings, SaveAppConfig, AddSatelliteServer): the Elastic Mail key,
--- the health-analysis values, the script folder (the help page's default), xp_cmdshell, the AO lag threshold, the satellite server.
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'ElasticMailAPI', NULL, N'EMAILSETTING');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'DISPLAY_TOP_N_QRY', N'20', N'HEALTH_ANALYSIS');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'TRACK_QUERY_GREATER_THAN_N_SEC', N'1', N'HEALTH_ANALYSIS');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'DBSCRIPTSFILEPATH', N'C:\SQLMaintenancePlanner\DBScripts\', N'DIRECTORY_TO_SAVE_SCRIPT_FILE');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'ENABLE_IF_DISABLED_XP_CMDSHELL', N'0', N'DELETE_EXT_EVENT_OLD_FILE_USING_XP_CMD_SHELL');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'AO_SECONDARY_LAG_SECONDS_THRESHOLD');
-INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (NULL, NULL, N'SATELLITE_SERVER');
-
 -- The job runner (004) writes the outcome of its licence check here at every start.
 INSERT INTO dbo.ApplicationConfiguration (Keys, val, ParameterDetails) VALUES (N'LIC_INFO_FRM_CONSOLE_APP', NULL, N'LIC_INFO');
 
