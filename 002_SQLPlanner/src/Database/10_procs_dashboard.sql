@@ -298,7 +298,7 @@ BEGIN
 END
 GO
 
--- @RecordType PERFORMANCE_COUNTER_DETAILS: @RptLevel SQL_COMPILATION (batch requests and compilations per minute) or any other level (the counter @Perf_Cntr_Name per minute as Val); MEMORY_USAGE_DETAILS with BUFFER_POOL; NUMBEROFCONNECTION_DETAILS with DB or SERVER.
+-- @RecordType PERFORMANCE_COUNTER_DETAILS: @RptLevel SQL_COMPILATION (batch requests and compilations per minute) or any other level (the counter @Perf_Cntr_Name per minute as Val); MEMORY_USAGE_DETAILS with BUFFER_POOL; NUMBEROFCONNECTION_DETAILS with DB or SERVER (connections per database or server per sample).
 CREATE PROCEDURE dbo.usp_rpt_srvr_performace_cntr
     @RecordType NVARCHAR(50),
     @Perf_Cntr_Name NVARCHAR(200) = N'',
@@ -327,10 +327,10 @@ BEGIN
                MAX(CASE WHEN Perf_Cntr_Name = N'Buffer Pool Visible' THEN val END) AS Buffer_Pool_Visible
         FROM #p WHERE RecordType = N'MEMORY_USAGE_DETAILS' GROUP BY CreateDateTime ORDER BY CreateDateTime;
     ELSE IF @RecordType = N'NUMBEROFCONNECTION_DETAILS'
-        SELECT CASE WHEN @RptLevel = N'DB' THEN Instance_Name ELSE Perf_Cntr_Name END AS Perf_Cntr_Name, MAX(val) AS val
+        SELECT CreateDateTime, CASE WHEN @RptLevel = N'DB' THEN Instance_Name ELSE Perf_Cntr_Name END AS Perf_Cntr_Name, SUM(val) AS val
         FROM #p WHERE RecordType = N'NUMBEROFCONNECTION_DETAILS'
-        GROUP BY CASE WHEN @RptLevel = N'DB' THEN Instance_Name ELSE Perf_Cntr_Name END
-        ORDER BY 2 DESC;
+        GROUP BY CreateDateTime, CASE WHEN @RptLevel = N'DB' THEN Instance_Name ELSE Perf_Cntr_Name END
+        ORDER BY CreateDateTime;
     ELSE
         SELECT CreateDateTime, AVG(val) AS Val, @Perf_Cntr_Name AS Perf_Cntr_Name
         FROM #p WHERE Perf_Cntr_Name = @Perf_Cntr_Name
@@ -477,12 +477,12 @@ BEGIN
 END
 GO
 
--- Table space of one job. @rptlevel TBL_SPC_DATEWISE_TREND (a table, or all tables, per check), TBL_SPC_OVERALL (latest per table), DB_SPACE_OVERALL (latest total per database). @DBNAME '' or 'ALL' for all databases.
+-- Table space of one job. @rptlevel TBL_SPC_DATEWISE_TREND (a table, or all tables, per check), TBL_SPC_OVERALL (latest per table), DB_SPACE_OVERALL (latest total per database). @DBNAME '' or 'ALL' for all databases; no dates for no bound.
 CREATE PROCEDURE dbo.usp_rpt_DB_Space_Analysis
     @JobID UNIQUEIDENTIFIER,
     @DBNAME NVARCHAR(256) = N'',
-    @StartDate DATETIME,
-    @EndDate DATETIME,
+    @StartDate DATETIME = NULL,
+    @EndDate DATETIME = NULL,
     @rptlevel NVARCHAR(50)
 AS
 BEGIN
@@ -492,7 +492,7 @@ BEGIN
     INSERT INTO #t
     SELECT DBNAME, tablename, RowCounts, reserved_mb, data_mb, index_size_mb, unused_mb, AsOnDatetime
     FROM dbo.DB_Table_Space
-    WHERE JobID = @JobID AND AsOnDatetime >= @StartDate AND AsOnDatetime <= @EndDate
+    WHERE JobID = @JobID AND (@StartDate IS NULL OR AsOnDatetime >= @StartDate) AND (@EndDate IS NULL OR AsOnDatetime <= @EndDate)
       AND (@DBNAME IN (N'', N'ALL', N'- All Databases') OR DBNAME = @DBNAME);
 
     IF @rptlevel = N'DB_SPACE_OVERALL'
@@ -602,7 +602,7 @@ BEGIN
         SELECT CAST(r.JobID AS NVARCHAR(50)) AS jobid, CONVERT(NVARCHAR(19), r.PullDateTime, 120) AS PullDateTime, r.Availability_Group_Name,
                r.Availability_Replica_Server_Name, r.role_desc, d.Availability_DBName, d.database_synchronization_health_desc,
                d.database_synchronization_state_desc, r.operational_state_desc, r.connected_state_desc, r.replica_synchronization_health_desc,
-               CAST(d.is_suspended AS NVARCHAR(10)) AS is_suspended, d.secondary_lag_seconds, r.last_connect_error_description, d.FailoverReady,
+               CASE WHEN d.is_suspended = 1 THEN N'Yes' WHEN d.is_suspended = 0 THEN N'No' END AS is_suspended, d.secondary_lag_seconds, r.last_connect_error_description, d.FailoverReady,
                r.failover_mode_desc, d.database_state_desc, d.suspend_reason_desc,
                CASE WHEN r.connected_state_desc <> N'CONNECTED' THEN N'Check the endpoint and network between the replicas'
                     WHEN d.is_suspended = 1 THEN N'Resume data movement: ALTER DATABASE ... SET HADR RESUME'
