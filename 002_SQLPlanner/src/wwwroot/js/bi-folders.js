@@ -66,7 +66,7 @@ window.BI = window.BI || {};
                     var users = u[0] || [], grants = g[0] || [];
                     var h = '<h6>Permissions on ' + BI.esc(fname) + '</h6><table class="table table-sm"><thead><tr><th>User</th><th>View</th><th>Create</th><th>Write</th><th>Delete</th></tr></thead><tbody>';
                     users.forEach(function (usr) {
-                        var gr = grants.filter(function (x) { return x.AppUserGuid.toUpperCase() === String(usr.Guid).toUpperCase().replace(/[{}]/g, ''); })[0] || {};
+                        var gr = grants.filter(function (x) { return x.AppUserGuid === usr.Guid; })[0] || {};   // both normalised by the server
                         h += '<tr data-guid="' + BI.esc(usr.Guid) + '" data-name="' + BI.esc(usr.UserName) + '"><td>' + BI.esc(usr.UserName) + (usr.IsAdmin ? ' (admin)' : '') + '</td>' +
                             ['CanView', 'CanCreate', 'CanWrite', 'CanDelete'].map(function (k) { return '<td><input type="checkbox" data-k="' + k + '"' + (gr[k] ? ' checked' : '') + '></td>'; }).join('') + '</tr>';
                     });
