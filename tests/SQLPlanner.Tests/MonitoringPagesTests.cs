@@ -1,0 +1,105 @@
+using System.Net;
+using System.Security.Claims;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.ViewEngines;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using SQLPlanner.Models;
+using Xunit;
+
+namespace SQLPlanner.Tests
+{
+    /// <summary>The monitoring pages (server connections, monitoring jobs, server health, Windows servers) in the web app in-process.</summary>
+    [Collection("repository")]
+    public class MonitoringPagesTests
+    {
+        private readonly WebApplicationFactory<Program> _app;
+
+        public MonitoringPagesTests(RepositoryDatabase db)
+        {
+            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
+        }
+
+        private static readonly List<SelectListItem> Servers = new() { new("WEB01", "B2400000-0000-4000-8000-000000000001") };
+
+        public static TheoryData<string, string, object?, string> Views() => new()
+        {
+            { "ServerConnection", "Index", new ServerConnectionFormModel(), "name=\"SampleIntervalMs\"" },
+            { "Alert", "Create", new AlertFormModel { Connected = true, ServerName = "sql01", OsType = "WINDOWS", AvailableDatabases = { "sales" }, AvailableDrives = { "C", "D" }, MdfCheckDatabases = { "sales" } },
+              "<option selected=\"selected\">sales</option>" },
+            { "Alert", "Edit", new AlertFormModel { IsEdit = true, JobName = "nightly", ServerName = "sql01", Frequency = 5 }, "action=\"/Alert/Connect\"" },
+            { "MonitoredJobList", "Index", new MonitoredJobListViewModel { IsAdmin = true, ServerFilterOptions = { new("- ALL SERVER", "- ALL SERVER") } }, "/Alert/OpenEdit" },
+            { "ServerHealth", "Index", new List<ServerDropdownItem> { new() { JobID = "a1", ServerAddress = "sql01 | nightly" } }, "id=\"tab-io\"" },
+            { "WindowsServer", "Index", new WindowsServerDashboardViewModel { Servers = Servers, LicenseOverUsageMessage = "overused" }, "overused" },
+            { "WindowsServer", "HistoricalAlerts", null, "HistoricalAlertDetailsData" },
+            { "WindowsServer", "EditAlert", new WindowsServerDashboardViewModel { Servers = Servers }, "name=\"ServiceNotRunningCheck\"" },
+            { "WindowsServer", "ServiceConfig", null, "ServiceConfigAdd" },
+            { "WindowsServer", "IisConfig", null, "IisConfigAdd" },
+            { "WindowsServer", "DiskUsage", null, "DiskStorageTrendData" },
+            { "WindowsServer", "ProcessPerformance", new WindowsServerDashboardViewModel { Servers = Servers }, "id=\"processDetailModal\"" },
+            { "WindowsServer", "AlertDetails", new WindowsServerDashboardViewModel { Servers = Servers }, "AlertCategoryDetailsData" },
+        };
+
+        [Theory]
+        [MemberData(nameof(Views))]
+        public async Task Page_RendersItsModel_OnTheLayout(string controller, string action, object? model, string marker)
+        {
+            using var scope = _app.Services.CreateScope();
+            var http = new DefaultHttpContext
+            {
+                RequestServices = scope.ServiceProvider,
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
+            };
+            http.SetEndpoint(new Endpoint(null, null, null));
+            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = action } };
+            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = action } });
+            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, action, isMainPage: true).EnsureSuccessful(null).View;
+            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
+            viewData["Servers"] = new List<MonitoredServerRow> { new() { ServerId = 7, FriendlyName = "pg-local", EngineType = "PostgreSQL" } };
+            viewData["TimeZones"] = new List<(string, string)> { ("UTC", "UTC") };
+            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
+            await using var html = new StringWriter();
+
+            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
+
+            Assert.Contains("class=\"sp-shell\"", html.ToString());
+            Assert.Contains(marker, html.ToString());
+        }
+
+        [Fact]
+        public async Task SavedServer_IsListed()
+        {
+            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
+            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = Token(login) }));
+            var page = await (await client.GetAsync("/ServerHealth/Index")).Content.ReadAsStringAsync();
+            var name = "pg-" + Guid.NewGuid().ToString("N")[..8];
+
+            var save = await client.PostAsync("/ServerConnection/Save", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["FriendlyName"] = name, ["EngineType"] = "PostgreSQL", ["HostName"] = "127.0.0.1", ["Port"] = "5432", ["DefaultDatabase"] = "postgres",
+                ["AuthType"] = "1", ["LoginName"] = "postgres", ["Password"] = "postgres", ["SampleIntervalMs"] = "1000", ["TimeZoneId"] = "UTC",
+                ["SslMode"] = "None", ["__RequestVerificationToken"] = Token(page),
+            }));
+            var result = JsonDocument.Parse(await save.Content.ReadAsStringAsync()).RootElement;
+            Assert.True(result.GetProperty("ok").GetBoolean(), result.GetProperty("message").GetString());
+
+            var list = await client.GetStringAsync("/ServerConnection/GetServers");
+            Assert.Contains($"\"friendlyName\":\"{name}\",\"hostName\":\"127.0.0.1\",\"engineType\":\"PostgreSQL\"", list);
+        }
+
+        private static string Token(string html) =>
+            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+    }
+}
