@@ -13,7 +13,9 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using SQLPlanner.Models;
+using SQLPlanner.Services;
 using Xunit;
 
 namespace SQLPlanner.Tests
@@ -23,9 +25,11 @@ namespace SQLPlanner.Tests
     public class MonitoringPagesTests
     {
         private readonly WebApplicationFactory<Program> _app;
+        private readonly RepositoryDatabase _db;
 
         public MonitoringPagesTests(RepositoryDatabase db)
         {
+            _db = db;
             _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
                 c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
         }
@@ -97,6 +101,22 @@ namespace SQLPlanner.Tests
 
             var list = await client.GetStringAsync("/ServerConnection/GetServers");
             Assert.Contains($"\"friendlyName\":\"{name}\",\"hostName\":\"127.0.0.1\",\"engineType\":\"PostgreSQL\"", list);
+        }
+
+        [Fact]
+        public async Task ProcessDetail_WhenTheProcedureFindsNoSamples_ReadsThemByNamePrefix()
+        {
+            const string server = "C2400000-0000-4000-8000-000000000001";
+            foreach (var (minutesAgo, cpu) in new[] { (20, 40.0), (10, 60.0) })
+                _db.Execute("INSERT INTO Srvr_Process_by_CPU_Performance (ServerGuid, Timestamp, ProcessName, CPU_UsagePercent, Memory_UsagePercent, NetworkUsageMB) " +
+                            "VALUES (@g, DATEADD(MINUTE, -@m, GETDATE()), 'sqlservr', @c, 30, 2)", ("@g", server), ("@m", minutesAgo), ("@c", cpu));
+            var service = new WindowsServerHealthService(_db.Configuration, NullLogger<WindowsServerHealthService>.Instance);
+
+            // the procedure matches the process name exactly; "sqlserv" is only its beginning
+            var rows = await service.GetProcessIndividualUsageAsync(DateTime.Today.AddDays(-1), DateTime.Now, server, "PROCESS_DTL_BY_CPU_OR_NETWORK", "sqlserv");
+
+            Assert.Equal(new[] { 40, 60 }, rows.Select(r => r.AvgCpu));
+            Assert.All(rows, r => Assert.Equal("sqlservr", r.Process));
         }
 
         private static string Token(string html) =>
