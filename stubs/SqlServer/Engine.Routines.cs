@@ -211,10 +211,11 @@ public sealed partial class Engine
         {
             var sql = Convert.ToString(Scalar(e.Dynamic), CultureInfo.InvariantCulture);
             var saved = _vars;
+            var db = CurrentDb;
             _vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
             try { Run(Parser.ParseBatch(sql)); }
             catch (ReturnSignal) { }
-            finally { _vars = saved; }
+            finally { _vars = saved; if (CurrentDb != db) Use(db); }
             return;
         }
         var name = e.Proc.Split('.').Last();
@@ -243,6 +244,8 @@ public sealed partial class Engine
                 if (_vars.TryGetValue(outer, out var target)) target.Value = Types.ToStore(scope[inner].Value, target.Kind);
             return;
         }
+        if (e.Proc.Equals("AS", StringComparison.OrdinalIgnoreCase)) { Done(0, false); return; }   // EXECUTE AS: every session runs as its login
+        if (TryRunSystemProcedure(name, () => e.Args.Select(a => a.Name != null ? (object)new KeyValuePair<string, object>(a.Name, Scalar(a.Value)) : Scalar(a.Value)).ToList())) return;
         if (Builtins.TryRun(name, () => e.Args.Select((a, i) => (Name: a.Name ?? "@" + i, Value: Scalar(a.Value))).ToDictionary(x => x.Name, x => x.Value, StringComparer.OrdinalIgnoreCase))) return;
         var args = e.Args.Select(a => (a.Name, (object)a.Value, a.Output)).ToList();
         int status = CallProcedure(name, args, out var outValues);

@@ -53,16 +53,19 @@ public sealed partial class Engine : IDisposable
         Use(database);
     }
 
-    public void Dispose() => _db?.Dispose();
+    public void Dispose() { Live.TryRemove(Spid, out _); _db?.Dispose(); }
 
     public void Use(string database)
     {
         if (!_catalog.Exists(database)) throw new TsqlException(911, $"Database '{database}' does not exist. Make sure that the name is entered correctly.");
-        _db?.Dispose();
+        var old = _db;
         _attached.Clear();
         CurrentDb = _catalog.CanonicalName(database);
         _db = _catalog.Open(CurrentDb);
         Functions.Register(_db, this);
+        RegisterTarget(_db);
+        MoveTempTables(old, _db);
+        old?.Dispose();
     }
 
     private void Attach(string database)
@@ -87,6 +90,7 @@ public sealed partial class Engine : IDisposable
     {
         _out = new List<Output>();
         _vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
+        Request(sql);
         try
         {
             var block = Parser.ParseBatch(sql);
@@ -94,6 +98,7 @@ public sealed partial class Engine : IDisposable
         }
         catch (ReturnSignal) { }
         catch (TsqlException e) { Error(e); }
+        Request(null);
         return _out;
     }
 
@@ -104,7 +109,10 @@ public sealed partial class Engine : IDisposable
         try
         {
             var name = proc.Split('.').Last().Trim('[', ']');
+            Request(name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && args.Count > 0 ? Convert.ToString(args[0].Value) : proc);
             if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) ExecuteSql(args);
+            else if (TryRunSystemProcedure(name, () => args.Select(a => a.Name != null ? (object)new KeyValuePair<string, object>(a.Name, a.Value) : a.Value).ToList()))
+                _out.Add(new ReturnStatusOutput { Value = 0 });
             else if (Builtins.TryRun(name, () => args.Where(a => a.Name != null).ToDictionary(a => a.Name, a => a.Value, StringComparer.OrdinalIgnoreCase)))
                 _out.Add(new ReturnStatusOutput { Value = 0 });
             else
@@ -121,6 +129,7 @@ public sealed partial class Engine : IDisposable
             }
         }
         catch (TsqlException e) { Error(e); }
+        Request(null);
         return _out;
     }
 
@@ -131,7 +140,9 @@ public sealed partial class Engine : IDisposable
         _vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
         for (int i = 2; i < args.Count; i++) Bind(args[i]);
         var block = Parser.ParseBatch(sql);
+        var db = CurrentDb;
         try { Run(block); } catch (ReturnSignal) { }
+        finally { if (CurrentDb != db) Use(db); }
         int ordinal = 0;
         foreach (var a in args)
         {
@@ -351,6 +362,7 @@ public sealed partial class Engine : IDisposable
     private void RunSql(List<Token> tokens)
     {
         if (tokens.Count == 0) return;
+        if (TryRunTarget(tokens)) return;
         var first = tokens[0];
         if (first.Is("SET"))
         {
@@ -387,7 +399,7 @@ public sealed partial class Engine : IDisposable
 
     private SqliteCommand Command(List<Token> tokens)
     {
-        var toks = PrepareVariables(OuterApplyAsSubqueries(ExpandTableFunctions(tokens)));
+        var toks = PrepareVariables(OuterApplyAsSubqueries(ExpandTableFunctions(TargetTokens(tokens))));
         var sql = new Rewriter(CurrentDb, Attach).Rewrite(toks);
         var cmd = _db.CreateCommand();
         cmd.CommandText = sql;

@@ -29,8 +29,13 @@ public static class Functions
         cn.CreateFunction("tsql_serverproperty", (string p) => p?.ToLowerInvariant() switch
         {
             "servername" or "machinename" => Environment.MachineName,
-            "version" => "Microsoft SQL Server 2022 (stand-in on SQLite) - 16.0",
+            "version" => "Microsoft SQL Server 2022 (stand-in on SQLite) - 16.0.1000.6 (X64) Developer Edition (64-bit) on " + (OperatingSystem.IsWindows() ? "Windows" : "Linux"),
             "productversion" => "16.0.1000.6",
+            "productmajorversion" => "16",
+            "productlevel" => "RTM",
+            "collation" => "SQL_Latin1_General_CP1_CI_AS",
+            "computernamephysicalnetbios" => Environment.MachineName,
+            "isclustered" or "ishadrenabled" or "isintegratedsecurityonly" => "0",
             "edition" => "Developer Edition (64-bit)",
             "engineedition" => "3",
             _ => null,

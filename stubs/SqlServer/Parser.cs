@@ -96,6 +96,14 @@ public sealed class Parser
                     }
                 case "BREAK": _p++; return new BreakStmt();
                 case "CONTINUE": _p++; return new BreakStmt { Continue = true };
+                case "DECLARE" when Peek(1)?.Kind is Tk.Word or Tk.QuotedIdent:
+                    {
+                        // DECLARE name CURSOR ... FOR SELECT ...: one statement, the cursor's query included
+                        var head = new List<Token>();
+                        while (Peek() != null && !PeekIs("FOR")) head.Add(Next());
+                        if (Peek() != null) head.Add(Next());
+                        return new SqlStmt { Tokens = head.Concat(GenericTail()).ToList() };
+                    }
                 case "DECLARE": return Declare();
                 case "SET":
                     if (Peek(1)?.Kind == Tk.Variable)
@@ -276,7 +284,7 @@ public sealed class Parser
         }
         if (name.Count == 0 && Peek()?.Kind == Tk.Variable) { e.Dynamic = new List<Token> { Next() }; return e; }
         e.Proc = string.Join(".", name);
-        var tail = GenericTail();
+        var tail = Peek() is { Kind: Tk.Word } next && StartWords.Contains(next.Text) ? new List<Token>() : GenericTail();
         foreach (var (s, en) in Rewriter.SplitArgs(tail, 0, tail.Count))
         {
             var arg = tail.GetRange(s, en - s);
@@ -337,7 +345,7 @@ public sealed class Parser
         {
             case "SELECT":
                 if (prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))) return true;
-                if (first != null && first.Is("INSERT") && !TopLevelHas(cur, "SELECT") && !TopLevelHas(cur, "VALUES")) return true;
+                if (first != null && first.Is("INSERT") && !TopLevelHas(cur, "SELECT") && !TopLevelHas(cur, "VALUES") && !TopLevelHas(cur, "EXEC", "EXECUTE")) return true;
                 if (first != null && first.Is("WITH") && !TopLevelHas(cur, "SELECT", "INSERT", "UPDATE", "DELETE")) return true;
                 if (first != null && (first.Is("CREATE") || first.Is("ALTER")) && prev != null && prev.Is("AS")) return true;
                 return false;

@@ -34,6 +34,7 @@ public sealed class Session
                 var msg = _ch.ReadMessage();
                 if (msg == null) break;
                 var (type, data) = msg.Value;
+                if (_ch.ResetRequested && _engine != null) _engine.ResetConnection();
                 switch (type)
                 {
                     case PacketType.PreLogin: PreLogin(data); break;
@@ -138,6 +139,7 @@ public sealed class Session
             Send(w => { w.Message(true, e.Number, 1, 11, e.Message, Server, "", 1); w.Done(0xFD, TokenWriter.DoneError, 0, 0); });
             return false;
         }
+        _engine.Connected(Field(0), Field(3));
         if (packetSize is >= 512 and <= 32767) _ch.PacketSize = packetSize;
         Interlocked.Increment(ref _nextSpid);
         Send(w =>

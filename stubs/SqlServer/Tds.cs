@@ -14,6 +14,8 @@ public sealed class TdsChannel
 {
     private readonly Stream _s;
     public int PacketSize { get; set; } = 4096;
+    /// <summary>The last message asked for a connection reset (a pooled connection taken again).</summary>
+    public bool ResetRequested { get; private set; }
 
     public TdsChannel(Stream s) { _s = s; }
 
@@ -25,10 +27,12 @@ public sealed class TdsChannel
         var header = new byte[8];
         var body = new MemoryStream();
         byte type;
+        ResetRequested = false;
         while (true)
         {
             if (!ReadExact(header, 8)) return null;
             type = header[0];
+            if ((header[1] & 0x18) != 0) ResetRequested = true;
             int len = BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2));
             var chunk = new byte[len - 8];
             if (!ReadExact(chunk, chunk.Length)) return null;
