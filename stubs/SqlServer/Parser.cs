@@ -341,6 +341,8 @@ public sealed class Parser
         var first = cur.Count > 0 ? cur[0] : null;
         var prev = cur.Count > 0 ? cur[^1] : null;
         if (prev != null && prev.Kind == Tk.Dot) return true;
+        // GRANT SELECT / EXECUTE ... ON ...: permission names, not statements
+        if (first != null && (first.Is("GRANT") || first.Is("DENY") || first.Is("REVOKE"))) return true;
         switch (x.Upper)
         {
             case "SELECT":

@@ -89,6 +89,7 @@ public sealed partial class Engine
         cn.CreateFunction("user_id", (string name) => DatabasePrincipals(CurrentDb).Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(p => (long?)p.Id).FirstOrDefault());
         cn.CreateFunction("database_principal_id", (string name) => DatabasePrincipals(CurrentDb).Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(p => (long?)p.Id).FirstOrDefault());
         cn.CreateFunction("user_name", () => "dbo");
+        cn.CreateFunction("user_name", (long? id) => DatabasePrincipals(CurrentDb).FirstOrDefault(p => p.Id == id).Name);
         cn.CreateFunction("is_srvrolemember", (string role) => IsSrvRoleMember(role, Login));
         cn.CreateFunction("is_srvrolemember", (string role, string login) => IsSrvRoleMember(role, login));
         cn.CreateFunction("is_member", (string role) => Login.Equals("sa", StringComparison.OrdinalIgnoreCase) || State("ROLE_MEMBER", CurrentDb).Any(m => m.Parent.Equals(role, StringComparison.OrdinalIgnoreCase)) ? 1L : 0L);
@@ -364,7 +365,11 @@ public sealed partial class Engine
                     {
                         int k = specs.FindIndex(s => s.Name.Equals(d.Parent, StringComparison.OrdinalIgnoreCase));
                         if (k < 0) continue;
-                        yield return new object[] { 65536 + k, d.Name.Length > 4 ? d.Name[..4].ToUpperInvariant() : d.Name, d.Name, server ? 100 : 1, server ? "SERVER" : "OBJECT_OR_COLUMN", 0, 0, 0, "SUCCESS AND FAILURE", server };
+                        var on = d.Name.IndexOf(" ON ", StringComparison.OrdinalIgnoreCase);
+                        var action = on < 0 ? d.Name : d.Name[..on];
+                        var obj = on < 0 ? null : Regex.Match(d.Name[on..], @"::(\S+)").Groups[1].Value;
+                        long major = string.IsNullOrEmpty(obj) ? 0 : Scalar(Lexer.Lex("OBJECT_ID(" + Lexer.Render(new[] { new Token(Tk.String, obj) }) + ")")) is long id ? id : 0;
+                        yield return new object[] { 65536 + k, action.Length > 4 ? action[..4].ToUpperInvariant() : action, action, server ? 100 : 1, server ? "SERVER" : "OBJECT_OR_COLUMN", major, 0, 0, "SUCCESS AND FAILURE", server };
                     }
                     break;
                 }
@@ -687,8 +692,16 @@ public sealed partial class Engine
             if (!(rest[k].Is("ADD") || rest[k].Is("DROP")) || rest[k + 1].Kind != Tk.LParen) continue;
             int close = Rewriter.MatchParen(rest, k + 1);
             var item = rest.GetRange(k + 2, close - k - 2);
-            var text = string.Join(" ", item.Select(x => x.Kind == Tk.QuotedIdent ? "[" + x.Text + "]" : x.Text)).Replace(" . ", ".").Replace(" :: ", "::").Replace(" ,", ",");
-            foreach (var action in server ? new[] { text } : new[] { text })
+            var text = new StringBuilder();
+            for (int x = 0; x < item.Count; x++)
+            {
+                bool tight = x == 0 || item[x].Kind is Tk.Dot or Tk.Comma || item[x].IsOp(":") || item[x - 1].Kind == Tk.Dot || item[x - 1].IsOp(":");
+                text.Append(tight ? "" : " ").Append(item[x].Kind == Tk.QuotedIdent ? "[" + item[x].Text + "]" : item[x].Text);
+            }
+            // a database item names its actions on one object: one row per action, as SQL Server lists them
+            int onAt = text.ToString().IndexOf(" ON ", StringComparison.OrdinalIgnoreCase);
+            var actions = server || onAt < 0 ? new[] { text.ToString() } : text.ToString()[..onAt].Split(',').Select(x => x.Trim() + text.ToString()[onAt..]).ToArray();
+            foreach (var action in actions)
                 if (rest[k].Is("ADD")) SetState(kind + "_DETAIL", action, name, "", db);
                 else ClearState(kind + "_DETAIL", action, name, db);
             k = close;
