@@ -28,7 +28,11 @@ public static class Builtins
         message.IsBodyHtml = string.Equals(Arg("@body_format"), "HTML", StringComparison.OrdinalIgnoreCase);
         foreach (var r in recipients.Split(';', ',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) message.To.Add(r);
         foreach (var r in (Arg("@copy_recipients") ?? "").Split(';', ',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) message.CC.Add(r);
-        foreach (var f in (Arg("@file_attachments") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) message.Attachments.Add(new Attachment(f));
+        foreach (var f in (Arg("@file_attachments") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            if (!Path.IsPathRooted(f) || !File.Exists(f)) throw new TsqlException(22051, $"Attachment file {f} is invalid.");
+            message.Attachments.Add(new Attachment(f));
+        }
         using var smtp = new SmtpClient(Settings.MailHost, Settings.MailPort);
         try { smtp.Send(message); }
         catch (SmtpException e) { throw new TsqlException(14661, "Database Mail could not send the message: " + e.Message); }

@@ -34,15 +34,24 @@ public sealed class Session
                 var msg = _ch.ReadMessage();
                 if (msg == null) break;
                 var (type, data) = msg.Value;
-                switch (type)
+                try
                 {
-                    case PacketType.PreLogin: PreLogin(data); break;
-                    case PacketType.Login7: if (!Login(data)) return; break;
-                    case PacketType.SqlBatch: Reply(_engine.ExecuteBatch(Batch(data)), rpc: false); break;
-                    case PacketType.Rpc: Rpc(data); break;
-                    case PacketType.TransactionManager: TransactionManager(data); break;
-                    case PacketType.Attention: Send(w => w.Done(0xFD, TokenWriter.DoneAttn, 0, 0)); break;
-                    default: Send(w => { w.Message(true, 50000, 1, 16, $"The stand-in does not take TDS messages of type {type}.", Server, "", 1); w.Done(0xFD, TokenWriter.DoneError, 0, 0); }); break;
+                    switch (type)
+                    {
+                        case PacketType.PreLogin: PreLogin(data); break;
+                        case PacketType.Login7: if (!Login(data)) return; break;
+                        case PacketType.SqlBatch: Reply(_engine.ExecuteBatch(Batch(data)), rpc: false); break;
+                        case PacketType.Rpc: Rpc(data); break;
+                        case PacketType.TransactionManager: TransactionManager(data); break;
+                        case PacketType.Attention: Send(w => w.Done(0xFD, TokenWriter.DoneAttn, 0, 0)); break;
+                        default: Send(w => { w.Message(true, 50000, 1, 16, $"The stand-in does not take TDS messages of type {type}.", Server, "", 1); w.Done(0xFD, TokenWriter.DoneError, 0, 0); }); break;
+                    }
+                }
+                catch (Exception e) when (e is not IOException and not SocketException && _engine != null)
+                {
+                    // what the stand-in cannot run is answered as a SQL error; the session stays up
+                    var text = e is TsqlException ? e.Message : "The stand-in cannot run this request: " + e.Message;
+                    Send(w => { w.Message(true, (e as TsqlException)?.Number ?? 50000, 1, 16, text, Server, "", 1); w.Done(0xFD, TokenWriter.DoneError, 0, 0); });
                 }
             }
         }
@@ -464,10 +473,11 @@ public sealed class Session
                 }
             case 0x63: case 0x23: case 0x22:
                 {
+                    // ntext/text/image: 4-byte maximum length, collation (text only), then a 4-byte length
                     r.U32(); if (type != 0x22) r.Bytes(5);
-                    // ntext/text/image: table name parts then 4-byte length
-                    byte parts = r.U8(); for (int i = 0; i < parts; i++) r.UsVarchar();
-                    byte tp = r.U8(); if (tp == 0) { p.Value = null; } else { r.Bytes(tp); r.Bytes(8); int len = (int)r.U32(); var b = r.Bytes(len); p.Value = type == 0x22 ? b : (type == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b)); }
+                    uint len = r.U32();
+                    if (len == uint.MaxValue) p.Value = null;
+                    else { var b = r.Bytes((int)len); p.Value = type == 0x22 ? b : (type == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b)); }
                     p.Kind = type == 0x22 ? SqlKind.VarBinary : SqlKind.NVarChar; p.TypeName = p.Kind == SqlKind.VarBinary ? "VARBINARY" : "NVARCHAR";
                     break;
                 }
