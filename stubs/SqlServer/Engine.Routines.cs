@@ -177,6 +177,84 @@ public sealed partial class Engine
         Done(n, true);
     }
 
+    /// <summary>
+    /// MERGE target [AS] t USING source [AS] s ON cond WHEN MATCHED THEN UPDATE SET ... WHEN NOT MATCHED THEN
+    /// INSERT (...) VALUES (...): the source rows are kept aside with whether each matches a target row; the
+    /// matched target rows are updated, then the unmatched source rows inserted.
+    /// </summary>
+    private void Merge(List<Token> t)
+    {
+        int usingAt = Rewriter.FindTopLevel(t, 1, t.Count, "USING");
+        int onAt = usingAt < 0 ? -1 : Rewriter.FindTopLevel(t, usingAt + 1, t.Count, "ON");
+        int whenAt = onAt < 0 ? -1 : Rewriter.FindTopLevel(t, onAt + 1, t.Count, "WHEN");
+        if (whenAt < 0) throw new TsqlException(102, "Incorrect syntax near 'MERGE'.", 15);
+        var target = t.GetRange(1, usingAt - 1).Where(x => !x.Is("INTO") && !x.Is("AS")).ToList();
+        var targetAlias = target.Count > 1 && target[^2].Kind != Tk.Dot ? target[^1] : null;
+        if (targetAlias != null) target.RemoveAt(target.Count - 1);
+        var source = t.GetRange(usingAt + 1, onAt - usingAt - 1);
+        var sourceAlias = source[^1];
+        var cond = t.GetRange(onAt + 1, whenAt - onAt - 1);
+        var temp = "__merge_" + Guid.NewGuid().ToString("N")[..8];
+        List<Token> W(params string[] words) => words.Select(w => new Token(Tk.Word, w)).ToList();
+        var aliased = targetAlias == null ? target : target.Append(new Token(Tk.Word, "AS")).Append(targetAlias).ToList();
+
+        var keep = W("CREATE", "TEMP", "TABLE").Append(new Token(Tk.QuotedIdent, temp)).Concat(W("AS", "SELECT")).Append(sourceAlias)
+            .Append(new Token(Tk.Dot, ".")).Append(new Token(Tk.Op, "*")).Append(new Token(Tk.Comma, ",")).Concat(W("EXISTS")).Append(new Token(Tk.LParen, "("))
+            .Concat(W("SELECT", "1", "FROM")).Concat(aliased).Concat(W("WHERE")).Concat(cond).Append(new Token(Tk.RParen, ")"))
+            .Concat(W("AS", "__matched", "FROM")).Concat(source).ToList();
+        long rows = 0;
+        void Run(List<Token> statement)
+        {
+            using var cmd = Command(statement);
+            try { rows += cmd.ExecuteNonQuery(); }
+            catch (SqliteException e) { throw Map(e, cmd.CommandText); }
+        }
+        Run(keep);
+        rows = 0;
+        try
+        {
+            var fromKept = W("FROM").Append(new Token(Tk.QuotedIdent, temp)).Append(new Token(Tk.Word, "AS")).Append(sourceAlias).ToList();
+            var clauses = new List<int>();
+            for (int i = whenAt; i >= 0; i = Rewriter.FindTopLevel(t, i + 1, t.Count, "WHEN")) clauses.Add(i);
+            clauses.Add(t.Count);
+            for (int c = 0; c + 1 < clauses.Count; c++)
+            {
+                var clause = t.GetRange(clauses[c] + 1, clauses[c + 1] - clauses[c] - 1).Where(x => x.Kind != Tk.Semicolon).ToList();
+                int then = clause.FindIndex(x => x.Is("THEN"));
+                var head = string.Join(" ", clause.Take(then).Select(x => x.Upper));
+                var action = clause.Skip(then + 1).ToList();
+                if (head == "MATCHED" && action.Count > 2 && action[0].Is("UPDATE") && action[1].Is("SET"))
+                {
+                    // UPDATE target AS t SET ... FROM kept AS s WHERE s.__matched = 1 AND (cond)
+                    var sets = new List<Token>();
+                    foreach (var (s, e) in Rewriter.SplitArgs(action, 2, action.Count))
+                    {
+                        if (sets.Count > 0) sets.Add(new Token(Tk.Comma, ","));
+                        int k = s;
+                        while (k + 2 < e && action[k + 1].Kind == Tk.Dot) k += 2;
+                        sets.AddRange(action.GetRange(k, e - k));
+                    }
+                    Run(W("UPDATE").Concat(aliased).Concat(W("SET")).Concat(sets).Concat(fromKept).Concat(W("WHERE")).Append(sourceAlias)
+                        .Append(new Token(Tk.Dot, ".")).Concat(W("__matched")).Append(new Token(Tk.Op, "=")).Concat(W("1", "AND"))
+                        .Append(new Token(Tk.LParen, "(")).Concat(cond).Append(new Token(Tk.RParen, ")")).ToList());
+                }
+                else if (head is "NOT MATCHED" or "NOT MATCHED BY TARGET" && action.Count > 1 && action[0].Is("INSERT"))
+                {
+                    // INSERT INTO target (cols) SELECT values FROM kept AS s WHERE s.__matched = 0
+                    int values = Rewriter.FindTopLevel(action, 1, action.Count, "VALUES");
+                    if (values < 0) throw new TsqlException(50000, "The stand-in runs MERGE's INSERT only with VALUES.");
+                    var list = action.GetRange(values + 2, Rewriter.MatchParen(action, values + 1) - values - 2);
+                    Run(W("INSERT", "INTO").Concat(target).Concat(action.GetRange(1, values - 1)).Concat(W("SELECT")).Concat(list).Concat(fromKept)
+                        .Concat(W("WHERE")).Append(sourceAlias).Append(new Token(Tk.Dot, ".")).Concat(W("__matched")).Append(new Token(Tk.Op, "=")).Concat(W("0")).ToList());
+                }
+                else throw new TsqlException(50000, "The stand-in runs MERGE only with WHEN MATCHED THEN UPDATE and WHEN NOT MATCHED THEN INSERT: " + Lexer.Render(clause));
+            }
+        }
+        finally { NonQuery("DROP TABLE IF EXISTS temp.\"" + temp + "\""); }
+        _rowCount = rows;
+        Done(rows, true);
+    }
+
     // ───────────────────────────────────────────── routines
 
     private void CreateRoutine(CreateRoutineStmt c)
@@ -444,9 +522,11 @@ public sealed partial class Engine
             int from = Rewriter.FindTopLevel(inner, start, inner.Count, "FROM");
             if (!inner[0].Is("SELECT") || from < 0) throw new TsqlException(50000, "The stand-in runs OUTER APPLY only over a SELECT ... FROM.");
             var columns = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
+            bool star = false;
             foreach (var (s, e) in Rewriter.SplitArgs(inner, start, from))
             {
                 var item = inner.GetRange(s, e - s);
+                if (item[^1].IsOp("*")) { star = true; continue; }
                 int asAt = Rewriter.FindTopLevel(item, 0, item.Count, "AS");
                 var name = item[^1].Text;
                 var expr = asAt > 0 ? item.GetRange(0, asAt) : item.Count > 1 && item[^2].Kind != Tk.Dot ? item.GetRange(0, item.Count - 1) : item;
@@ -457,11 +537,15 @@ public sealed partial class Engine
             for (int i = 0; i < o.Count; i++)
             {
                 if (i + 2 < o.Count && o[i].Kind is Tk.Word or Tk.QuotedIdent && o[i].Text.Equals(alias, StringComparison.OrdinalIgnoreCase) && o[i + 1].Kind == Tk.Dot
-                    && columns.TryGetValue(o[i + 2].Text, out var sub) && !(i > 0 && o[i - 1].Kind == Tk.Dot))
+                    && !(i > 0 && o[i - 1].Kind == Tk.Dot)
+                    && (columns.TryGetValue(o[i + 2].Text, out var sub) || star && (sub = inner.GetRange(0, start).Append(o[i + 2]).Concat(inner.Skip(from)).ToList()) != null))
                 {
+                    // a select item that is only alias.column keeps the column's name
+                    bool item = (i + 3 == o.Count || o[i + 3].Kind == Tk.Comma || o[i + 3].Is("FROM")) && IsSelectItemStart(r);
                     r.Add(new Token(Tk.LParen, "("));
                     r.AddRange(sub);
                     r.Add(new Token(Tk.RParen, ")"));
+                    if (item) { r.Add(new Token(Tk.Word, "AS")); r.Add(new Token(Tk.QuotedIdent, o[i + 2].Text)); }
                     i += 2;
                     continue;
                 }
@@ -469,6 +553,22 @@ public sealed partial class Engine
             }
             t = r;
         }
+    }
+
+    /// <summary>True when what follows the tokens so far starts an item of a select list.</summary>
+    private static bool IsSelectItemStart(List<Token> before)
+    {
+        if (before.Count == 0 || !(before[^1].Kind == Tk.Comma || before[^1].Is("SELECT") || before[^1].Is("DISTINCT"))) return false;
+        int depth = 0;
+        for (int k = before.Count - 1; k >= 0; k--)
+        {
+            var x = before[k];
+            if (x.Kind == Tk.RParen) depth++;
+            else if (x.Kind == Tk.LParen && depth-- == 0) return false;
+            else if (depth == 0 && x.Is("SELECT")) return true;
+            else if (depth == 0 && x.Kind == Tk.Word && x.Upper is "FROM" or "WHERE" or "ON" or "BY" or "HAVING" or "JOIN" or "SET" or "VALUES") return false;
+        }
+        return false;
     }
 
     private (List<string> Params, List<Token> Body)? InlineTableFunction(string name)

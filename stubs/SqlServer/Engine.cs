@@ -364,6 +364,8 @@ public sealed partial class Engine : IDisposable
         if (first.Is("CREATE") && tokens.Any(x => x.Is("INDEX"))) tokens = CreateIndex(tokens);
         if (first.Is("INSERT") && tokens.Any(x => x.Is("EXEC") || x.Is("EXECUTE"))) { InsertExec(tokens); return; }
 
+        if (first.Is("MERGE")) { Merge(tokens); return; }
+        tokens = Rewriter.SelectAliases(tokens);
         var hints = SelectHints(tokens);
         using var cmd = Command(tokens);
         try
@@ -471,6 +473,14 @@ public sealed partial class Engine : IDisposable
             int asAt = Rewriter.FindTopLevel(item, 0, item.Count, "AS");
             if (asAt > 0) item = item.GetRange(0, asAt);
             else if (item.Count >= 2 && item[^1].Kind is Tk.Word or Tk.QuotedIdent && item[^2].Kind is not Tk.Dot and not Tk.Op) item = item.GetRange(0, item.Count - 1);
+            hints.Add(ItemHint(item, tokens, from, false));
+        }
+        return hints;
+    }
+
+    private (SqlKind Kind, byte Scale)? ItemHint(List<Token> item, List<Token> tokens, int from, bool nested)
+    {
+        {
             (SqlKind, byte)? h = null;
             if (item.Count > 3 && (item[0].Is("CAST") || item[0].Is("TRY_CAST")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
             {
@@ -489,9 +499,48 @@ public sealed partial class Engine : IDisposable
             else if (item.Count > 2 && (item[0].Is("GETDATE") || item[0].Is("GETUTCDATE") || item[0].Is("SYSDATETIME") || item[0].Is("SYSUTCDATETIME") || item[0].Is("DATEADD"))) h = (SqlKind.DateTime, 0);
             else if (item.Count > 2 && item[0].Is("NEWID")) h = (SqlKind.Guid, 0);
             else if (item.Count > 2 && item[0].Is("SCOPE_IDENTITY")) h = (SqlKind.Decimal, 0);
-            hints.Add(h);
+            // ISNULL keeps its first argument's type; MAX and MIN their argument's
+            else if (item.Count > 3 && (item[0].Is("ISNULL") || item[0].Is("MAX") || item[0].Is("MIN")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
+            {
+                var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
+                h = ItemHint(item.GetRange(args[0].s, args[0].e - args[0].s), tokens, from, true);
+            }
+            else if (nested && from >= 0 && (item.Count == 1 || item.Count == 3 && item[1].Kind == Tk.Dot) && item[^1].Kind is Tk.Word or Tk.QuotedIdent)
+                h = ColumnHint(tokens, from, item.Count == 3 ? item[0].Text : null, item[^1].Text);
+            return h;
         }
-        return hints;
+    }
+
+    /// <summary>The declared type of a column of one of the tables the FROM clause at from names.</summary>
+    private (SqlKind Kind, byte Scale)? ColumnHint(List<Token> tokens, int from, string qualifier, string column)
+    {
+        int depth = 0;
+        for (int i = from; i < tokens.Count; i++)
+        {
+            var x = tokens[i];
+            if (x.Kind == Tk.LParen) depth++;
+            else if (x.Kind == Tk.RParen) { if (--depth < 0) break; }
+            if (depth == 0 && x.Kind == Tk.Word && x.Upper is "WHERE" or "GROUP" or "ORDER" or "HAVING" or "UNION") break;
+            if (depth != 0 || !(x.Is("FROM") || x.Is("JOIN") || x.Kind == Tk.Comma)) continue;
+            int e = i + 1;
+            if (e >= tokens.Count || tokens[e].Kind is not (Tk.Word or Tk.QuotedIdent or Tk.Temp)) continue;
+            while (e + 2 < tokens.Count && tokens[e + 1].Kind == Tk.Dot) e += 2;
+            var table = tokens[e].Text;
+            int a = e + 1 < tokens.Count && tokens[e + 1].Is("AS") ? e + 2 : e + 1;
+            var alias = a < tokens.Count && tokens[a].Kind is Tk.Word or Tk.QuotedIdent ? tokens[a].Text : table;
+            if (qualifier != null && !qualifier.Equals(alias, StringComparison.OrdinalIgnoreCase) && !qualifier.Equals(table, StringComparison.OrdinalIgnoreCase)) continue;
+            var kind = _catalog.DeclaredType(_db, table, column);
+            if (kind == null)
+            {
+                using var cmd = _db.CreateCommand();
+                cmd.CommandText = "SELECT type FROM pragma_table_info($t) WHERE name = $c COLLATE NOCASE";
+                cmd.Parameters.AddWithValue("$t", table);
+                cmd.Parameters.AddWithValue("$c", column);
+                kind = Types.FromName(cmd.ExecuteScalar() as string);
+            }
+            if (kind != null || qualifier != null) return kind;
+        }
+        return null;
     }
 
     /// <summary>SELECT @a = x, @b = y FROM ...: the variables take the last row's values.</summary>

@@ -55,6 +55,9 @@ public static class Functions
         cn.CreateFunction("tsql_convert", (string type, object v, object style) => Convert(type, v, style));
         cn.CreateFunction("hashbytes", (string algorithm, object v) => HashBytes(algorithm, v));
         cn.CreateFunction("tsql_split_json", (string s, string sep) => s == null ? "[]" : System.Text.Json.JsonSerializer.Serialize(s.Split(sep ?? ",")));
+        cn.CreateFunction("tsql_xml_escape", (string v) => v?.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r", "&#x0D;"));
+        cn.CreateFunction("tsql_col_length", (string table, string column) => table == null || column == null ? null : ColLength(cn, table.Split('.').Last().Trim('[', ']'), column));
+        cn.CreateFunction("tsql_datalength", (object v) => v switch { null => (long?)null, byte[] b => b.Length, string t => t.Length * 2L, long l => l is >= int.MinValue and <= int.MaxValue ? 4 : 8, _ => 8 });
         cn.CreateFunction("error_message", () => engine.LastErrorMessage);
         cn.CreateFunction("error_number", () => engine.LastErrorNumber);
         cn.CreateFunction("error_severity", () => engine.LastErrorSeverity);
@@ -81,11 +84,31 @@ public static class Functions
     {
         if (a == null || b == null) return null;
         if (a is string sa && b is string sb) return sa + sb;
+        // a datetime plus a number adds days
+        if (a is string da && b is long or double && IsStoredDate(da)) return Date(da).AddDays(ToDouble(b)).ToString(Types.DateFormat, Inv);
+        if (b is string db && a is long or double && IsStoredDate(db)) return Date(db).AddDays(ToDouble(a)).ToString(Types.DateFormat, Inv);
         if (a is string s1 && !IsNumber(s1)) return s1 + Text(b);
         if (b is string s2 && !IsNumber(s2)) return Text(a) + s2;
         if (a is long la && (b is long || b is string)) return b is long lb ? la + lb : la + double.Parse((string)b, Inv);
         return ToDouble(a) + ToDouble(b);
     }
+
+    /// <summary>COL_LENGTH: the column's length in bytes, from its declared type; NULL when there is no such column.</summary>
+    private static long? ColLength(SqliteConnection cn, string table, string column)
+    {
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT coalesce((SELECT type FROM __standin_types WHERE tbl = $t AND col = $c), (SELECT type FROM pragma_table_info($t) WHERE name = $c COLLATE NOCASE))";
+        cmd.Parameters.AddWithValue("$t", table);
+        cmd.Parameters.AddWithValue("$c", column);
+        if (cmd.ExecuteScalar() is not string type) return null;
+        var t = type.ToUpperInvariant().Replace(" ", "");
+        var n = System.Text.RegularExpressions.Regex.Match(t, @"\((\d+)");
+        if (t.Contains("(MAX)")) return -1;
+        if (n.Success) return (t.StartsWith("N") ? 2 : 1) * long.Parse(n.Groups[1].Value, Inv);
+        return t switch { "BIGINT" or "FLOAT" or "DATETIME" or "DATETIME2" => 8, "INT" or "REAL" => 4, "SMALLINT" => 2, "TINYINT" or "BIT" => 1, "DATE" => 3, "UNIQUEIDENTIFIER" => 16, _ => 16 };
+    }
+
+    private static bool IsStoredDate(string s) => s.Length == Types.DateFormat.Length && s[4] == '-' && s[10] == ' ' && DateTime.TryParseExact(s, Types.DateFormat, Inv, DateTimeStyles.None, out _);
 
     private static bool IsNumber(string s) => double.TryParse(s, NumberStyles.Float, Inv, out _);
     private static string Text(object v) => v switch { double d => d.ToString("0.0#####", Inv), _ => System.Convert.ToString(v, Inv) };
@@ -202,11 +225,23 @@ public static class Functions
             case SqlKind.Guid:
                 return Guid.Parse(System.Convert.ToString(v, Inv)).ToString().ToUpperInvariant();
             case SqlKind.VarBinary:
-                return v is byte[] ? v : System.Text.Encoding.Unicode.GetBytes(System.Convert.ToString(v, Inv));
+                {
+                    // styles 1 and 2 read the text as hexadecimal, with and without 0x
+                    int st = style == null ? 0 : System.Convert.ToInt32(style, Inv);
+                    var bytes = v is byte[] vb ? vb
+                        : v is string hx && st is 1 or 2 ? System.Convert.FromHexString(st == 1 && hx.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? hx[2..] : hx)
+                        : System.Text.Encoding.Unicode.GetBytes(System.Convert.ToString(v, Inv));
+                    // BINARY(n) is fixed length: padded with zeros or cut
+                    var fixedLen = System.Text.RegularExpressions.Regex.Match(type, @"^binary\((\d+)\)$");
+                    if (fixedLen.Success) Array.Resize(ref bytes, int.Parse(fixedLen.Groups[1].Value, Inv));
+                    return bytes;
+                }
             default:
                 string text;
                 if (v is string sv && style != null && DateTime.TryParse(sv, Inv, DateTimeStyles.None, out var dt) && sv.Length >= 10 && sv[4] == '-')
                     text = DateStyle(dt, System.Convert.ToInt32(style, Inv));
+                // a date (kept as midnight) reads as yyyy-MM-dd
+                else if (v is string sd && IsStoredDate(sd) && sd.EndsWith(" 00:00:00.000")) text = sd[..10];
                 else text = v switch { double dv => dv.ToString("0.############", Inv), byte[] b => (style != null && System.Convert.ToInt32(style, Inv) == 2 ? "" : "0x") + System.Convert.ToHexString(b), _ => System.Convert.ToString(v, Inv) };
                 var len = System.Text.RegularExpressions.Regex.Match(type, @"\((\d+)\)");
                 if (len.Success && int.TryParse(len.Groups[1].Value, out var max) && text.Length > max) text = text[..max];

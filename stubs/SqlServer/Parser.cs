@@ -337,7 +337,7 @@ public sealed class Parser
         {
             case "SELECT":
                 if (prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))) return true;
-                if (first != null && first.Is("INSERT") && !TopLevelHas(cur, "SELECT") && !TopLevelHas(cur, "VALUES")) return true;
+                if (first != null && first.Is("INSERT") && !TopLevelHas(cur, "SELECT", "VALUES", "EXEC", "EXECUTE")) return true;
                 if (first != null && first.Is("WITH") && !TopLevelHas(cur, "SELECT", "INSERT", "UPDATE", "DELETE")) return true;
                 if (first != null && (first.Is("CREATE") || first.Is("ALTER")) && prev != null && prev.Is("AS")) return true;
                 return false;

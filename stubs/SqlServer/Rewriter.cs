@@ -1,7 +1,7 @@
 // Stand-in for SQL Server: rewrites one T-SQL statement into SQLite SQL.
 namespace SqlServerStandIn;
 
-public sealed class Rewriter
+public sealed partial class Rewriter
 {
     private readonly string _currentDb;
     private readonly Action<string> _useDatabase;   // called for every other database named, so it can be attached
@@ -26,7 +26,7 @@ public sealed class Rewriter
         ["SERVERPROPERTY"] = "tsql_serverproperty", ["OBJECT_ID"] = "tsql_object_id", ["FORMAT"] = "tsql_format",
         ["EOMONTH"] = "tsql_eomonth", ["POWER"] = "tsql_power", ["SQRT"] = "tsql_sqrt", ["DATEFROMPARTS"] = "tsql_datefromparts",
         ["STUFF"] = "tsql_stuff", ["REPLICATE"] = "tsql_replicate", ["SPACE"] = "tsql_space", ["REVERSE"] = "tsql_reverse",
-        ["PATINDEX"] = "tsql_patindex", ["QUOTENAME"] = "tsql_quotename", ["TRY_CAST"] = "CAST", ["LOG"] = "tsql_log",
+        ["PATINDEX"] = "tsql_patindex", ["COL_LENGTH"] = "tsql_col_length", ["DATALENGTH"] = "tsql_datalength", ["QUOTENAME"] = "tsql_quotename", ["TRY_CAST"] = "CAST", ["LOG"] = "tsql_log",
     };
 
     /// <summary>Functions whose first argument is a date part written as a bare word.</summary>
@@ -34,7 +34,7 @@ public sealed class Rewriter
 
     public string Rewrite(List<Token> tokens)
     {
-        var t = new List<Token>(tokens);
+        var t = Forms(new List<Token>(tokens));
         MoveOutputClause(t);
         var output = RewriteRange(t, 0, t.Count);
         return Lexer.Render(output);
@@ -164,6 +164,7 @@ public sealed class Rewriter
                 if (Renamed.TryGetValue(name, out var renamed)) { o.Add(new Token(Tk.Word, renamed)); continue; }
             }
             if (tok.Kind == Tk.Word && (tok.Is("CURRENT_TIMESTAMP"))) { o.Add(new Token(Tk.Word, "tsql_getdate()")); continue; }
+            if (tok.Kind == Tk.Word && tok.Is("SYSTEM_USER") && !(o.Count > 0 && o[^1].Kind == Tk.Dot)) { o.Add(new Token(Tk.Word, "tsql_login()")); continue; }
             if (tok.Kind == Tk.Variable && tok.Text.StartsWith("@@"))
             {
                 switch (tok.Upper)
@@ -199,6 +200,7 @@ public sealed class Rewriter
     private static List<Token> Concat(List<Token> o)
     {
         if (!o.Any(x => x.IsOp("+"))) return o;
+        o = WrapCase(o);
         // operands end at separators of lower precedence than +
         var result = new List<Token>();
         int i = 0;
@@ -218,6 +220,42 @@ public sealed class Rewriter
             i = segEnd;
         }
         return result;
+    }
+
+    /// <summary>Each CASE ... END at this level goes in parentheses, so it is one operand of a +.</summary>
+    private static List<Token> WrapCase(List<Token> o)
+    {
+        var r = new List<Token>(o.Count + 4);
+        int depth = 0;
+        for (int i = 0; i < o.Count; i++)
+        {
+            var x = o[i];
+            if (x.Kind == Tk.LParen) depth++;
+            else if (x.Kind == Tk.RParen) depth--;
+            if (depth == 0 && x.Is("CASE"))
+            {
+                int end = i + 1, nest = 0, d = 0;
+                for (; end < o.Count; end++)
+                {
+                    if (o[end].Kind == Tk.LParen) d++;
+                    else if (o[end].Kind == Tk.RParen) d--;
+                    else if (d == 0 && o[end].Is("CASE")) nest++;
+                    else if (d == 0 && o[end].Is("END") && nest-- == 0) break;
+                }
+                if (end < o.Count)
+                {
+                    r.Add(new Token(Tk.LParen, "("));
+                    r.Add(x);
+                    r.AddRange(Concat(o.GetRange(i + 1, end - i - 1)));
+                    r.Add(o[end]);
+                    r.Add(new Token(Tk.RParen, ")"));
+                    i = end;
+                    continue;
+                }
+            }
+            r.Add(x);
+        }
+        return r;
     }
 
     /// <summary>An identifier right after a value starts a column alias written without AS.</summary>
