@@ -97,11 +97,11 @@ public sealed partial class Engine
     /// <summary>
     /// Before a statement runs: names of system views become their temp tables (made now),
     /// APPLY over a table-valued dynamic view becomes a join on its argument, and @@SPID,
-    /// @@FETCH_STATUS, SYSTEM_USER and a trailing OPTION (...) take their T-SQL meaning.
+    /// @@FETCH_STATUS and a trailing OPTION (...) take their T-SQL meaning.
     /// </summary>
     private List<Token> TargetTokens(List<Token> t)
     {
-        if (!t.Any(x => x.Kind == Tk.Variable && x.Text.StartsWith("@@") || x.Kind is Tk.Word or Tk.QuotedIdent && (x.Text.Equals("sys", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("msdb", StringComparison.OrdinalIgnoreCase) || x.Is("OPTION") || x.Is("SYSTEM_USER"))))
+        if (!t.Any(x => x.Kind == Tk.Variable && x.Text.StartsWith("@@") || x.Kind is Tk.Word or Tk.QuotedIdent && (x.Text.Equals("sys", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase) || x.Text.Equals("msdb", StringComparison.OrdinalIgnoreCase) || x.Is("OPTION"))))
             return t;
         _tablesMeta = null; _modulesMeta = null;
         var o = new List<Token>(t.Count);
@@ -111,7 +111,6 @@ public sealed partial class Engine
             var x = t[i];
             if (x.Kind == Tk.Variable && x.Upper == "@@SPID") { o.Add(new Token(Tk.Number, Spid.ToString(CultureInfo.InvariantCulture))); continue; }
             if (x.Kind == Tk.Variable && x.Upper == "@@FETCH_STATUS") { o.Add(new Token(Tk.Number, _fetchStatus.ToString(CultureInfo.InvariantCulture))); continue; }
-            if (x.Is("SYSTEM_USER") && !(i > 0 && t[i - 1].Kind == Tk.Dot)) { o.AddRange(Lexer.Lex("SUSER_SNAME()")); continue; }
             if (x.Is("OPTION") && i + 1 < t.Count && t[i + 1].Kind == Tk.LParen) { i = Rewriter.MatchParen(t, i + 1); continue; }
             if (x.Is("msdb") && i + 1 < t.Count && t[i + 1].Kind == Tk.Dot) EnsureMsdb();
             // [db.]sys.name / [db.]INFORMATION_SCHEMA.name

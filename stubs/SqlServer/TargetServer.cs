@@ -108,7 +108,6 @@ public sealed partial class Engine
             "'" => "'" + s.Replace("'", "''") + "'", "\"" => "\"" + s.Replace("\"", "\"\"") + "\"", "(" or ")" => "(" + s + ")", "<" or ">" => "<" + s + ">", "{" or "}" => "{" + s + "}", "`" => "`" + s + "`",
             _ => "[" + s.Replace("]", "]]") + "]",
         });
-        cn.CreateFunction("datalength", (object v) => v switch { null => (long?)null, string s => s.Length * 2L, byte[] b => b.Length, long => 8L, double => 8L, _ => (long?)null });
     }
 
     private long IsSrvRoleMember(string role, string login) =>
