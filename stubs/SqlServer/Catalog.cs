@@ -104,6 +104,9 @@ public sealed class Catalog
             using var v = cn.CreateCommand();
             v.CommandText = "DROP VIEW " + (ifExists ? "IF EXISTS " : "") + "\"" + name.Replace("\"", "\"\"") + "\"";
             v.ExecuteNonQuery();
+            v.CommandText = "DELETE FROM __standin_routines WHERE kind = 'VIEW' AND name = $n";
+            v.Parameters.AddWithValue("$n", name);
+            v.ExecuteNonQuery();
             return;
         }
         using var cmd = cn.CreateCommand();

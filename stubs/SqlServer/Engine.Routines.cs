@@ -270,6 +270,7 @@ public sealed partial class Engine
                     var body = c.Tokens.Skip(asAt + 1).ToList();
                     var sql = new Rewriter(CurrentDb, Attach).Rewrite(PrepareVariables(body));
                     NonQuery("CREATE VIEW \"" + name + "\" AS " + sql);
+                    _catalog.SaveRoutine(_db, "VIEW", name, text, true);   // its T-SQL, for sys.sql_modules
                     break;
                 }
             case "TYPE":

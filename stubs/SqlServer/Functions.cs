@@ -126,7 +126,7 @@ public static class Functions
         using var cmd = cn.CreateCommand();
         cmd.CommandText = bare.StartsWith("#")
             ? "SELECT rowid FROM temp.sqlite_master WHERE name = $n COLLATE NOCASE"
-            : "SELECT rowid FROM sqlite_master WHERE name = $n COLLATE NOCASE UNION ALL SELECT 100000 + rowid FROM __standin_routines WHERE name = $n";
+            : "SELECT rowid FROM sqlite_master WHERE name = $n COLLATE NOCASE UNION ALL SELECT 100000 + rowid FROM __standin_routines WHERE name = $n AND kind <> 'VIEW'";
         cmd.Parameters.AddWithValue("$n", bare);
         return cmd.ExecuteScalar() is long id ? id : null;
     }

@@ -388,6 +388,9 @@ public sealed partial class Engine
         var list = new List<TableMeta>();
         foreach (var row in Query("SELECT rowid, name, type, sql FROM main.sqlite_master WHERE type IN ('table','view') AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\' AND substr(name, 1, 10) <> '__standin_'"))
             list.Add(new TableMeta { Id = (long)row[0], Name = (string)row[1], Type = (string)row[2] == "table" ? "U" : "V", Sql = row[3] as string });
+        // a view's T-SQL as it was created (older views keep SQLite's text)
+        foreach (var v in Query("SELECT name, definition FROM main.__standin_routines WHERE kind = 'VIEW'"))
+            if (list.FirstOrDefault(t => t.Type == "V" && t.Name.Equals((string)v[0], StringComparison.OrdinalIgnoreCase)) is { } view) view.Sql = (string)v[1];
         foreach (var tb in list)
         {
             var declared = Query("SELECT col, type FROM main.__standin_types WHERE tbl = $a", tb.Name).ToDictionary(r => (string)r[0], r => (string)r[1], StringComparer.OrdinalIgnoreCase);
@@ -442,7 +445,7 @@ public sealed partial class Engine
     {
         if (_modulesMeta != null) return _modulesMeta;
         var list = new List<ModuleMeta>();
-        foreach (var r in Query("SELECT rowid, kind, name, definition FROM main.__standin_routines"))
+        foreach (var r in Query("SELECT rowid, kind, name, definition FROM main.__standin_routines WHERE kind <> 'VIEW'"))
         {
             var def = (string)r[3];
             var (type, desc) = (string)r[1] switch
