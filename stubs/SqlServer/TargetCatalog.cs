@@ -88,7 +88,7 @@ public sealed partial class Engine
         ["nchar"] = (239, 8000, 0, 0), ["xml"] = (241, -1, 0, 0), ["sysname"] = (231, 256, 0, 0),
     };
 
-    private static readonly string[] TableFunctions = { "dm_exec_sql_text", "dm_exec_query_plan", "dm_exec_text_query_plan", "dm_exec_plan_attributes", "dm_db_index_physical_stats", "dm_io_virtual_file_stats", "dm_os_volume_stats", "dm_exec_input_buffer" };
+    private static readonly string[] TableFunctions = { "dm_exec_sql_text", "dm_exec_query_plan", "dm_exec_text_query_plan", "dm_exec_plan_attributes", "dm_db_index_physical_stats", "dm_io_virtual_file_stats", "dm_os_volume_stats" };
 
     private Dictionary<string, int> _cursorStatus;     // set by the cursor statements (TargetAdmin.cs)
     private List<TableMeta> _tablesMeta;

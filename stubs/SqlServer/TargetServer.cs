@@ -232,9 +232,6 @@ public sealed partial class Engine
     private static readonly Dictionary<string, string> TargetViews = new(StringComparer.OrdinalIgnoreCase)
     {
         ["sys.server_principals"] = "name SYSNAME, principal_id INT, sid VARBINARY, type NVARCHAR, type_desc NVARCHAR, is_disabled BIT, create_date DATETIME, modify_date DATETIME, default_database_name SYSNAME, is_fixed_role BIT",
-        ["sys.sql_logins"] = "name SYSNAME, principal_id INT, sid VARBINARY, type NVARCHAR, type_desc NVARCHAR, is_disabled BIT, create_date DATETIME, is_policy_checked BIT, is_expiration_checked BIT",
-        ["sys.server_role_members"] = "role_principal_id INT, member_principal_id INT",
-        ["sys.server_permissions"] = "class TINYINT, class_desc NVARCHAR, major_id INT, grantee_principal_id INT, grantor_principal_id INT, type NVARCHAR, permission_name NVARCHAR, state NVARCHAR, state_desc NVARCHAR",
         ["sys.database_principals"] = "name SYSNAME, principal_id INT, type NVARCHAR, type_desc NVARCHAR, default_schema_name SYSNAME, create_date DATETIME, modify_date DATETIME, owning_principal_id INT, sid VARBINARY, is_fixed_role BIT, authentication_type_desc NVARCHAR",
         ["sys.database_role_members"] = "role_principal_id INT, member_principal_id INT",
         ["sys.database_permissions"] = "class TINYINT, class_desc NVARCHAR, major_id INT, minor_id INT, grantee_principal_id INT, grantor_principal_id INT, type NVARCHAR, permission_name NVARCHAR, state NVARCHAR, state_desc NVARCHAR",
@@ -246,15 +243,13 @@ public sealed partial class Engine
         ["sys.database_audit_specifications"] = "database_specification_id INT, name SYSNAME, create_date DATETIME, modify_date DATETIME, audit_guid UNIQUEIDENTIFIER, is_state_enabled BIT",
         ["sys.database_audit_specification_details"] = "database_specification_id INT, audit_action_id NVARCHAR, audit_action_name NVARCHAR, class TINYINT, class_desc NVARCHAR, major_id INT, minor_id INT, audited_principal_id INT, audited_result NVARCHAR, is_group BIT",
         ["sys.server_event_sessions"] = "event_session_id INT, name SYSNAME, event_retention_mode_desc NVARCHAR, max_dispatch_latency INT, max_memory INT, startup_state BIT",
-        ["sys.dm_xe_sessions"] = "address VARBINARY, name NVARCHAR, create_time DATETIME, total_buffer_size BIGINT, dropped_event_count INT",
+        ["sys.dm_xe_sessions"] = "address VARBINARY, name NVARCHAR, create_time DATETIME, total_buffer_size BIGINT, dropped_event_count INT, blocking_target_dump_interval_seconds INT",
         ["sys.dm_xe_session_targets"] = "event_session_address VARBINARY, target_name NVARCHAR, target_data NVARCHAR, execution_count BIGINT",
         ["sys.database_event_sessions"] = "event_session_id INT, name SYSNAME, startup_state BIT",
-        ["sys.dm_xe_database_sessions"] = "address VARBINARY, name NVARCHAR, create_time DATETIME",
         ["sys.dm_exec_sessions"] = "session_id SMALLINT, login_time DATETIME, host_name NVARCHAR, program_name NVARCHAR, host_process_id INT, client_interface_name NVARCHAR, login_name NVARCHAR, original_login_name NVARCHAR, nt_user_name NVARCHAR, status NVARCHAR, cpu_time INT, memory_usage INT, total_scheduled_time INT, total_elapsed_time INT, last_request_start_time DATETIME, last_request_end_time DATETIME, reads BIGINT, writes BIGINT, logical_reads BIGINT, is_user_process BIT, transaction_isolation_level SMALLINT, row_count BIGINT, database_id SMALLINT, open_transaction_count INT",
         ["sys.dm_exec_requests"] = "session_id SMALLINT, request_id INT, start_time DATETIME, status NVARCHAR, command NVARCHAR, sql_handle VARBINARY, statement_start_offset INT, statement_end_offset INT, plan_handle VARBINARY, database_id SMALLINT, user_id INT, connection_id UNIQUEIDENTIFIER, blocking_session_id SMALLINT, wait_type NVARCHAR, wait_time INT, last_wait_type NVARCHAR, wait_resource NVARCHAR, open_transaction_count INT, percent_complete REAL, cpu_time INT, total_elapsed_time INT, reads BIGINT, writes BIGINT, logical_reads BIGINT, row_count BIGINT, granted_query_memory INT, transaction_isolation_level SMALLINT, query_hash VARBINARY, query_plan_hash VARBINARY, dop INT",
         ["sys.dm_exec_connections"] = "session_id INT, most_recent_session_id INT, connect_time DATETIME, net_transport NVARCHAR, protocol_type NVARCHAR, encrypt_option NVARCHAR, auth_scheme NVARCHAR, num_reads INT, num_writes INT, last_read DATETIME, last_write DATETIME, client_net_address NVARCHAR, client_tcp_port INT, local_net_address NVARCHAR, local_tcp_port INT, connection_id UNIQUEIDENTIFIER, most_recent_sql_handle VARBINARY",
         ["sys.dm_exec_sql_text"] = "dbid SMALLINT, objectid INT, number SMALLINT, encrypted BIT, text NVARCHAR",
-        ["sys.dm_exec_input_buffer"] = "event_type NVARCHAR, parameters SMALLINT, event_info NVARCHAR",
         ["sys.dm_exec_query_plan"] = "dbid SMALLINT, objectid INT, number SMALLINT, encrypted BIT, query_plan NVARCHAR",
         ["sys.dm_exec_text_query_plan"] = "dbid SMALLINT, objectid INT, number SMALLINT, encrypted BIT, query_plan NVARCHAR",
         ["sys.dm_exec_plan_attributes"] = "attribute NVARCHAR, value NVARCHAR, is_cache_key BIT",
@@ -286,23 +281,11 @@ public sealed partial class Engine
         switch (view)
         {
             case "sys.server_principals":
-            case "sys.sql_logins":
                 yield return new object[] { "sa", 1, new byte[] { 1 }, "S", "SQL_LOGIN", false, _loginTime.Date, _loginTime.Date, "master", false };
-                if (view == "sys.server_principals")
-                {
-                    yield return new object[] { "public", 2, new byte[] { 2 }, "R", "SERVER_ROLE", false, _loginTime.Date, _loginTime.Date, null, false };
-                    foreach (var role in ServerRoles) yield return new object[] { role, LoginId(role), new byte[] { (byte)LoginId(role) }, "R", "SERVER_ROLE", false, _loginTime.Date, _loginTime.Date, null, true };
-                }
-                foreach (var l in logins.Where(l => view == "sys.server_principals" || l.Detail == "S"))
+                yield return new object[] { "public", 2, new byte[] { 2 }, "R", "SERVER_ROLE", false, _loginTime.Date, _loginTime.Date, null, false };
+                foreach (var role in ServerRoles) yield return new object[] { role, LoginId(role), new byte[] { (byte)LoginId(role) }, "R", "SERVER_ROLE", false, _loginTime.Date, _loginTime.Date, null, true };
+                foreach (var l in logins)
                     yield return new object[] { l.Name, LoginId(l.Name), Sid(l.Name), l.Detail, l.Detail == "S" ? "SQL_LOGIN" : l.Detail == "E" ? "EXTERNAL_LOGIN" : "WINDOWS_LOGIN", false, l.Created, l.Created, "master", false };
-                break;
-            case "sys.server_role_members":
-                yield return new object[] { 3, 1 };
-                foreach (var m in State("SERVER_ROLE_MEMBER")) yield return new object[] { LoginId(m.Parent), LoginId(m.Name) };
-                break;
-            case "sys.server_permissions":
-                foreach (var p in State("PERMISSION"))
-                    yield return new object[] { 100, "SERVER", 0, LoginId(p.Parent), 1, "", p.Name, StateCode(p.Detail), p.Detail };
                 break;
             case "sys.database_principals":
                 foreach (var row in DatabasePrincipals(db)) yield return new object[] { row.Name, row.Id, row.Type, row.TypeDesc, row.Type is "S" or "U" or "E" ? "dbo" : null, _loginTime.Date, _loginTime.Date, row.Type == "R" ? 1 : null, row.Sid, row.Fixed, row.Type == "R" ? "NONE" : "INSTANCE" };
@@ -380,7 +363,7 @@ public sealed partial class Engine
                     {
                         var s = sessions[k];
                         if (view == "sys.server_event_sessions") yield return new object[] { 65536 + k, s.Name, "ALLOW_SINGLE_EVENT_LOSS", 30000, 4096, s.Detail.Contains("STARTUP_STATE=ON", StringComparison.OrdinalIgnoreCase) || s.Detail.Contains("STARTUP_STATE = ON", StringComparison.OrdinalIgnoreCase) };
-                        else if (s.Parent == "RUNNING") yield return new object[] { BitConverter.GetBytes(65536L + k), s.Name, s.Created, 4194304L, 0 };
+                        else if (s.Parent == "RUNNING") yield return new object[] { BitConverter.GetBytes(65536L + k), s.Name, s.Created, 4194304L, 0, 0 };
                     }
                     break;
                 }
@@ -404,16 +387,32 @@ public sealed partial class Engine
                     yield return new object[] { e.Spid, e.Spid, e._loginTime, "TCP", "TSQL", "FALSE", "SQL", 0, 0, e._lastEnd, e._lastEnd, "127.0.0.1", 0, "127.0.0.1", 0, null, Handle(e._lastText) };
                 break;
             case "sys.dm_exec_sql_text":
-            case "sys.dm_exec_input_buffer":
                 foreach (var e in Live.Values)
                 {
-                    if (view == "sys.dm_exec_input_buffer") { if (args.Count > 0 && Convert.ToInt64(args[0]) == e.Spid) yield return new object[] { null, "Language Event", 0, e._lastText }; continue; }
                     yield return new object[] { Handle(e._lastText), DatabaseId(e.CurrentDb), null, null, false, e._lastText };
                     if (e._requestText != null && e._requestText != e._lastText) yield return new object[] { Handle(e._requestText), DatabaseId(e.CurrentDb), null, null, false, e._requestText };
                 }
                 break;
             case "sys.dm_db_index_physical_stats":
                 foreach (var row in IndexPhysicalStats(args)) yield return row;
+                break;
+            // the machine the stand-in runs on, and its own process
+            case "sys.dm_os_sys_info":
+                {
+                    var memory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024;
+                    int cpus = Environment.ProcessorCount;
+                    yield return new object[] { cpus, 1, memory, Environment.WorkingSet / 1024, memory, Environment.TickCount64, System.Diagnostics.Process.GetCurrentProcess().StartTime, cpus, 512, "NONE", 1, cpus, 1 };
+                    break;
+                }
+            case "sys.dm_os_sys_memory":
+                {
+                    var info = File.Exists("/proc/meminfo") ? File.ReadAllLines("/proc/meminfo").Select(l => l.Split(':')).Where(l => l.Length == 2).ToDictionary(l => l[0], l => long.Parse(l[1].Trim().Split(' ')[0], CultureInfo.InvariantCulture)) : new Dictionary<string, long>();
+                    long total = info.GetValueOrDefault("MemTotal", GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024);
+                    yield return new object[] { total, info.GetValueOrDefault("MemAvailable", total), info.GetValueOrDefault("SwapTotal"), info.GetValueOrDefault("SwapFree"), "Available physical memory is high" };
+                    break;
+                }
+            case "sys.dm_os_process_memory":
+                yield return new object[] { Environment.WorkingSet / 1024, 0L, 100, false, false, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024, 0L };
                 break;
             case "sys.configurations":
                 yield return new object[] { 1544, "max server memory (MB)", 2147483647, 128, 2147483647, 2147483647, "Maximum size of server memory (MB)", true, true };
