@@ -505,6 +505,11 @@ public sealed partial class Engine : IDisposable
                 var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
                 h = ItemHint(item.GetRange(args[0].s, args[0].e - args[0].s), tokens, from, true);
             }
+            else if (item.Count > 2 && item[0].Is("DATALENGTH") && item[1].Kind == Tk.LParen) h = (SqlKind.BigInt, 0);
+            // an integer operand with an integer literal keeps the operand's type
+            else if (item.Count > 2 && item[^1].Kind == Tk.Number && !item[^1].Text.Contains('.') && item[^2].Kind == Tk.Op && item[^2].Text is "+" or "-" or "*" or "/" or "%"
+                && ItemHint(item.GetRange(0, item.Count - 2), tokens, from, nested) is { Kind: SqlKind.Int or SqlKind.BigInt or SqlKind.SmallInt or SqlKind.TinyInt } operand)
+                h = operand;
             else if (nested && from >= 0 && (item.Count == 1 || item.Count == 3 && item[1].Kind == Tk.Dot) && item[^1].Kind is Tk.Word or Tk.QuotedIdent)
                 h = ColumnHint(tokens, from, item.Count == 3 ? item[0].Text : null, item[^1].Text);
             return h;

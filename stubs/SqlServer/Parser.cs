@@ -276,7 +276,8 @@ public sealed class Parser
         }
         if (name.Count == 0 && Peek()?.Kind == Tk.Variable) { e.Dynamic = new List<Token> { Next() }; return e; }
         e.Proc = string.Join(".", name);
-        var tail = GenericTail();
+        // a statement right after the name (no ;) is the next statement, not an argument
+        var tail = Peek() is { Kind: Tk.Word } next && StartWords.Contains(next.Text) ? new List<Token>() : GenericTail();
         foreach (var (s, en) in Rewriter.SplitArgs(tail, 0, tail.Count))
         {
             var arg = tail.GetRange(s, en - s);
