@@ -57,6 +57,24 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public async Task SealStatus_CountsSealedAndUnsealedRows()
+        {
+            var integrity = new AuditIntegrityService(_db.Configuration, NullLogger<AuditIntegrityService>.Instance);
+            var before = await integrity.GetSealStatusAsync();
+            InsertChange("seal-srv", "Sales", "Orders", "INSERT", "a");
+            InsertChange("seal-srv", "Sales", "Orders", "DELETE", "b");
+            _db.Execute("EXEC usp_Aud_Seal_Chain");
+
+            var sealedAll = await integrity.GetSealStatusAsync();
+            Assert.Null(sealedAll.StatusError);
+            Assert.Equal((before.Total + 2, before.Total + 2, 0L), (sealedAll.Total, sealedAll.Sealed, sealedAll.Unsealed));
+
+            InsertChange("seal-srv", "Sales", "Orders", "UPDATE (new)", "c");
+            var one = await integrity.GetSealStatusAsync();
+            Assert.Equal((sealedAll.Total + 1, sealedAll.Sealed, 1L), (one.Total, one.Sealed, one.Unsealed));
+        }
+
+        [Fact]
         public async Task ExclusionPreview_CountsTheRowsARuleMatches()
         {
             var database = "Excl" + Guid.NewGuid().ToString("N")[..8];

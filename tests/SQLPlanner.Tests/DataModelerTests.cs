@@ -147,3 +147,44 @@ public class DataModelerTests
         Assert.Contains("types should match", issue.Message);
     }
 }
+
+/// <summary>The Data Modeler's model kept in the repository: naming rules saved and read back, and a snapshot restored over a changed model.</summary>
+[Collection("repository")]
+public class DataModelerRepositoryTests
+{
+    private readonly RepositoryDatabase _db;
+    public DataModelerRepositoryTests(RepositoryDatabase db) { _db = db; }
+
+    [Fact]
+    public async Task NamingRules_AreSavedAndUpdated_AndASnapshotRestoresTheModel()
+    {
+        var service = new DataModelerService(_db.Configuration, Microsoft.Extensions.Logging.Abstractions.NullLogger<DataModelerService>.Instance);
+        var project = await service.CreateProjectAsync("Shop " + Guid.NewGuid().ToString("N")[..6], "modeler");
+        Assert.True((await service.ImportDdlAsync(project.Id,
+            "CREATE TABLE dbo.Customer (Id int NOT NULL PRIMARY KEY, Name nvarchar(100) NULL); " +
+            "CREATE TABLE dbo.OrderHead (OrderId int NOT NULL PRIMARY KEY, CustomerId int NOT NULL, " +
+            "CONSTRAINT FK_Order_Customer FOREIGN KEY (CustomerId) REFERENCES dbo.Customer (Id));", false)).Success);
+
+        // the first save inserts the project's rules, the second updates them
+        Assert.True((await service.SaveNamingRulesAsync(project.Id, "Pascal", "Pascal", "tbl", "vw", "IX_", "FK_", true, 30)).Success);
+        Assert.True((await service.SaveNamingRulesAsync(project.Id, "Snake", "Any", "", "", "", "", false, 0)).Success);
+        var rules = await service.GetNamingRulesAsync(project.Id);
+        Assert.Equal(("Snake", "Any", false, 128), (rules.TableCase, rules.ColumnCase, rules.DisallowSpaces, rules.MaxLen));
+        Assert.Contains(await service.CheckNamingRulesAsync(project.Id), i => i.Target == "dbo.OrderHead" && i.Suggestion == "order_head");
+
+        var snapshot = await service.SnapshotProjectAsync(project.Id);
+        Assert.True(snapshot.Success, snapshot.Message);
+        var before = await service.GetDiagramAsync(project.Id);
+        Assert.True((await service.DeleteRelationshipAsync(Assert.Single(before.Relationships).RelID)).Success);
+        Assert.True((await service.DeleteTableAsync(before.Tables.Single(t => t.TableName == "Customer").TableID)).Success);
+        Assert.False((await service.GetDiagramAsync(project.Id)).Tables.Single().Columns.Single(c => c.ColumnName == "CustomerId").IsForeignKey);
+
+        Assert.True((await service.RestoreProjectAsync(project.Id, snapshot.Json)).Success);
+
+        var after = await service.GetDiagramAsync(project.Id);
+        Assert.Equal(new[] { "Customer", "OrderHead" }, after.Tables.Select(t => t.TableName).OrderBy(n => n));
+        var rel = Assert.Single(after.Relationships);
+        Assert.Equal(("FK_Order_Customer", false), (rel.ConstraintName, rel.IsIdentifying));
+        Assert.True(after.Tables.Single(t => t.TableName == "OrderHead").Columns.Single(c => c.ColumnName == "CustomerId").IsForeignKey);
+    }
+}
