@@ -1,0 +1,127 @@
+using System.Security.Claims;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.ViewEngines;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Win32.TaskScheduler;
+using SQLPlanner.Models;
+using Task = System.Threading.Tasks.Task;
+using Xunit;
+
+namespace SQLPlanner.Tests
+{
+    /// <summary>The audit pages and the audit jobs (issue 27), in the web app in-process, the stand-in as the audited server.</summary>
+    [Collection("repository")]
+    public class AuditPagesTests
+    {
+        private readonly WebApplicationFactory<Program> _app;
+        private readonly RepositoryDatabase _db;
+
+        public AuditPagesTests(RepositoryDatabase db)
+        {
+            _db = db;
+            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
+        }
+
+        public static TheoryData<string, string, object?, string> Views() => new()
+        {
+            { "Audit", "Index", new AuditDashboardViewModel { ByServer = { new() { ServerAddress = "sql01", TotalDML = 3 } } }, "/Audit/AuditLogs?server=sql01" },
+            { "Audit", "AuditLogs", new AuditLogsViewModel { ServerOptions = { "sql01", "sql02" }, SelectedServers = { "sql02" } }, "<option value=\"sql02\" selected=\"selected\">" },
+            { "Audit", "Export", new AuditExportViewModel { UserOptions = { "joe" } }, "<option>joe</option>" },
+            { "Audit", "Integrity", new AuditIntegrityViewModel { Sealed = 1234, StatusError = "seal failed" }, "1,234" },
+            { "Audit", "Exclusions", new List<AuditExclusionRuleRow> { new() { RuleID = 5, RuleName = "svc", MatchLogin = "svc%" } }, "Login LIKE svc%" },
+            { "Audit", "Alerts", new List<AuditAlertRuleRow> { new() { AlertRuleID = 3, RuleName = "Drops", MatchActionId = "DR" } }, "Failed login rule" },
+            { "Audit", "PermissionDenied", new AuditPermissionDeniedViewModel { ServerOptions = { "sql01" } }, "/Audit/PermissionDeniedData" },
+            { "Audit", "NewJob", null, "/AuditJob/CreateCdc" },
+            { "AuditJob", "Index", new AuditJobsIndexModel { Cdc = { new() { JobId = "j22", JobType = 22, JobName = "cdc1" } } }, "/AuditJob/CreateCdc?jobId=j22" },
+            { "AuditJob", "CreateServerLevel", new CreateServerLevelAuditFormModel { Connected = true, ServerName = "sql01", Groups = { new() { ActionGroupName = "FAILED_LOGIN_GROUP", Selected = true } } },
+              "value=\"FAILED_LOGIN_GROUP\" checked=\"checked\"" },
+            { "AuditJob", "EditServerLevel", new EditServerLevelAuditFormModel { JobId = "j21", AuditJobs = { new("j21", "sql01 | audit") } }, "<option value=\"j21\" selected=\"selected\">" },
+            { "AuditJob", "CreateCdc", new CreateCdcAuditFormModel { EditJobId = "j22", Connected = true, Databases = { "Sales" },
+              SelectedObjects = { new() { DatabaseName = "Sales", SchemaName = "dbo", TableName = "Orders", Ins = true } } }, "\"tableName\":\"Orders\"" },
+        };
+
+        [Theory]
+        [MemberData(nameof(Views))]
+        public async Task Page_RendersItsModel_OnTheLayout(string controller, string action, object? model, string marker)
+        {
+            using var scope = _app.Services.CreateScope();
+            var http = new DefaultHttpContext
+            {
+                RequestServices = scope.ServiceProvider,
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
+            };
+            http.SetEndpoint(new Endpoint(null, null, null));
+            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = action } };
+            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = action } });
+            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, action, isMainPage: true).EnsureSuccessful(null).View;
+            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
+            viewData["Fired"] = new List<AuditAlertFiredRow> { new() { RuleName = "Failed login rule", LoginName = "hacker" } };
+            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
+            await using var html = new StringWriter();
+
+            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
+
+            Assert.Contains("class=\"sp-shell\"", html.ToString());
+            Assert.Contains("/Audit/Integrity", html.ToString());   // the area's links
+            Assert.Contains(marker, html.ToString());
+        }
+
+        [Fact]
+        public async Task ServerLevelAuditJob_SavedOnTheTarget_RegistersItsTask_AndDeleteRemovesIt()
+        {
+            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
+            await client.PostAsync("/Account/Login", Form(login, ("UserName", "admin"), ("Password", "Admin#2026")));
+            var target = new SqlConnectionStringBuilder(_db.ConnectionString);
+            var page = await (await client.GetAsync("/AuditJob/CreateServerLevel")).Content.ReadAsStringAsync();
+
+            page = await (await client.PostAsync("/AuditJob/ConnectServerLevel", Form(page, ("ServerName", target.DataSource), ("UserID", target.UserID),
+                ("Password", target.Password), ("CategoryLogin", "true"), ("CategoryDdl", "false"), ("CategoryOperation", "false"), ("CategorySecurity", "false")))).Content.ReadAsStringAsync();
+            Assert.Contains("value=\"FAILED_LOGIN_GROUP\" checked=\"checked\"", page);
+            var job = "audit-" + Guid.NewGuid().ToString("N")[..8];
+            var noGroup = await Json(client.PostAsync("/AuditJob/SaveServerLevelJob", Form(page, ("ServerName", target.DataSource), ("JobName", job))));
+            Assert.Equal("Please select at least one Audit Group name.", noGroup.GetProperty("message").GetString());
+
+            var saved = await Json(client.PostAsync("/AuditJob/SaveServerLevelJob", Form(page, ("ServerName", target.DataSource), ("JobName", job),
+                ("ExtendedDataPathNonWindows", Path.GetTempPath()), ("selectedGroups", "FAILED_LOGIN_GROUP"), ("selectedGroups", "SUCCESSFUL_LOGIN_GROUP"))));
+            Assert.True(saved.GetProperty("success").GetBoolean(), saved.GetProperty("message").GetString());
+            var jobId = _db.Execute("SELECT JobID FROM JobMaster WHERE JobName = @n AND JobType = 21 AND IsDeleted = 0", ("@n", job))!.ToString()!;
+            var taskName = (string)_db.Execute("SELECT ScheduleName FROM ScheduleDetailMaster WHERE JobID = @j AND IsDataPullType = 1", ("@j", jobId))!;
+            using (var ts = new TaskService())
+                Assert.Equal(jobId, Assert.Single(ts.GetTask(taskName)!.Definition.Actions).Arguments);
+            using (var master = new SqlConnection(new SqlConnectionStringBuilder(_db.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
+            using (var specs = new SqlCommand("SELECT COUNT(*) FROM sys.server_audit_specification_details WHERE audit_action_name IN ('FAILED_LOGIN_GROUP', 'SUCCESSFUL_LOGIN_GROUP')", master))
+            {
+                master.Open();
+                Assert.Equal(2, Convert.ToInt32(specs.ExecuteScalar()));
+            }
+
+            var list = await (await client.GetAsync("/AuditJob/Index")).Content.ReadAsStringAsync();
+            Assert.Contains($"data-id=\"{jobId}\"", list);
+            var deleted = await Json(client.PostAsync("/AuditJob/DeleteJob", Form(list, ("jobId", jobId), ("deleteHistoricalData", "false"))));
+            Assert.True(deleted.GetProperty("success").GetBoolean(), deleted.GetProperty("message").GetString());
+            using (var ts = new TaskService())
+                Assert.Null(ts.GetTask(taskName));
+            Assert.Equal(1, Convert.ToInt32(_db.Execute("SELECT IsDeleted FROM JobMaster WHERE JobID = @j", ("@j", jobId))));
+        }
+
+        private static FormUrlEncodedContent Form(string page, params (string Key, string Value)[] fields) =>
+            new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)).Append(new("__RequestVerificationToken",
+                Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value)));
+
+        private static async Task<JsonElement> Json(Task<HttpResponseMessage> response) =>
+            JsonDocument.Parse(await (await response).Content.ReadAsStringAsync()).RootElement;
+    }
+}
