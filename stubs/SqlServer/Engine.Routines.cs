@@ -50,7 +50,8 @@ public sealed partial class Engine
                 outDefs.Add(rest);
                 continue;
             }
-            outDefs.Add(StripOptions(def));
+            // a uniqueidentifier compares as a GUID: its text in any case
+            outDefs.Add(typeText.Equals("UNIQUEIDENTIFIER", StringComparison.OrdinalIgnoreCase) ? StripOptions(def).Append(new Token(Tk.Word, "COLLATE NOCASE")).ToList() : StripOptions(def));
         }
         // a table-level primary key on the identity column was dropped above; any other key on it stays
         var create = new List<Token> { new(Tk.Word, "CREATE"), new(Tk.Word, temp ? "TEMP" : ""), new(Tk.Word, "TABLE"), new(Tk.QuotedIdent, table), new(Tk.LParen, "(") };
