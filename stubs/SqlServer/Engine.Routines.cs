@@ -50,7 +50,7 @@ public sealed partial class Engine
                 outDefs.Add(rest);
                 continue;
             }
-            outDefs.Add(StripOptions(def));
+            outDefs.Add(CaseInsensitive(StripOptions(def), typeText));
         }
         // a table-level primary key on the identity column was dropped above; any other key on it stays
         var create = new List<Token> { new(Tk.Word, "CREATE"), new(Tk.Word, temp ? "TEMP" : ""), new(Tk.Word, "TABLE"), new(Tk.QuotedIdent, table), new(Tk.LParen, "(") };
@@ -69,6 +69,13 @@ public sealed partial class Engine
             foreach (var (c, t) in declared)
                 if (Types.FromName(t) != null) _catalog.SetDeclaredType(_db, table, c, t);
         Done(0, false);
+    }
+
+    /// <summary>Text and uniqueidentifier columns compare, group and sort without regard to case, as under SQL Server's default collation.</summary>
+    private static List<Token> CaseInsensitive(List<Token> def, string type)
+    {
+        if (Types.FromName(type) is not { Kind: SqlKind.NVarChar or SqlKind.Guid } || def.Any(x => x.Is("COLLATE"))) return def;
+        return def.Concat(new[] { new Token(Tk.Word, "COLLATE"), new Token(Tk.Word, "NOCASE") }).ToList();
     }
 
     private static List<Token> StripMax(List<Token> def)
@@ -116,13 +123,15 @@ public sealed partial class Engine
         var cols = Rewriter.SplitArgs(tokens, add + 1, tokens.Count);
         for (int i = 0; i < cols.Count - 1; i++)
         {
-            var one = head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(StripMax(tokens.GetRange(cols[i].s, cols[i].e - cols[i].s))).ToList();
+            var one = head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(AddedColumn(tokens.GetRange(cols[i].s, cols[i].e - cols[i].s))).ToList();
             using var cmd = Command(one);
             try { cmd.ExecuteNonQuery(); } catch (SqliteException e) { throw Map(e, cmd.CommandText); }
         }
         var last = cols[^1];
-        return head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(StripMax(tokens.GetRange(last.s, last.e - last.s))).ToList();
+        return head.Concat(new[] { new Token(Tk.Word, "ADD"), new Token(Tk.Word, "COLUMN") }).Concat(AddedColumn(tokens.GetRange(last.s, last.e - last.s))).ToList();
     }
+
+    private static List<Token> AddedColumn(List<Token> def) => CaseInsensitive(StripMax(def), def.Count > 1 ? def[1].Text : "");
 
     private static List<Token> CreateIndex(List<Token> tokens)
     {
@@ -137,7 +146,8 @@ public sealed partial class Engine
 
     private void CreateTempTable(string table, List<(string Name, string Type)> cols)
     {
-        var sql = "CREATE TEMP TABLE \"" + table + "\" (" + string.Join(", ", cols.Select(c => "\"" + c.Name.Replace("\"", "\"\"") + "\" " + (c.Type.Contains("IDENTITY", StringComparison.OrdinalIgnoreCase) ? "INTEGER" : c.Type.Replace("(MAX)", "", StringComparison.OrdinalIgnoreCase)))) + ")";
+        var sql = "CREATE TEMP TABLE \"" + table + "\" (" + string.Join(", ", cols.Select(c => "\"" + c.Name.Replace("\"", "\"\"") + "\" " + (c.Type.Contains("IDENTITY", StringComparison.OrdinalIgnoreCase) ? "INTEGER" : c.Type.Replace("(MAX)", "", StringComparison.OrdinalIgnoreCase))
+            + (Types.FromName(c.Type) is { Kind: SqlKind.NVarChar or SqlKind.Guid } ? " COLLATE NOCASE" : ""))) + ")";
         NonQuery(sql);
     }
 

@@ -72,6 +72,7 @@ public static class Types
             case byte[]: return v;
             case string s when kind is SqlKind.Int or SqlKind.BigInt or SqlKind.SmallInt or SqlKind.TinyInt or SqlKind.Bit:
                 return long.TryParse(s.Trim(), out var l) ? l : s;
+            case string s when kind == SqlKind.Guid && Guid.TryParse(s, out var gs): return gs.ToString().ToUpperInvariant();
             case string s when kind is SqlKind.Float or SqlKind.Decimal:
                 return double.TryParse(s.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dd) ? dd : s;
             default: return v is string ? v : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
