@@ -506,6 +506,20 @@ public sealed partial class Engine : IDisposable
                 h = ItemHint(item.GetRange(args[0].s, args[0].e - args[0].s), tokens, from, true);
             }
             else if (item.Count > 2 && item[0].Is("DATALENGTH") && item[1].Kind == Tk.LParen) h = (SqlKind.BigInt, 0);
+            // SUM and AVG of an integer column are int (bigint for bigint), of decimal decimal(38, s), of float float
+            else if (item.Count > 3 && (item[0].Is("SUM") || item[0].Is("AVG")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
+            {
+                var arg = item.GetRange(2, item.Count - 3);
+                if (arg.Count > 0 && arg[0].Is("DISTINCT")) arg.RemoveAt(0);
+                h = ItemHint(arg, tokens, from, true) switch
+                {
+                    { Kind: SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Int } => (SqlKind.Int, 0),
+                    { Kind: SqlKind.BigInt } => (SqlKind.BigInt, 0),
+                    { Kind: SqlKind.Decimal } d => (SqlKind.Decimal, item[0].Is("AVG") ? Math.Max(d.Scale, (byte)6) : d.Scale),
+                    { Kind: SqlKind.Float } => (SqlKind.Float, 0),
+                    _ => null,
+                };
+            }
             // an integer operand with an integer literal keeps the operand's type
             else if (item.Count > 2 && item[^1].Kind == Tk.Number && !item[^1].Text.Contains('.') && item[^2].Kind == Tk.Op && item[^2].Text is "+" or "-" or "*" or "/" or "%"
                 && ItemHint(item.GetRange(0, item.Count - 2), tokens, from, nested) is { Kind: SqlKind.Int or SqlKind.BigInt or SqlKind.SmallInt or SqlKind.TinyInt } operand)
@@ -602,6 +616,9 @@ public sealed partial class Engine : IDisposable
         if (m.Contains("NOT NULL constraint failed")) return new TsqlException(515, "Cannot insert the value NULL into a column that does not allow nulls. " + m);
         if (m.Contains("FOREIGN KEY constraint failed")) return new TsqlException(547, "The statement conflicted with a FOREIGN KEY constraint.");
         if (m.Contains("already exists")) return new TsqlException(2714, "There is already an object with that name in the database. " + m);
+        // a T-SQL conversion error raised inside a function comes back as its own text
+        var conversion = System.Text.RegularExpressions.Regex.Match(m, "'(Conversion failed.*)'");
+        if (conversion.Success) return new TsqlException(conversion.Value.Contains("uniqueidentifier") ? 8169 : conversion.Value.Contains("date") ? 241 : 245, conversion.Groups[1].Value);
         return new TsqlException(50000, "The stand-in cannot run this statement (" + m.Replace("SQLite Error 1: ", "") + "): " + (sql.Length > 400 ? sql[..400] + "..." : sql));
     }
 }

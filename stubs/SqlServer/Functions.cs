@@ -223,7 +223,8 @@ public static class Functions
             case SqlKind.Date:
                 return Date(v).Date.ToString(Types.DateFormat, Inv);
             case SqlKind.Guid:
-                return Guid.Parse(System.Convert.ToString(v, Inv)).ToString().ToUpperInvariant();
+                return Guid.TryParse(System.Convert.ToString(v, Inv), out var g) ? g.ToString().ToUpperInvariant()
+                    : throw new TsqlException(8169, "Conversion failed when converting from a character string to uniqueidentifier.");
             case SqlKind.VarBinary:
                 {
                     // styles 1 and 2 read the text as hexadecimal, with and without 0x
