@@ -480,56 +480,55 @@ public sealed partial class Engine : IDisposable
 
     private (SqlKind Kind, byte Scale)? ItemHint(List<Token> item, List<Token> tokens, int from, bool nested)
     {
+        (SqlKind, byte)? h = null;
+        // a function call that is the whole item
+        bool call = item.Count > 2 && item[0].Kind == Tk.Word && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1;
+        if (call && item.Count > 3 && (item[0].Is("CAST") || item[0].Is("TRY_CAST")))
         {
-            (SqlKind, byte)? h = null;
-            if (item.Count > 3 && (item[0].Is("CAST") || item[0].Is("TRY_CAST")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
-            {
-                int asIn = Rewriter.FindTopLevel(item, 2, item.Count - 1, "AS");
-                if (asIn > 0) h = Types.FromName(string.Concat(item.GetRange(asIn + 1, item.Count - asIn - 2).Select(x => x.Text)));
-            }
-            else if (item.Count > 3 && (item[0].Is("CONVERT") || item[0].Is("TRY_CONVERT")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
-            {
-                var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
-                h = Types.FromName(string.Concat(item.GetRange(args[0].s, args[0].e - args[0].s).Select(x => x.Text)));
-            }
-            else if (item.Count == 1 && item[0].Kind == Tk.Variable && _vars.TryGetValue(item[0].Text, out var v) && v.TableName == null)
-                h = (v.Kind, Types.FromName(v.Type)?.Scale ?? 0);
-            else if (item.Count > 2 && item[0].Is("COUNT") && item[1].Kind == Tk.LParen) h = (SqlKind.Int, 0);
-            else if (item.Count > 2 && item[0].Is("COUNT_BIG") && item[1].Kind == Tk.LParen) h = (SqlKind.BigInt, 0);
-            else if (item.Count > 2 && (item[0].Is("GETDATE") || item[0].Is("GETUTCDATE") || item[0].Is("SYSDATETIME") || item[0].Is("SYSUTCDATETIME") || item[0].Is("DATEADD"))) h = (SqlKind.DateTime, 0);
-            else if (item.Count > 2 && item[0].Is("NEWID")) h = (SqlKind.Guid, 0);
-            else if (item.Count > 2 && item[0].Is("SCOPE_IDENTITY")) h = (SqlKind.Decimal, 0);
-            // ISNULL keeps its first argument's type; MAX and MIN their argument's
-            else if (item.Count > 3 && (item[0].Is("ISNULL") || item[0].Is("MAX") || item[0].Is("MIN")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
-            {
-                var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
-                h = ItemHint(item.GetRange(args[0].s, args[0].e - args[0].s), tokens, from, true);
-            }
-            else if (item.Count > 2 && item[0].Is("DATALENGTH") && item[1].Kind == Tk.LParen) h = (SqlKind.BigInt, 0);
-            // SUM and AVG of an integer column are int (bigint for bigint), of decimal decimal(38, s), of float float
-            else if (item.Count > 3 && (item[0].Is("SUM") || item[0].Is("AVG")) && item[1].Kind == Tk.LParen && Rewriter.MatchParen(item, 1) == item.Count - 1)
-            {
-                var arg = item.GetRange(2, item.Count - 3);
-                if (arg.Count > 0 && arg[0].Is("DISTINCT")) arg.RemoveAt(0);
-                h = ItemHint(arg, tokens, from, true) switch
-                {
-                    { Kind: SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Int } => (SqlKind.Int, 0),
-                    { Kind: SqlKind.BigInt } => (SqlKind.BigInt, 0),
-                    { Kind: SqlKind.Decimal } d => (SqlKind.Decimal, item[0].Is("AVG") ? Math.Max(d.Scale, (byte)6) : d.Scale),
-                    { Kind: SqlKind.Float } => (SqlKind.Float, 0),
-                    _ => null,
-                };
-            }
-            // an integer operand with an integer literal keeps the operand's type
-            else if (item.Count > 2 && item[^1].Kind == Tk.Number && !item[^1].Text.Contains('.') && item[^2].Kind == Tk.Op && item[^2].Text is "+" or "-" or "*" or "/" or "%"
-                && ItemHint(item.GetRange(0, item.Count - 2), tokens, from, nested) is { Kind: SqlKind.Int or SqlKind.BigInt or SqlKind.SmallInt or SqlKind.TinyInt } operand)
-                h = operand;
-            else if (nested && from >= 0 && (item.Count == 1 || item.Count == 3 && item[1].Kind == Tk.Dot) && item[^1].Kind is Tk.Word or Tk.QuotedIdent)
-                h = ColumnHint(tokens, from, item.Count == 3 ? item[0].Text : null, item[^1].Text);
-            return h;
+            int asIn = Rewriter.FindTopLevel(item, 2, item.Count - 1, "AS");
+            if (asIn > 0) h = Types.FromName(string.Concat(item.GetRange(asIn + 1, item.Count - asIn - 2).Select(x => x.Text)));
         }
+        else if (call && item.Count > 3 && (item[0].Is("CONVERT") || item[0].Is("TRY_CONVERT")))
+        {
+            var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
+            h = Types.FromName(string.Concat(item.GetRange(args[0].s, args[0].e - args[0].s).Select(x => x.Text)));
+        }
+        else if (item.Count == 1 && item[0].Kind == Tk.Variable && _vars.TryGetValue(item[0].Text, out var v) && v.TableName == null)
+            h = (v.Kind, Types.FromName(v.Type)?.Scale ?? 0);
+        else if (call && item[0].Is("COUNT")) h = (SqlKind.Int, 0);
+        else if (call && item[0].Is("COUNT_BIG")) h = (SqlKind.BigInt, 0);
+        else if (call && (item[0].Is("GETDATE") || item[0].Is("GETUTCDATE") || item[0].Is("SYSDATETIME") || item[0].Is("SYSUTCDATETIME") || item[0].Is("DATEADD"))) h = (SqlKind.DateTime, 0);
+        else if (call && item[0].Is("NEWID")) h = (SqlKind.Guid, 0);
+        else if (call && item[0].Is("SCOPE_IDENTITY")) h = (SqlKind.Decimal, 0);
+        // ISNULL keeps its first argument's type; MAX and MIN their argument's
+        else if (call && item.Count > 3 && (item[0].Is("ISNULL") || item[0].Is("MAX") || item[0].Is("MIN")))
+        {
+            var args = Rewriter.SplitArgs(item, 2, item.Count - 1);
+            h = ItemHint(item.GetRange(args[0].s, args[0].e - args[0].s), tokens, from, true);
+        }
+        else if (call && item[0].Is("DATALENGTH")) h = (SqlKind.BigInt, 0);
+        // SUM and AVG of an integer column are int (bigint for bigint), of decimal decimal(38, s), of float float
+        else if (call && item.Count > 3 && (item[0].Is("SUM") || item[0].Is("AVG")))
+        {
+            var arg = item.GetRange(2, item.Count - 3);
+            if (arg.Count > 0 && arg[0].Is("DISTINCT")) arg.RemoveAt(0);
+            h = ItemHint(arg, tokens, from, true) switch
+            {
+                { Kind: SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Int } => (SqlKind.Int, 0),
+                { Kind: SqlKind.BigInt } => (SqlKind.BigInt, 0),
+                { Kind: SqlKind.Decimal } d => (SqlKind.Decimal, item[0].Is("AVG") ? Math.Max(d.Scale, (byte)6) : d.Scale),
+                { Kind: SqlKind.Float } => (SqlKind.Float, 0),
+                _ => null,
+            };
+        }
+        // an integer operand with an integer literal keeps the operand's type
+        else if (item.Count > 2 && item[^1].Kind == Tk.Number && !item[^1].Text.Contains('.') && item[^2].Kind == Tk.Op && item[^2].Text is "+" or "-" or "*" or "/" or "%"
+            && ItemHint(item.GetRange(0, item.Count - 2), tokens, from, nested) is { Kind: SqlKind.Int or SqlKind.BigInt or SqlKind.SmallInt or SqlKind.TinyInt } operand)
+            h = operand;
+        else if (nested && from >= 0 && (item.Count == 1 || item.Count == 3 && item[1].Kind == Tk.Dot) && item[^1].Kind is Tk.Word or Tk.QuotedIdent)
+            h = ColumnHint(tokens, from, item.Count == 3 ? item[0].Text : null, item[^1].Text);
+        return h;
     }
-
     /// <summary>The declared type of a column of one of the tables the FROM clause at from names.</summary>
     private (SqlKind Kind, byte Scale)? ColumnHint(List<Token> tokens, int from, string qualifier, string column)
     {
