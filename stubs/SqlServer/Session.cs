@@ -57,6 +57,7 @@ public sealed class Session
         }
         catch (IOException) { }
         catch (SocketException) { }
+        catch (Exception) { }       // a failure before login ends this connection only
         finally { _engine?.Dispose(); }
     }
 
