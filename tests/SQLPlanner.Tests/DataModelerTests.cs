@@ -170,6 +170,9 @@ public class DataModelerDiagramTests
         Assert.Equal(("dbo", "Customer", 40, 80), (shown.SchemaName, shown.TableName, shown.X_Position, shown.Y_Position));
         Assert.True(shown.BoxWidth > 0);
         Assert.Equal("Id", Assert.Single(shown.Columns).ColumnName);
+    }
+}
+
 /// <summary>The Data Modeler's model kept in the repository: naming rules saved and read back, and a snapshot restored over a changed model.</summary>
 [Collection("repository")]
 public class DataModelerRepositoryTests
