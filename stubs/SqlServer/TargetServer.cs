@@ -191,7 +191,7 @@ public sealed partial class Engine
             }
             var path = _catalog.PathOf(n);
             byte[] sid = new byte[] { 1 };
-            if (owners.TryGetValue(n, out var owner) && !owner.Equals("sa", StringComparison.OrdinalIgnoreCase)) sid = logins.TryGetValue(owner, out var l) ? Sid(owner) : null;
+            if (owners.TryGetValue(n, out var owner) && !owner.Equals("sa", StringComparison.OrdinalIgnoreCase)) sid = logins.ContainsKey(owner) ? Sid(owner) : null;
             list.Add(new DatabaseInfo(n, id, File.Exists(path) ? File.GetCreationTime(path) : DateTime.Today, k >= 0 && k != 2 ? "SIMPLE" : "FULL", cdc.Contains(n), sid, path));
         }
         return list.OrderBy(d => d.Id).ToList();
