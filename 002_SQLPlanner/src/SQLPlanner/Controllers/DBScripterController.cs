@@ -206,7 +206,7 @@ public class DBScripterController : Controller
 
         // This never throws. Every registration failure becomes a warning, so the schedule row
         // below is written even when no task was registered.
-        RegisterDBScripterScheduleTask(taskName, model.JobId, model, warnings);
+        RegisterDBScripterScheduleTask(_consoleAppPath, _logger, taskName, model.JobId, model, warnings);
 
         await UpsertScheduleRowAsync(cn, model.JobId, model, existingScheduleId, taskName, description);
 
@@ -253,11 +253,12 @@ public class DBScripterController : Controller
     }
 
     #region Schedule helpers
+    // BackupJobController saves its job's schedule through these too.
 
     /// <summary>
     /// Returns "" when valid. A mode other than ONCE, DAILY or WEEKLY passes every check.
     /// </summary>
-    private static string ValidateSchedule(BackupScheduleModel m)
+    internal static string ValidateSchedule(BackupScheduleModel m)
     {
         if (m.Mode == "ONCE" && (string.IsNullOrWhiteSpace(m.StartDate) || string.IsNullOrWhiteSpace(m.StartTime)))
             return "Please pick a date and time for the one-time schedule.";
@@ -326,7 +327,7 @@ public class DBScripterController : Controller
     /// A new ScheduleID is created only on first save. Later saves update that row in place, so the
     /// id stays the same while ScheduleName moves to the new task name.
     /// </summary>
-    private static async Task UpsertScheduleRowAsync(SqlConnection cn, string jobId, BackupScheduleModel model, string? existingScheduleId, string scheduleName, string description)
+    internal static async Task UpsertScheduleRowAsync(SqlConnection cn, string jobId, BackupScheduleModel model, string? existingScheduleId, string scheduleName, string description)
     {
         var scheduleId = existingScheduleId ?? Guid.NewGuid().ToString();
         // A single column holds both intervals. WEEKLY stores the week count and every other mode
@@ -387,7 +388,7 @@ public class DBScripterController : Controller
     /// <summary>
     /// Human-readable summary, stored as the schedule's description.
     /// </summary>
-    private static string BuildScheduleDescription(BackupScheduleModel m)
+    internal static string BuildScheduleDescription(BackupScheduleModel m)
     {
         if (m.Mode == "ONCE")
             return $"Occurs once on {m.StartDate}, starting at {m.StartTime}.";
@@ -404,7 +405,7 @@ public class DBScripterController : Controller
     /// Every character that is not a letter or digit becomes '_', and the result is cut to 50
     /// characters. For example, "Sales DB.v2" gives "Sales_DB_v2".
     /// </summary>
-    private static string SanitizeForTaskName(string s)
+    internal static string SanitizeForTaskName(string s)
     {
         var sb = new System.Text.StringBuilder();
         foreach (var ch in s)
@@ -413,9 +414,9 @@ public class DBScripterController : Controller
         return cleaned.Length > 50 ? cleaned[..50] : cleaned;
     }
 
-    private void RegisterDBScripterScheduleTask(string taskName, string jobId, BackupScheduleModel model, List<string> warnings)
+    internal static void RegisterDBScripterScheduleTask(string? consoleAppPath, ILogger logger, string taskName, string jobId, BackupScheduleModel model, List<string> warnings)
     {
-        if (string.IsNullOrWhiteSpace(_consoleAppPath))
+        if (string.IsNullOrWhiteSpace(consoleAppPath))
         {
             warnings.Add("Scheduled task not registered: ConsoleApplicationPath is not configured.");
             return;
@@ -428,7 +429,7 @@ public class DBScripterController : Controller
             task.RegistrationInfo.Description = "SQL Planner DB Scripter schedule: " + taskName;
 
             // The console application receives the job id as its only argument.
-            task.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(_consoleAppPath, jobId, null));
+            task.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(consoleAppPath, jobId, null));
 
             if (model.Mode == "ONCE")
             {
@@ -568,7 +569,7 @@ public class DBScripterController : Controller
         catch (Exception ex)
         {
             warnings.Add("Scheduled task registration failed: " + ex.Message + " (run elevated to register under SYSTEM).");
-            _logger.LogWarning(ex, "RegisterDBScripterScheduleTask failed for {TaskName}", taskName);
+            logger.LogWarning(ex, "RegisterDBScripterScheduleTask failed for {TaskName}", taskName);
         }
     }
 

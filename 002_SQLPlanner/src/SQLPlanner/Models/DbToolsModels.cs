@@ -285,3 +285,35 @@ public class SqlLoginSetupFormModel
     public bool BackupPermission { get; set; }
     public bool AuditPermission { get; set; }
 }
+
+// ---------------------------------------------------------------------
+// SQL Backup job
+// ---------------------------------------------------------------------
+
+/// <summary>
+/// A backup job as the Create page posts it: the chosen databases, the options that
+/// BackupJobConfiguration holds, the job's notification and its schedule. BackupType is FULL,
+/// DIFFERENTIAL or LOG; StorageLocationID is SERVER_DISK or SHARED_DIRECTORY.
+/// </summary>
+public class BackupJobSaveRequest
+{
+    public List<string> Databases { get; set; } = new();
+    public string JobName { get; set; } = "";
+    public string? JobDescription { get; set; }
+    public string BackupType { get; set; } = "FULL";
+    public string StorageLocationID { get; set; } = "SERVER_DISK";
+    public string StorageLocationPath { get; set; } = "";
+    public bool Compression { get; set; }
+    public bool CopyOnly { get; set; }
+    public bool ContinueOnError { get; set; }
+    public bool VerifyBackup { get; set; }
+    public bool PerformChecksum { get; set; }
+    public bool EncryptionEnabled { get; set; }
+    public string? EncryptionAlgorithm { get; set; }
+    public string? EncryptionCertificate { get; set; }
+    public bool IsEnabledDeleteBackupFile { get; set; }
+    public int DeleteAfterNday { get; set; }
+    public int SendEmailOn { get; set; }
+    public string? EmailAddress { get; set; }
+    public BackupScheduleModel Schedule { get; set; } = new();
+}
