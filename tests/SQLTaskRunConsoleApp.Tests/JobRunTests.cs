@@ -62,11 +62,10 @@ namespace SQLTaskRunConsoleApp.Tests
             Guid job = Guid.NewGuid();
             // the threshold row the web app's alert job writes for "SQL error log" (AlertController.BuildThresholdSpecs)
             Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, PullData_Interval_Hour) VALUES (@j, 'SQLLOGERROR', '10', 'NOT_REQUIRED', 1, 1)", "@j", job);
-            // The stand-in has no server audits yet: the catalog rows of a stopped one, in its master database.
+            // A server audit that is stopped, made on the stand-in as on a server.
             using (var cn = new SqlConnection(new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
-            using (var cmd = new SqlCommand("DROP TABLE IF EXISTS [sys.server_audits]; DROP TABLE IF EXISTS [sys.dm_server_audit_status]; " +
-                "CREATE TABLE [sys.server_audits] (audit_id int, name nvarchar(128)); CREATE TABLE [sys.dm_server_audit_status] (audit_id int, status_desc nvarchar(60)); " +
-                "INSERT INTO [sys.server_audits] VALUES (7, N'SQLPlanner_ServerAudit')", cn))
+            using (var cmd = new SqlCommand("IF NOT EXISTS (SELECT 1 FROM sys.server_audits WHERE name = 'SQLPlanner_ServerAudit') " +
+                "CREATE SERVER AUDIT [SQLPlanner_ServerAudit] TO FILE (FILEPATH = N'/tmp/'); ALTER SERVER AUDIT [SQLPlanner_ServerAudit] WITH (STATE = OFF);", cn))
             {
                 cn.Open();
                 cmd.ExecuteNonQuery();
