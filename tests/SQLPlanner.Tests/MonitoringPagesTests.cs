@@ -52,6 +52,8 @@ namespace SQLPlanner.Tests
             { "WindowsServer", "DiskUsage", null, "DiskStorageTrendData" },
             { "WindowsServer", "ProcessPerformance", new WindowsServerDashboardViewModel { Servers = Servers }, "id=\"processDetailModal\"" },
             { "WindowsServer", "AlertDetails", new WindowsServerDashboardViewModel { Servers = Servers }, "AlertCategoryDetailsData" },
+            { "Analysis", "WaitAnalysis", new WaitAnalysisViewModel { Servers = { new() { Value = "0", Text = "All Servers" }, new() { Value = "42", Text = "PG15" } }, SelectedServer = "42" },
+              "<option value=\"42\" selected=\"selected\">PG15</option>" },
         };
 
         [Theory]
