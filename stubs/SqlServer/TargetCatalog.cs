@@ -90,7 +90,6 @@ public sealed partial class Engine
 
     private static readonly string[] TableFunctions = { "dm_exec_sql_text", "dm_exec_query_plan", "dm_exec_text_query_plan", "dm_exec_plan_attributes", "dm_db_index_physical_stats", "dm_io_virtual_file_stats", "dm_os_volume_stats" };
 
-    private Dictionary<string, int> _cursorStatus;     // set by the cursor statements (TargetAdmin.cs)
     private List<TableMeta> _tablesMeta;
     private List<ModuleMeta> _modulesMeta;
 
