@@ -58,6 +58,7 @@ public static class Functions
         cn.CreateFunction("tsql_datepart", (string part, object d) => d == null ? (long?)null : DatePart(part, Date(d)));
         cn.CreateFunction("tsql_datename", (string part, object d) => d == null ? null : DateName(part, Date(d)));
         cn.CreateFunction("tsql_convert", (string type, object v, object style) => Convert(type, v, style));
+        cn.CreateFunction("tsql_try_convert", (string type, object v, object style) => TryConvert(type, v, style));
         cn.CreateFunction("hashbytes", (string algorithm, object v) => HashBytes(algorithm, v));
         cn.CreateFunction("tsql_split_json", (string s, string sep) => s == null ? "[]" : System.Text.Json.JsonSerializer.Serialize(s.Split(sep ?? ",")));
         cn.CreateFunction("tsql_xml_escape", (string v) => v?.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r", "&#x0D;"));
@@ -253,6 +254,13 @@ public static class Functions
                 if (len.Success && int.TryParse(len.Groups[1].Value, out var max) && text.Length > max) text = text[..max];
                 return text;
         }
+    }
+
+    /// <summary>TRY_CAST/TRY_CONVERT: NULL where CAST/CONVERT would fail to convert.</summary>
+    private static object TryConvert(string type, object v, object style)
+    {
+        try { return Convert(type, v, style); }
+        catch (Exception e) when (e is TsqlException or FormatException or OverflowException) { return null; }
     }
 
     /// <summary>HASHBYTES: text is hashed as NVARCHAR (UTF-16), binary as it is.</summary>

@@ -142,7 +142,7 @@ public sealed partial class Rewriter
                         expr = RewriteRange(t, args[1].s, args[1].e);
                         if (args.Count > 2) style = RewriteRange(t, args[2].s, args[2].e);
                     }
-                    o.Add(new Token(Tk.Word, "tsql_convert"));
+                    o.Add(new Token(Tk.Word, name.StartsWith("TRY_") ? "tsql_try_convert" : "tsql_convert"));
                     o.Add(new Token(Tk.LParen, "("));
                     o.Add(new Token(Tk.String, TypeText(type)));
                     o.Add(new Token(Tk.Comma, ","));
