@@ -58,6 +58,7 @@ public static class Functions
         cn.CreateFunction("tsql_datepart", (string part, object d) => d == null ? (long?)null : DatePart(part, Date(d)));
         cn.CreateFunction("tsql_datename", (string part, object d) => d == null ? null : DateName(part, Date(d)));
         cn.CreateFunction("tsql_convert", (string type, object v, object style) => Convert(type, v, style));
+        cn.CreateFunction("tsql_xml_value", (object xml, string path, string type) => XmlValue(xml, path, type));
         cn.CreateFunction("tsql_try_convert", (string type, object v, object style) => TryConvert(type, v, style));
         cn.CreateFunction("hashbytes", (string algorithm, object v) => HashBytes(algorithm, v));
         cn.CreateFunction("tsql_split_json", (string s, string sep) => s == null ? "[]" : System.Text.Json.JsonSerializer.Serialize(s.Split(sep ?? ",")));
@@ -261,6 +262,15 @@ public static class Functions
     {
         try { return Convert(type, v, style); }
         catch (Exception e) when (e is TsqlException or FormatException or OverflowException) { return null; }
+    }
+
+    /// <summary>xml.value(path, type): the first node the XPath selects, converted to the type.</summary>
+    private static object XmlValue(object xml, string path, string type)
+    {
+        if (xml == null) return null;
+        using var reader = System.Xml.XmlReader.Create(new StringReader(System.Convert.ToString(xml, Inv)), new System.Xml.XmlReaderSettings { ConformanceLevel = System.Xml.ConformanceLevel.Fragment });
+        var node = new System.Xml.XPath.XPathDocument(reader).CreateNavigator().SelectSingleNode(path);
+        return node == null ? null : Convert(type, node.Value, null);
     }
 
     /// <summary>HASHBYTES: text is hashed as NVARCHAR (UTF-16), binary as it is.</summary>

@@ -91,6 +91,24 @@ public sealed partial class Rewriter
                 continue;
             }
 
+            // xml.value('xpath', 'type') on a column (alias.column)
+            if (tok.Kind is Tk.Word or Tk.QuotedIdent && (o.Count == 0 || o[^1].Kind != Tk.Dot))
+            {
+                int j = i;
+                while (j + 2 < end && t[j + 1].Kind == Tk.Dot && t[j + 2].Kind is Tk.Word or Tk.QuotedIdent) j += 2;
+                if (j > i && t[j].Is("value") && j + 1 < end && t[j + 1].Kind == Tk.LParen)
+                {
+                    int close = MatchParen(t, j + 1);
+                    o.Add(new Token(Tk.Word, "tsql_xml_value"));
+                    o.Add(new Token(Tk.LParen, "("));
+                    o.AddRange(RewriteRange(t, i, j - 1));
+                    o.Add(new Token(Tk.Comma, ","));
+                    o.AddRange(RewriteRange(t, j + 2, close));
+                    o.Add(t[close]);
+                    i = close; continue;
+                }
+            }
+
             // object names: [db].[schema].[name], db..name, dbo.name
             if (tok.Kind is Tk.Word or Tk.QuotedIdent && i + 2 < end && t[i + 1].Kind == Tk.Dot)
             {

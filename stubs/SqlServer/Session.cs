@@ -133,7 +133,7 @@ public sealed class Session
         string database = Field(8);
         if (string.IsNullOrEmpty(database)) database = "master";
 
-        if (!_settings.Accepts(user, password))
+        if (!_settings.Accepts(user, password) && !Engine.AcceptsLogin(_catalog, user, password))
         {
             Send(w => { w.Message(true, 18456, 1, 14, $"Login failed for user '{user}'.", Server, "", 1); w.Done(0xFD, TokenWriter.DoneError, 0, 0); });
             return false;

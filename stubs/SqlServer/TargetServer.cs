@@ -93,6 +93,8 @@ public sealed partial class Engine
         cn.CreateFunction("is_srvrolemember", (string role) => IsSrvRoleMember(role, Login));
         cn.CreateFunction("is_srvrolemember", (string role, string login) => IsSrvRoleMember(role, login));
         cn.CreateFunction("is_member", (string role) => Login.Equals("sa", StringComparison.OrdinalIgnoreCase) || State("ROLE_MEMBER", CurrentDb).Any(m => m.Parent.Equals(role, StringComparison.OrdinalIgnoreCase)) ? 1L : 0L);
+        cn.CreateFunction("fileproperty", (string name, string property) => "SpaceUsed".Equals(property, StringComparison.OrdinalIgnoreCase)
+            ? DatabaseFiles(CurrentDb).FirstOrDefault(f => ((string)f[5]).Equals(name, StringComparison.OrdinalIgnoreCase))?[9] as long? : null);
         cn.CreateFunction("has_perms_by_name", (string securable, string cls, string perm) => 1L);
         cn.CreateFunction("objectproperty", (long? id, string property) => id == null ? null : property?.ToLowerInvariant() switch
         {
@@ -270,6 +272,7 @@ public sealed partial class Engine
         ["sys.dm_db_index_physical_stats"] = "database_id SMALLINT, object_id INT, index_id INT, partition_number INT, index_type_desc NVARCHAR, alloc_unit_type_desc NVARCHAR, index_depth TINYINT, index_level TINYINT, avg_fragmentation_in_percent FLOAT, fragment_count BIGINT, avg_fragment_size_in_pages FLOAT, page_count BIGINT, avg_page_space_used_in_percent FLOAT, record_count BIGINT",
         ["sys.dm_hadr_availability_replica_states"] = "replica_id UNIQUEIDENTIFIER, group_id UNIQUEIDENTIFIER, is_local BIT, role_desc NVARCHAR, operational_state_desc NVARCHAR, connected_state_desc NVARCHAR, synchronization_health_desc NVARCHAR",
         ["sys.availability_groups"] = "group_id UNIQUEIDENTIFIER, name SYSNAME",
+        ["sys.servers"] = "server_id INT, name SYSNAME, product NVARCHAR, data_source NVARCHAR, is_linked BIT",
         ["sys.configurations"] = "configuration_id INT, name NVARCHAR, value INT, minimum INT, maximum INT, value_in_use INT, description NVARCHAR, is_dynamic BIT, is_advanced BIT",
     };
 
@@ -362,7 +365,7 @@ public sealed partial class Engine
                     for (int k = 0; k < sessions.Count; k++)
                     {
                         var s = sessions[k];
-                        if (view == "sys.server_event_sessions") yield return new object[] { 65536 + k, s.Name, "ALLOW_SINGLE_EVENT_LOSS", 30000, 4096, s.Detail.Contains("STARTUP_STATE=ON", StringComparison.OrdinalIgnoreCase) || s.Detail.Contains("STARTUP_STATE = ON", StringComparison.OrdinalIgnoreCase) };
+                        if (view == "sys.server_event_sessions") yield return new object[] { 65536 + k, s.Name, "ALLOW_SINGLE_EVENT_LOSS", 30000, 4096, Regex.Matches(s.Detail, @"STARTUP_STATE\s*=\s*(\w+)", RegexOptions.IgnoreCase).LastOrDefault()?.Groups[1].Value.Equals("ON", StringComparison.OrdinalIgnoreCase) == true };
                         else if (s.Parent == "RUNNING") yield return new object[] { BitConverter.GetBytes(65536L + k), s.Name, s.Created, 4194304L, 0, 0 };
                     }
                     break;
@@ -414,6 +417,13 @@ public sealed partial class Engine
             case "sys.dm_os_process_memory":
                 yield return new object[] { Environment.WorkingSet / 1024, 0L, 100, false, false, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024, 0L };
                 break;
+            case "sys.servers":
+                {
+                    yield return new object[] { 0, Environment.MachineName, "SQL Server", Environment.MachineName, false };
+                    var linked = State("LINKED_SERVER");
+                    for (int k = 0; k < linked.Count; k++) yield return new object[] { k + 1, linked[k].Name, linked[k].Parent, linked[k].Detail, true };
+                    break;
+                }
             case "sys.configurations":
                 yield return new object[] { 1544, "max server memory (MB)", 2147483647, 128, 2147483647, 2147483647, "Maximum size of server memory (MB)", true, true };
                 break;
@@ -488,6 +498,8 @@ public sealed partial class Engine
             case "DBCC": Dbcc(t); return true;
             case "UPDATE" when W(1) == "STATISTICS": NonQuery("ANALYZE"); Done(0, false); return true;
             case "CHECKPOINT": NonQuery("PRAGMA wal_checkpoint(PASSIVE)"); Done(0, false); return true;
+            case "RECONFIGURE": Done(0, false); return true;
+            case "WAITFOR" when W(1) == "DELAY": Thread.Sleep(TimeSpan.Parse(Convert.ToString(Scalar(t.Skip(2).ToList()), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture)); return true;
             case "DECLARE" when t.Count > 2 && t[1].Kind is Tk.Word or Tk.QuotedIdent:
                 {
                     int f = t.FindIndex(x => x.Is("FOR"));
@@ -551,8 +563,24 @@ public sealed partial class Engine
             SetState("LOGIN", name, "", type);
         }
         else if (!exists) throw new TsqlException(15151, $"Cannot {verb.ToLowerInvariant()} the login '{name}', because it does not exist or you do not have permission.");
-        else if (verb == "DROP") { ClearState("LOGIN", name); ClearState("SERVER_ROLE_MEMBER", name); ClearState("PERMISSION", null, name); }
+        else if (verb == "DROP") { ClearState("LOGIN", name); ClearState("LOGIN_PASSWORD", name); ClearState("SERVER_ROLE_MEMBER", name); ClearState("PERMISSION", null, name); }
+        int pwd = rest.FindIndex(x => x.Is("PASSWORD"));
+        if (verb != "DROP" && pwd >= 0 && pwd + 2 < rest.Count && rest[pwd + 2].Kind == Tk.String) SetState("LOGIN_PASSWORD", name, "", PasswordHash(rest[pwd + 2].Text));
         Done(0, false);
+    }
+
+    private static string PasswordHash(string password) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.Unicode.GetBytes(password)));
+
+    /// <summary>A SQL login made with CREATE LOGIN ... WITH PASSWORD signs in with that password.</summary>
+    public static bool AcceptsLogin(Catalog catalog, string user, string password)
+    {
+        using var cn = catalog.Open("master");
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "SELECT name FROM sqlite_master WHERE name = '__standin_objects'";
+        if (cmd.ExecuteScalar() == null) return false;
+        cmd.CommandText = "SELECT detail FROM __standin_objects WHERE db = '' AND kind = 'LOGIN_PASSWORD' AND name = $n";
+        cmd.Parameters.AddWithValue("$n", user);
+        return cmd.ExecuteScalar() as string == PasswordHash(password);
     }
 
     private void UserStatement(string verb, List<Token> rest)
@@ -816,6 +844,35 @@ public sealed partial class Engine
                         SetState("CDC_TABLE", table, "", Convert.ToString(a["@capture_instance"]) ?? table.Replace('.', '_'), CurrentDb);
                     }
                     else ClearState("CDC_TABLE", table, null, CurrentDb);
+                    return true;
+                }
+            case "sp_addlinkedserver":
+                {
+                    var a = NamedArgs(args(), "@server", "@srvproduct", "@provider", "@datasrc");
+                    var server = Convert.ToString(a["@server"]);
+                    if (State("LINKED_SERVER").Any(x => x.Name.Equals(server, StringComparison.OrdinalIgnoreCase)))
+                        throw new TsqlException(15028, $"The server '{server}' already exists.");
+                    SetState("LINKED_SERVER", server, Convert.ToString(a["@srvproduct"]), a["@datasrc"] as string ?? server);
+                    return true;
+                }
+            case "sp_addlinkedsrvlogin":
+                {
+                    var a = NamedArgs(args(), "@rmtsrvname", "@useself", "@locallogin", "@rmtuser", "@rmtpassword");
+                    var server = Convert.ToString(a["@rmtsrvname"]);
+                    if (!State("LINKED_SERVER").Any(x => x.Name.Equals(server, StringComparison.OrdinalIgnoreCase)))
+                        throw new TsqlException(15015, $"The server '{server}' does not exist. Use sp_helpserver to show available servers.");
+                    SetState("LINKED_LOGIN", Convert.ToString(a["@locallogin"]) ?? "", server, Convert.ToString(a["@rmtuser"]));
+                    return true;
+                }
+            case "sp_configure":
+                {
+                    // the options set are kept; RECONFIGURE has nothing more to install
+                    var a = NamedArgs(args(), "@configname", "@configvalue");
+                    var option = Convert.ToString(a["@configname"]);
+                    var value = Convert.ToString(a["@configvalue"], CultureInfo.InvariantCulture);
+                    var old = State("CONFIGURATION").FirstOrDefault(x => x.Name.Equals(option, StringComparison.OrdinalIgnoreCase)).Detail ?? "0";
+                    SetState("CONFIGURATION", option, "", value);
+                    _out.Add(new MessageOutput { Number = 15457, Severity = 0, Text = $"Configuration option '{option}' changed from {old} to {value}. Run the RECONFIGURE statement to install." });
                     return true;
                 }
             case "sp_addrolemember":
