@@ -13,6 +13,8 @@ public sealed class Session
     private readonly Catalog _catalog;
     private readonly Settings _settings;
     private TdsChannel _ch;
+    private SmpConnection _smp;     // MARS: set after login when the client asked for it
+    private bool _mars;
     private Engine _engine;
     private long _tranId;
 
@@ -31,7 +33,9 @@ public sealed class Session
         {
             while (true)
             {
-                var msg = _ch.ReadMessage();
+                (byte Type, byte[] Data)? msg = null;
+                if (_smp == null) msg = _ch.ReadMessage();
+                else if (_smp.ReadMessage() is { } m) { _ch = m.Channel; msg = (m.Type, m.Data); }
                 if (msg == null) break;
                 var (type, data) = msg.Value;
                 if (_ch.ResetRequested && _engine != null) _engine.ResetConnection();
@@ -84,6 +88,7 @@ public sealed class Session
             int off = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(r.Pos)); r.Pos += 2;
             int len = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(r.Pos)); r.Pos += 2;
             if (token == 0x01 && len > 0) clientEncryption = data[off];
+            if (token == 0x04 && len > 0) _mars = data[off] == 1;
         }
         // encryption is answered only when the client demands it
         bool encrypt = clientEncryption is 1 or 3;
@@ -94,7 +99,7 @@ public sealed class Session
             (0x01, new byte[] { encrypt ? (byte)1 : (byte)2 }),
             (0x02, new byte[] { 0 }),
             (0x03, Array.Empty<byte>()),
-            (0x04, new byte[] { 0 }),
+            (0x04, new byte[] { _mars ? (byte)1 : (byte)0 }),
         };
         var body = new MemoryStream();
         int offset = opts.Length * 5 + 1;
@@ -162,6 +167,7 @@ public sealed class Session
             w.EnvChange(4, _ch.PacketSize.ToString(), "4096");
             w.Done(0xFD, TokenWriter.DoneFinal, 0, 0);
         });
+        if (_mars) _smp = new SmpConnection(_ch.Inner, _ch.PacketSize);
         return true;
     }
 
