@@ -82,6 +82,23 @@ namespace SQLTaskRunConsoleApp.Tests
         }
 
         [Fact]
+        public void SatelliteSync_RunsItsStatementOnTheRepositoryConnection_WhileTheJobReaderIsOpen()
+        {
+            Guid job = Guid.NewGuid();
+            // the rows the web app's Settings page writes for the sync job (SettingsService.AddSatelliteServerAsync), with a statement whose effect shows
+            Scalar("insert into [JobMaster](JobID, JobName, JobDescription, JobType, CreateDate, JobExecutionStatusEmailRecepient) values(@j, 'SYNC_MONITORING_DATA_TO_SATELLITE', 'h33 site', 51, GETDATE(), 'dba@example.test') " +
+                   "insert into [BackupJobConfiguration]([BackupID], [JobID], [ShowPreparedSQL], JobExecutionStatusEmailRecepient) values(newid(), @j, @sql, 'dba@example.test') " +
+                   "insert into [ScheduleDetailMaster] ([ScheduleID],[JobID],[ScheduleName], [ScheduleStartDateTime],[Sch_Description],[Frequency]) values(newid(), @j, 'SQLMaint_Upload_To_Satellite', getdate(), 'Occurs at every 15 Minutes', '15')",
+                   "@j", job, "@sql", " update [JobMaster] set JobRunningStatus = 'synced to satellite' where JobID = '" + job + "' ");
+
+            object[] args = { new[] { job.ToString() }, Repo.ConnectionString, "h33.txt", "", "", "", "" };
+            Hidden.Call<object>(typeof(LogWriter).Assembly.GetType("SQLTaskRunConsoleApp.Program"), "SyncToSatellite", args);
+
+            Assert.Equal("", args[5]);   // NotifyConfigStatus stays unset: no "FAIL"
+            Assert.Equal("synced to satellite", Scalar("SELECT JobRunningStatus FROM JobMaster WHERE JobID = @j", "@j", job));
+        }
+
+        [Fact]
         public void DashboardReport_DecryptsTheServerPasswordAsTheWebAppSavesIt_AndMailsTheRows()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -2223,69 +2223,7 @@ namespace SQLTaskRunConsoleApp
                         }
                         if (jobType == 51)
                         {
-                            //SyncToSatellite sqlp_BackupMaster to SQLMaintJob on secondary.
-
-                            string SecondaryDBconnString = "";
-                            using (SqlConnection CE_dbConn = new SqlConnection(CE_connString))
-                            {
-                                string CE_query = "SELECT top 1  [JobName],[JobDescription] ,j.[JobExecutionStatusEmailRecepient] "
-                                                               + "  , ShowPreparedSQL FROM [JobMaster] j with(nolock) "
-                                                               + " inner join [BackupJobConfiguration] b with(nolock)   on j.jobid = b.JobID "
-                                                               + " where JobType = 51 and  J.JobID = @JobID";
-                                try
-                                {
-                                    if (CE_dbConn.State == ConnectionState.Closed)
-                                    { CE_dbConn.Open(); }
-
-                                    SqlCommand CE_dbCommand = new SqlCommand(CE_query, CE_dbConn);
-                                    CE_dbCommand.Parameters.AddWithValue("@JobID", (args[0]));
-                                    CE_dbCommand.CommandType = CommandType.Text;
-
-                                    SqlDataReader readerBackupCommand = CE_dbCommand.ExecuteReader();
-
-                                    if (readerBackupCommand.Read())
-                                    {
-                                        jobName = readerBackupCommand[0].ToString();
-                                        NotifyConfigEmail = readerBackupCommand[2].ToString();
-                                        SecondaryDBconnString = readerBackupCommand[3].ToString();
-                                    }
-
-                                    using (SqlCommand SecondaryDBconnCMD = new SqlCommand(SecondaryDBconnString, CE_dbConn))
-                                    {
-                                        SecondaryDBconnCMD.CommandTimeout = 9000;
-                                        SecondaryDBconnCMD.ExecuteNonQuery();
-                                    }
-                                    readerBackupCommand.Close();
-
-                                    
-                                }
-                                catch (Exception CE_dbQueryError)
-                                {
-                                    NotifyConfigStatus = "FAIL";
-                                    NotifyConfigMsg = "There were error while reading " + jobName + " sync to satellite Job, Schedule mode , Error message : " + CE_dbQueryError.Message;
-
-
-                                    LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application could not find sync to satellite command from CE DB, Severe Error : {0} " + CE_dbQueryError.Message, logFileNameWithPath);
-                                    if (CE_dbConn.State == ConnectionState.Open)
-                                    {
-                                        CE_dbConn.Close();
-                                        CE_dbConn.Dispose();
-                                    }
-
-                                    LogWriter.UpdateJobStatus(args[0].ToString(), "Error, Check Log.", "1");
-                                }
-                                finally
-                                {
-                                    if (CE_dbConn.State == ConnectionState.Open)
-                                    {
-                                        CE_dbConn.Close();
-                                        CE_dbConn.Dispose();
-                                    }
-                                    
-                                }
-
-                            }
-
+                            SyncToSatellite(args, CE_connString, logFileNameWithPath, ref jobName, ref NotifyConfigEmail, ref NotifyConfigStatus, ref NotifyConfigMsg);
                         }
                     }
                     catch (Exception jobRunEx)
@@ -2305,6 +2243,73 @@ namespace SQLTaskRunConsoleApp
 
             #endregion determine Execution mode and main job class
             return;
+        }
+        /// <summary>JobType 51: runs the satellite sync job's stored statement on the repository connection.</summary>
+        private static void SyncToSatellite(string[] args, string CE_connString, string logFileNameWithPath, ref string jobName, ref string NotifyConfigEmail, ref string NotifyConfigStatus, ref string NotifyConfigMsg)
+        {
+            //SyncToSatellite sqlp_BackupMaster to SQLMaintJob on secondary.
+
+            string SecondaryDBconnString = "";
+            using (SqlConnection CE_dbConn = new SqlConnection(CE_connString))
+            {
+                string CE_query = "SELECT top 1  [JobName],[JobDescription] ,j.[JobExecutionStatusEmailRecepient] "
+                                               + "  , ShowPreparedSQL FROM [JobMaster] j with(nolock) "
+                                               + " inner join [BackupJobConfiguration] b with(nolock)   on j.jobid = b.JobID "
+                                               + " where JobType = 51 and  J.JobID = @JobID";
+                try
+                {
+                    if (CE_dbConn.State == ConnectionState.Closed)
+                    { CE_dbConn.Open(); }
+
+                    SqlCommand CE_dbCommand = new SqlCommand(CE_query, CE_dbConn);
+                    CE_dbCommand.Parameters.AddWithValue("@JobID", (args[0]));
+                    CE_dbCommand.CommandType = CommandType.Text;
+
+                    SqlDataReader readerBackupCommand = CE_dbCommand.ExecuteReader();
+
+                    if (readerBackupCommand.Read())
+                    {
+                        jobName = readerBackupCommand[0].ToString();
+                        NotifyConfigEmail = readerBackupCommand[2].ToString();
+                        SecondaryDBconnString = readerBackupCommand[3].ToString();
+                    }
+
+                    using (SqlCommand SecondaryDBconnCMD = new SqlCommand(SecondaryDBconnString, CE_dbConn))
+                    {
+                        SecondaryDBconnCMD.CommandTimeout = 9000;
+                        SecondaryDBconnCMD.ExecuteNonQuery();
+                    }
+                    readerBackupCommand.Close();
+
+                    
+                }
+                catch (Exception CE_dbQueryError)
+                {
+                    NotifyConfigStatus = "FAIL";
+                    NotifyConfigMsg = "There were error while reading " + jobName + " sync to satellite Job, Schedule mode , Error message : " + CE_dbQueryError.Message;
+
+
+                    LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application could not find sync to satellite command from CE DB, Severe Error : {0} " + CE_dbQueryError.Message, logFileNameWithPath);
+                    if (CE_dbConn.State == ConnectionState.Open)
+                    {
+                        CE_dbConn.Close();
+                        CE_dbConn.Dispose();
+                    }
+
+                    LogWriter.UpdateJobStatus(args[0].ToString(), "Error, Check Log.", "1");
+                }
+                finally
+                {
+                    if (CE_dbConn.State == ConnectionState.Open)
+                    {
+                        CE_dbConn.Close();
+                        CE_dbConn.Dispose();
+                    }
+                    
+                }
+
+            }
+
         }
         private static void RunBiSubscription(int subscriptionId)
         {
