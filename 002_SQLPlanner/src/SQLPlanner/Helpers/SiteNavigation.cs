@@ -376,6 +376,14 @@ public static class SiteNavigation
                     Controller = "Bi",
                     Action     = "Settings"
                 },
+                new NavItem
+                {
+                    Text  = "Customers",
+                    Icon  = "bi-people-fill",
+                    Title = "Customers the monitored servers and jobs belong to.",
+                    Controller = "Customer",
+                    Action     = "Index"
+                },
                 // External link: no Controller/Action.
                 new NavItem
                 {
