@@ -291,6 +291,7 @@ var Modeler = (function () {
     }
 
     function saveLayout() {
+        if (!model) return;
         var pos = network.getPositions(), calls = [];
         var tables = model.tables.map(function (t) { return { tableId: t.tableID, x: Math.round(pos[t.tableID].x), y: Math.round(pos[t.tableID].y) }; });
         calls.push(function () { return postJson('SaveLayout', { projectId: pid }, tables); });
