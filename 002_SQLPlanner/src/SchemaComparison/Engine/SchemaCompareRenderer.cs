@@ -200,7 +200,7 @@ namespace SchemaComparison.Engine
 
         public static string BuildScriptFromSelection(List<ScriptUnit> units, string header, string selectedKeysValue)
         {
-            // With no units only the header is returned, without the placeholder below.
+            // With no units only the header is returned.
             if (units == null) return header ?? "";
             var set = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             if (!string.IsNullOrEmpty(selectedKeysValue))
@@ -223,13 +223,8 @@ namespace SchemaComparison.Engine
                 sb.AppendLine();
                 any = true;
             }
-            // When nothing matched, the placeholder stops the result from being just the header.
-            if (!any)
-            {
-                sb.AppendLine("PRINT 'No objects selected for deployment.';");
-                sb.AppendLine("GO");
-            }
-            return sb.ToString();
+            // When nothing matched there is nothing to deploy, so the result is empty, not the header alone.
+            return any ? sb.ToString() : "";
         }
 
         /// <summary>
