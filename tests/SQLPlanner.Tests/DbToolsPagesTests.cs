@@ -1,0 +1,139 @@
+using System.Net;
+using System.Security.Claims;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.ViewEngines;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using SQLPlanner.Models;
+using Xunit;
+
+namespace SQLPlanner.Tests
+{
+    /// <summary>The database tools' pages (schema compare, DB scripter, restore, index defrag, index/shrink) in the web app in-process.</summary>
+    [Collection("repository")]
+    public class DbToolsPagesTests
+    {
+        private readonly WebApplicationFactory<Program> _app;
+
+        public DbToolsPagesTests(RepositoryDatabase db)
+        {
+            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
+        }
+
+        public static TheoryData<string, object?, string> Views() => new()
+        {
+            { "SchemaCompare", new SchemaCompareViewModel { CurrentStep = 4, SummaryHtml = "<span class=\"sc-add\">1</span>", ExecMessage = "deployed", ExecMessageCss = "sc-msg-ok",
+                                                           ClientDataScript = "window.scData={};", SelectedKeys = "Table::public.a" }, "<div class=\"sc-msg-ok mb-2\">deployed</div>" },
+            { "DBScripter", null, "action=\"/DBScripter/SaveSchedule\"" },
+            { "DBRestore", new DBRestoreFormModel { Connected = true, ServerName = "sql01" }, "Connected to sql01" },
+            { "IndexDefrag", new IndexDefragIndexViewModel { IsConnected = true, Server = "sql01", Databases = { "sales" } }, "<option>sales</option>" },
+            { "IndexShrinkDb", null, "action=\"/IndexShrinkDb/SaveSchedule\"" },
+        };
+
+        [Theory]
+        [MemberData(nameof(Views))]
+        public async Task Page_RendersItsModel_OnTheLayout(string controller, object? model, string marker)
+        {
+            using var scope = _app.Services.CreateScope();
+            var http = new DefaultHttpContext
+            {
+                RequestServices = scope.ServiceProvider,
+                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
+            };
+            http.SetEndpoint(new Endpoint(null, null, null));
+            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = "Index" } };
+            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = "Index" } });
+            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, "Index", isMainPage: true).EnsureSuccessful(null).View;
+            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
+            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
+            await using var html = new StringWriter();
+
+            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
+
+            Assert.Contains("class=\"sp-shell\"", html.ToString());
+            Assert.Contains(marker, html.ToString());
+        }
+
+        private const string Postgres = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";
+
+        private static void Pg(string database, string sql)
+        {
+            using var pg = new NpgsqlConnection(Postgres.Replace("Database=postgres", "Database=" + database));
+            pg.Open();
+            using var cmd = new NpgsqlCommand(sql, pg);
+            cmd.ExecuteNonQuery();
+        }
+
+        [Fact]
+        public async Task SchemaCompare_OfTwoPostgreSqlDatabases_DeploysTheSelection_AndRecomparesEqual()
+        {
+            var suffix = Guid.NewGuid().ToString("N")[..8];
+            string src = "sc_src_" + suffix, tgt = "sc_tgt_" + suffix;
+            Pg("postgres", $"CREATE DATABASE {src}");
+            Pg("postgres", $"CREATE DATABASE {tgt}");
+            try
+            {
+                Pg(src, "CREATE TABLE customers (id int PRIMARY KEY, name varchar(100) NOT NULL); " +
+                        "CREATE TABLE orders (id int PRIMARY KEY, customer_id int REFERENCES customers(id)); CREATE VIEW v_orders AS SELECT id FROM orders;");
+                Pg(tgt, "CREATE TABLE customers (id int PRIMARY KEY, name varchar(50) NOT NULL);");
+                var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+                var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
+                await client.PostAsync("/Account/Login", Form(login, ("UserName", "admin"), ("Password", "Admin#2026")));
+                var page = await (await client.GetAsync("/SchemaCompare/Index")).Content.ReadAsStringAsync();
+                var side = new[] { "Server", "127.0.0.1", "Port", "5432", "Auth", "Sql", "User", "postgres", "Password", "postgres" };
+                var connect = side.Chunk(2).SelectMany(p => new[] { ("src" + p[0], p[1]), ("tgt" + p[0], p[1]) }).Append(("technology", "PostgreSql")).ToArray();
+
+                page = await Post(client, "LoadDatabases", Form(page, connect));
+                Assert.Contains($"<option>{tgt}</option>", page);
+
+                var compare = new MultipartFormDataContent();
+                foreach (var (name, value) in new[] { ("technology", "PostgreSql"), ("sourceDb", src), ("targetDb", tgt), ("direction", "S2T"), ("objectKinds", "Table"),
+                                                      ("objectKinds", "View"), ("ignoreWhitespace", "true"), ("guardedDdl", "true"), ("__RequestVerificationToken", Token(page)) })
+                    compare.Add(new StringContent(value), name);
+                page = await Post(client, "Compare", compare);
+                Assert.Contains("<span class=\"sc-num\">2</span> only in source", page);
+                Assert.Contains("<span class=\"sc-num\">1</span> different", page);
+                var keys = WebUtility.HtmlDecode(Regex.Match(page, "name=\"selectedKeys\" value=\"([^\"]*)\"").Groups[1].Value);
+                Assert.Equal(new[] { "Table::public.customers", "Table::public.orders", "View::public.v_orders" }, keys.Split('\n').Order());
+
+                // a selection that matches nothing is not sent to the target
+                Assert.Contains("Nothing to execute", await Post(client, "Execute", Form(page, ("selectedKeys", ""), ("confirmExecute", "true"))));
+                Assert.Contains("Deployment succeeded", await Post(client, "Execute", Form(page, ("selectedKeys", keys), ("confirmExecute", "true"))));
+
+                page = await Post(client, "Recompare", Form(page, ("scProgressToken", "")));
+                Assert.Contains("<span class=\"sc-num\">0</span> only in source", page);
+                Assert.Contains("<span class=\"sc-num\">0</span> different", page);
+                Assert.Contains("<span class=\"sc-num\">3</span> identical", page);
+            }
+            finally
+            {
+                NpgsqlConnection.ClearAllPools();
+                Pg("postgres", $"DROP DATABASE IF EXISTS {src} WITH (FORCE)");
+                Pg("postgres", $"DROP DATABASE IF EXISTS {tgt} WITH (FORCE)");
+            }
+        }
+
+        private static async Task<string> Post(HttpClient client, string action, HttpContent content)
+        {
+            var response = await client.PostAsync("/SchemaCompare/" + action, content);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        private static FormUrlEncodedContent Form(string page, params (string Name, string Value)[] fields) =>
+            new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)).Append(new("__RequestVerificationToken", Token(page))));
+
+        private static string Token(string html) =>
+            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+    }
+}
