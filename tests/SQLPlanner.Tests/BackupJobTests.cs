@@ -65,8 +65,12 @@ namespace SQLPlanner.Tests
                 databases, jobName = name, storageLocationPath = folder, compression = true, verifyBackup = true, performChecksum = true,
                 isEnabledDeleteBackupFile = true, deleteAfterNday = 7, sendEmailOn = 2, emailAddress = "dba@example.test",
                 schedule = new { mode = "DAILY", recurEveryNDay = 1, occurOnceAtCheckBox = true, occurOnceAtTime = "22:00" },
+                restoreToAnotherTestSrvr = true, sharedDirectoryPath = folder, testServerRestoreDirectoryPath = folder, testServerDBName = name,
+                testServerDropDBIfExists = true, restoreWithRecovery = true, testServerPerformDBCCCheckDB = true,
             };
             Assert.Equal("Select at least one database to back up.", (await Post(client, "Save", Job())).GetProperty("message").GetString());
+            Assert.Equal("Connect to the test server the backups are restored on.", (await Post(client, "Save", Job("msdb"))).GetProperty("message").GetString());
+            Assert.True((await Post(client, "Connect?testServer=true", new { serverName = target.DataSource, userId = target.UserID, password = target.Password })).GetProperty("success").GetBoolean());
             Assert.True((await Post(client, "Save", Job("SQLPlanner_Compact_DB", "msdb"))).GetProperty("success").GetBoolean());
 
             var jobId = (Guid)_db.Execute("SELECT JobID FROM JobMaster WHERE JobName = @n AND JobType = 1", ("@n", name))!;
@@ -78,6 +82,8 @@ namespace SQLPlanner.Tests
             Assert.Contains("Scheduled details = Occurs every 1 day(s), starting at 22:00.", details);
             Assert.Contains("Delete backup file enabled = True , after 7 days", details);
             Assert.Equal(target.Password, CryptoEngine.Decrypt((string)_db.Execute("SELECT PWD FROM BackupJobConfiguration WHERE JobID = @j", ("@j", jobId))!, RepositoryDatabase.CryptoKey));
+            Assert.True((bool)_db.Execute("SELECT RestoreToAnotherTestSrvr FROM BackupJobConfiguration WHERE JobID = @j", ("@j", jobId))!);
+            Assert.Equal($"{target.DataSource} {name} RECOVERY", _db.Execute("SELECT TestServerName + ' ' + TestServer_DBName + ' ' + RestoreWithRecovery FROM BackupFile_Restore_Test_Server WHERE JobID = @j AND TestServer_PerformDBCCCheckDB = 1", ("@j", jobId)));
 
             var taskName = (string)_db.Execute("SELECT ScheduleName FROM ScheduleDetailMaster WHERE JobID = @j", ("@j", jobId))!;
             using (var ts = new TaskService())

@@ -10,7 +10,8 @@ namespace SQLPlanner.Controllers;
 
 /// <summary>
 /// Create SQL Backup Job: connect to a SQL Server (DB Scripter's connect step), choose databases and
-/// backup options, preview the prepared SQL and save the job (JobType 1) with its schedule. The
+/// backup options, optionally a test server each backup is restored and checked on (a second connect
+/// step), preview the prepared SQL and save the job (JobType 1) with its schedule. The
 /// schedule's task starts the job runner with the JobID; it runs each database's prepared SQL on
 /// master and takes the scalar it returns as the backup file's name.
 /// </summary>
@@ -18,6 +19,7 @@ namespace SQLPlanner.Controllers;
 public class BackupJobController : Controller
 {
     private const string ConnectSessionKey = "BackupJob_Connect";
+    private const string TestConnectSessionKey = "BackupJob_TestServerConnect";
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     private readonly IDBScripterService _connectService;
@@ -41,7 +43,7 @@ public class BackupJobController : Controller
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Connect([FromBody] DBScripterConnectRequest req)
+    public async Task<IActionResult> Connect([FromBody] DBScripterConnectRequest req, [FromQuery] bool testServer = false)
     {
         if (!User.IsInRole("Admin"))
             return StatusCode(403, new { error = "Read-Only Access: you do not have permission to perform this action." });
@@ -52,7 +54,7 @@ public class BackupJobController : Controller
         try
         {
             var databases = await _connectService.GetDatabasesAsync(conn);
-            HttpContext.Session.SetString(ConnectSessionKey, JsonSerializer.Serialize(conn));
+            HttpContext.Session.SetString(testServer ? TestConnectSessionKey : ConnectSessionKey, JsonSerializer.Serialize(conn));
             return Json(new { success = true, databases }, JsonOpts);
         }
         catch (Exception ex)
@@ -84,6 +86,10 @@ public class BackupJobController : Controller
         var error = ValidateOptions(model);
         if (error == "" && string.IsNullOrWhiteSpace(model.JobName)) error = "Job Name is required.";
         if (error == "") error = DBScripterController.ValidateSchedule(model.Schedule);
+        var test = model.RestoreToAnotherTestSrvr ? GetConnectState(TestConnectSessionKey) : null;
+        if (error == "" && model.RestoreToAnotherTestSrvr && test is null) error = "Connect to the test server the backups are restored on.";
+        if (error == "" && test is not null && (string.IsNullOrWhiteSpace(model.SharedDirectoryPath) || string.IsNullOrWhiteSpace(model.TestServerRestoreDirectoryPath) || string.IsNullOrWhiteSpace(model.TestServerDBName)))
+            error = "The test restore needs the shared directory, the test server's restore folder and the database name to restore as.";
         if (error != "") return Json(new { success = false, message = error });
 
         var jobId = Guid.NewGuid().ToString();
@@ -112,7 +118,7 @@ public class BackupJobController : Controller
                     "[IsEnabledDeleteBackupFile],[DeleteAfterNday],[RestoreToAnotherTestSrvr],[ShowPreparedSQL],[SendEmailOn],[JobExecutionStatusEmailRecepient],[IsDeleted]) " +
                     "VALUES (NEWID(),@JobID,@ServerAddress,@UserID,@PWD,@DBName,@BackupType,@StorageLocationID,@StorageLocationPath," +
                     "@Compression,@Copyonly,@ContinueOnError,@VerifyBackup,@PerformChecksum,@EncryptionEnabled,@EncryptionAlgorithm,@EncryptionCertificate," +
-                    "@DeleteEnabled,@DeleteAfterNday,0,@ShowPreparedSQL,@SendEmailOn,@Email,0)", cn, tx))
+                    "@DeleteEnabled,@DeleteAfterNday,@RestoreToAnotherTestSrvr,@ShowPreparedSQL,@SendEmailOn,@Email,0)", cn, tx))
                 {
                     cmd.Parameters.AddWithValue("@JobID", jobId);
                     cmd.Parameters.AddWithValue("@ServerAddress", conn.Server);
@@ -132,6 +138,7 @@ public class BackupJobController : Controller
                     cmd.Parameters.AddWithValue("@EncryptionCertificate", model.EncryptionEnabled ? model.EncryptionCertificate ?? "" : "");
                     cmd.Parameters.AddWithValue("@DeleteEnabled", model.IsEnabledDeleteBackupFile);
                     cmd.Parameters.AddWithValue("@DeleteAfterNday", model.IsEnabledDeleteBackupFile ? model.DeleteAfterNday : 0);
+                    cmd.Parameters.AddWithValue("@RestoreToAnotherTestSrvr", test is not null);
                     cmd.Parameters.AddWithValue("@ShowPreparedSQL", string.Join("\nGO\n\n", commands));
                     cmd.Parameters.AddWithValue("@SendEmailOn", model.SendEmailOn);
                     cmd.Parameters.AddWithValue("@Email", model.EmailAddress ?? "");
@@ -146,6 +153,31 @@ public class BackupJobController : Controller
                     cmd.Parameters.AddWithValue("@ShowPreparedSQL", sql);
                     await cmd.ExecuteNonQueryAsync();
                 }
+
+                // The runner copies each backup through the shared directory into the restore folder and
+                // restores it there (SQLMaint_Common_Jobs.PrepareRestoreDB_Cmd) from these columns; it reads
+                // TestServer_Restore_Command_Prepared but runs nothing from it, and deletes the shared copy
+                // whenever the backup was written to the server's disk.
+                if (test is not null)
+                {
+                    await using var cmd = new SqlCommand(
+                        "INSERT INTO [BackupFile_Restore_Test_Server] ([JobID],[SharedDirectoryPath],[TestServerName],[TestServer_UserID],[TestServer_Password],[TestServer_DBName]," +
+                        "[TestServer_DropDB_IfExists],[TestServer_RestoreDirectoryPath],[TestServer_PerformDBCCCheckDB],[TestServer_EnableDisableCmdShell],[TestServer_DeleteBakFile_FromSharedDir],[RestoreWithRecovery]) " +
+                        "VALUES (@JobID,@SharedDirectoryPath,@TestServerName,@UserID,@PWD,@DBName,@DropDB,@RestoreDirectoryPath,@DBCC,@CmdShell,@DeleteBakFile,@RestoreWithRecovery)", cn, tx);
+                    cmd.Parameters.AddWithValue("@JobID", jobId);
+                    cmd.Parameters.AddWithValue("@SharedDirectoryPath", model.SharedDirectoryPath!.Trim());
+                    cmd.Parameters.AddWithValue("@TestServerName", test.Server);
+                    cmd.Parameters.AddWithValue("@UserID", test.UserId);
+                    cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(test.Password, _cryptoKey));
+                    cmd.Parameters.AddWithValue("@DBName", model.TestServerDBName!.Trim());
+                    cmd.Parameters.AddWithValue("@DropDB", model.TestServerDropDBIfExists);
+                    cmd.Parameters.AddWithValue("@RestoreDirectoryPath", model.TestServerRestoreDirectoryPath!.Trim());
+                    cmd.Parameters.AddWithValue("@DBCC", model.TestServerPerformDBCCCheckDB);
+                    cmd.Parameters.AddWithValue("@CmdShell", model.TestServerEnableDisableCmdShell);
+                    cmd.Parameters.AddWithValue("@DeleteBakFile", model.StorageLocationID == "SERVER_DISK");
+                    cmd.Parameters.AddWithValue("@RestoreWithRecovery", model.RestoreWithRecovery ? "RECOVERY" : "NORECOVERY");
+                    await cmd.ExecuteNonQueryAsync();
+                }
                 await tx.CommitAsync();
             }
 
@@ -158,6 +190,7 @@ public class BackupJobController : Controller
             await DBScripterController.UpsertScheduleRowAsync(cn, jobId, model.Schedule, null, taskName, DBScripterController.BuildScheduleDescription(model.Schedule));
 
             HttpContext.Session.Remove(ConnectSessionKey);
+            HttpContext.Session.Remove(TestConnectSessionKey);
             return Json(new { success = true, message = string.Join(" ", warnings), redirect = Url.Action("Index", "MonitoredJobList") + "#Maintenance_Jobs" });
         }
         catch (Exception ex)
@@ -167,9 +200,9 @@ public class BackupJobController : Controller
         }
     }
 
-    private DBScripterConnectState? GetConnectState()
+    private DBScripterConnectState? GetConnectState(string key = ConnectSessionKey)
     {
-        var json = HttpContext.Session.GetString(ConnectSessionKey);
+        var json = HttpContext.Session.GetString(key);
         return string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize<DBScripterConnectState>(json);
     }
 

@@ -316,4 +316,13 @@ public class BackupJobSaveRequest
     public int SendEmailOn { get; set; }
     public string? EmailAddress { get; set; }
     public BackupScheduleModel Schedule { get; set; } = new();
+    // Restore each backup on the test server connected with Connect?testServer=true (BackupFile_Restore_Test_Server).
+    public bool RestoreToAnotherTestSrvr { get; set; }
+    public string? SharedDirectoryPath { get; set; }
+    public string? TestServerRestoreDirectoryPath { get; set; }
+    public string? TestServerDBName { get; set; }
+    public bool TestServerDropDBIfExists { get; set; }
+    public bool RestoreWithRecovery { get; set; }
+    public bool TestServerPerformDBCCCheckDB { get; set; }
+    public bool TestServerEnableDisableCmdShell { get; set; }
 }
