@@ -1,6 +1,4 @@
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -15,15 +13,10 @@ namespace SQLPlanner.Tests
     public class AiTests : IAsyncDisposable
     {
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
         private readonly WebApplication _model = AiModelStandIn.Program.Start(0, new[] { "llama3" });
 
-        public AiTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
+        public AiTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         public async ValueTask DisposeAsync()
         {

@@ -1,22 +1,10 @@
-using System.Security.Claims;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Abstractions;
-using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.Mvc.ViewEngines;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32.TaskScheduler;
 using SQLPlanner.Models;
 using Task = System.Threading.Tasks.Task;
 using Xunit;
+using static SQLPlanner.Tests.WebApp;
 
 namespace SQLPlanner.Tests
 {
@@ -24,15 +12,10 @@ namespace SQLPlanner.Tests
     [Collection("repository")]
     public class AuditPagesTests
     {
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
         private readonly RepositoryDatabase _db;
 
-        public AuditPagesTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
+        public AuditPagesTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         public static TheoryData<string, string, object?, string> Views() => new()
         {
@@ -56,34 +39,17 @@ namespace SQLPlanner.Tests
         [MemberData(nameof(Views))]
         public async Task Page_RendersItsModel_OnTheLayout(string controller, string action, object? model, string marker)
         {
-            using var scope = _app.Services.CreateScope();
-            var http = new DefaultHttpContext
-            {
-                RequestServices = scope.ServiceProvider,
-                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
-            };
-            http.SetEndpoint(new Endpoint(null, null, null));
-            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = action } };
-            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = action } });
-            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, action, isMainPage: true).EnsureSuccessful(null).View;
-            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
-            viewData["Fired"] = new List<AuditAlertFiredRow> { new() { RuleName = "Failed login rule", LoginName = "hacker" } };
-            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
-            await using var html = new StringWriter();
+            var html = await _app.Render(controller, action, model, ("Fired", new List<AuditAlertFiredRow> { new() { RuleName = "Failed login rule", LoginName = "hacker" } }));
 
-            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
-
-            Assert.Contains("class=\"sp-shell\"", html.ToString());
-            Assert.Contains("/Audit/Integrity", html.ToString());   // the area's links
-            Assert.Contains(marker, html.ToString());
+            Assert.Contains("class=\"sp-shell\"", html);
+            Assert.Contains("/Audit/Integrity", html);   // the area's links
+            Assert.Contains(marker, html);
         }
 
         [Fact]
         public async Task ServerLevelAuditJob_SavedOnTheTarget_RegistersItsTask_AndDeleteRemovesIt()
         {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            await client.PostAsync("/Account/Login", Form(login, ("UserName", "admin"), ("Password", "Admin#2026")));
+            var client = await _app.SignedIn();
             var target = new SqlConnectionStringBuilder(_db.ConnectionString);
             var page = await (await client.GetAsync("/AuditJob/CreateServerLevel")).Content.ReadAsStringAsync();
 
@@ -116,10 +82,6 @@ namespace SQLPlanner.Tests
                 Assert.Null(ts.GetTask(taskName));
             Assert.Equal(1, Convert.ToInt32(_db.Execute("SELECT IsDeleted FROM JobMaster WHERE JobID = @j", ("@j", jobId))));
         }
-
-        private static FormUrlEncodedContent Form(string page, params (string Key, string Value)[] fields) =>
-            new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)).Append(new("__RequestVerificationToken",
-                Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value)));
 
         private static async Task<JsonElement> Json(Task<HttpResponseMessage> response) =>
             JsonDocument.Parse(await (await response).Content.ReadAsStringAsync()).RootElement;

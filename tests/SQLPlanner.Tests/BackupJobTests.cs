@@ -1,10 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Win32.TaskScheduler;
 using SQLPlanner.Services;
@@ -18,30 +15,9 @@ namespace SQLPlanner.Tests
     public class BackupJobTests
     {
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public BackupJobTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        private async Task<HttpClient> SignedIn()
-        {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = token,
-            }));
-            var page = await client.GetAsync("/BackupJob/Create");
-            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-            token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            client.DefaultRequestHeaders.Add("RequestVerificationToken", token);
-            return client;
-        }
+        public BackupJobTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         private static async Task<JsonElement> Post(HttpClient client, string action, object body)
         {
@@ -53,7 +29,7 @@ namespace SQLPlanner.Tests
         [Fact]
         public async Task BackupJobForTwoDatabases_IsListedWithItsOptionsAndTask_AndItsSqlReturnsTheWrittenFiles()
         {
-            var client = await SignedIn();
+            var client = await _app.SignedIn("/BackupJob/Create");
             var target = new SqlConnectionStringBuilder(_db.ConnectionString) { InitialCatalog = "master" };
             var connected = await Post(client, "Connect", new { serverName = target.DataSource, userId = target.UserID, password = target.Password });
             Assert.Contains("msdb", connected.GetProperty("databases").EnumerateArray().Select(d => d.GetString()));

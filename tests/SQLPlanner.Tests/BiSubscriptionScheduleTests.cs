@@ -3,9 +3,6 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Win32.TaskScheduler;
 using MimeKit;
 using Npgsql;
@@ -24,14 +21,9 @@ namespace SQLPlanner.Tests
             Environment.SetEnvironmentVariable("TASKSCHEDULER_FOLDER", Path.Combine(Path.GetTempPath(), "tasks-" + Guid.NewGuid().ToString("N")));
 
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public BiSubscriptionScheduleTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
+        public BiSubscriptionScheduleTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         private static async Task<JsonElement> Api(HttpClient client, string action, object body)
         {
@@ -42,22 +34,10 @@ namespace SQLPlanner.Tests
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }
 
-        private async Task<HttpClient> SignedIn()
-        {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = token,
-            }));
-            return client;
-        }
-
         [Fact]
         public async Task ActiveSubscription_RegistersItsTask_AndDeletingItRemovesTheTask()
         {
-            var client = await SignedIn();
+            var client = await _app.SignedIn();
             var dashboardId = Convert.ToInt32(_db.Execute(
                 "INSERT INTO sqlp_bi_Dashboards (Title, OwnerAppUserId, IsPublished) VALUES ('Scheduled sales', 1, 1); SELECT SCOPE_IDENTITY()"));
 
@@ -100,7 +80,7 @@ namespace SQLPlanner.Tests
                                                   "INSERT INTO bi_sendnow_stock VALUES ('Bolts', 40), ('Nuts', 25);", pg);
                 cmd.ExecuteNonQuery();
             }
-            var client = await SignedIn();
+            var client = await _app.SignedIn();
             var connectionId = (await Api(client, "bi.conn.save", new
             {
                 name = "pg-sendnow-" + Guid.NewGuid().ToString("N"), technology = "PostgreSQL", host = "127.0.0.1", port = 5432,

@@ -1,9 +1,6 @@
 extern alias ReportGenerator;
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Win32.TaskScheduler;
 using ReportGenerator::DatabaseManagerReportGenerator;
 using SQLPlanner.Services;
@@ -17,31 +14,9 @@ namespace SQLPlanner.Tests
     public class DatabaseManagerTests
     {
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public DatabaseManagerTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        /// <summary>Signs in as admin and opens the page; the client then posts with the page's antiforgery token.</summary>
-        private async Task<HttpClient> SignedIn()
-        {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = token,
-            }));
-            var page = await client.GetAsync("/DatabaseManager/Index");
-            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-            token = Regex.Match(await page.Content.ReadAsStringAsync(), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            client.DefaultRequestHeaders.Add("RequestVerificationToken", token);
-            return client;
-        }
+        public DatabaseManagerTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         private static async Task<JsonElement> Post(HttpClient client, string action, Dictionary<string, string> form)
         {
@@ -65,7 +40,7 @@ namespace SQLPlanner.Tests
         [Fact]
         public async Task RegisteredServer_IsTheUsers_TestsAndAnswersQueries()
         {
-            var client = await SignedIn();
+            var client = await _app.SignedIn("/DatabaseManager/Index");
             var serverId = await SavePostgres(client, "pg-query", "postgres");
             var wrongId = await SavePostgres(client, "pg-wrong", "not-the-password");
 
@@ -87,7 +62,7 @@ namespace SQLPlanner.Tests
         [Fact]
         public async Task ScheduledDashboard_RegistersItsTask_And001MailsItsRows()
         {
-            var client = await SignedIn();
+            var client = await _app.SignedIn("/DatabaseManager/Index");
             var serverId = await SavePostgres(client, "pg-report", "postgres");
 
             var saved = await Post(client, "SaveDashboard", new()

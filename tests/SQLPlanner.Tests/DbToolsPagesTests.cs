@@ -1,20 +1,9 @@
 using System.Net;
-using System.Security.Claims;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Abstractions;
-using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.Mvc.ViewEngines;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using SQLPlanner.Models;
 using Xunit;
+using static SQLPlanner.Tests.WebApp;
 
 namespace SQLPlanner.Tests
 {
@@ -22,13 +11,9 @@ namespace SQLPlanner.Tests
     [Collection("repository")]
     public class DbToolsPagesTests
     {
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public DbToolsPagesTests(RepositoryDatabase db)
-        {
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
+        public DbToolsPagesTests(RepositoryDatabase db) { _app = new WebApp(db); }
 
         public static TheoryData<string, object?, string> Views() => new()
         {
@@ -44,24 +29,10 @@ namespace SQLPlanner.Tests
         [MemberData(nameof(Views))]
         public async Task Page_RendersItsModel_OnTheLayout(string controller, object? model, string marker)
         {
-            using var scope = _app.Services.CreateScope();
-            var http = new DefaultHttpContext
-            {
-                RequestServices = scope.ServiceProvider,
-                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
-            };
-            http.SetEndpoint(new Endpoint(null, null, null));
-            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = "Index" } };
-            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = "Index" } });
-            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, "Index", isMainPage: true).EnsureSuccessful(null).View;
-            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
-            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
-            await using var html = new StringWriter();
+            var html = await _app.Render(controller, "Index", model);
 
-            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
-
-            Assert.Contains("class=\"sp-shell\"", html.ToString());
-            Assert.Contains(marker, html.ToString());
+            Assert.Contains("class=\"sp-shell\"", html);
+            Assert.Contains(marker, html);
         }
 
         private const string Postgres = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";
@@ -86,9 +57,7 @@ namespace SQLPlanner.Tests
                 Pg(src, "CREATE TABLE customers (id int PRIMARY KEY, name varchar(100) NOT NULL); " +
                         "CREATE TABLE orders (id int PRIMARY KEY, customer_id int REFERENCES customers(id)); CREATE VIEW v_orders AS SELECT id FROM orders;");
                 Pg(tgt, "CREATE TABLE customers (id int PRIMARY KEY, name varchar(50) NOT NULL);");
-                var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-                var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-                await client.PostAsync("/Account/Login", Form(login, ("UserName", "admin"), ("Password", "Admin#2026")));
+                var client = await _app.SignedIn();
                 var page = await (await client.GetAsync("/SchemaCompare/Index")).Content.ReadAsStringAsync();
                 var side = new[] { "Server", "127.0.0.1", "Port", "5432", "Auth", "Sql", "User", "postgres", "Password", "postgres" };
                 var connect = side.Chunk(2).SelectMany(p => new[] { ("src" + p[0], p[1]), ("tgt" + p[0], p[1]) }).Append(("technology", "PostgreSql")).ToArray();
@@ -129,11 +98,5 @@ namespace SQLPlanner.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return await response.Content.ReadAsStringAsync();
         }
-
-        private static FormUrlEncodedContent Form(string page, params (string Name, string Value)[] fields) =>
-            new(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)).Append(new("__RequestVerificationToken", Token(page))));
-
-        private static string Token(string html) =>
-            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
     }
 }

@@ -1,22 +1,11 @@
 using System.Net;
-using System.Security.Claims;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Abstractions;
-using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.Mvc.ViewEngines;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using SQLPlanner.Models;
 using SQLPlanner.Services;
 using Xunit;
+using static SQLPlanner.Tests.WebApp;
 
 namespace SQLPlanner.Tests
 {
@@ -24,15 +13,10 @@ namespace SQLPlanner.Tests
     [Collection("repository")]
     public class MonitoringPagesTests
     {
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
         private readonly RepositoryDatabase _db;
 
-        public MonitoringPagesTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
+        public MonitoringPagesTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         private static readonly List<SelectListItem> Servers = new() { new("WEB01", "B2400000-0000-4000-8000-000000000001") };
 
@@ -60,35 +44,17 @@ namespace SQLPlanner.Tests
         [MemberData(nameof(Views))]
         public async Task Page_RendersItsModel_OnTheLayout(string controller, string action, object? model, string marker)
         {
-            using var scope = _app.Services.CreateScope();
-            var http = new DefaultHttpContext
-            {
-                RequestServices = scope.ServiceProvider,
-                User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "admin"), new Claim(ClaimTypes.Role, "Admin") }, "test")),
-            };
-            http.SetEndpoint(new Endpoint(null, null, null));
-            var route = new RouteData { Values = { ["controller"] = controller, ["action"] = action } };
-            var actionContext = new ActionContext(http, route, new ActionDescriptor { RouteValues = { ["controller"] = controller, ["action"] = action } });
-            var view = scope.ServiceProvider.GetRequiredService<ICompositeViewEngine>().FindView(actionContext, action, isMainPage: true).EnsureSuccessful(null).View;
-            var viewData = new ViewDataDictionary(scope.ServiceProvider.GetRequiredService<IModelMetadataProvider>(), new ModelStateDictionary()) { Model = model };
-            viewData["Servers"] = new List<MonitoredServerRow> { new() { ServerId = 7, FriendlyName = "pg-local", EngineType = "PostgreSQL" } };
-            viewData["TimeZones"] = new List<(string, string)> { ("UTC", "UTC") };
-            var tempData = new TempDataDictionary(http, scope.ServiceProvider.GetRequiredService<ITempDataProvider>());
-            await using var html = new StringWriter();
+            var html = await _app.Render(controller, action, model, ("Servers", new List<MonitoredServerRow> { new() { ServerId = 7, FriendlyName = "pg-local", EngineType = "PostgreSQL" } }),
+                ("TimeZones", new List<(string, string)> { ("UTC", "UTC") }));
 
-            await view.RenderAsync(new ViewContext(actionContext, view, viewData, tempData, html, new HtmlHelperOptions()));
-
-            Assert.Contains("class=\"sp-shell\"", html.ToString());
-            Assert.Contains(marker, html.ToString());
+            Assert.Contains("class=\"sp-shell\"", html);
+            Assert.Contains(marker, html);
         }
 
         [Fact]
         public async Task SavedServer_IsListed()
         {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var login = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-                { ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = Token(login) }));
+            var client = await _app.SignedIn();
             var page = await (await client.GetAsync("/ServerHealth/Index")).Content.ReadAsStringAsync();
             var name = "pg-" + Guid.NewGuid().ToString("N")[..8];
 
@@ -120,8 +86,5 @@ namespace SQLPlanner.Tests
             Assert.Equal(new[] { 40, 60 }, rows.Select(r => r.AvgCpu));
             Assert.All(rows, r => Assert.Equal("sqlservr", r.Process));
         }
-
-        private static string Token(string html) =>
-            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
     }
 }

@@ -1,9 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace SQLPlanner.Tests
@@ -16,7 +13,7 @@ namespace SQLPlanner.Tests
     public class ReportTests
     {
         private const string Job = "25250000-0000-0000-0000-000000000025";
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
         // One collector round per time: @old two days ago, @new an hour ago, @m20/@m10 minutes ago.
         private const string Rows = @"
@@ -47,25 +44,12 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
             if (Convert.ToInt32(db.Execute("SELECT COUNT(*) FROM JobMaster WHERE JobID = @j", ("@j", job))) == 0)
                 foreach (var insert in Rows.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     db.Execute(insert, ("@j", job), ("@old", now.AddDays(-2)), ("@new", now.AddHours(-1)), ("@m20", now.AddMinutes(-20)), ("@m10", now.AddMinutes(-10)));
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        private async Task<HttpClient> SignedIn()
-        {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = token,
-            }));
-            return client;
+            _app = new WebApp(db);
         }
 
         private async Task<JsonElement> Get(string path)
         {
-            var response = await (await SignedIn()).GetAsync(path);
+            var response = await (await _app.SignedIn()).GetAsync(path);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }
@@ -147,7 +131,7 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
         [Fact]
         public async Task EstateExport_IsAWorkbookWithTheCapturedServer()
         {
-            var response = await (await SignedIn()).GetAsync("/Report/ServerEstateExport");
+            var response = await (await _app.SignedIn()).GetAsync("/Report/ServerEstateExport");
 
             Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", response.Content.Headers.ContentType!.MediaType);
             Assert.StartsWith("SQL_Server_Estate_", response.Content.Headers.ContentDisposition!.FileName);

@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace SQLPlanner.Tests
@@ -13,28 +10,17 @@ namespace SQLPlanner.Tests
     public class SettingsTests
     {
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public SettingsTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        private static string Token(string html) =>
-            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        public SettingsTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         /// <summary>Signs in and returns a client that sends the Settings page's antiforgery token.</summary>
         private async Task<(HttpClient Client, HttpResponseMessage SignIn)> SignIn(string user, string password)
         {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var signIn = await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = user, ["Password"] = password, ["__RequestVerificationToken"] = Token(await client.GetStringAsync("/")),
-            }));
+            var client = _app.Client();
+            var signIn = await WebApp.SignIn(client, user, password);
             if (signIn.StatusCode == HttpStatusCode.Redirect)
-                client.DefaultRequestHeaders.Add("RequestVerificationToken", Token(await client.GetStringAsync("/Settings/Index")));
+                await WebApp.SendsTokenOf(client, "/Settings/Index");
             return (client, signIn);
         }
 

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace SQLPlanner.Tests
@@ -10,20 +8,14 @@ namespace SQLPlanner.Tests
     [Collection("repository")]
     public class WebAppTests
     {
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public WebAppTests(RepositoryDatabase db)
-        {
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        private HttpClient Client() => _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        public WebAppTests(RepositoryDatabase db) { _app = new WebApp(db); }
 
         [Fact]
         public async Task Root_ServesTheLoginPage_WithItsStylesAndScripts()
         {
-            var client = Client();
+            var client = _app.Client();
             var page = await client.GetAsync("/");
             var html = await page.Content.ReadAsStringAsync();
 
@@ -36,20 +28,10 @@ namespace SQLPlanner.Tests
                 Assert.True((await client.GetAsync(asset)).IsSuccessStatusCode, asset);
         }
 
-        private async Task<HttpResponseMessage> SignIn(HttpClient client, string password)
-        {
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            return await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = password, ["__RequestVerificationToken"] = token,
-            }));
-        }
-
         [Fact]
         public async Task SeededAdministrator_SignsIn_AndIsSentToTheDashboard()
         {
-            var response = await SignIn(Client(), "Admin#2026");
+            var response = await WebApp.SignIn(_app.Client(), "admin", "Admin#2026");
 
             Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
             Assert.Equal("/Dashboard/Index", response.Headers.Location!.OriginalString);
@@ -58,7 +40,7 @@ namespace SQLPlanner.Tests
         [Fact]
         public async Task BiViewer_RendersAShareLinkWithoutSignIn_AndAReportForItsSignedInUser()
         {
-            var client = Client();
+            var client = _app.Client();
             var share = await client.GetAsync("/Bi/Viewer?t=ab12cd");
             var html = await share.Content.ReadAsStringAsync();
             Assert.Equal(HttpStatusCode.OK, share.StatusCode);
@@ -68,7 +50,7 @@ namespace SQLPlanner.Tests
             // the report itself needs a signed-in user
             Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Bi/Viewer?id=7")).StatusCode);
 
-            await SignIn(client, "Admin#2026");
+            await WebApp.SignIn(client, "admin", "Admin#2026");
             var user = await client.GetAsync("/Bi/Viewer?id=7");
             html = await user.Content.ReadAsStringAsync();
             Assert.Equal(HttpStatusCode.OK, user.StatusCode);
@@ -83,7 +65,7 @@ namespace SQLPlanner.Tests
         [Fact]
         public async Task WrongPassword_IsRefused()
         {
-            var response = await SignIn(Client(), "not-the-password");
+            var response = await WebApp.SignIn(_app.Client(), "admin", "not-the-password");
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("Invalid User name or Password.", await response.Content.ReadAsStringAsync());

@@ -1,9 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.Configuration;
 using Xunit;
+using static SQLPlanner.Tests.WebApp;
 
 namespace SQLPlanner.Tests
 {
@@ -12,28 +11,15 @@ namespace SQLPlanner.Tests
     public class WebPagesTests
     {
         private readonly RepositoryDatabase _db;
-        private readonly WebApplicationFactory<Program> _app;
+        private readonly WebApp _app;
 
-        public WebPagesTests(RepositoryDatabase db)
-        {
-            _db = db;
-            _app = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-                c.AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:SQLPlanner_Compact_DB"] = db.ConnectionString })));
-        }
-
-        private static string Token(string html) =>
-            Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        public WebPagesTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         /// <summary>A client signed in as the seeded administrator.</summary>
         private async Task<HttpClient> SignedIn()
         {
-            var client = _app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var form = await (await client.GetAsync("/")).Content.ReadAsStringAsync();
-            var login = await client.PostAsync("/Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["UserName"] = "admin", ["Password"] = "Admin#2026", ["__RequestVerificationToken"] = Token(form),
-            }));
-            Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
+            var client = _app.Client();
+            Assert.Equal(HttpStatusCode.Redirect, (await SignIn(client, "admin", "Admin#2026")).StatusCode);
             return client;
         }
 
