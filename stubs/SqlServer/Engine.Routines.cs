@@ -33,7 +33,9 @@ public sealed partial class Engine
                 if (body.Count > 0 && body[0].Is("INDEX")) continue;
                 if (identity != null && body.Count > 1 && body[0].Is("PRIMARY"))
                 {
-                    var cols = body.Where(x => x.Kind is Tk.Word or Tk.QuotedIdent).Skip(2).Select(x => x.Text).Where(x => x.ToUpperInvariant() is not ("ASC" or "DESC" or "CLUSTERED" or "NONCLUSTERED")).ToList();
+                    // the key's columns are the first parenthesis after PRIMARY KEY [CLUSTERED]
+                    int keyOpen = body.FindIndex(x => x.Kind == Tk.LParen);
+                    var cols = keyOpen < 0 ? new List<string>() : body.GetRange(keyOpen, Rewriter.MatchParen(body, keyOpen) - keyOpen).Where(x => x.Kind is Tk.Word or Tk.QuotedIdent && !x.Is("ASC") && !x.Is("DESC")).Select(x => x.Text).ToList();
                     if (cols.Count == 1 && cols[0].Equals(identity, StringComparison.OrdinalIgnoreCase)) continue;
                 }
                 outDefs.Add(StripOptions(def));
@@ -71,10 +73,22 @@ public sealed partial class Engine
         Done(0, false);
     }
 
-    /// <summary>Text and uniqueidentifier columns compare, group and sort without regard to case, as under SQL Server's default collation.</summary>
+    /// <summary>
+    /// Text and uniqueidentifier columns compare, group and sort without regard to case, as under SQL Server's default collation;
+    /// a collation named in the definition becomes SQLite's NOCASE, or BINARY for a case-sensitive or binary one.
+    /// </summary>
     private static List<Token> CaseInsensitive(List<Token> def, string type)
     {
-        if (Types.FromName(type) is not { Kind: SqlKind.NVarChar or SqlKind.Guid } || def.Any(x => x.Is("COLLATE"))) return def;
+        int collate = def.FindIndex(x => x.Is("COLLATE"));
+        if (collate >= 0 && collate + 1 < def.Count)
+        {
+            var name = def[collate + 1].Text.ToUpperInvariant();
+            if (name is "NOCASE" or "BINARY" or "RTRIM") return def;
+            var o = def.ToList();
+            o[collate + 1] = new Token(Tk.Word, name.Contains("_CS") || name.Contains("_BIN") ? "BINARY" : "NOCASE");
+            return o;
+        }
+        if (Types.FromName(type) is not { Kind: SqlKind.NVarChar or SqlKind.Guid }) return def;
         return def.Concat(new[] { new Token(Tk.Word, "COLLATE"), new Token(Tk.Word, "NOCASE") }).ToList();
     }
 
@@ -95,7 +109,8 @@ public sealed partial class Engine
         var o = new List<Token>();
         for (int i = 0; i < def.Count; i++)
         {
-            if ((def[i].Is("ON") || def[i].Is("TEXTIMAGE_ON")) && i + 1 < def.Count && (def[i + 1].Is("PRIMARY") || def[i + 1].Kind == Tk.QuotedIdent)) { i++; continue; }
+            // a filegroup, not the table an index is on ([schema].[table] or [table] (columns))
+            if ((def[i].Is("ON") || def[i].Is("TEXTIMAGE_ON")) && i + 1 < def.Count && (def[i + 1].Is("PRIMARY") || def[i + 1].Kind == Tk.QuotedIdent && !(i + 2 < def.Count && def[i + 2].Kind is Tk.Dot or Tk.LParen))) { i++; continue; }
             if (def[i].Is("WITH") && i + 1 < def.Count && def[i + 1].Kind == Tk.LParen) { i = Rewriter.MatchParen(def, i + 1); continue; }
             if (def[i].Is("ROWGUIDCOL") || def[i].Is("SPARSE")) continue;
             // SQLite takes a function call as a default only in parentheses

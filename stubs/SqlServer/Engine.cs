@@ -58,6 +58,8 @@ public sealed partial class Engine : IDisposable
     public void Use(string database)
     {
         if (!_catalog.Exists(database)) throw new TsqlException(911, $"Database '{database}' does not exist. Make sure that the name is entered correctly.");
+        // USE of the current database keeps the connection, and with it an open transaction
+        if (_db != null && _catalog.CanonicalName(database).Equals(CurrentDb, StringComparison.OrdinalIgnoreCase)) return;
         var old = _db;
         _attached.Clear();
         CurrentDb = _catalog.CanonicalName(database);
@@ -372,7 +374,10 @@ public sealed partial class Engine : IDisposable
         if (first.Is("SELECT") && TryAssignmentSelect(tokens)) return;
         if (first.Is("CREATE") && tokens.Count > 2 && tokens[1].Is("TABLE")) { CreateTable(tokens); return; }
         if (first.Is("TRUNCATE")) tokens = new List<Token> { new(Tk.Word, "DELETE"), new(Tk.Word, "FROM") }.Concat(tokens.Skip(2)).ToList();
+        if (first.Is("ALTER") && tokens.Count > 3 && tokens[1].Is("TABLE") && TryAlterTable(tokens)) return;
         if (first.Is("ALTER") && tokens.Count > 3 && tokens[1].Is("TABLE")) tokens = AlterTable(tokens);
+        if (first.Is("DROP") && tokens.Count > 3 && tokens[1].Is("INDEX")) tokens = DropIndex(tokens);
+        if (first.Is("DROP") && tokens.Count > 2 && tokens[1].Is("TABLE")) CheckDropTable(tokens);
         if (first.Is("CREATE") && tokens.Any(x => x.Is("INDEX"))) tokens = CreateIndex(tokens);
         if (first.Is("INSERT") && tokens.Any(x => x.Is("EXEC") || x.Is("EXECUTE"))) { InsertExec(tokens); return; }
 

@@ -361,6 +361,9 @@ public sealed class Parser
                 return first != null && first.Is("INSERT") && !TopLevelHas(cur, "SELECT") && !TopLevelHas(cur, "VALUES");
             case "WITH":
                 return true;
+            case "ALTER": case "DROP":
+                // ALTER TABLE t ALTER COLUMN / DROP CONSTRAINT|COLUMN: the table's action
+                return first != null && first.Is("ALTER") && cur.Count > 1 && cur[1].Is("TABLE") && !TopLevelHas(cur, "ALTER", "ADD", "DROP");
             case "IF":
                 return prev != null && (prev.Is("TABLE") || prev.Is("VIEW") || prev.Is("INDEX") || prev.Is("PROCEDURE") || prev.Is("FUNCTION") || prev.Is("TYPE") || prev.Is("TRIGGER") || prev.Is("DATABASE"));
             default:

@@ -95,6 +95,7 @@ public sealed partial class Engine
         cn.CreateFunction("is_member", (string role) => Login.Equals("sa", StringComparison.OrdinalIgnoreCase) || State("ROLE_MEMBER", CurrentDb).Any(m => m.Parent.Equals(role, StringComparison.OrdinalIgnoreCase)) ? 1L : 0L);
         cn.CreateFunction("fileproperty", (string name, string property) => "SpaceUsed".Equals(property, StringComparison.OrdinalIgnoreCase)
             ? DatabaseFiles(CurrentDb).FirstOrDefault(f => ((string)f[5]).Equals(name, StringComparison.OrdinalIgnoreCase))?[9] as long? : null);
+        cn.CreateFunction("xml_schema_namespace", (string schema, string collection) => (string)null);   // no XML schema collections are kept
         cn.CreateFunction("has_perms_by_name", (string securable, string cls, string perm) => 1L);
         cn.CreateFunction("objectproperty", (long? id, string property) => id == null ? null : property?.ToLowerInvariant() switch
         {
