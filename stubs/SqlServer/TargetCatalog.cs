@@ -125,8 +125,8 @@ public sealed partial class Engine
                 args = Rewriter.SplitArgs(t, i + 2, close).Select(a => t.GetRange(a.s, a.e - a.s)).ToList();
                 i = close;
             }
-            bool apply = o.Count >= 2 && o[^1].Is("APPLY") && (o[^2].Is("CROSS") || o[^2].Is("OUTER"));
-            if (args != null && apply)
+            bool apply = o.Count >= 2 && o[^1].Is("APPLY") && (o[^2].Is("CROSS") || o[^2].Is("OUTER")) && args != null;
+            if (apply)
             {
                 // CROSS/OUTER APPLY sys.f(x) a  ->  [LEFT] JOIN "sys.f" a ON a.__arg = (x)
                 bool outer = o[^2].Is("OUTER");
@@ -142,8 +142,20 @@ public sealed partial class Engine
                 o.Add(new Token(Tk.RParen, ")"));
                 args = null;
             }
-            else o.Add(new Token(Tk.QuotedIdent, view));
-            if (made.Add(view)) Materialize(view, args?.Select(a => a.Count == 1 && a[0].Is("DEFAULT") ? null : Scalar(a)).ToList());
+            List<object> values = null;
+            try { values = args?.Select(a => a.Count == 1 && a[0].Is("DEFAULT") ? null : Scalar(a)).ToList(); }
+            catch (TsqlException e) when (e.Number == 207 && args.Count > 0)
+            {
+                // an argument naming a column of the outer query: sys.f(x) -> (SELECT * FROM "sys.f" WHERE __arg = (x)), over all its rows
+                o.AddRange(new[] { new Token(Tk.LParen, "("), new Token(Tk.Word, "SELECT"), new Token(Tk.Op, "*"), new Token(Tk.Word, "FROM"), new Token(Tk.QuotedIdent, view),
+                    new Token(Tk.Word, "WHERE"), new Token(Tk.QuotedIdent, "__arg"), new Token(Tk.Op, "="), new Token(Tk.LParen, "(") });
+                o.AddRange(args[0]);
+                o.AddRange(new[] { new Token(Tk.RParen, ")"), new Token(Tk.RParen, ")") });
+                if (made.Add(view)) Materialize(view, null);
+                continue;
+            }
+            if (!apply) o.Add(new Token(Tk.QuotedIdent, view));
+            if (made.Add(view)) Materialize(view, values);
         }
         return o;
     }

@@ -377,9 +377,11 @@ public sealed partial class Engine
                         e._lastStart, e._lastEnd, 0L, 0L, 0L, true, 2, 0L, DatabaseId(e.CurrentDb), e._tranCount };
                 break;
             case "sys.dm_exec_requests":
-                foreach (var e in Live.Values.Where(e => e._requestText != null).OrderBy(e => e.Spid))
+                foreach (var e in Live.Values.OrderBy(e => e.Spid))
                 {
+                    // read once: the session may end its request meanwhile
                     var text = e._requestText;
+                    if (text == null) continue;
                     var command = Regex.Match(text.TrimStart(), @"^\w+").Value.ToUpperInvariant();
                     int ms = (int)(DateTime.Now - e._lastStart).TotalMilliseconds;
                     yield return new object[] { e.Spid, 0, e._lastStart, e == this ? "running" : "runnable", command.Length == 0 ? "SELECT" : command, Handle(text), 0, -1, Handle("plan:" + text), DatabaseId(e.CurrentDb), 1, null,
