@@ -25,12 +25,12 @@ namespace SQLPlanner.Tests
             await itsm.SaveServiceNowSettingsAsync(new ItsmServiceNowSettingsSaveRequest
                 { ServiceNowUser = "snuser", ServiceNowPassword = "snpass", ServiceNowWebUrl = url + "/", TicketCreationMode = "manual" });
 
-            // a Windows CPU alert of the last hour, in a category that requires a ticket
-            _db.Execute("INSERT INTO ITSM_AlertList_Tkt_Creation_Required (Alert_Category_Name, _Description, Source_SQL_Win, Is_Required) VALUES ('ITSM_CPU', 'CPU', 'WIN', 1)");
+            // a Windows CPU alert of the last hour, its seeded category switched on as Ticket Rules saves it
+            await RequireTicket(itsm, "WIN", "CPU");
             _db.Execute("INSERT INTO Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, Max_Value, EventDateServer_FromTime, EventDateServer_EndTime) " +
-                        "VALUES ('itsm-srv-guid', 'ITSM_CPU', 'CRITICAL', '97', DATEADD(MINUTE, -20, GETDATE()), GETDATE())");
+                        "VALUES ('itsm-srv-guid', 'CPU', 'CRITICAL', '97', DATEADD(MINUTE, -20, GETDATE()), GETDATE())");
             await itsm.DetectNewTicketsAsync();
-            var queued = Assert.Single(await itsm.GetTicketsAsync(null), t => t.AlertCategoryName == "ITSM_CPU");
+            var queued = Assert.Single(await itsm.GetTicketsAsync(null), t => t.ServerName == "itsm-srv-guid");
 
             var message = await itsm.CreateTicketAsync(queued.Id);
             await itsm.EnsureStatusMasterPopulatedAsync();
@@ -45,6 +45,30 @@ namespace SQLPlanner.Tests
             (await http.PatchAsJsonAsync($"{url}/api/now/table/incident/{created.TicketItsmSysId}", new { state = "2" })).EnsureSuccessStatusCode();
             Assert.Equal("ITSM Ticket status refresh completed.", await itsm.BulkRefreshAsync());
             Assert.Equal("In Progress", Assert.Single(await itsm.GetTicketsAsync("In Progress"), t => t.Id == queued.Id).TicketStatus);
+        }
+
+        [Fact]
+        public async Task SeededSqlCategory_SwitchedOn_IsDetected_AndOneLeftOff_IsNot()
+        {
+            var itsm = new ItsmService(_db.Configuration, NullLogger<ItsmService>.Instance);
+            await RequireTicket(itsm, "SQL", "DEADLOCK");
+            var job = Guid.NewGuid();
+            _db.Execute("INSERT INTO AlertMe (JobID, ServerAddress, IsDeleted) VALUES (@j, 'itsm-sql-srv', 0)", ("@j", job));
+            // the two findings as the alert collector (AlertMethods.Raise) writes them
+            foreach (var category in new[] { "DEADLOCK", "BLOCKING" })
+                _db.Execute("INSERT INTO Alert_Session_Data_Found (JobID, ThresholdCategoryName, CurrentUsageValue, EventDateServer_FromTime, EventDateServer_EndTime, Dismiss) VALUES (@j, @c, '1', GETDATE(), GETDATE(), 0)",
+                    ("@j", job), ("@c", category));
+            await itsm.DetectNewTicketsAsync();
+            var queued = Assert.Single(await itsm.GetTicketsAsync(null), t => t.ServerName == "itsm-sql-srv");
+            Assert.Equal(("DEADLOCK", "SQL", "NEW"), (queued.AlertCategoryName, queued.ServerTypeSqlWin, queued.TicketStatus));
+        }
+
+        /// <summary>Switches on a seeded category, off on a fresh install, as the Ticket Rules page saves it.</summary>
+        private static async Task RequireTicket(ItsmService itsm, string source, string category)
+        {
+            var rule = Assert.Single(await itsm.GetAlertRulesAsync(), r => r.SourceSqlWin == source && r.AlertCategoryName == category);
+            Assert.False(rule.IsRequired);
+            await itsm.SaveAlertRulesAsync(new List<ItsmAlertRuleUpdate> { new() { Id = rule.Id, IsRequired = true } });
         }
     }
 }

@@ -107,7 +107,7 @@ namespace AspNetCoreGeneratedDocument
 #line hidden
 #nullable disable
 
-            WriteLiteral("\">\n                                <td>\n                                    <span");
+            WriteLiteral("\">\n                                <td>\n                                    <label");
             BeginWriteAttribute("class", " class=\"", 2937, "\"", 2993, 2);
             WriteAttributeValue("", 2945, "switch", 2945, 6, true);
 #nullable restore
@@ -137,7 +137,7 @@ WriteAttributeValue("", 3123, r.IsRequired ? "checked" : null, 3123, 34, false);
 #line hidden
 #nullable disable
 
-            WriteLiteral(" />\n                                        <span class=\"slider round\"></span>\n                                    </span>\n                                </td>\n                                <td>");
+            WriteLiteral(" />\n                                        <span class=\"slider round\"></span>\n                                    </label>\n                                </td>\n                                <td>");
 #nullable restore
 #line 62 "C:\Способы подключения к AD\SQLPlanner\Views\Itsm\TicketRules.cshtml"
                                Write(r.SourceSqlWin);
