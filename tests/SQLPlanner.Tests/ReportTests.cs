@@ -69,6 +69,14 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
         }
 
         [Fact]
+        public async Task AlertDetails_ListTheServersOfTheirRows()
+        {
+            var detail = await Get($"/Report/SpecificAlertDetailsData?jobId={Job}&alertCategoryName=CPU&days=7");
+            var server = Assert.Single(detail.GetProperty("servers").EnumerateArray());
+            Assert.Equal((Job, "RPTSQL01"), (server.GetProperty("jobID").GetString(), server.GetProperty("serverAddress").GetString()));
+        }
+
+        [Fact]
         public async Task Backups_LastBackupPerDatabase_AndTheSetsOfOneType()
         {
             Assert.Equal(new[] { "Sales" }, Values(await Get($"/Report/BackupDbNamesData?jobId={Job}"), "dbName"));

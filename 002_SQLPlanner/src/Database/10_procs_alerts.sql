@@ -85,7 +85,7 @@ BEGIN
     SET NOCOUNT ON;
     IF @FromDate IS NULL SET @FromDate = DATEADD(DAY, -7, GETDATE());
     IF @ToDate IS NULL SET @ToDate = GETDATE();
-    SELECT a.ServerAddress, CONVERT(NVARCHAR(19), f.EventDateServer_FromTime, 120) AS From_Time,
+    SELECT CAST(f.JobID AS NVARCHAR(100)) AS JobID, a.ServerAddress, CONVERT(NVARCHAR(19), f.EventDateServer_FromTime, 120) AS From_Time,
            CONVERT(NVARCHAR(19), f.EventDateServer_EndTime, 120) AS To_Time,
            f.ThresholdCategoryName + N': ' + ISNULL(f.CurrentUsageValue, N'') AS _Descriptions
     FROM dbo.Alert_Session_Data_Found f
