@@ -72,6 +72,24 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public async Task DismissAlerts_LowersTheOpenAlertCount()
+        {
+            var job = Guid.NewGuid();
+            _db.Execute("INSERT INTO JobMaster (JobID, JobName, JobType, IsDeleted) VALUES (@j, N'Dismiss monitor', 8, 0)", ("@j", job));
+            _db.Execute("INSERT INTO AlertMe (JobID, ServerAddress, UserID, Pwd, DBName, IsDeleted) VALUES (@j, N'DISMISS01', N'sa', N'', N'master', 0)", ("@j", job));
+            _db.Execute("INSERT INTO Alert_Session_Data_Found (JobID, ThresholdCategoryName, CurrentUsageValue, EventDateServer_FromTime, EventDateServer_EndTime) " +
+                        "VALUES (@j, N'CPU', N'CPU at 95%', DATEADD(HOUR, -2, GETDATE()), DATEADD(HOUR, -1, GETDATE()))", ("@j", job));
+            var client = await _app.SignedIn("/MonitoredJobList/Index");
+            async Task<string?> Count() => JsonDocument.Parse(await client.GetStringAsync("/MonitoredJobList/ServerHealthData")).RootElement
+                .EnumerateArray().Single(r => r.GetProperty("jobId").GetGuid() == job).GetProperty("alertSummary").GetString();
+
+            Assert.Equal("1", await Count());
+            var dismiss = await client.PostAsync("/MonitoredJobList/DismissAlert", new FormUrlEncodedContent(new Dictionary<string, string> { ["jobId"] = job.ToString() }));
+            Assert.True(JsonDocument.Parse(await dismiss.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+            Assert.Equal("0", await Count());
+        }
+
+        [Fact]
         public async Task ProcessDetail_WhenTheProcedureFindsNoSamples_ReadsThemByNamePrefix()
         {
             const string server = "C2400000-0000-4000-8000-000000000001";

@@ -111,7 +111,7 @@ BEGIN
 END
 GO
 
--- Alert jobs with their schedule, last check and connectivity, and the alerts of the last 24 hours.
+-- Alert jobs with their schedule, last check and connectivity, and the open (not dismissed) alerts of the last 24 hours.
 CREATE PROCEDURE dbo.usp_get_srvr_mntr_lst_status_for_dashboard
 AS
 BEGIN
@@ -120,7 +120,7 @@ BEGIN
            ISNULL((SELECT TOP 1 s.Frequency FROM dbo.ScheduleDetailMaster s WHERE s.JobID = a.JobID AND s.IsDeleted = 0), N'') AS Frequency,
            (SELECT MAX(c.CreateDateTime) FROM dbo.Alert_SQL_Server_Connectivity c WHERE c.JobID = a.JobID) AS LastCheck,
            ISNULL((SELECT TOP 1 c.ServerConnected FROM dbo.Alert_SQL_Server_Connectivity c WHERE c.JobID = a.JobID ORDER BY c.CreateDateTime DESC), N'') AS ServerConnected,
-           CAST((SELECT COUNT(*) FROM dbo.Alert_Session_Data_Found f WHERE f.JobID = a.JobID AND f.EventDateServer_EndTime >= DATEADD(HOUR, -24, GETDATE())) AS NVARCHAR(20)) AS cnt
+           CAST((SELECT COUNT(*) FROM dbo.Alert_Session_Data_Found f WHERE f.JobID = a.JobID AND f.Dismiss = 0 AND f.EventDateServer_EndTime >= DATEADD(HOUR, -24, GETDATE())) AS NVARCHAR(20)) AS cnt
     FROM dbo.AlertMe a
     INNER JOIN dbo.JobMaster j ON j.JobID = a.JobID AND j.IsDeleted = 0
     WHERE ISNULL(a.IsDeleted, 0) = 0
