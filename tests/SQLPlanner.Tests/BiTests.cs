@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
@@ -217,6 +219,54 @@ namespace SQLPlanner.Tests
             var sheet = new BiSheet { Columns = { "a", "b" }, Rows = { new List<object?> { "x,y", "say \"hi\"" }, new List<object?> { null, 3 } } };
             var text = System.Text.Encoding.UTF8.GetString(BiCsvBuilder.Build(sheet)).TrimStart('\uFEFF');
             Assert.Equal("a,b\r\n\"x,y\",\"say \"\"hi\"\"\"\r\n,3\r\n", text);
+        }
+    }
+
+    /// <summary>A BI share link's exports, through the web app in-process.</summary>
+    [Collection("repository")]
+    public class BiShareExportTests
+    {
+        private readonly WebApp _app;
+
+        public BiShareExportTests(RepositoryDatabase db) { _app = new WebApp(db); }
+
+        private static async Task<JsonElement> Api(HttpClient client, string action, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/Bi/Api") { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+            request.Headers.Add("X-Ajax-Action", action);
+            return JsonDocument.Parse(await (await client.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
+        }
+
+        [Fact]
+        public async Task ShareLinkHolder_ExportsWithoutSignIn_OnlyWhenTheLinkAllowsExport()
+        {
+            using (var pg = new NpgsqlConnection("Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres"))
+            {
+                pg.Open();
+                using var cmd = new NpgsqlCommand("DROP TABLE IF EXISTS bi_share_stock; CREATE TABLE bi_share_stock (item text); INSERT INTO bi_share_stock VALUES ('Bolts');", pg);
+                cmd.ExecuteNonQuery();
+            }
+            var admin = await _app.SignedIn();
+            var connectionId = (await Api(admin, "bi.conn.save", new
+            {
+                name = "pg-share-" + Guid.NewGuid().ToString("N"), technology = "PostgreSQL", host = "127.0.0.1", port = 5432,
+                defaultDatabase = "postgres", authMode = "Sql", username = "postgres", password = "postgres",
+            })).GetProperty("connectionId").GetInt64();
+            var dashboardId = (await Api(admin, "bi.dashboard.save", new
+            {
+                dashboardId = 0, title = "Stock", connectionId,
+                widgets = new[] { new { widgetId = 0, widgetType = "table", title = "Stock", queryText = "SELECT item FROM bi_share_stock", connectionId, sortOrder = 0 } },
+            })).GetProperty("dashboardId").GetInt32();
+            async Task<HttpResponseMessage> Export(bool allowExport, string format)
+            {
+                var token = (await Api(admin, "bi.share.create", new { dashboardId, expiryDays = 7, allowExport })).GetProperty("Url").GetString()!.Split("t=")[1];
+                return await _app.Client().PostAsync("/Bi/Export", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = token, ["format"] = format }));
+            }
+
+            var csv = await Export(true, "csv");
+            Assert.Equal("text/csv", csv.Content.Headers.ContentType!.MediaType);
+            Assert.Contains("Bolts", await csv.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Forbidden, (await Export(false, "xlsx")).StatusCode);
         }
     }
 }

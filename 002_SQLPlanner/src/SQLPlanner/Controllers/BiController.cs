@@ -765,8 +765,8 @@ namespace SQLPlanner.Controllers
         /// revoking a link, or it expiring, cuts off an already-open viewer
         /// with no token reissued and no session to invalidate. Deliberately
         /// separate from Api, which stays authenticated; this action's whole
-        /// job is to be the one place an anonymous caller can reach and still
-        /// go nowhere the token doesn't cover.
+        /// job (with Export's token path) is to be the one place an anonymous
+        /// caller can reach and still go nowhere the token doesn't cover.
         /// </summary>
         [AllowAnonymous]
         [HttpPost]
@@ -881,17 +881,30 @@ namespace SQLPlanner.Controllers
         /// <summary>
         /// Downloads a report's widgets as an Excel workbook - each widget on
         /// its own sheet - or as a single CSV. Returns a file, so it is a plain
-        /// form post rather than a JSON action. View rights are checked first.
+        /// form post rather than a JSON action. View rights are checked first;
+        /// a share link's holder, not signed in, passes its token instead.
         /// </summary>
+        [AllowAnonymous]
         [HttpPost]
         [HttpGet]
-        public async Task<IActionResult> Export(int dashboardId, int widgetId = 0, string format = "xlsx")
+        public async Task<IActionResult> Export(int dashboardId, int widgetId = 0, string format = "xlsx", string token = null, string passcode = null)
         {
+            // The token is checked as ShareApi checks it, and the link must allow export.
+            if (!string.IsNullOrEmpty(token))
+            {
+                var check = await _share.CheckAsync(token, passcode, false);
+                if (!check.Ok || !check.AllowExport)
+                    return StatusCode(403, check.Ok ? "This link does not allow export." : check.Message);
+                dashboardId = check.DashboardId;
+            }
+            else if (User.Identity?.IsAuthenticated != true)
+                return Challenge();
+
             if (dashboardId <= 0)
                 return BadRequest("No dashboard was specified.");
 
             var userId = GetUserId();
-            if (!await _dashboards.CanViewAsync(dashboardId, userId, GetUserGuid(), IsAdmin()))
+            if (string.IsNullOrEmpty(token) && !await _dashboards.CanViewAsync(dashboardId, userId, GetUserGuid(), IsAdmin()))
                 return Forbid();
 
             // Parameter values the user had set in the viewer.
