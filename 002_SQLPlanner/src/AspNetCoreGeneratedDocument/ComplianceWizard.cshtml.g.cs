@@ -276,7 +276,7 @@ Write(s.ScopeID);
 #nullable disable
                 WriteLiteral(@"', { regulation: $('#ddlRegScan').val() }).then(function (res) {
                 if (!res.success) { $('#lblScan').text(res.message || 'Error.'); return; }
-                lastSuggestions = res.rows || [];
+                lastSuggestions = res.suggestions || [];
                 if (lastSuggestions.length === 0) {
                     $('#suggestBody').html('<tr><td colspan=""5""><em>Run a scan to see suggestions.</em></td></tr>');
                     $('#btnApplySelected').hide();
