@@ -1,6 +1,8 @@
 using System.Data;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging.Abstractions;
+using SQLPlanner.Controllers;
 using SQLPlanner.Models;
 using SQLPlanner.Services;
 using Xunit;
@@ -14,10 +16,10 @@ namespace SQLPlanner.Tests
         private readonly RepositoryDatabase _db;
         public AuditChainTests(RepositoryDatabase db) { _db = db; }
 
-        private long InsertChange(string server, string database, string table, string operation, string after)
+        private long InsertChange(string server, string database, string table, string operation, string after, string? app = null, int daysAgo = 0)
         {
-            _db.Execute("INSERT INTO dbo.Aud_CDC_DML_Data (JobID, ServerAddress, DatabaseName, SchemaName, TableName, OperationType, ChangeDateTime, PrimaryKey_Values, After_Values) VALUES (@j, @s, @d, 'dbo', @t, @o, @c, 'Id=1', @a)",
-                ("@j", Guid.NewGuid()), ("@s", server), ("@d", database), ("@t", table), ("@o", operation), ("@c", DateTime.Now), ("@a", after));
+            _db.Execute("INSERT INTO dbo.Aud_CDC_DML_Data (JobID, ServerAddress, DatabaseName, SchemaName, TableName, OperationType, ChangeDateTime, PrimaryKey_Values, After_Values, AppName) VALUES (@j, @s, @d, 'dbo', @t, @o, @c, 'Id=1', @a, @app)",
+                ("@j", Guid.NewGuid()), ("@s", server), ("@d", database), ("@t", table), ("@o", operation), ("@c", DateTime.Now.AddDays(-daysAgo)), ("@a", after), ("@app", app));
             return Convert.ToInt64(_db.Execute("SELECT MAX(RowID) FROM dbo.Aud_CDC_DML_Data WHERE ServerAddress = @s", ("@s", server)));
         }
 
@@ -57,6 +59,51 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public async Task ArchivedRows_KeepTheChain_AndAnEditedArchivedRowBreaksIt()
+        {
+            var server = "arch-" + Guid.NewGuid().ToString("N")[..8];
+            var ids = new[] { 400, 400, 0 }.Select((days, i) => InsertChange(server, "Sales", "Orders", "INSERT", "Qty=" + i, daysAgo: days)).ToList();
+            _db.Execute("EXEC usp_Aud_Seal_Chain");
+            Assert.True(await new AuditArchiveService(_db.Configuration).ArchiveNowAsync() >= 2);
+            var integrity = new AuditIntegrityService(_db.Configuration, NullLogger<AuditIntegrityService>.Instance);
+
+            var ok = await integrity.VerifyChainAsync(ids[0], ids[2]);
+            Assert.Equal(("OK", 3L), (ok.Status, ok.RowsChecked));
+
+            _db.Execute("UPDATE dbo.Aud_CDC_DML_Data_Archive SET After_Values = 'Qty=9' WHERE RowID = @id", ("@id", ids[1]));
+            try
+            {
+                var broken = await integrity.VerifyChainAsync(ids[0], ids[2]);
+                Assert.Equal(("BROKEN", ids[1]), (broken.Status, broken.FirstBadRowID));
+            }
+            finally
+            {
+                _db.Execute("UPDATE dbo.Aud_CDC_DML_Data_Archive SET After_Values = 'Qty=1' WHERE RowID = @id", ("@id", ids[1]));
+            }
+        }
+
+        [Fact]
+        public async Task ChangeSourceSlices_OpenTheLogsOfTheirOwnApps()
+        {
+            var tag = Guid.NewGuid().ToString("N")[..8];
+            InsertChange("src-srv", "Sales", "Orders", "INSERT", "a", "Microsoft SQL Server Management Studio " + tag);
+            InsertChange("src-srv", "Sales", "Orders", "INSERT", "b", "Billing " + tag);
+            var logs = new AuditLogService(_db.Configuration);
+            await logs.GetFilterCacheAsync(force: true);
+            var chart = (await new AuditDashboardService(_db.Configuration, NullLogger<AuditDashboardService>.Instance).GetDashboardAsync()).Chart;
+            var controller = new AuditController(null!, logs, null!, null!, null!, null!, null!, null!, null!, NullLogger<AuditController>.Instance);
+
+            var opened = new Dictionary<string, List<string>>();
+            foreach (var slice in chart.Src.Labels)
+            {
+                var model = (AuditLogsViewModel)((ViewResult)await controller.AuditLogs(null, null, null, null, null, slice, null)).Model!;
+                opened[slice] = model.SelectedApps.Where(a => a.EndsWith(tag)).ToList();
+            }
+            Assert.Equal(new[] { "Microsoft SQL Server Management Studio " + tag }, opened.Values.Single(a => a.Any(x => x.StartsWith("Microsoft"))));
+            Assert.Equal(new[] { "Billing " + tag }, opened.Values.Single(a => a.Any(x => x.StartsWith("Billing"))));
+        }
+
+        [Fact]
         public async Task SealStatus_CountsSealedAndUnsealedRows()
         {
             var integrity = new AuditIntegrityService(_db.Configuration, NullLogger<AuditIntegrityService>.Instance);
@@ -75,12 +122,13 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
-        public async Task ExclusionPreview_CountsTheRowsARuleMatches()
+        public async Task ExclusionPreview_CountsTheRowsARuleMatchesInTheLast30Days()
         {
             var database = "Excl" + Guid.NewGuid().ToString("N")[..8];
             InsertChange("excl-srv", database, "Orders", "INSERT", "a");
             InsertChange("excl-srv", database, "Orders", "UPDATE (new)", "b");
             InsertChange("excl-srv", database, "Customers", "DELETE", "c");
+            InsertChange("excl-srv", database, "Orders", "INSERT", "older than 30 days", daysAgo: 31);
             var exclusions = new AuditExclusionService(_db.Configuration);
 
             Assert.Equal(2, await exclusions.PreviewAsync(new AuditExclusionSaveRequest { MatchDatabase = database, MatchTable = "Ord%" }));

@@ -344,10 +344,15 @@ BEGIN
 
     IF @Rpt_Type = N'SOURCE'
     BEGIN
-        SELECT ISNULL(AppName, N'(unresolved)') AS SrcType, COUNT(*) AS Cnt
-        FROM dbo.Aud_CDC_DML_Data
-        WHERE ChangeDateTime >= @from
-        GROUP BY ISNULL(AppName, N'(unresolved)')
+        -- Source types as the Audit Logs drill-down reads them (AuditController.IsDirectApp).
+        SELECT SrcType, COUNT(*) AS Cnt
+        FROM (SELECT CASE WHEN AppName IS NULL THEN N'Unknown'
+                          WHEN AppName LIKE N'%Management Studio%' OR AppName LIKE N'%SSMS%' OR AppName LIKE N'%Azure Data Studio%'
+                            OR AppName LIKE N'%sqlcmd%' THEN N'Direct'
+                          ELSE N'Application' END AS SrcType
+              FROM dbo.Aud_CDC_DML_Data
+              WHERE ChangeDateTime >= @from) t
+        GROUP BY SrcType
         ORDER BY COUNT(*) DESC;
         RETURN;
     END
@@ -454,7 +459,7 @@ BEGIN
 END
 GO
 
--- How many captured changes the criteria would match (LIKE patterns, NULL matches anything).
+-- How many changes of the last 30 days the criteria would match (LIKE patterns, NULL matches anything).
 CREATE PROCEDURE dbo.usp_Aud_Exclusion_Preview
     @MatchServer NVARCHAR(256) = NULL,
     @MatchDatabase NVARCHAR(256) = NULL,
@@ -469,7 +474,8 @@ BEGIN
     SET NOCOUNT ON;
     SELECT COUNT(*) AS MatchingRows
     FROM dbo.Aud_CDC_DML_Data
-    WHERE (@MatchServer IS NULL OR ServerAddress LIKE @MatchServer)
+    WHERE ChangeDateTime >= DATEADD(DAY, -30, GETDATE())
+      AND (@MatchServer IS NULL OR ServerAddress LIKE @MatchServer)
       AND (@MatchDatabase IS NULL OR DatabaseName LIKE @MatchDatabase)
       AND (@MatchSchema IS NULL OR SchemaName LIKE @MatchSchema)
       AND (@MatchTable IS NULL OR TableName LIKE @MatchTable)
@@ -715,8 +721,10 @@ BEGIN
     SET NOCOUNT ON;
     DECLARE @id BIGINT;
     DECLARE @prev VARBINARY(32);
-    SELECT @prev = RowHash FROM dbo.Aud_CDC_DML_Data
-    WHERE RowID = (SELECT MAX(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowHash IS NOT NULL);
+    SELECT TOP 1 @prev = RowHash
+    FROM (SELECT RowID, RowHash FROM dbo.Aud_CDC_DML_Data WHERE RowHash IS NOT NULL
+          UNION ALL SELECT RowID, RowHash FROM dbo.Aud_CDC_DML_Data_Archive WHERE RowHash IS NOT NULL) c
+    ORDER BY RowID DESC;
     SELECT @id = MIN(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowHash IS NULL;
     WHILE @id IS NOT NULL
     BEGIN
@@ -731,7 +739,7 @@ BEGIN
 END
 GO
 
--- Recomputes the chain over sealed rows between @FromID and @ToID; Status OK, BROKEN or EMPTY.
+-- Recomputes the chain over sealed rows, live and archived, between @FromID and @ToID; Status OK, BROKEN or EMPTY.
 CREATE PROCEDURE dbo.usp_Aud_Verify_Chain
     @FromID BIGINT = NULL,
     @ToID BIGINT = NULL
@@ -740,22 +748,31 @@ BEGIN
     SET NOCOUNT ON;
     DECLARE @id BIGINT, @prev VARBINARY(32), @expected VARBINARY(32), @actual VARBINARY(32);
     DECLARE @checked BIGINT = 0, @bad BIGINT = NULL;
-    IF @FromID IS NULL SELECT @FromID = MIN(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowHash IS NOT NULL;
-    IF @ToID IS NULL SELECT @ToID = MAX(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowHash IS NOT NULL;
-    SELECT @prev = RowHash FROM dbo.Aud_CDC_DML_Data
-    WHERE RowID = (SELECT MAX(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowID < @FromID AND RowHash IS NOT NULL);
-    SELECT @id = MIN(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowID >= @FromID AND RowID <= @ToID AND RowHash IS NOT NULL;
+    CREATE TABLE #chain (RowID BIGINT, JobID UNIQUEIDENTIFIER, ServerAddress NVARCHAR(300), DatabaseName NVARCHAR(256), SchemaName NVARCHAR(256),
+                         TableName NVARCHAR(256), OperationType NVARCHAR(20), ChangeDateTime DATETIME, PrimaryKey_Values NVARCHAR(MAX),
+                         Before_Values NVARCHAR(MAX), After_Values NVARCHAR(MAX), RowHash VARBINARY(32));
+    INSERT INTO #chain
+    SELECT RowID, JobID, ServerAddress, DatabaseName, SchemaName, TableName, OperationType, ChangeDateTime, PrimaryKey_Values, Before_Values, After_Values, RowHash
+    FROM dbo.Aud_CDC_DML_Data
+    UNION ALL
+    SELECT RowID, JobID, ServerAddress, DatabaseName, SchemaName, TableName, OperationType, ChangeDateTime, PrimaryKey_Values, Before_Values, After_Values, RowHash
+    FROM dbo.Aud_CDC_DML_Data_Archive;
+    IF @FromID IS NULL SELECT @FromID = MIN(RowID) FROM #chain WHERE RowHash IS NOT NULL;
+    IF @ToID IS NULL SELECT @ToID = MAX(RowID) FROM #chain WHERE RowHash IS NOT NULL;
+    SELECT @prev = RowHash FROM #chain
+    WHERE RowID = (SELECT MAX(RowID) FROM #chain WHERE RowID < @FromID AND RowHash IS NOT NULL);
+    SELECT @id = MIN(RowID) FROM #chain WHERE RowID >= @FromID AND RowID <= @ToID AND RowHash IS NOT NULL;
     WHILE @id IS NOT NULL AND @bad IS NULL
     BEGIN
         SELECT @actual = RowHash,
                @expected = HASHBYTES('SHA2_256', CAST(CONCAT(CONVERT(NVARCHAR(64), @prev, 2), N'|', RowID, N'|', JobID, N'|', ServerAddress, N'|', DatabaseName, N'|',
                       SchemaName, N'|', TableName, N'|', OperationType, N'|', CONVERT(NVARCHAR(30), ChangeDateTime, 121), N'|', PrimaryKey_Values, N'|',
                       Before_Values, N'|', After_Values) AS VARBINARY(MAX)))
-        FROM dbo.Aud_CDC_DML_Data WHERE RowID = @id;
+        FROM #chain WHERE RowID = @id;
         SET @checked = @checked + 1;
         IF @expected <> @actual SET @bad = @id;
         SET @prev = @actual;
-        SELECT @id = MIN(RowID) FROM dbo.Aud_CDC_DML_Data WHERE RowID > @id AND RowID <= @ToID AND RowHash IS NOT NULL;
+        SELECT @id = MIN(RowID) FROM #chain WHERE RowID > @id AND RowID <= @ToID AND RowHash IS NOT NULL;
     END
     SELECT CASE WHEN @checked = 0 THEN N'EMPTY' WHEN @bad IS NULL THEN N'OK' ELSE N'BROKEN' END AS Status,
            @checked AS RowsChecked, @bad AS FirstBadRowID, ISNULL(@FromID, 0) AS VerifiedFrom, ISNULL(@ToID, 0) AS VerifiedTo, GETDATE() AS VerifiedAt;
