@@ -96,7 +96,9 @@ public sealed partial class Engine : IDisposable
         try
         {
             var block = Parser.ParseBatch(sql);
-            Run(block);
+            // under SET SHOWPLAN_XML ON a batch is planned, not run; SET SHOWPLAN_XML OFF alone runs
+            if (_showplan && !(block.Body is [SqlStmt { Tokens: [_, var option, ..] }] && option.Is("SHOWPLAN_XML"))) Showplan(block);
+            else Run(block);
         }
         catch (ReturnSignal) { }
         catch (TsqlException e) { Error(e); }
@@ -369,6 +371,7 @@ public sealed partial class Engine : IDisposable
         if (first.Is("SET"))
         {
             if (tokens.Count > 2 && tokens[1].Is("NOCOUNT")) _noCount = tokens[2].Is("ON");
+            if (tokens.Count > 2 && tokens[1].Is("SHOWPLAN_XML")) _showplan = tokens[2].Is("ON");
             return;
         }
         if (first.Is("SELECT") && TryAssignmentSelect(tokens)) return;

@@ -76,6 +76,9 @@ public static class Functions
         cn.CreateFunction("day", (object d) => d == null ? (long?)null : Date(d).Day);
         cn.CreateFunction("isnumeric", (object v) => v is long or double || (v is string s && double.TryParse(s, NumberStyles.Float, Inv, out _)) ? 1L : 0L);
         cn.CreateFunction("tsql_isdate", (object v) => v is string s && DateTime.TryParse(s, Inv, DateTimeStyles.None, out _) ? 1L : 0L);
+        // LIKE reads its pattern as T-SQL does: [_], [a-c] and [^...] are classes; case is ignored
+        cn.CreateFunction("like", (string pattern, string s) => pattern == null || s == null ? (bool?)null : Like(pattern, s, null), isDeterministic: true);
+        cn.CreateFunction("like", (string pattern, string s, string escape) => pattern == null || s == null ? (bool?)null : Like(pattern, s, escape), isDeterministic: true);
         cn.CreateCollation("NOCASE_TSQL", (a, b) => string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
         foreach (var (name, _) in new Catalog(Path.GetDirectoryName(cn.DataSource), null).Routines(cn, "FUNCTION"))
             RegisterUserFunction(cn, engine, name);
@@ -197,6 +200,40 @@ public static class Functions
         for (int i = 0; i < s.Length; i++)
             if (System.Text.RegularExpressions.Regex.IsMatch(s[i..], rx, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return i + 1;
         return 0;
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string, string), System.Text.RegularExpressions.Regex> LikePatterns = new();
+
+    private static bool Like(string pattern, string s, string escape) => LikePatterns.GetOrAdd((pattern, escape), k => new System.Text.RegularExpressions.Regex(LikeRegex(k.Item1, k.Item2),
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.CultureInvariant)).IsMatch(s);
+
+    private static string LikeRegex(string p, string escape)
+    {
+        static string Char(char c) => "\\u" + ((int)c).ToString("X4", Inv);
+        var rx = new System.Text.StringBuilder("^");
+        for (int i = 0; i < p.Length; i++)
+        {
+            char c = p[i];
+            if (escape?.Length == 1 && c == escape[0] && i + 1 < p.Length) rx.Append(Char(p[++i]));
+            else if (c == '%') rx.Append(".*");
+            else if (c == '_') rx.Append('.');
+            else if (c != '[') rx.Append(Char(c));
+            else
+            {
+                // a class: its first ] closes it; one left open matches nothing
+                int close = p.IndexOf(']', i + 1);
+                if (close < 0) return "(?!)";
+                var set = p[(i + 1)..close];
+                bool not = set.StartsWith('^');
+                if (not) set = set[1..];
+                if (set.Length == 0) return "(?!)";
+                rx.Append(not ? "[^" : "[");
+                for (int k = 0; k < set.Length; k++) rx.Append(set[k] == '-' && k > 0 && k < set.Length - 1 ? "-" : Char(set[k]));
+                rx.Append(']');
+                i = close;
+            }
+        }
+        return rx.Append("\\z").ToString();
     }
 
     private static string Format(object v, string f)

@@ -24,6 +24,7 @@ public sealed class Parser
 {
     private readonly List<Token> _t;
     private int _p;
+    private readonly HashSet<string> _declared = new(StringComparer.OrdinalIgnoreCase);   // a batch's variables: each is declared once
 
     private static readonly HashSet<string> StartWords = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -66,7 +67,7 @@ public sealed class Parser
         {
             switch (t.Upper)
             {
-                case "GO": _p++; if (Peek()?.Kind == Tk.Number) _p++; return new NoopStmt();
+                case "GO": _p++; _declared.Clear(); if (Peek()?.Kind == Tk.Number) _p++; return new NoopStmt();
                 case "BEGIN":
                     if (PeekIs("TRAN", 1) || PeekIs("TRANSACTION", 1)) { _p += 2; SkipTranName(); return new TranStmt { Kind = "BEGIN" }; }
                     if (PeekIs("TRY", 1)) return TryCatch();
@@ -214,6 +215,7 @@ public sealed class Parser
         {
             var name = Next();
             if (name.Kind != Tk.Variable) throw Syntax(name.Text);
+            if (!_declared.Add(name.Text)) throw new TsqlException(134, $"The variable name '{name.Text}' has already been declared. Variable names must be unique within a query batch or stored procedure.", 15);
             if (PeekIs("AS")) _p++;
             if (PeekIs("TABLE"))
             {

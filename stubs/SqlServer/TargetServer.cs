@@ -33,6 +33,7 @@ public sealed partial class Engine
     public void ResetConnection()
     {
         _cursors.Clear();
+        _showplan = false;
         foreach (var t in TempTables()) NonQuery("DROP TABLE IF EXISTS temp.\"" + t.Replace("\"", "\"\"") + "\"");
         if (_loginDb != null && !CurrentDb.Equals(_loginDb, StringComparison.OrdinalIgnoreCase)) Use(_loginDb);
     }
