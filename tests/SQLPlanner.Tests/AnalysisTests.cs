@@ -33,5 +33,20 @@ namespace SQLPlanner.Tests
             Assert.Equal("<ShowPlanXML />", await service.GetPlanXmlAsync(serverId, "0x0A1B2C3D4E5F6071"));
             Assert.Equal("(statement text not captured)", (await service.LoadAsync(serverId, "0x0A1B2C3D4E5F6072")).SqlText);
         }
+
+        [Fact]
+        public async Task LoadData_PutsALockWait_UnderLockingBlocking()
+        {
+            long serverId = Random.Shared.NextInt64(1_000_000, 9_000_000);
+            _db.Execute("INSERT INTO dbo.sqlp_wta_Monitored_Servers (ServerId, FriendlyName, HostName, EngineType, IsActive) VALUES (@s, 'locks', '127.0.0.1', 'SqlServer', 1)", ("@s", serverId));
+            _db.Execute("INSERT INTO dbo.sqlp_wta_Minutely_Waits (ServerId, IntervalUtc, SqlHash, WaitType, DatabaseName, TotalWaitTimeMs, SampleCount) VALUES (@s, @t, @h, 'LCK_M_X', 'sales', 4000, 2)",
+                ("@s", serverId), ("@t", DateTime.UtcNow.AddMinutes(-10)), ("@h", new byte[] { 1, 1, 2, 3, 5, 8, 13, 21 }));
+            var service = new WaitAnalysisService(_db.Configuration, NullLogger<WaitAnalysisService>.Instance);
+
+            var data = await service.LoadDataAsync(serverId, "1h");
+
+            Assert.Equal("Locking / Blocking", Assert.Single(data.Chart.Datasets).Label);
+            Assert.Equal("Locking / Blocking", Assert.Single(data.GridRows).Category);
+        }
     }
 }

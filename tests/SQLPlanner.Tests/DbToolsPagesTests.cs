@@ -1,7 +1,10 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using SQLPlanner.Models;
+using SQLPlanner.Services;
 using Xunit;
 using static SQLPlanner.Tests.WebApp;
 
@@ -12,8 +15,9 @@ namespace SQLPlanner.Tests
     public class DbToolsPagesTests
     {
         private readonly WebApp _app;
+        private readonly RepositoryDatabase _db;
 
-        public DbToolsPagesTests(RepositoryDatabase db) { _app = new WebApp(db); }
+        public DbToolsPagesTests(RepositoryDatabase db) { _app = new WebApp(db); _db = db; }
 
         public static TheoryData<string, object?, string> Views() => new()
         {
@@ -33,6 +37,23 @@ namespace SQLPlanner.Tests
 
             Assert.Contains("class=\"sp-shell\"", html);
             Assert.Contains(marker, html);
+        }
+
+        [Fact]
+        public void IndexShrinkDb_ShrinkDataFilesAndRebuild_IsOneBatchThatRuns()
+        {
+            var database = "shrink_" + Guid.NewGuid().ToString("N")[..8];
+            using var cn = new SqlConnection(_db.ConnectionString.Replace("SQLPlanner_Compact_DB", database));
+            cn.Open();
+            new SqlCommand("CREATE TABLE dbo.Orders (Id INT PRIMARY KEY, CustomerId INT); CREATE INDEX IX_Orders_CustomerId ON dbo.Orders (CustomerId);", cn).ExecuteNonQuery();
+            var messages = new List<string>();
+            cn.InfoMessage += (_, e) => messages.Add(e.Message);
+            var service = new IndexShrinkDbService(_db.Configuration, NullLogger<IndexShrinkDbService>.Instance);
+
+            var sql = service.BuildSqlCommand(new IndexShrinkDbFormModel { DbName = database, ShrinkDb = true, ShrinkLevel = "DATAFILE", RebuildIndex = true, FillFactor = 90 });
+            new SqlCommand(sql, cn).ExecuteNonQuery();
+
+            Assert.Contains("Rebuilding of Index on table - Orders completed. ", messages);
         }
 
         private const string Postgres = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";

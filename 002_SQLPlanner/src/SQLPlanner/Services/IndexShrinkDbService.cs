@@ -111,9 +111,9 @@ namespace SQLPlanner.Services
                 // Generates ALTER INDEX ALL for each user table not shipped by Microsoft, with
                 // bracketed schema and table names. With FillFactor 80 and online set, the options
                 // read "FILLFACTOR =80,ONLINE = ON".
-                sb.Append(" Declare @sql nvarchar(max)=''; select @sql=@sql+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+']")
+                sb.Append(" Declare @rebuild_sql nvarchar(max)=''; select @rebuild_sql=@rebuild_sql+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+']")
                   .Append($" REBUILD WITH (FILLFACTOR ={model.FillFactor}{onlinePart}) ; Print ''Rebuilding of Index on table - '+  o.name +' completed. ''; ' ")
-                  .Append("from sys.objects o inner join sys.schemas s on o.schema_id = s.schema_id where type='u' and is_ms_shipped=0; exec (@sql) ");
+                  .Append("from sys.objects o inner join sys.schemas s on o.schema_id = s.schema_id where type='u' and is_ms_shipped=0; exec (@rebuild_sql) ");
             }
 
             if (model.ReorganizeIndex)
