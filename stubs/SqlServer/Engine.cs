@@ -596,9 +596,13 @@ public sealed partial class Engine : IDisposable
         {
             var (s, e) = items[k];
             if (tokens[s].Kind != Tk.Variable || !(tokens[s + 1].Kind == Tk.Op)) throw new TsqlException(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 15);
-            names.Add((tokens[s].Text.ToLowerInvariant(), tokens[s + 1].Text));
+            // @t = @t + x over text gathers each row's x, as += does
+            bool gather = tokens[s + 1].IsOp("=") && e - s > 4 && tokens[s + 2].Text.Equals(tokens[s].Text, StringComparison.OrdinalIgnoreCase) && tokens[s + 3].IsOp("+")
+                && _vars.TryGetValue(tokens[s].Text, out var text) && text.Kind == SqlKind.NVarChar && text.Value != null;
+            int expr = gather ? s + 4 : s + 2;
+            names.Add((tokens[s].Text.ToLowerInvariant(), gather ? "+=" : tokens[s + 1].Text));
             if (k > 0) select.Add(new Token(Tk.Comma, ","));
-            select.AddRange(tokens.GetRange(s + 2, e - s - 2));
+            select.AddRange(tokens.GetRange(expr, e - expr));
         }
         select.AddRange(tokens.Skip(end));
         using var cmd = Command(select);
