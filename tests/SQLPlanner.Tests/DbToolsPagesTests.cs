@@ -45,15 +45,15 @@ namespace SQLPlanner.Tests
             var database = "shrink_" + Guid.NewGuid().ToString("N")[..8];
             using var cn = new SqlConnection(_db.ConnectionString.Replace("SQLPlanner_Compact_DB", database));
             cn.Open();
-            new SqlCommand("CREATE TABLE dbo.Orders (Id INT PRIMARY KEY, CustomerId INT); CREATE INDEX IX_Orders_CustomerId ON dbo.Orders (CustomerId);", cn).ExecuteNonQuery();
+            new SqlCommand("CREATE TABLE dbo.Orders (Id INT PRIMARY KEY, CustomerId INT); CREATE INDEX IX_Orders_CustomerId ON dbo.Orders (CustomerId); CREATE TABLE dbo.Customers (Id INT PRIMARY KEY);", cn).ExecuteNonQuery();
             var messages = new List<string>();
-            cn.InfoMessage += (_, e) => messages.Add(e.Message);
+            cn.InfoMessage += (_, e) => messages.AddRange(e.Errors.Cast<SqlError>().Select(x => x.Message));
             var service = new IndexShrinkDbService(_db.Configuration, NullLogger<IndexShrinkDbService>.Instance);
 
             var sql = service.BuildSqlCommand(new IndexShrinkDbFormModel { DbName = database, ShrinkDb = true, ShrinkLevel = "DATAFILE", RebuildIndex = true, FillFactor = 90 });
             new SqlCommand(sql, cn).ExecuteNonQuery();
 
-            Assert.Contains("Rebuilding of Index on table - Orders completed. ", messages);
+            Assert.Equal(new[] { "Rebuilding of Index on table - Customers completed. ", "Rebuilding of Index on table - Orders completed. " }, messages.Order());
         }
 
         private const string Postgres = "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=postgres";
