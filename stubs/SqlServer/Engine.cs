@@ -96,7 +96,9 @@ public sealed partial class Engine : IDisposable
         try
         {
             var block = Parser.ParseBatch(sql);
-            Run(block);
+            // under SET SHOWPLAN_XML ON a batch is planned, not run; SET SHOWPLAN_XML OFF alone runs
+            if (_showplan && !(block.Body is [SqlStmt { Tokens: [_, var option, ..] }] && option.Is("SHOWPLAN_XML"))) Showplan(block);
+            else Run(block);
         }
         catch (ReturnSignal) { }
         catch (TsqlException e) { Error(e); }
@@ -369,6 +371,7 @@ public sealed partial class Engine : IDisposable
         if (first.Is("SET"))
         {
             if (tokens.Count > 2 && tokens[1].Is("NOCOUNT")) _noCount = tokens[2].Is("ON");
+            if (tokens.Count > 2 && tokens[1].Is("SHOWPLAN_XML")) _showplan = tokens[2].Is("ON");
             return;
         }
         if (first.Is("SELECT") && TryAssignmentSelect(tokens)) return;
@@ -593,9 +596,13 @@ public sealed partial class Engine : IDisposable
         {
             var (s, e) = items[k];
             if (tokens[s].Kind != Tk.Variable || !(tokens[s + 1].Kind == Tk.Op)) throw new TsqlException(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 15);
-            names.Add((tokens[s].Text.ToLowerInvariant(), tokens[s + 1].Text));
+            // @t = @t + x over text gathers each row's x, as += does
+            bool gather = tokens[s + 1].IsOp("=") && e - s > 4 && tokens[s + 2].Text.Equals(tokens[s].Text, StringComparison.OrdinalIgnoreCase) && tokens[s + 3].IsOp("+")
+                && _vars.TryGetValue(tokens[s].Text, out var text) && text.Kind == SqlKind.NVarChar && text.Value != null;
+            int expr = gather ? s + 4 : s + 2;
+            names.Add((tokens[s].Text.ToLowerInvariant(), gather ? "+=" : tokens[s + 1].Text));
             if (k > 0) select.Add(new Token(Tk.Comma, ","));
-            select.AddRange(tokens.GetRange(s + 2, e - s - 2));
+            select.AddRange(tokens.GetRange(expr, e - expr));
         }
         select.AddRange(tokens.Skip(end));
         using var cmd = Command(select);
