@@ -25,7 +25,7 @@ namespace SQLPlanner.Tests
 
         public BiSubscriptionScheduleTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
-        private static async Task<JsonElement> Api(HttpClient client, string action, object body)
+        internal static async Task<JsonElement> Api(HttpClient client, string action, object body)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "/Bi/Api") { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
             request.Headers.Add("X-Ajax-Action", action);

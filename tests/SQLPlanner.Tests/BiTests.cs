@@ -230,12 +230,7 @@ namespace SQLPlanner.Tests
 
         public BiShareExportTests(RepositoryDatabase db) { _app = new WebApp(db); }
 
-        private static async Task<JsonElement> Api(HttpClient client, string action, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, "/Bi/Api") { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-            request.Headers.Add("X-Ajax-Action", action);
-            return JsonDocument.Parse(await (await client.SendAsync(request)).Content.ReadAsStringAsync()).RootElement;
-        }
+        private static Task<JsonElement> Api(HttpClient client, string action, object body) => BiSubscriptionScheduleTests.Api(client, action, body);
 
         [Fact]
         public async Task ShareLinkHolder_ExportsWithoutSignIn_OnlyWhenTheLinkAllowsExport()
