@@ -107,7 +107,7 @@ window.BI = window.BI || {};
         var cols = res.Columns || [];
         var h = '<div class="bis-scroll"><table class="table table-sm table-striped table-hover bis-table"><thead><tr>' +
             cols.map(function (c) { return '<th>' + BI.esc(c) + '</th>'; }).join('') + '</tr></thead><tbody>' +
-            (res.Rows || []).slice(0, 1000).map(function (r, i) {
+            (res.Rows || []).map(function (r, i) {
                 return '<tr data-i="' + i + '">' + r.map(function (v) { return '<td' + (isNum(v) ? ' class="text-end"' : '') + '>' + fmt(v) + '</td>'; }).join('') + '</tr>';
             }).join('') + '</tbody></table></div>' +
             (res.Truncated ? '<div class="small text-muted">First ' + res.RowCap + ' rows.</div>' : '');
