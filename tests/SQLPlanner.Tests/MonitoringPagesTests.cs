@@ -104,5 +104,24 @@ namespace SQLPlanner.Tests
             Assert.Equal(new[] { 40, 60 }, rows.Select(r => r.AvgCpu));
             Assert.All(rows, r => Assert.Equal("sqlservr", r.Process));
         }
+
+        [Fact]
+        public async Task ErrorLogDetail_ListsTheLinesOfTheClickedGroup()
+        {
+            var job = Guid.NewGuid();
+            _db.Execute("INSERT INTO AlertMe (JobID, ServerAddress, UserID, Pwd, DBName, IsDeleted) VALUES (@j, N'ERRLOG01', N'sa', N'', N'master', 0)", ("@j", job));
+            foreach (var line in new[] { "Login failed for user 'sa'. Reason: Password did not match. [CLIENT: 10.0.0.5]", "Login failed for user 'sa'. Reason: Password did not match. [CLIENT: 10.0.0.9]",
+                                         "Recovery is complete.", "Recovery is complete. This is an informational message only." })
+                _db.Execute("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@j, DATEADD(MINUTE, -10, GETDATE()), @d)", ("@j", job), ("@d", line));
+            var client = await _app.SignedIn();
+            var groups = JsonDocument.Parse(await client.GetStringAsync($"/ServerHealth/SqlErrorLogGroups?jobId={job}&osType=WINDOWS&days=1")).RootElement.GetProperty("onPremGroups");
+
+            Assert.Equal(3, groups.GetArrayLength());
+            foreach (var group in groups.EnumerateArray())
+            {
+                var detail = await client.GetStringAsync($"/ServerHealth/SqlErrorLogDetail?jobId={job}&days=1&descriptionGroup={Uri.EscapeDataString(group.GetProperty("descriptions").GetString()!)}");
+                Assert.Equal(group.GetProperty("counts").GetInt32(), JsonDocument.Parse(detail).RootElement.GetProperty("data").GetArrayLength());
+            }
+        }
     }
 }

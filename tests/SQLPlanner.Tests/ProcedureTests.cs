@@ -57,7 +57,7 @@ namespace SQLPlanner.Tests
         }
     }
 
-    /// <summary>Alerts: the dashboard's alert summary per category, with the category's cause and remedy (usp_analyseAlert_Notifications_details).</summary>
+    /// <summary>Alerts: the dashboard's alert summary per category, with the category's cause and remedy (usp_analyseAlert_Notifications_details), and the job runner's orchestrated threshold checks (USP_ORCHESTRATE_SERVER_ALERTING_CHECKS).</summary>
     [Collection("repository")]
     public class AlertProcedureTests
     {
@@ -82,6 +82,23 @@ namespace SQLPlanner.Tests
             Assert.Equal(remedy, vlf.Remedy);
             Assert.NotEmpty(vlf.RootCause);
             Assert.Equal("", Assert.Single(rows, r => r.Category == "ZZ_NO_MASTER_ROW").Remedy);
+        }
+
+        [Fact]
+        public void OrchestratedChecks_RaiseADiskAlert_WhenFreeSpaceIsBelowTheThreshold()
+        {
+            Guid full = Guid.NewGuid(), roomy = Guid.NewGuid();
+            foreach (var (job, freePercent) in new[] { (full, 10.0), (roomy, 80.0) })
+            {
+                _db.Execute("INSERT INTO dbo.AlertMe (JobID, ServerAddress, IsDeleted) VALUES (@j, @a, 0)", ("@j", job), ("@a", "disk-" + job));
+                _db.Execute("INSERT INTO dbo.AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired) VALUES (@j, 'DISKDRIVE', '15', 'NOT_REQUIRED', 1)", ("@j", job));
+                _db.Execute("INSERT INTO dbo.Alert_ServerDiskSpace (JobID, CreateDateTime, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage) VALUES (@j, GETDATE(), 'C:', 100, @p, @p)", ("@j", job), ("@p", freePercent));
+            }
+
+            _db.Execute("EXEC dbo.USP_ORCHESTRATE_SERVER_ALERTING_CHECKS");
+
+            long Alerts(Guid job) => Convert.ToInt64(_db.Execute("SELECT COUNT(*) FROM dbo.Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'DISKDRIVE'", ("@j", job)));
+            Assert.Equal((1L, 0L), (Alerts(full), Alerts(roomy)));
         }
     }
 

@@ -91,6 +91,13 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
         }
 
         [Fact]
+        public async Task Backups_OfAllServers_ListTheDatabasesOfEveryServer()
+        {
+            Assert.Contains("Sales", Values(await Get("/Report/BackupDbNamesData?jobId=-%20ALL_SERVERS"), "dbName"));
+            Assert.Contains("RPTSQL01", Values(await Get("/Report/BackupHistoryData?jobId=-%20ALL_SERVERS"), "serverName"));
+        }
+
+        [Fact]
         public async Task Storage_DatabaseAndDriveSizes_AndTheTablesOfADatabase()
         {
             var sizes = await Get($"/Report/OverallDbSizeData?jobId={Job}");

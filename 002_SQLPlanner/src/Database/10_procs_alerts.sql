@@ -33,7 +33,7 @@ BEGIN
     WHERE t.CategoryName = N'DISKDRIVE' AND t.ThresholdRequired = 1 AND ISNUMERIC(t.Parameter1) = 1
       AND d.CreateDateTime = (SELECT MAX(x.CreateDateTime) FROM dbo.Alert_ServerDiskSpace x WHERE x.JobID = d.JobID)
       AND d.CreateDateTime >= DATEADD(HOUR, -1, @now)
-      AND 100 - d.Space_Free_Percentage >= CAST(t.Parameter1 AS FLOAT);
+      AND d.Space_Free_Percentage < CAST(t.Parameter1 AS FLOAT);
 
     INSERT INTO #hit (JobID, Category, Value, FromTime)
     SELECT t.JobID, N'CONNECTIVITY', ISNULL(c.Descriptions, N'Not connected'), c.CreateDateTime
@@ -160,7 +160,7 @@ BEGIN
            CASE WHEN f.ThresholdCategoryName IN (N'CONNECTIVITY', N'DEADLOCK_BLOCKING', N'SQL_SERVER_FAILOVER', N'OFFLINE_DB') THEN N'#dc3545' ELSE N'#ffc107' END AS Color,
            N'Last at ' + CONVERT(NVARCHAR(19), MAX(f.EventDateServer_EndTime), 120) + N': ' + ISNULL(MAX(f.CurrentUsageValue), N'') AS comment
     FROM dbo.Alert_Session_Data_Found f
-    WHERE CAST(f.JobID AS NVARCHAR(50)) = @JobID
+    WHERE (@JobID IS NULL OR CAST(f.JobID AS NVARCHAR(50)) = @JobID)
       AND f.EventDateServer_EndTime >= @FromDate AND f.EventDateServer_FromTime <= @ToDate
     GROUP BY f.ThresholdCategoryName
     ORDER BY COUNT(*) DESC;

@@ -33,7 +33,7 @@ BEGIN
            OR EXISTS (SELECT 1 FROM dbo.Alert_Blocking_Data b WHERE b.JobID = j.JobID AND b.EventDateTime >= @since)
         ORDER BY 3 DESC, 4 DESC;
     ELSE IF @RptType = N'FAILED_AGENT_JOB_SUMMARY'
-        SELECT MAX(h.run_datetime) AS run_date, j.ServerAddress, h.AgentJobName, N'Failed' AS LastRunOutcome,
+        SELECT MAX(h.run_datetime) AS run_date, j.ServerAddress, h.AgentJobName, N'Fail' AS LastRunOutcome,
                CAST(COUNT(*) AS NVARCHAR(20)) AS TotalCount, CAST(SUM(ISNULL(h.run_duration_sec, 0)) AS NVARCHAR(20)) + N' sec' AS TotalDuration,
                CAST(j.JobID AS NVARCHAR(50)) AS JobID, CAST(h.Agent_job_id AS NVARCHAR(50)) AS Agent_job_id
         FROM dbo.Agent_Job_History h INNER JOIN #jobs j ON j.JobID = h.JobID
@@ -397,7 +397,7 @@ BEGIN
 END
 GO
 
--- SQL Server error-log lines of one job; @SinceLastNday a number of days or anything else for @StartDate..@ToDate; @Desc filters the text.
+-- SQL Server error-log lines of one job; @SinceLastNday a number of days or anything else for @StartDate..@ToDate; @Desc the label of a group of lines (their first 50 characters without quotes, then '...').
 CREATE PROCEDURE dbo.usp_get_sql_log_err_detail
     @Jobid UNIQUEIDENTIFIER,
     @SinceLastNday NVARCHAR(50) = N'1',
@@ -416,7 +416,7 @@ BEGIN
     FROM dbo.Alert_SQL_Error_Log e
     INNER JOIN dbo.AlertMe a ON a.JobID = e.JobID
     WHERE e.JobID = @Jobid AND e.LogDate >= @StartDate AND e.LogDate <= @ToDate
-      AND (@Desc = N'' OR e.Descriptions LIKE N'%' + @Desc + N'%')
+      AND (@Desc = N'' OR REPLACE(SUBSTRING(e.Descriptions, 1, 50), N'''', N'') + N'...' = @Desc)
     ORDER BY e.LogDate DESC;
 END
 GO

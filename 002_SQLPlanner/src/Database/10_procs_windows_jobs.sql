@@ -416,7 +416,7 @@ BEGIN
 END
 GO
 
--- SERVERNAME: the user's SQL Server jobs; DBNAMES: the databases with backup history on @JobID.
+-- SERVERNAME: the user's SQL Server jobs; DBNAMES: the databases with backup history on @JobID ('- ALL_SERVERS' or '' every server).
 CREATE PROCEDURE dbo.usp_param_BackupHistory_rpt
     @paramType NVARCHAR(50),
     @UserID NVARCHAR(50) = NULL,
@@ -438,12 +438,12 @@ BEGIN
     ELSE
         SELECT DISTINCT DatabaseName AS DBName
         FROM dbo.DB_Backup_Set_Location_Duration
-        WHERE CAST(JobID AS NVARCHAR(100)) = @JobID AND DatabaseName IS NOT NULL
+        WHERE (@JobID IN (N'', N'- ALL_SERVERS') OR CAST(JobID AS NVARCHAR(100)) = @JobID) AND DatabaseName IS NOT NULL
         ORDER BY DatabaseName;
 END
 GO
 
--- Per database of @JobID: size, last full, differential and log backup and the days since them; @DBNames a comma list or '- ALL Databases'.
+-- Per database of @JobID ('- ALL_SERVERS' or '' every server): size, last full, differential and log backup and the days since them; @DBNames a comma list or '- ALL Databases'.
 CREATE PROCEDURE dbo.usp_get_BackupHistory_rpt
     @JobID NVARCHAR(100),
     @DBNames NVARCHAR(MAX) = N'- ALL Databases'
@@ -461,7 +461,7 @@ BEGIN
            MAX(b.RecoveryModel) AS RecoveryModel
     FROM dbo.DB_Backup_Set_Location_Duration b
     LEFT JOIN dbo.AlertMe a ON a.JobID = b.JobID
-    WHERE CAST(b.JobID AS NVARCHAR(100)) = @JobID
+    WHERE (@JobID IN (N'', N'- ALL_SERVERS') OR CAST(b.JobID AS NVARCHAR(100)) = @JobID)
       AND (@DBNames IN (N'', N'- ALL Databases') OR N',' + REPLACE(@DBNames, N' ,', N',') + N',' LIKE N'%,' + b.DatabaseName + N',%')
     GROUP BY b.JobID, b.DatabaseName
     ORDER BY b.DatabaseName;
