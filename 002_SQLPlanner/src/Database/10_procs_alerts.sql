@@ -146,7 +146,7 @@ BEGIN
 END
 GO
 
--- Occurrences per category of one job in the range, with a severity and its colour.
+-- Occurrences per category of one job (NULL: every job) in the range, with a severity and its colour.
 CREATE PROCEDURE dbo.usp_SQL_Server_Dashboard_Cart_Report
     @JobID VARCHAR(50),
     @FromDate DATETIME,
