@@ -98,6 +98,7 @@ public sealed partial class Engine
             ? DatabaseFiles(CurrentDb).FirstOrDefault(f => ((string)f[5]).Equals(name, StringComparison.OrdinalIgnoreCase))?[9] as long? : null);
         cn.CreateFunction("xml_schema_namespace", (string schema, string collection) => (string)null);   // no XML schema collections are kept
         cn.CreateFunction("has_perms_by_name", (string securable, string cls, string perm) => 1L);
+        cn.CreateFunction("has_dbaccess", (string name) => DatabaseId(name) == 0 ? (long?)null : 1L);   // every login may open every database here
         cn.CreateFunction("objectproperty", (long? id, string property) => id == null ? null : property?.ToLowerInvariant() switch
         {
             "tablehasidentity" => Query("SELECT sql FROM main.sqlite_master WHERE rowid = $a", id).FirstOrDefault()?[0] is string sql && sql.Contains("AUTOINCREMENT", StringComparison.OrdinalIgnoreCase) ? 1L : 0L,

@@ -79,6 +79,24 @@ namespace SQLTaskRunConsoleApp.Tests
             AlertMethods.Detect_SQL_Server_Adit_Events("", job.ToString(), "h33 alerts", "h33.txt");
 
             Assert.Equal("SQLPlanner_ServerAudit", Scalar("SELECT CurrentUsageValue FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'SQL_SERVER_AUDIT_EVENTS'", "@j", job));
+            Assert.Equal("1", Scalar("SELECT ServerConnected FROM Alert_SQL_Server_Connectivity WHERE JobID = @j", "@j", job));
+            // a sized row for each online database of the stand-in, all of the pull's one time
+            Assert.Equal(Scalar("SELECT COUNT(*) FROM sys.databases WHERE state = 0"), Scalar("SELECT COUNT(*) FROM Alert_DBSIZE WHERE JobID = @j AND TotalSize_GB > 0 AND DB_STATE = 'ONLINE'", "@j", job));
+            Assert.Equal(1, Scalar("SELECT COUNT(DISTINCT CreateDateTime) FROM Alert_DBSIZE WHERE JobID = @j", "@j", job));
+        }
+
+        [Fact]
+        public void AlertCollector_RaisesAFatalErrorLogLine_UnderTheAlertFormsName()
+        {
+            Guid job = Guid.NewGuid();
+            // the "Fatal error" check as the Alert form saves it, and a severity 21 line as PullDataOfServer keeps it
+            Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, PullData_Interval_Hour) VALUES (@j, 'FATAL ERROR', '60', '', 1, 20)", "@j", job);
+            Scalar("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@j, GETDATE(), 'Error: 9001, Severity: 21, State: 1.')", "@j", job);
+
+            AlertMethods.Detect_FATAL_ERROR("", job.ToString(), "h61 alerts", "h61.txt");
+
+            Assert.Equal("FATAL ERROR", Scalar("SELECT ThresholdCategoryName FROM Alert_Session_Data_Found WHERE JobID = @j", "@j", job));
+            Assert.NotNull(Scalar("SELECT Root_Cause FROM Alert_Category_Master WHERE CategoryName = 'FATAL ERROR'"));
         }
 
         [Fact]

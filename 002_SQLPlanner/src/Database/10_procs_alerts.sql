@@ -156,8 +156,8 @@ AS
 BEGIN
     SET NOCOUNT ON;
     SELECT f.ThresholdCategoryName, COUNT(*) AS Times,
-           CASE WHEN f.ThresholdCategoryName IN (N'CONNECTIVITY', N'DEADLOCK_BLOCKING', N'SQL_SERVER_FAILOVER', N'OFFLINE_DB') THEN N'Critical' ELSE N'Warning' END AS Severity,
-           CASE WHEN f.ThresholdCategoryName IN (N'CONNECTIVITY', N'DEADLOCK_BLOCKING', N'SQL_SERVER_FAILOVER', N'OFFLINE_DB') THEN N'#dc3545' ELSE N'#ffc107' END AS Color,
+           CASE WHEN f.ThresholdCategoryName IN (N'CONNECTIVITY', N'DEADLOCK', N'BLOCKING', N'SQL_SERVER_FAILOVER', N'OFFLINE_DB') THEN N'Critical' ELSE N'Warning' END AS Severity,
+           CASE WHEN f.ThresholdCategoryName IN (N'CONNECTIVITY', N'DEADLOCK', N'BLOCKING', N'SQL_SERVER_FAILOVER', N'OFFLINE_DB') THEN N'#dc3545' ELSE N'#ffc107' END AS Color,
            N'Last at ' + CONVERT(NVARCHAR(19), MAX(f.EventDateServer_EndTime), 120) + N': ' + ISNULL(MAX(f.CurrentUsageValue), N'') AS comment
     FROM dbo.Alert_Session_Data_Found f
     WHERE CAST(f.JobID AS NVARCHAR(50)) = @JobID

@@ -12,7 +12,7 @@ namespace SQLTaskRunConsoleApp
     /// <summary>
     /// The SQL Server alert data collector (JobType 8) and the server audit collector (JobType 21).
     /// PullDataOfServer reads the monitored server's state into the repository (connectivity, CPU,
-    /// memory, drives, error log); each Detect method then checks one condition - on that pulled
+    /// memory, drives, database sizes, error log); each Detect method then checks one condition - on that pulled
     /// data or on the server's DMVs - when the job has it switched on (AlertMe_Threshold_Definition:
     /// CategoryName, Parameter1/2, ThresholdRequired), records what it finds in
     /// Alert_Session_Data_Found and mails the job's recipients. A condition still open (same job,
@@ -72,22 +72,38 @@ namespace SQLTaskRunConsoleApp
                 P("@n", SqlDbType.Int, Math.Max(1, _frequencyMinutes)));
             foreach (DataRow r in cpu.Rows)
                 RepoExec("IF NOT EXISTS (SELECT 1 FROM Alert_CPU_Usage WHERE JobID = @JobID AND EventDateTime = @T) " +
-                         "INSERT INTO Alert_CPU_Usage (JobID, EventDateTime, SQLCPU_Usage, Idle_CPU_Percent) VALUES (@JobID, @T, @Cpu, @Idle)", jobID,
-                    P("@T", SqlDbType.DateTime, r["EventTime"]), P("@Cpu", SqlDbType.Float, r["SqlCpu"]), P("@Idle", SqlDbType.Float, r["Idle"]));
+                         "INSERT INTO Alert_CPU_Usage (JobID, EventDateTime, SQLCPU_Usage, Idle_CPU_Percent) VALUES (@JobID, @T, @Cpu, @Other)", jobID,
+                    P("@T", SqlDbType.DateTime, r["EventTime"]), P("@Cpu", SqlDbType.Float, r["SqlCpu"]),
+                    P("@Other", SqlDbType.Float, Math.Max(0, 100 - Convert.ToDouble(r["Idle"]) - Convert.ToDouble(r["SqlCpu"]))));
 
+            // One time for every row of this pull: the readers take a job's latest CreateDateTime as its snapshot.
+            object pulled = RepoScalar("SELECT GETDATE()", jobID);
             DataTable ram = Target(
                 "SELECT m.total_physical_memory_kb / 1048576.0 AS TotalGb, (m.total_physical_memory_kb - m.available_physical_memory_kb) / 1048576.0 AS UsedGb, " +
                 "p.physical_memory_in_use_kb / 1048576.0 AS SqlGb FROM sys.dm_os_sys_memory m CROSS JOIN sys.dm_os_process_memory p");
             foreach (DataRow r in ram.Rows)
-                RepoExec("INSERT INTO Alert_RAM_Usage (JobID, CreateDateTime, Total_Physical_Memory_GB, Total_Memory_Used_GB, Total_SQL_Server_instance_Memory_used_GB) VALUES (@JobID, GETDATE(), @T, @U, @S)", jobID,
+                RepoExec("INSERT INTO Alert_RAM_Usage (JobID, CreateDateTime, Total_Physical_Memory_GB, Total_Memory_Used_GB, Total_SQL_Server_instance_Memory_used_GB) VALUES (@JobID, @At, @T, @U, @S)", jobID, P("@At", SqlDbType.DateTime, pulled),
                     P("@T", SqlDbType.Float, r["TotalGb"]), P("@U", SqlDbType.Float, r["UsedGb"]), P("@S", SqlDbType.Float, r["SqlGb"]));
 
             DataTable drives = Target(
                 "SELECT DISTINCT vs.volume_mount_point AS Drive, vs.total_bytes / 1073741824.0 AS SizeGb, vs.available_bytes / 1073741824.0 AS FreeGb, " +
                 "100.0 * vs.available_bytes / NULLIF(vs.total_bytes, 0) AS FreePct FROM sys.master_files f CROSS APPLY sys.dm_os_volume_stats(f.database_id, f.file_id) vs");
             foreach (DataRow r in drives.Rows)
-                RepoExec("INSERT INTO Alert_ServerDiskSpace (JobID, CreateDateTime, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage) VALUES (@JobID, GETDATE(), @D, @S, @F, @P)", jobID,
+                RepoExec("INSERT INTO Alert_ServerDiskSpace (JobID, CreateDateTime, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage) VALUES (@JobID, @At, @D, @S, @F, @P)", jobID, P("@At", SqlDbType.DateTime, pulled),
                     P("@D", SqlDbType.NVarChar, Convert.ToString(r["Drive"])), P("@S", SqlDbType.Float, r["SizeGb"]), P("@F", SqlDbType.Float, r["FreeGb"]), P("@P", SqlDbType.Float, r["FreePct"]));
+
+            // Size of each online database: its files' figures (DatabaseFilesSql) summed per database, in GB.
+            const string perType = "SUM(CASE f.type_desc WHEN N'{0}' THEN f.size_mb END) / 1024 AS {1}Gb, " +
+                "CASE WHEN MIN(CASE f.type_desc WHEN N'{0}' THEN f.max_mb END) >= 0 THEN SUM(CASE f.type_desc WHEN N'{0}' THEN f.max_mb END) / 1024 END AS Max{1}Gb, " +
+                "CAST(100.0 * SUM(CASE f.type_desc WHEN N'{0}' THEN f.used_mb END) / NULLIF(SUM(CASE f.type_desc WHEN N'{0}' THEN f.size_mb END), 0) AS decimal(9, 2)) AS {1}UsedPct, ";
+            DataTable sizes = Target(DatabaseFilesSql + "SELECT f.db, d.state_desc, " + string.Format(perType, "ROWS", "Data") + string.Format(perType, "LOG", "Log") +
+                "SUM(f.size_mb) / 1024 AS TotalGb FROM #f f JOIN sys.databases d ON d.name = f.db GROUP BY f.db, d.state_desc; DROP TABLE #f;");
+            foreach (DataRow r in sizes.Rows)
+                RepoExec("INSERT INTO Alert_DBSIZE (JobID, CreateDateTime, DB_Names, TotalSize_GB, DataSize_GB, max_data_size_GB, Log_Size_GB, max_log_size_GB, Data_Space_Used_Percent, Log_Space_Used_Percent, DB_STATE) " +
+                         "VALUES (@JobID, @At, @D, @T, @Ds, @Dm, @Ls, @Lm, @Du, @Lu, @St)", jobID, P("@At", SqlDbType.DateTime, pulled),
+                    P("@D", SqlDbType.NVarChar, Convert.ToString(r["db"])), P("@T", SqlDbType.Float, r["TotalGb"]), P("@Ds", SqlDbType.Float, r["DataGb"]), P("@Dm", SqlDbType.Float, r["MaxDataGb"]),
+                    P("@Ls", SqlDbType.Float, r["LogGb"]), P("@Lm", SqlDbType.Float, r["MaxLogGb"]), P("@Du", SqlDbType.Decimal, r["DataUsedPct"]), P("@Lu", SqlDbType.Decimal, r["LogUsedPct"]),
+                    P("@St", SqlDbType.NVarChar, Convert.ToString(r["state_desc"])));
 
             // Error log lines newer than the last one kept for the job (the last day at most).
             object last = RepoScalar("SELECT MAX(LogDate) FROM Alert_SQL_Error_Log WHERE JobID = @JobID", jobID);
@@ -102,7 +118,7 @@ namespace SQLTaskRunConsoleApp
                     P("@D", SqlDbType.DateTime, r["LogDate"]), P("@T", SqlDbType.NVarChar, Convert.ToString(r["Text"])));
 
             LogWriter.LogWrite(DateTime.Now.ToString() + " Pulled from " + serverName + ": " + cpu.Rows.Count + " CPU sample(s), " + ram.Rows.Count + " memory, "
-                + drives.Rows.Count + " drive(s), " + log.Rows.Count + " error log line(s).", logFile);
+                + drives.Rows.Count + " drive(s), " + sizes.Rows.Count + " database(s), " + log.Rows.Count + " error log line(s).", logFile);
         }
 
         /// <summary>
@@ -121,7 +137,7 @@ namespace SQLTaskRunConsoleApp
                 "DECLARE @file nvarchar(500) = N''; SELECT @file = log_file_path + N'SQLPlanner_ServerAudit*.sqlaudit' FROM sys.server_file_audits WHERE name = N'SQLPlanner_ServerAudit'; " +
                 "IF @file = N'' SELECT CAST(NULL AS datetime2) AS server_local_datetime WHERE 1 = 0 ELSE " +
                 "SELECT * FROM (SELECT DATEADD(SECOND, DATEDIFF(SECOND, GETUTCDATE(), GETDATE()), event_time) AS server_local_datetime, event_time, action_id, succeeded, session_id, " +
-                "server_principal_name, database_name, schema_name, object_name, statement FROM sys.fn_get_audit_file(@file, DEFAULT, DEFAULT)) a WHERE a.server_local_datetime > @since",
+                "server_principal_name, server_instance_name, database_name, schema_name, object_name, statement, client_ip, application_name, host_name FROM sys.fn_get_audit_file(@file, DEFAULT, DEFAULT)) a WHERE a.server_local_datetime > @since",
                 P("@since", SqlDbType.DateTime, since));
             if (events.Rows.Count == 0) { LogWriter.LogWrite(DateTime.Now.ToString() + " Server audit: no new event on " + serverName + ".", logFile); return; }
             events.Columns.Add(new DataColumn("JobID", typeof(Guid)) { DefaultValue = new Guid(jobID) });
@@ -291,6 +307,16 @@ namespace SQLTaskRunConsoleApp
             }
         }
 
+        /// <summary>
+        /// Fills #f with every file of each online database the login can open: size and space used
+        /// (MB), growth limit (MB, -1 when unlimited). The caller selects from #f and drops it.
+        /// </summary>
+        private const string DatabaseFilesSql =
+            "CREATE TABLE #f (db sysname, file_name sysname, type_desc nvarchar(60), size_mb float, used_mb float, max_mb float); DECLARE @n sysname; " +
+            "DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT name FROM sys.databases WHERE state = 0 AND HAS_DBACCESS(name) = 1; OPEN c; FETCH NEXT FROM c INTO @n; " +
+            "WHILE @@FETCH_STATUS = 0 BEGIN INSERT INTO #f EXEC (N'USE ' + QUOTENAME(@n) + N'; SELECT DB_NAME(), name, type_desc, size / 128.0, CAST(FILEPROPERTY(name, ''SpaceUsed'') AS int) / 128.0, " +
+            "CASE max_size WHEN -1 THEN -1 WHEN 0 THEN size / 128.0 ELSE max_size / 128.0 END FROM sys.database_files;'); FETCH NEXT FROM c INTO @n; END CLOSE c; DEALLOCATE c; ";
+
         public static void DetectMDFSizeThreshold(string now, string jobID, string jobName, string logFile) { FileFree(jobID, jobName, logFile, "MDFSIZE", "ROWS"); }
         public static void DetectLDFSizeThreshold(string now, string jobID, string jobName, string logFile) { FileFree(jobID, jobName, logFile, "LDFSIZE", "LOG"); }
 
@@ -300,11 +326,7 @@ namespace SQLTaskRunConsoleApp
             Threshold t = GetThreshold(jobID, category);
             if (t == null) return;
             List<string> dbs = ParseDbList(t.Parameter1);
-            DataTable files = Target(
-                "CREATE TABLE #f (db sysname, file_name sysname, type_desc nvarchar(60), size_mb float, used_mb float); DECLARE @n sysname; " +
-                "DECLARE c CURSOR LOCAL FAST_FORWARD FOR SELECT name FROM sys.databases WHERE state = 0 AND HAS_DBACCESS(name) = 1; OPEN c; FETCH NEXT FROM c INTO @n; " +
-                "WHILE @@FETCH_STATUS = 0 BEGIN INSERT INTO #f EXEC (N'USE ' + QUOTENAME(@n) + N'; SELECT DB_NAME(), name, type_desc, size / 128.0, CAST(FILEPROPERTY(name, ''SpaceUsed'') AS int) / 128.0 FROM sys.database_files;'); FETCH NEXT FROM c INTO @n; END " +
-                "CLOSE c; DEALLOCATE c; SELECT db, file_name, 100.0 * (size_mb - used_mb) / NULLIF(size_mb, 0) AS free_pct FROM #f WHERE type_desc = @t; DROP TABLE #f;",
+            DataTable files = Target(DatabaseFilesSql + "SELECT db, file_name, 100.0 * (size_mb - used_mb) / NULLIF(size_mb, 0) AS free_pct FROM #f WHERE type_desc = @t; DROP TABLE #f;",
                 P("@t", SqlDbType.NVarChar, typeDesc));
             foreach (DataRow r in files.Rows)
             {
@@ -313,11 +335,8 @@ namespace SQLTaskRunConsoleApp
                 if (r["free_pct"] == DBNull.Value) continue;
                 double free = Convert.ToDouble(r["free_pct"]);
                 if (free < t.Double2(10))
-                {
-                    RepoExec("INSERT INTO Alert_DBSIZE (JobID, CreateDateTime, DB_Names) VALUES (@JobID, GETDATE(), @D)", jobID, P("@D", SqlDbType.NVarChar, db));
                     Raise(jobID, jobName, logFile, category, db + "." + r["file_name"],
                         (typeDesc == "LOG" ? "Log" : "Data") + " file " + r["file_name"] + " of " + db + " on " + _serverName + " has " + free.ToString("0.#", CultureInfo.InvariantCulture) + "% free.", t);
-                }
             }
         }
 
@@ -333,7 +352,7 @@ namespace SQLTaskRunConsoleApp
         public static void Detect_MISSING_LOG_BLOCK_IN_ALWAYS_ON_DB(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "MISSING LOG BLOCK IN ALWAYS ON DB", "MISSING_LOG_BLOCK"); }
         public static void Detect_SQLServerFailover(string now, string jobID, string jobName, string logFile) { ErrorLog(jobID, jobName, logFile, "SQL_SERVER_FAILOVER", "SQL_SERVER_FAILOVER"); }
 
-        /// <summary>Error log lines pulled for the job in the last Parameter1 minutes that match the kind (ErrorLogMatches).</summary>
+        /// <summary>Error log lines pulled for the job in the last Parameter1 minutes that match the kind (ErrorLogMatches), raised under the gate (the Alert form's name).</summary>
         private static void ErrorLog(string jobID, string jobName, string logFile, string gate, string kind)
         {
             Threshold t = GetThreshold(jobID, gate);
@@ -350,7 +369,7 @@ namespace SQLTaskRunConsoleApp
                 if (first == null) first = Convert.ToDateTime(r["LogDate"]).ToString("yyyy-MM-dd HH:mm:ss") + " " + text;
             }
             if (hits > 0)
-                Raise(jobID, jobName, logFile, kind, hits + " entr" + (hits == 1 ? "y" : "ies"), hits + " error log entr" + (hits == 1 ? "y" : "ies") + " of kind " + kind + " on " + _serverName + ", first: " + first, t);
+                Raise(jobID, jobName, logFile, gate, hits + " entr" + (hits == 1 ? "y" : "ies"), hits + " error log entr" + (hits == 1 ? "y" : "ies") + " of kind " + kind + " on " + _serverName + ", first: " + first, t);
         }
 
         /// <summary>
@@ -548,7 +567,7 @@ namespace SQLTaskRunConsoleApp
             foreach (DataRow r in Target(
                 "SELECT ar.replica_server_name, DB_NAME(s.database_id) AS Db FROM sys.dm_hadr_database_replica_states s JOIN sys.availability_replicas ar ON ar.replica_id = s.replica_id " +
                 "WHERE s.is_suspended = 1 AND s.suspend_reason_desc = @r", P("@r", SqlDbType.NVarChar, reason)).Rows)
-                Raise(jobID, jobName, logFile, "AO_" + reason, r["replica_server_name"] + "." + r["Db"], "Data movement of " + r["Db"] + " on " + r["replica_server_name"] + " is suspended (" + reason + ").", t);
+                Raise(jobID, jobName, logFile, t.Category, r["replica_server_name"] + "." + r["Db"], "Data movement of " + r["Db"] + " on " + r["replica_server_name"] + " is suspended (" + reason + ").", t);
         }
 
         // ------------------------------------------------------------------ Azure SQL Database
@@ -706,7 +725,7 @@ namespace SQLTaskRunConsoleApp
             {
                 using (SqlConnection c = new SqlConnection(_targetConnString)) c.Open();
                 Globals.SQL_Server_Not_Reachable = "NO";
-                RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), 'YES', '')", jobID);
+                RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), '1', '')", jobID);
                 return true;
             }
             catch (Exception ex)
@@ -715,7 +734,7 @@ namespace SQLTaskRunConsoleApp
                 LogWriter.LogWrite(DateTime.Now.ToString() + " SQL Server " + _serverName + " is not reachable : " + ex.Message, logFile);
                 try
                 {
-                    RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), 'NO', @D)", jobID, P("@D", SqlDbType.NVarChar, ex.Message));
+                    RepoExec("INSERT INTO Alert_SQL_Server_Connectivity (JobID, CreateDateTime, ServerConnected, Descriptions) VALUES (@JobID, GETDATE(), '0', @D)", jobID, P("@D", SqlDbType.NVarChar, ex.Message));
                     Threshold t = GetThreshold(jobID, "CONNECTIVITY");
                     if (t != null) Raise(jobID, Globals.JobName, logFile, "CONNECTIVITY", _serverName, "SQL Server " + _serverName + " is not reachable: " + ex.Message, t);
                 }
