@@ -147,19 +147,26 @@ public sealed partial class Rewriter
                 if ((name == "CAST" || name == "TRY_CAST" || name == "TRY_CONVERT" || name == "CONVERT"))
                 {
                     List<Token> expr, type; List<Token> style = null;
+                    int exprAt, exprEnd;
                     if (name.EndsWith("CAST"))
                     {
                         int asAt = FindTopLevel(t, i + 2, close, "AS");
                         if (asAt < 0) { o.Add(tok); continue; }
+                        (exprAt, exprEnd) = (i + 2, asAt);
                         expr = RewriteRange(t, i + 2, asAt);
                         type = t.GetRange(asAt + 1, close - asAt - 1);
                     }
                     else
                     {
                         type = t.GetRange(args[0].s, args[0].e - args[0].s);
+                        (exprAt, exprEnd) = (args[1].s, args[1].e);
                         expr = RewriteRange(t, args[1].s, args[1].e);
                         if (args.Count > 2) style = RewriteRange(t, args[2].s, args[2].e);
                     }
+                    // a column (uniqueidentifier, text, ...) cast to text still compares without case, as under the CI collation
+                    bool column = Types.FromName(TypeText(type))?.Kind == SqlKind.NVarChar && (exprEnd - exprAt) % 2 == 1
+                        && Enumerable.Range(exprAt, exprEnd - exprAt).All(k => (k - exprAt) % 2 == 0 ? t[k].Kind is Tk.Word or Tk.QuotedIdent : t[k].Kind == Tk.Dot);
+                    if (column) o.Add(new Token(Tk.LParen, "("));
                     o.Add(new Token(Tk.Word, name.StartsWith("TRY_") ? "tsql_try_convert" : "tsql_convert"));
                     o.Add(new Token(Tk.LParen, "("));
                     o.Add(new Token(Tk.String, TypeText(type)));
@@ -168,6 +175,7 @@ public sealed partial class Rewriter
                     o.Add(new Token(Tk.Comma, ","));
                     o.AddRange(style ?? new List<Token> { new Token(Tk.Word, "NULL") });
                     o.Add(new Token(Tk.RParen, ")"));
+                    if (column) o.AddRange(new[] { new Token(Tk.Word, "COLLATE"), new Token(Tk.Word, "NOCASE"), new Token(Tk.RParen, ")") });
                     i = close; continue;
                 }
                 if (name == "IIF") { o.Add(new Token(Tk.Word, "iif")); continue; }

@@ -14,6 +14,7 @@ namespace SQLPlanner.Tests
     {
         private const string Job = "25250000-0000-0000-0000-000000000025";
         private readonly WebApp _app;
+        private readonly RepositoryDatabase _db;
 
         // One collector round per time: @old two days ago, @new an hour ago, @m20/@m10 minutes ago.
         private const string Rows = @"
@@ -45,6 +46,7 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
                 foreach (var insert in Rows.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     db.Execute(insert, ("@j", job), ("@old", now.AddDays(-2)), ("@new", now.AddHours(-1)), ("@m20", now.AddMinutes(-20)), ("@m10", now.AddMinutes(-10)));
             _app = new WebApp(db);
+            _db = db;
         }
 
         private async Task<JsonElement> Get(string path)
@@ -74,6 +76,18 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
             var detail = await Get($"/Report/SpecificAlertDetailsData?jobId={Job}&alertCategoryName=CPU&days=7");
             var server = Assert.Single(detail.GetProperty("servers").EnumerateArray());
             Assert.Equal((Job, "RPTSQL01"), (server.GetProperty("jobID").GetString(), server.GetProperty("serverAddress").GetString()));
+        }
+
+        [Fact]
+        public async Task AlertDetails_OfOneServer_ChosenByItsJobIdInLowerCase()
+        {
+            // the page sends the server's JobID as a Guid prints it, in lower case
+            var job = Guid.Parse("2525abcd-0000-0000-0000-0000000000ef");
+            _db.Execute("INSERT INTO AlertMe (JobID, ServerAddress, IsDeleted) VALUES (@j, N'RPTSQL02', 0)", ("@j", job));
+            _db.Execute("INSERT INTO Alert_Session_Data_Found (JobID, ThresholdCategoryName, CurrentUsageValue, EventDateServer_FromTime, EventDateServer_EndTime) VALUES (@j, N'CPU', N'CPU at 88%', DATEADD(HOUR, -2, GETDATE()), DATEADD(HOUR, -1, GETDATE()))", ("@j", job));
+
+            var detail = await Get($"/Report/SpecificAlertDetailsData?jobId={job}&alertCategoryName=CPU&days=7");
+            Assert.Equal(new[] { "CPU: CPU at 88%" }, Values(detail.GetProperty("rows"), "descriptions"));
         }
 
         [Fact]
