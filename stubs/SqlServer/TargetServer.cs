@@ -823,6 +823,20 @@ public sealed partial class Engine
             case "sp_readerrorlog":
                 AddResult(new[] { ("LogDate", SqlKind.DateTime), ("ProcessInfo", SqlKind.NVarChar), ("Text", SqlKind.NVarChar) }, new List<object[]>());
                 return true;
+            case "sp_msforeachtable":
+                {
+                    // @command1 runs once for each user table of the current database, ? standing for its quoted two-part name
+                    var command = Convert.ToString(NamedArgs(args(), "@command1")["@command1"]) ?? "";
+                    var saved = _vars;
+                    _vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
+                    try
+                    {
+                        foreach (var table in TablesMeta().Where(x => x.Type == "U").Select(x => x.Name).ToList())
+                            Run(Parser.ParseBatch(command.Replace("?", "[dbo].[" + table.Replace("]", "]]") + "]")));
+                    }
+                    finally { _vars = saved; }
+                    return true;
+                }
             case "sp_cdc_enable_db":
                 if (State("CDC_DB").Any(x => x.Name.Equals(CurrentDb, StringComparison.OrdinalIgnoreCase)))
                     throw new TsqlException(22906, $"The database '{CurrentDb}' is already enabled for Change Data Capture. Ensure that the correct database context is set, and retry the operation.");

@@ -50,7 +50,7 @@ namespace SQLPlanner.Tests
             cn.InfoMessage += (_, e) => messages.AddRange(e.Errors.Cast<SqlError>().Select(x => x.Message));
             var service = new IndexShrinkDbService(_db.Configuration, NullLogger<IndexShrinkDbService>.Instance);
 
-            var sql = service.BuildSqlCommand(new IndexShrinkDbFormModel { DbName = database, ShrinkDb = true, ShrinkLevel = "DATAFILE", RebuildIndex = true, FillFactor = 90 });
+            var sql = service.BuildSqlCommand(new IndexShrinkDbFormModel { DbName = database, ShrinkDb = true, ShrinkLevel = "DATAFILE", RebuildIndex = true, FillFactor = 90, ReorganizeIndex = true, UpdateStats = true });
             new SqlCommand(sql, cn).ExecuteNonQuery();
 
             Assert.Equal(new[] { "Rebuilding of Index on table - Customers completed. ", "Rebuilding of Index on table - Orders completed. " }, messages.Order());
