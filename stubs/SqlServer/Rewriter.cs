@@ -163,7 +163,7 @@ public sealed partial class Rewriter
                         expr = RewriteRange(t, args[1].s, args[1].e);
                         if (args.Count > 2) style = RewriteRange(t, args[2].s, args[2].e);
                     }
-                    // a column (uniqueidentifier, text, ...) cast to text still compares without case, as under the CI collation
+                    // a column (uniqueidentifier, text, ...) cast to text still compares without case, as under the server's case-insensitive collation
                     bool column = Types.FromName(TypeText(type))?.Kind == SqlKind.NVarChar && (exprEnd - exprAt) % 2 == 1
                         && Enumerable.Range(exprAt, exprEnd - exprAt).All(k => (k - exprAt) % 2 == 0 ? t[k].Kind is Tk.Word or Tk.QuotedIdent : t[k].Kind == Tk.Dot);
                     if (column) o.Add(new Token(Tk.LParen, "("));
