@@ -113,6 +113,8 @@ namespace SQLPlanner.Tests
             foreach (var line in new[] { "Login failed for user 'sa'. Reason: Password did not match. [CLIENT: 10.0.0.5]", "Login failed for user 'sa'. Reason: Password did not match. [CLIENT: 10.0.0.9]",
                                          "Recovery is complete.", "Recovery is complete. This is an informational message only." })
                 _db.Execute("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@j, DATEADD(MINUTE, -10, GETDATE()), @d)", ("@j", job), ("@d", line));
+            // early on the first day of the range: a day's groups count from midnight
+            _db.Execute("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@j, @at, N'Recovery is complete.')", ("@j", job), ("@at", DateTime.Today.AddDays(-1).AddMinutes(5)));
             var client = await _app.SignedIn();
             var groups = JsonDocument.Parse(await client.GetStringAsync($"/ServerHealth/SqlErrorLogGroups?jobId={job}&osType=WINDOWS&days=1")).RootElement.GetProperty("onPremGroups");
 

@@ -108,7 +108,15 @@ INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, re
         public async Task Backups_OfAllServers_ListTheDatabasesOfEveryServer()
         {
             Assert.Contains("Sales", Values(await Get("/Report/BackupDbNamesData?jobId=-%20ALL_SERVERS"), "dbName"));
-            Assert.Contains("RPTSQL01", Values(await Get("/Report/BackupHistoryData?jobId=-%20ALL_SERVERS"), "serverName"));
+            // a second server with a database of the same name: its row opens its own sets, by the row's JobID as the page sends it
+            var job = Guid.NewGuid();
+            _db.Execute("INSERT INTO AlertMe (JobID, ServerAddress, IsDeleted) VALUES (@j, N'RPTSQL03', 0)", ("@j", job));
+            _db.Execute("INSERT INTO DB_Backup_Set_Location_Duration (JobID, DatabaseName, BackupType, BackupStartDate, BackupFinishDate, BackupDeviceName) VALUES (@j, N'Sales', N'FULL', GETDATE(), GETDATE(), N'/backup/rptsql03/Sales.bak')", ("@j", job));
+            var history = (await Get("/Report/BackupHistoryData?jobId=-%20ALL_SERVERS")).EnumerateArray().ToList();
+            Assert.Contains("RPTSQL01", history.Select(r => r.GetProperty("serverName").GetString()));
+            var second = history.Single(r => r.GetProperty("serverName").GetString() == "RPTSQL03");
+            var sets = await Get($"/Report/BackupLocationDetailsData?jobId={second.GetProperty("jobID").GetString()}&databaseName=Sales&backupType=ALL");
+            Assert.Equal(new[] { "/backup/rptsql03/Sales.bak" }, Values(sets, "backupDeviceName"));
         }
 
         [Fact]

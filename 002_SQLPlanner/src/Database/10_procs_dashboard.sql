@@ -397,7 +397,7 @@ BEGIN
 END
 GO
 
--- SQL Server error-log lines of one job; @SinceLastNday a number of days or anything else for @StartDate..@ToDate; @Desc the label of a group of lines (their first 50 characters without quotes, then '...').
+-- SQL Server error-log lines of one job; @SinceLastNday a number of days (from midnight of the first day, as the groups count) or anything else for @StartDate..@ToDate; @Desc the label of a group of lines (their first 50 characters without quotes, then '...').
 CREATE PROCEDURE dbo.usp_get_sql_log_err_detail
     @Jobid UNIQUEIDENTIFIER,
     @SinceLastNday NVARCHAR(50) = N'1',
@@ -410,7 +410,7 @@ BEGIN
     IF ISNUMERIC(@SinceLastNday) = 1 OR @StartDate IS NULL
     BEGIN
         SET @ToDate = GETDATE();
-        SET @StartDate = DATEADD(DAY, -CASE WHEN ISNUMERIC(@SinceLastNday) = 1 THEN CAST(@SinceLastNday AS INT) ELSE 1 END, @ToDate);
+        SET @StartDate = DATEADD(DAY, -CASE WHEN ISNUMERIC(@SinceLastNday) = 1 THEN CAST(@SinceLastNday AS INT) ELSE 1 END, CAST(CAST(@ToDate AS date) AS datetime));
     END
     SELECT a.ServerAddress, CONVERT(NVARCHAR(19), e.LogDate, 120) AS LogDate, e.Descriptions
     FROM dbo.Alert_SQL_Error_Log e

@@ -443,14 +443,14 @@ BEGIN
 END
 GO
 
--- Per database of @JobID ('- ALL_SERVERS' or '' every server): size, last full, differential and log backup and the days since them; @DBNames a comma list or '- ALL Databases'.
+-- Per database of @JobID ('- ALL_SERVERS' or '' every server), with its JobID: size, last full, differential and log backup and the days since them; @DBNames a comma list or '- ALL Databases'.
 CREATE PROCEDURE dbo.usp_get_BackupHistory_rpt
     @JobID NVARCHAR(100),
     @DBNames NVARCHAR(MAX) = N'- ALL Databases'
 AS
 BEGIN
     SET NOCOUNT ON;
-    SELECT MAX(a.ServerAddress) AS ServerName, b.DatabaseName,
+    SELECT MAX(a.ServerAddress) AS ServerName, b.JobID, b.DatabaseName,
            (SELECT TOP 1 s.TotalSize_GB FROM dbo.Alert_DBSIZE s WHERE s.JobID = b.JobID AND s.DB_Names = b.DatabaseName ORDER BY s.CreateDateTime DESC) AS DbTotalSizeGB,
            MAX(b.CheckedDate) AS LastCheckedDate,
            MAX(CASE WHEN b.BackupType = N'FULL' THEN b.BackupFinishDate END) AS LastFullBackup,

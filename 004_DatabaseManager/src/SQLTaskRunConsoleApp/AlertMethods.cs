@@ -480,7 +480,7 @@ namespace SQLTaskRunConsoleApp
             {
                 string name = Convert.ToString(r["name"]);
                 if (excluded.Exists(x => string.Equals(x.Trim(), name, StringComparison.OrdinalIgnoreCase))) continue;
-                Raise(jobID, jobName, logFile, "AGENT_JOB_FAILURE", name, "Agent job " + name + " on " + _serverName + " failed at " + r["RunAt"] + ": " + r["Msg"], t);
+                Raise(jobID, jobName, logFile, "AGENT JOB FAILED", name, "Agent job " + name + " on " + _serverName + " failed at " + r["RunAt"] + ": " + r["Msg"], t);
             }
         }
 

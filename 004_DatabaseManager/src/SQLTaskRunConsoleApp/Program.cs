@@ -442,7 +442,7 @@ namespace SQLTaskRunConsoleApp
                                             {
                                                 jobID = readerBackupCommand[0].ToString();
                                                 loginName = readerBackupCommand[2].ToString();
-                                                loginPwd = CryptoEngine.Decrypt(readerBackupCommand[3].ToString(), "<credential-key>");
+                                                loginPwd = CryptoEngine.Decrypt(readerBackupCommand[3].ToString(), SendEmailToClient.CredentialKey);
                                                 serverName = readerBackupCommand[1].ToString();
                                                 dbName = readerBackupCommand[4].ToString();
                                                 sqlCommand = readerBackupCommand[5].ToString();
@@ -456,7 +456,7 @@ namespace SQLTaskRunConsoleApp
                                                 TestServer_UserID = readerBackupCommand[13].ToString();
                                                 if (Convert.ToBoolean(readerBackupCommand[10]) == true)
                                                 {
-                                                    TestServerName_Password = CryptoEngine.Decrypt(readerBackupCommand[14].ToString(), "<credential-key>");
+                                                    TestServerName_Password = CryptoEngine.Decrypt(readerBackupCommand[14].ToString(), SendEmailToClient.CredentialKey);
                                                     TestServer_DBName = "[" + readerBackupCommand[15].ToString() + "]";
                                                     TestServer_DropDB_Restore = Convert.ToBoolean(readerBackupCommand[16]);
                                                     Restored_backup_file_Path = readerBackupCommand[17].ToString();
@@ -1185,7 +1185,7 @@ namespace SQLTaskRunConsoleApp
                                         {
                                             jobID = readerBackupCommand[0].ToString();
                                             loginName = readerBackupCommand[3].ToString();
-                                            loginPwd = CryptoEngine.Decrypt(readerBackupCommand[4].ToString(), "<credential-key>");
+                                            loginPwd = CryptoEngine.Decrypt(readerBackupCommand[4].ToString(), SendEmailToClient.CredentialKey);
                                             serverName = readerBackupCommand[2].ToString();
                                             dbName = readerBackupCommand[5].ToString();
                                             jobName = readerBackupCommand[1].ToString();
@@ -2011,7 +2011,7 @@ namespace SQLTaskRunConsoleApp
                                         {
                                             jobID = readerBackupCommand[0].ToString();
                                             loginName = readerBackupCommand[3].ToString();
-                                            loginPwd = CryptoEngine.Decrypt(readerBackupCommand[4].ToString(), "<credential-key>");
+                                            loginPwd = CryptoEngine.Decrypt(readerBackupCommand[4].ToString(), SendEmailToClient.CredentialKey);
                                             serverName = readerBackupCommand[2].ToString();
                                             dbName = readerBackupCommand[5].ToString();
                                             jobName = readerBackupCommand[1].ToString();
@@ -2152,7 +2152,7 @@ namespace SQLTaskRunConsoleApp
                                             jobName = readerCdcCommand[1].ToString();
                                             serverName = readerCdcCommand[2].ToString();
                                             loginName = readerCdcCommand[3].ToString();
-                                            loginPwd = CryptoEngine.Decrypt(readerCdcCommand[4].ToString(), "<credential-key>");
+                                            loginPwd = CryptoEngine.Decrypt(readerCdcCommand[4].ToString(), SendEmailToClient.CredentialKey);
                                             readerCdcCommand.Close();
                                             readerCdcCommand.Dispose();
 

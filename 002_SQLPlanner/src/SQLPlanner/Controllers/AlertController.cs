@@ -593,7 +593,7 @@ namespace SQLPlanner.Controllers
                 {
                     cmd.Parameters.AddWithValue("@JobID", model.JobID);
                     cmd.Parameters.AddWithValue("@UserID", AsParam(userId));
-                    cmd.Parameters.AddWithValue("@Pwd", string.IsNullOrEmpty(password) ? (object)DBNull.Value : CryptoEngine.Encrypt(password, "<crypto-engine-key>"));
+                    cmd.Parameters.AddWithValue("@Pwd", string.IsNullOrEmpty(password) ? (object)DBNull.Value : CryptoEngine.Encrypt(password, _cryptoEngineKey));
                     cmd.Parameters.AddWithValue("@DBName", AsParam(model.DefaultDBtoConnect));
                     cmd.Parameters.AddWithValue("@SendEmailOn", 0);
                     cmd.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", AsParam(model.EmailAddress));
