@@ -244,11 +244,12 @@ public sealed partial class Engine : IDisposable
                 break;
             case "COMMIT":
                 if (_tranCount == 0) throw new TsqlException(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-                if (--_tranCount == 0) NonQuery("COMMIT");
+                if (--_tranCount == 0) { NonQuery("COMMIT"); _holdsWrite = false; }
                 break;
             case "ROLLBACK":
                 if (_tranCount == 0) throw new TsqlException(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
                 _tranCount = 0;
+                _holdsWrite = false;
                 NonQuery("ROLLBACK");
                 break;
         }
@@ -388,9 +389,14 @@ public sealed partial class Engine : IDisposable
         tokens = Rewriter.SelectAliases(tokens);
         var hints = SelectHints(tokens);
         using var cmd = Command(tokens);
+        // a write waits for the database's one writer while another session's transaction has written (dm_exec_requests shows whom it waits for)
+        bool write = first.Is("INSERT") || first.Is("UPDATE") || first.Is("DELETE");
+        if (write) _writeWait = DateTime.Now;
         try
         {
             using var r = cmd.ExecuteReader();
+            _writeWait = null;
+            if (write && _tranCount > 0) _holdsWrite = true;
             bool any = false;
             do
             {
@@ -405,6 +411,7 @@ public sealed partial class Engine : IDisposable
             else Done(_rowCount, true, select: true);
         }
         catch (SqliteException e) { throw Map(e, cmd.CommandText); }
+        finally { _writeWait = null; }
     }
 
     private SqliteCommand Command(List<Token> tokens)

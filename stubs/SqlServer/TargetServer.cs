@@ -18,6 +18,8 @@ public sealed partial class Engine
     private string _host = "", _program = "", _loginDb;
     private DateTime _loginTime = DateTime.Now, _lastStart = DateTime.Now, _lastEnd = DateTime.Now;
     private string _requestText, _lastText = "";
+    private DateTime? _writeWait;
+    private bool _holdsWrite;
     private int _fetchStatus = -1;
     private readonly Dictionary<string, (List<Token> Query, List<object[]> Rows, int Pos)> _cursors = new(StringComparer.OrdinalIgnoreCase);
 
@@ -386,8 +388,12 @@ public sealed partial class Engine
                     if (text == null) continue;
                     var command = Regex.Match(text.TrimStart(), @"^\w+").Value.ToUpperInvariant();
                     int ms = (int)(DateTime.Now - e._lastStart).TotalMilliseconds;
-                    yield return new object[] { e.Spid, 0, e._lastStart, e == this ? "running" : "runnable", command.Length == 0 ? "SELECT" : command, Handle(text), 0, -1, Handle("plan:" + text), DatabaseId(e.CurrentDb), 1, null,
-                        0, null, 0, "", "", e._tranCount, 0f, ms, ms, 0L, 0L, 0L, 0L, 0, 2, null, null, 1 };
+                    // a write waiting while another session of its database holds the writer lock in an open transaction
+                    var waitFrom = e._writeWait;
+                    var blocker = waitFrom == null ? null : Live.Values.FirstOrDefault(o => o != e && o._holdsWrite && o.CurrentDb.Equals(e.CurrentDb, StringComparison.OrdinalIgnoreCase));
+                    int waited = blocker == null ? 0 : (int)(DateTime.Now - waitFrom.Value).TotalMilliseconds;
+                    yield return new object[] { e.Spid, 0, e._lastStart, blocker != null ? "suspended" : e == this ? "running" : "runnable", command.Length == 0 ? "SELECT" : command, Handle(text), 0, -1, Handle("plan:" + text), DatabaseId(e.CurrentDb), 1, null,
+                        blocker?.Spid ?? 0, blocker == null ? null : "LCK_M_X", waited, "", blocker == null ? "" : "DATABASE: " + DatabaseId(e.CurrentDb), e._tranCount, 0f, ms, ms, 0L, 0L, 0L, 0L, 0, 2, null, null, 1 };
                 }
                 break;
             case "sys.dm_exec_connections":

@@ -157,5 +157,46 @@ namespace SQLTaskRunConsoleApp.Tests
                 Directory.Delete(mailDir, true);
             }
         }
+
+        [Fact]
+        public void AlertCollector_KeepsABlockedSession_InAlertBlockingData()
+        {
+            Guid job = Guid.NewGuid();
+            // the deadlock and blocking check as the Alert form saves it, for sessions blocked 1 second or more
+            Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, PullData_Interval_Hour) VALUES (@j, 'DEADLOCK_BLOCKING', 'NOT_REQUIRED', '1', 1, 20)", "@j", job);
+            string tempdb = new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "tempdb", MultipleActiveResultSets = false }.ConnectionString;
+            using (var holder = new SqlConnection(tempdb))
+            {
+                holder.Open();
+                new SqlCommand("IF OBJECT_ID('dbo.h64_orders') IS NULL CREATE TABLE dbo.h64_orders (id INT, qty INT); INSERT INTO dbo.h64_orders VALUES (1, 1);", holder).ExecuteNonQuery();
+                // one session holds its update open; another's update of the same table waits for it
+                SqlTransaction tran = holder.BeginTransaction();
+                new SqlCommand("UPDATE dbo.h64_orders SET qty = 2 WHERE id = 1", holder, tran).ExecuteNonQuery();
+                var blocked = System.Threading.Tasks.Task.Run(() =>
+                {
+                    using (var cn = new SqlConnection(tempdb))
+                    {
+                        cn.Open();
+                        new SqlCommand("UPDATE dbo.h64_orders SET qty = 3 WHERE id = 1", cn) { CommandTimeout = 60 }.ExecuteNonQuery();
+                    }
+                });
+                Thread.Sleep(2000);
+                try
+                {
+                    AlertMethods.PullDataOfServer(job.ToString(), "", "5", Repo.DataSource, Repo.UserID, Repo.Password, "master", "h64.txt", "", "Linux", "SQL");
+                }
+                catch (SqlException) { } // Main logs what the stand-in cannot answer (ring buffers, error log) and goes on
+                AlertMethods.DetectBLockThreshold("", job.ToString(), "h64 alerts", "h64.txt");
+                tran.Rollback();
+                blocked.Wait();
+            }
+
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.Equal("tempdb", Scalar("SELECT Blocked_process_currentdb FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.Contains("SET qty = 3", (string)Scalar("SELECT Blocked_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.Contains("SET qty = 2", (string)Scalar("SELECT Blocking_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.True(Convert.ToDouble(Scalar("SELECT Blocked_Process_waittime_second FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job)) >= 1);
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'BLOCKING'", "@j", job));
+        }
     }
 }

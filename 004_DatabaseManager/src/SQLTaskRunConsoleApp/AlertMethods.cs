@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 
 namespace SQLTaskRunConsoleApp
 {
@@ -57,6 +58,8 @@ namespace SQLTaskRunConsoleApp
             {
                 object names = RepoScalar("SELECT AzureManagedSQLDB_Name FROM AlertMe WHERE JobID = @JobID", jobID);
                 Globals.Get_SQLManagedAzureDB_DB_Name = names == null || names == DBNull.Value || Convert.ToString(names).Length == 0 ? dbName : Convert.ToString(names);
+                PullAzureUsage(jobID, Globals.Get_SQLManagedAzureDB_DB_Name, logFile);
+                PullLongQueries(jobID, true, logFile);
                 return;
             }
 
@@ -117,6 +120,8 @@ namespace SQLTaskRunConsoleApp
                 RepoExec("INSERT INTO Alert_SQL_Error_Log (JobID, LogDate, Descriptions) VALUES (@JobID, @D, @T)", jobID,
                     P("@D", SqlDbType.DateTime, r["LogDate"]), P("@T", SqlDbType.NVarChar, Convert.ToString(r["Text"])));
 
+            PullLongQueries(jobID, false, logFile);
+            PullAlwaysOn(jobID, pulled, logFile);
             LogWriter.LogWrite(DateTime.Now.ToString() + " Pulled from " + serverName + ": " + cpu.Rows.Count + " CPU sample(s), " + ram.Rows.Count + " memory, "
                 + drives.Rows.Count + " drive(s), " + sizes.Rows.Count + " database(s), " + log.Rows.Count + " error log line(s).", logFile);
         }
@@ -241,26 +246,42 @@ namespace SQLTaskRunConsoleApp
             Threshold t = GetThreshold(jobID, "DEADLOCK_BLOCKING");
             if (t == null) return;
             DataTable d = Target(
-                "SELECT xed.value('@timestamp', 'datetime2') AS EventTime, xed.query('.').value('(event/data/value/deadlock/victim-list/victimProcess/@id)[1]', 'nvarchar(100)') AS Victim " +
+                "SELECT DATEADD(MINUTE, DATEDIFF(MINUTE, GETUTCDATE(), GETDATE()), xed.value('@timestamp', 'datetime2')) AS EventTime, CAST(xed.query('data/value/deadlock') AS nvarchar(max)) AS Report " +
                 "FROM (SELECT CAST(st.target_data AS xml) AS TargetData FROM sys.dm_xe_session_targets st JOIN sys.dm_xe_sessions s ON s.address = st.event_session_address " +
                 "WHERE s.name = N'system_health' AND st.target_name = N'ring_buffer') AS rb CROSS APPLY rb.TargetData.nodes('RingBufferTarget/event[@name=\"xml_deadlock_report\"]') AS x(xed) " +
                 "WHERE xed.value('@timestamp', 'datetime2') > DATEADD(MINUTE, -@m, SYSUTCDATETIME())", P("@m", SqlDbType.Int, _frequencyMinutes));
+            foreach (DataRow r in d.Rows) KeepDeadlock(jobID, r["EventTime"], Convert.ToString(r["Report"]));
             if (d.Rows.Count > 0)
                 Raise(jobID, jobName, logFile, "DEADLOCK", d.Rows.Count + " deadlock(s)", d.Rows.Count + " deadlock(s) on " + _serverName + " in the last " + _frequencyMinutes + " minute(s).", t);
         }
 
-        /// <summary>Sessions blocked longer than Parameter2 seconds (30 when unset).</summary>
+        /// <summary>
+        /// Sessions blocked longer than Parameter2 seconds (30 when unset), each kept in Alert_Blocking_Data
+        /// (one row a blocked request, its waits brought up to date while it stays blocked).
+        /// </summary>
         public static void DetectBLockThreshold(string now, string jobID, string jobName, string logFile)
         {
             Threshold t = GetThreshold(jobID, "DEADLOCK_BLOCKING");
             if (t == null) return;
             int seconds = t.Int2(30);
+            object seen = null;
             foreach (DataRow r in Target(
-                "SELECT r.session_id, r.blocking_session_id, r.wait_time / 1000 AS WaitSec, DB_NAME(r.database_id) AS Db, LEFT(st.text, 400) AS SqlText " +
+                "SELECT r.session_id, r.blocking_session_id, r.wait_time / 1000 AS WaitSec, DB_NAME(r.database_id) AS Db, LEFT(st.text, 400) AS SqlText, st.text AS FullText, r.start_time, r.wait_time / 1000.0 AS WaitSeconds, " +
+                "(SELECT b.wait_time / 1000.0 FROM sys.dm_exec_requests b WHERE b.session_id = r.blocking_session_id) AS BlockerWaitSeconds, " +
+                "(SELECT bt.text FROM sys.dm_exec_connections c CROSS APPLY sys.dm_exec_sql_text(c.most_recent_sql_handle) bt WHERE c.session_id = r.blocking_session_id) AS BlockerText " +
                 "FROM sys.dm_exec_requests r OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) st WHERE r.blocking_session_id <> 0 AND r.wait_time >= @ms",
                 P("@ms", SqlDbType.Int, seconds * 1000)).Rows)
+            {
+                if (seen == null) seen = RepoScalar("SELECT GETDATE()", jobID);
+                RepoExec("UPDATE Alert_Blocking_Data SET Blocked_Process_waittime_second = @W, Blocking_Process_waittime_second = @BW WHERE JobID = @JobID AND blocked_process_id_ = @S AND Blocked_Process_lastbatchstarted = @B; " +
+                         "IF @@ROWCOUNT = 0 INSERT INTO Alert_Blocking_Data (JobID, EventDateTime, Blocked_process_currentdb, blocked_process_id_, Blocked_Process_lastbatchstarted, Blocked_Process_waittime_second, Blocking_Process_waittime_second, Blocked_Details, Blocking_Details) " +
+                         "VALUES (@JobID, @At, @Db, @S, @B, @W, @BW, @T, @BT)", jobID, P("@At", SqlDbType.DateTime, seen), P("@Db", SqlDbType.NVarChar, Convert.ToString(r["Db"])),
+                    P("@S", SqlDbType.NVarChar, Convert.ToString(r["session_id"])), P("@B", SqlDbType.NVarChar, Convert.ToDateTime(r["start_time"]).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)),
+                    P("@W", SqlDbType.Float, r["WaitSeconds"]), P("@BW", SqlDbType.Float, r["BlockerWaitSeconds"] == DBNull.Value ? (object)0.0 : r["BlockerWaitSeconds"]),
+                    P("@T", SqlDbType.NVarChar, Convert.ToString(r["FullText"])), P("@BT", SqlDbType.NVarChar, Convert.ToString(r["BlockerText"])));
                 Raise(jobID, jobName, logFile, "BLOCKING", "SPID " + r["session_id"] + " blocked by " + r["blocking_session_id"],
                     "Session " + r["session_id"] + " in " + r["Db"] + " has been blocked by session " + r["blocking_session_id"] + " for " + r["WaitSec"] + " s: " + r["SqlText"], t);
+            }
         }
 
         // ------------------------------------------------------------------ thresholds on pulled data
@@ -806,5 +827,199 @@ namespace SQLTaskRunConsoleApp
         }
 
         private static string Truncate(string s, int n) { s = s ?? ""; return s.Length <= n ? s : s.Substring(0, n); }
+
+        // ------------------------------------------------------------------ kept events and states
+
+        /// <summary>One deadlock of the system_health session into Alert_Deadlock_Data: victim, the other process, each process's statement, the first two resources' objects.</summary>
+        private static void KeepDeadlock(string jobID, object at, string report)
+        {
+            if (string.IsNullOrEmpty(report)) return;
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(report);
+            string victim = Attr(doc.SelectSingleNode("deadlock/victim-list/victimProcess"), "id");
+            XmlNodeList processes = doc.SelectNodes("deadlock/process-list/process");
+            XmlNodeList resources = doc.SelectNodes("deadlock/resource-list/*");
+            string other = null, db = null;
+            foreach (XmlNode p in processes)
+            {
+                if (Attr(p, "id") != victim) { if (other == null) other = Attr(p, "id"); continue; }
+                db = Attr(p, "currentdbname");
+                if (db == null && Attr(p, "currentdb") != null) db = Convert.ToString(Target("SELECT DB_NAME(@id) AS Db", P("@id", SqlDbType.Int, Threshold.ToInt(Attr(p, "currentdb"), 0))).Rows[0][0]);
+            }
+            RepoExec("IF NOT EXISTS (SELECT 1 FROM Alert_Deadlock_Data WHERE JobID = @JobID AND EventDateTime = @At AND Victim_Process_ID = @V) " +
+                     "INSERT INTO Alert_Deadlock_Data (JobID, EventDateTime, DBNAME, Victim_Process_ID, Normal_Process_ID, ProcessID1_Details, ProcessID2_Details, ObjectName1, ObjectName2) VALUES (@JobID, @At, @Db, @V, @N, @P1, @P2, @O1, @O2)", jobID,
+                P("@At", SqlDbType.DateTime, at), P("@Db", SqlDbType.NVarChar, db), P("@V", SqlDbType.NVarChar, victim), P("@N", SqlDbType.NVarChar, other),
+                P("@P1", SqlDbType.NVarChar, processes.Count > 0 ? ProcessDetails(processes[0]) : null), P("@P2", SqlDbType.NVarChar, processes.Count > 1 ? ProcessDetails(processes[1]) : null),
+                P("@O1", SqlDbType.NVarChar, resources.Count > 0 ? Attr(resources[0], "objectname") : null), P("@O2", SqlDbType.NVarChar, resources.Count > 1 ? Attr(resources[1], "objectname") : null));
+        }
+
+        private static string Attr(XmlNode n, string name) { XmlAttribute a = n == null || n.Attributes == null ? null : n.Attributes[name]; return a == null ? null : a.Value; }
+
+        private static string ProcessDetails(XmlNode p)
+        {
+            XmlNode input = p.SelectSingleNode("inputbuf");
+            return Attr(p, "id") + " (spid " + Attr(p, "spid") + ", " + Attr(p, "loginname") + ", " + Attr(p, "hostname") + ", " + Attr(p, "clientapp") + ", " + Attr(p, "lockMode") + " wait on " + Attr(p, "waitresource") + "): "
+                + (input == null ? "" : input.InnerText.Trim());
+        }
+
+        /// <summary>
+        /// Long-running queries: the events of the SQLPlanner_long_queries session (Settings' recreate: its file target on a server,
+        /// its ring buffer on an Azure SQL database) newer than the last one kept for the job, into Alert_LongRunningQuery_Monitoring_ExEv.
+        /// The cached plan comes along when the job's PULL_QRY_PLAN_DATA is set ('NA' when it has left the cache, 'DISABLED' when not pulled).
+        /// </summary>
+        private static void PullLongQueries(string jobID, bool managedDb, string logFile)
+        {
+            try
+            {
+                int offset = Convert.ToInt32(Target("SELECT DATEDIFF(MINUTE, GETUTCDATE(), GETDATE()) AS Offset").Rows[0][0]);
+                object last = RepoScalar("SELECT MAX(QueryCompletedEndDatetime) FROM Alert_LongRunningQuery_Monitoring_ExEv WHERE JobID = @JobID", jobID);
+                DateTime sinceUtc = (last == null || last == DBNull.Value ? DateTime.Now.AddDays(-1) : Convert.ToDateTime(last)).AddMinutes(-offset);
+                object planFlag = RepoScalar("SELECT PULL_QRY_PLAN_DATA FROM AlertMe WHERE JobID = @JobID", jobID);
+                bool withPlan = planFlag != null && planFlag != DBNull.Value && Convert.ToBoolean(planFlag);
+                DataTable data = Target(managedDb
+                    ? "SELECT CAST(t.target_data AS nvarchar(max)) AS Data FROM sys.dm_xe_database_session_targets t JOIN sys.dm_xe_database_sessions s ON s.address = t.event_session_address " +
+                      "WHERE s.name = N'SQLPlanner_long_queries' AND t.target_name = N'ring_buffer'"
+                    : "DECLARE @file nvarchar(4000) = (SELECT TOP 1 CAST(c.column_value AS nvarchar(4000)) FROM sys.dm_xe_session_object_columns c JOIN sys.dm_xe_sessions s ON s.address = c.event_session_address " +
+                      "WHERE s.name = N'SQLPlanner_long_queries' AND c.object_type = N'target' AND c.column_name = N'filename'); " +
+                      "IF @file IS NOT NULL SELECT CAST(f.event_data AS nvarchar(max)) AS Data FROM sys.fn_xe_file_target_read_file(CASE WHEN @file LIKE N'%.xel' THEN LEFT(@file, LEN(@file) - 4) ELSE @file END + N'*.xel', NULL, NULL, NULL) f " +
+                      "WHERE CAST(f.event_data AS xml).value('(event/@timestamp)[1]', 'datetime2') > @since",
+                    P("@since", SqlDbType.DateTime2, sinceUtc));
+                int kept = 0;
+                foreach (DataRow row in data.Rows)
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(Convert.ToString(row["Data"]));
+                    foreach (XmlNode ev in doc.SelectNodes("//event"))
+                    {
+                        DateTime end = DateTime.Parse(Attr(ev, "timestamp"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                        if (end <= sinceUtc) continue;
+                        end = end.AddMinutes(offset);
+                        string handle = EventValue(ev, "action", "plan_handle"), plan = withPlan ? "NA" : "DISABLED";
+                        if (withPlan && !string.IsNullOrEmpty(handle))
+                        {
+                            DataTable qp = Target("SELECT query_plan FROM sys.dm_exec_query_plan(CONVERT(varbinary(64), @h, 1))", P("@h", SqlDbType.NVarChar, handle.StartsWith("0x") ? handle : "0x" + handle));
+                            if (qp.Rows.Count > 0 && qp.Rows[0][0] != DBNull.Value) plan = Convert.ToString(qp.Rows[0][0]);
+                        }
+                        bool hasPlan = plan != "NA" && plan != "DISABLED";
+                        double durationSec = ToDouble(EventValue(ev, "data", "duration")) / 1000000.0;
+                        string statement = EventValue(ev, "data", "statement") ?? EventValue(ev, "data", "batch_text");
+                        RepoExec("INSERT INTO Alert_LongRunningQuery_Monitoring_ExEv (JobID, QueryCompletedStartDatetime, QueryCompletedEndDatetime, _database_name, sql_text, _statement, Query_plan, plan_handle, " +
+                                 "IMPLICIT_CONVERSIONS_Found, INDEX_SCAN_Found, Missing_INDEX_Found, Qry_event_name, CPU_Time_Sec, duration, physical_reads_MB, logical_reads_MB, writes_MB, row_count, client_app_name, client_hostname, session_nt_username, username) " +
+                                 "VALUES (@JobID, @St, @En, @Db, @Sql, @Stmt, @Plan, @H, @Ic, @Is, @Mi, @Ev, @Cpu, @Dur, @Pr, @Lr, @Wr, @Rc, @App, @Host, @Nt, @User)", jobID,
+                            P("@St", SqlDbType.DateTime, end.AddSeconds(-durationSec)), P("@En", SqlDbType.DateTime, end), P("@Db", SqlDbType.NVarChar, EventValue(ev, "action", "database_name")),
+                            P("@Sql", SqlDbType.NVarChar, EventValue(ev, "action", "sql_text")), P("@Stmt", SqlDbType.NVarChar, statement), P("@Plan", SqlDbType.NVarChar, plan), P("@H", SqlDbType.NVarChar, handle ?? ""),
+                            P("@Ic", SqlDbType.Bit, hasPlan && plan.Contains("CONVERT_IMPLICIT")), P("@Is", SqlDbType.Bit, hasPlan && (plan.Contains("PhysicalOp=\"Index Scan\"") || plan.Contains("PhysicalOp=\"Clustered Index Scan\"") || plan.Contains("PhysicalOp=\"Table Scan\""))),
+                            P("@Mi", SqlDbType.Bit, hasPlan && plan.Contains("<MissingIndexes>")), P("@Ev", SqlDbType.NVarChar, Attr(ev, "name")),
+                            P("@Cpu", SqlDbType.Float, ToDouble(EventValue(ev, "data", "cpu_time")) / 1000000.0), P("@Dur", SqlDbType.Float, durationSec),
+                            P("@Pr", SqlDbType.Float, ToDouble(EventValue(ev, "data", "physical_reads")) * 8 / 1024), P("@Lr", SqlDbType.Float, ToDouble(EventValue(ev, "data", "logical_reads")) * 8 / 1024),
+                            P("@Wr", SqlDbType.Float, ToDouble(EventValue(ev, "data", "writes")) * 8 / 1024), P("@Rc", SqlDbType.BigInt, (long)ToDouble(EventValue(ev, "data", "row_count"))),
+                            P("@App", SqlDbType.NVarChar, EventValue(ev, "action", "client_app_name")), P("@Host", SqlDbType.NVarChar, EventValue(ev, "action", "client_hostname")),
+                            P("@Nt", SqlDbType.NVarChar, EventValue(ev, "action", "session_nt_username")), P("@User", SqlDbType.NVarChar, EventValue(ev, "action", "username")));
+                        kept++;
+                    }
+                }
+                LogWriter.LogWrite(DateTime.Now.ToString() + " Long-running queries: " + kept + " event(s) of SQLPlanner_long_queries kept from " + _serverName + ".", logFile);
+            }
+            catch (Exception ex)
+            {
+                LogWriter.LogWrite(DateTime.Now.ToString() + " Long-running queries were not pulled from " + _serverName + " : " + ex.Message, logFile);
+            }
+        }
+
+        private static string EventValue(XmlNode ev, string kind, string name)
+        {
+            XmlNode v = ev.SelectSingleNode(kind + "[@name='" + name + "']/value");
+            return v == null ? null : v.InnerText;
+        }
+
+        private static double ToDouble(string s) { return Threshold.ToDouble(s, 0); }
+
+        /// <summary>The availability groups of a server with HADR on: each replica's state into AlwaysOn_Replica_Status, each availability database's into AlwaysOn_DB_Status, at the pull's time.</summary>
+        private static void PullAlwaysOn(string jobID, object pulled, string logFile)
+        {
+            DataTable replicas = Target(
+                "IF CAST(SERVERPROPERTY('IsHadrEnabled') AS int) = 1 SELECT @@SERVERNAME AS Server_Name, ag.name AS GroupName, ar.replica_server_name, rs.role_desc, ar.failover_mode_desc, ar.availability_mode_desc, " +
+                "rs.synchronization_health_desc, rs.connected_state_desc, rs.operational_state_desc, rs.last_connect_error_description " +
+                "FROM sys.availability_groups ag JOIN sys.availability_replicas ar ON ar.group_id = ag.group_id LEFT JOIN sys.dm_hadr_availability_replica_states rs ON rs.replica_id = ar.replica_id");
+            if (replicas.Rows.Count == 0) return;
+            foreach (DataRow r in replicas.Rows)
+                RepoExec("INSERT INTO AlwaysOn_Replica_Status (JobID, PullDateTime, Server_Name, Availability_Group_Name, Availability_Replica_Server_Name, role_desc, failover_mode_desc, availability_mode_desc, " +
+                         "replica_synchronization_health_desc, connected_state_desc, operational_state_desc, last_connect_error_description) VALUES (@JobID, @At, @S, @G, @R, @Role, @F, @A, @H, @C, @O, @E)", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@S", SqlDbType.NVarChar, r["Server_Name"]), P("@G", SqlDbType.NVarChar, r["GroupName"]), P("@R", SqlDbType.NVarChar, r["replica_server_name"]),
+                    P("@Role", SqlDbType.NVarChar, r["role_desc"]), P("@F", SqlDbType.NVarChar, r["failover_mode_desc"]), P("@A", SqlDbType.NVarChar, r["availability_mode_desc"]),
+                    P("@H", SqlDbType.NVarChar, r["synchronization_health_desc"]), P("@C", SqlDbType.NVarChar, r["connected_state_desc"]), P("@O", SqlDbType.NVarChar, r["operational_state_desc"]),
+                    P("@E", SqlDbType.NVarChar, r["last_connect_error_description"]));
+            DataTable dbs = Target(
+                "SELECT ag.name AS GroupName, ar.replica_server_name, rs.role_desc, adc.database_name, s.synchronization_health_desc, s.synchronization_state_desc, s.database_state_desc, s.is_suspended, s.suspend_reason_desc, " +
+                "DATEDIFF(SECOND, s.last_commit_time, p.last_commit_time) AS LagSec, CASE cs.is_failover_ready WHEN 1 THEN 'Yes' WHEN 0 THEN 'No' END AS FailoverReady " +
+                "FROM sys.dm_hadr_database_replica_states s JOIN sys.availability_replicas ar ON ar.replica_id = s.replica_id JOIN sys.availability_groups ag ON ag.group_id = s.group_id " +
+                "JOIN sys.availability_databases_cluster adc ON adc.group_database_id = s.group_database_id LEFT JOIN sys.dm_hadr_availability_replica_states rs ON rs.replica_id = s.replica_id " +
+                "LEFT JOIN sys.dm_hadr_database_replica_states p ON p.group_database_id = s.group_database_id AND p.is_primary_replica = 1 " +
+                "LEFT JOIN sys.dm_hadr_database_replica_cluster_states cs ON cs.replica_id = s.replica_id AND cs.group_database_id = s.group_database_id");
+            foreach (DataRow r in dbs.Rows)
+                RepoExec("INSERT INTO AlwaysOn_DB_Status (JobID, PullDateTime, Availability_Group_Name, replica_server_name, role_desc, Availability_DBName, database_synchronization_health_desc, database_synchronization_state_desc, " +
+                         "database_state_desc, is_suspended, suspend_reason_desc, secondary_lag_seconds, FailoverReady) VALUES (@JobID, @At, @G, @R, @Role, @D, @H, @SS, @DS, @Su, @SR, @L, @F)", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@G", SqlDbType.NVarChar, r["GroupName"]), P("@R", SqlDbType.NVarChar, r["replica_server_name"]), P("@Role", SqlDbType.NVarChar, r["role_desc"]),
+                    P("@D", SqlDbType.NVarChar, r["database_name"]), P("@H", SqlDbType.NVarChar, r["synchronization_health_desc"]), P("@SS", SqlDbType.NVarChar, r["synchronization_state_desc"]),
+                    P("@DS", SqlDbType.NVarChar, r["database_state_desc"]), P("@Su", SqlDbType.Bit, r["is_suspended"]), P("@SR", SqlDbType.NVarChar, r["suspend_reason_desc"]),
+                    P("@L", SqlDbType.Float, r["LagSec"]), P("@F", SqlDbType.NVarChar, r["FailoverReady"]));
+            LogWriter.LogWrite(DateTime.Now.ToString() + " Always On: " + replicas.Rows.Count + " replica(s), " + dbs.Rows.Count + " database replica(s) kept from " + _serverName + ".", logFile);
+        }
+
+        /// <summary>
+        /// Azure SQL Database: each listed database's resource usage (sys.dm_db_resource_stats; the DTU figure is the highest of CPU, data IO and log write)
+        /// and its error-log counts (master's sys.event_log) newer than the last kept for the job and database, into Azure_DB_Resource_Usage and Azure_DB_Error_Log.
+        /// </summary>
+        private static void PullAzureUsage(string jobID, string databases, string logFile)
+        {
+            foreach (string name in (databases ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string db = name.Trim();
+                try
+                {
+                    object last = RepoScalar("SELECT MAX(EventDateTime) FROM Azure_DB_Resource_Usage WHERE JobID = @JobID AND database_name = @D", jobID, P("@D", SqlDbType.NVarChar, db));
+                    DataTable usage = TargetIn(db,
+                        "SELECT end_time, (SELECT MAX(v) FROM (VALUES (avg_cpu_percent), (avg_data_io_percent), (avg_log_write_percent)) x(v)) AS Dtu, avg_instance_cpu_percent, avg_memory_usage_percent, avg_instance_memory_percent, " +
+                        "xtp_storage_percent, max_worker_percent, max_session_percent, avg_login_rate_percent, avg_log_write_percent, avg_data_io_percent FROM sys.dm_db_resource_stats WHERE end_time > @since ORDER BY end_time",
+                        P("@since", SqlDbType.DateTime, last == null || last == DBNull.Value ? DateTime.UtcNow.AddDays(-1) : Convert.ToDateTime(last).ToUniversalTime()));
+                    foreach (DataRow r in usage.Rows)
+                        RepoExec("INSERT INTO Azure_DB_Resource_Usage (JobID, EventDateTime, database_name, DTU_AVG_Percent, avg_instance_cpu_percent, DTU_Memory_AVG_usage_percent, avg_instance_memory_percent, xtp_storage_percent, " +
+                                 "max_worker_percent, max_session_percent, avg_login_rate_percent, avg_log_write_percent, avg_data_io_percent) VALUES (@JobID, @At, @D, @Dtu, @Ic, @M, @Im, @X, @W, @S, @L, @Lw, @Io)", jobID,
+                            P("@At", SqlDbType.DateTime, DateTime.SpecifyKind(Convert.ToDateTime(r["end_time"]), DateTimeKind.Utc).ToLocalTime()), P("@D", SqlDbType.NVarChar, db), P("@Dtu", SqlDbType.Float, r["Dtu"]),
+                            P("@Ic", SqlDbType.Float, r["avg_instance_cpu_percent"]), P("@M", SqlDbType.Float, r["avg_memory_usage_percent"]), P("@Im", SqlDbType.Float, r["avg_instance_memory_percent"]),
+                            P("@X", SqlDbType.Float, r["xtp_storage_percent"]), P("@W", SqlDbType.Float, r["max_worker_percent"]), P("@S", SqlDbType.Float, r["max_session_percent"]),
+                            P("@L", SqlDbType.Float, r["avg_login_rate_percent"]), P("@Lw", SqlDbType.Float, r["avg_log_write_percent"]), P("@Io", SqlDbType.Float, r["avg_data_io_percent"]));
+                    last = RepoScalar("SELECT MAX(start_time) FROM Azure_DB_Error_Log WHERE JobID = @JobID AND database_name = @D", jobID, P("@D", SqlDbType.NVarChar, db));
+                    DataTable errors = TargetIn("master",
+                        "SELECT start_time, event_subtype_desc, severity, event_count, description, CAST(additional_data AS nvarchar(max)) AS additional_data FROM sys.event_log WHERE database_name = @D AND start_time > @since ORDER BY start_time",
+                        P("@D", SqlDbType.NVarChar, db), P("@since", SqlDbType.DateTime, last == null || last == DBNull.Value ? DateTime.UtcNow.AddDays(-1) : Convert.ToDateTime(last).ToUniversalTime()));
+                    foreach (DataRow r in errors.Rows)
+                        RepoExec("INSERT INTO Azure_DB_Error_Log (JobID, start_time, database_name, event_subtype_desc, severity, event_count, description, additional_data) VALUES (@JobID, @At, @D, @E, @S, @N, @T, @A)", jobID,
+                            P("@At", SqlDbType.DateTime, DateTime.SpecifyKind(Convert.ToDateTime(r["start_time"]), DateTimeKind.Utc).ToLocalTime()), P("@D", SqlDbType.NVarChar, db),
+                            P("@E", SqlDbType.NVarChar, r["event_subtype_desc"]), P("@S", SqlDbType.Int, r["severity"]), P("@N", SqlDbType.Int, r["event_count"]),
+                            P("@T", SqlDbType.NVarChar, r["description"]), P("@A", SqlDbType.NVarChar, r["additional_data"]));
+                    LogWriter.LogWrite(DateTime.Now.ToString() + " Azure SQL database " + db + ": " + usage.Rows.Count + " resource reading(s), " + errors.Rows.Count + " error log count(s) kept.", logFile);
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.LogWrite(DateTime.Now.ToString() + " Azure SQL database " + db + " usage was not pulled : " + ex.Message, logFile);
+                }
+            }
+        }
+
+        /// <summary>A query on another database of the monitored server (an Azure SQL database, or its master).</summary>
+        private static DataTable TargetIn(string database, string sql, params SqlParameter[] ps)
+        {
+            DataTable d = new DataTable();
+            using (SqlConnection c = new SqlConnection(new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = database }.ConnectionString))
+            using (SqlCommand cmd = new SqlCommand(sql, c))
+            using (SqlDataAdapter a = new SqlDataAdapter(cmd))
+            {
+                cmd.CommandTimeout = 120;
+                cmd.Parameters.AddRange(ps);
+                a.Fill(d);
+            }
+            return d;
+        }
     }
 }
