@@ -193,8 +193,8 @@ namespace SQLTaskRunConsoleApp.Tests
 
             Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
             Assert.Equal("tempdb", Scalar("SELECT Blocked_process_currentdb FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
-            Assert.Contains("SET qty = 3", (string)Scalar("SELECT Blocked_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
-            Assert.Contains("SET qty = 2", (string)Scalar("SELECT Blocking_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.Contains("QUERY_DETAILS: UPDATE dbo.h64_orders SET qty = 3", (string)Scalar("SELECT Blocked_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
+            Assert.Contains("QUERY_DETAILS: UPDATE dbo.h64_orders SET qty = 2", (string)Scalar("SELECT Blocking_Details FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job));
             Assert.True(Convert.ToDouble(Scalar("SELECT Blocked_Process_waittime_second FROM Alert_Blocking_Data WHERE JobID = @j", "@j", job)) >= 1);
             Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'BLOCKING'", "@j", job));
         }

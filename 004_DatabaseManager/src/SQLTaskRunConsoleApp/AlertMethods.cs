@@ -267,9 +267,11 @@ namespace SQLTaskRunConsoleApp
             object seen = null;
             foreach (DataRow r in Target(
                 "SELECT r.session_id, r.blocking_session_id, r.wait_time / 1000 AS WaitSec, DB_NAME(r.database_id) AS Db, LEFT(st.text, 400) AS SqlText, st.text AS FullText, r.start_time, r.wait_time / 1000.0 AS WaitSeconds, " +
-                "(SELECT b.wait_time / 1000.0 FROM sys.dm_exec_requests b WHERE b.session_id = r.blocking_session_id) AS BlockerWaitSeconds, " +
-                "(SELECT bt.text FROM sys.dm_exec_connections c CROSS APPLY sys.dm_exec_sql_text(c.most_recent_sql_handle) bt WHERE c.session_id = r.blocking_session_id) AS BlockerText " +
-                "FROM sys.dm_exec_requests r OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) st WHERE r.blocking_session_id <> 0 AND r.wait_time >= @ms",
+                "r.wait_type, r.wait_resource, s.login_name, s.host_name, s.program_name, bs.login_name AS BlockerLogin, bs.host_name AS BlockerHost, bs.program_name AS BlockerApp, " +
+                "(SELECT MAX(b.wait_time) / 1000.0 FROM sys.dm_exec_requests b WHERE b.session_id = r.blocking_session_id) AS BlockerWaitSeconds, " +
+                "(SELECT TOP 1 bt.text FROM sys.dm_exec_connections c CROSS APPLY sys.dm_exec_sql_text(c.most_recent_sql_handle) bt WHERE c.session_id = r.blocking_session_id) AS BlockerText " +
+                "FROM sys.dm_exec_requests r OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) st LEFT JOIN sys.dm_exec_sessions s ON s.session_id = r.session_id LEFT JOIN sys.dm_exec_sessions bs ON bs.session_id = r.blocking_session_id " +
+                "WHERE r.blocking_session_id <> 0 AND r.wait_time >= @ms",
                 P("@ms", SqlDbType.Int, seconds * 1000)).Rows)
             {
                 if (seen == null) seen = RepoScalar("SELECT GETDATE()", jobID);
@@ -278,7 +280,8 @@ namespace SQLTaskRunConsoleApp
                          "VALUES (@JobID, @At, @Db, @S, @B, @W, @BW, @T, @BT)", jobID, P("@At", SqlDbType.DateTime, seen), P("@Db", SqlDbType.NVarChar, Convert.ToString(r["Db"])),
                     P("@S", SqlDbType.NVarChar, Convert.ToString(r["session_id"])), P("@B", SqlDbType.NVarChar, Convert.ToDateTime(r["start_time"]).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)),
                     P("@W", SqlDbType.Float, r["WaitSeconds"]), P("@BW", SqlDbType.Float, r["BlockerWaitSeconds"] == DBNull.Value ? (object)0.0 : r["BlockerWaitSeconds"]),
-                    P("@T", SqlDbType.NVarChar, Convert.ToString(r["FullText"])), P("@BT", SqlDbType.NVarChar, Convert.ToString(r["BlockerText"])));
+                    P("@T", SqlDbType.NVarChar, Details("SPID", r["session_id"], "LOGIN_NAME", r["login_name"], "HOST_NAME", r["host_name"], "CLIENT_APP", r["program_name"], "WAIT_TYPE", r["wait_type"], "WAIT_RESOURCE", r["wait_resource"], "QUERY_DETAILS", r["FullText"])),
+                    P("@BT", SqlDbType.NVarChar, Details("SPID", r["blocking_session_id"], "LOGIN_NAME", r["BlockerLogin"], "HOST_NAME", r["BlockerHost"], "CLIENT_APP", r["BlockerApp"], "QUERY_DETAILS", r["BlockerText"])));
                 Raise(jobID, jobName, logFile, "BLOCKING", "SPID " + r["session_id"] + " blocked by " + r["blocking_session_id"],
                     "Session " + r["session_id"] + " in " + r["Db"] + " has been blocked by session " + r["blocking_session_id"] + " for " + r["WaitSec"] + " s: " + r["SqlText"], t);
             }
@@ -858,8 +861,20 @@ namespace SQLTaskRunConsoleApp
         private static string ProcessDetails(XmlNode p)
         {
             XmlNode input = p.SelectSingleNode("inputbuf");
-            return Attr(p, "id") + " (spid " + Attr(p, "spid") + ", " + Attr(p, "loginname") + ", " + Attr(p, "hostname") + ", " + Attr(p, "clientapp") + ", " + Attr(p, "lockMode") + " wait on " + Attr(p, "waitresource") + "): "
-                + (input == null ? "" : input.InnerText.Trim());
+            return Details("PROCESS_ID", Attr(p, "id"), "SPID", Attr(p, "spid"), "LOGIN_NAME", Attr(p, "loginname"), "HOST_NAME", Attr(p, "hostname"), "CLIENT_APP", Attr(p, "clientapp"),
+                "LOCK_MODE", Attr(p, "lockMode"), "WAIT_RESOURCE", Attr(p, "waitresource"), "currentdbname", Attr(p, "currentdbname"), "QUERY_DETAILS", input == null ? null : input.InnerText.Trim());
+        }
+
+        /// <summary>"KEY: value" pieces between the " *|-| " separators the deadlock and blocking pages split their details on (DelimitedTextFormatter); empty values left out.</summary>
+        private static string Details(params object[] keyValues)
+        {
+            List<string> parts = new List<string>();
+            for (int i = 0; i + 1 < keyValues.Length; i += 2)
+            {
+                string v = keyValues[i + 1] == null || keyValues[i + 1] == DBNull.Value ? "" : Convert.ToString(keyValues[i + 1], CultureInfo.InvariantCulture).Trim();
+                if (v.Length > 0) parts.Add(keyValues[i] + ": " + v);
+            }
+            return string.Join(" *|-| ", parts.ToArray());
         }
 
         /// <summary>
@@ -903,7 +918,8 @@ namespace SQLTaskRunConsoleApp
                         bool hasPlan = plan != "NA" && plan != "DISABLED";
                         double durationSec = ToDouble(EventValue(ev, "data", "duration")) / 1000000.0;
                         string statement = EventValue(ev, "data", "statement") ?? EventValue(ev, "data", "batch_text");
-                        RepoExec("INSERT INTO Alert_LongRunningQuery_Monitoring_ExEv (JobID, QueryCompletedStartDatetime, QueryCompletedEndDatetime, _database_name, sql_text, _statement, Query_plan, plan_handle, " +
+                        RepoExec("IF NOT EXISTS (SELECT 1 FROM Alert_LongRunningQuery_Monitoring_ExEv WHERE JobID = @JobID AND QueryCompletedEndDatetime = @En AND Qry_event_name = @Ev AND plan_handle = @H) " +
+                                 "INSERT INTO Alert_LongRunningQuery_Monitoring_ExEv (JobID, QueryCompletedStartDatetime, QueryCompletedEndDatetime, _database_name, sql_text, _statement, Query_plan, plan_handle, " +
                                  "IMPLICIT_CONVERSIONS_Found, INDEX_SCAN_Found, Missing_INDEX_Found, Qry_event_name, CPU_Time_Sec, duration, physical_reads_MB, logical_reads_MB, writes_MB, row_count, client_app_name, client_hostname, session_nt_username, username) " +
                                  "VALUES (@JobID, @St, @En, @Db, @Sql, @Stmt, @Plan, @H, @Ic, @Is, @Mi, @Ev, @Cpu, @Dur, @Pr, @Lr, @Wr, @Rc, @App, @Host, @Nt, @User)", jobID,
                             P("@St", SqlDbType.DateTime, end.AddSeconds(-durationSec)), P("@En", SqlDbType.DateTime, end), P("@Db", SqlDbType.NVarChar, EventValue(ev, "action", "database_name")),
@@ -918,7 +934,7 @@ namespace SQLTaskRunConsoleApp
                         kept++;
                     }
                 }
-                LogWriter.LogWrite(DateTime.Now.ToString() + " Long-running queries: " + kept + " event(s) of SQLPlanner_long_queries kept from " + _serverName + ".", logFile);
+                LogWriter.LogWrite(DateTime.Now.ToString() + " Long-running queries: " + kept + " new event(s) of SQLPlanner_long_queries read from " + _serverName + ".", logFile);
             }
             catch (Exception ex)
             {
