@@ -896,7 +896,8 @@ namespace SQLTaskRunConsoleApp
                       "WHERE s.name = N'SQLPlanner_long_queries' AND t.target_name = N'ring_buffer'"
                     : "DECLARE @file nvarchar(4000) = (SELECT TOP 1 CAST(c.column_value AS nvarchar(4000)) FROM sys.dm_xe_session_object_columns c JOIN sys.dm_xe_sessions s ON s.address = c.event_session_address " +
                       "WHERE s.name = N'SQLPlanner_long_queries' AND c.object_type = N'target' AND c.column_name = N'filename'); " +
-                      "IF @file IS NOT NULL SELECT CAST(f.event_data AS nvarchar(max)) AS Data FROM sys.fn_xe_file_target_read_file(CASE WHEN @file LIKE N'%.xel' THEN LEFT(@file, LEN(@file) - 4) ELSE @file END + N'*.xel', NULL, NULL, NULL) f " +
+                      "IF @file LIKE N'%.xel' SET @file = LEFT(@file, LEN(@file) - 4); SET @file = @file + N'*.xel'; " +
+                      "IF @file IS NOT NULL SELECT CAST(f.event_data AS nvarchar(max)) AS Data FROM sys.fn_xe_file_target_read_file(@file, NULL, NULL, NULL) f " +
                       "WHERE CAST(f.event_data AS xml).value('(event/@timestamp)[1]', 'datetime2') > @since",
                     P("@since", SqlDbType.DateTime2, sinceUtc));
                 int kept = 0;
