@@ -112,6 +112,7 @@ public sealed partial class Engine
             if (x.Kind == Tk.Variable && x.Upper == "@@FETCH_STATUS") { o.Add(new Token(Tk.Number, _fetchStatus.ToString(CultureInfo.InvariantCulture))); continue; }
             if (x.Is("OPTION") && i + 1 < t.Count && t[i + 1].Kind == Tk.LParen) { i = Rewriter.MatchParen(t, i + 1); continue; }
             if (x.Is("msdb") && i + 1 < t.Count && t[i + 1].Kind == Tk.Dot) EnsureMsdb();
+            if (x.Is("msdb") && i + 5 < t.Count && t[i + 4].Is("agent_datetime") && t[i + 5].Kind == Tk.LParen) { o.Add(new Token(Tk.Word, "tsql_agent_datetime")); i += 4; continue; }
             // [db.]sys.name / [db.]INFORMATION_SCHEMA.name
             int s = i;
             if (x.Kind is Tk.Word or Tk.QuotedIdent && i + 4 < t.Count && t[i + 1].Kind == Tk.Dot && IsSystemSchema(t[i + 2]) && t[i + 3].Kind == Tk.Dot) s = i + 2;

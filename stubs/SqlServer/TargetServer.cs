@@ -41,8 +41,31 @@ public sealed partial class Engine
     /// <summary>Marks the session running (text) or idle (null), for dm_exec_requests.</summary>
     private void Request(string text)
     {
-        if (text != null) { _requestText = _lastText = text; _lastStart = DateTime.Now; }
-        else { _requestText = null; _lastEnd = DateTime.Now; }
+        if (text != null) { _requestText = _lastText = text; _lastStart = DateTime.Now; Interlocked.Increment(ref _batches); }
+        else { if (_requestText != null) Ran(_requestText); _requestText = null; _lastEnd = DateTime.Now; }
+    }
+
+    /// <summary>A text run, as the plan cache keeps it (dm_exec_query_stats): runs, times, last run.</summary>
+    private sealed class QueryStat { public long Runs, TotalUs, LastUs, MinUs = long.MaxValue, MaxUs, Pages; public DateTime Created = DateTime.Now, Last; public int Db; }
+    private static readonly ConcurrentDictionary<string, QueryStat> QueryStats = new();
+    /// <summary>Page reads and writes of each database's file (dm_io_virtual_file_stats): reads, read ms, writes, write ms; the page cache's hits and lookups.</summary>
+    private static readonly ConcurrentDictionary<string, long[]> FileIo = new(StringComparer.OrdinalIgnoreCase);
+    private static long _batches, _compilations, _cacheHits, _cacheLookups;
+
+    /// <summary>A request ended: its time into its text's stats, SQLite's page cache hits, misses (file reads) and writes since the last one into the database's.</summary>
+    private void Ran(string text)
+    {
+        var now = DateTime.Now;
+        long us = (long)((now - _lastStart).TotalMilliseconds * 1000), ms = us / 1000;
+        SQLitePCL.raw.sqlite3_db_status(_db.Handle, SQLitePCL.raw.SQLITE_DBSTATUS_CACHE_HIT, out int hits, out _, 1);
+        SQLitePCL.raw.sqlite3_db_status(_db.Handle, SQLitePCL.raw.SQLITE_DBSTATUS_CACHE_MISS, out int misses, out _, 1);
+        SQLitePCL.raw.sqlite3_db_status(_db.Handle, SQLitePCL.raw.SQLITE_DBSTATUS_CACHE_WRITE, out int writes, out _, 1);
+        Interlocked.Add(ref _cacheHits, hits);
+        Interlocked.Add(ref _cacheLookups, hits + misses);
+        var io = FileIo.GetOrAdd(CurrentDb, _ => new long[4]);
+        lock (io) { io[0] += misses; io[1] += misses > 0 ? ms : 0; io[2] += writes; io[3] += writes > 0 ? ms : 0; }
+        var stat = QueryStats.GetOrAdd(text, _ => { Interlocked.Increment(ref _compilations); return new QueryStat { Db = DatabaseId(CurrentDb) }; });
+        lock (stat) { stat.Runs++; stat.TotalUs += us; stat.LastUs = us; stat.MinUs = Math.Min(stat.MinUs, us); stat.MaxUs = Math.Max(stat.MaxUs, us); stat.Pages += hits + misses; stat.Last = now; }
     }
 
     private static byte[] Handle(string text) => System.Security.Cryptography.SHA1.HashData(Encoding.Unicode.GetBytes(text ?? ""));
@@ -97,6 +120,9 @@ public sealed partial class Engine
         cn.CreateFunction("fileproperty", (string name, string property) => "SpaceUsed".Equals(property, StringComparison.OrdinalIgnoreCase)
             ? DatabaseFiles(CurrentDb).FirstOrDefault(f => ((string)f[5]).Equals(name, StringComparison.OrdinalIgnoreCase))?[9] as long? : null);
         cn.CreateFunction("xml_schema_namespace", (string schema, string collection) => (string)null);   // no XML schema collections are kept
+        // msdb.dbo.agent_datetime(run_date, run_time): yyyymmdd and hhmmss as a datetime
+        cn.CreateFunction("tsql_agent_datetime", (long? date, long? time) => date == null || time == null ? null
+            : new DateTime((int)(date / 10000), (int)(date / 100 % 100), (int)(date % 100), (int)(time / 10000), (int)(time / 100 % 100), (int)(time % 100)).ToString(Types.DateFormat, CultureInfo.InvariantCulture));
         cn.CreateFunction("has_perms_by_name", (string securable, string cls, string perm) => 1L);
         cn.CreateFunction("has_dbaccess", (string name) => DatabaseId(name) == 0 ? (long?)null : 1L);   // every login may open every database here
         cn.CreateFunction("objectproperty", (long? id, string property) => id == null ? null : property?.ToLowerInvariant() switch
@@ -227,7 +253,7 @@ public sealed partial class Engine
             "CREATE TABLE IF NOT EXISTS backupset (backup_set_id INTEGER PRIMARY KEY AUTOINCREMENT, media_set_id INT, position INT, name NVARCHAR, description NVARCHAR, user_name NVARCHAR, database_name NVARCHAR, server_name NVARCHAR, machine_name NVARCHAR, type NCHAR, backup_start_date DATETIME, backup_finish_date DATETIME, backup_size DECIMAL(20,0), compressed_backup_size DECIMAL(20,0), is_copy_only BIT, recovery_model NVARCHAR, first_lsn DECIMAL(25,0), last_lsn DECIMAL(25,0), database_backup_lsn DECIMAL(25,0), checkpoint_lsn DECIMAL(25,0), software_major_version TINYINT, has_backup_checksums BIT, is_damaged BIT, database_creation_date DATETIME);" +
             "CREATE TABLE IF NOT EXISTS restorehistory (restore_history_id INTEGER PRIMARY KEY AUTOINCREMENT, restore_date DATETIME, destination_database_name NVARCHAR, user_name NVARCHAR, backup_set_id INT, restore_type NCHAR, replace BIT, recovery BIT);" +
             "CREATE TABLE IF NOT EXISTS sysjobs (job_id UNIQUEIDENTIFIER, name NVARCHAR, enabled TINYINT, description NVARCHAR, date_created DATETIME, date_modified DATETIME, category_id INT, owner_sid VARBINARY);" +
-            "CREATE TABLE IF NOT EXISTS sysjobhistory (instance_id INTEGER PRIMARY KEY AUTOINCREMENT, job_id UNIQUEIDENTIFIER, step_id INT, step_name NVARCHAR, sql_severity INT, message NVARCHAR, run_status INT, run_date INT, run_time INT, run_duration INT);" +
+            "CREATE TABLE IF NOT EXISTS sysjobhistory (instance_id INTEGER PRIMARY KEY AUTOINCREMENT, job_id UNIQUEIDENTIFIER, step_id INT, step_name NVARCHAR, sql_severity INT, message NVARCHAR, run_status INT, run_date INT, run_time INT, run_duration INT, retries_attempted INT);" +
             "CREATE TABLE IF NOT EXISTS sysjobactivity (session_id INT, job_id UNIQUEIDENTIFIER, run_requested_date DATETIME, start_execution_date DATETIME, stop_execution_date DATETIME, last_executed_step_id INT);";
         cmd.ExecuteNonQuery();
     }
@@ -272,6 +298,7 @@ public sealed partial class Engine
         ["sys.dm_os_volume_stats"] = "database_id INT, file_id INT, volume_mount_point NVARCHAR, logical_volume_name NVARCHAR, file_system_type NVARCHAR, total_bytes BIGINT, available_bytes BIGINT",
         ["sys.dm_db_resource_stats"] = "end_time DATETIME, avg_cpu_percent DECIMAL(5,2), avg_data_io_percent DECIMAL(5,2), avg_log_write_percent DECIMAL(5,2), avg_memory_usage_percent DECIMAL(5,2), avg_instance_cpu_percent DECIMAL(5,2), avg_instance_memory_percent DECIMAL(5,2)",
         ["sys.dm_db_file_space_usage"] = "database_id SMALLINT, file_id SMALLINT, total_page_count BIGINT, allocated_extent_page_count BIGINT, unallocated_extent_page_count BIGINT, version_store_reserved_page_count BIGINT, user_object_reserved_page_count BIGINT, internal_object_reserved_page_count BIGINT",
+        ["sys.dm_db_partition_stats"] = "partition_id BIGINT, object_id INT, index_id INT, partition_number INT, in_row_data_page_count BIGINT, used_page_count BIGINT, reserved_page_count BIGINT, row_count BIGINT",
         ["sys.dm_db_index_physical_stats"] = "database_id SMALLINT, object_id INT, index_id INT, partition_number INT, index_type_desc NVARCHAR, alloc_unit_type_desc NVARCHAR, index_depth TINYINT, index_level TINYINT, avg_fragmentation_in_percent FLOAT, fragment_count BIGINT, avg_fragment_size_in_pages FLOAT, page_count BIGINT, avg_page_space_used_in_percent FLOAT, record_count BIGINT",
         ["sys.dm_hadr_availability_replica_states"] = "replica_id UNIQUEIDENTIFIER, group_id UNIQUEIDENTIFIER, is_local BIT, role_desc NVARCHAR, operational_state_desc NVARCHAR, connected_state_desc NVARCHAR, synchronization_health_desc NVARCHAR",
         ["sys.availability_groups"] = "group_id UNIQUEIDENTIFIER, name SYSNAME",
@@ -395,11 +422,48 @@ public sealed partial class Engine
                     yield return new object[] { e.Spid, e.Spid, e._loginTime, "TCP", "TSQL", "FALSE", "SQL", 0, 0, e._lastEnd, e._lastEnd, "127.0.0.1", 0, "127.0.0.1", 0, null, Handle(e._lastText) };
                 break;
             case "sys.dm_exec_sql_text":
-                foreach (var e in Live.Values)
                 {
-                    yield return new object[] { Handle(e._lastText), DatabaseId(e.CurrentDb), null, null, false, e._lastText };
-                    if (e._requestText != null && e._requestText != e._lastText) yield return new object[] { Handle(e._requestText), DatabaseId(e.CurrentDb), null, null, false, e._requestText };
+                    // one row a text: the sessions' and the plan cache's
+                    var texts = new HashSet<string>();
+                    foreach (var e in Live.Values)
+                    {
+                        if (texts.Add(e._lastText)) yield return new object[] { Handle(e._lastText), DatabaseId(e.CurrentDb), null, null, false, e._lastText };
+                        if (e._requestText != null && texts.Add(e._requestText)) yield return new object[] { Handle(e._requestText), DatabaseId(e.CurrentDb), null, null, false, e._requestText };
+                    }
+                    foreach (var (text, q) in QueryStats) if (texts.Add(text)) yield return new object[] { Handle(text), q.Db, null, null, false, text };
+                    break;
                 }
+            case "sys.dm_exec_query_stats":
+                foreach (var (text, q) in QueryStats)
+                    lock (q) yield return new object[] { Handle(text), 0, -1, Handle("plan:" + text), q.Created, q.Last, q.Runs, q.TotalUs, q.LastUs, q.MinUs, q.MaxUs, 0L, 0L, q.Pages, q.TotalUs, q.LastUs, q.MinUs, q.MaxUs, 0L, null, null, 0L, 0L };
+                break;
+            case "sys.dm_os_performance_counters":
+                // per second counters as their running totals (cntr_type 272696576), the hit ratio over its base, the page life as the time since start (nothing leaves SQLite's cache for memory)
+                yield return new object[] { "SQLServer:SQL Statistics", "Batch Requests/sec", "", Interlocked.Read(ref _batches), 272696576 };
+                yield return new object[] { "SQLServer:SQL Statistics", "SQL Compilations/sec", "", Interlocked.Read(ref _compilations), 272696576 };
+                yield return new object[] { "SQLServer:SQL Statistics", "SQL Re-Compilations/sec", "", 0L, 272696576 };
+                yield return new object[] { "SQLServer:Buffer Manager", "Buffer cache hit ratio", "", Interlocked.Read(ref _cacheHits), 537003264 };
+                yield return new object[] { "SQLServer:Buffer Manager", "Buffer cache hit ratio base", "", Interlocked.Read(ref _cacheLookups), 1073939712 };
+                yield return new object[] { "SQLServer:Buffer Manager", "Page life expectancy", "", (long)(DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds, 65792 };
+                break;
+            case "sys.dm_io_virtual_file_stats":
+                // page reads of a database's file, page writes to its log (SQLite's write-ahead log)
+                foreach (var d in Databases().Where(d => args.Count == 0 || args[0] == null || Convert.ToInt64(args[0], CultureInfo.InvariantCulture) == d.Id))
+                {
+                    var io = FileIo.GetOrAdd(d.Name, _ => new long[4]);
+                    long page = 4096, size = File.Exists(d.Path) ? new FileInfo(d.Path).Length : 0, log = File.Exists(d.Path + "-wal") ? new FileInfo(d.Path + "-wal").Length : 0;
+                    lock (io)
+                    {
+                        if (args.Count < 2 || args[1] == null || Convert.ToInt64(args[1], CultureInfo.InvariantCulture) == 1)
+                            yield return new object[] { null, d.Id, 1, Environment.TickCount64, io[0], io[0] * page, io[1], 0L, 0L, 0L, io[1], size };
+                        if (args.Count < 2 || args[1] == null || Convert.ToInt64(args[1], CultureInfo.InvariantCulture) == 2)
+                            yield return new object[] { null, d.Id, 2, Environment.TickCount64, 0L, 0L, 0L, io[2], io[2] * page, io[3], io[3], log };
+                    }
+                }
+                break;
+            case "sys.dm_db_partition_stats":
+                foreach (var s in IndexPhysicalStats(new List<object>()))
+                    yield return new object[] { Convert.ToInt64(s[2]) * 1000 + Convert.ToInt64(s[3]), s[2], s[3], 1, s[12], s[12], s[12], s[14] };
                 break;
             case "sys.dm_db_index_physical_stats":
                 foreach (var row in IndexPhysicalStats(args)) yield return row;

@@ -57,25 +57,52 @@ namespace SQLTaskRunConsoleApp.Tests
         }
 
         [Fact]
-        public void AlertCollector_RaisesAStoppedServerAudit_WhenTheJobChecksTheErrorLog()
+        public void AlertCollector_PullsWhatIsDue_AndRaisesAStoppedServerAudit_WhenTheJobChecksTheErrorLog()
         {
             Guid job = Guid.NewGuid();
             // the threshold row the web app's alert job writes for "SQL error log" (AlertController.BuildThresholdSpecs)
             Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, PullData_Interval_Hour) VALUES (@j, 'SQLLOGERROR', '10', 'NOT_REQUIRED', 1, 1)", "@j", job);
-            // A server audit that is stopped, made on the stand-in as on a server.
+            // the data pulls it schedules (category, Parameter1, PullData_Interval_Hour), last pulled a day ago as InsertOrUpdateThresholdAsync writes them
+            var pulls = new[] { Tuple.Create("BACKUP_HISTORY", "", 5, "DB_Backup_Set_Location_Duration"), Tuple.Create("SERVER_CONFIGURATION", "", 24, "Srvr_Config"),
+                Tuple.Create("SRVR_PERF_QRY_DURATIONWISE", "", 2, "Srvr_Perf_QRY_DurationWise"), Tuple.Create("DB_IO_STATS", "", 10, "Srvr_IO_Stats"),
+                Tuple.Create("MONITOR_PERF_COUNT_RPT", "YES", 10, "Srvr_Perf_Counter"), Tuple.Create("AGENT_JOB_STATS", "", 20, "Agent_Job_History"), Tuple.Create("DBSTORAGEMONITORING", "[msdb]", 12, "DB_Table_Space") };
+            foreach (var p in pulls)
+                Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime) " +
+                       "VALUES (@j, @c, @p, '', 1, 'CreatedBy', @h, DATEADD(DAY, -1, GETDATE()))", "@j", job, "@c", p.Item1, "@p", p.Item2, "@h", p.Item3);
+            // A server audit that is stopped, a backup and a failed agent job run, made on the stand-in as on a server.
+            Guid agentJob = Guid.NewGuid();
+            DateTime ran = DateTime.Now.AddMinutes(-5);
             using (var cn = new SqlConnection(new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
             using (var cmd = new SqlCommand("IF NOT EXISTS (SELECT 1 FROM sys.server_audits WHERE name = 'SQLPlanner_ServerAudit') " +
-                "CREATE SERVER AUDIT [SQLPlanner_ServerAudit] TO FILE (FILEPATH = N'/tmp/'); ALTER SERVER AUDIT [SQLPlanner_ServerAudit] WITH (STATE = OFF);", cn))
+                "CREATE SERVER AUDIT [SQLPlanner_ServerAudit] TO FILE (FILEPATH = N'/tmp/'); ALTER SERVER AUDIT [SQLPlanner_ServerAudit] WITH (STATE = OFF);" +
+                "BACKUP DATABASE [msdb] TO DISK = N'" + Path.Combine(Path.GetTempPath(), "h46-msdb.bak") + "';" +
+                "INSERT INTO msdb.dbo.sysjobs (job_id, name, enabled, description) VALUES (@a, 'h46 nightly load', 1, 'loads the warehouse');" +
+                "INSERT INTO msdb.dbo.sysjobhistory (job_id, step_id, step_name, sql_severity, message, run_status, run_date, run_time, run_duration, retries_attempted) VALUES (@a, 0, '(Job outcome)', 0, 'The job failed.', 0, @d, @t, 105, 0);", cn))
             {
+                cmd.Parameters.AddWithValue("@a", agentJob);
+                cmd.Parameters.AddWithValue("@d", int.Parse(ran.ToString("yyyyMMdd")));
+                cmd.Parameters.AddWithValue("@t", int.Parse(ran.ToString("HHmmss")));
                 cn.Open();
                 cmd.ExecuteNonQuery();
             }
+            Func<string, int> rows = table => Convert.ToInt32(Scalar("SELECT COUNT(*) FROM " + table + " WHERE JobID = @j", "@j", job));
 
             try
             {
                 AlertMethods.PullDataOfServer(job.ToString(), "", "5", Repo.DataSource, Repo.UserID, Repo.Password, "master", "h33.txt", "", "Linux", "SQL");
             }
             catch (SqlException) { } // Main logs what the stand-in cannot answer (ring buffers, error log) and goes on
+            var pulled = pulls.ToDictionary(p => p.Item1, p => rows(p.Item4));
+            foreach (var p in pulls)
+            {
+                Assert.True(pulled[p.Item1] > 0, p.Item1 + " wrote no row");
+                Assert.Equal(1, Scalar("SELECT COUNT(*) FROM AlertMe_Threshold_Definition WHERE JobID = @j AND CategoryName = @c AND PullData_LastPullDateTime > DATEADD(MINUTE, -5, GETDATE())", "@j", job, "@c", p.Item1));
+            }
+            Assert.Equal("Failed", Scalar("SELECT LastRunOutcome FROM Agent_Job_History WHERE JobID = @j AND Agent_job_id = @a AND step_id = 0 AND run_duration_sec = 65", "@j", job, "@a", agentJob.ToString()));
+            Assert.Equal("FULL", Scalar("SELECT MAX(BackupType) FROM DB_Backup_Set_Location_Duration WHERE JobID = @j AND DatabaseName = 'msdb'", "@j", job));
+            Assert.Equal(0, Scalar("SELECT COUNT(*) FROM DB_Table_Space WHERE JobID = @j AND DBNAME <> 'msdb'", "@j", job));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Srvr_Perf_Counter WHERE JobID = @j AND Perf_Cntr_Name = 'Page Life Expectency in seconds'", "@j", job));
+
             AlertMethods.Detect_SQL_Server_Adit_Events("", job.ToString(), "h33 alerts", "h33.txt");
 
             Assert.Equal("SQLPlanner_ServerAudit", Scalar("SELECT CurrentUsageValue FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'SQL_SERVER_AUDIT_EVENTS'", "@j", job));
@@ -83,6 +110,16 @@ namespace SQLTaskRunConsoleApp.Tests
             // a sized row for each online database of the stand-in, all of the pull's one time
             Assert.Equal(Scalar("SELECT COUNT(*) FROM sys.databases WHERE state = 0"), Scalar("SELECT COUNT(*) FROM Alert_DBSIZE WHERE JobID = @j AND TotalSize_GB > 0 AND DB_STATE = 'ONLINE'", "@j", job));
             Assert.Equal(1, Scalar("SELECT COUNT(DISTINCT CreateDateTime) FROM Alert_DBSIZE WHERE JobID = @j", "@j", job));
+
+            // the next run: the server configuration is due again, the other pulls are not
+            Scalar("UPDATE AlertMe_Threshold_Definition SET PullData_LastPullDateTime = DATEADD(DAY, -1, GETDATE()) WHERE JobID = @j AND CategoryName = 'SERVER_CONFIGURATION'", "@j", job);
+            try
+            {
+                AlertMethods.PullDataOfServer(job.ToString(), "", "5", Repo.DataSource, Repo.UserID, Repo.Password, "master", "h33.txt", "", "Linux", "SQL");
+            }
+            catch (SqlException) { }
+            foreach (var p in pulls)
+                Assert.Equal(p.Item1 == "SERVER_CONFIGURATION" ? 2 : pulled[p.Item1], rows(p.Item4));
         }
 
         [Fact]

@@ -119,6 +119,209 @@ namespace SQLTaskRunConsoleApp
 
             LogWriter.LogWrite(DateTime.Now.ToString() + " Pulled from " + serverName + ": " + cpu.Rows.Count + " CPU sample(s), " + ram.Rows.Count + " memory, "
                 + drives.Rows.Count + " drive(s), " + sizes.Rows.Count + " database(s), " + log.Rows.Count + " error log line(s).", logFile);
+            PullScheduledData(jobID, logFile);
+        }
+
+        /// <summary>
+        /// The data pulls the Alert form schedules: each threshold row of the job that is on and whose
+        /// PullData_LastPullDateTime is at least PullData_Interval_Hour hours old is pulled, its rows written
+        /// under one time, and PullData_LastPullDateTime set to that time. A pull that fails is logged and
+        /// left due for the next run.
+        /// </summary>
+        private static void PullScheduledData(string jobID, string logFile)
+        {
+            DataTable due = Repo("SELECT CategoryName, Parameter1 FROM AlertMe_Threshold_Definition WHERE JobID = @JobID AND ThresholdRequired = 1 " +
+                "AND CategoryName IN ('BACKUP_HISTORY', 'SERVER_CONFIGURATION', 'SRVR_PERF_QRY_DURATIONWISE', 'DB_IO_STATS', 'MONITOR_PERF_COUNT_RPT', 'AGENT_JOB_STATS', 'DBSTORAGEMONITORING') " +
+                "AND PullData_LastPullDateTime <= DATEADD(HOUR, -PullData_Interval_Hour, GETDATE())", jobID);
+            foreach (DataRow d in due.Rows)
+            {
+                string category = Convert.ToString(d["CategoryName"]), parameter1 = d["Parameter1"] as string;
+                if (category == "MONITOR_PERF_COUNT_RPT" && string.Equals((parameter1 ?? "").Trim(), "NO", StringComparison.OrdinalIgnoreCase)) continue;
+                object pulled = RepoScalar("SELECT GETDATE()", jobID);
+                int rows;
+                try
+                {
+                    switch (category)
+                    {
+                        case "BACKUP_HISTORY": rows = PullBackupHistory(jobID, pulled); break;
+                        case "SERVER_CONFIGURATION": rows = PullServerConfiguration(jobID, pulled); break;
+                        case "SRVR_PERF_QRY_DURATIONWISE": rows = PullQueryDurations(jobID); break;
+                        case "DB_IO_STATS": rows = PullIoStats(jobID, pulled); break;
+                        case "MONITOR_PERF_COUNT_RPT": rows = PullPerformanceCounters(jobID, pulled); break;
+                        case "AGENT_JOB_STATS": rows = PullAgentJobHistory(jobID, parameter1); break;
+                        default: rows = PullTableSpace(jobID, pulled, parameter1); break;
+                    }
+                }
+                catch (SqlException ex)
+                {
+                    LogWriter.LogWrite(DateTime.Now.ToString() + " The " + category + " pull from " + _serverName + " failed : " + ex.Message, logFile);
+                    continue;
+                }
+                RepoExec("UPDATE AlertMe_Threshold_Definition SET PullData_LastPullDateTime = @At WHERE JobID = @JobID AND CategoryName = @C", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@C", SqlDbType.NVarChar, category));
+                LogWriter.LogWrite(DateTime.Now.ToString() + " Pulled " + category + " from " + _serverName + ": " + rows + " row(s).", logFile);
+            }
+        }
+
+        /// <summary>msdb backup sets finished after the last one kept for the job, with their device, into DB_Backup_Set_Location_Duration.</summary>
+        private static int PullBackupHistory(string jobID, object pulled)
+        {
+            object last = RepoScalar("SELECT MAX(BackupFinishDate) FROM DB_Backup_Set_Location_Duration WHERE JobID = @JobID", jobID);
+            DataTable sets = Target(
+                "SELECT b.database_name, b.server_name, b.type, b.backup_start_date, b.backup_finish_date, b.backup_size / 1073741824.0 AS SizeGb, " +
+                "b.compressed_backup_size / 1073741824.0 AS CompressedGb, m.physical_device_name, b.recovery_model " +
+                "FROM msdb.dbo.backupset b JOIN msdb.dbo.backupmediafamily m ON m.media_set_id = b.media_set_id " +
+                "WHERE @since IS NULL OR b.backup_finish_date > @since ORDER BY b.backup_finish_date", P("@since", SqlDbType.DateTime, last));
+            foreach (DataRow r in sets.Rows)
+            {
+                string type = Convert.ToString(r["type"]).Trim();
+                RepoExec("INSERT INTO DB_Backup_Set_Location_Duration (JobID, DatabaseName, ServerName, BackupType, BackupStartDate, BackupFinishDate, BackupSizeGB, CompressedSizeGB, BackupDeviceName, RecoveryModel, CheckedDate) " +
+                         "VALUES (@JobID, @D, @S, @T, @B, @F, @Sz, @Cz, @Dev, @R, @At)", jobID,
+                    P("@D", SqlDbType.NVarChar, r["database_name"]), P("@S", SqlDbType.NVarChar, r["server_name"]),
+                    P("@T", SqlDbType.NVarChar, type == "D" ? "FULL" : type == "I" ? "DIFF" : type == "L" ? "LOG" : type),
+                    P("@B", SqlDbType.DateTime, r["backup_start_date"]), P("@F", SqlDbType.DateTime, r["backup_finish_date"]),
+                    P("@Sz", SqlDbType.Decimal, r["SizeGb"]), P("@Cz", SqlDbType.Decimal, r["CompressedGb"]),
+                    P("@Dev", SqlDbType.NVarChar, r["physical_device_name"]), P("@R", SqlDbType.NVarChar, r["recovery_model"]), P("@At", SqlDbType.DateTime, pulled));
+            }
+            return sets.Rows.Count;
+        }
+
+        /// <summary>The server's properties (SERVERPROPERTY) into Srvr_Config.</summary>
+        private static int PullServerConfiguration(string jobID, object pulled)
+        {
+            DataTable c = Target(
+                "SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS nvarchar(100)) AS MajorVersion, CAST(SERVERPROPERTY('Edition') AS nvarchar(200)) AS Edition, " +
+                "CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(100)) AS ProductVersion, CAST(SERVERPROPERTY('ProductLevel') AS nvarchar(100)) AS ServerProductLevel, " +
+                "CAST(SERVERPROPERTY('IsClustered') AS nvarchar(20)) AS IsClustered, CAST(SERVERPROPERTY('ServerName') AS nvarchar(256)) AS ServerName, " +
+                "CAST(SERVERPROPERTY('Collation') AS nvarchar(128)) AS Collation, CASE WHEN CAST(SERVERPROPERTY('IsSingleUser') AS int) = 1 THEN N'Single user' ELSE N'Multi user' END AS Single_Multi_User, " +
+                "CAST(SERVERPROPERTY('ResourceLastUpdateDateTime') AS nvarchar(50)) AS ResourceLastUpdateDateTime, CAST(SERVERPROPERTY('IsIntegratedSecurityOnly') AS nvarchar(20)) AS IsIntegratedSecurityOnly, " +
+                "CAST(SERVERPROPERTY('ComputerNamePhysicalNetBIOS') AS nvarchar(256)) AS ComputerNamePhysicalNetBIOS, CAST(SERVERPROPERTY('LicenseType') AS nvarchar(100)) AS LicenseType, " +
+                "CAST(SERVERPROPERTY('IsFullTextInstalled') AS nvarchar(20)) AS IsFullTextInstalled, CAST(SERVERPROPERTY('SqlCharSetName') AS nvarchar(100)) AS SqlCharSetName, " +
+                "CAST(SERVERPROPERTY('SqlSortOrderName') AS nvarchar(100)) AS SqlSortOrderName");
+            string[] cols = { "MajorVersion", "Edition", "ProductVersion", "ServerProductLevel", "IsClustered", "ServerName", "Collation", "Single_Multi_User", "ResourceLastUpdateDateTime",
+                "IsIntegratedSecurityOnly", "ComputerNamePhysicalNetBIOS", "LicenseType", "IsFullTextInstalled", "SqlCharSetName", "SqlSortOrderName" };
+            List<SqlParameter> ps = new List<SqlParameter> { P("@At", SqlDbType.DateTime, pulled) };
+            foreach (string col in cols) ps.Add(P("@" + col, SqlDbType.NVarChar, c.Rows[0][col]));
+            RepoExec("INSERT INTO Srvr_Config (JobID, CreateDateTime, " + string.Join(", ", cols) + ") VALUES (@JobID, @At, @" + string.Join(", @", cols) + ")", jobID, ps.ToArray());
+            return 1;
+        }
+
+        /// <summary>The cached statements run since the last one kept for the job (the 100 longest in total), into Srvr_Perf_QRY_DurationWise.</summary>
+        private static int PullQueryDurations(string jobID)
+        {
+            object last = RepoScalar("SELECT MAX(last_execution_time) FROM Srvr_Perf_QRY_DurationWise WHERE JobID = @JobID", jobID);
+            DataTable q = Target(
+                "SELECT TOP (100) qs.last_execution_time, SUBSTRING(st.text, qs.statement_start_offset / 2 + 1, " +
+                "(CASE qs.statement_end_offset WHEN -1 THEN DATALENGTH(st.text) ELSE qs.statement_end_offset END - qs.statement_start_offset) / 2 + 1) AS query, " +
+                "DB_NAME(st.dbid) AS db, qs.execution_count, qs.total_worker_time / 1000.0 AS WorkerMs, qs.total_elapsed_time / 1000.0 AS ElapsedMs, qs.total_logical_reads * 8 / 1024.0 AS ReadsMb " +
+                "FROM sys.dm_exec_query_stats qs CROSS APPLY sys.dm_exec_sql_text(qs.sql_handle) st " +
+                "WHERE @since IS NULL OR qs.last_execution_time > @since ORDER BY qs.total_elapsed_time DESC", P("@since", SqlDbType.DateTime, last));
+            foreach (DataRow r in q.Rows)
+            {
+                double n = Math.Max(1, Convert.ToDouble(r["execution_count"]));
+                RepoExec("INSERT INTO Srvr_Perf_QRY_DurationWise (JobID, last_execution_time, query, _db_name, Execution_Count, Avg_Worker_Time_ms, Total_Worker_Time_ms, Avg_Elapsed_Time_ms, Total_Elapsed_Time_ms, Avg_Logical_Reads_MB, Total_Logical_Reads_MB) " +
+                         "VALUES (@JobID, @L, @Q, @D, @N, @Aw, @Tw, @Ae, @Te, @Ar, @Tr)", jobID,
+                    P("@L", SqlDbType.DateTime, r["last_execution_time"]), P("@Q", SqlDbType.NVarChar, r["query"]), P("@D", SqlDbType.NVarChar, r["db"]),
+                    P("@N", SqlDbType.BigInt, r["execution_count"]), P("@Aw", SqlDbType.Float, Convert.ToDouble(r["WorkerMs"]) / n), P("@Tw", SqlDbType.Float, r["WorkerMs"]),
+                    P("@Ae", SqlDbType.Float, Convert.ToDouble(r["ElapsedMs"]) / n), P("@Te", SqlDbType.Float, r["ElapsedMs"]),
+                    P("@Ar", SqlDbType.Float, Convert.ToDouble(r["ReadsMb"]) / n), P("@Tr", SqlDbType.Float, r["ReadsMb"]));
+            }
+            return q.Rows.Count;
+        }
+
+        /// <summary>Each database file's reads, writes and their average stall since the server started, into Srvr_IO_Stats.</summary>
+        private static int PullIoStats(string jobID, object pulled)
+        {
+            DataTable io = Target(
+                "SELECT DB_NAME(f.database_id) AS Db, f.name, f.physical_name, s.num_of_bytes_read / 1048576.0 AS ReadMb, s.num_of_bytes_written / 1048576.0 AS WriteMb, " +
+                "CASE WHEN s.num_of_reads = 0 THEN 0 ELSE 1.0 * s.io_stall_read_ms / s.num_of_reads END AS ReadMs, CASE WHEN s.num_of_writes = 0 THEN 0 ELSE 1.0 * s.io_stall_write_ms / s.num_of_writes END AS WriteMs " +
+                "FROM sys.dm_io_virtual_file_stats(NULL, NULL) s JOIN sys.master_files f ON f.database_id = s.database_id AND f.file_id = s.file_id");
+            foreach (DataRow r in io.Rows)
+                RepoExec("INSERT INTO Srvr_IO_Stats (JobID, CreateDateTime, DB_Name, Logical_Name, PhysicalFileLoc_Name, Read_MB, Write_MB, Read_Latency_ms, Write_Latency_ms) VALUES (@JobID, @At, @D, @L, @F, @R, @W, @Rl, @Wl)", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@D", SqlDbType.NVarChar, r["Db"]), P("@L", SqlDbType.NVarChar, r["name"]), P("@F", SqlDbType.NVarChar, r["physical_name"]),
+                    P("@R", SqlDbType.Float, r["ReadMb"]), P("@W", SqlDbType.Float, r["WriteMb"]), P("@Rl", SqlDbType.Float, r["ReadMs"]), P("@Wl", SqlDbType.Float, r["WriteMs"]));
+            return io.Rows.Count;
+        }
+
+        /// <summary>
+        /// The counters the Server Health page charts, under the names it asks usp_rpt_srvr_performace_cntr for: batch
+        /// requests, compilations and recompilations per minute (two readings 5 seconds apart), the buffer cache hit ratio
+        /// in percent and the page life expectancy in seconds, into Srvr_Perf_Counter.
+        /// </summary>
+        private static int PullPerformanceCounters(string jobID, object pulled)
+        {
+            const string sql = "SELECT RTRIM(counter_name) AS Name, cntr_value FROM sys.dm_os_performance_counters " +
+                "WHERE (object_name LIKE N'%:SQL Statistics%' AND RTRIM(counter_name) IN (N'Batch Requests/sec', N'SQL Compilations/sec', N'SQL Re-Compilations/sec')) " +
+                "OR (object_name LIKE N'%:Buffer Manager%' AND RTRIM(counter_name) IN (N'Buffer cache hit ratio', N'Buffer cache hit ratio base', N'Page life expectancy'))";
+            Dictionary<string, double> first = new Dictionary<string, double>(), now = new Dictionary<string, double>();
+            foreach (DataRow r in Target(sql).Rows) first[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
+            System.Threading.Thread.Sleep(5000);
+            foreach (DataRow r in Target(sql).Rows) now[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
+            Dictionary<string, double> values = new Dictionary<string, double>();
+            foreach (string rate in new[] { "Batch Requests/sec", "SQL Compilations/sec", "SQL Re-Compilations/sec" })
+                if (now.ContainsKey(rate) && first.ContainsKey(rate)) values[rate] = (now[rate] - first[rate]) * 12;
+            double ratio, ratioBase;
+            if (now.TryGetValue("Buffer cache hit ratio", out ratio) && now.TryGetValue("Buffer cache hit ratio base", out ratioBase) && ratioBase > 0) values["BufferCacheHitRatio"] = 100.0 * ratio / ratioBase;
+            if (now.ContainsKey("Page life expectancy")) values["Page Life Expectency in seconds"] = now["Page life expectancy"];
+            foreach (KeyValuePair<string, double> v in values)
+                RepoExec("INSERT INTO Srvr_Perf_Counter (JobID, CreateDateTime, RecordType, Perf_Cntr_Name, Instance_Name, val) VALUES (@JobID, @At, 'PERFORMANCE_COUNTER_DETAILS', @N, '', @V)", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@N", SqlDbType.NVarChar, v.Key), P("@V", SqlDbType.Float, v.Value));
+            return values.Count;
+        }
+
+        /// <summary>
+        /// Agent job history (job outcome, step 0, and each step) run after the last run kept for the job, but for
+        /// the excluded jobs (Parameter1), into Agent_Job_History.
+        /// </summary>
+        private static int PullAgentJobHistory(string jobID, string excluded)
+        {
+            List<string> skip = ParseDbList(excluded);
+            object last = RepoScalar("SELECT MAX(run_datetime) FROM Agent_Job_History WHERE JobID = @JobID", jobID);
+            DataTable h = Target(
+                "SELECT CAST(j.job_id AS nvarchar(50)) AS AgentJobId, j.name, j.description, h.step_id, h.step_name, msdb.dbo.agent_datetime(h.run_date, h.run_time) AS RunAt, " +
+                "h.run_duration, h.run_status, h.message, h.retries_attempted FROM msdb.dbo.sysjobhistory h JOIN msdb.dbo.sysjobs j ON j.job_id = h.job_id " +
+                "WHERE @since IS NULL OR msdb.dbo.agent_datetime(h.run_date, h.run_time) > @since ORDER BY h.instance_id", P("@since", SqlDbType.DateTime, last));
+            int n = 0;
+            foreach (DataRow r in h.Rows)
+            {
+                if (skip.Exists(s => string.Equals(s, Convert.ToString(r["name"]), StringComparison.OrdinalIgnoreCase))) continue;
+                int d = Convert.ToInt32(r["run_duration"]), status = Convert.ToInt32(r["run_status"]);
+                RepoExec("INSERT INTO Agent_Job_History (JobID, Agent_job_id, AgentJobName, JobDescription, step_id, step_name, run_datetime, run_duration_sec, LastRunOutcome, job_exec_result_message, retries_attempt) " +
+                         "VALUES (@JobID, @A, @N, @D, @S, @Sn, @R, @Sec, @O, @M, @Re)", jobID,
+                    P("@A", SqlDbType.NVarChar, r["AgentJobId"]), P("@N", SqlDbType.NVarChar, r["name"]), P("@D", SqlDbType.NVarChar, r["description"]),
+                    P("@S", SqlDbType.Int, r["step_id"]), P("@Sn", SqlDbType.NVarChar, r["step_name"]), P("@R", SqlDbType.DateTime, r["RunAt"]),
+                    P("@Sec", SqlDbType.Int, d / 10000 * 3600 + d / 100 % 100 * 60 + d % 100),
+                    P("@O", SqlDbType.NVarChar, status == 0 ? "Failed" : status == 1 ? "Succeeded" : status == 2 ? "Retry" : status == 3 ? "Canceled" : "In Progress"),
+                    P("@M", SqlDbType.NVarChar, r["message"]), P("@Re", SqlDbType.Int, r["retries_attempted"]));
+                n++;
+            }
+            return n;
+        }
+
+        /// <summary>Rows and space (MB) of each table of the chosen databases (Parameter1; none = every online user database), into DB_Table_Space.</summary>
+        private static int PullTableSpace(string jobID, object pulled, string databases)
+        {
+            List<string> dbs = ParseDbList(databases);
+            if (dbs.Count == 0)
+                foreach (DataRow r in Target("SELECT name FROM sys.databases WHERE database_id > 4 AND state = 0").Rows) dbs.Add(Convert.ToString(r["name"]));
+            int n = 0;
+            foreach (string db in dbs)
+            {
+                DataTable t = new DataTable();
+                using (SqlConnection c = new SqlConnection(new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = db }.ConnectionString))
+                using (SqlDataAdapter a = new SqlDataAdapter(
+                    "SELECT s.name + N'.' + o.name AS tablename, SUM(CASE WHEN p.index_id < 2 THEN p.row_count ELSE 0 END) AS RowCounts, SUM(p.reserved_page_count) * 8 / 1024.0 AS ReservedMb, " +
+                    "SUM(CASE WHEN p.index_id < 2 THEN p.used_page_count ELSE 0 END) * 8 / 1024.0 AS DataMb, SUM(CASE WHEN p.index_id > 1 THEN p.used_page_count ELSE 0 END) * 8 / 1024.0 AS IndexMb, " +
+                    "SUM(p.reserved_page_count - p.used_page_count) * 8 / 1024.0 AS UnusedMb " +
+                    "FROM sys.dm_db_partition_stats p JOIN sys.tables o ON o.object_id = p.object_id JOIN sys.schemas s ON s.schema_id = o.schema_id GROUP BY s.name, o.name", c))
+                    a.Fill(t);
+                foreach (DataRow r in t.Rows)
+                    RepoExec("INSERT INTO DB_Table_Space (JobID, AsOnDatetime, DBNAME, tablename, RowCounts, reserved_mb, data_mb, index_size_mb, unused_mb) VALUES (@JobID, @At, @D, @T, @N, @R, @Dm, @I, @U)", jobID,
+                        P("@At", SqlDbType.DateTime, pulled), P("@D", SqlDbType.NVarChar, db), P("@T", SqlDbType.NVarChar, r["tablename"]), P("@N", SqlDbType.BigInt, r["RowCounts"]),
+                        P("@R", SqlDbType.Float, r["ReservedMb"]), P("@Dm", SqlDbType.Float, r["DataMb"]), P("@I", SqlDbType.Float, r["IndexMb"]), P("@U", SqlDbType.Float, r["UnusedMb"]));
+                n += t.Rows.Count;
+            }
+            return n;
         }
 
         /// <summary>
