@@ -255,11 +255,13 @@ namespace SQLTaskRunConsoleApp
                 "OR (object_name LIKE N'%:Buffer Manager%' AND RTRIM(counter_name) IN (N'Buffer cache hit ratio', N'Buffer cache hit ratio base', N'Page life expectancy'))";
             Dictionary<string, double> first = new Dictionary<string, double>(), now = new Dictionary<string, double>();
             foreach (DataRow r in Target(sql).Rows) first[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
+            DateTime firstAt = DateTime.Now;
             System.Threading.Thread.Sleep(5000);
             foreach (DataRow r in Target(sql).Rows) now[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
+            double perMinute = 60 / (DateTime.Now - firstAt).TotalSeconds;
             Dictionary<string, double> values = new Dictionary<string, double>();
             foreach (string rate in new[] { "Batch Requests/sec", "SQL Compilations/sec", "SQL Re-Compilations/sec" })
-                if (now.ContainsKey(rate) && first.ContainsKey(rate)) values[rate] = (now[rate] - first[rate]) * 12;
+                if (now.ContainsKey(rate) && first.ContainsKey(rate)) values[rate] = (now[rate] - first[rate]) * perMinute;
             double ratio, ratioBase;
             if (now.TryGetValue("Buffer cache hit ratio", out ratio) && now.TryGetValue("Buffer cache hit ratio base", out ratioBase) && ratioBase > 0) values["BufferCacheHitRatio"] = 100.0 * ratio / ratioBase;
             if (now.ContainsKey("Page life expectancy")) values["Page Life Expectency in seconds"] = now["Page life expectancy"];
