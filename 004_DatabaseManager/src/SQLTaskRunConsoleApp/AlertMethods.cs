@@ -314,14 +314,11 @@ namespace SQLTaskRunConsoleApp
             int n = 0;
             foreach (string db in dbs)
             {
-                DataTable t = new DataTable();
-                using (SqlConnection c = new SqlConnection(new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = db }.ConnectionString))
-                using (SqlDataAdapter a = new SqlDataAdapter(
+                DataTable t = TargetIn(db,
                     "SELECT s.name + N'.' + o.name AS tablename, SUM(CASE WHEN p.index_id < 2 THEN p.row_count ELSE 0 END) AS RowCounts, SUM(p.reserved_page_count) * 8 / 1024.0 AS ReservedMb, " +
                     "SUM(CASE WHEN p.index_id < 2 THEN p.used_page_count ELSE 0 END) * 8 / 1024.0 AS DataMb, SUM(CASE WHEN p.index_id > 1 THEN p.used_page_count ELSE 0 END) * 8 / 1024.0 AS IndexMb, " +
                     "SUM(p.reserved_page_count - p.used_page_count) * 8 / 1024.0 AS UnusedMb " +
-                    "FROM sys.dm_db_partition_stats p JOIN sys.tables o ON o.object_id = p.object_id JOIN sys.schemas s ON s.schema_id = o.schema_id GROUP BY s.name, o.name", c))
-                    a.Fill(t);
+                    "FROM sys.dm_db_partition_stats p JOIN sys.tables o ON o.object_id = p.object_id JOIN sys.schemas s ON s.schema_id = o.schema_id GROUP BY s.name, o.name");
                 foreach (DataRow r in t.Rows)
                     RepoExec("INSERT INTO DB_Table_Space (JobID, AsOnDatetime, DBNAME, tablename, RowCounts, reserved_mb, data_mb, index_size_mb, unused_mb) VALUES (@JobID, @At, @D, @T, @N, @R, @Dm, @I, @U)", jobID,
                         P("@At", SqlDbType.DateTime, pulled), P("@D", SqlDbType.NVarChar, db), P("@T", SqlDbType.NVarChar, r["tablename"]), P("@N", SqlDbType.BigInt, r["RowCounts"]),
@@ -983,16 +980,7 @@ namespace SQLTaskRunConsoleApp
         private static DataTable Target(string sql, params SqlParameter[] ps)
         {
             if (string.IsNullOrEmpty(_targetConnString)) throw new InvalidOperationException("No monitored server: PullDataOfServer has not run for this job.");
-            DataTable d = new DataTable();
-            using (SqlConnection c = new SqlConnection(_targetConnString))
-            using (SqlCommand cmd = new SqlCommand(sql, c))
-            using (SqlDataAdapter a = new SqlDataAdapter(cmd))
-            {
-                cmd.CommandTimeout = 120;
-                cmd.Parameters.AddRange(ps);
-                a.Fill(d);
-            }
-            return d;
+            return TargetIn(null, sql, ps);
         }
 
         private static SqlCommand RepoCommand(SqlConnection c, string sql, string jobID, SqlParameter[] ps)
@@ -1229,11 +1217,11 @@ namespace SQLTaskRunConsoleApp
             }
         }
 
-        /// <summary>A query on another database of the monitored server (an Azure SQL database, or its master).</summary>
+        /// <summary>A query on the monitored server, or on another of its databases (an Azure SQL database, or its master).</summary>
         private static DataTable TargetIn(string database, string sql, params SqlParameter[] ps)
         {
             DataTable d = new DataTable();
-            using (SqlConnection c = new SqlConnection(new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = database }.ConnectionString))
+            using (SqlConnection c = new SqlConnection(database == null ? _targetConnString : new SqlConnectionStringBuilder(_targetConnString) { InitialCatalog = database }.ConnectionString))
             using (SqlCommand cmd = new SqlCommand(sql, c))
             using (SqlDataAdapter a = new SqlDataAdapter(cmd))
             {
