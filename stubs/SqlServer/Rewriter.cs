@@ -5,6 +5,7 @@ public sealed partial class Rewriter
 {
     private readonly string _currentDb;
     private readonly Action<string> _useDatabase;   // called for every other database named, so it can be attached
+    private readonly HashSet<string> _aliases = new(StringComparer.OrdinalIgnoreCase);   // names after AS or ")": derived tables and aliases, never databases
 
     public Rewriter(string currentDb, Action<string> useDatabase)
     {
@@ -35,6 +36,8 @@ public sealed partial class Rewriter
     public string Rewrite(List<Token> tokens)
     {
         var t = Forms(new List<Token>(tokens));
+        for (int i = 1; i < t.Count; i++)
+            if ((t[i - 1].Is("AS") || t[i - 1].Kind == Tk.RParen) && t[i].Kind is Tk.Word or Tk.QuotedIdent) _aliases.Add(t[i].Text);
         MoveOutputClause(t);
         var output = RewriteRange(t, 0, t.Count);
         return Lexer.Render(output);
@@ -345,7 +348,7 @@ public sealed partial class Rewriter
     private IEnumerable<Token> ObjectName(List<Token> parts)
     {
         // db.schema.name, db..name, schema.name, alias.column
-        if (parts.Count == 3)
+        if (parts.Count == 3 && !_aliases.Contains(parts[0].Text))
         {
             string db = parts[0].Text;
             var name = parts[2];

@@ -52,7 +52,8 @@ public sealed partial class Engine
     private static readonly ConcurrentDictionary<string, QueryStat> QueryStats = new();
     /// <summary>Page reads and writes of each database's file (dm_io_virtual_file_stats): reads, read ms, writes, write ms; the page cache's hits and lookups.</summary>
     private static readonly ConcurrentDictionary<string, long[]> FileIo = new(StringComparer.OrdinalIgnoreCase);
-    private static long _batches, _compilations, _cacheHits, _cacheLookups;
+    private static long _batches, _compilations, _cacheHits, _cacheLookups, _spills;
+    private long _cachePages;
 
     /// <summary>A request ended: its time into its text's stats, SQLite's page cache hits, misses (file reads) and writes since the last one into the database's.</summary>
     private void Ran(string text)
@@ -64,6 +65,11 @@ public sealed partial class Engine
         SQLitePCL.raw.sqlite3_db_status(_db.Handle, SQLitePCL.raw.SQLITE_DBSTATUS_CACHE_WRITE, out int writes, out _, 1);
         Interlocked.Add(ref _cacheHits, hits);
         Interlocked.Add(ref _cacheLookups, hits + misses);
+        // pages a full cache wrote to the file before the commit (SQLITE_DBSTATUS_CACHE_SPILL); the pages the session's cache holds
+        SQLitePCL.raw.sqlite3_db_status(_db.Handle, 12, out int spills, out _, 1);
+        SQLitePCL.raw.sqlite3_db_status(_db.Handle, SQLitePCL.raw.SQLITE_DBSTATUS_CACHE_USED, out int cached, out _, 0);
+        Interlocked.Add(ref _spills, spills);
+        _cachePages = cached / 4096;
         var io = FileIo.GetOrAdd(CurrentDb, _ => new long[4]);
         lock (io) { io[0] += misses; io[1] += misses > 0 ? ms : 0; io[2] += writes; io[3] += writes > 0 ? ms : 0; }
         var stat = QueryStats.GetOrAdd(text, _ => { Interlocked.Increment(ref _compilations); return new QueryStat { Db = DatabaseId(CurrentDb) }; });
@@ -290,7 +296,7 @@ public sealed partial class Engine
         ["sys.dm_os_performance_counters"] = "object_name NCHAR, counter_name NCHAR, instance_name NCHAR, cntr_value BIGINT, cntr_type INT",
         ["sys.dm_os_wait_stats"] = "wait_type NVARCHAR, waiting_tasks_count BIGINT, wait_time_ms BIGINT, max_wait_time_ms BIGINT, signal_wait_time_ms BIGINT",
         ["sys.dm_os_waiting_tasks"] = "waiting_task_address VARBINARY, session_id SMALLINT, exec_context_id INT, wait_duration_ms BIGINT, wait_type NVARCHAR, resource_address VARBINARY, blocking_task_address VARBINARY, blocking_session_id SMALLINT, resource_description NVARCHAR",
-        ["sys.dm_os_sys_info"] = "cpu_count INT, hyperthread_ratio INT, physical_memory_kb BIGINT, committed_kb BIGINT, committed_target_kb BIGINT, ms_ticks BIGINT, sqlserver_start_time DATETIME, scheduler_count INT, max_workers_count INT, virtual_machine_type_desc NVARCHAR, socket_count INT, cores_per_socket INT, numa_node_count INT",
+        ["sys.dm_os_sys_info"] = "cpu_count INT, hyperthread_ratio INT, physical_memory_kb BIGINT, committed_kb BIGINT, committed_target_kb BIGINT, ms_ticks BIGINT, sqlserver_start_time DATETIME, scheduler_count INT, max_workers_count INT, virtual_machine_type_desc NVARCHAR, socket_count INT, cores_per_socket INT, numa_node_count INT, visible_target_kb BIGINT",
         ["sys.dm_os_sys_memory"] = "total_physical_memory_kb BIGINT, available_physical_memory_kb BIGINT, total_page_file_kb BIGINT, available_page_file_kb BIGINT, system_memory_state_desc NVARCHAR",
         ["sys.dm_os_process_memory"] = "physical_memory_in_use_kb BIGINT, locked_page_allocations_kb BIGINT, memory_utilization_percentage INT, process_physical_memory_low BIT, process_virtual_memory_low BIT, available_commit_limit_kb BIGINT, process_memory_limit_mb BIGINT",
         ["sys.dm_os_threads"] = "thread_address VARBINARY, usermode_time BIGINT, kernel_time BIGINT",
@@ -451,6 +457,16 @@ public sealed partial class Engine
                 yield return new object[] { "SQLServer:Buffer Manager", "Buffer cache hit ratio", "", Interlocked.Read(ref _cacheHits), 537003264 };
                 yield return new object[] { "SQLServer:Buffer Manager", "Buffer cache hit ratio base", "", Interlocked.Read(ref _cacheLookups), 1073939712 };
                 yield return new object[] { "SQLServer:Buffer Manager", "Page life expectancy", "", (long)(DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds, 65792 };
+                {
+                    // the buffer: the sessions' page caches; checkpoints: the pages written to the write-ahead logs, which they copy into the files;
+                    // lazy writes: the cache spills; the plan cache: a page a cached text's 8 KB (no lock memory: SQLite's locks are the files')
+                    long written = FileIo.Values.Sum(io => { lock (io) return io[2]; }), plans = QueryStats.Keys.Sum(text => 1L + text.Length * 2 / 8192);
+                    yield return new object[] { "SQLServer:Buffer Manager", "Database pages", "", Live.Values.Sum(e => e._cachePages), 65792 };
+                    yield return new object[] { "SQLServer:Buffer Manager", "Checkpoint pages/sec", "", written, 272696576 };
+                    yield return new object[] { "SQLServer:Buffer Manager", "Lazy writes/sec", "", Interlocked.Read(ref _spills), 272696576 };
+                    yield return new object[] { "SQLServer:Plan Cache", "Cache Pages", "_Total", plans, 65792 };
+                    yield return new object[] { "SQLServer:Memory Manager", "SQL Cache Memory (KB)", "", plans * 8, 65792 };
+                }
                 break;
             case "sys.dm_io_virtual_file_stats":
                 // page reads of a database's file, page writes to its log (SQLite's write-ahead log)
@@ -479,7 +495,7 @@ public sealed partial class Engine
                 {
                     var memory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024;
                     int cpus = Environment.ProcessorCount;
-                    yield return new object[] { cpus, 1, memory, Environment.WorkingSet / 1024, memory, Environment.TickCount64, System.Diagnostics.Process.GetCurrentProcess().StartTime, cpus, 512, "NONE", 1, cpus, 1 };
+                    yield return new object[] { cpus, 1, memory, Environment.WorkingSet / 1024, memory, Environment.TickCount64, System.Diagnostics.Process.GetCurrentProcess().StartTime, cpus, 512, "NONE", 1, cpus, 1, memory };
                     break;
                 }
             case "sys.dm_os_sys_memory":

@@ -70,21 +70,25 @@ namespace SQLTaskRunConsoleApp.Tests
                 Scalar("INSERT INTO AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime) " +
                        "VALUES (@j, @c, @p, '', 1, 'CreatedBy', @h, DATEADD(DAY, -1, GETDATE()))", "@j", job, "@c", p.Item1, "@p", p.Item2, "@h", p.Item3);
             // A server audit that is stopped, a backup and a failed agent job run, made on the stand-in as on a server.
-            Guid agentJob = Guid.NewGuid();
-            DateTime ran = DateTime.Now.AddMinutes(-5);
-            using (var cn = new SqlConnection(new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
-            using (var cmd = new SqlCommand("IF NOT EXISTS (SELECT 1 FROM sys.server_audits WHERE name = 'SQLPlanner_ServerAudit') " +
-                "CREATE SERVER AUDIT [SQLPlanner_ServerAudit] TO FILE (FILEPATH = N'/tmp/'); ALTER SERVER AUDIT [SQLPlanner_ServerAudit] WITH (STATE = OFF);" +
-                "BACKUP DATABASE [msdb] TO DISK = N'" + Path.Combine(Path.GetTempPath(), "h46-msdb.bak") + "';" +
-                "INSERT INTO msdb.dbo.sysjobs (job_id, name, enabled, description) VALUES (@a, 'h46 nightly load', 1, 'loads the warehouse');" +
-                "INSERT INTO msdb.dbo.sysjobhistory (job_id, step_id, step_name, sql_severity, message, run_status, run_date, run_time, run_duration, retries_attempted) VALUES (@a, 0, '(Job outcome)', 0, 'The job failed.', 0, @d, @t, 105, 0);", cn))
+            Action<string, Guid, string, DateTime, int> onServer = (sql, agent, name, ran, duration) =>
             {
-                cmd.Parameters.AddWithValue("@a", agentJob);
-                cmd.Parameters.AddWithValue("@d", int.Parse(ran.ToString("yyyyMMdd")));
-                cmd.Parameters.AddWithValue("@t", int.Parse(ran.ToString("HHmmss")));
-                cn.Open();
-                cmd.ExecuteNonQuery();
-            }
+                using (var cn = new SqlConnection(new SqlConnectionStringBuilder(Repo.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
+                using (var cmd = new SqlCommand(sql + "INSERT INTO msdb.dbo.sysjobs (job_id, name, enabled, description) VALUES (@a, @n, 1, 'loads the warehouse');" +
+                    "INSERT INTO msdb.dbo.sysjobhistory (job_id, step_id, step_name, sql_severity, message, run_status, run_date, run_time, run_duration, retries_attempted) VALUES (@a, 0, '(Job outcome)', 0, 'The job failed.', 0, @d, @t, @r, 0);", cn))
+                {
+                    cmd.Parameters.AddWithValue("@a", agent);
+                    cmd.Parameters.AddWithValue("@n", name);
+                    cmd.Parameters.AddWithValue("@d", int.Parse(ran.ToString("yyyyMMdd")));
+                    cmd.Parameters.AddWithValue("@t", int.Parse(ran.ToString("HHmmss")));
+                    cmd.Parameters.AddWithValue("@r", duration);
+                    cn.Open();
+                    cmd.ExecuteNonQuery();
+                }
+            };
+            Guid agentJob = Guid.NewGuid();
+            onServer("IF NOT EXISTS (SELECT 1 FROM sys.server_audits WHERE name = 'SQLPlanner_ServerAudit') " +
+                "CREATE SERVER AUDIT [SQLPlanner_ServerAudit] TO FILE (FILEPATH = N'/tmp/'); ALTER SERVER AUDIT [SQLPlanner_ServerAudit] WITH (STATE = OFF);" +
+                "BACKUP DATABASE [msdb] TO DISK = N'" + Path.Combine(Path.GetTempPath(), "h46-msdb.bak") + "';", agentJob, "h46 nightly load", DateTime.Now.AddMinutes(-5), 105);
             Func<string, int> rows = table => Convert.ToInt32(Scalar("SELECT COUNT(*) FROM " + table + " WHERE JobID = @j", "@j", job));
 
             try
@@ -102,6 +106,8 @@ namespace SQLTaskRunConsoleApp.Tests
             Assert.Equal("FULL", Scalar("SELECT MAX(BackupType) FROM DB_Backup_Set_Location_Duration WHERE JobID = @j AND DatabaseName = 'msdb'", "@j", job));
             Assert.Equal(0, Scalar("SELECT COUNT(*) FROM DB_Table_Space WHERE JobID = @j AND DBNAME <> 'msdb'", "@j", job));
             Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Srvr_Perf_Counter WHERE JobID = @j AND Perf_Cntr_Name = 'Page Life Expectency in seconds'", "@j", job));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Srvr_Perf_Counter WHERE JobID = @j AND RecordType = 'PERFORMANCE_COUNTER_DETAILS' AND Perf_Cntr_Name = 'Database pages'", "@j", job));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Srvr_Perf_Counter WHERE JobID = @j AND RecordType = 'NUMBEROFCONNECTION_DETAILS' AND Instance_Name = 'master' AND val >= 1", "@j", job));
 
             AlertMethods.Detect_SQL_Server_Adit_Events("", job.ToString(), "h33 alerts", "h33.txt");
 
@@ -111,15 +117,20 @@ namespace SQLTaskRunConsoleApp.Tests
             Assert.Equal(Scalar("SELECT COUNT(*) FROM sys.databases WHERE state = 0"), Scalar("SELECT COUNT(*) FROM Alert_DBSIZE WHERE JobID = @j AND TotalSize_GB > 0 AND DB_STATE = 'ONLINE'", "@j", job));
             Assert.Equal(1, Scalar("SELECT COUNT(DISTINCT CreateDateTime) FROM Alert_DBSIZE WHERE JobID = @j", "@j", job));
 
-            // the next run: the server configuration is due again, the other pulls are not
-            Scalar("UPDATE AlertMe_Threshold_Definition SET PullData_LastPullDateTime = DATEADD(DAY, -1, GETDATE()) WHERE JobID = @j AND CategoryName = 'SERVER_CONFIGURATION'", "@j", job);
+            // the next run: the server configuration and the agent history are due again, the other pulls are not; a failed run
+            // that started before the kept one and ended after it (9 min 40 s) is kept, and alerted once
+            onServer("", Guid.NewGuid(), "h52 long load", DateTime.Now.AddMinutes(-10), 94000);
+            Scalar("UPDATE AlertMe_Threshold_Definition SET PullData_LastPullDateTime = DATEADD(DAY, -1, GETDATE()) WHERE JobID = @j AND CategoryName IN ('SERVER_CONFIGURATION', 'AGENT_JOB_STATS')", "@j", job);
             try
             {
                 AlertMethods.PullDataOfServer(job.ToString(), "", "5", Repo.DataSource, Repo.UserID, Repo.Password, "master", "h33.txt", "", "Linux", "SQL");
             }
             catch (SqlException) { }
             foreach (var p in pulls)
-                Assert.Equal(p.Item1 == "SERVER_CONFIGURATION" ? 2 : pulled[p.Item1], rows(p.Item4));
+                Assert.Equal(p.Item1 == "SERVER_CONFIGURATION" ? 2 : p.Item1 == "AGENT_JOB_STATS" ? pulled[p.Item1] + 1 : pulled[p.Item1], rows(p.Item4));
+            AlertMethods.DetectAgentJobFailure("", job.ToString(), "h33 alerts", "h33.txt");
+            AlertMethods.DetectAgentJobFailure("", job.ToString(), "h33 alerts", "h33.txt");
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM Alert_Session_Data_Found WHERE JobID = @j AND ThresholdCategoryName = 'AGENT JOB FAILED' AND CurrentUsageValue = 'h52 long load'", "@j", job));
         }
 
         [Fact]

@@ -249,15 +249,19 @@ namespace SQLTaskRunConsoleApp
         }
 
         /// <summary>
-        /// The counters the Server Health page charts, under the names it asks usp_rpt_srvr_performace_cntr for: batch
-        /// requests, compilations and recompilations per minute (two readings 5 seconds apart), the buffer cache hit ratio
-        /// in percent and the page life expectancy in seconds, into Srvr_Perf_Counter.
+        /// The counters the Server Health page and the KPI trend chart, under the names they ask usp_rpt_srvr_performace_cntr for:
+        /// batch requests, compilations, recompilations, checkpoint pages and lazy writes per minute (two readings 5 seconds apart),
+        /// the buffer cache hit ratio in percent, the page life expectancy in seconds, the plan cache's and the buffer's pages,
+        /// SQL cache and lock memory in MB; the buffer pool's committed and visible target memory in MB; user sessions per database.
+        /// All into Srvr_Perf_Counter, under the pull's one time.
         /// </summary>
         private static int PullPerformanceCounters(string jobID, object pulled)
         {
             const string sql = "SELECT RTRIM(counter_name) AS Name, cntr_value FROM sys.dm_os_performance_counters " +
                 "WHERE (object_name LIKE N'%:SQL Statistics%' AND RTRIM(counter_name) IN (N'Batch Requests/sec', N'SQL Compilations/sec', N'SQL Re-Compilations/sec')) " +
-                "OR (object_name LIKE N'%:Buffer Manager%' AND RTRIM(counter_name) IN (N'Buffer cache hit ratio', N'Buffer cache hit ratio base', N'Page life expectancy'))";
+                "OR (object_name LIKE N'%:Buffer Manager%' AND RTRIM(counter_name) IN (N'Buffer cache hit ratio', N'Buffer cache hit ratio base', N'Page life expectancy', N'Database pages', N'Checkpoint pages/sec', N'Lazy writes/sec')) " +
+                "OR (object_name LIKE N'%:Plan Cache%' AND RTRIM(counter_name) = N'Cache Pages' AND RTRIM(instance_name) = N'_Total') " +
+                "OR (object_name LIKE N'%:Memory Manager%' AND RTRIM(counter_name) IN (N'SQL Cache Memory (KB)', N'Lock Memory (KB)'))";
             Dictionary<string, double> first = new Dictionary<string, double>(), now = new Dictionary<string, double>();
             foreach (DataRow r in Target(sql).Rows) first[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
             DateTime firstAt = DateTime.Now;
@@ -265,29 +269,40 @@ namespace SQLTaskRunConsoleApp
             foreach (DataRow r in Target(sql).Rows) now[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
             double perMinute = 60 / (DateTime.Now - firstAt).TotalSeconds;
             Dictionary<string, double> values = new Dictionary<string, double>();
-            foreach (string rate in new[] { "Batch Requests/sec", "SQL Compilations/sec", "SQL Re-Compilations/sec" })
-                if (now.ContainsKey(rate) && first.ContainsKey(rate)) values[rate] = (now[rate] - first[rate]) * perMinute;
+            foreach (string[] rate in new[] { new[] { "Batch Requests/sec", "Batch Requests/sec" }, new[] { "SQL Compilations/sec", "SQL Compilations/sec" },
+                new[] { "SQL Re-Compilations/sec", "SQL Re-Compilations/sec" }, new[] { "Checkpoint pages/sec", "Checkpointpagessec" }, new[] { "Lazy writes/sec", "LAZYWRITES_SEC" } })
+                if (now.ContainsKey(rate[0]) && first.ContainsKey(rate[0])) values[rate[1]] = (now[rate[0]] - first[rate[0]]) * perMinute;
             double ratio, ratioBase;
             if (now.TryGetValue("Buffer cache hit ratio", out ratio) && now.TryGetValue("Buffer cache hit ratio base", out ratioBase) && ratioBase > 0) values["BufferCacheHitRatio"] = 100.0 * ratio / ratioBase;
             if (now.ContainsKey("Page life expectancy")) values["Page Life Expectency in seconds"] = now["Page life expectancy"];
-            foreach (KeyValuePair<string, double> v in values)
-                RepoExec("INSERT INTO Srvr_Perf_Counter (JobID, CreateDateTime, RecordType, Perf_Cntr_Name, Instance_Name, val) VALUES (@JobID, @At, 'PERFORMANCE_COUNTER_DETAILS', @N, '', @V)", jobID,
-                    P("@At", SqlDbType.DateTime, pulled), P("@N", SqlDbType.NVarChar, v.Key), P("@V", SqlDbType.Float, v.Value));
-            return values.Count;
+            if (now.ContainsKey("Cache Pages")) values["Cache Pages"] = now["Cache Pages"];
+            if (now.ContainsKey("Database pages")) values["Database pages"] = now["Database pages"];
+            if (now.ContainsKey("SQL Cache Memory (KB)")) values["SQL Cache Memory"] = now["SQL Cache Memory (KB)"] / 1024;
+            if (now.ContainsKey("Lock Memory (KB)")) values["Lock Memory"] = now["Lock Memory (KB)"] / 1024;
+            Action<string, string, string, object> write = (type, name, instance, val) =>
+                RepoExec("INSERT INTO Srvr_Perf_Counter (JobID, CreateDateTime, RecordType, Perf_Cntr_Name, Instance_Name, val) VALUES (@JobID, @At, @T, @N, @I, @V)", jobID,
+                    P("@At", SqlDbType.DateTime, pulled), P("@T", SqlDbType.NVarChar, type), P("@N", SqlDbType.NVarChar, name), P("@I", SqlDbType.NVarChar, instance), P("@V", SqlDbType.Float, val));
+            foreach (KeyValuePair<string, double> v in values) write("PERFORMANCE_COUNTER_DETAILS", v.Key, "", v.Value);
+            DataRow memory = Target("SELECT committed_kb / 1024.0 AS CommittedMb, visible_target_kb / 1024.0 AS VisibleMb FROM sys.dm_os_sys_info").Rows[0];
+            write("MEMORY_USAGE_DETAILS", "Buffer Pool Committed", "", memory["CommittedMb"]);
+            write("MEMORY_USAGE_DETAILS", "Buffer Pool Visible", "", memory["VisibleMb"]);
+            DataTable connections = Target("SELECT DB_NAME(database_id) AS Db, COUNT(*) AS Sessions FROM sys.dm_exec_sessions WHERE is_user_process = 1 GROUP BY database_id");
+            foreach (DataRow r in connections.Rows) write("NUMBEROFCONNECTION_DETAILS", _serverName, Convert.ToString(r["Db"]), r["Sessions"]);
+            return values.Count + 2 + connections.Rows.Count;
         }
 
         /// <summary>
-        /// Agent job history (job outcome, step 0, and each step) run after the last run kept for the job, but for
-        /// the excluded jobs (Parameter1), into Agent_Job_History.
+        /// Agent job history (job outcome, step 0, and each step) that ended after the last run kept for the job ended, but for
+        /// the excluded jobs (Parameter1), into Agent_Job_History. A history row is written when its run ends.
         /// </summary>
         private static int PullAgentJobHistory(string jobID, string excluded)
         {
             List<string> skip = ParseDbList(excluded);
-            object last = RepoScalar("SELECT MAX(run_datetime) FROM Agent_Job_History WHERE JobID = @JobID", jobID);
+            object last = RepoScalar("SELECT MAX(DATEADD(SECOND, run_duration_sec, run_datetime)) FROM Agent_Job_History WHERE JobID = @JobID", jobID);
             DataTable h = Target(
                 "SELECT CAST(j.job_id AS nvarchar(50)) AS AgentJobId, j.name, j.description, h.step_id, h.step_name, msdb.dbo.agent_datetime(h.run_date, h.run_time) AS RunAt, " +
                 "h.run_duration, h.run_status, h.message, h.retries_attempted FROM msdb.dbo.sysjobhistory h JOIN msdb.dbo.sysjobs j ON j.job_id = h.job_id " +
-                "WHERE @since IS NULL OR msdb.dbo.agent_datetime(h.run_date, h.run_time) > @since ORDER BY h.instance_id", P("@since", SqlDbType.DateTime, last));
+                "WHERE @since IS NULL OR " + RunEnd + " > @since ORDER BY h.instance_id", P("@since", SqlDbType.DateTime, last));
             int n = 0;
             foreach (DataRow r in h.Rows)
             {
@@ -694,7 +709,10 @@ namespace SQLTaskRunConsoleApp
                 Raise(jobID, jobName, logFile, "SQL_SERVER_AUDIT_EVENTS", Convert.ToString(r["name"]), "Server audit " + r["name"] + " on " + _serverName + " is " + r["Status"] + ".", t);
         }
 
-        /// <summary>SQL Agent jobs that failed in the collection interval, less the jobs Parameter1 excludes (comma list).</summary>
+        /// <summary>When a sysjobhistory row's run ended: its start (run_date, run_time) plus its run_duration (HHMMSS).</summary>
+        private const string RunEnd = "DATEADD(SECOND, h.run_duration / 10000 * 3600 + h.run_duration / 100 % 100 * 60 + h.run_duration % 100, msdb.dbo.agent_datetime(h.run_date, h.run_time))";
+
+        /// <summary>SQL Agent job runs that failed and ended in the collection interval, less the jobs Parameter1 excludes (comma list).</summary>
         public static void DetectAgentJobFailure(string now, string jobID, string jobName, string logFile)
         {
             Threshold t = GetThreshold(jobID, "AGENT_JOB_STATS");
@@ -702,7 +720,7 @@ namespace SQLTaskRunConsoleApp
             List<string> excluded = new List<string>((t.Parameter1 ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             foreach (DataRow r in Target(
                 "SELECT j.name, msdb.dbo.agent_datetime(h.run_date, h.run_time) AS RunAt, LEFT(h.message, 400) AS Msg FROM msdb.dbo.sysjobhistory h JOIN msdb.dbo.sysjobs j ON j.job_id = h.job_id " +
-                "WHERE h.step_id = 0 AND h.run_status = 0 AND msdb.dbo.agent_datetime(h.run_date, h.run_time) >= DATEADD(MINUTE, -@m, GETDATE())", P("@m", SqlDbType.Int, _frequencyMinutes)).Rows)
+                "WHERE h.step_id = 0 AND h.run_status = 0 AND " + RunEnd + " >= DATEADD(MINUTE, -@m, GETDATE())", P("@m", SqlDbType.Int, _frequencyMinutes)).Rows)
             {
                 string name = Convert.ToString(r["name"]);
                 if (excluded.Exists(x => string.Equals(x.Trim(), name, StringComparison.OrdinalIgnoreCase))) continue;
