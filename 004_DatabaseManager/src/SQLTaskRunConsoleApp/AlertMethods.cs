@@ -250,7 +250,7 @@ namespace SQLTaskRunConsoleApp
 
         /// <summary>
         /// The counters the Server Health page and the KPI trend chart, under the names they ask usp_rpt_srvr_performace_cntr for:
-        /// batch requests, compilations, recompilations, checkpoint pages and lazy writes per minute (two readings 5 seconds apart),
+        /// batch requests, compilations, recompilations, checkpoint pages and lazy writes per second (two readings 5 seconds apart),
         /// the buffer cache hit ratio in percent, the page life expectancy in seconds, the plan cache's and the buffer's pages,
         /// SQL cache and lock memory in MB; the buffer pool's committed and visible target memory in MB; user sessions per database.
         /// All into Srvr_Perf_Counter, under the pull's one time.
@@ -267,11 +267,11 @@ namespace SQLTaskRunConsoleApp
             DateTime firstAt = DateTime.Now;
             System.Threading.Thread.Sleep(5000);
             foreach (DataRow r in Target(sql).Rows) now[Convert.ToString(r["Name"])] = Convert.ToDouble(r["cntr_value"]);
-            double perMinute = 60 / (DateTime.Now - firstAt).TotalSeconds;
+            double perSecond = 1 / (DateTime.Now - firstAt).TotalSeconds;
             Dictionary<string, double> values = new Dictionary<string, double>();
             foreach (string[] rate in new[] { new[] { "Batch Requests/sec", "Batch Requests/sec" }, new[] { "SQL Compilations/sec", "SQL Compilations/sec" },
                 new[] { "SQL Re-Compilations/sec", "SQL Re-Compilations/sec" }, new[] { "Checkpoint pages/sec", "Checkpointpagessec" }, new[] { "Lazy writes/sec", "LAZYWRITES_SEC" } })
-                if (now.ContainsKey(rate[0]) && first.ContainsKey(rate[0])) values[rate[1]] = (now[rate[0]] - first[rate[0]]) * perMinute;
+                if (now.ContainsKey(rate[0]) && first.ContainsKey(rate[0])) values[rate[1]] = (now[rate[0]] - first[rate[0]]) * perSecond;
             double ratio, ratioBase;
             if (now.TryGetValue("Buffer cache hit ratio", out ratio) && now.TryGetValue("Buffer cache hit ratio base", out ratioBase) && ratioBase > 0) values["BufferCacheHitRatio"] = 100.0 * ratio / ratioBase;
             if (now.ContainsKey("Page life expectancy")) values["Page Life Expectency in seconds"] = now["Page life expectancy"];
