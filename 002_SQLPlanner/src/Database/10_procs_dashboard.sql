@@ -298,7 +298,7 @@ BEGIN
 END
 GO
 
--- @RecordType PERFORMANCE_COUNTER_DETAILS: @RptLevel SQL_COMPILATION (batch requests and compilations per minute) or any other level (the counter @Perf_Cntr_Name per minute as Val); MEMORY_USAGE_DETAILS with BUFFER_POOL; NUMBEROFCONNECTION_DETAILS with DB or SERVER (connections per database or server per sample).
+-- @RecordType PERFORMANCE_COUNTER_DETAILS: @RptLevel SQL_COMPILATION (batch requests and compilations per second, one row per pull time) or any other level (the counter @Perf_Cntr_Name as Val for each pull time, a rate counter per second); MEMORY_USAGE_DETAILS with BUFFER_POOL; NUMBEROFCONNECTION_DETAILS with DB or SERVER (connections per database or server per sample).
 CREATE PROCEDURE dbo.usp_rpt_srvr_performace_cntr
     @RecordType NVARCHAR(50),
     @Perf_Cntr_Name NVARCHAR(200) = N'',
