@@ -82,9 +82,9 @@ public static class ReportRunner
                 return;
             }
             var provider = ProviderFactory.GetProvider(info);
-            // ReadLayout always yields a rawCap between 1 and 5000 (1000 by default), so the 5000
-            // fallback only applies to non-positive values.
-            var queryResult = provider.ExecuteQuery(dbName!, queryText!, rawCap > 0 ? rawCap : 5000);
+            // The query itself is not capped here, so the row count and the MinRows check see every
+            // row. BuildHtml caps the rendered table at rawCap.
+            var queryResult = provider.ExecuteQuery(dbName!, queryText!, int.MaxValue);
             var data = queryResult?.Data;
             // A null result or null table counts as 0 rows.
             int rowCount = data?.Rows.Count ?? 0;
