@@ -23,13 +23,16 @@ public class OracleProvider : AdoProviderBase
         // Oracle listener ports.
         int port = _info.Port ?? (_info.UseEncryption ? 2484 : 1521);
 
-        // Full TNS descriptor — protocol TCP normally, TCPS for TLS, with SSL server DN match off.
+        // Full TNS descriptor — protocol TCP normally, TCPS for TLS, with SSL server DN match on.
         var proto = _info.UseEncryption ? "TCPS" : "TCP";
         string t = $"(DESCRIPTION=(ADDRESS=(PROTOCOL={proto})(HOST={_info.Host})(PORT={port}))" +
                    $"(CONNECT_DATA=(SERVICE_NAME={service}))" +
-                   (_info.UseEncryption ? "(SECURITY=(SSL_SERVER_DN_MATCH=FALSE))" : "") + ")";
+                   (_info.UseEncryption ? "(SECURITY=(SSL_SERVER_DN_MATCH=TRUE))" : "") + ")";
 
-        return $"Data Source={t};User Id={_info.Username};Password={_info.Password};" +
+        var pwd = new StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(pwd, "Password", _info.Password ?? "");
+        return $"Data Source={t};User Id={_info.Username};{pwd};" +
+
                $"Connection Timeout=15;Max Pool Size={DbTuning.MaxPoolSize};";
     }
 
