@@ -23,8 +23,11 @@ namespace DatabaseManager.Providers
             b.Append("Host=").Append(_info.Host).Append(';');
             // 5432 is PostgreSQL's default port.
             b.Append("Port=").Append(_info.Port.HasValue ? _info.Port.Value : 5432).Append(';');
-            b.Append("Username=").Append(_info.Username).Append(';');
-            b.Append("Password=").Append(_info.Password).Append(';');
+            DbConnectionStringBuilder.AppendKeyValuePair(b, "Username", _info.Username ?? "");
+            b.Append(';');
+
+            DbConnectionStringBuilder.AppendKeyValuePair(b, "Password", _info.Password ?? "");
+            b.Append(';');
             b.Append("Database=").Append(db).Append(';');
             // Npgsql reads Timeout as the seconds to wait when opening a connection.
             b.Append("Timeout=15;");
@@ -84,7 +87,7 @@ namespace DatabaseManager.Providers
                 if (objectType == "MaterializedView")
                 {
                     string head = Scalar(databaseName, reg,
-                        "SELECT 'CREATE MATERIALIZED VIEW ' || format('%I.%I', c.relnamespace::regnamespace::text, c.relname) || "
+                        "SELECT 'CREATE MATERIALIZED VIEW ' || format('%I.%I', (SELECT nspname FROM pg_namespace WHERE oid = c.relnamespace), c.relname) || "
                         + "  COALESCE(' TABLESPACE ' || quote_ident(ts.spcname), '') || ' AS' || E'\\n' || rtrim(rtrim(pg_get_viewdef(c.oid, true)), ';') "
                         + "  || E'\\nWITH ' || CASE WHEN c.relispopulated THEN '' ELSE 'NO ' END || 'DATA;' "
                         + "FROM pg_class c LEFT JOIN pg_tablespace ts ON ts.oid = c.reltablespace WHERE c.oid = to_regclass(@o) AND c.relkind = 'm'");
