@@ -717,6 +717,8 @@ $"Select 'Success' end else Select 'Already_Exists' ";
     {
         if (string.IsNullOrEmpty(jobId))
             return View(new CreateCdcAuditFormModel());
+        if (!User.IsInRole("Admin"))
+            return Forbid();
 
         // Edit an existing CDC job: prefill the form from the saved job, decrypt its
         // credentials and restore its tracked tables, then try to connect straight away.
