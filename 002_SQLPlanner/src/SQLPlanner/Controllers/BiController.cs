@@ -247,6 +247,7 @@ namespace SQLPlanner.Controllers
                         return Json(new { datasetId = id });
                     }
                     case "bi.dataset.delete":
+                        if (!isAdmin) return Deny();
                         await _datasets.DeleteAsync(GetLong(p, "datasetId"));
                         return Json(new { ok = true });
 
@@ -380,6 +381,13 @@ namespace SQLPlanner.Controllers
                         {
                             return Deny();
                         }
+                        if (p.TryGetValue("widgets", out var wCheck) && wCheck.ValueKind == JsonValueKind.Array)
+                        {
+                            var ownWidgets = dash.DashboardId != 0 ? await _dashboards.GetWidgetsAsync(dash.DashboardId) : null;
+                            if (wCheck.EnumerateArray().Select(MapWidget).Any(x => x.WidgetId != 0 &&
+                                    (ownWidgets == null || !ownWidgets.Any(o => o.WidgetId == x.WidgetId))))
+                                return Deny();
+                        }
                         var id = await _dashboards.SaveDashboardAsync(dash, userId);
 
                         // A full save may carry widgets. Save each one so a
@@ -408,7 +416,9 @@ namespace SQLPlanner.Controllers
                     {
                         var dashboardId = GetInt(p, "dashboardId");
                         if (!await _dashboards.CanEditAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
-                        await _dashboards.DeleteWidgetAsync(GetInt(p, "widgetId"));
+                        var widgetId = GetInt(p, "widgetId");
+                        if (!(await _dashboards.GetWidgetsAsync(dashboardId)).Any(x => x.WidgetId == widgetId)) return Deny();
+                        await _dashboards.DeleteWidgetAsync(widgetId);
                         return Json(new { ok = true });
                     }
 
@@ -451,6 +461,7 @@ namespace SQLPlanner.Controllers
                     }
 
                     case "bi.conn.delete":
+                        if (!isAdmin) return Deny();
                         await _connections.DeleteAsync(GetLong(p, "connectionId"));
                         return Json(new { ok = true });
 
@@ -498,6 +509,8 @@ namespace SQLPlanner.Controllers
                         if (!string.IsNullOrEmpty(noteId))
                         {
                             var existing = (await _notes.ListAsync(id)).FirstOrDefault(n => n.Id == noteId);
+                            if (existing == null)
+                                return Json(new { error = "That note no longer exists." });
                             if (existing != null && !isAdmin &&
                                 !string.Equals(existing.CreatedBy, GetUserName(), System.StringComparison.OrdinalIgnoreCase))
                                 return Json(new { error = "Only the person who wrote this note (or an admin) can change it." });
@@ -533,7 +546,11 @@ namespace SQLPlanner.Controllers
                     // ---------------- Parameters ---------------- //
 
                     case "bi.param.list":
-                        return Json(await _params.ListAsync(GetInt(p, "dashboardId")), JsonOpts);
+                    {
+                        var dashboardId = GetInt(p, "dashboardId");
+                        if (dashboardId > 0 && !await _dashboards.CanViewAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
+                        return Json(await _params.ListAsync(dashboardId), JsonOpts);
+                    }
 
                     case "bi.param.save":
                     {
@@ -541,7 +558,9 @@ namespace SQLPlanner.Controllers
                         // Saving a parameter changes the shared definition, so
                         // it is a report *edit* - not granted by merely viewing.
                         if (!await _dashboards.CanEditAsync(param.DashboardId, userId, userGuid, isAdmin)) return Deny();
+                        if (param.ParamId != 0 && !(await _params.ListAsync(param.DashboardId)).Any(x => x.ParamId == param.ParamId)) return Deny();
                         var id = await _params.SaveAsync(param);
+
                         return Json(new { paramId = id });
                     }
 
@@ -549,7 +568,9 @@ namespace SQLPlanner.Controllers
                     {
                         var dashboardId = GetInt(p, "dashboardId");
                         if (!await _dashboards.CanEditAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
-                        await _params.DeleteAsync(GetLong(p, "paramId"));
+                        var paramId = GetLong(p, "paramId");
+                        if (!(await _params.ListAsync(dashboardId)).Any(x => x.ParamId == paramId)) return Deny();
+                        await _params.DeleteAsync(paramId);
                         return Json(new { ok = true });
                     }
 
@@ -567,6 +588,7 @@ namespace SQLPlanner.Controllers
                         var dashboardId = GetInt(p, "dashboardId");
                         var widgetId = GetInt(p, "widgetId");
                         if (!await _dashboards.CanViewAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
+                        if (widgetId > 0 && !(await _dashboards.GetWidgetsAsync(dashboardId)).Any(x => x.WidgetId == widgetId)) return Deny();
                         return Json(widgetId > 0
                             ? await _subReports.ListForWidgetAsync(widgetId)
                             : await _subReports.ListForDashboardAsync(dashboardId), JsonOpts);
@@ -576,7 +598,14 @@ namespace SQLPlanner.Controllers
                     {
                         var dashboardId = GetInt(p, "dashboardId");
                         if (!await _dashboards.CanEditAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
-                        var id = await _subReports.SaveAsync(MapSub(p));
+                        var subDef = MapSub(p);
+                        if (subDef.SubReportId != 0)
+                        {
+                            var existingSub = await _subReports.GetAsync(subDef.SubReportId);
+                            if (existingSub != null && existingSub.ParentDashboardId != dashboardId) return Deny();
+                        }
+                        if (!(await _dashboards.GetWidgetsAsync(dashboardId)).Any(x => x.WidgetId == subDef.ParentWidgetId)) return Deny();
+                        var id = await _subReports.SaveAsync(subDef);
                         return Json(new { subReportId = id });
                     }
 
@@ -584,7 +613,10 @@ namespace SQLPlanner.Controllers
                     {
                         var dashboardId = GetInt(p, "dashboardId");
                         if (!await _dashboards.CanEditAsync(dashboardId, userId, userGuid, isAdmin)) return Deny();
-                        await _subReports.DeleteAsync(GetInt(p, "subReportId"));
+                        var subReportId = GetInt(p, "subReportId");
+                        var existingSub = await _subReports.GetAsync(subReportId);
+                        if (existingSub != null && existingSub.ParentDashboardId != dashboardId) return Deny();
+                        await _subReports.DeleteAsync(subReportId);
                         return Json(new { ok = true });
                     }
 
@@ -611,6 +643,9 @@ namespace SQLPlanner.Controllers
                     {
                         var s = MapSubscription(p);
                         if (!await _dashboards.CanEditAsync(s.DashboardId, userId, userGuid, isAdmin)) return Deny();
+                        if (s.SubscriptionId != 0 &&
+                            !await _dashboards.CanEditAsync(await _subscriptions.DashboardOfAsync(s.SubscriptionId), userId, userGuid, isAdmin))
+                            return Deny();
                         var savedId = await _subscriptions.SaveAsync(s, userId);
                         s.SubscriptionId = savedId;           // keep the in-memory copy consistent
 
@@ -997,9 +1032,9 @@ namespace SQLPlanner.Controllers
                 return Json(new { error = "That image is larger than 4 MB." });
 
             var ext = Path.GetExtension(file.FileName).ToLowerInvariant();
-            string[] allowed = { ".png", ".jpg", ".jpeg", ".gif", ".svg", ".webp", ".ico", ".bmp" };
+            string[] allowed = { ".png", ".jpg", ".jpeg", ".gif", ".webp", ".ico", ".bmp" };
             if (!allowed.Contains(ext))
-                return Json(new { error = "Only image files (png, jpg, gif, svg, webp, ico, bmp) are allowed." });
+                return Json(new { error = "Only image files (png, jpg, gif, webp, ico, bmp) are allowed." });
 
             // A safe, unique file name - no spaces or odd characters.
             var safeBase = System.Text.RegularExpressions.Regex.Replace(
