@@ -229,7 +229,7 @@ namespace SQLPlanner.Controllers
             return ("DECLARE @Path VARCHAR(1000) = @P_Path, @RestoreDataPath NVARCHAR(max) = @P_DataPath, @RestoreLogPath NVARCHAR(max) = @P_LogPath " +
                      "DECLARE @PathLiteral NVARCHAR(max) = REPLACE(@Path, '''', '''''') " +
                      "Create Table #TABLERestoreCK (LogicalName VARCHAR(128), [PhysicalName] VARCHAR(128), [Type] VARCHAR(1), [FileGroupName] VARCHAR(128), [Size] VARCHAR(128), [MaxSize] VARCHAR(128), [FileId] VARCHAR(128), [CreateLSN] VARCHAR(128), [DropLSN] VARCHAR(128), [UniqueId] VARCHAR(128), [ReadOnlyLSN] VARCHAR(128), [ReadWriteLSN] VARCHAR(128), [BackupSizeInBytes] VARCHAR(128), [SourceBlockSize] VARCHAR(128), [FileGroupId] VARCHAR(128), [LogGroupGUID] VARCHAR(128), [DifferentialBaseLSN] VARCHAR(128), [DifferentialBaseGUID] VARCHAR(128), [IsReadOnly] VARCHAR(128), [IsPresent] VARCHAR(128), [TDEThumbprint] VARCHAR(128)) " +
-                     "if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS INT)) >= 14 alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528) " +
+                     "if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion') AS INT)) >= 13 alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528) " +
                      "INSERT INTO #TABLERestoreCK EXEC('RESTORE FILELISTONLY FROM DISK=''' + @PathLiteral + '''') " +
                      "DECLARE @restoreScript NVARCHAR(max) = 'RESTORE DATABASE " + qDbName.Replace("'", "''") + " FROM DISK =''' + @PathLiteral + ''' WITH FILE = 1 ' " +
                      "SELECT @restoreScript += CHAR(10) + ' ,MOVE ''' + REPLACE(LogicalName, '''', '''''') + ''' TO ''' + REPLACE(@RestoreDataPath + LogicalName + RIGHT(PhysicalName,4), '''', '''''') + '''' FROM #TABLERestoreCK WHERE Type = 'D' " +
