@@ -100,6 +100,8 @@ public class LiveMonitorController : Controller
     }
 
     [HttpPost]
+    [Authorize(Roles = "Admin")]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> ResetPostgresStats([FromQuery] long serverId)
     {
         try
