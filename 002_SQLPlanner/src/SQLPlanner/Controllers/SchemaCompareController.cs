@@ -31,6 +31,7 @@ namespace SQLPlanner.Controllers
         private const string KeySrcLabel = "sc_src_label";
         private const string KeyTgtLabel = "sc_tgt_label";
         private const string KeySrcDbConn = "sc_src_dbconn";
+        private const string KeyTgtDbConn = "sc_tgt_dbconn";
         private const string KeyOptions = "sc_options";
         private const string KeySrcSnapshot = "sc_src_snapshot";   // the loaded source schema, so it can be re-used without re-reading
         private const string KeyTgtSnapshot = "sc_tgt_snapshot";   // the loaded target schema, same reason
@@ -409,10 +410,10 @@ namespace SQLPlanner.Controllers
             // This is kept apart from KeySrcConn, which still holds the server-level connection
             // that step 3 uses to list databases.
             SetJson(KeySrcDbConn, srcDb);
-            // This overwrites the server-level target connection with the per-database one,
-            // swapped when the direction was T2S. From here on, Execute and Recompare use the
+            // The per-database target connection, swapped when the direction was T2S, is kept
+            // apart from KeyTgtConn. From here on, Execute and Recompare use the
             // database that was actually compared as the target, not the one picked in step 2.
-            SetJson(KeyTgtConn, tgtDb);
+            SetJson(KeyTgtDbConn, tgtDb);
             SetJson(KeyOptions, options);
             // Stored as bool.ToString(), so the value is "True" or "False". Recompare tests for
             // exactly "True", so both places must change together.
@@ -490,7 +491,7 @@ namespace SQLPlanner.Controllers
         public IActionResult Recompare(string scProgressToken)
         {
             var src = GetJson<ConnectionInfo>(KeySrcDbConn);
-            var tgt = GetJson<ConnectionInfo>(KeyTgtConn);
+            var tgt = GetJson<ConnectionInfo>(KeyTgtDbConn);
             var options = GetJson<ComparisonOptions>(KeyOptions);
             // Results are loaded before the checks so the previous lists stay on screen even when
             // re-compare cannot run.
@@ -679,7 +680,7 @@ namespace SQLPlanner.Controllers
                 return View("Index", model);
             }
 
-            var tgt = GetJson<ConnectionInfo>(KeyTgtConn);
+            var tgt = GetJson<ConnectionInfo>(KeyTgtDbConn);
             var units = GetJson<List<ScriptUnit>>(KeyUnits);
             var header = HttpContext.Session.GetString(KeyHeader) ?? "";
             var script = SchemaCompareRenderer.BuildScriptFromSelection(units ?? new List<ScriptUnit>(), header, selectedKeys);
@@ -760,7 +761,7 @@ namespace SQLPlanner.Controllers
             // survives Start Over and can leak into the next comparison.
             string[] keys = { KeySrcConn, KeyTgtConn, KeyReport, KeyResult, KeyUnits, KeyHeader, KeyDefs,
                               KeySrcLabel, KeyTgtLabel, KeySrcDbConn, KeyOptions, KeySrcSnapshot, KeyTgtSnapshot,
-                              KeyRisks, KeyReadNotes, KeySrcFromSnapshot };
+                              KeyRisks, KeyReadNotes, KeySrcFromSnapshot, KeyTgtDbConn };
             foreach (var key in keys) HttpContext.Session.Remove(key);
             return RedirectToAction(nameof(Index));
         }
