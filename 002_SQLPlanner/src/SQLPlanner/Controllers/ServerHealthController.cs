@@ -52,6 +52,16 @@ namespace SQLPlanner.Controllers
             return HttpContext.Session.GetString("_APP_User_ID")?.Trim('\'') ?? "";
         }
 
+        private async Task<bool> OwnsJobAsync(string? jobId)
+        {
+            // Admins see every server (udf_get_users_access_to_server), so only others are matched.
+            if (User.IsInRole("Admin")) return true;
+            var servers
+ = await _reportService.GetAlertServerListAsync(GetUserId());
+            return servers.Any(s =>
+                string.Equals(s.JobID?.ToString(), jobId?.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
         private static (DateTime from, DateTime to) ResolveDateRange(int days, string? startDate, string? endDate)
         {
             DateTime to = DateTime.Today.AddDays(1).AddMilliseconds(-1);
@@ -116,6 +126,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> ExpensiveQueriesData(string jobId, string sortBy = "cpu", int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -132,6 +143,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> DeadlockData(string jobId, int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -166,6 +178,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> BlockingData(string jobId, int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -197,6 +210,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> FilterInfo(string jobId)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var info = await _healthService.GetServerFilterInfoAsync(jobId);
@@ -212,6 +226,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> CpuMemoryData(string jobId, string osType, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -232,6 +247,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> ConnectivityData(string jobId, int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -248,6 +264,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> SqlErrorLogCount(string jobId, string osType, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -264,6 +281,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> SqlErrorLogGroups(string jobId, string osType, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -281,6 +299,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> SqlErrorLogDetail(string jobId, string descriptionGroup, int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -298,6 +317,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> AzureErrorLogDetail(string jobId, string databaseName, string eventSubtypeDesc, int days = 1, string? startDate = null, string? endDate = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -314,6 +334,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> ServerConfigData(string jobId)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var dto = await _healthService.GetServerConfigAsync(jobId);
@@ -329,6 +350,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> ExecutedQueriesData(string jobId, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -345,6 +367,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> QueryRangeDetailData(string jobId, string range, string? rangeId = null, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
@@ -380,6 +403,7 @@ namespace SQLPlanner.Controllers
         [HttpGet]
         public async Task<IActionResult> IoStatsData(string jobId, int days = 1, string? startDate = null, string? endDate = null, string? database = null)
         {
+            if (!await OwnsJobAsync(jobId)) return Forbid();
             try
             {
                 var (from, to) = ResolveDateRange(days, startDate, endDate);
