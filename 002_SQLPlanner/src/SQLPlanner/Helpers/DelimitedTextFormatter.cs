@@ -17,7 +17,7 @@ public static class DelimitedTextFormatter
     /// with optional trailing stars or carets. Split drops them and leaves the field text between.
     /// </summary>
     private static readonly Regex DelimiterRegex = new(
-        @"\*+(?:[\|\-\*\^]+|I)+\*+|\*\|\-\|[\*\^]*",
+        @"\*+(?:[\|\-\*\^]|I)+\*+|\*\|\-\|[\*\^]*",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
