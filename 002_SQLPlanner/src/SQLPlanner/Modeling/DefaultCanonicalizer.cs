@@ -90,8 +90,23 @@ public static class DefaultCanonicalizer
             sb.Append(ch);
         }
         var outer = sb.ToString().Trim();
-        while (outer.Length > 1 && outer[0] == '(' && outer[^1] == ')') outer = outer.Substring(1, outer.Length - 2).Trim();
+        while (outer.Length > 1 && outer[0] == '(' && outer[^1] == ')' && WrapsWhole(outer)) outer = outer.Substring(1, outer.Length - 2).Trim();
         return outer;
+    }
+
+    private static bool WrapsWhole(string s)
+    {
+        var depth = 0;
+        var inStr = false;
+        for (var i = 0; i < s.Length; i++)
+        {
+            var ch = s[i];
+            if (ch == '\'') { inStr = !inStr; continue; }
+            if (inStr) continue;
+            if (ch == '(') depth++;
+            else if (ch == ')' && --depth == 0 && i < s.Length - 1) return false;
+        }
+        return true;
     }
 
     private static readonly Regex Numeric = new(@"^[+-]?(\d+(\.\d*)?|\.\d+)([eE][+-]?\d+)?$", RegexOptions.Compiled);
