@@ -89,7 +89,7 @@ namespace SQLPlanner.Tests
         [InlineData("timestamp without time zone", "PostgreSql", "datetime2(6)")]
         [InlineData("integer[]", "PostgreSql", "nvarchar(max)")]
         [InlineData("_int4", "PostgreSql", "nvarchar(max)")]
-        [InlineData("NUMBER", "Oracle", "int")]
+        [InlineData("NUMBER", "Oracle", "decimal(38,10)")]
         [InlineData("NUMBER(10,2)", "Oracle", "decimal(10,2)")]
         [InlineData("NUMBER(1)", "Oracle", "bit")]
         [InlineData("NUMBER(12,0)", "Oracle", "bigint")]

@@ -90,7 +90,7 @@ public static class TypeCanonicalizer
         return baseT switch
         {
             "tinyint" when args == "1" && !unsigned => "bit",
-            "tinyint"                               => "tinyint",
+            "tinyint"                               => unsigned ? "tinyint" : "smallint",
             "bool" or "boolean"                     => "bit",
             "bit"  when (FirstInt(args) ?? 1) > 1   => "bigint",
             "bit"                                   => "bit",
@@ -183,7 +183,7 @@ public static class TypeCanonicalizer
         {
             if (baseT is "integer" or "int") return "decimal(38,0)";
             if (baseT is "smallint") return "decimal(38,0)"; // NUMBER(38) forwards unconstrained
-            if (string.IsNullOrWhiteSpace(args) || args.Trim() == "*") return "int";
+            if (string.IsNullOrWhiteSpace(args) || args.Trim() == "*") return "decimal(38,10)";
 
             // A positive scale keeps precision and scale verbatim, e.g. NUMBER(10,2) gives
             // decimal(10,2). A zero or negative scale falls through to the precision bands.
@@ -192,15 +192,14 @@ public static class TypeCanonicalizer
                 return $"decimal({parts[0].Trim()},{scale})";
 
             // Arguments without a leading integer count as precision 10. NUMBER(1) gives bit,
-            // NUMBER(5) smallint, NUMBER(12) bigint, NUMBER(40) decimal(38,0).
+            // NUMBER(4) smallint, NUMBER(12) bigint, NUMBER(40) decimal(38,0).
             var precision = FirstInt(args) ?? 10;
             return precision switch
             {
                 1        => "bit",
-                <= 3     => "tinyint",
-                <= 5     => "smallint",
-                <= 10    => "int",
-                <= 19    => "bigint",
+                <= 4     => "smallint",
+                <= 9     => "int",
+                <= 18    => "bigint",
                 _        => $"decimal({Math.Min(precision, 38)},0)",
             };
         }
