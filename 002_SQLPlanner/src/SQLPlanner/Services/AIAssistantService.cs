@@ -135,8 +135,9 @@ namespace SQLPlanner.Services
 
                 question = question.Trim();
 
-                // Collect fresh server data for context, cached briefly per server.
-                var cacheKey = $"AILiveData_{jobId}";
+                // Collect fresh server data for context, cached briefly per server and question.
+
+                var cacheKey = $"AILiveData_{jobId}_{question}";
                 if (!_cache.TryGetValue(cacheKey, out string? liveData) || liveData == null)
                 {
                     liveData = await CollectContextForAiAsync(jobId, question);
@@ -1077,12 +1078,28 @@ namespace SQLPlanner.Services
             sb.AppendLine("--- DATABASE FILE SIZES ---");
             await using var conn = new SqlConnection(cs);
             await using var cmd = new SqlCommand(@"
-            SELECT DB_NAME(database_id) AS db_name, type_desc,
-                   CAST(size * 8.0 / 1024 AS DECIMAL(10,1)) AS size_mb,
-                   CAST(FILEPROPERTY(name,'SpaceUsed') * 8.0 / 1024 AS DECIMAL(10,1)) AS used_mb
+            SET NOCOUNT ON;
+            CREATE TABLE #f (database_id INT, file_id INT, db_name SYSNAME NULL, type_desc NVARCHAR(60), size INT, used_pages BIGINT NULL);
+            INSERT INTO #f SELECT database_id, file_id, DB_NAME(database_id), type_desc, size, NULL
             FROM sys.master_files
-            WHERE database_id > 4
-            ORDER BY size DESC", conn)
+            WHERE database_id > 4;
+            DECLARE @db SYSNAME, @sp NVARCHAR(400);
+            DECLARE dbs CURSOR LOCAL FAST_FORWARD FOR
+                SELECT name FROM sys.databases WHERE database_id > 4 AND state = 0 AND HAS_DBACCESS(name) = 1;
+            OPEN dbs;
+            FETCH NEXT FROM dbs INTO @db;
+            WHILE @@FETCH_STATUS = 0
+            BEGIN
+                SET @sp = QUOTENAME(@db) + N'.sys.sp_executesql';
+                EXEC @sp N'UPDATE f SET used_pages = FILEPROPERTY(df.name, ''SpaceUsed'') FROM #f f JOIN sys.database_files df ON f.database_id = DB_ID() AND f.file_id = df.file_id;';
+                FETCH NEXT FROM dbs INTO @db;
+            END
+            CLOSE dbs; DEALLOCATE dbs;
+            SELECT db_name, type_desc,
+                   CAST(size * 8.0 / 1024 AS DECIMAL(10,1)) AS size_mb,
+                   CAST(used_pages * 8.0 / 1024 AS DECIMAL(10,1)) AS used_mb
+            FROM #f
+            ORDER BY size DESC;", conn)
             { CommandTimeout = 200 };
             await conn.OpenAsync();
             await using var rdr = await cmd.ExecuteReaderAsync();
@@ -1158,7 +1175,7 @@ namespace SQLPlanner.Services
                 @PLE AS [PageLifeExpectancy],
                 CASE WHEN (@BufferCacheBase2 - @BufferCacheBase1) = 0 THEN 0
                      ELSE CAST(((@BufferCacheHit2 - @BufferCacheHit1) * 100.0) / (@BufferCacheBase2 - @BufferCacheBase1) AS DECIMAL(5,2)) END AS [BufferCacheHitRatio],
-                CAST((@BatchRequests2 - @BatchRequests1) / DATEDIFF(millisecond, @SnapshotTime1, @SnapshotTime2) * 1000.0 AS BIGINT) AS [BatchRequestsPerSec],
+                CAST((@BatchRequests2 - @BatchRequests1) * 1000.0 / DATEDIFF(millisecond, @SnapshotTime1, @SnapshotTime2) AS BIGINT) AS [BatchRequestsPerSec],
                 @CurrentSuspendedRequests AS [CurrentSuspendedRequests],
                 @TotalMemoryUsageMB AS [SqlMemoryUsageMB],
                 @TotalOSMemoryMB AS [TotalOsMemoryMB],
