@@ -110,6 +110,9 @@ namespace SQLPlanner.Services
                 var hash = subject.ContentHash();
                 if (byHash.TryGetValue(hash, out var existing))
                 {
+                    // Move a reused entry to the end so the trim below keeps its token alive.
+                    list.Remove(existing);
+                    list.Add(existing);
                     setToken(item, existing.Token);
                     continue;
                 }
