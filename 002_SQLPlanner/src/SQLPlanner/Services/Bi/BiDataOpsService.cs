@@ -153,12 +153,12 @@ public static class BiDataOpsService
     private static IComparable SortKey(object? v)
     {
         if (v == null)
-            return "";
+            return (1, 0.0, "");
         if (v is double or int or long or decimal or float)
-            return Convert.ToDouble(v);
+            return (0, Convert.ToDouble(v), "");
         if (double.TryParse(Convert.ToString(v), out var d))
-            return d;
-        return Convert.ToString(v) ?? "";
+            return (0, d, "");
+        return (1, 0.0, Convert.ToString(v) ?? "");
     }
 
     /// <summary>
