@@ -131,8 +131,9 @@ namespace SQLPlanner.Services.Bi
 
             var allConns = await _connections.ListAsync();
             // Names match case-insensitively, so "Sales" in the bundle maps to "sales" here.
-            // ToDictionary throws if two local connections share a name when case is ignored.
-            var byName = allConns.ToDictionary(c => c.Name, c => c.ConnectionId, StringComparer.OrdinalIgnoreCase);
+            // If two local connections share a name when case is ignored, the first listed wins.
+            var byName = allConns.GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase)
+                                 .ToDictionary(g => g.Key, g => g.First().ConnectionId, StringComparer.OrdinalIgnoreCase);
             // Keys are the id strings written by ExportAsync, e.g. "7". Values are the connection
             // names recorded on the source install.
             var exportedNames = new Dictionary<string, string>();   // oldIdString -> name
