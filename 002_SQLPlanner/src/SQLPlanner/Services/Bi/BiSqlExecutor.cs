@@ -79,8 +79,8 @@ namespace SQLPlanner.Services.Bi
             var sb = new System.Text.StringBuilder();
             sb.Append("Server=").Append(c.Host).Append(';');
             sb.Append("Port=").Append(c.Port ?? 3306).Append(';');
-            sb.Append("Uid=").Append(c.Username).Append(';');
-            sb.Append("Pwd=").Append(c.Password).Append(';');
+            var cred = new MySqlConnectionStringBuilder { UserID = c.Username ?? "", Password = c.Password ?? "" };
+            sb.Append(cred.ConnectionString).Append(';');
             if (!string.IsNullOrEmpty(db)) sb.Append("Database=").Append(db).Append(';');
             sb.Append("SslMode=").Append(c.UseEncryption ? "VerifyFull" : "Preferred").Append(';');
             sb.Append("AllowPublicKeyRetrieval=True;");
@@ -93,7 +93,8 @@ namespace SQLPlanner.Services.Bi
         {
             // An explicit database wins; only a null DefaultDatabase falls back to "postgres".
             string db = !string.IsNullOrEmpty(database) ? database : (c.DefaultDatabase ?? "postgres");
-            return $"Host={c.Host};Port={c.Port ?? 5432};Username={c.Username};Password={c.Password};"
+            var cred = new NpgsqlConnectionStringBuilder { Username = c.Username, Password = c.Password };
+            return $"Host={c.Host};Port={c.Port ?? 5432};{cred.ConnectionString};"
                  + $"Database={db};SSL Mode={(c.UseEncryption ? "VerifyFull" : "Prefer")};"
                  + $"Timeout=15;Maximum Pool Size={200};";
         }
@@ -105,7 +106,9 @@ namespace SQLPlanner.Services.Bi
             var port = c.Port ?? (c.UseEncryption ? 2484 : 1521);
             var protocol = c.UseEncryption ? "TCPS" : "TCP";
             var address = $"(DESCRIPTION=(ADDRESS=(PROTOCOL={protocol})(HOST={c.Host})(PORT={port}))(CONNECT_DATA=(SERVICE_NAME={svc})))";
-            return $"Data Source={address};User Id={c.Username};Password={c.Password};"
+            var cred = new OracleConnectionStringBuilder { UserID = c.Username ?? "", Password = c.Password ?? "" };
+            return $"Data Source={address};{cred.ConnectionString};"
+
                  + $"Connection Timeout=15;Max Pool Size={200};";
         }
 
