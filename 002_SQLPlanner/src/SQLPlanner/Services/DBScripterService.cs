@@ -15,6 +15,7 @@ namespace SQLPlanner.Services
             _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
             _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "YOUR_ENCRYPTION_KEY";
+
             _logger = logger;
         }
 
@@ -113,7 +114,7 @@ namespace SQLPlanner.Services
                     cmd.Parameters.AddWithValue("@ServerAddress", conn.Server);
                     cmd.Parameters.AddWithValue("@UserID", conn.UserId);
                     cmd.Parameters.AddWithValue("@Password", CryptoEngine.Encrypt(conn.Password, _cryptoKey));
-                    cmd.Parameters.AddWithValue("@DefaultDBToConnect", conn.DefaultDb);
+                    cmd.Parameters.AddWithValue("@DefaultDBToConnect", conn.DefaultDb ?? "");
                     cmd.Parameters.AddWithValue("@DBSelectedForScript", model.DbName);
                     cmd.Parameters.AddWithValue("@SelectedTablesArray", tableString);
                     cmd.Parameters.AddWithValue("@S_OptionTableSchema", model.ScriptSchema);
