@@ -65,10 +65,11 @@ namespace SQLPlanner.Services
                 if (tables.Count == 0 && views.Count == 0) { r.Success = false; r.Message = "No CREATE TABLE or CREATE VIEW statements were found in the script."; return r; }
 
                 // foreign keys from ALTER TABLE ... ADD [CONSTRAINT x] FOREIGN KEY (c) REFERENCES t(r)
-                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)[^;]*?(?:CONSTRAINT\s+(?<n>[^\s(]+)\s+)?FOREIGN\s+KEY\s*\((?<c>[^)]+)\)\s*REFERENCES\s+(?<rt>[^\s(]+)\s*\((?<rc>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
+                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)(?:(?!\bALTER\s+TABLE\b|\bCREATE\b|\bGO\b)[^;])*?(?:CONSTRAINT\s+(?<n>[^\s(]+)\s+)?FOREIGN\s+KEY\s*\((?<c>[^)]+)\)\s*REFERENCES\s+(?<rt>[^\s(]+)\s*\((?<rc>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
                 {
-                    // An ALTER on a table that Find does not resolve is ignored. [^;]* keeps the
-                    // constraint within the same statement as its table.
+                    // An ALTER on a table that Find does not resolve is ignored. Stopping at ";",
+                    // GO or the next ALTER TABLE / CREATE keeps the constraint within the same
+                    // statement as its table.
                     var t = Find(m.Groups["t"].Value); if (t == null) continue;
                     SplitQualified(m.Groups["rt"].Value, out var rs, out var rn);
                     t.Fks.Add(new PFk
@@ -80,10 +81,11 @@ namespace SQLPlanner.Services
                     });
                 }
                 // primary keys
-                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)[^;]*?(?:CONSTRAINT\s+[^\s(]+\s+)?PRIMARY\s+KEY\s*(?:CLUSTERED|NONCLUSTERED)?\s*\((?<c>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
+                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)(?:(?!\bALTER\s+TABLE\b|\bCREATE\b|\bGO\b)[^;])*?(?:CONSTRAINT\s+[^\s(]+\s+)?PRIMARY\s+KEY\s*(?:CLUSTERED|NONCLUSTERED)?\s*\((?<c>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
                 { var t = Find(m.Groups["t"].Value); t?.PkCols.AddRange(CsvIdents(m.Groups["c"].Value)); }
                 // unique constraints
-                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)[^;]*?(?:CONSTRAINT\s+(?<n>[^\s(]+)\s+)?UNIQUE\s*(?:CLUSTERED|NONCLUSTERED)?\s*\((?<c>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
+                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)(?:(?!\bALTER\s+TABLE\b|\bCREATE\b|\bGO\b)[^;])*?(?:CONSTRAINT\s+(?<n>[^\s(]+)\s+)?UNIQUE\s*
+(?:CLUSTERED|NONCLUSTERED)?\s*\((?<c>[^)]+)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
                 {
                     var t = Find(m.Groups["t"].Value); if (t == null) continue;
                     // An unnamed UNIQUE constraint is named "UQ_" plus the table name, with its
@@ -91,7 +93,7 @@ namespace SQLPlanner.Services
                     t.Idx.Add(new PIdx { Name = m.Groups["n"].Success ? UnquoteIdent(m.Groups["n"].Value) : "UQ_" + t.Name, Unique = true, Cols = string.Join(",", CsvIdents(m.Groups["c"].Value)) });
                 }
                 // check constraints (balanced paren capture — the expression may span lines)
-                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)[^;]*?CONSTRAINT\s+(?<n>[^\s(]+)\s+CHECK\s*\(", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
+                foreach (Match m in new Regex(@"ALTER\s+TABLE\s+(?:ONLY\s+)?(?<t>[^\s(]+)(?:(?!\bALTER\s+TABLE\b|\bCREATE\b|\bGO\b)[^;])*?CONSTRAINT\s+(?<n>[^\s(]+)\s+CHECK\s*\(", RegexOptions.IgnoreCase | RegexOptions.Singleline).Matches(stripped))
                 {
                     var t = Find(m.Groups["t"].Value); if (t == null) continue;
                     // The regex ends on "(", so open is that parenthesis. The expression is taken
