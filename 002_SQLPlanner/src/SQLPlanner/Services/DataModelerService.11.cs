@@ -67,7 +67,7 @@ namespace SQLPlanner.Services
             // Other table-level items are skipped here, as are INDEX or KEY lines without a
             // parenthesised column list. Without this, the column path would read the keyword as a
             // column name.
-            if (Regex.IsMatch(item, @"^(FULLTEXT|SPATIAL|PERIOD|EXCLUDE|LIKE|INDEX|KEY)\b", RegexOptions.IgnoreCase)) return;
+            if (Regex.IsMatch(item, @"^(?:(?:FULLTEXT|SPATIAL|LIKE|INDEX|KEY)\b|PERIOD\s+FOR\b|EXCLUDE\s*(?:USING\b|\())", RegexOptions.IgnoreCase)) return;
 
             // A column definition
             string? colName = ReadIdentifier(item, out string rest);
