@@ -338,7 +338,13 @@ public partial class DataModelerService : IDataModelerService
             }
 
             // Keep the current state first, so the restore itself can be undone.
-            await SaveCheckpointAsync(projectId, "Auto: before restoring '" + label + "'", "");
+            var saved = await SaveCheckpointAsync(projectId, "Auto: before restoring '" + label + "'", "");
+            if (!saved.Success)
+            {
+                r.Success = false;
+                r.Message = saved.Message;
+                return r;
+            }
             // RestoreProjectAsync catches its own exceptions, so a failure arrives here as Success
             // = false rather than as a throw.
             var restored = await RestoreProjectAsync(projectId, json);
