@@ -199,6 +199,7 @@ public partial class DataModelerService : IDataModelerService
                         p.Add("@FK", SqlDbType.Bit).Value = c0.IsForeignKey;
                         p.Add("@Id", SqlDbType.Bit).Value = c0.IsIdentity;
                         p.Add("@C", SqlDbType.Int).Value = c0.ColumnID;
+                        p.Add("@T", SqlDbType.Int).Value = req.TableId;
                     });
                 }
                 else
