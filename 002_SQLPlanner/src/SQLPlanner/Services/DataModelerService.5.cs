@@ -176,25 +176,27 @@ namespace SQLPlanner.Services
             try
             {
                 using var conn = Open();
+                using var tx = (SqlTransaction)await conn.BeginTransactionAsync();
                 // Membership is replaced, not merged: every existing row for the area is removed
                 // first. A null or empty array therefore clears the area.
-                using (var del = new SqlCommand("DELETE FROM dbo.Diagram_SubjectAreaTables WHERE AreaID=@A;", conn))
+                using (var del = new SqlCommand("DELETE FROM dbo.Diagram_SubjectAreaTables WHERE AreaID=@A;", conn, tx))
                 {
                     del.Parameters.Add("@A", SqlDbType.Int).Value = areaId;
                     await del.ExecuteNonQueryAsync();
                 }
                 // Each id is inserted as given, duplicates included, with one round trip per id;
                 // five ids cost one delete plus five inserts. If an insert fails, the delete and
-                // earlier inserts are not undone and the result reports failure.
+                // earlier inserts are rolled back and the result reports failure.
                 if (tableIds != null)
                     foreach (var tid in tableIds)
                     {
                         using var ins = new SqlCommand(
-                            "INSERT INTO dbo.Diagram_SubjectAreaTables (AreaID, TableID) VALUES (@A,@T);", conn);
+                            "INSERT INTO dbo.Diagram_SubjectAreaTables (AreaID, TableID) VALUES (@A,@T);", conn, tx);
                         ins.Parameters.Add("@A", SqlDbType.Int).Value = areaId;
                         ins.Parameters.Add("@T", SqlDbType.Int).Value = tid;
                         await ins.ExecuteNonQueryAsync();
                     }
+                await tx.CommitAsync();
                 result.Success = true;
                 result.Message = "Membership saved.";
                 // This is the count requested, not rows confirmed by the database.
