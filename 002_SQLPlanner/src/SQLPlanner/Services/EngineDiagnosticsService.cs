@@ -219,7 +219,8 @@ namespace SQLPlanner.Services
                 FROM pg_catalog.pg_locks bl
                 JOIN pg_catalog.pg_stat_activity a ON a.pid = bl.pid
                 JOIN pg_catalog.pg_locks kl ON kl.locktype = bl.locktype AND kl.database IS NOT DISTINCT FROM bl.database
-                    AND kl.relation IS NOT DISTINCT FROM bl.relation AND kl.pid != bl.pid AND kl.granted
+                    AND kl.relation IS NOT DISTINCT FROM bl.relation AND kl.transactionid IS NOT DISTINCT FROM bl.transactionid
+                    AND kl.virtualxid IS NOT DISTINCT FROM bl.virtualxid AND kl.pid != bl.pid AND kl.granted
                 JOIN pg_catalog.pg_stat_activity ka ON ka.pid = kl.pid
                 WHERE NOT bl.granted LIMIT 10", conn);
                 await using var r = await cmd.ExecuteReaderAsync();
@@ -588,7 +589,7 @@ namespace SQLPlanner.Services
                 while (await r.ReadAsync())
                 {
                     n++;
-                    sb.AppendLine($"  trx {r.GetString(0)} [{r.GetString(1)}], running {r.GetInt64(2)}s: {r.GetString(3)}");
+                    sb.AppendLine($"  trx {r.GetValue(0)} [{r.GetString(1)}], running {r.GetInt64(2)}s: {r.GetString(3)}");
                 }
                 if (n == 0) sb.AppendLine("  No open transactions.");
                 sb.AppendLine();
@@ -605,7 +606,7 @@ namespace SQLPlanner.Services
                 while (await r.ReadAsync())
                 {
                     n++;
-                    sb.AppendLine($"  transaction {r.GetString(0)} is waiting on a lock held by transaction {r.GetString(1)}");
+                    sb.AppendLine($"  transaction {r.GetValue(0)} is waiting on a lock held by transaction {r.GetValue(1)}");
                 }
                 if (n == 0) sb.AppendLine("  No sessions are currently waiting on a row/table lock.");
                 sb.AppendLine();
@@ -961,7 +962,7 @@ namespace SQLPlanner.Services
                 SELECT * FROM (
                   SELECT sw.sid, s.username, sw.event, sw.wait_time_micro/1000 AS ms
                   FROM v$session_wait sw JOIN v$session s ON s.sid = sw.sid
-                  WHERE s.username IS NOT NULL AND sw.event NOT LIKE '%idle%' ORDER BY sw.wait_time_micro DESC
+                  WHERE s.username IS NOT NULL AND sw.wait_class <> 'Idle' ORDER BY sw.wait_time_micro DESC
                 ) WHERE ROWNUM <= 10", conn);
                 await using var r = await cmd.ExecuteReaderAsync();
                 int n = 0;
@@ -1133,7 +1134,7 @@ namespace SQLPlanner.Services
                 sb.AppendLine("--- DATAFILE I/O (top 10 by total reads+writes) ---");
                 await using var cmd = new OracleCommand(@"
                 SELECT * FROM (
-                  SELECT df.name, fs.phyrds, fs.phywrts, ROUND(fs.readtim/GREATEST(fs.phyrds,1),2) AS avg_read_ms
+                  SELECT df.name, fs.phyrds, fs.phywrts, ROUND(fs.readtim*10/GREATEST(fs.phyrds,1),2) AS avg_read_ms
                   FROM v$filestat fs JOIN v$datafile df ON df.file# = fs.file#
                   ORDER BY (fs.phyrds + fs.phywrts) DESC
                 ) WHERE ROWNUM <= 10", conn);
