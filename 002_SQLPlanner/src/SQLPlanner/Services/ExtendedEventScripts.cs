@@ -53,9 +53,8 @@ public static class ExtendedEventScripts
             : "";
         var latency = isLinux ? "10SECONDS" : "10 SECONDS";
         var reconfigure = isLinux ? "RECONFIGURE" : "RECONFIGURE WITH OVERRIDE";
-        var startSession = isLinux
-            ? ""
-            : " IF NOT EXISTS ( SELECT 1  FROM sys.dm_xe_sessions  WHERE name = 'SQLPlanner_Deadlock_blocked_process' )  " +
+        var startSession =
+              " IF NOT EXISTS ( SELECT 1  FROM sys.dm_xe_sessions  WHERE name = 'SQLPlanner_Deadlock_blocked_process' )  " +
               "ALTER EVENT SESSION [SQLPlanner_Deadlock_blocked_process] ON SERVER STATE = START;  ";
         var rolloverFiles = isLinux ? 3 : 4;
 
