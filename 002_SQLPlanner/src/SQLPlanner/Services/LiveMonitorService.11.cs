@@ -364,7 +364,7 @@ public partial class LiveMonitorService : ILiveMonitorService
                     FROM pg_stat_io
                     WHERE reads > 0 OR writes > 0 OR fsyncs > 0
                     GROUP BY 1
-                    ORDER BY (SUM(reads) + SUM(writes)) DESC
+                    ORDER BY (COALESCE(SUM(reads), 0) + COALESCE(SUM(writes), 0)) DESC
                     LIMIT 8;", conn);
                 cmd3.CommandTimeout = 2;
                 await using var rdr3 = await cmd3.ExecuteReaderAsync();
@@ -577,7 +577,7 @@ public partial class LiveMonitorService : ILiveMonitorService
                         COALESCE(toast_blks_read, 0) AS toast_read
                     FROM pg_statio_user_tables
                     WHERE heap_blks_read > 0 OR idx_blks_read > 0 OR toast_blks_read > 0
-                    ORDER BY (heap_blks_read + idx_blks_read + toast_blks_read) DESC
+                    ORDER BY (COALESCE(heap_blks_read, 0) + COALESCE(idx_blks_read, 0) + COALESCE(toast_blks_read, 0)) DESC
                     LIMIT 6;", conn);
                 cmd8.CommandTimeout = 2;
                 await using var rdr8 = await cmd8.ExecuteReaderAsync();
