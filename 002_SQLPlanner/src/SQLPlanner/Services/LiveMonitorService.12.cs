@@ -138,7 +138,7 @@ public partial class LiveMonitorService : ILiveMonitorService
             SELECT
                 SUM(unallocated_extent_page_count * 8 / 1024.0) AS FreeMb,
                 SUM(version_store_reserved_page_count * 8 / 1024.0) AS VersionStoreMb
-            FROM sys.dm_db_file_space_usage WITH (NOLOCK);
+            FROM tempdb.sys.dm_db_file_space_usage WITH (NOLOCK);
             """;
 
         using var cmd = new SqlCommand(sql, conn);
