@@ -176,7 +176,7 @@ public partial class LiveMonitorService : ILiveMonitorService
                 // Azure SQL Database: Query sys.dm_os_process_memory
                 await using var memCmd = new SqlCommand(@"
                 SELECT 
-                    process_memory_limit_mb / 1024.0 AS TotalMemGB,
+                    (SELECT process_memory_limit_mb / 1024.0 FROM sys.dm_os_job_object WITH (NOLOCK)) AS TotalMemGB,
                     physical_memory_in_use_kb / 1024.0 / 1024.0 AS UsedMemGB,
                     memory_utilization_percentage AS SqlMemPct,
                     process_physical_memory_low AS SqlMemLow
