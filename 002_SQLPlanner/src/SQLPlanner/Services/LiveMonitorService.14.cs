@@ -25,6 +25,9 @@ public partial class LiveMonitorService : ILiveMonitorService
 
         string? planText = null;
         string? planFormat = null;
+        // Stored plans of the other engines are found by the first 80 characters of the text (15 at least).
+        string? storedTextPrefix = string.IsNullOrWhiteSpace(queryText) || queryText.Trim().Length < 15 ? null : queryText.Trim();
+        if (storedTextPrefix != null && storedTextPrefix.Length > 80) storedTextPrefix = storedTextPrefix.Substring(0, 80);
 
         // Try native execution plan retrieval for live SQL Server servers
         if (engine.Equals("SqlServer", StringComparison.OrdinalIgnoreCase))
@@ -177,9 +180,10 @@ WHERE p.ServerId = @sid AND t.SqlText LIKE @txt + '%' AND p.PlanXml IS NOT NULL 
             try
             {
                 await using var cn = new SqlConnection(_plannerCs);
-                const string sql = "SELECT TOP 1 PlanText, PlanFormat FROM dbo.sqlp_pgwait_QueryPlans WHERE ServerId = @sid AND PlanText IS NOT NULL ORDER BY LastSeenUtc DESC;";
+                const string sql = "SELECT TOP 1 p.PlanText, p.PlanFormat FROM dbo.sqlp_pgwait_QueryPlans p JOIN dbo.sqlp_pgwait_QueryText t ON t.ServerId = p.ServerId AND t.QueryHash = p.QueryHash WHERE p.ServerId = @sid AND t.QueryText LIKE @txt + '%' AND p.PlanText IS NOT NULL ORDER BY p.LastSeenUtc DESC;";
                 await using var cmd = new SqlCommand(sql, cn);
                 cmd.Parameters.AddWithValue("@sid", serverId);
+                cmd.Parameters.AddWithValue("@txt", (object?)storedTextPrefix ?? DBNull.Value);
                 await cn.OpenAsync();
                 await using var r = await cmd.ExecuteReaderAsync();
                 if (await r.ReadAsync())
@@ -225,9 +229,10 @@ WHERE p.ServerId = @sid AND t.SqlText LIKE @txt + '%' AND p.PlanXml IS NOT NULL 
             try
             {
                 await using var cn = new SqlConnection(_plannerCs);
-                const string sql = "SELECT TOP 1 PlanText, PlanFormat FROM dbo.sqlp_mywait_QueryPlans WHERE ServerId = @sid AND PlanText IS NOT NULL ORDER BY LastSeenUtc DESC;";
+                const string sql = "SELECT TOP 1 p.PlanText, p.PlanFormat FROM dbo.sqlp_mywait_QueryPlans p JOIN dbo.sqlp_mywait_QueryText t ON t.ServerId = p.ServerId AND t.QueryHash = p.QueryHash WHERE p.ServerId = @sid AND t.QueryText LIKE @txt + '%' AND p.PlanText IS NOT NULL ORDER BY p.LastSeenUtc DESC;";
                 await using var cmd = new SqlCommand(sql, cn);
                 cmd.Parameters.AddWithValue("@sid", serverId);
+                cmd.Parameters.AddWithValue("@txt", (object?)storedTextPrefix ?? DBNull.Value);
                 await cn.OpenAsync();
                 await using var r = await cmd.ExecuteReaderAsync();
                 if (await r.ReadAsync())
@@ -273,9 +278,10 @@ WHERE p.ServerId = @sid AND t.SqlText LIKE @txt + '%' AND p.PlanXml IS NOT NULL 
             try
             {
                 await using var cn = new SqlConnection(_plannerCs);
-                const string sql = "SELECT TOP 1 PlanText, PlanFormat FROM dbo.sqlp_orwait_QueryPlans WHERE ServerId = @sid ORDER BY LastSeenUtc DESC;";
+                const string sql = "SELECT TOP 1 p.PlanText, p.PlanFormat FROM dbo.sqlp_orwait_QueryPlans p JOIN dbo.sqlp_orwait_QueryText t ON t.ServerId = p.ServerId AND t.QueryHash = p.QueryHash WHERE p.ServerId = @sid AND t.QueryText LIKE @txt + '%' ORDER BY p.LastSeenUtc DESC;";
                 await using var cmd = new SqlCommand(sql, cn);
                 cmd.Parameters.AddWithValue("@sid", serverId);
+                cmd.Parameters.AddWithValue("@txt", (object?)storedTextPrefix ?? DBNull.Value);
                 await cn.OpenAsync();
                 await using var r = await cmd.ExecuteReaderAsync();
                 if (await r.ReadAsync())
