@@ -53,13 +53,14 @@ namespace SQLPlanner.Services
                             CASE WHEN ar.group_id IS NOT NULL THEN 'Yes' ELSE 'No' END AS [IsInAG],
                             ar.group_id AS [AGGroupId],
                             ag.name AS [AGName],
-                            ar.replica_server_name AS [ReplicaServerName]
+                            arr.replica_server_name AS [ReplicaServerName]
                         FROM sys.databases d WITH (NOLOCK)
                         LEFT JOIN sys.master_files mf WITH (NOLOCK) ON d.database_id = mf.database_id
                         LEFT JOIN sys.dm_hadr_availability_replica_states ar WITH (NOLOCK) ON d.replica_id = ar.replica_id
+                        LEFT JOIN sys.availability_replicas arr WITH (NOLOCK) ON ar.replica_id = arr.replica_id
                         LEFT JOIN sys.availability_groups ag WITH (NOLOCK) ON ar.group_id = ag.group_id
                         GROUP BY d.name, d.state_desc, d.recovery_model_desc, d.page_verify_option_desc, d.compatibility_level, d.is_read_only, d.is_auto_shrink_on, 
-                                 ar.group_id, ag.name, ar.replica_server_name
+                                 ar.group_id, ag.name, arr.replica_server_name
                         ORDER BY SUM(mf.size) DESC";
                     
                     // Fallback query if the full query throws an exception
