@@ -97,10 +97,9 @@ namespace SQLPlanner.Services
                 // 1. Try RMAN backup job details
                 try
                 {
-                    // Each RMAN job from the last 90 days becomes its own item, newest first, and
-                    // all items carry the same database name. If the reader fails partway, the
-                    // rows already added stay in the list, and that non-empty list skips both
-                    // fallbacks.
+                    // Only the newest RMAN job from the last 90 days becomes an item, named after
+                    // the default database. If the reader fails after that item is added, it stays
+                    // in the list, and that non-empty list skips both fallbacks.
                     using var cmd = new OracleCommand(@"
                     SELECT 
                         b.input_type AS RecoveryModel,
@@ -113,20 +112,20 @@ namespace SQLPlanner.Services
                     ORDER BY b.start_time DESC", conn);
                     cmd.CommandTimeout = 4;
                     using var reader = await cmd.ExecuteReaderAsync();
-                    while (await reader.ReadAsync())
+                    if (await reader.ReadAsync())
                     {
                         var rm = reader["RecoveryModel"] as string ?? "DB FULL";
                         var rpoStatus = (reader["RpoStatus"] as string ?? "COMPLETED").ToUpperInvariant();
                         var fullText = reader["LastFullBackupText"] as string ?? "NEVER";
                         // A job with a null end_time has a null age, which is read as 0 days, so a
-                        // job still running rates OK unless its status contains FAILED.
+                        // job still running rates OK unless its status contains FAILED or ERRORS.
                         double fullAgeDays = reader["DaysSinceFullBackup"] != DBNull.Value ? Convert.ToDouble(reader["DaysSinceFullBackup"]) : 0;
                         DateTime? lastFull = reader["LastBackupDate"] == DBNull.Value ? null : Convert.ToDateTime(reader["LastBackupDate"]);
 
-                        // Any status containing FAILED, or an age over one day, is CRITICAL. For
+                        // Any status containing FAILED or ERRORS, or an age over one day, is CRITICAL. For
                         // example, 1.5 days gives FullAge "1.5d ago" and HoursOverdue (1.5 - 1) *
                         // 24 = 12.0, while 0.25 days gives "< 24h (6.0h ago)".
-                        string effectiveRisk = (rpoStatus.Contains("FAILED") || fullAgeDays > 1) ? "CRITICAL" : "OK";
+                        string effectiveRisk = (rpoStatus.Contains("FAILED") || rpoStatus.Contains("ERRORS") || fullAgeDays > 1) ? "CRITICAL" : "OK";
 
                         list.Add(new MissingBackupDetailItem
                         {
