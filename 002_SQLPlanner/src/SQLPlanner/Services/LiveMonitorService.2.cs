@@ -74,6 +74,8 @@ namespace SQLPlanner.Services
                 // and falls back to file sizes below only when nothing came back.
                 if (!isAzureSqlDb)
                 {
+                    try
+                    {
                     // Many files share one volume, so rows are grouped by mount point. MAX just
                     // picks the volume figures repeated on each row, and NULLIF turns a zero-size
                     // volume into a NULL percentage instead of a divide error.
@@ -118,6 +120,11 @@ namespace SQLPlanner.Services
                                 PctUsed = pct
                             });
                         }
+                    }
+                    }
+                    catch (Exception exVolumes)
+                    {
+                        _logger.LogWarning(exVolumes, "Failed to collect volume stats for {Host}", srv.HostName);
                     }
                 }
 
@@ -386,7 +393,8 @@ namespace SQLPlanner.Services
                     SELECT 
                         ag.name AS AGName,
                         ar.role_desc AS AGRole,
-                        ag.synchronization_health_desc AS AGStatus
+                        ar.synchronization_health_desc AS AGStatus
+
                     FROM sys.dm_hadr_availability_replica_states ar WITH (NOLOCK)
                     JOIN sys.availability_groups ag WITH (NOLOCK) ON ar.group_id = ag.group_id
                     WHERE ar.is_local = 1;", cn);
@@ -465,8 +473,8 @@ namespace SQLPlanner.Services
             var db = !string.IsNullOrEmpty(database) ? database : (string.IsNullOrEmpty(srv.DefaultDatabase) ? "postgres" : srv.DefaultDatabase);
             // A port that is non-numeric, zero or negative falls back to 5432.
             int pPort = int.TryParse(srv.Port, out int p) && p > 0 ? p : 5432;
-            return $"Host={srv.HostName};Port={pPort};Database={db};Username={srv.LoginName};Password={srv.DecryptedPassword};" +
-                   $"Timeout={timeoutSec};CommandTimeout={timeoutSec};Pooling=true;{ServerConnectionService.PostgresSslClause(srv.SslMode)}";
+            var csb = new Npgsql.NpgsqlConnectionStringBuilder { Host = srv.HostName, Port = pPort, Database = db, Username = srv.LoginName, Password = srv.DecryptedPassword, Timeout = timeoutSec, CommandTimeout = timeoutSec, Pooling = true };
+            return $"{csb.ConnectionString};{ServerConnectionService.PostgresSslClause(srv.SslMode)}";
         }
     }
 }
