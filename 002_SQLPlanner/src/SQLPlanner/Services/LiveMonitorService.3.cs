@@ -155,7 +155,18 @@ namespace SQLPlanner.Services
             string db = !string.IsNullOrEmpty(database) ? database : (string.IsNullOrEmpty(srv.DefaultDatabase) ? "information_schema" : srv.DefaultDatabase);
             // An unparsable, zero or negative port falls back to 3306.
             int port = int.TryParse(srv.Port, out int p) && p > 0 ? p : 3306;
-            return $"Server={srv.HostName};Port={port};Database={db};Uid={srv.LoginName};Pwd={srv.DecryptedPassword};Connection Timeout={timeoutSec};Pooling=true;AllowPublicKeyRetrieval=true;{ServerConnectionService.MySqlSslClause(srv.SslMode)}";
+            var csb = new MySqlConnectionStringBuilder
+            {
+                Server = srv.HostName,
+                Port = (uint)port,
+                Database = db,
+                UserID = srv.LoginName,
+                Password = srv.DecryptedPassword,
+                ConnectionTimeout = (uint)timeoutSec,
+                Pooling = true,
+                AllowPublicKeyRetrieval = true
+            };
+            return $"{csb.ConnectionString};{ServerConnectionService.MySqlSslClause(srv.SslMode)}";
         }
     }
 }
