@@ -459,7 +459,7 @@ public partial class LiveMonitorService : ILiveMonitorService
                     SUM_ROWS_EXAMINED AS LogicalReads,
                     SUM_CREATED_TMP_DISK_TABLES AS PhysicalReads,
                     SUM_ROWS_AFFECTED AS Writes,
-                    LAST_SEEN AS LastSeen
+                    UNIX_TIMESTAMP(LAST_SEEN) AS LastSeen
                 FROM performance_schema.events_statements_summary_by_digest
                 WHERE SCHEMA_NAME NOT IN ('information_schema', 'performance_schema', 'sys') OR SCHEMA_NAME IS NULL
                 ORDER BY SUM_TIMER_WAIT DESC
@@ -470,7 +470,7 @@ public partial class LiveMonitorService : ILiveMonitorService
             int localQh = 1;
             while (await rdr.ReadAsync())
             {
-                DateTime? lastSeenUtc = rdr["LastSeen"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(rdr["LastSeen"]);
+                DateTime? lastSeenUtc = rdr["LastSeen"] == DBNull.Value ? (DateTime?)null : DateTimeOffset.FromUnixTimeMilliseconds((long)(Convert.ToDouble(rdr["LastSeen"]) * 1000.0)).UtcDateTime;
                 runningList.Add(new TopQueryItem
                 {
                     QueryHash = $"#my{localQh++:X2}",
