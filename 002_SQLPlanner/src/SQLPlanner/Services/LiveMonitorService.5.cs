@@ -199,7 +199,12 @@ namespace SQLPlanner.Services
                 dataSource = $"(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={host})(PORT={port}))(CONNECT_DATA=(SERVICE_NAME={service})))";
             }
 
-            return $"User Id={srv.LoginName};Password={srv.DecryptedPassword};Data Source={dataSource};Connection Timeout={timeoutSec};";
+            var csb = new System.Data.Common.DbConnectionStringBuilder();
+            csb["User Id"] = srv.LoginName ?? "";
+            csb["Password"] = srv.DecryptedPassword ?? "";
+            csb["Data Source"] = dataSource;
+            csb["Connection Timeout"] = timeoutSec;
+            return csb.ConnectionString;
         }
 
         // ==========================================
