@@ -230,11 +230,12 @@ namespace SQLPlanner.Services
             try
             {
                 string dsn = $"(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={srv.HostName})(PORT={(int.TryParse(srv.Port, out var oraPort) && oraPort > 0 ? oraPort : 1521)}))(CONNECT_DATA=(SERVICE_NAME={srv.ConnectionDatabase}))";
-                string cs = $"User Id={srv.UserName};Password={srv.DecryptedPassword};Data Source={dsn};Connection Timeout=5;";
+                string cs = new DbConnectionStringBuilder { ["User Id"] = srv.UserName ?? "", ["Password"] = srv.DecryptedPassword ?? "", ["Data Source"] = dsn, ["Connection Timeout"] = 5 }.ConnectionString;
+
                 using var cn = new Oracle.ManagedDataAccess.Client.OracleConnection(cs);
                 await cn.OpenAsync();
 
-                // Backup sets with no incremental level or level 0 count toward last_ts; levels
+                // Datafile backup sets with no incremental level or level 0 count toward last_ts; levels
                 // above 0 count toward last_ti. An archived log counts only once it has itself
                 // been backed up (backup_count > 0).
                 string backupQuery = @"
@@ -243,7 +244,8 @@ namespace SQLPlanner.Services
                         (SELECT log_mode FROM v$database) AS log_mode,
                         d.name AS database_name,
                         (SELECT MAX(c.completion_time) FROM v$backup_set c 
-                         WHERE c.incremental_level IS NULL OR c.incremental_level = 0) AS last_ts,
+                         WHERE c.backup_type IN ('D', 'I') AND (c.incremental_level IS NULL OR c.incremental_level = 0)
+                           AND EXISTS (SELECT 1 FROM v$backup_datafile f WHERE f.set_stamp = c.set_stamp AND f.set_count = c.set_count AND f.file# > 0)) AS last_ts,
                         (SELECT MAX(c.completion_time) FROM v$backup_set c 
                          WHERE c.incremental_level IS NOT NULL AND c.incremental_level > 0) AS last_ti,
                         (SELECT MAX(a.completion_time) FROM v$archived_log a 
@@ -843,7 +845,7 @@ namespace SQLPlanner.Services
                         fullDate = lastBackupDate.Value;
                         // The age is clamped at zero as in the PostgreSQL check. Over 1.0 day is
                         // CRITICAL; for example, 1.25 days gives 6.0 hours overdue.
-                        daysSinceFull = Math.Max(0.0, (DateTime.UtcNow - lastBackupDate.Value).TotalDays);
+                        daysSinceFull = Math.Max(0.0, (DateTime.Now - lastBackupDate.Value).TotalDays);
 
                         rpoMethod = binlogOn ? "Binary Log (PITR)" : "No Archiving (Simple)";
                         fullDesc = lastBackupDate.Value.ToString("yyyy-MM-dd HH:mm:ss");
@@ -952,7 +954,7 @@ namespace SQLPlanner.Services
                 const string ringQuery = @"
                     SELECT TOP 1
                         CAST(t.target_data AS XML) AS xd,
-                        s.blocking_target_dump_interval_seconds AS interval_seconds
+                        CAST(NULL AS int) AS interval_seconds
                     FROM sys.dm_xe_session_targets t
                         JOIN sys.dm_xe_sessions s
                           ON s.address = t.event_session_address
