@@ -126,11 +126,13 @@ namespace SQLPlanner.Services
                     int start = status.IndexOf("LATEST DETECTED DEADLOCK", StringComparison.OrdinalIgnoreCase);
                     if (start >= 0)
                     {
-                        // Looks for the first run of eight dashes at least 30 characters past the
-                        // header start. IndexOf returns -1 when none follows, and the section is
+                        // Looks for the first run of eight dashes after the line that underlines
+                        // the header. IndexOf returns -1 when none follows, and the section is
                         // then capped at 3000 characters. For example, start 100 in a
                         // 2500-character status gives Min(3100, 2500) - 100 = 2400 characters.
-                        int end = status.IndexOf("--------", start + 30, StringComparison.OrdinalIgnoreCase);
+                        int headerEol = status.IndexOf('\n', start);
+                        int underlineEol = headerEol >= 0 ? status.IndexOf('\n', headerEol + 1) : -1;
+                        int end = status.IndexOf("--------", underlineEol >= 0 ? underlineEol : Math.Min(start + 30, status.Length), StringComparison.OrdinalIgnoreCase);
                         string section = end > start
                             ? status.Substring(start, end - start)
                             : status.Substring(start, Math.Min(start + 3000, status.Length) - start);
