@@ -59,7 +59,7 @@ namespace SQLPlanner.Services
             {
                 // The statistic is cumulative since instance start. The scalar is null when no row
                 // matches the name.
-                var dlQ = "SELECT NVL(value, 0) FROM v$sysstat WHERE name = 'deadlocks'";
+                var dlQ = "SELECT NVL(value, 0) FROM v$sysstat WHERE name = 'enqueue deadlocks'";
                 await using var cmd = new OracleCommand(dlQ, conn);
                 cmd.CommandTimeout = 2;
                 var val = await cmd.ExecuteScalarAsync();
@@ -149,6 +149,7 @@ namespace SQLPlanner.Services
                         payload.SqlMemoryTargetGB = Math.Round(payload.SqlMemoryUsedGB * 1.25, 2);
                     }
 
+                    int serverCpus = 0;
                     try
                     {
                         var hostMemSql = @"
@@ -170,6 +171,8 @@ namespace SQLPlanner.Services
                                 // Used is floored at 0 in case free exceeds total after rounding.
                                 payload.HostMemoryUsedGB = Math.Max(0, Math.Round(payload.HostMemoryTotalGB - payload.HostMemoryFreeGB, 1));
                             }
+                            if (hostMemReader["NumCpus"] != DBNull.Value)
+                                serverCpus = Convert.ToInt32(hostMemReader["NumCpus"]);
                         }
                     }
                     catch { }
@@ -294,9 +297,9 @@ namespace SQLPlanner.Services
                         }
                         else
                         {
-                            int cpus = Math.Max(2, Environment.ProcessorCount);
-                            // The estimate divides by the local processor count, at least 2, not
-                            // the server's. With no metric value it uses 1.5 per active session
+                            int cpus = serverCpus > 0 ? serverCpus : Math.Max(2, Environment.ProcessorCount);
+                            // The estimate divides by the server's processor count, or the local
+                            // count (at least 2) when that is unknown. With no metric value it uses 1.5 per active session
                             // capped at 100, so 10 sessions give 15.0.
                             double estimatedCPU = oracleCPU > 0 ? (oracleCPU / (double)cpus) : Math.Min(100, payload.ActiveSessions * 1.5);
                             payload.SqlCpuUtilization = Math.Min(100, Math.Round(estimatedCPU, 1));
