@@ -47,7 +47,7 @@ namespace SQLPlanner.Services
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Database Engine", srv.EngineType, "INFO", live.CloudEnvironment });
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Host / Port", $"{srv.HostName}:{srv.Port}", "INFO", "" });
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Default Database", srv.DefaultDatabase, "INFO", "" });
-            summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Engine Version", slow.Config.Version, "INFO", slow.Config.Edition });
+            summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Engine Version", slow.Config?.Version, "INFO", slow.Config?.Edition });
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Report Window", $"Last {hours} Hours", "INFO", $"Generated at {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC" });
             // Blocking outranks CPU in the verdict. The CPU test here is strictly greater than 80,
             // while the CPU KPI row uses >= 80. At exactly 80% this row reads HEALTHY and the CPU
