@@ -23,6 +23,22 @@ namespace SQLPlanner.Services
         private static ulong _lastHostKernelTime = 0;
         private static ulong _lastHostUserTime = 0;
 
+        private static readonly ConcurrentDictionary<string, (double Value, DateTime At)> _lastPerfCounterSamples = new();
+
+        private static double GetCounterRate(long serverId, string counter, double total)
+        {
+            var now = DateTime.UtcNow;
+            var key = serverId + "|" + counter;
+            double rate = 0;
+            if (_lastPerfCounterSamples.TryGetValue(key, out var prev))
+            {
+                var secs = (now - prev.At).TotalSeconds;
+                if (secs > 0 && total >= prev.Value) rate = (total - prev.Value) / secs;
+            }
+            _lastPerfCounterSamples[key] = (total, now);
+            return rate;
+        }
+
         private static double GetHostCpuPercentage()
         {
             if (!OperatingSystem.IsWindows()) return 0;
@@ -663,10 +679,10 @@ FROM sys.dm_os_sys_info;
                         switch (counter)
                         {
                             case "Batch Requests/sec":
-                                payload.BatchRequestsPerSec = Math.Round(val, 1);
+                                payload.BatchRequestsPerSec = Math.Round(GetCounterRate(srv.ServerId, counter, val), 1);
                                 break;
                             case "SQL Compilations/sec":
-                                payload.SqlCompilationsPerSec = Math.Round(val, 1);
+                                payload.SqlCompilationsPerSec = Math.Round(GetCounterRate(srv.ServerId, counter, val), 1);
                                 break;
                             case "CPU usage %":
                                 if (val > 0)
