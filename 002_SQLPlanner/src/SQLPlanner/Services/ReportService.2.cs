@@ -130,7 +130,7 @@ public partial class ReportService : IReportService
             };
 
             // The detail procedure gets the same job, category and range as the server list but no
-            // user id, so only the filter below limits the servers built from these rows.
+            // user id, so only the filter below limits these rows and the servers built from them.
             cmdData.Parameters.AddWithValue("@JobID", string.IsNullOrWhiteSpace(jobId) ? "BLANK" : jobId);
             cmdData.Parameters.AddWithValue("@Alert_CategoryName", alertCategoryName);
             cmdData.Parameters.AddWithValue("@FromDate", fromDt);
@@ -169,13 +169,16 @@ public partial class ReportService : IReportService
                 StringComparer.OrdinalIgnoreCase);
 
             // The final list is built from the detail rows, not the first procedure's list: a
-            // row's server shows only if its JobID (trimmed, case-insensitive) is in the
+            // row and its server show only if its JobID (trimmed, case-insensitive) is in the
             // accessible set, ordered by address. If the first procedure returned nothing, the set
-            // is empty and every row's server passes.
+            // is empty and no row passes.
+            response.Rows = response.Rows
+                .Where(r => accessible.Contains((r.JobID ?? "").Trim()))
+                .ToList();
             response.Servers = DistinctServers(
                 response.Rows
-                    .Where(r => accessible.Count == 0 || accessible.Contains((r.JobID ?? "").Trim()))
                     .Select(r => new ServerDropdownItem
+
                     {
                         JobID         = r.JobID         ?? "",
                         ServerAddress = r.ServerAddress ?? ""
