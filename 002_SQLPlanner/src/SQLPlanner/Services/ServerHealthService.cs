@@ -764,7 +764,7 @@ namespace SQLPlanner.Services
                 SELECT TOP 1 MajorVersion, Edition, ProductVersion, ServerProductLevel, IsClustered, ServerName, Collation, Single_Multi_User,
                     dbo.[fn_format_date_time]('DD_MON_YYYY', CreateDateTime) CreateDateTime, ResourceLastUpdateDateTime, IsIntegratedSecurityOnly,
                     ComputerNamePhysicalNetBIOS, LicenseType, IsFullTextInstalled, SqlCharSetName, SqlSortOrderName
-                FROM Srvr_Config WHERE JobID = @JobID ORDER BY CreateDateTime DESC;";
+                FROM Srvr_Config WHERE JobID = @JobID ORDER BY Srvr_Config.CreateDateTime DESC;";
 
                 await using var cmd = new SqlCommand(sql, cn);
                 cmd.Parameters.Add(new SqlParameter("@JobID", SqlDbType.UniqueIdentifier) { Value = Guid.Parse(jobId) });
