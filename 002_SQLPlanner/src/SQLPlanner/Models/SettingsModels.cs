@@ -50,7 +50,8 @@ public class SaveEmailSettingsRequest
     public string Smtp { get; set; } = "";
     public string Port { get; set; } = "";
     public string UserId { get; set; } = "";
-    /// <summary>Blank saves an empty password.</summary>
+    /// <summary>Blank keeps the stored password, except in DEFAULT mode, which clears it.</summary>
+
     public string? Password { get; set; }
     public bool SslRequired { get; set; }
     public string? ElasticMailApi { get; set; }

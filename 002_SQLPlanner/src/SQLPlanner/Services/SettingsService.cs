@@ -194,6 +194,7 @@ namespace SQLPlanner.Services
                 {
                     api = req.ElasticMailApi ?? "";
                 }
+
                 else if (mode == "PUBLIC")
                 {
                     smtp = req.Smtp; user = req.UserId; port = req.Port;
@@ -211,7 +212,7 @@ namespace SQLPlanner.Services
                     "update [ApplicationConfiguration] set [val] = @SMTP where [ParameterDetails] = 'EMAILSETTING' and [Keys]='SMTP';" +
                     "update [ApplicationConfiguration] set [val] = @PORT where [ParameterDetails] = 'EMAILSETTING' and [Keys]='PORT';" +
                     "update [ApplicationConfiguration] set [val] = @USER where [ParameterDetails] = 'EMAILSETTING' and [Keys]='USER';" +
-                    "update [ApplicationConfiguration] set [val] = @PASS where [ParameterDetails] = 'EMAILSETTING' and [Keys]='PASS';" +
+                    "update [ApplicationConfiguration] set [val] = case when @PASS = '' and @V <> 'DEFAULT' then [val] else @PASS end where [ParameterDetails] = 'EMAILSETTING' and [Keys]='PASS';" +
                     "update [ApplicationConfiguration] set [val] = @SSL where [ParameterDetails] = 'EMAILSETTING' and [Keys]='SSL_REQUIRED';" +
                     "update [ApplicationConfiguration] set [val] = @ELASTIC where [Keys] = 'ElasticMailAPI';", conn);
                 cmd.Parameters.Add("@V", SqlDbType.NVarChar).Value = mode;
