@@ -334,7 +334,7 @@ namespace SQLPlanner.Services
             new Rule
             {
                 Id = "COUNT-EXISTS", Severity = "MED", Title = "COUNT(*) used only to test existence",
-                Pattern = @"\bCOUNT\s*\([^()]*\)[^()]*\)?\s*(>\s*0\b|>=\s*1\b|=\s*0\b)",
+                Pattern = @"\bCOUNT\s*\([^()]*\)(?:[^()]*\))?\s*(>\s*0\b|>=\s*1\b|=\s*0\b)",
                 Detail = "Counting every matching row to find out whether at least one exists does far more work than needed - the engine cannot stop at the first match.",
                 Fix = "Use EXISTS (or NOT EXISTS), which short-circuits as soon as one row is found.",
             },
@@ -476,8 +476,8 @@ namespace SQLPlanner.Services
                 Id = "SCALAR-UDF", Severity = "HIGH", Title = "Scalar user-defined function called per row",
                 // a schema-qualified call (dbo.fn_Foo(...)) is almost always a user function rather
                 // than a built-in, so flag it - unless what precedes it marks it as a statement
-                // target or object name (INSERT/UPDATE/DELETE/MERGE target, CREATE/ALTER,
-                // REFERENCES, EXEC, INTO).
+                // target, object name or row source (INSERT/UPDATE/DELETE/MERGE target,
+                // CREATE/ALTER, REFERENCES, EXEC, INTO, FROM, JOIN, APPLY).
                 Pattern = @"\b(?!sys\.)[\w\[\]""]+\s*\.\s*\[?\w+\]?\s*\(",
                 Engines = new[] { "SqlServer" },
                 Extra = code =>
@@ -488,13 +488,13 @@ namespace SQLPlanner.Services
                         // schema prefix. Math.Max keeps the slice from starting before the text
                         // when the call sits near the beginning.
                         var before = code[Math.Max(0, cm.Index - 80)..cm.Index];   // what precedes {schema}.
-                        // The lookbehind text must end in a statement-target keyword, optionally
+                        // The lookbehind text must end in a statement-target or row-source keyword, optionally
                         // followed by further dotted qualifiers. The optional [ or " covers a
                         // bracketed name, where the match starts after the bracket. INSERT INTO
                         // dbo.Orders( and EXEC [dbo].Proc( are therefore skipped, while SELECT
                         // dbo.fn_Tax(Amount) returns true. The first call that is not a statement
                         // target decides the rule.
-                        if (!Regex.IsMatch(before, @"\b(INSERT\s+(INTO\s+)?|UPDATE\s+|DELETE\s+FROM\s+|MERGE\s+(INTO\s+)?|CREATE\s+(OR\s+ALTER\s+)?(PROC(EDURE)?|FUNCTION|TABLE|VIEW|TRIGGER)\s+|ALTER\s+\w+\s+|REFERENCES\s+|EXEC(UTE)?\s+|INTO\s+)([\w\]""]+\s*\.\s*)*[\[""]?\s*$", RegexOptions.IgnoreCase)) return true;
+                        if (!Regex.IsMatch(before, @"\b(INSERT\s+(INTO\s+)?|UPDATE\s+|DELETE\s+FROM\s+|MERGE\s+(INTO\s+)?|CREATE\s+(OR\s+ALTER\s+)?(PROC(EDURE)?|FUNCTION|TABLE|VIEW|TRIGGER)\s+|ALTER\s+\w+\s+|REFERENCES\s+|EXEC(UTE)?\s+|INTO\s+|FROM\s+|JOIN\s+|APPLY\s+)([\w\]""]+\s*\.\s*)*[\[""]?\s*$", RegexOptions.IgnoreCase)) return true;
                     }
                     return false;
                 },
@@ -525,7 +525,8 @@ namespace SQLPlanner.Services
             new Rule
             {
                 Id = "DYN-CONCAT", Severity = "HIGH", Title = "Dynamic SQL built by string concatenation",
-                Pattern = @"\bEXEC(UTE)?\s*\(\s*@\w+|\bSET\s+@\w+\s*=[^;]{0,160}\+\s*@?\w",
+                Pattern = @"\bEXEC(UTE)?\s*\(\s*@\w+|\bSET\s+@\w+\s*=[^;]{0,160}?('\s*\+|\+\s*N?')",
+
                 Engines = new[] { "SqlServer" },
                 Detail = "Concatenating values into the statement text is an SQL-injection route, and it also defeats plan reuse: every distinct value compiles and caches its own plan, bloating the plan cache.",
                 Fix = "Use sp_executesql with typed parameters. The text stays constant, one plan is reused, and the values can no longer alter the statement.",
@@ -664,7 +665,7 @@ namespace SQLPlanner.Services
             new Rule
             {
                 Id = "UPDATE-NO-WHERE", Severity = "HIGH", Title = "Data-modifying statement without a WHERE clause",
-                Pattern = @"^\s*(UPDATE|DELETE)\b(?![\s\S]*\bWHERE\b)",
+                Pattern = @"(?:^|;)\s*(UPDATE|DELETE)\b(?![^;]*\bWHERE\b)",
                 Detail = "Every row in the table is modified. Besides the runtime, this generates a transaction-log entry per row and can block every other session touching that table.",
                 Fix = "Add a WHERE clause, and for large volumes process in batches so the log and locks stay bounded.",
             },
