@@ -954,7 +954,10 @@ public class WaitAnalysisService : IWaitAnalysisService
                 "   CONVERT(VARCHAR(18), waits.QHash, 1) AS SqlHashHex, " +
                 "   waits.SqlText AS SqlText, " +
                 "   waits.WType AS WaitType, " +
-                "   CASE WHEN waits.WType IN ('CPU','Running','RUNNING') THEN 'CPU' ELSE 'Other' END AS Category, " +
+                "   CASE ms.EngineType WHEN 'PostgreSQL' THEN " + WaitCategorySql("waits.WType", "PostgreSQL") +
+                "   WHEN 'MySQL' THEN " + WaitCategorySql("waits.WType", "MySQL") +
+                "   WHEN 'Oracle' THEN " + WaitCategorySql("waits.WType", "Oracle") +
+                "   ELSE " + WaitCategorySql("waits.WType", "SqlServer") + " END AS Category, " +
                 "   waits.TotalWaitMs AS TotalWaitMs, " +
                 "   CAST(100.0 * waits.TotalWaitMs / NULLIF(SUM(waits.TotalWaitMs) OVER (), 0) AS DECIMAL(5,2)) AS Pct, " +
                 "   stats.Execs AS ExecCount, " +
@@ -1081,10 +1084,13 @@ public class WaitAnalysisService : IWaitAnalysisService
                     : "") +
                 (wc.Engine == "PostgreSQL"
                     ? "LEFT JOIN dbo.sqlp_pgwait_QueryPlans pl ON pl.ServerId = @sid AND pl.QueryHash = waits.QHash "
+
                     : wc.Engine == "Oracle"
                             ? "LEFT JOIN dbo.sqlp_orwait_QueryPlans pl ON pl.ServerId = @sid AND pl.QueryHash = waits.QHash "
+
                             : wc.Engine == "MySQL"
                                  ? "LEFT JOIN dbo.sqlp_mywait_QueryPlans pl ON pl.ServerId = @sid AND pl.QueryHash = waits.QHash "
+
                                  : "") +
                 "ORDER BY waits.TotalWaitMs DESC;";
             execSql = execSql2;
