@@ -315,6 +315,20 @@ public class MySqlSchemaProvider : ISchemaProvider
 
     private void ReadCheckConstraints(DbConnection conn, string db, SchemaModel model)
     {
+        // MariaDB names a column CHECK after its column (unnamed ones CONSTRAINT_1), so one name can
+        // sit on several tables; its CHECK_CONSTRAINTS has TABLE_NAME. MySQL 8's has not (names are
+        // unique per schema there), so that query fails and the join by name below is used.
+        try
+        {
+            using var cmd = Cmd(conn, "SELECT TABLE_NAME, CONSTRAINT_NAME, CHECK_CLAUSE FROM INFORMATION_SCHEMA.CHECK_CONSTRAINTS WHERE CONSTRAINT_SCHEMA=@db");
+            var prm = cmd.CreateParameter();
+            prm.ParameterName = "@db";
+            prm.Value = db;
+            cmd.Parameters.Add(prm);
+            AddCheckConstraints(cmd, model);
+            return;
+        }
+        catch { }
         try
         {
             string sql =
@@ -324,20 +338,26 @@ public class MySqlSchemaProvider : ISchemaProvider
                 "  ON tc.CONSTRAINT_SCHEMA=cc.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME=cc.CONSTRAINT_NAME " +
                 "WHERE cc.CONSTRAINT_SCHEMA='" + db + "'";
             using var cmd = Cmd(conn, sql);
-            using var r = cmd.ExecuteReader();
-            while (r.Read())
-            {
-                var t = Find(model, DbRead.Str(r, "TABLE_NAME"));
-                if (t == null) continue;
-                t.CheckConstraints.Add(new CheckConstraintModel
-                {
-                    Name = DbRead.Str(r, "CONSTRAINT_NAME"),
-                    Definition = DbRead.Str(r, "CHECK_CLAUSE"),
-                });
-            }
+            AddCheckConstraints(cmd, model);
         }
         catch { /* CHECK_CONSTRAINTS is MySQL 8.0.16+; absence on older servers is fine */ }
     }
+
+    private void AddCheckConstraints(DbCommand cmd, SchemaModel model)
+    {
+        using var r = cmd.ExecuteReader();
+        while (r.Read())
+        {
+            var t = Find(model, DbRead.Str(r, "TABLE_NAME"));
+            if (t == null) continue;
+            t.CheckConstraints.Add(new CheckConstraintModel
+            {
+                Name = DbRead.Str(r, "CONSTRAINT_NAME"),
+                Definition = DbRead.Str(r, "CHECK_CLAUSE"),
+            });
+        }
+    }
+
 
     private void ReadViews(DbConnection conn, string db, SchemaModel model)
     {

@@ -195,6 +195,9 @@ namespace SchemaComparison.Engine
             foreach (ForeignKeyModel fk in t.ForeignKeys)
                 defs.Add("  " + BuildForeignKeyClause(fk));
 
+            foreach (CheckConstraintModel ck in t.CheckConstraints)
+                defs.Add("  " + (ck.Name != null ? "CONSTRAINT " + Tick(ck.Name) + " " : "") + "CHECK (" + ck.Definition + ")");
+
             // Joining with separators puts a comma between definitions but none after the last
             // one.
             sb.AppendLine(string.Join(",\r\n", defs.ToArray()));
@@ -379,27 +382,27 @@ namespace SchemaComparison.Engine
             // only in the target get no unit here.
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Triggers)
             {
-                if (!source.Triggers.ContainsKey(kvp.Key))
+                if (!source.Triggers.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Trigger, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, "DROP TRIGGER IF EXISTS " + Tick(kvp.Value.Name) + ";"));
             }
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Procedures)
             {
-                if (!source.Procedures.ContainsKey(kvp.Key))
+                if (!source.Procedures.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, "DROP PROCEDURE IF EXISTS " + Tick(kvp.Value.Name) + ";"));
             }
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Functions)
             {
-                if (!source.Functions.ContainsKey(kvp.Key))
+                if (!source.Functions.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Function, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, "DROP FUNCTION IF EXISTS " + Tick(kvp.Value.Name) + ";"));
             }
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Views)
             {
-                if (!source.Views.ContainsKey(kvp.Key))
+                if (!source.Views.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.View, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, "DROP VIEW IF EXISTS " + Tick(kvp.Value.Name) + ";"));
             }
             foreach (KeyValuePair<string, TableModel> kvp in target.Tables)
             {
-                if (!source.Tables.ContainsKey(kvp.Key))
+                if (!source.Tables.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Table, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, "DROP TABLE IF EXISTS " + Tick(kvp.Value.Name) + ";"));
             }
         }
@@ -453,9 +456,12 @@ namespace SchemaComparison.Engine
                     string evName = s.Name.StartsWith("EVT:") ? s.Name.Substring(4) : s.Name;
                     if (exists)
                         sb.AppendLine("DROP EVENT IF EXISTS `" + evName.Replace("`", "``") + "`;");
-                    // Trailing semicolons are collapsed to exactly one. The event body is not
-                    // wrapped in a DELIMITER block.
-                    sb.AppendLine(s.Definition.Trim().TrimEnd(';') + ";");
+                    // Trailing semicolons are removed. The event body is wrapped in a DELIMITER
+                    // block so semicolons inside it do not end the statement early.
+                    sb.AppendLine("DELIMITER $$");
+                    sb.AppendLine(s.Definition.Trim().TrimEnd(';'));
+                    sb.AppendLine("$$");
+                    sb.AppendLine("DELIMITER ;");
                 }
 
                 units.Add(new ScriptUnit(DbObjectKind.DbLevelObject, s.QualifiedName, exists ? DiffStatus.Different : DiffStatus.OnlyInSource, sb.ToString()));
