@@ -43,6 +43,10 @@ public class OracleSchemaProvider : ISchemaProvider
             serviceName = host.Substring(slashIdx + 1);
             host = host.Substring(0, slashIdx);
         }
+        int hostPort = 0;
+        int colonIdx = host.LastIndexOf(':');
+        if (serviceName.Length > 0 && colonIdx >= 0 && int.TryParse(host.Substring(colonIdx + 1), out hostPort))
+            host = host.Substring(0, colonIdx);
 
         // TLS applies only when a service name is present. A Server value without "/" goes through
         // unchanged, ignoring Port and SSL mode.
@@ -52,7 +56,7 @@ public class OracleSchemaProvider : ISchemaProvider
         if (serviceName.Length > 0 && useTcps)
         {
             // Full DESCRIPTION format for TCPS
-            int tcpsPort = c.Port > 0 ? c.Port : 2484;
+            int tcpsPort = hostPort > 0 ? hostPort : (c.Port > 0 ? c.Port : 2484);
             // Example: Server "db1/ORCLPDB1", Port 0 and mode Require give
             // (HOST=db1)(PORT=2484)…(SERVICE_NAME=ORCLPDB1)…(SSL_SERVER_DN_MATCH=NO). VerifyFull
             // switches it to YES.
@@ -63,7 +67,7 @@ public class OracleSchemaProvider : ISchemaProvider
         else if (serviceName.Length > 0)
         {
             // Legacy format: host:port/service_name (standard TCP)
-            int tcpPort = c.Port > 0 ? c.Port : 1521;
+            int tcpPort = hostPort > 0 ? hostPort : (c.Port > 0 ? c.Port : 1521);
             dataSource = host + ":" + tcpPort + "/" + serviceName;
         }
         else
@@ -684,10 +688,10 @@ public class OracleSchemaProvider : ISchemaProvider
         string u = firstTrimmedLine.ToUpperInvariant();
         if (u.StartsWith("BEGIN") || u.StartsWith("DECLARE")) return true;
         if (!u.StartsWith("CREATE")) return false;
-        // Only the first line is checked, by substring: any CREATE line containing one of these
+        // Only the first line is checked: a CREATE line whose object keyword is one of these
         // words, e.g. CREATE OR REPLACE PACKAGE BODY, opens a PL/SQL unit.
-        return u.Contains("PROCEDURE") || u.Contains("FUNCTION") || u.Contains("TRIGGER")
-            || u.Contains("PACKAGE") || u.Contains("TYPE");
+        return System.Text.RegularExpressions.Regex.IsMatch(u,
+            @"^CREATE\s+(OR\s+REPLACE\s+)?((NON)?EDITIONABLE\s+)?(PROCEDURE|FUNCTION|TRIGGER|PACKAGE|TYPE)\b");
     }
 
     // ---------- helpers ----------
@@ -706,7 +710,7 @@ public class OracleSchemaProvider : ISchemaProvider
         {
             // -1 means DATA_PRECISION was null. Examples: precision 10 with scale 0 gives
             // NUMBER(10); with scale 2 it gives NUMBER(10,2).
-            if (precision < 0) return "NUMBER";
+            if (precision < 0) return scale >= 0 ? "NUMBER(*," + scale + ")" : "NUMBER";
             if (scale <= 0) return "NUMBER(" + precision + ")";
             return "NUMBER(" + precision + "," + scale + ")";
         }
