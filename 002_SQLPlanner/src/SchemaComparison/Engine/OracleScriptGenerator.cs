@@ -11,7 +11,9 @@ namespace SchemaComparison.Engine
     ///   * views and PL/SQL modules are created with CREATE OR REPLACE
     ///   * tables: CREATE/ALTER TABLE ... ADD/MODIFY/DROP COLUMN; missing FK constraints added;
     ///     differing indexes work as DROP INDEX then CREATE INDEX
-    ///   * sequences: CREATE SEQUENCE / DROP SEQUENCE (no direct alter in Oracle)
+    ///   * sequences: CREATE / ALTER / DROP SEQUENCE (an alter keeps the target's current value)
+
+
     ///   * synonyms: CREATE OR REPLACE SYNONYM ... FOR ...
     ///   * packages: compared as one object and re-created as a whole when they differ
     /// Missing objects in the target are added; extra objects in the target are dropped.
@@ -123,7 +125,7 @@ namespace SchemaComparison.Engine
                 // existing table. The COMMENT statements are appended after the guarded block,
                 // outside it.
                 if (!target.Tables.ContainsKey(kvp.Key))
-                    units.Add(new ScriptUnit(DbObjectKind.Table, st.QualifiedName, DiffStatus.OnlyInSource, Guard(BuildCreateTable(st), "-955") + BuildComments(st)));
+                    units.Add(new ScriptUnit(DbObjectKind.Table, st.QualifiedName, DiffStatus.OnlyInSource, GuardBlock(BuildCreateTable(st), "-955") + BuildComments(st)));
                 else
                 {
                     string alter = BuildAlterTable(st, target.Tables[kvp.Key]);
@@ -140,9 +142,15 @@ namespace SchemaComparison.Engine
                 else if (SequenceSignature(seq) != SequenceSignature(target.Sequences[kvp.Key]))
                 {
                     StringBuilder sb = new StringBuilder();
-                    sb.AppendLine("-- Alter sequence " + seq.QualifiedName + " (drop + recreate -- Oracle has no direct re-seed)");
-                    sb.AppendLine("DROP SEQUENCE " + QName(seq.Schema, seq.Name) + ";");
-                    sb.AppendLine(BuildCreateSequence(seq));
+                    // ALTER keeps the target's current value; drop + re-create would restart it at the
+                    // source's value, below keys already used on the target.
+                    sb.AppendLine("-- Alter sequence " + seq.QualifiedName);
+                    sb.Append("ALTER SEQUENCE " + QName(seq.Schema, seq.Name));
+                    if (!string.IsNullOrEmpty(seq.Increment)) sb.Append(" INCREMENT BY " + seq.Increment);
+                    if (!string.IsNullOrEmpty(seq.MinValue)) sb.Append(" MINVALUE " + seq.MinValue);
+                    if (!string.IsNullOrEmpty(seq.MaxValue)) sb.Append(" MAXVALUE " + seq.MaxValue);
+                    sb.AppendLine(seq.IsCycling ? " CYCLE;" : " NOCYCLE;");
+
                     units.Add(new ScriptUnit(DbObjectKind.Sequence, seq.QualifiedName, DiffStatus.Different, sb.ToString()));
                 }
             }
@@ -209,6 +217,24 @@ namespace SchemaComparison.Engine
             return "BEGIN\r\n  EXECUTE IMMEDIATE '" + stmt.Replace("'", "''") + "';\r\nEXCEPTION WHEN OTHERS THEN\r\n  IF SQLCODE NOT IN (" + ignoreCodes + ") THEN RAISE; END IF;\r\nEND;\r\n/";
         }
 
+        // Runs each ";"-terminated statement with its own EXECUTE IMMEDIATE inside one block, so
+        // an ignored error on the first statement skips the rest. Leading "--" lines stay outside.
+        private string GuardBlock(string ddl, string ignoreCodes)
+        {
+            if (!_options.UseGuardedDdl) return ddl;
+            StringBuilder head = new StringBuilder(), body = new StringBuilder(), stmt = new StringBuilder();
+            foreach (string line in ddl.Replace("\r\n", "\n").Split('\n'))
+            {
+                if (stmt.Length == 0 && line.Trim().Length == 0) continue;
+                if (stmt.Length == 0 && line.TrimStart().StartsWith("--")) { head.AppendLine(line); continue; }
+                if (stmt.Length > 0) stmt.Append("\r\n");
+                stmt.Append(line);
+                if (line.TrimEnd().EndsWith(";")) { string s = stmt.ToString().Trim(); body.Append("  EXECUTE IMMEDIATE '" + s.Substring(0, s.Length - 1).Replace("'", "''") + "';\r\n"); stmt.Length = 0; }
+            }
+            if (stmt.ToString().Trim().Length > 0) body.Append("  EXECUTE IMMEDIATE '" + stmt.ToString().Trim().Replace("'", "''") + "';\r\n");
+            return head.ToString() + "BEGIN\r\n" + body.ToString() + "EXCEPTION WHEN OTHERS THEN\r\n  IF SQLCODE NOT IN (" + ignoreCodes + ") THEN RAISE; END IF;\r\nEND;\r\n/";
+        }
+
         private string BuildCreateTable(TableModel t)
         {
             StringBuilder sb = new StringBuilder();
@@ -225,7 +251,7 @@ namespace SchemaComparison.Engine
             foreach (IndexModel ix in t.Indexes)
                 if (!ix.IsPrimaryKey) sb.AppendLine(BuildCreateIndex(t, ix));
             foreach (CheckConstraintModel ck in t.CheckConstraints)
-                sb.AppendLine("ALTER TABLE " + QName(t.Schema, t.Name) + " ADD CONSTRAINT " + Quote(ck.Name) + " CHECK (" + ck.Definition + ");");
+                sb.AppendLine("ALTER TABLE " + QName(t.Schema, t.Name) + " ADD " + (string.IsNullOrEmpty(ck.Name) ? "" : "CONSTRAINT " + Quote(ck.Name) + " ") + "CHECK (" + ck.Definition + ");");
             foreach (ForeignKeyModel fk in t.ForeignKeys)
                 sb.AppendLine("ALTER TABLE " + QName(t.Schema, t.Name) + " ADD " + BuildForeignKeyClause(fk) + ";");
             return sb.ToString();
@@ -264,7 +290,13 @@ namespace SchemaComparison.Engine
             {
                 string k = sc.Name.ToLowerInvariant();
                 if (!tgtColumns.ContainsKey(k)) columnChanges.Add("ALTER TABLE " + qn + " ADD (" + BuildColumnDefinition(sc) + ");");
-                else if (ColumnDiffers(sc, tgtColumns[k])) columnChanges.Add("ALTER TABLE " + qn + " MODIFY (" + BuildColumnDefinition(sc) + ");");
+                else if (ColumnDiffers(sc, tgtColumns[k]))
+                {
+                    string def = BuildColumnDefinition(sc);
+                    // Oracle rejects NOT NULL on a column that is already NOT NULL.
+                    if (!sc.IsNullable && !tgtColumns[k].IsNullable && def.EndsWith(" NOT NULL")) def = def.Substring(0, def.Length - " NOT NULL".Length);
+                    columnChanges.Add("ALTER TABLE " + qn + " MODIFY (" + def + ");");
+                }
             }
             // Columns found only in the target are dropped after all adds and modifies.
             foreach (ColumnModel tc in t.Columns) if (!srcColumns.ContainsKey(tc.Name.ToLowerInvariant())) columnChanges.Add("ALTER TABLE " + qn + " DROP COLUMN " + Quote(tc.Name) + ";");
@@ -440,19 +472,19 @@ namespace SchemaComparison.Engine
             // synonym and -2289 for a sequence. With guarded DDL, a re-run skips these drops
             // instead of aborting.
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Triggers)
-                if (!source.Triggers.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.Trigger, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP TRIGGER " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4080")));
+                if (!source.Triggers.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.Trigger, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP TRIGGER " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4080")));
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Procedures)
-                if (!source.Procedures.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP PROCEDURE " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4043")));
+                if (!source.Procedures.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP PROCEDURE " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4043")));
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Functions)
-                if (!source.Functions.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.Function, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP FUNCTION " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4043")));
+                if (!source.Functions.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.Function, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP FUNCTION " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-4043")));
             foreach (KeyValuePair<string, ModuleModel> kvp in target.Views)
-                if (!source.Views.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.View, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP VIEW " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-942")));
+                if (!source.Views.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.View, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP VIEW " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-942")));
             foreach (KeyValuePair<string, SynonymModel> kvp in target.Synonyms)
-                if (!source.Synonyms.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.Synonym, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP SYNONYM " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-1434")));
+                if (!source.Synonyms.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.Synonym, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP SYNONYM " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-1434")));
             foreach (KeyValuePair<string, SequenceModel> kvp in target.Sequences)
-                if (!source.Sequences.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.Sequence, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP SEQUENCE " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-2289")));
+                if (!source.Sequences.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.Sequence, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP SEQUENCE " + QName(kvp.Value.Schema, kvp.Value.Name) + ";", "-2289")));
             foreach (KeyValuePair<string, TableModel> kvp in target.Tables)
-                if (!source.Tables.ContainsKey(kvp.Key)) units.Add(new ScriptUnit(DbObjectKind.Table, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP TABLE " + QName(kvp.Value.Schema, kvp.Value.Name) + " CASCADE CONSTRAINTS;", "-942")));
+                if (!source.Tables.ContainsKey(kvp.Key) && !_options.IsExcluded(kvp.Value.Schema, kvp.Value.QualifiedName)) units.Add(new ScriptUnit(DbObjectKind.Table, kvp.Value.QualifiedName, DiffStatus.OnlyInTarget, Guard("DROP TABLE " + QName(kvp.Value.Schema, kvp.Value.Name) + " CASCADE CONSTRAINTS;", "-942")));
         }
 
         // ------------------ Comparison helpers ------------------
