@@ -257,7 +257,7 @@ namespace SchemaComparison.Engine
             using (DbCommand cmd = Cmd(conn,
                 "SELECT n.nspname AS schema, t.relname AS tbl, ic.relname AS idx, ix.indisunique AS is_unique, " +
                 "ix.indisprimary AS is_primary, a.attname AS col, array_position(string_to_array(ix.indkey::text, ' ')::int[], a.attnum::int) AS pos, " +
-                "((string_to_array(ix.indoption::text, ' ')::int[])[array_position(string_to_array(ix.indkey::text, ' ')::int[], a.attnum::int)] & 1) AS is_desc " +
+                "COALESCE((string_to_array(ix.indoption::text, ' ')::int[])[array_position(string_to_array(ix.indkey::text, ' ')::int[], a.attnum::int)] & 1, 0) AS is_desc " +
                 "FROM pg_index ix JOIN pg_class t ON t.oid = ix.indrelid JOIN pg_class ic ON ic.oid = ix.indexrelid " +
                 "JOIN pg_namespace n ON n.oid = t.relnamespace JOIN pg_attribute a ON a.attrelid = t.oid AND a.attnum = ANY(ix.indkey) " +
                 "WHERE " + UserSchemaFilter + " ORDER BY n.nspname, t.relname, ic.relname, pos"))
@@ -619,7 +619,7 @@ namespace SchemaComparison.Engine
         private void ReadTriggers(DbConnection conn, SchemaModel model)
         {
             using (DbCommand cmd = Cmd(conn,
-                "SELECT n.nspname AS schema, tg.tgname AS name, pg_get_triggerdef(tg.oid, true) AS def " +
+                "SELECT n.nspname AS schema, c.relname AS tbl, tg.tgname AS name, pg_get_triggerdef(tg.oid, true) AS def " +
                 "FROM pg_trigger tg JOIN pg_class c ON c.oid = tg.tgrelid JOIN pg_namespace n ON n.oid = c.relnamespace " +
                 "WHERE NOT tg.tgisinternal AND " + UserSchemaFilter + " ORDER BY n.nspname, tg.tgname"))
             using (DbDataReader r = cmd.ExecuteReader())
@@ -627,9 +627,10 @@ namespace SchemaComparison.Engine
                 {
                     string schema = DbRead.Str(r, "schema");
                     string name = DbRead.Str(r, "name");
-                    // The key is schema plus trigger name, without the table. Two same-named
-                    // triggers in one schema share a key, and the last row read stays.
-                    model.Triggers[(schema + "." + name).ToLowerInvariant()] = new ModuleModel
+                    // The key is schema, table and trigger name, so same-named triggers on
+                    // different tables in one schema stay apart.
+                    string tbl = DbRead.Str(r, "tbl");
+                    model.Triggers[(schema + "." + tbl + "." + name).ToLowerInvariant()] = new ModuleModel
                     {
                         Kind = DbObjectKind.Trigger,
                         Schema = schema, Name = name,

@@ -208,7 +208,8 @@ namespace SchemaComparison.Engine
             ReadModules(root, "Views", DbObjectKind.View, model.Views);
             ReadModules(root, "Procedures", DbObjectKind.StoredProcedure, model.Procedures);
             ReadModules(root, "Functions", DbObjectKind.Function, model.Functions);
-            ReadModules(root, "Triggers", DbObjectKind.Trigger, model.Triggers);
+            ReadModules(root, "Triggers", DbObjectKind.Trigger, model.Triggers,
+                string.Equals(platform, "PostgreSql", StringComparison.OrdinalIgnoreCase));
             ReadModules(root, "MaterializedViews", DbObjectKind.MaterializedView, model.MaterializedViews);
             ReadModules(root, "Packages", DbObjectKind.Package, model.Packages);
             ReadModules(root, "UserDefinedTypes", DbObjectKind.UserDefinedType, model.UserDefinedTypes);
@@ -321,7 +322,7 @@ namespace SchemaComparison.Engine
             return t;
         }
 
-        private static void ReadModules(XmlElement root, string element, DbObjectKind kind, Dictionary<string, ModuleModel> into)
+        private static void ReadModules(XmlElement root, string element, DbObjectKind kind, Dictionary<string, ModuleModel> into, bool keyByTable = false)
         {
             foreach (XmlElement me in Select(root, element + "/Module"))
             {
@@ -331,9 +332,21 @@ namespace SchemaComparison.Engine
                     Schema = NullIfEmpty(me.GetAttribute("schema")), Name = me.GetAttribute("name"),
                     Definition = me.InnerText
                 };
+                string key = m.QualifiedName;
+                // PostgreSQL trigger names are unique per table only, so they are keyed
+                // schema.table.name as PostgreSqlSchemaProvider reads them; the table comes from
+                // the "ON [schema.]table" part of the definition.
+                var on = keyByTable ? System.Text.RegularExpressions.Regex.Match(m.Definition ?? "", @"\bON\s+(?:(?:""(?:[^""]|"""")+""|\w+)\.)?(""(?:[^""]|"""")+""|\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase) : null;
+                if (on != null && on.Success)
+                {
+                    string tbl = on.Groups[1].Value;
+                    if (tbl.StartsWith("\"")) tbl = tbl.Substring(1, tbl.Length - 2).Replace("\"\"", "\"");
+                    key = m.Schema + "." + tbl + "." + m.Name;
+                }
                 // Same case-insensitive keying as tables, so a later duplicate replaces an earlier
                 // one.
-                into[m.QualifiedName.ToLowerInvariant()] = m;
+                into[key.ToLowerInvariant()] = m;
+
             }
         }
 
