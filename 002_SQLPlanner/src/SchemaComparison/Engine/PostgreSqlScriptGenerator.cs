@@ -189,7 +189,7 @@ namespace SchemaComparison.Engine
                 bool isDomain = (st.Definition ?? "").TrimStart().StartsWith("CREATE DOMAIN", System.StringComparison.OrdinalIgnoreCase);
                 StringBuilder psb = new StringBuilder();
                 psb.AppendLine("-- " + (existsInTarget ? "Alter" : "Create") + " " + (isDomain ? "domain" : "type") + " " + st.QualifiedName);
-                if (existsInTarget)
+                if (existsInTarget && st.Definition != null)
                     psb.AppendLine((isDomain ? "DROP DOMAIN " : "DROP TYPE ") + QName(st.Schema, st.Name) + ";");
                 psb.AppendLine(st.Definition == null
                     ? "-- SKIPPED " + st.QualifiedName + ": source definition unavailable."
@@ -542,10 +542,10 @@ namespace SchemaComparison.Engine
                 sb.Append(" MINVALUE ").Append(s.MinValue);
             if (!string.IsNullOrEmpty(s.MaxValue))
                 sb.Append(" MAXVALUE ").Append(s.MaxValue);
-            // RESTART WITH sets the sequence's next value in the target to the source's start
-            // value, not to where the target sequence currently stands.
+            // START WITH records the source's start value in the target without moving where the
+            // target sequence currently stands.
             if (!string.IsNullOrEmpty(s.StartValue))
-                sb.Append(" RESTART WITH ").Append(s.StartValue);
+                sb.Append(" START WITH ").Append(s.StartValue);
             sb.Append(s.IsCycling ? " CYCLE" : " NO CYCLE");
             sb.Append(";");
             return sb.ToString();
@@ -637,6 +637,9 @@ namespace SchemaComparison.Engine
             }
             else
             {
+                string triggerTable = m.Kind == DbObjectKind.Trigger ? ExtractTriggerTable(m.Definition, m.Schema) : null;
+                if (exists && triggerTable != null)
+                    sb.AppendLine("DROP TRIGGER IF EXISTS " + Quote(m.Name) + " ON " + triggerTable + ";");
                 if (m.Definition == null)
                     sb.AppendLine("-- Definition unavailable for " + m.QualifiedName + "; script it manually.");
                 else
@@ -649,37 +652,37 @@ namespace SchemaComparison.Engine
         private void AddDropUnits(SchemaModel source, SchemaModel target, List<ScriptUnit> units)
         {
             foreach (KeyValuePair<string, ModuleModel> pair in target.Procedures)
-                if (!source.Procedures.ContainsKey(pair.Key))
+                if (!source.Procedures.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP PROCEDURE IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, ModuleModel> pair in target.Functions)
-                if (!source.Functions.ContainsKey(pair.Key))
+                if (!source.Functions.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Function, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP FUNCTION IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, ModuleModel> pair in target.Views)
-                if (!source.Views.ContainsKey(pair.Key))
+                if (!source.Views.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.View, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP VIEW IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, SequenceModel> pair in target.Sequences)
-                if (!source.Sequences.ContainsKey(pair.Key))
+                if (!source.Sequences.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Sequence, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP SEQUENCE IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, TableModel> pair in target.Tables)
-                if (!source.Tables.ContainsKey(pair.Key))
+                if (!source.Tables.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Table, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP TABLE IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, ModuleModel> pair in target.MaterializedViews)
-                if (!source.MaterializedViews.ContainsKey(pair.Key))
+                if (!source.MaterializedViews.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.MaterializedView, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP MATERIALIZED VIEW IF EXISTS " + QName(pair.Value.Schema, pair.Value.Name) + ";"));
 
             foreach (KeyValuePair<string, ModuleModel> pair in target.UserDefinedTypes)
-                if (!source.UserDefinedTypes.ContainsKey(pair.Key))
+                if (!source.UserDefinedTypes.ContainsKey(pair.Key) && !_options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName))
                 {
                     bool isDomain = (pair.Value.Definition ?? "").TrimStart().StartsWith("CREATE DOMAIN", System.StringComparison.OrdinalIgnoreCase);
                     units.Add(new ScriptUnit(DbObjectKind.UserDefinedType, pair.Value.QualifiedName, DiffStatus.OnlyInTarget,
@@ -688,11 +691,11 @@ namespace SchemaComparison.Engine
 
             foreach (KeyValuePair<string, ModuleModel> pair in target.Triggers)
             {
-                if (source.Triggers.ContainsKey(pair.Key)) continue;
+                if (source.Triggers.ContainsKey(pair.Key) || _options.IsExcluded(pair.Value.Schema, pair.Value.QualifiedName)) continue;
 
                 // DROP TRIGGER needs the owning table, which the model only offers inside the
                 // definition text.
-                string table = ExtractTriggerTable(pair.Value.Definition);
+                string table = ExtractTriggerTable(pair.Value.Definition, pair.Value.Schema);
                 string dropSql = table != null
                     ? "DROP TRIGGER IF EXISTS " + Quote(pair.Value.Name) + " ON " + table + ";"
                     : "-- SKIPPED: could not determine the owning table for trigger " + pair.Value.QualifiedName + "; drop it manually.";
@@ -704,17 +707,20 @@ namespace SchemaComparison.Engine
         /// Reads the schema-qualified table from the "... ON schema.table ..." part of a
         /// trigger definition, for use in its DROP TRIGGER statement.
         /// </summary>
-        private static string ExtractTriggerTable(string triggerDef)
+        private static string ExtractTriggerTable(string triggerDef, string schema)
         {
             if (string.IsNullOrEmpty(triggerDef)) return null;
-            // Captures the first "ON schema.table" pair, with bare or double-quoted identifiers
-            // kept exactly as written. For example, "... AFTER INSERT ON public.orders FOR EACH
-            // ROW ..." yields public.orders. An unqualified table name does not match, and the
-            // trigger drop is then emitted as a SKIPPED comment.
-            Match m = Regex.Match(triggerDef, @"\bON\s+((?:""[^""]+""|[\w]+)\.(?:""[^""]+""|[\w]+))", RegexOptions.IgnoreCase);
+            // Captures the first "ON [schema.]table", with bare or double-quoted identifiers kept
+            // exactly as written. For example, "... AFTER INSERT ON public.orders FOR EACH ROW ..."
+            // yields public.orders. pg_get_triggerdef(oid, true) leaves out the schema of a table on
+            // the search_path ("... ON orders ..."); a trigger lives in its table's schema, so that
+            // schema is put in front: "public".orders.
+            Match m = Regex.Match(triggerDef, @"\bON\s+((?:""[^""]+""|[\w]+)\.)?(""[^""]+""|[\w]+)", RegexOptions.IgnoreCase);
             if (!m.Success) return null;
-            return m.Groups[1].Value;
+            if (m.Groups[1].Success) return m.Groups[1].Value + m.Groups[2].Value;
+            return string.IsNullOrEmpty(schema) ? m.Groups[2].Value : Quote(schema) + "." + m.Groups[2].Value;
         }
+
 
         private bool DefinitionDiffers(ModuleModel a, ModuleModel b)
         {
