@@ -93,13 +93,13 @@ namespace DatabaseManager.Bi
             var sb = new StringBuilder();
             if (kind == sqlp_bi_EngineKind.MySql)
             {
-                sb.Append("Server=").Append(c.Host).Append(';');
-                // Values are appended as stored. Ports default to 3306, 5432 or 1521 when Port is
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Server", c.Host); sb.Append(';');
+                // Values are quoted as needed. Ports default to 3306, 5432 or 1521 when Port is
                 // null.
                 sb.Append("Port=").Append(c.Port.HasValue ? c.Port.Value : 3306).Append(';');
-                sb.Append("Uid=").Append(c.Username).Append(';');
-                sb.Append("Pwd=").Append(c.Password).Append(';');
-                if (!string.IsNullOrEmpty(db)) sb.Append("Database=").Append(db).Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Uid", c.Username); sb.Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Pwd", c.Password); sb.Append(';');
+                if (!string.IsNullOrEmpty(db)) { DbConnectionStringBuilder.AppendKeyValuePair(sb, "Database", db); sb.Append(';'); }
                 sb.Append("SslMode=").Append(c.UseEncryption ? "Required" : "None").Append(';');
                 sb.Append("AllowPublicKeyRetrieval=True;");
                 sb.Append("Connection Timeout=15;");
@@ -107,12 +107,12 @@ namespace DatabaseManager.Bi
             }
             else if (kind == sqlp_bi_EngineKind.Postgres)
             {
-                sb.Append("Host=").Append(c.Host).Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Host", c.Host); sb.Append(';');
                 sb.Append("Port=").Append(c.Port.HasValue ? c.Port.Value : 5432).Append(';');
-                sb.Append("Username=").Append(c.Username).Append(';');
-                sb.Append("Password=").Append(c.Password).Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Username", c.Username); sb.Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", c.Password); sb.Append(';');
                 // Postgres always gets a database name, so an empty one becomes postgres.
-                sb.Append("Database=").Append(string.IsNullOrEmpty(db) ? "postgres" : db).Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Database", string.IsNullOrEmpty(db) ? "postgres" : db); sb.Append(';');
                 sb.Append("Timeout=15;");
                 sb.Append("Maximum Pool Size=").Append(sqlp_bi_Config.MaxPoolSize).Append(';');
                 if (c.UseEncryption) sb.Append("SSL Mode=Require;");
@@ -123,8 +123,8 @@ namespace DatabaseManager.Bi
                 // Oracle connects by service name, with db placed inside the connect descriptor.
                 string desc = "(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=" + c.Host + ")(PORT=" + port + "))(CONNECT_DATA=(SERVICE_NAME=" + db + ")))";
                 sb.Append("Data Source=").Append(desc).Append(';');
-                sb.Append("User Id=").Append(c.Username).Append(';');
-                sb.Append("Password=").Append(c.Password).Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "User Id", c.Username); sb.Append(';');
+                DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", c.Password); sb.Append(';');
                 sb.Append("Connection Timeout=15;");
                 sb.Append("Max Pool Size=").Append(sqlp_bi_Config.MaxPoolSize).Append(';');
             }
