@@ -181,7 +181,7 @@ namespace DatabaseManager.Bi
                     "LEFT JOIN dbo.sqlp_bi_Folders fo ON fo.FolderId=d.FolderId " +
                     "LEFT JOIN dbo.sqlp_bi_Permissions p ON p.DashboardId=d.DashboardId AND p.GrantedAppUserId=@u " +
                     "LEFT JOIN dbo.sqlp_bi_FolderPermissions fp ON fp.FolderId=d.FolderId AND fp.AppUserGuid=@guid " +
-                    (IsAdminUser ? "" : "WHERE d.OwnerAppUserId=@u OR p.GrantedAppUserId=@u OR fp.CanView=1 ") +
+                    (IsAdminUser ? "" : "WHERE d.OwnerAppUserId=@u OR p.GrantedAppUserId=@u OR fp.CanView=1 OR fp.CanWrite=1 OR fp.CanDelete=1 ") +
                     "ORDER BY d.ModifiedUtc DESC";
                 cmd.Parameters.Add(new SqlParameter("@u", SqlDbType.Int) { Value = userId });
                 cmd.Parameters.Add(new SqlParameter("@guid", SqlDbType.NVarChar, 50) { Value = sqlp_bi_FolderPermStore.Norm(UserGuid) });
