@@ -174,7 +174,7 @@ namespace DatabaseManager.Bi
 
             // DECLARE @a INT = 1, @b INT = 2;   captures every @name on the DECLARE line
             foreach (Match stmt in Regex.Matches(sql, @"\bDECLARE\b[^;\r\n]*", RegexOptions.IgnoreCase))
-                foreach (Match v in Regex.Matches(stmt.Value, @"@([A-Za-z_][A-Za-z0-9_]*)"))
+                foreach (Match v in Regex.Matches(stmt.Value, @"(?:\bDECLARE\s+|,\s*)@([A-Za-z_][A-Za-z0-9_]*)(?=\s+[A-Za-z])", RegexOptions.IgnoreCase))
                     set.Add(v.Groups[1].Value);
 
             // SET @a = ... assigns a local; on a variable that was never declared, that assignment IS
@@ -257,6 +257,14 @@ namespace DatabaseManager.Bi
                 if (c == '@')
                 {
                     // @@ERROR, @@ROWCOUNT, @@SPID: a system function. Must NOT be treated as a parameter.
+                    if (n2 == '@')
+                    {
+                        int k = i + 2;
+                        while (k < n && (char.IsLetterOrDigit(sql[k]) || sql[k] == '_')) k++;
+                        b.Append(sql, i, k - i);
+                        i = k;
+                        continue;
+                    }
                     if (i + 1 < n && char.IsLetter(n2) || (i + 1 < n && n2 == '_'))
                     {
                         int j = i + 1;
