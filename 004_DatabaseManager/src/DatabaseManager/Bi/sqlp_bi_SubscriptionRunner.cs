@@ -242,10 +242,10 @@ namespace DatabaseManager.Bi {
 			sb.Append("<div style=\"background:#ffffff;border:1px solid ").Append(C_LINE).Append(";border-top:0;border-radius:0 0 8px 8px;padding:18px 20px;\">");
 
 			if (!string.IsNullOrWhiteSpace(sub.MessageBody)) {
-				// Escaping comes first so that the <br/> added afterwards stays markup and is not
-				// turned into text.
+				// Tokens are substituted and the result escaped before the <br/> is added, so the
+				// <br/> stays markup and is not turned into text.
 				sb.Append("<p style=\"margin:0 0 14px;line-height:1.5;\">")
-				  .Append(Substitute(Esc(sub.MessageBody), sub, totalRows).Replace("\n", "<br/>"))
+				  .Append(Esc(Substitute(sub.MessageBody, sub, totalRows)).Replace("\n", "<br/>"))
 				  .Append("</p>");
 			}
 			if (!string.IsNullOrEmpty(attachment)) {
