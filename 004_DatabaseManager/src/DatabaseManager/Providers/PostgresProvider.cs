@@ -26,8 +26,8 @@ namespace DatabaseManager.Providers
             sb.Append("Host=").Append(_info.Host).Append(';');
             // Falls back to PostgreSQL's standard port 5432 when none is configured.
             sb.Append("Port=").Append(_info.Port.HasValue ? _info.Port.Value : 5432).Append(';');
-            sb.Append("Username=").Append(_info.Username).Append(';');
-            sb.Append("Password=").Append(_info.Password).Append(';');
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Username", _info.Username ?? ""); sb.Append(';');
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", _info.Password ?? ""); sb.Append(';');
             sb.Append("Database=").Append(db).Append(';');
             sb.Append("Timeout=15;");
             sb.Append("Maximum Pool Size=").Append(DbTuning.MaxPoolSize).Append(';');
@@ -99,7 +99,7 @@ namespace DatabaseManager.Providers
                         // view does not exist. That error reaches the outer catch and comes back
                         // as a "-- " comment.
                         cmd.CommandText = "SELECT pg_get_viewdef(@o::regclass, true)";
-                        AddParam(cmd, "@o", objectName);
+                        AddParam(cmd, "@o", QuoteIdent(schema) + "." + QuoteIdent(name));
                         object v = cmd.ExecuteScalar();
                         return "CREATE OR REPLACE VIEW " + objectName + " AS\n" + (v == null ? "" : v.ToString());
                     }
@@ -133,7 +133,7 @@ namespace DatabaseManager.Providers
                 }
                 // Tables: complete DDL (columns, defaults, keys, indexes) via pg_*
                 // catalogs — reconstructing from columns alone drops the primary key.
-                string reg = objectName.Contains(".") ? objectName : (schema + "." + name);
+                string reg = QuoteIdent(schema) + "." + QuoteIdent(name);
                 // Any failure in the full reconstruction falls back to a column-only script that
                 // has no keys, defaults or indexes.
                 try { return BuildFullTableDdl(databaseName, reg); }
@@ -148,6 +148,11 @@ namespace DatabaseManager.Providers
                 }
             }
             catch (Exception ex) { return "-- " + ex.Message; }
+        }
+
+        private static string QuoteIdent(string s)
+        {
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>Reconstructs a complete, executable CREATE TABLE (columns with
