@@ -92,9 +92,9 @@ namespace MySQLBackupWebApp
                 // is noticed.
                 if (info == null) { LogAndMail(recipients, dashName, dashboardId, "The target connection could not be loaded.", true); return; }
 
-                // ReadLayout always yields a cap from 1 to 5000, so the query fetches at most as
-                // many rows as the table may show. rows counts fetched rows only.
-                QueryResult res = ProviderFactory.GetProvider(info).ExecuteQuery(dbName, query, rawCap > 0 ? rawCap : 5000);
+                // The query fetches every row so the threshold and the Rows figure use the true
+                // count. BuildHtml limits the table to rawCap rows.
+                QueryResult res = ProviderFactory.GetProvider(info).ExecuteQuery(dbName, query, int.MaxValue);
                 DataTable data = res != null ? res.Data : null;
                 int rows = data == null ? 0 : data.Rows.Count;
 
