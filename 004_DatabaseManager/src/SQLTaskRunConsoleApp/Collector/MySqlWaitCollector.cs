@@ -133,6 +133,7 @@ LEFT JOIN performance_schema.events_waits_current w
 WHERE t.PROCESSLIST_ID IS NOT NULL
   AND t.TYPE = 'FOREGROUND'
   AND s.SQL_TEXT IS NOT NULL
+  AND s.END_EVENT_ID IS NULL
   AND t.PROCESSLIST_ID <> CONNECTION_ID();";
 
             using (var cmd = new MySqlCommand(sql, cn))
