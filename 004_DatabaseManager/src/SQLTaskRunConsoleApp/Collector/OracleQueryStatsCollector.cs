@@ -41,14 +41,15 @@ namespace SQLTaskRunConsoleApp.Collector
                     cn.Open();
 
                     const string sql = @"
-SELECT sql_id, executions, elapsed_time, cpu_time, buffer_gets, disk_reads, rows_processed
+SELECT sql_id, SUM(executions), SUM(elapsed_time), SUM(cpu_time), SUM(buffer_gets), SUM(disk_reads), SUM(rows_processed)
 FROM   v$sqlstats s
 WHERE  executions > 0
    AND sql_id IS NOT NULL
    AND NOT EXISTS (
          SELECT 1 FROM v$sql q
          WHERE q.sql_id = s.sql_id AND q.parsing_schema_name = 'SYS'
-       )";
+       )
+GROUP BY sql_id";
 
                     using (var cmd = new OracleCommand(sql, cn))
                     {
