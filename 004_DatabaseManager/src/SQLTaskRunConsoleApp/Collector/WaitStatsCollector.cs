@@ -82,7 +82,18 @@ namespace SQLTaskRunConsoleApp.Collector
                 + $"WaitAnalysis_Data_Pull_Error_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
 
             // One pass at a time per server; an overlapping fire just exits.
-            if (!TryAcquireLease(serverId))
+            bool leased;
+            try
+            {
+                leased = TryAcquireLease(serverId);
+            }
+            catch (Exception ex)
+            {
+                LogWriter.LogWrite($"\r{DateTime.Now}" +
+                    $"Error: SQL Server Wait Analysis Monitor Error {ex.Message}", errorFile);
+                return -2;
+            }
+            if (!leased)
                 return -1;
 
             try
