@@ -108,6 +108,15 @@ namespace SQLTaskRunConsoleApp.Shared
             return string.IsNullOrEmpty(EncryptedPassword) ? "" : CryptoHelper.Decrypt(EncryptedPassword);
         }
 
+        private static string QuoteConnValue(string value)
+        {
+            value = value ?? "";
+            // A plain value stays bare; one with ; ' " = or edge spaces is double-quoted, "" inside.
+            if (value.IndexOfAny(new[] { ';', '\'', '"', '=' }) < 0 && value.Trim() == value)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
         private int PortOr(int fallback)
         {
             return (Port.HasValue && Port.Value > 0) ? Port.Value : fallback;
@@ -125,7 +134,7 @@ namespace SQLTaskRunConsoleApp.Shared
                 : (string.IsNullOrEmpty(DefaultDatabase) ? "postgres" : DefaultDatabase);
             return string.Format(
                 "Host={0};Port={1};Database={2};Username={3};Password={4};Timeout={5};CommandTimeout={5};{6}Pooling=true;",
-                HostName, PortOr(5432), db, LoginName, DecryptPassword(), timeoutSeconds,
+                HostName, PortOr(5432), db, LoginName, QuoteConnValue(DecryptPassword()), timeoutSeconds,
                 PostgresSslClause(SslMode));
         }
 
@@ -149,7 +158,7 @@ namespace SQLTaskRunConsoleApp.Shared
             string db = string.IsNullOrEmpty(DefaultDatabase) ? "information_schema" : DefaultDatabase;
             return string.Format(
                 "Server={0};Port={1};Database={2};Uid={3};Pwd={4};Connection Timeout={5};{6}AllowPublicKeyRetrieval=true;Pooling=true;",
-                HostName, PortOr(3306), db, LoginName, DecryptPassword(), timeoutSeconds, MySqlSslClause(SslMode));
+                HostName, PortOr(3306), db, LoginName, QuoteConnValue(DecryptPassword()), timeoutSeconds, MySqlSslClause(SslMode));
         }
 
         /// <summary>
@@ -170,7 +179,7 @@ namespace SQLTaskRunConsoleApp.Shared
         {
             string ds = BuildOracleDataSource();
             return string.Format("User Id={0};Password={1};Data Source={2};Connection Timeout={3};",
-                LoginName, DecryptPassword(), ds, timeoutSeconds);
+                LoginName, QuoteConnValue(DecryptPassword()), ds, timeoutSeconds);
         }
 
         /// <summary>
