@@ -40,9 +40,10 @@ namespace SQLTaskRunConsoleApp.Collector
                     if (!ExtensionPresent(pg)) return 0;
                     string timeCol = TimeColumn(pg);
                     using (NpgsqlCommand cmd = new NpgsqlCommand(
-                        "SELECT queryid, calls, " + timeCol + " AS total_time, rows, " +
-                        "       shared_blks_read, shared_blks_hit " +
-                        "FROM pg_stat_statements WHERE calls > 0 AND queryid IS NOT NULL", pg))
+                        "SELECT queryid, SUM(calls), SUM(" + timeCol + ") AS total_time, SUM(rows), " +
+                        "       SUM(shared_blks_read), SUM(shared_blks_hit) " +
+                        "FROM pg_stat_statements WHERE calls > 0 AND queryid IS NOT NULL GROUP BY queryid", pg))
+
                     {
                         cmd.CommandTimeout = 10;
                         using (NpgsqlDataReader r = cmd.ExecuteReader())
