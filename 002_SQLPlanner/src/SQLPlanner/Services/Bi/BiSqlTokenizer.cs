@@ -26,7 +26,8 @@ public static class BiSqlTokenizer
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (string.IsNullOrEmpty(sql)) return set;
         foreach (Match stmt in Regex.Matches(sql, @"\bDECLARE\b[^;\r\n]*", RegexOptions.IgnoreCase))
-            foreach (Match v in Regex.Matches(stmt.Value, @"@([A-Za-z_][A-Za-z0-9_]*)"))
+            foreach (Match v in Regex.Matches(stmt.Value, @"(?:\bDECLARE\s+|,\s*)@([A-Za-z_][A-Za-z0-9_]*)(?=\s+[A-Za-z])", RegexOptions.IgnoreCase))
+
                 set.Add(v.Groups[1].Value);
         foreach (Match a in Regex.Matches(sql, @"\bSET\s+@([A-Za-z_][A-Za-z0-9_]*)\s*=", RegexOptions.IgnoreCase))
             set.Add(a.Groups[1].Value);
