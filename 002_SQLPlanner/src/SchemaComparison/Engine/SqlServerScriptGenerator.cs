@@ -416,14 +416,14 @@ namespace SchemaComparison.Engine
 
         /// <summary>
         /// Drops go from dependents to the objects they use: triggers, procedures, views,
-        /// functions, synonyms, sequences, then tables. None of these loops consults IsExcluded.
+        /// functions, synonyms, sequences, then tables. Objects excluded by IsExcluded are not dropped.
         /// </summary>
         private void AddDropUnits(SchemaModel source, SchemaModel target, List<ScriptUnit> units)
         {
             // Triggers / programmable objects first
             foreach (var kv in target.Triggers)
             {
-                if (source.Triggers.ContainsKey(kv.Key)) continue;
+                if (source.Triggers.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 // Statements here use "\r\n" line breaks, whereas index and key text built
                 // elsewhere uses Environment.NewLine.
                 string sql = "/* Drop trigger " + kv.Value.QualifiedName + " */\r\n" +
@@ -433,7 +433,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Procedures)
             {
-                if (source.Procedures.ContainsKey(kv.Key)) continue;
+                if (source.Procedures.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 string sql = "/* Drop procedure " + kv.Value.QualifiedName + " */\r\n" +
                              (_options.UseGuardedDdl ? "IF OBJECT_ID(N'" + Esc(kv.Value.Schema) + "." + Esc(kv.Value.Name) + "') IS NOT NULL\r\n    " : "") +
                              "DROP PROCEDURE " + Bracket(kv.Value.Schema) + "." + Bracket(kv.Value.Name) + ";\r\nGO";
@@ -441,7 +441,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Views)
             {
-                if (source.Views.ContainsKey(kv.Key)) continue;
+                if (source.Views.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 string sql = "/* Drop view " + kv.Value.QualifiedName + " */\r\n" +
                              (_options.UseGuardedDdl ? "IF OBJECT_ID(N'" + Esc(kv.Value.Schema) + "." + Esc(kv.Value.Name) + "') IS NOT NULL\r\n    " : "") +
                              "DROP VIEW " + Bracket(kv.Value.Schema) + "." + Bracket(kv.Value.Name) + ";\r\nGO";
@@ -449,7 +449,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Functions)
             {
-                if (source.Functions.ContainsKey(kv.Key)) continue;
+                if (source.Functions.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 string sql = "/* Drop function " + kv.Value.QualifiedName + " */\r\n" +
                              (_options.UseGuardedDdl ? "IF OBJECT_ID(N'" + Esc(kv.Value.Schema) + "." + Esc(kv.Value.Name) + "') IS NOT NULL\r\n    " : "") +
                              "DROP FUNCTION " + Bracket(kv.Value.Schema) + "." + Bracket(kv.Value.Name) + ";\r\nGO";
@@ -457,7 +457,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Synonyms)
             {
-                if (source.Synonyms.ContainsKey(kv.Key)) continue;
+                if (source.Synonyms.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 string sql = "/* Drop synonym " + kv.Value.QualifiedName + " */\r\n" +
                              (_options.UseGuardedDdl ? "IF OBJECT_ID(N'" + Esc(kv.Value.Schema) + "." + Esc(kv.Value.Name) + "') IS NOT NULL\r\n    " : "") +
                              "DROP SYNONYM " + Bracket(kv.Value.Schema) + "." + Bracket(kv.Value.Name) + ";\r\nGO";
@@ -465,7 +465,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Sequences)
             {
-                if (source.Sequences.ContainsKey(kv.Key)) continue;
+                if (source.Sequences.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 string sql = "/* Drop sequence " + kv.Value.QualifiedName + " */\r\n" +
                              (_options.UseGuardedDdl ? "IF OBJECT_ID(N'" + Esc(kv.Value.Schema) + "." + Esc(kv.Value.Name) + "') IS NOT NULL\r\n    " : "") +
                              "DROP SEQUENCE " + Bracket(kv.Value.Schema) + "." + Bracket(kv.Value.Name) + ";\r\nGO";
@@ -473,7 +473,7 @@ namespace SchemaComparison.Engine
             }
             foreach (var kv in target.Tables)
             {
-                if (source.Tables.ContainsKey(kv.Key)) continue;
+                if (source.Tables.ContainsKey(kv.Key) || _options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName)) continue;
                 var tt = kv.Value;
                 var sb = new StringBuilder();
                 sb.AppendLine("/* Drop table " + tt.QualifiedName + " */");
@@ -1070,10 +1070,9 @@ namespace SchemaComparison.Engine
         {
             var sb = new StringBuilder();
             sb.Append("ALTER SEQUENCE " + Bracket(s.Schema) + "." + Bracket(s.Name));
-            // RESTART WITH resets the sequence's current value to the source start value, so every
-            // altered sequence starts counting again from there rather than keeping its current
-            // position on the target.
-            if (!string.IsNullOrEmpty(s.StartValue)) sb.Append(" RESTART WITH " + s.StartValue);
+            // No RESTART: the target keeps its current value, so new keys do not collide with
+            // existing rows.
+
             if (!string.IsNullOrEmpty(s.Increment)) sb.Append(" INCREMENT BY " + s.Increment);
             if (!string.IsNullOrEmpty(s.MinValue)) sb.Append(" MINVALUE " + s.MinValue);
             if (!string.IsNullOrEmpty(s.MaxValue)) sb.Append(" MAXVALUE " + s.MaxValue);
