@@ -27,7 +27,9 @@ namespace DatabaseManager.Providers
             // 3306 is MySQL's default port.
             b.Append("Port=").Append(_info.Port.HasValue ? _info.Port.Value : 3306).Append(';');
             b.Append("User ID=").Append(_info.Username).Append(';');
-            b.Append("Password=").Append(_info.Password).Append(';');
+            DbConnectionStringBuilder.AppendKeyValuePair(b, "Password", _info.Password ?? "");
+            b.Append(';');
+
             if (!string.IsNullOrEmpty(db)) b.Append("Database=").Append(db).Append(';');
             b.Append("Connection Timeout=15;");
             b.Append("Maximum Pool Size=").Append(DbTuning.MaxPoolSize).Append(';');
