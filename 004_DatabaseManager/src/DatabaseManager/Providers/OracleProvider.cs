@@ -30,8 +30,11 @@ namespace DatabaseManager.Providers
             string ds =
                 "(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=" + _info.Host + ")(PORT=" + port + "))" +
                 "(CONNECT_DATA=(SERVICE_NAME=" + svc + ")))";
-            return "Data Source=" + ds + ";User Id=" + _info.Username + ";Password=" + _info.Password +
+            var pwd = new System.Text.StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(pwd, "Password", _info.Password ?? "");
+            return "Data Source=" + ds + ";User Id=" + _info.Username + ";" + pwd +
                    ";Connection Timeout=15;Max Pool Size=" + DbTuning.MaxPoolSize + ";";
+
         }
 
         /// <summary>
