@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -226,9 +227,10 @@ namespace SQLPlanner.Tests
     [Collection("repository")]
     public class BiShareExportTests
     {
+        private readonly RepositoryDatabase _db;
         private readonly WebApp _app;
 
-        public BiShareExportTests(RepositoryDatabase db) { _app = new WebApp(db); }
+        public BiShareExportTests(RepositoryDatabase db) { _db = db; _app = new WebApp(db); }
 
         private static Task<JsonElement> Api(HttpClient client, string action, object body) => BiSubscriptionScheduleTests.Api(client, action, body);
 
@@ -263,5 +265,40 @@ namespace SQLPlanner.Tests
             Assert.Contains("Bolts", await csv.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.Forbidden, (await Export(false, "xlsx")).StatusCode);
         }
+
+        [Fact]
+        public async Task ReportEditor_DeletesNeitherAnotherReportsWidget_NorASharedConnection()
+        {
+            var admin = await _app.SignedIn("/Settings/Index");
+            var connectionId = (await Api(admin, "bi.conn.save", new
+            {
+                name = "pg-shared-" + Guid.NewGuid().ToString("N"), technology = "PostgreSQL", host = "127.0.0.1", port = 5432,
+                defaultDatabase = "postgres", authMode = "Sql", username = "postgres", password = "postgres",
+            })).GetProperty
+("connectionId").GetInt64();
+            var otherReport = (await Api(admin, "bi.dashboard.save", new
+            {
+                dashboardId = 0, title = "Admin's report", connectionId,
+                widgets = new[] { new { widgetId = 0, widgetType = "table", title = "T", queryText = "SELECT 1", connectionId, sortOrder = 0 } },
+            })).GetProperty("dashboardId").GetInt32();
+            var widgetId = _db.Execute("SELECT WidgetId FROM dbo.sqlp_bi_Widgets WHERE DashboardId = @d", ("@d", otherReport));
+            await admin.PostAsJsonAsync("/Settings/CreateUser", new { UserId = "bi-editor", Password = "Editor#2026", Email = "editor@example.com", IsAdmin = false, ServerJobIds = Array.Empty<string>() });
+            var editor = _app.Client();
+            await WebApp.SignIn(editor, "bi-editor", "Editor#2026");
+            var ownReport = (await Api(editor, "bi.dashboard.save", new { dashboardId = 0, title = "Editor's report", connectionId })).GetProperty("dashboardId").GetInt32();
+
+            async Task<HttpStatusCode> Call(string action, object body)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "/Bi/Api") { Content = JsonContent.Create(body) };
+                request.Headers.Add("X-Ajax-Action", action);
+                return (await editor.SendAsync(request)).StatusCode;
+            }
+
+            Assert.Equal(HttpStatusCode.Forbidden, await Call("bi.widget.delete", new { dashboardId = ownReport, widgetId }));
+            Assert.Equal(HttpStatusCode.Forbidden, await Call("bi.conn.delete", new { connectionId }));
+            Assert.Equal(1, Convert.ToInt32(_db.Execute("SELECT COUNT(*) FROM dbo.sqlp_bi_Widgets WHERE DashboardId = @d", ("@d", otherReport))));
+            Assert.Equal(1, Convert.ToInt32(_db.Execute("SELECT COUNT(*) FROM dbo.sqlp_bi_Connections WHERE ConnectionId = @c", ("@c", connectionId))));
+        }
+
     }
 }

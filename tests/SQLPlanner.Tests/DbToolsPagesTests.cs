@@ -113,6 +113,32 @@ namespace SQLPlanner.Tests
             }
         }
 
+        [Fact]
+        public void PostgreSqlSchema_ReadsAnIndexWithIncludedColumns_AndTheSameTriggerNameOnTwoTables()
+        {
+            var db = "sc_read_" + Guid.NewGuid().ToString("N")[..8];
+            Pg("postgres", $"CREATE DATABASE {db}");
+            try
+            {
+                Pg(db, "CREATE TABLE a (id int, v int); CREATE TABLE b (id int); CREATE INDEX ix_a ON a (id) INCLUDE (v); " +
+                       "CREATE FUNCTION touch() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN RETURN NEW; END $$; " +
+                       "CREATE TRIGGER set_upd BEFORE UPDATE ON a FOR EACH ROW EXECUTE FUNCTION touch(); CREATE TRIGGER set_upd BEFORE UPDATE ON b FOR EACH ROW EXECUTE FUNCTION touch();");
+
+                var model = new SchemaComparison.Engine.PostgreSqlSchemaProvider().ReadSchema(new SchemaComparison.Engine.ConnectionInfo
+                    { Platform = SchemaComparison.Engine.DbPlatform.PostgreSql, Server = "127.0.0.1", Port = 5432, Database = db, UserName = "postgres", Password = "postgres" },
+                    new SchemaComparison.Engine.ComparisonOptions());
+
+                Assert.Single(model.Tables["public.a"].Indexes);
+                Assert.Equal(2, model.Triggers.Count);
+            }
+            finally
+            {
+                NpgsqlConnection.ClearAllPools();
+                Pg("postgres", $"DROP DATABASE IF EXISTS {db} WITH (FORCE)");
+            }
+        }
+
+
         private static async Task<string> Post(HttpClient client, string action, HttpContent content)
         {
             var response = await client.PostAsync("/SchemaCompare/" + action, content);

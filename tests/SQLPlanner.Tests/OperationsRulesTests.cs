@@ -144,7 +144,13 @@ namespace SQLPlanner.Tests
                 "• Lock Mode: X" + nl +
                 "• SPID: 55",
                 DelimitedTextFormatter.FormatFull(Deadlock));
+            // a long run of markers that no closing star ends
+            var formatted = Task.Run(() => DelimitedTextFormatter.FormatFull("*" + string.Concat(Enumerable.Repeat("|-", 30)) + " x *|-| y"));
+            Assert.True(formatted.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("x" + nl + "y", formatted.Result);
+
         }
+
 
         [Fact]
         public void FormatCompact_WithoutAnObject_KeepsThreeEntriesCappedAtFiftyChars()

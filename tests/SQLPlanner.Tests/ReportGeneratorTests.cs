@@ -15,7 +15,7 @@ namespace SQLPlanner.Tests
 
         public ReportGeneratorTests(RepositoryDatabase db) { _db = db; }
 
-        private long Dashboard(string recipient, int minRows)
+        private long Dashboard(string recipient, int minRows, int rawCap = 100)
         {
             using (var pg = new NpgsqlConnection(Postgres))
             {
@@ -30,8 +30,8 @@ namespace SQLPlanner.Tests
                 ("@p", CryptoEngine.Encrypt("postgres", RepositoryDatabase.CryptoKey))));
             var id = Convert.ToInt64(_db.Execute(
                 "INSERT INTO DbManager_Dashboards (AppUserId, Name, ServerId, DbName, QueryText, LayoutJson, CreatedOn) " +
-                "VALUES ('u1', 'Sales by region', @s, 'postgres', 'SELECT region, amount FROM report_sales ORDER BY amount DESC', '{\"rawOn\":true,\"rawCap\":100}', GETUTCDATE()); SELECT SCOPE_IDENTITY()",
-                ("@s", serverId)));
+                "VALUES ('u1', 'Sales by region', @s, 'postgres', 'SELECT region, amount FROM report_sales ORDER BY amount DESC', @l, GETUTCDATE()); SELECT SCOPE_IDENTITY()",
+                ("@s", serverId), ("@l", "{\"rawOn\":true,\"rawCap\":" + rawCap + "}")));
             _db.Execute("INSERT INTO DbManager_ScheduledReports (DashboardId, Recipients, EmailSubject, IncludeData, MinRows) VALUES (@d, @r, '{dashboard}: {rows} rows', 1, @m)",
                 ("@d", id), ("@r", recipient), ("@m", minRows));
             return id;
@@ -64,5 +64,18 @@ namespace SQLPlanner.Tests
             Assert.Empty(_db.Mail.To("skip@example.test"));
             Assert.Equal("SKIPPED", _db.Execute("SELECT Status FROM DbManager_ReportLog WHERE DashboardId = @d", ("@d", id)));
         }
+
+        [Fact]
+        public async Task Report_CountsTheRowsPastTheTableCap()
+        {
+            var id = Dashboard("capped@example.test", 2, rawCap: 2);
+
+            await ReportRunner.GenerateAsync(_db.ConnectionString, RepositoryDatabase.CryptoKey, id, null);
+
+            var mail = Assert.Single(_db.Mail.To("capped@example.test"));
+            Assert.Equal("Sales by region: 3 rows", mail.Subject);
+            Assert.Contains("Showing the first 2 of 3 rows.", mail.HtmlBody);
+        }
+
     }
 }

@@ -30,7 +30,16 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public void Advisories_PassArithmeticAndRowSourceFunctions_AndFindADeleteAfterAnotherStatement()
+        {
+            Assert.Empty(SqlRewriteEngine.Analyze("SET @n = @n + 1", "SqlServer").Advisories);
+            Assert.DoesNotContain(SqlRewriteEngine.Analyze("SELECT o.Id FROM dbo.fn_GetOrders(@c) o", "SqlServer").Advisories, a => a.Id == "SCALAR-UDF");
+            Assert.Contains(SqlRewriteEngine.Analyze("SELECT 1; DELETE FROM dbo.Orders", "SqlServer").Advisories, a => a.Id == "UPDATE-NO-WHERE");
+        }
+
+        [Fact]
         public void CountExistenceTest_BecomesExists()
+
         {
             var alt = Assert.Single(SqlRewriteEngine.Analyze("IF (SELECT COUNT(*) FROM dbo.Orders WHERE Status = 1) > 0 PRINT 'open'", "SqlServer").Alternates);
 

@@ -92,7 +92,11 @@ namespace SQLTaskRunConsoleApp.Tests
             Assert.Contains("Database=postgres;", cs);
             Assert.Contains("Password=pg#pw;", cs);
             Assert.Contains("SSL Mode=Disable;", cs);
+            // a password with a semicolon stays one value
+            s.EncryptedPassword = CryptoHelper.Encrypt("pg;pw");
+            Assert.Equal("pg;pw", new System.Data.Common.DbConnectionStringBuilder { ConnectionString = s.BuildPostgresConnectionString(10) }["Password"]);
         }
+
 
         [Fact]
         public void PlanAnalyzerFindsMissingIndexScanAndImplicitConversion()
