@@ -876,13 +876,13 @@ namespace SQLTaskRunConsoleApp
                                                                                     }
                                                                                     if (TestServer_EnableDisableCmdShell)
                                                                                     {
-                                                                                        using (SqlConnection TestSQLtargetserverconnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
+                                                                                        using (SqlConnection targetConnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
                                                                                         {
-                                                                                            using (SqlCommand primaryDisableCmd = new SqlCommand(CopyFileCommandOver, TestSQLtargetserverconnection))
+                                                                                            using (SqlCommand primaryDisableCmd = new SqlCommand(CopyFileCommandOver, targetConnection))
                                                                                             {
-                                                                                                if (TestSQLtargetserverconnection.State == ConnectionState.Closed)
+                                                                                                if (targetConnection.State == ConnectionState.Closed)
                                                                                                 {
-                                                                                                    TestSQLtargetserverconnection.Open();
+                                                                                                    targetConnection.Open();
                                                                                                 }
                                                                                                 primaryDisableCmd.CommandType = CommandType.Text;
                                                                                                 primaryDisableCmd.ExecuteNonQuery();
@@ -913,20 +913,20 @@ namespace SQLTaskRunConsoleApp
                                                                             executionSuccess = false;
 
                                                                             LogWriter.InsertLog_In_CE_JobLog(backup_session_uniqueId, CE_jobID, logFileNameWoPath,
-                                                                                System.Environment.NewLine + e.Message.ToString() + " , at " + System.DateTime.Now.ToString(),
+                                                                                System.Environment.NewLine + e.Message + " , at " + System.DateTime.Now.ToString(),
                                                                                 bkpStartTime, bkpEndTime, executionSuccess, "", "", logFileNameWithPath, "1", ConfiguredBackupSQLCommand);
                                                                             // Always try to clean up and disable xp_cmdshell, each step best-effort so one failure does not skip the rest
                                                                             try
                                                                             {
-                                                                                using (SqlConnection TestSQLtargetserverconnection = new SqlConnection(secondaryServerconnectionString))
+                                                                                using (SqlConnection targetConnection = new SqlConnection(secondaryServerconnectionString))
                                                                                 {
-                                                                                    using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommand3, TestSQLtargetserverconnection))
+                                                                                    using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommand3, targetConnection))
                                                                                     {
                                                                                         if (faultOnTestServer == true)
                                                                                         {
-                                                                                            if (TestSQLtargetserverconnection.State == ConnectionState.Closed)
+                                                                                            if (targetConnection.State == ConnectionState.Closed)
                                                                                             {
-                                                                                                TestSQLtargetserverconnection.Open();
+                                                                                                targetConnection.Open();
                                                                                             }
                                                                                             cleanupCmd.CommandType = CommandType.Text;
                                                                                             cleanupCmd.ExecuteNonQuery();
@@ -944,15 +944,15 @@ namespace SQLTaskRunConsoleApp
 
                                                                             try
                                                                             {
-                                                                                using (SqlConnection TestSQLtargetserverconnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
+                                                                                using (SqlConnection targetConnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
                                                                                 {
-                                                                                    using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommand4, TestSQLtargetserverconnection))
+                                                                                    using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommand4, targetConnection))
                                                                                     {
                                                                                         if (faultExecutetingBackupCopyTestServer == true)
                                                                                         {
-                                                                                            if (TestSQLtargetserverconnection.State == ConnectionState.Closed)
+                                                                                            if (targetConnection.State == ConnectionState.Closed)
                                                                                             {
-                                                                                                TestSQLtargetserverconnection.Open();
+                                                                                                targetConnection.Open();
                                                                                             }
                                                                                             cleanupCmd.CommandType = CommandType.Text;
                                                                                             cleanupCmd.ExecuteNonQuery();
@@ -972,13 +972,13 @@ namespace SQLTaskRunConsoleApp
                                                                             {
                                                                                 try
                                                                                 {
-                                                                                    using (SqlConnection TestSQLtargetserverconnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
+                                                                                    using (SqlConnection targetConnection = new SqlConnection(SQLServerconnectionString_PRIMARY))
                                                                                     {
-                                                                                        using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommandOver, TestSQLtargetserverconnection))
+                                                                                        using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommandOver, targetConnection))
                                                                                         {
-                                                                                            if (TestSQLtargetserverconnection.State == ConnectionState.Closed)
+                                                                                            if (targetConnection.State == ConnectionState.Closed)
                                                                                             {
-                                                                                                TestSQLtargetserverconnection.Open();
+                                                                                                targetConnection.Open();
                                                                                             }
                                                                                             cleanupCmd.CommandType = CommandType.Text;
                                                                                             cleanupCmd.ExecuteNonQuery();
@@ -1001,13 +1001,13 @@ namespace SQLTaskRunConsoleApp
                                                                             {
                                                                                 try
                                                                                 {
-                                                                                    using (SqlConnection TestSQLtargetserverconnection = new SqlConnection(secondaryServerconnectionString))
+                                                                                    using (SqlConnection targetConnection = new SqlConnection(secondaryServerconnectionString))
                                                                                     {
-                                                                                        using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommandOver, TestSQLtargetserverconnection))
+                                                                                        using (SqlCommand cleanupCmd = new SqlCommand(CopyFileCommandOver, targetConnection))
                                                                                         {
-                                                                                            if (TestSQLtargetserverconnection.State == ConnectionState.Closed)
+                                                                                            if (targetConnection.State == ConnectionState.Closed)
                                                                                             {
-                                                                                                TestSQLtargetserverconnection.Open();
+                                                                                                targetConnection.Open();
                                                                                             }
                                                                                             cleanupCmd.CommandType = CommandType.Text;
                                                                                             cleanupCmd.ExecuteNonQuery();
@@ -1016,9 +1016,9 @@ namespace SQLTaskRunConsoleApp
                                                                                             LogWriter.InsertLog_In_CE_JobLog(backup_session_uniqueId, CE_jobID, logFileNameWoPath,
                                                                                                 System.Environment.NewLine + "Disabled XP_CmdShell in Primary server",
                                                                                                 bkpStartTime, bkpEndTime, true, "", "", logFileNameWithPath, "1", "");
-                                                                                            if (TestSQLtargetserverconnection.State == ConnectionState.Open)
+                                                                                            if (targetConnection.State == ConnectionState.Open)
                                                                                             {
-                                                                                                TestSQLtargetserverconnection.Close();
+                                                                                                targetConnection.Close();
                                                                                             }
                                                                                         }
                                                                                     }
@@ -1097,31 +1097,31 @@ namespace SQLTaskRunConsoleApp
                                                             try
                                                             {
                                                                 int eventCount = EmailSentCounterValidation.EmailSentCounter(logFileNameWoPath, logFileNameWithPath);
-                                                                string emailSubjectBuildeSuccess = "";                                                            
+                                                                string subjectSeverityPrefix = "";                                                            
 
                                                                 #region Notifying depending upon notification configuration ,- this ensures if the send email oprion is with the job                                                                  | Major Block Step 3                                                                     
 
                                                                 if (NotifyConfigStatus == "FAIL")
-                                                                { emailSubjectBuildeSuccess = "CRITICAL - "; }
+                                                                { subjectSeverityPrefix = "CRITICAL - "; }
                                                                 else
-                                                                { emailSubjectBuildeSuccess = "INFO - "; }
+                                                                { subjectSeverityPrefix = "INFO - "; }
 
                                                                 if (eventCount < 10)
                                                                 {
                                                                     if (notifyConfigKey == 0 && NotifyConfigStatus == "FAIL")
                                                                     {
-                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, emailSubjectBuildeSuccess.ToString() + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
+                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, subjectSeverityPrefix + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
                                                                                 + NotifyConfigStatus, System.DateTime.Now.ToString() + " - " + NotifyConfigMsg + DBCCResult);
 
                                                                     }
                                                                     else if (notifyConfigKey == 1 && NotifyConfigStatus == "SUCCESS")
                                                                     {
-                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, emailSubjectBuildeSuccess.ToString() + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
+                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, subjectSeverityPrefix + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
                                                                                 + NotifyConfigStatus, System.DateTime.Now.ToString() + " - " + NotifyConfigMsg + DBCCResult);
                                                                     }
                                                                     else if (notifyConfigKey == 2)
                                                                     {
-                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, emailSubjectBuildeSuccess.ToString() + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
+                                                                        SendEmailToClient.SendEmail(NotifyConfigEmail, subjectSeverityPrefix + "Server - " + serverName.ToString() + ", Backup Job Name - " + jobName + " - ran status was - "
                                                                               + NotifyConfigStatus, System.DateTime.Now.ToString() + " - " + NotifyConfigMsg + DBCCResult);
                                                                     }
                                                                 }
@@ -1242,7 +1242,7 @@ namespace SQLTaskRunConsoleApp
                                     }
                                 }
 
-                                string PullDataOfServerErrror = "failed at executing while AlertMethods.PullDataOfServer , ";
+                                string failedStepMessage = "failed at executing while AlertMethods.PullDataOfServer , ";
                                 try
                                 {
                                     string Date_n_Time_NowForProceeding = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff",
@@ -1270,7 +1270,7 @@ namespace SQLTaskRunConsoleApp
                                     }
                                     LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed data collector for the alert, for the job name : " + jobName, logFileNameWithPath);
 
-                                    PullDataOfServerErrror = "failed at executing while AlertMethods.DetectCPUThreshold , ";
+                                    failedStepMessage = "failed at executing while AlertMethods.DetectCPUThreshold , ";
                                     AlertMethods.Globals.logFileName = logFileNameWoPath.ToString();
                                     AlertMethods.Globals.file_path = logFileNameWithPath.ToString();
 
@@ -1374,7 +1374,7 @@ namespace SQLTaskRunConsoleApp
                                         }
                                         LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Console Application has executed DetectCPUThreshold method , for the job name : " + jobName, logFileNameWithPath);
 
-                                        PullDataOfServerErrror = "failed at executing while AlertMethods.DetectRAMThreshold , ";
+                                        failedStepMessage = "failed at executing while AlertMethods.DetectRAMThreshold , ";
                                         try
                                         {
                                             AlertMethods.DetectRAMThreshold(Date_n_Time_NowForProceeding, jobID,
@@ -1388,20 +1388,20 @@ namespace SQLTaskRunConsoleApp
 
                                         LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed DetectRAMThreshold method , for the job name : " + jobName, logFileNameWithPath);
 
-                                        PullDataOfServerErrror = "failed at executing while AlertMethods.DetectMDFSizeThreshold , ";
+                                        failedStepMessage = "failed at executing while AlertMethods.DetectMDFSizeThreshold , ";
                                         try
                                         {
                                             AlertMethods.DetectMDFSizeThreshold(Date_n_Time_NowForProceeding, jobID,
                                                                        jobName.ToString(), logFileNameWithPath);
                                         }
-                                        catch (Exception alerMDFExc)
+                                        catch (Exception ex)
                                         {
                                             LogWriter.LogWrite("\r \nAlertMethods.DetectMDFSizeThreshold - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                + " , Failed to Execute, Error " + alerMDFExc.Message + "", logFileNameWithPath);
+                                                + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                         }
                                         LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed DetectMDFSizeThreshold method , for the job name : " + jobName, logFileNameWithPath);
 
-                                        PullDataOfServerErrror = "failed at executing while AlertMethods.DetectLDFSizeThreshold , ";
+                                        failedStepMessage = "failed at executing while AlertMethods.DetectLDFSizeThreshold , ";
                                         try
                                         {
                                             AlertMethods.DetectLDFSizeThreshold(Date_n_Time_NowForProceeding, jobID,
@@ -1460,10 +1460,10 @@ namespace SQLTaskRunConsoleApp
                                                 AlertMethods.Detect_BACKUP_FAILED(Date_n_Time_NowForProceeding, jobID, jobName.ToString(), logFileNameWithPath);                                            
                                                 LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_BACKUP_FAILED method , for the job name : " + jobName, logFileNameWithPath);
                                             }
-                                            catch (Exception alertBKPFlrdExc)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_BACKUP_FAILED - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + alertBKPFlrdExc.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }                                        
                                             
                                             try
@@ -1521,20 +1521,20 @@ namespace SQLTaskRunConsoleApp
                                                 AlertMethods.Detect_SQL_Server_Adit_Events(Date_n_Time_NowForProceeding, jobID, jobName.ToString(), logFileNameWithPath);
                                                 LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_SQL_Server_Adit_Events method , for the job name : " + jobName, logFileNameWithPath);
                                             }
-                                            catch (Exception detectFtrsAuditEvntsExc)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_SQL_Server_Adit_Events - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + detectFtrsAuditEvntsExc.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
                                             try
                                             {
                                                 AlertMethods.Detect_FATAL_ERROR(Date_n_Time_NowForProceeding, jobID, jobName.ToString(), logFileNameWithPath);
                                                 LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_FATAL_ERROR method , for the job name : " + jobName, logFileNameWithPath);
                                             }
-                                            catch (Exception detectFtrsFartalErrorExc)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_FATAL_ERROR - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + detectFtrsFartalErrorExc.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
                                             try
                                             {
@@ -1577,7 +1577,7 @@ namespace SQLTaskRunConsoleApp
                                             }
                                             LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_SQLServerFailover method , for the job name : " + jobName, logFileNameWithPath);
 
-                                            PullDataOfServerErrror = "failed at executing while AlertMethods.DetectDISKDRIVEThreshold , ";
+                                            failedStepMessage = "failed at executing while AlertMethods.DetectDISKDRIVEThreshold , ";
                                             try
                                             {
                                                 AlertMethods.DetectDISKDRIVEThreshold(Date_n_Time_NowForProceeding, jobID
@@ -1596,10 +1596,10 @@ namespace SQLTaskRunConsoleApp
                                                 AlertMethods.DetectAgentJobFailure(Date_n_Time_NowForProceeding, jobID,
                                                                    jobName.ToString(), logFileNameWithPath);
                                             }
-                                            catch (Exception alertBKPAgntJobFldEx)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.DetectAgentJobFailure - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + alertBKPAgntJobFldEx.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
                                             LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed DetectAgentJobFailure method , for the job name : " + jobName, logFileNameWithPath);
 
@@ -1633,10 +1633,10 @@ namespace SQLTaskRunConsoleApp
                                                 AlertMethods.Detect_LOG_BACKUP_MISSING_ALERT_ONLY_Threshold(Date_n_Time_NowForProceeding, jobID
                                                                                             , jobName.ToString(), logFileNameWithPath);
                                             }
-                                            catch (Exception alertBKptFlAlweLrtOnly)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_LOG_BACKUP_MISSING_ALERT_ONLY_Threshold - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + alertBKptFlAlweLrtOnly.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
                                             LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed LOG DB Backup Missing method , for the job name : " + jobName, logFileNameWithPath);
 
@@ -1647,10 +1647,10 @@ namespace SQLTaskRunConsoleApp
 
                                                 LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_AlwaysOn_SecReplicaLag_Delay method , for the job name : " + jobName, logFileNameWithPath);
                                             }
-                                            catch (Exception alertAlrtOnSecReplFr)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_AlwaysOn_SecReplicaLag_Delay - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + alertAlrtOnSecReplFr.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
 
                                             try
@@ -1660,10 +1660,10 @@ namespace SQLTaskRunConsoleApp
 
                                                 LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application has executed Detect_OPERATING_SYSTEM_ERROR method , for the job name : " + jobName, logFileNameWithPath);
                                             }
-                                            catch (Exception alertDetectOperatingSytemErrorEx)
+                                            catch (Exception ex)
                                             {
                                                 LogWriter.LogWrite("\r \nAlertMethods.Detect_OPERATING_SYSTEM_ERROR - alert defined for SQL server , job name Job - " + jobName.ToString()
-                                                    + " , Failed to Execute, Error " + alertDetectOperatingSytemErrorEx.Message + "", logFileNameWithPath);
+                                                    + " , Failed to Execute, Error " + ex.Message + "", logFileNameWithPath);
                                             }
                                             
                                             try
@@ -1805,7 +1805,7 @@ namespace SQLTaskRunConsoleApp
                                 {
 
                                     LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application could not fetch alert data or Threshold detection method "
-                                                                                + PullDataOfServerErrror
+                                                                                + failedStepMessage
                                                                                 + " from SQL server ,job name : " + jobName.ToString() + ", Severe Error : {0} " + PullDataOfServererr.Message, logFileNameWithPath);
 
                                     LogWriter.InsertLog_In_CE_JobLog(backup_session_uniqueId, jobID, logFileNameWoPath
@@ -2067,7 +2067,7 @@ namespace SQLTaskRunConsoleApp
                                     }
                                 }
 
-                                string PullDataOfServerErrror = "failed at executing while AlertMethods.PullAuditData , ";
+                                string failedStepMessage = "failed at executing while AlertMethods.PullAuditData , ";
                                 try
                                 {
                                     string Date_n_Time_NowForProceeding = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff",
@@ -2109,7 +2109,7 @@ namespace SQLTaskRunConsoleApp
                                 {
 
                                     LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application could not fetch Audit data or Threshold detection method "
-                                                                                + PullDataOfServerErrror
+                                                                                + failedStepMessage
                                                                                 + " from SQL server ,job name : " + jobName.ToString() + ", Severe Error : {0} " + PullDataOfServererr.Message, logFileNameWithPath);
 
                                     LogWriter.InsertLog_In_CE_JobLog(backup_session_uniqueId, jobID, logFileNameWoPath
@@ -2547,8 +2547,6 @@ namespace SQLTaskRunConsoleApp
 
                 ReportDataSource rptDataSource = new ReportDataSource("DataSetAlertReport", ds.Tables["JobMaster"]);
 
-                String REportname = string.Empty;
-                String FileSaveLocn = string.Empty;
                 String outputType = string.Empty;
 
                 ReportViewer viewer = new ReportViewer();

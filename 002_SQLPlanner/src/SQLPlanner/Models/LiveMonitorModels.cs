@@ -82,7 +82,7 @@ public class LiveMetricsPayload
     public List<LiveQueryItem> Queries { get; set; } = new();
     public List<WaitItem> Waits { get; set; } = new();
     public List<LogEventItem> RecentEvents { get; set; } = new();
-    public List<SentryAlert> Alerts { get; set; } = new();
+    public List<LiveAlert> Alerts { get; set; } = new();
 }
 
 public class LiveSessionItem
@@ -207,7 +207,7 @@ public class LogEventItem
     public DateTime Time { get; set; }
 }
 
-public class SentryAlert
+public class LiveAlert
 {
     public string Severity { get; set; } = "";
     public string Title { get; set; } = "";

@@ -14,7 +14,7 @@ namespace SQLPlanner.Services
 
         public static void IssueTokens<T>(this ISession session, Guid jobId, IEnumerable<T> items,
             Func<T, bool> hasPlan,
-            Func<T, (string Db, string Handle, bool InplicitConversion, bool IndexScan, bool MissingIndex)> key,
+            Func<T, (string Db, string Handle, bool ImplicitConversion, bool IndexScan, bool MissingIndex)> key,
             Action<T, string> setToken)
             => QueryPlanLinkStore.IssueTokens(session, jobId, items, hasPlan, key, setToken);
 

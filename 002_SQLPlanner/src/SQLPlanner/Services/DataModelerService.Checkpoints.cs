@@ -96,8 +96,8 @@ public partial class DataModelerService : IDataModelerService
 
             // Columns are inserted in ordinal order, so their new ColumnIDs rise in the same order
             // as Ord.
-            var pkBels = t.Cols.OrderBy(x => x.Ord);
-            foreach (var c in pkBels)
+            var columnsByOrdinal = t.Cols.OrderBy(x => x.Ord);
+            foreach (var c in columnsByOrdinal)
             {
                 using SqlCommand cmd = new SqlCommand(@"INSERT INTO dbo.Diagram_Columns (TableID, ColumnName, DataType, IsPrimaryKey, IsForeignKey, IsNullable, OrdinalPosition, DefaultValue, Description, DomainID, IsIdentity)
                       OUTPUT INSERTED.ColumnID VALUES (@T,@N,@D,@PK,@FK,@NU,@O,@DF,@DS,@DM,@ID);", conn, tx);

@@ -132,7 +132,7 @@ namespace SQLPlanner.Services
                         case "innodb_thread_concurrency":
                             // MySQL reports 0 here when thread concurrency is unlimited, and that
                             // 0 is stored as it is.
-                            if (int.TryParse(val, out int thrd)) payload.Config.MaxDop = thrd;
+                            if (int.TryParse(val, out int threadConcurrency)) payload.Config.MaxDop = threadConcurrency;
                             break;
                     }
                 }

@@ -462,7 +462,7 @@ namespace SQLPlanner.Services
                 await using var cmd = new OracleCommand(topRunQ, conn);
                 cmd.CommandTimeout = 2;
                 await using var r = await cmd.ExecuteReaderAsync();
-                var runqs = new List<TopQueryItem>();
+                var runningQueries = new List<TopQueryItem>();
                 int runIdx = 1;
                 while (await r.ReadAsync())
                 {
@@ -472,7 +472,7 @@ namespace SQLPlanner.Services
                     // contiguous in hex: #ora_run01 … #ora_run0A.
                     if (string.IsNullOrWhiteSpace(qText)) continue;
                     
-                    runqs.Add(new TopQueryItem
+                    runningQueries.Add(new TopQueryItem
                     {
                         QueryHash = "#ora_run" + runIdx++.ToString("X2"),
                         QueryText = qText,
@@ -488,7 +488,7 @@ namespace SQLPlanner.Services
                         LastExecutedText = "Running Now"
                     });
                 }
-                payload.RunningQueries = runqs;
+                payload.RunningQueries = runningQueries;
             }
             catch { }
 

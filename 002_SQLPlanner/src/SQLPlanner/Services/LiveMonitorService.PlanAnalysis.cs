@@ -356,30 +356,30 @@ WHERE p.ServerId = @sid AND t.SqlText LIKE @txt + '%' AND p.PlanXml IS NOT NULL 
             
             // Provide static analysis heuristics based on query text anti-patterns
             var heuristicText = queryText ?? string.Empty;
-            var ifndings = new StringBuilder();
+            var findings = new StringBuilder();
             var iops = new StringBuilder();
             int opIdx = 1;
             
             if (heuristicText.Contains("SELECT *", StringComparison.OrdinalIgnoreCase))
             {
-                ifndings.Append("<div class=\"adv-finding sev-HIGH\"><span class=\"badge\">HIGH</span> <span class=\"ft\">SELECT * Wildcard Projection</span><div class=\"fm\">Returns all columns regardless of necessity. Increases network I/O, prevents index-only covering scans, and inflates memory grants.</div></div>");
+                findings.Append("<div class=\"adv-finding sev-HIGH\"><span class=\"badge\">HIGH</span> <span class=\"ft\">SELECT * Wildcard Projection</span><div class=\"fm\">Returns all columns regardless of necessity. Increases network I/O, prevents index-only covering scans, and inflates memory grants.</div></div>");
             }
             if (heuristicText.Contains("JOIN", StringComparison.OrdinalIgnoreCase))
             {
                 iops.Append($"<tr><td>{opIdx++}</td><td class=\"op-seek\">Nested Loops / Hash Join</td><td>Relational Join</td><td style=\"text-align:right;\">—</td><td><span class=\"op-costbar\" style=\"width:35px;\"></span> 35%</td></tr>");
-                ifndings.Append("<div class=\"adv-finding sev-MED\"><span class=\"badge\">MED</span> <span class=\"ft\">Multi-Table Join Evaluation</span><div class=\"fm\">Verify foreign key column indexing on both join predicates to avoid hash match spills to temp storage.</div></div>");
+                findings.Append("<div class=\"adv-finding sev-MED\"><span class=\"badge\">MED</span> <span class=\"ft\">Multi-Table Join Evaluation</span><div class=\"fm\">Verify foreign key column indexing on both join predicates to avoid hash match spills to temp storage.</div></div>");
             }
             if (!heuristicText.Contains("WHERE", StringComparison.OrdinalIgnoreCase))
             {
                 iops.Append($"<tr><td>{opIdx++}</td><td class=\"op-scan\">Full Table Scan</td><td>Base Table</td><td style=\"text-align:right;\">All Rows</td><td><span class=\"op-costbar\" style=\"width:60px;\"></span> 60%</td></tr>");
-                ifndings.Append("<div class=\"adv-finding sev-HIGH\"><span class=\"badge\">HIGH</span> <span class=\"ft\">Unrestricted Table Access (No WHERE Clause)</span><div class=\"fm\">Query executes without filtering predicates, scanning all data pages in storage. Add WHERE clause with selective criteria.</div></div>");
+                findings.Append("<div class=\"adv-finding sev-HIGH\"><span class=\"badge\">HIGH</span> <span class=\"ft\">Unrestricted Table Access (No WHERE Clause)</span><div class=\"fm\">Query executes without filtering predicates, scanning all data pages in storage. Add WHERE clause with selective criteria.</div></div>");
             }
             else
             {
                 iops.Append($"<tr><td>{opIdx++}</td><td class=\"op-seek\">Index Seek / Filter</td><td>Predicate Filter</td><td style=\"text-align:right;\">—</td><td><span class=\"op-costbar\" style=\"width:20px;\"></span> 20%</td></tr>");
             }
             
-            result.FormattedHtmlFindings = ifndings.Length > 0 ? ifndings.ToString() : "<div class=\"adv-finding sev-INFO\"><span class=\"badge\">INFO</span> <span class=\"ft\">Normal Query Syntax</span><div class=\"fm\">No egregious anti-patterns identified in query statement.</div></div>";
+            result.FormattedHtmlFindings = findings.Length > 0 ? findings.ToString() : "<div class=\"adv-finding sev-INFO\"><span class=\"badge\">INFO</span> <span class=\"ft\">Normal Query Syntax</span><div class=\"fm\">No egregious anti-patterns identified in query statement.</div></div>";
             result.FormattedHtmlOperators = iops.Length > 0 ? iops.ToString() : "<tr><td>1</td><td>Query Execution</td><td>Engine Dispatch</td><td style=\"text-align:right;\">1</td><td><span class=\"op-costbar\" style=\"width:50px;\"></span> 100%</td></tr>";
             result.FormattedHtmlSummary = "<li>Static analysis completed from query text patterns.</li><li>To capture graphical execution plans, execute with EXPLAIN or ensure queries exceed statement cache cost thresholds.</li>";
             result.FormattedHtmlResources = "<div class=\"adv-bar-row\"><span class=\"adv-bar-lbl\">IO</span><span class=\"adv-bar-track\"><span class=\"adv-bar-fill adv-bar-io\" style=\"width:50%;\"></span></span><span class=\"adv-bar-val\">50%</span></div><div class=\"adv-bar-row\"><span class=\"adv-bar-lbl\">CPU</span><span class=\"adv-bar-track\"><span class=\"adv-bar-fill adv-bar-cpu\" style=\"width:50%;\"></span></span><span class=\"adv-bar-val\">50%</span></div>";

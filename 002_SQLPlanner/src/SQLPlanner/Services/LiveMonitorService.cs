@@ -667,7 +667,7 @@ FROM sys.dm_os_sys_info;
                         };
                         payload.Waits.Add(wait);
                         if (wait.WaitDurationMs >= 10000 || (wait.PotentialSpid != null && wait.PotentialSpid != 0))
-                            payload.Alerts.Add(new SentryAlert { Severity = "High", Title = "Session Wait Detected", Message = $"SPID {wait.SessionId} is waiting on {wait.WaitType} ({wait.WaitDurationMs}ms)." });
+                            payload.Alerts.Add(new LiveAlert { Severity = "High", Title = "Session Wait Detected", Message = $"SPID {wait.SessionId} is waiting on {wait.WaitType} ({wait.WaitDurationMs}ms)." });
                     }
                 }
                 else if (masterIdx == 1)

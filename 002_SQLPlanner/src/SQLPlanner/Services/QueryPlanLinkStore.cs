@@ -33,7 +33,7 @@ namespace SQLPlanner.Services
         /// </summary>
         public static void IssueTokens<T>(ISession session, Guid jobId, IEnumerable<T> items,
                                           Func<T, bool>      hasPlan,
-                                          Func<T, (string Db, string Handle, bool InplicitConversion, bool IndexScan, bool MissingIndex)> key,
+                                          Func<T, (string Db, string Handle, bool ImplicitConversion, bool IndexScan, bool MissingIndex)> key,
                                           Action<T, string>  setToken)
         {
             var list = Load(session);
@@ -52,7 +52,7 @@ namespace SQLPlanner.Services
                 var existing = list.FirstOrDefault(l =>
                     l.JobId == jobId && l.PlanHandle == k.Handle &&
                     string.Equals(l.Database, k.Db, StringComparison.OrdinalIgnoreCase) &&
-                    l.ImplicitConversion == k.InplicitConversion && l.IndexScan == k.IndexScan &&
+                    l.ImplicitConversion == k.ImplicitConversion && l.IndexScan == k.IndexScan &&
                     l.MissingIndex == k.MissingIndex);
 
                 if (existing is null)
@@ -60,7 +60,7 @@ namespace SQLPlanner.Services
                     var tok = NewToken();
                     existing = new PlanLink { Token = tok, JobId = jobId,
                         Database = k.Db, PlanHandle = k.Handle,
-                        ImplicitConversion = k.InplicitConversion, IndexScan = k.IndexScan, MissingIndex = k.MissingIndex };
+                        ImplicitConversion = k.ImplicitConversion, IndexScan = k.IndexScan, MissingIndex = k.MissingIndex };
                     list.Add(existing);
                     dirty = true;
                 }

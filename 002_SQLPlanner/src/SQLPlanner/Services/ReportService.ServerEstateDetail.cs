@@ -2,7 +2,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using SQLPlanner.Models;
 using System.Data;
-using static SQLPlanner.Services.PulseChecks;
+using static SQLPlanner.Services.EstateDrift;
 
 namespace SQLPlanner.Services
 {
@@ -140,9 +140,9 @@ namespace SQLPlanner.Services
                     dto.SkippedSections = S(rd, "SkippedSections");
                     dto.CollectedAtUtc = DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss") + " UTC";
                     dto.Ok = true;
-                    FromHarvest("Edition", dto.StoredEdition, dto.Edition, ref dto);
-                    FromHarvest("Product version", dto.StoredProductVersion, dto.ProductVersion, ref dto);
-                    FromHarvest("Patch level", dto.StoredPatchLevel, dto.ProductLevel, ref dto);
+                    RecordDrift("Edition", dto.StoredEdition, dto.Edition, dto);
+                    RecordDrift("Product version", dto.StoredProductVersion, dto.ProductVersion, dto);
+                    RecordDrift("Patch level", dto.StoredPatchLevel, dto.ProductLevel, dto);
                 }
                 else
                     dto.Error = "The instance returned no configuration rows.";

@@ -33,10 +33,10 @@ namespace SQLPlanner.Services.Bi
         public async Task<List<Models.BiDashboardListItem>> ListDashboardsAsync(int userId, string userGuid, bool isAdmin)
         {
             var list = new List<Models.BiDashboardListItem>();
-            var uusers = await _folders.UsersAsync();
+            var users = await _folders.UsersAsync();
             // ToDictionary throws if two users map to the same StableId. Owners not in this map
             // get a null OwnerName.
-            var ownerNames = uusers.ToDictionary(u => BiUserId.StableId(u.Guid), u => u.UserName);
+            var ownerNames = users.ToDictionary(u => BiUserId.StableId(u.Guid), u => u.UserName);
             using var cn = new SqlConnection(_cs);
             using var cmd = new SqlCommand(
                 "SELECT d.DashboardId,d.Title,d.Description,d.OwnerAppUserId,d.FolderId,f.Name AS FolderName,d.ModifiedUtc,d.CreatedUtc," +

@@ -5,14 +5,14 @@ namespace SQLPlanner.Services
     /// <summary>
     /// Checks shared by the estate probes, imported with "using static".
     /// </summary>
-    public static class PulseChecks
+    public static class EstateDrift
     {
         /// <summary>
         /// Compares a value harvested by the collector with the one the instance reports now.
         /// Drift is recorded only when both values are non-blank and still differ after trimming,
         /// ignoring case.
         /// </summary>
-        public static void FromHarvest(string label, string stored, string live, ref ServerEstateDetailDto dto)
+        public static void RecordDrift(string label, string stored, string live, ServerEstateDetailDto dto)
         {
             if (!string.IsNullOrWhiteSpace(stored) && !string.IsNullOrWhiteSpace(live)
                 && !string.Equals(stored.Trim(), live.Trim(), StringComparison.OrdinalIgnoreCase))
