@@ -536,7 +536,7 @@ namespace SQLPlanner.Services
                 ConnectTimeout = timeoutSeconds,
                 TrustServerCertificate = true
             };
-            if (m.AuthType == 2) b.IntegratedSecurity = true;
+            if (m.AuthType == MonitoredServerEngines.AuthWindows) b.IntegratedSecurity = true;
             else { b.UserID = m.LoginName; b.Password = password; }
             return b.ConnectionString;
         }
@@ -920,7 +920,7 @@ namespace SQLPlanner.Services
         // Outcome counts (latest run per job) across what the SQL Agent report returns for this server.
         private async Task<AIAssistantChart?> BuildAgentJobsChartAsync(string jobId)
         {
-            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", 7, "", "");
+            var agentResponse = await _reportService.GetAgentJobDetailsAsync(jobId, "", "", AgentJobLookbackDays, "", "");
             if (agentResponse.Rows.Count == 0) return null;
             var counts = agentResponse.Rows
                 .GroupBy(r => r.AgentJobName)

@@ -196,7 +196,7 @@ namespace SQLPlanner.Services
                 Port = rdr["Port"] != DBNull.Value ? Convert.ToString(rdr["Port"]) ?? "" : "",
                 LoginName = rdr["LoginName"] as string ?? "",
                 DecryptedPassword = decrypted,
-                AuthType = rdr["AuthType"] == DBNull.Value ? (byte)1 : Convert.ToByte(rdr["AuthType"]),
+                AuthType = rdr["AuthType"] == DBNull.Value ? MonitoredServerEngines.AuthSql : Convert.ToByte(rdr["AuthType"]),
                 SslMode = rdr["SslMode"] as string ?? "None",
                 IsActive = rdr["IsActive"] == DBNull.Value || Convert.ToBoolean(rdr["IsActive"])
             };
@@ -229,7 +229,7 @@ namespace SQLPlanner.Services
                         Port = rdr["Port"] != DBNull.Value ? Convert.ToString(rdr["Port"]) ?? "" : "",
                         LoginName = rdr["LoginName"] as string ?? "",
                         DecryptedPassword = decrypted,
-                        AuthType = rdr["AuthType"] == DBNull.Value ? (byte)1 : Convert.ToByte(rdr["AuthType"]),
+                        AuthType = rdr["AuthType"] == DBNull.Value ? MonitoredServerEngines.AuthSql : Convert.ToByte(rdr["AuthType"]),
                         SslMode = rdr["SslMode"] as string ?? "None",
                         IsActive = rdr["IsActive"] == DBNull.Value || Convert.ToBoolean(rdr["IsActive"])
                     });
@@ -448,7 +448,7 @@ namespace SQLPlanner.Services
                 TrustServerCertificate = true
             };
 
-            if (srv.AuthType == 2)
+            if (srv.AuthType == MonitoredServerEngines.AuthWindows)
             {
                 builder.IntegratedSecurity = true;
             }

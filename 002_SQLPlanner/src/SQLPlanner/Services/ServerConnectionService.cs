@@ -497,7 +497,7 @@ namespace SQLPlanner.Services
                 Pooling = true,
                 TrustServerCertificate = true
             };
-            if (m.AuthType == 2) b.IntegratedSecurity = true;
+            if (m.AuthType == MonitoredServerEngines.AuthWindows) b.IntegratedSecurity = true;
             else { b.IntegratedSecurity = false; b.UserID = m.LoginName; b.Password = password; }
             return b.ConnectionString;
         }
@@ -623,7 +623,7 @@ namespace SQLPlanner.Services
 
             bool isEdit = !string.IsNullOrEmpty(model.EditServerId) && long.TryParse(model.EditServerId, out var serverId);
             var engine = string.IsNullOrEmpty(model.EngineType) ? "SqlServer" : model.EngineType;
-            var isSqlAuth = engine != "SqlServer" || model.AuthType == 1;
+            var isSqlAuth = engine != MonitoredServerEngines.SqlServer || model.AuthType == MonitoredServerEngines.AuthSql;
             var passwordForStorage = model.Password ?? "";
             var encryptedForStorage = "";
             if (isSqlAuth)
@@ -740,7 +740,7 @@ namespace SQLPlanner.Services
                     }
 
                     // Register the wait data pull Scheduled Task at the polling interval.
-                    bool isWinAuth = model.AuthType == 2;
+                    bool isWinAuth = model.AuthType == MonitoredServerEngines.AuthWindows;
                     RegisterScheduledTask("SQLMaint_WaitsAnalysis_DataPull_" + sid.ToString(),
                         Math.Max(1, model.SampleIntervalMs / 60000 == 0 ? 1 : model.SampleIntervalMs / 60000),
                         EngineTaskArg(engine) + "|" + sid.ToString(),
