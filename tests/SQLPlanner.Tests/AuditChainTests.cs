@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SQLPlanner.Tests
 {
-    /// <summary>Issue 9: the integrity hash chain over captured changes, and exclusion-rule matching.</summary>
+    /// <summary>The integrity hash chain over captured changes, and exclusion-rule matching.</summary>
     [Collection("repository")]
     public class AuditChainTests
     {

@@ -8,7 +8,7 @@ using static SQLPlanner.Tests.WebApp;
 
 namespace SQLPlanner.Tests
 {
-    /// <summary>The audit pages and the audit jobs (issue 27), in the web app in-process, the stand-in as the audited server.</summary>
+    /// <summary>The audit pages and the audit jobs, in the web app in-process, the stand-in as the audited server.</summary>
     [Collection("repository")]
     public class AuditPagesTests
     {

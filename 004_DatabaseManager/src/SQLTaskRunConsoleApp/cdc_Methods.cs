@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace SQLTaskRunConsoleApp
 {
     /// <summary>
-    /// PULL engine for database CDC capture (Phase 4.3). Each scheduled SQL
+    /// PULL engine for database CDC capture. Each scheduled SQL
     /// Task run executes PullCDCData, which reads change rows from the
     /// monitored database's CDC change tables via dynamically-built
     /// cdc.fn_cdc_get_all_changes_* calls and bulk-inserts them into
@@ -335,7 +335,7 @@ namespace SQLTaskRunConsoleApp
                 }
             }
 
-            // Phase 4.3 actor capture: pull native server-audit (sys.fn_get_audit_file)
+            // Actor capture: pull native server-audit (sys.fn_get_audit_file)
             // events into Aud_CDC_Actor_Events once per run (server-level event
             // source, independent of which databases are tracked for DML capture).
             try
@@ -550,7 +550,7 @@ namespace SQLTaskRunConsoleApp
         }
 
         // ---------------------------------------------------------------
-        // Phase 5 scheduled maintenance. Each is a light wrapper that runs one
+        // Scheduled maintenance. Each is a light wrapper that runs one
         // engine procedure on the AUDIT database, so the filter cache, hash
         // chain, alert mail, actor enrichment, purge and archive all stay
         // current. Each swallows its own errors, so one failure never stops

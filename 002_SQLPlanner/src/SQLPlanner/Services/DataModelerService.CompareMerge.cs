@@ -13,7 +13,7 @@ public partial class DataModelerService : IDataModelerService
     // ============================================================================
     // ==  FK DISCOVERY ============================================================
     // ============================================================================
-    // #5  Scans a model's existing columns for likely foreign keys using simple
+    // Scans a model's existing columns for likely foreign keys using simple
     // deterministic naming/structure heuristics (no AI):
     //   a) A column named exactly like (or `<other>id`) another table's primary
     //      key, where this column isn't already a FK.
@@ -212,7 +212,7 @@ public partial class DataModelerService : IDataModelerService
     // ============================================================================
     // ==  MODEL COMPARE & MERGE ==================================================
     // ============================================================================
-    // #7 Compare two model versions (two Diagram_Projects rows) and optionally
+    // Compare two model versions (two Diagram_Projects rows) and optionally
     // merge all of one into the other.
     private async Task<Dictionary<string, CmpTable>> LoadCmpModelAsync(SqlConnection conn, int projectId)
     {

@@ -88,7 +88,7 @@ public partial class DataModelerService : IDataModelerService
             using var rdr = await cmd.ExecuteReaderAsync();
             while (await rdr.ReadAsync())
             {
-                // DBType lagras för v5-designen (DbEngineId: SqlServer/MySql/PostgreSql); saknas värdet gäller SQL Server.
+                // DBType holds the DbEngineId (SqlServer/MySql/PostgreSql); without a value SQL Server applies.
                 list.Add(new ProjectInfo
                 {
                     ProjectID = rdr.GetInt32(0),

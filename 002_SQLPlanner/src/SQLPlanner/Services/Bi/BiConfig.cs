@@ -5,7 +5,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace SQLPlanner.Services.Bi
 {
-    /// <summary>Phase 9A: BI_SETTING configuration read straight from
+    /// <summary>BI_SETTING configuration read straight from
     /// dbo.ApplicationConfiguration (ParameterDetails='BI_SETTING'), the same
     /// pattern the app uses for ALERT_CONFIGURATION / ALERT_RECIPIENT.
     /// Viewer URL, path settings, retention, caps and cache — all live.
