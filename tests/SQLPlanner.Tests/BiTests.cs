@@ -180,7 +180,7 @@ namespace SQLPlanner.Tests
             var connections = new BiConnectionService(Config, config, executor);
             var folders = new BiFolderService(Config);
             var portability = new BiPortabilityService(new BiDashboardService(Config, folders),
-                new BiParamStore(Config, executor, connections), connections);
+                new BiParamStore(Config, executor, connections), connections, new BiDatasetService(Config));
 
             using var arr = JsonDocument.Parse("[1,2]");
             var e1 = await Assert.ThrowsAsync<InvalidOperationException>(() => portability.ImportAsync(arr.RootElement, 0, 1, null));

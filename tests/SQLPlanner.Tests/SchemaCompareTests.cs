@@ -97,6 +97,27 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public void SqlServerGenerator_DropsADefaultBeforeItsColumn_AnExistingTypeBeforeItsCreate_AndKeepsIgnoreDupKey()
+        {
+            var source = Schema(Table("Orders", ("Id", "int", false)));
+            source.Tables["dbo.orders"].Indexes.Add(new IndexModel { Name = "UX_Orders_Id", IsUnique = true, KeyColumns = { "Id" }, IgnoreDupKey = true });
+            var target = Schema(Table("Orders", ("Id", "int", false), ("Status", "int", false)));
+            target.Tables["dbo.orders"].Columns[1].DefaultDefinition = "((0))";
+            target.Tables["dbo.orders"].Columns[1].DefaultConstraintName = "DF_Orders_Status";
+            ModuleModel Type(string definition) => new ModuleModel { Kind = DbObjectKind.UserDefinedType, Schema = "dbo", Name = "Code", Definition = definition };
+            source.UserDefinedTypes["dbo.code"] = Type("CREATE TYPE [dbo].[Code] FROM nvarchar(20) NULL");
+            target.UserDefinedTypes["dbo.code"] = Type("CREATE TYPE [dbo].[Code] FROM nvarchar(10) NULL");
+            var options = new ComparisonOptions { UseGuardedDdl = false };
+            var diff = new SchemaComparer(options).Compare(source, target, "SqlServer");
+
+            var sql = string.Join("\n", ProviderFactory.Create(DbPlatform.SqlServer).GenerateScriptUnits(source, target, diff, options).Select(u => u.Sql));
+
+            Assert.Matches(@"DROP CONSTRAINT \[DF_Orders_Status\];\s+ALTER TABLE \[dbo\]\.\[Orders\] DROP COLUMN \[Status\];", sql);
+            Assert.Matches(@"DROP TYPE \[dbo\]\.\[Code\];\s+GO\s+CREATE TYPE \[dbo\]\.\[Code\] FROM nvarchar\(20\)", sql);
+            Assert.Contains("IGNORE_DUP_KEY = ON", sql);
+        }
+
+        [Fact]
         public void DependencyOrderer_DropsFirstThenParentsBeforeChildren()
         {
             var child = Table("OrderLines", ("Id", "int", false), ("OrderId", "int", false));

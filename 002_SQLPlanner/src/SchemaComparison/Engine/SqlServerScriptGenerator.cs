@@ -351,11 +351,12 @@ namespace SchemaComparison.Engine
                 else if (kind == DbObjectKind.UserDefinedType)
                 {
                     sb.AppendLine("/* " + (inTarget ? "Alter" : "Create") + " type " + o.QualifiedName + " */");
-                    // The existing type is dropped only when guarded DDL is on. TYPE_ID takes the
+                    // CREATE TYPE fails if the type exists, so a type on the target is dropped
+                    // first; with guarded DDL the drop checks TYPE_ID, which takes the
                     // schema-qualified name as a single string.
-                    if (_options.UseGuardedDdl)
+                    if (_options.UseGuardedDdl || inTarget)
                     {
-                        sb.AppendLine("IF TYPE_ID(N'" + Esc(o.QualifiedName) + "') IS NOT NULL");
+                        if (_options.UseGuardedDdl) sb.AppendLine("IF TYPE_ID(N'" + Esc(o.QualifiedName) + "') IS NOT NULL");
                         sb.AppendLine("    DROP TYPE " + Bracket(o.Schema) + ".[" + o.Name + "];");
                         sb.AppendLine("GO");
                     }
@@ -720,7 +721,12 @@ namespace SchemaComparison.Engine
             // Columns present on target but not on source: drop last
             foreach (var ex in OrderedColumns(t.Columns))
                 if (!srcCols.ContainsKey(ex.Name))
+                {
+                    // A column's default constraint must go before the column can be dropped.
+                    if (!string.IsNullOrEmpty(ex.DefaultConstraintName))
+                        exprsCol.Add("ALTER TABLE " + target + " DROP CONSTRAINT " + Bracket(ex.DefaultConstraintName) + ";");
                     exprsCol.Add("ALTER TABLE " + target + " DROP COLUMN " + Bracket(ex.Name) + ";");
+                }
 
             // Output bucket assignment.
             exprs.AddRange(exprsCKDrop);
@@ -918,11 +924,13 @@ namespace SchemaComparison.Engine
                 parts.Add("SORT_IN_TEMPDB = OFF");
                 parts.Add("DROP_EXISTING = OFF");
                 parts.Add("ONLINE = OFF");
+                // Only a unique index can ignore duplicate keys, so the CREATE INDEX form names
+                // IGNORE_DUP_KEY only when it is on.
+                if (ix.IgnoreDupKey) parts.Add("IGNORE_DUP_KEY = ON");
             }
             else
             {
-                // IGNORE_DUP_KEY is written only in the constraint form. The CREATE INDEX form
-                // lists SORT_IN_TEMPDB, DROP_EXISTING and ONLINE instead.
+                // The constraint form always states IGNORE_DUP_KEY.
                 parts.Add("IGNORE_DUP_KEY = " + OnOff(ix.IgnoreDupKey));
             }
             parts.Add("ALLOW_ROW_LOCKS = " + OnOff(ix.AllowRowLocks));

@@ -24,13 +24,15 @@ namespace SQLPlanner.Services.Bi
         private readonly BiDashboardService _dashboards;
         private readonly BiParamStore _params;
         private readonly BiConnectionService _connections;
+        private readonly BiDatasetService _datasets;
 
         public BiPortabilityService(BiDashboardService dashboards, BiParamStore paramStore,
-                                    BiConnectionService connections)
+                                    BiConnectionService connections, BiDatasetService datasets)
         {
             _dashboards = dashboards;
             _params = paramStore;
             _connections = connections;
+            _datasets = datasets;
         }
 
         /// <summary>Serialise a report to the portable bundle, or null if it doesn't exist.</summary>
@@ -60,6 +62,13 @@ namespace SQLPlanner.Services.Bi
                 // that reference as unmatched.
                 if (c != null) connMap[cid.ToString()] = new { name = c.Name, technology = c.Technology };
             }
+            // Shared datasets are recorded by name the same way, for ImportAsync to match.
+            var datasetMap = new Dictionary<string, object?>();
+            foreach (var w in widgets)
+            {
+                var ds = w.DatasetId is > 0 ? await _datasets.GetAsync(w.DatasetId.Value) : null;
+                if (ds != null) datasetMap[ds.DatasetId.ToString()] = new { name = ds.Name };
+            }
 
             // ImportAsync checks fileType. A null connection id is written as 0, which ImportAsync
             // reads as "no connection".
@@ -76,6 +85,7 @@ namespace SQLPlanner.Services.Bi
                 layoutJson = dash.LayoutJson,
 
                 connections = connMap,
+                datasets = datasetMap,
 
                 widgets = widgets.OrderBy(w => w.SortOrder).Select(w => new
                 {
@@ -107,10 +117,10 @@ namespace SQLPlanner.Services.Bi
 
         /// <summary>
         /// Recreate a report from an exported bundle - into a folder, under
-        /// <paramref name="userId"/>. Returns the new dashboard id. Connections are
-        /// matched by name onto the target install; a reference with no name match is
-        /// left without a connection. A bundle without a connection map carries the
-        /// recorded ids forward as-is.
+        /// <paramref name="userId"/>. Returns the new dashboard id. Connections and shared
+        /// datasets are matched by name onto the target install; a reference with no name
+        /// match is left without one. A bundle without a connection (or dataset) map
+        /// carries the recorded ids forward as-is.
         /// </summary>
         public async Task<int> ImportAsync(JsonElement data, int folderId, int userId, string? titleOverride)
         {
@@ -161,6 +171,22 @@ namespace SQLPlanner.Services.Bi
                 return null;
             }
 
+            // Shared datasets resolve the same way, by the names in the bundle's dataset map.
+            bool haveDatasetMap = data.TryGetProperty("datasets", out var datasetMapEl)
+                                  && datasetMapEl.ValueKind == JsonValueKind.Object;
+            var datasetsByName = (await _datasets.ListAsync()).GroupBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
+                                 .ToDictionary(g => g.Key, g => g.First().DatasetId, StringComparer.OrdinalIgnoreCase);
+            long? ResolveDataset(long oldId)
+            {
+                if (oldId <= 0) return null;
+                if (!haveDatasetMap) return oldId;
+                if (datasetMapEl.TryGetProperty(oldId.ToString(), out var e) && e.ValueKind == JsonValueKind.Object
+                    && e.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
+                    && datasetsByName.TryGetValue(n.GetString() ?? "", out var mapped))
+                    return mapped;
+                return null;
+            }
+
             // The import always lands unpublished. A folderId of 0 or less stores no folder. A
             // blank override falls back to the bundle title, then to "Imported report".
             var dash = new BiDashboard
@@ -188,7 +214,7 @@ namespace SQLPlanner.Services.Bi
                         WidgetType = Str(w, "widgetType") ?? "table",
                         Title = Str(w, "title"),
                         ConnectionId = Resolve(Long(w, "connectionId")),
-                        DatasetId = Long(w, "datasetId") > 0 ? Long(w, "datasetId") : null,
+                        DatasetId = ResolveDataset(Long(w, "datasetId")),
                         QueryText = Str(w, "queryText"),
                         LayoutJson = Str(w, "layoutJson"),
                         ChartConfigJson = Str(w, "chartConfigJson"),
