@@ -138,6 +138,34 @@ namespace SQLPlanner.Tests
             }
         }
 
+        [Fact]
+        public void MySqlSchema_KeepsARoutineItsUserCannotRead_WithoutADefinition()
+        {
+            var db = "sc_rt_" + Guid.NewGuid().ToString("N")[..8];
+            static void My(string sql)
+            {
+                using var c = new MySqlConnector.MySqlConnection("Server=127.0.0.1;User ID=root;Password=Root#2026");
+                c.Open();
+                new MySqlConnector.MySqlCommand(sql, c).ExecuteNonQuery();
+            }
+            My($"CREATE DATABASE {db}; CREATE PROCEDURE {db}.p1() SELECT 1; CREATE USER '{db}'@'%' IDENTIFIED BY 'Ro#2026'; " +
+               $"GRANT SELECT ON {db}.* TO '{db}'@'%'; GRANT EXECUTE ON PROCEDURE {db}.p1 TO '{db}'@'%';");
+            try
+            {
+                var model = new SchemaComparison.Engine.MySqlSchemaProvider().ReadSchema(new SchemaComparison.Engine.ConnectionInfo
+                    { Platform = SchemaComparison.Engine.DbPlatform.MySql, Server = "127.0.0.1", Port = 3306, Database = db, UserName = db, Password = "Ro#2026" },
+                    new SchemaComparison.Engine.ComparisonOptions());
+
+                Assert.Null(model.Procedures["p1"].Definition);
+                Assert.Contains(model.ReadWarnings, w => w.Contains("p1"));
+            }
+            finally
+            {
+                MySqlConnector.MySqlConnection.ClearAllPools();
+                My($"DROP DATABASE IF EXISTS {db}; DROP USER IF EXISTS '{db}'@'%';");
+            }
+        }
+
 
         private static async Task<string> Post(HttpClient client, string action, HttpContent content)
         {

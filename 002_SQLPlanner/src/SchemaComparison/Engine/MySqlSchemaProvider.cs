@@ -403,14 +403,18 @@ public class MySqlSchemaProvider : ISchemaProvider
                 using var r2 = c2.ExecuteReader();
                 if (r2.Read()) ddl = DbRead.Str(r2, (isFn ? "Create Function" : "Create Procedure"));
             }
-            catch { ddl = null; }   // routine unreadable (no privilege) - skip rather than crash
-            if (!string.IsNullOrEmpty(ddl))
+            catch { ddl = null; }   // routine unreadable (no privilege) - kept without a definition rather than crash
+            // An unreadable routine stays in the model with no definition, so the comparison
+            // reports it and the script skips it instead of creating or dropping it.
+            if (string.IsNullOrEmpty(ddl))
             {
-                ddl = StripDefiner(ddl);
-                var mkind = isFn ? DbObjectKind.Function : DbObjectKind.StoredProcedure;
-                var m = new ModuleModel { Kind = mkind, Schema = "", Name = name, Definition = ddl };
-                (isFn ? model.Functions : model.Procedures)[name.ToLowerInvariant()] = m;
+                ddl = null;
+                model.ReadWarnings.Add($"{kind} {name}: create text could not be read; reported but skipped.");
             }
+            else ddl = StripDefiner(ddl);
+            var mkind = isFn ? DbObjectKind.Function : DbObjectKind.StoredProcedure;
+            var m = new ModuleModel { Kind = mkind, Schema = "", Name = name, Definition = ddl };
+            (isFn ? model.Functions : model.Procedures)[name.ToLowerInvariant()] = m;
         }
     }
 
