@@ -52,6 +52,18 @@ namespace SQLPlanner.Tests
         }
 
         [Fact]
+        public void QueryPlanAdvisor_SuggestsAnIndexOnTheFilteredColumn_PastACastOrQuotes()
+        {
+            var pg = QueryPlanAdvisor.Analyze(@"[{""Plan"":{""Node Type"":""Seq Scan"",""Relation Name"":""orders"",""Total Cost"":21.25,""Plan Rows"":4,""Filter"":""((status)::text = 'open'::text)""}}]",
+                "pgjson", "SELECT id FROM orders WHERE status = 'open'");
+            var oracle = QueryPlanAdvisor.Analyze(@"[{""id"":0,""op"":""SELECT STATEMENT"",""cost"":3},{""id"":1,""parent"":0,""op"":""TABLE ACCESS"",""opt"":""FULL"",""object"":""ORDERS"",""rows"":4,""cost"":3,""filter"":""\""O\"".\""STATUS\""='open'""}]",
+                "orjson", "SELECT id FROM orders o WHERE o.status = 'open'");
+
+            Assert.Equal("CREATE INDEX ix_orders_status ON orders (status);", pg.IndexSuggestions.Single());
+            Assert.Equal("CREATE INDEX ix_ORDERS_STATUS ON ORDERS (STATUS);", oracle.IndexSuggestions.Single());
+        }
+
+        [Fact]
         public void QueryPlanAdvisor_NoPlanIsNotOk()
         {
             var a = QueryPlanAdvisor.Analyze("  ", "sqlxml", "SELECT 1");

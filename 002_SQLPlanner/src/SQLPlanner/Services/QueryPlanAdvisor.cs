@@ -773,9 +773,10 @@ public static class QueryPlanAdvisor
     {
         if (string.IsNullOrEmpty(predicate)) return null;
         // Takes the first identifier followed by =, < or >, then drops any qualifier. Example:
-        // "t.customer_id = 5" gives customer_id. With no match it returns null, and no index is
-        // suggested.
-        var m = Regex.Match(predicate, @"([A-Za-z_][A-Za-z0-9_\.]*)\s*[=<>]");
+        // "t.customer_id = 5" gives customer_id. PostgreSQL casts and Oracle's quotes are removed
+        // first, so "((status)::text = 'x'::text)" gives status and "\"O\".\"STATUS\"='X'" gives
+        // STATUS. With no match it returns null, and no index is suggested.
+        var m = Regex.Match(Regex.Replace(predicate, @"::[A-Za-z_][\w ]*|""", ""), @"([A-Za-z_][A-Za-z0-9_\.]*)\)*\s*[=<>]");
         if (m.Success)
         {
             string col = m.Groups[1].Value;
