@@ -184,7 +184,7 @@ namespace SQLPlanner.Services
                 cmd1.Parameters.AddWithValue("@CreatedDateTime",                DateTime.Now);
                 cmd1.Parameters.AddWithValue("@ShrikDBRequired",                model.ShrinkDb);
                 // Level and fill factor are stored only for enabled steps; otherwise "" and 0.
-                cmd1.Parameters.AddWithValue("@ShinkDB_AtWhichLevel",           model.ShrinkDb ? model.ShrinkLevel : "");
+                cmd1.Parameters.AddWithValue("@ShinkDB_AtWhichLevel",           model.ShrinkDb ? model.ShrinkLevel ?? "" : "");
                 cmd1.Parameters.AddWithValue("@ReorganiseIndexRequired",        model.ReorganizeIndex);
                 cmd1.Parameters.AddWithValue("@UpdateStatsRequired",            model.UpdateStats);
                 cmd1.Parameters.AddWithValue("@RebuildIndexRequired",           model.RebuildIndex);
