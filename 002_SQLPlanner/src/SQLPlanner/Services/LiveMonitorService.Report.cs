@@ -49,10 +49,10 @@ namespace SQLPlanner.Services
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Default Database", srv.DefaultDatabase, "INFO", "" });
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Engine Version", slow.Config?.Version, "INFO", slow.Config?.Edition });
             summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Report Window", $"Last {hours} Hours", "INFO", $"Generated at {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC" });
-            // Blocking outranks CPU in the verdict. The CPU test here is strictly greater than 80,
-            // while the CPU KPI row uses >= 80. At exactly 80% this row reads HEALTHY and the CPU
-            // row reads CRITICAL.
-            summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Overall Verdict", (live.BlockedSessions > 0) ? "CRITICAL — LOCK CONTENTION" : ((live.SqlCpuUtilization > 80) ? "WARNING — HIGH CPU" : "HEALTHY — ALL SYSTEMS NOMINAL"), (live.BlockedSessions > 0) ? "CRITICAL" : ((live.SqlCpuUtilization > 80) ? "WARNING" : "HEALTHY"), "" });
+            // Blocking and deadlocks outrank offline databases, which outrank CPU in the verdict.
+            // The CPU test uses >= 80, as the CPU KPI row does.
+            bool lockContention = live.BlockedSessions > 0 || live.Deadlocks > 0;
+            summarySheet.Rows.Add(new List<object> { "INSTANCE INFO", "Overall Verdict", lockContention ? "CRITICAL — LOCK CONTENTION" : (slow.OfflineDatabasesCount > 0) ? "CRITICAL — DATABASES OFFLINE" : ((live.SqlCpuUtilization >= 80) ? "WARNING — HIGH CPU" : "HEALTHY — ALL SYSTEMS NOMINAL"), (lockContention || slow.OfflineDatabasesCount > 0) ? "CRITICAL" : ((live.SqlCpuUtilization >= 80) ? "WARNING" : "HEALTHY"), "" });
 
             // Core KPIs
             summarySheet.Rows.Add(new List<object> { "CORE KPIS", "SQL CPU Utilization", $"{live.SqlCpuUtilization:F1}%", (live.SqlCpuUtilization >= 80) ? "CRITICAL" : ((live.SqlCpuUtilization >= 65) ? "WARNING" : "HEALTHY"), "Normal < 65% | Elevated 65-80% | High > 80%" });
