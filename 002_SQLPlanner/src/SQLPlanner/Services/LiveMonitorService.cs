@@ -706,7 +706,8 @@ FROM sys.dm_os_sys_info;
                 {
                     if (await masterRdr.ReadAsync())
                     {
-                        if (payload.OsCpuPercent == 0 || payload.OsCpuPercent > 100)
+                        // Only a server on this machine can take this machine's CPU reading.
+                        if ((payload.OsCpuPercent == 0 || payload.OsCpuPercent > 100) && IsLocalHost(srv.HostName))
                         {
                             double localCpu = GetHostCpuPercentage();
                             payload.OsCpuPercent = Math.Min(100, Math.Max(1, Math.Round(localCpu, 1)));
