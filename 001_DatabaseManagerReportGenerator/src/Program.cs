@@ -48,7 +48,7 @@ public class Program
             Console.WriteLine("Connection string 'SQLPlanner_Compact_DB' is not configured in appsettings.json.");
             return 1;
         }
-        string cryptoKey = config["CryptoEngine:EncryptionKey"] ?? "REPLACE_WITH_ENCRYPTION_KEY";
+        string cryptoKey = config["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         // When unset, log messages go to the console instead of a file.
         string? logFilePath = config["LogFilePath"];
 

@@ -180,7 +180,8 @@ namespace SQLPlanner.Tests
             var config = new ConfigurationBuilder()
                 .AddInMemoryCollection(new Dictionary<string, string?>
                 {
-                    ["ConnectionStrings:SQLPlanner_Compact_DB"] = "Server=127.0.0.1;Database=SQLPlanner_Compact_DB;User ID=sa;Password=x"
+                    ["ConnectionStrings:SQLPlanner_Compact_DB"] = "Server=127.0.0.1;Database=SQLPlanner_Compact_DB;User ID=sa;Password=x",
+                    ["CryptoEngine:EncryptionKey"] = RepositoryDatabase.CryptoKey
                 })
                 .Build();
             return new ReportService(config, NullLogger<ReportService>.Instance, null!);

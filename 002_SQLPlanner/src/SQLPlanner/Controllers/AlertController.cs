@@ -42,7 +42,7 @@ namespace SQLPlanner.Controllers
             _plannerCs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
             _monitoredServerCryptoKey = configuration["AlertCrypto:MonitoredServerKey"] ?? "<monitored-server-key>";
-            _cryptoEngineKey = configuration["CryptoEngine:EncryptionKey"] ?? "<crypto-engine-key>";
+            _cryptoEngineKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _consoleAppPath = configuration["ConsoleApplicationPath"];
             _licenseChecker = licenseChecker;
             _logger = logger;

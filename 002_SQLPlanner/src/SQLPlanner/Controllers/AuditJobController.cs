@@ -48,7 +48,7 @@ public class AuditJobController : Controller
         _plannerCs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                      ?? throw new InvalidOperationException(
                          "Connection string 'SQLPlanner_Compact_DB' is not configured.");
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "REPLACE_WITH_ENCRYPTION_KEY";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         _consoleAppPath = configuration["ConsoleApplicationPath"];
         _logger = logger;
     }

@@ -34,7 +34,7 @@ public class BackupJobController : Controller
         _logger = logger;
         _plannerCs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
             ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "YOUR_ENCRYPTION_KEY";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         _consoleAppPath = configuration["ConsoleApplicationPath"];
     }
 

@@ -30,7 +30,7 @@ public class DatabaseManagerController : Controller
         _plannerCs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
             ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
         // The key 001 decrypts the server passwords with.
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         _reportGeneratorPath = configuration["DbManager:ReportGeneratorPath"];
     }
 

@@ -40,7 +40,7 @@ namespace SQLPlanner.Services
         {
             _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "<encryption-key>";
+            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _reportService = reportService;
             _serverConnectionService = serverConnectionService;
             _engineDiagnostics = engineDiagnostics;

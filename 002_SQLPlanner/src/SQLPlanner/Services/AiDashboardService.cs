@@ -49,7 +49,7 @@ namespace SQLPlanner.Services
         {
             _repositoryCs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "<encryption-key>";
+            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _reportService = reportService;
             _catalog = catalog;
             _ollamaAvailability = ollamaAvailability;

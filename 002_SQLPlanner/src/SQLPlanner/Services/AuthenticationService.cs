@@ -19,7 +19,7 @@ public class AuthenticationService : IAuthenticationService
     {
         _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
               ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "REPLACE_WITH_KEY";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         _logger = logger;
     }
 

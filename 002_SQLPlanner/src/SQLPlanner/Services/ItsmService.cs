@@ -21,7 +21,7 @@ public class ItsmService : IItsmService
             ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
         // This key decrypts the stored password. If it differs from the key used when saving, the
         // stored text is returned unchanged.
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "CHANGE_ME_ENCRYPTION_KEY";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
         _logger = logger;
     }
 

@@ -21,7 +21,7 @@ namespace SQLPlanner.Services
             _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
             // Never null, so Decrypt below is always given a key.
-            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "<encryption-key>";
+            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _logger = logger;
         }
 

@@ -26,7 +26,7 @@ namespace SQLPlanner.Services
         {
             _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                 ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "REPLACE_ME_KEY16";
+            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _serverConnections = serverConnections;
             _logger = logger;
         }

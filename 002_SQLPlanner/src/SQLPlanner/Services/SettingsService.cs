@@ -59,7 +59,7 @@ namespace SQLPlanner.Services
         {
             _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
                   ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
-            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "REPLACE_WITH_KEY";
+            _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
             _consoleAppPath = configuration["ConsoleApplicationPath"];
             _osConsoleAppPath = configuration["OS_Srvr_ConsoleApplicationPath"];
             _logger = logger;

@@ -21,7 +21,7 @@ public class BiEmailSender
         _cs = configuration.GetConnectionString("SQLPlanner_Compact_DB")
               ?? throw new InvalidOperationException("Connection string 'SQLPlanner_Compact_DB' is not configured.");
         // The same key the settings page stores PASS under.
-        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? "REPLACE_WITH_KEY";
+        _cryptoKey = configuration["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
     }
 
     /// <summary>Returns "" when the row is missing or NULL.</summary>
