@@ -48,7 +48,12 @@ public class Program
             Console.WriteLine("Connection string 'SQLPlanner_Compact_DB' is not configured in appsettings.json.");
             return 1;
         }
-        string cryptoKey = config["CryptoEngine:EncryptionKey"] ?? throw new InvalidOperationException("CryptoEngine:EncryptionKey is not configured.");
+        string? cryptoKey = config["CryptoEngine:EncryptionKey"];
+        if (cryptoKey == null)
+        {
+            Console.WriteLine("CryptoEngine:EncryptionKey is not configured in appsettings.json.");
+            return 1;
+        }
         // When unset, log messages go to the console instead of a file.
         string? logFilePath = config["LogFilePath"];
 
